@@ -1,4 +1,3 @@
-using CMS.UI.Interaction.FluidsUI;
 using MelonLoader;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,7 @@ namespace CMS21_Multiplayer
 {
     internal static partial class Oberflaeche
     {
-        private struct Vorrat { public int Da; public int Gesamt; public int? Block; public float BlockZustand; }
+
         private static void Leihen(float x, float y)
         {
             var leihen = Tausch.Leihen;

@@ -7,8 +7,6 @@ namespace CMS21_Multiplayer
 {
     internal static partial class Oberflaeche
     {
-        private static DateTime angStartAm;
-        private static DateTime?[]? angSchrittFertig;
 
         private static void HaufenZeichnen(float flaecheBreite, float flaecheHoehe, float skala)
         {

@@ -782,4 +782,33 @@ internal static partial class Oberflaeche
 	{
 		return p.name.Contains("front");
 	}
+
+	private struct em
+	{
+		public float x;
+
+		public float y;
+
+		public float[] sp;
+	}
+
+	private struct ev
+	{
+		public float x;
+
+		public float y;
+
+		public float wx;
+	}
+
+	private struct fd
+	{
+		public float x;
+
+		public float y;
+
+		public float breite;
+
+		public float spalteText;
+	}
 }

@@ -16,7 +16,7 @@ namespace CMS21_Multiplayer
     // ============================================================================================
     internal static partial class Oberflaeche
     {
-        private class Produkt
+        private partial class Produkt
         {
             public List<MarktZeile> Varianten = new List<MarktZeile>();
             /// <summary>

@@ -7,7 +7,6 @@ namespace CMS21_Multiplayer
 {
     internal static partial class Oberflaeche
     {
-        private static List<TeilInfo> bauWerkstatt;
 
         private static void BauMeine(float x, float y, float breite, List<BauauftragInfo> meine)
         {

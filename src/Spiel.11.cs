@@ -209,13 +209,6 @@ internal static partial class Spiel
         public float Mechanik, Karosserie;
     }
 
-    internal class BauWerte
-    {
-        public int TeileAus;
-        public string Fehler;
-        public Dictionary<string, float> Bereiche = new();
-        public string Motor = "";
-    }
 
     internal class ZustandZeile
     {

@@ -1,5 +1,4 @@
 using System.Linq;
-using CMS.Inventory;
 using CMS.UI.Controls;
 using CMS.UI.Windows;
 using CMS.UI.Windows.Base;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CMS.Containers;
-using CMS.Database;
 using CMS.UI.Logic.Shop;
 using CMS.UI.Windows;
 using Il2CppSystem.IO;

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using CMS;
-using CMS.Extensions;
 using HarmonyLib;
 using MelonLoader;
 using Rewired;

@@ -615,13 +615,6 @@ namespace CMS21_Multiplayer
         // Ausgelesen wird das Datenblatt des Verkaufsbildschirms selbst
         // (CarSummaryTab.SetupForSell), nicht nachgerechnet.
 
-        public sealed class Verkaufswert
-        {
-            public int Wert, Bonus, Grundpreis;
-            /// <summary>Aufwertung aus verbauten Teilen.</summary>
-            public int Tuning;
-            public float Mechanik, Karosserie;
-        }
 
         /// <summary>Was das Auto laut Spiel beim Verkauf wert ist.</summary>
         public static Verkaufswert VerkaufswertLesen(int stellplatz, bool still = false)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Il2CppPleromaGames.CarManager;
 using UnityEngine;
 using UnityEngine.UI;
 

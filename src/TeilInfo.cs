@@ -1,0 +1,6 @@
+namespace CMS21_Multiplayer
+{
+    public class TeilInfo
+    {
+    }
+}
