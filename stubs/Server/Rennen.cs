@@ -1,0 +1,472 @@
+// Stand-in for the game's trade server: laps, top speeds, leaderboards, challenges, build races and live rooms.
+using System.Text.Json.Nodes;
+using static Server.Program;
+using static Server.Speicher;
+
+namespace Server;
+
+public static class Rennen
+{
+    static readonly List<JsonObject> Runden = new(), VMax = new();
+    static readonly Dictionary<long, JsonObject> Forderungen = new(), BauRennen = new(), Raeume = new();
+
+    public static void Karte()
+    {
+        // --- Runden, V-Max, Bestenlisten ---
+        Post("/api/runden", RundeMelden);
+        Get("/api/runden/bestenliste", a =>
+        {
+            int runden = int.TryParse(a.Q("runden"), out int r) ? r : 0;
+            return Beste(Runden.Where(x => x.S("strecke") == a.Q("strecke") && x.I("runden") == runden), "zeit_ms", false)
+                .Select(x => new JsonObject
+                {
+                    ["id"] = x.L("id"), ["spieler"] = x.S("spieler"), ["modell"] = x.S("modell"), ["autoname"] = x.S("autoname"),
+                    ["kennzeichen"] = x.S("kennzeichen"), ["zeit_ms"] = x.I("zeit_ms"), ["geist"] = string.IsNullOrEmpty(x.S("spur")) ? 0 : 1, ["runden"] = runden,
+                }).Liste();
+        });
+        Get("/api/runden/trophaeen", a => Runden.Where(x => x.I("runden") == 0).GroupBy(x => x.S("strecke"))
+            .Select(g => Beste(g, "zeit_ms", false).First()).Select(x => Trophaee(x, "runde"))
+            .Concat(VMax.GroupBy(x => x.S("strecke")).Select(g => Trophaee(Beste(g, "kmh", true).First(), "vmax"))).Liste());
+        Get("/api/runden/strecken", a => Runden.GroupBy(x => x.S("strecke")).Select(g => Strecke(g, "runde"))
+            .Concat(VMax.GroupBy(x => x.S("strecke")).Select(g => Strecke(g, "vmax"))).Liste());
+        Get("/api/runden/{id}/geist", a =>
+        {
+            var x = Runden.FirstOrDefault(r => r.S("id") == a.R("id")) ?? throw new Fehler(404, "Runde " + a.R("id") + " unbekannt");
+            var g = new JsonObject();
+            foreach (var k in new[] { "id", "spieler", "modell", "autoname", "zeit_ms", "auto_daten", "spur", "save_version", "runden", "strecke" }) g[k] = x.K(k);
+            return g;
+        });
+        Post("/api/vmax", a =>
+        {
+            var x = Ablegen(VMax, a, "kmh");
+            var vorher = VMax.Where(v => v != x && v.S("spieler") == a.Ich && v.S("strecke") == x.S("strecke")).Select(v => (int?)v.I("kmh")).Max();
+            var beste = Beste(VMax.Where(v => v.S("strecke") == x.S("strecke")), "kmh", true);
+            return new JsonObject
+            {
+                ["persoenliche_bestleistung"] = vorher == null || x.I("kmh") > vorher, ["vorher_kmh"] = vorher,
+                ["platz"] = beste.FindIndex(v => v.S("spieler") == a.Ich) + 1,
+            };
+        });
+        Get("/api/vmax/bestenliste", a => Beste(VMax.Where(x => x.S("strecke") == a.Q("strecke")), "kmh", true)
+            .Select(x => new JsonObject
+            {
+                ["id"] = x.L("id"), ["spieler"] = x.S("spieler"), ["modell"] = x.S("modell"), ["autoname"] = x.S("autoname"),
+                ["kennzeichen"] = x.S("kennzeichen"), ["kmh"] = x.I("kmh"),
+            }).Liste());
+        Get("/api/setups", a =>
+        {
+            bool nurModell = a.Q("nur_modell") == "true";
+            var l = Runden.Concat(VMax).Where(x => x["setup"] is JsonObject && x.S("strecke") == a.Q("strecke") && (!nurModell || x.S("modell") == a.Q("modell")))
+                .Select(x =>
+                {
+                    var s = (JsonObject)x["setup"].DeepClone();
+                    s["vmax_grenze"] = s.S("grenze") ?? "";
+                    foreach (var k in new[] { "schluessel", "art", "grenze", "max_rpm" }) s.Remove(k);
+                    s["modell"] = x.S("modell") ?? "";
+                    s["autoname"] = x.S("autoname") ?? "";
+                    s["spieler"] = new JsonArray(x.S("spieler"));
+                    s["runden"] = x["zeit_ms"] != null ? 1 : 0;
+                    s["beste_ms"] = x.L("zeit_ms") ?? 0;
+                    s["median_ms"] = x.L("zeit_ms") ?? 0;
+                    s["vmax"] = x.I("kmh");
+                    return s;
+                }).ToList();
+            return new JsonObject { ["nur_modell"] = nurModell, ["gesamt"] = l.Count, ["einstellungen"] = l.Liste() };
+        });
+
+        // --- Herausforderungen ---
+        Get("/api/herausforderungen", a => Forderungen.Values
+            .Where(h => h.S("von") == a.Ich || h.S("an") == a.Ich || h.S("an") == null || h.S("angenommen_von") == a.Ich)
+            .Select(h => Forderung(h, a.Ich)).Liste());
+        Post("/api/herausforderungen", a =>
+        {
+            string an = a.B.S("an");
+            var h = new JsonObject
+            {
+                ["id"] = NeueNr(), ["von"] = a.Ich, ["an"] = an, ["strecke"] = a.P("strecke"), ["streckenname"] = a.B.S("streckenname"),
+                ["runden"] = a.B.I("runden"), ["einsatz"] = a.B.I("einsatz"), ["status"] = an == null ? "offen" : "neu",
+                ["einsatz_a_ok"] = a.B.I("einsatz") <= 0, ["einsatz_b_ok"] = a.B.I("einsatz") <= 0, ["gestartet"] = false,
+            };
+            Forderungen[h.L("id").Value] = h;
+            return new JsonObject { ["herausforderung"] = Forderung(h, a.Ich), ["tausch"] = Einsatz(h, a.Ich, "einsatz_a_ok") };
+        });
+        Post("/api/herausforderungen/{id}/{aktion}", ForderungAktion);
+
+        // --- Bau-Rennen ---
+        Get("/api/bau_rennen", a => new JsonObject
+        {
+            ["saison"] = new JsonObject { ["monat"] = DateTime.UtcNow.ToString("yyyy-MM"), ["tabelle"] = new JsonArray(), ["pokale"] = new JsonArray() },
+            ["rennen"] = BauRennen.Values.Select(r => Bau(r, a.Ich)).Liste(),
+        });
+        Post("/api/bau_rennen", a =>
+        {
+            var r = new JsonObject
+            {
+                ["id"] = NeueNr(), ["art"] = a.B.S("art") ?? "auto", ["ersteller"] = a.Ich, ["stufe"] = a.P("stufe"),
+                ["frist_stunden"] = a.B.I("frist_stunden"), ["startgeld"] = a.B.I("startgeld"), ["status"] = "offen",
+                ["bedingungen"] = a.B.K("bedingungen") ?? new JsonArray(),
+                ["handicaps"] = a.B["handicaps"].Texte().Select(h => new JsonObject { ["art"] = h }).Liste(),
+                ["teilnehmer"] = new JsonArray(), ["kennzeichen"] = new JsonArray(), ["etappen"] = new JsonObject(), ["gesperrt"] = new JsonArray(),
+            };
+            BauRennen[r.L("id").Value] = r;
+            var tausch = Beitreten(r, a.Ich);
+            return new JsonObject { ["rennen"] = Bau(r, a.Ich), ["tausch"] = tausch };
+        });
+        Post("/api/bau_rennen/{id}/{aktion}", BauAktion);
+        Post("/api/bau_rennen/{id}/motor/abliefern", a =>
+        {
+            var (r, t) = Teilnehmer(a);
+            if (r.S("status") != "laeuft") throw new Fehler(409, "Rennen ist '" + r.S("status") + "'");
+            t["stand"] = a.B.DeepClone();
+            t["status"] = "abgeliefert";
+            r["status"] = "beendet";
+            r["sieger"] = a.Ich;
+            long topf = r["teilnehmer"].AsArray().Count(x => x.B("bezahlt")) * (long)r.I("startgeld");
+            t["lohn"] = topf;
+            if (topf > 0) Geld(a.Ich, a.Ich, a.Ich, topf, "gewonnen", new JsonObject { ["name"] = "Bau-Rennen #" + r.S("id") });
+            return new JsonObject { ["rennen"] = Bau(r, a.Ich), ["lohn"] = topf, ["sieger"] = true };
+        });
+
+        // --- Live-Rennen ---
+        Get("/api/live", a => new JsonObject
+        {
+            ["serverzeit_ms"] = Ms(),
+            ["raeume"] = Raeume.Values.Where(r => r.S("zustand") != "geschlossen" && (r["eingeladen"] is not JsonArray e || e.Count == 0
+                || e.Texte().Contains(a.Ich) || r.S("anleger") == a.Ich)).Select(r => Raum(r, a.Ich)).Liste(),
+        });
+        Post("/api/live", a =>
+        {
+            var r = new JsonObject
+            {
+                ["id"] = NeueNr(), ["anleger"] = a.Ich, ["strecke"] = a.P("strecke"), ["streckenname"] = a.B.S("streckenname"),
+                ["runden"] = a.B.I("runden"), ["plaetze"] = a.B.I("plaetze"), ["eingeladen"] = a.B.K("an"), ["fahrer"] = new JsonArray(),
+                ["ergebnis"] = new JsonArray(), ["zustand"] = "offen",
+            };
+            Raeume[r.L("id").Value] = r;
+            Einsteigen(r, a.Ich);
+            return Raum(r, a.Ich);
+        });
+        Post("/api/live/{id}/{aktion}", LiveAktion);
+        Get("/api/live/{id}/auto/{name}", a =>
+        {
+            var f = Fahrer(RaumVon(a), a.R("name")) ?? throw new Fehler(404, "Fahrer " + a.R("name") + " nicht im Raum");
+            if (f["auto_daten"] == null) throw new Fehler(404, a.R("name") + " hat noch kein Auto gemeldet");
+            return new JsonObject
+            {
+                ["name"] = f.S("name"), ["modell"] = f.S("modell"), ["autoname"] = f.S("autoname"), ["auto_nr"] = f.I("auto_nr"),
+                ["save_version"] = f.L("save_version"), ["auto_daten"] = f.S("auto_daten"),
+            };
+        });
+    }
+
+    static JsonObject Ablegen(List<JsonObject> l, Anfrage a, string pflicht)
+    {
+        var x = a.B as JsonObject ?? throw new Fehler(400, "Meldung fehlt");
+        a.PI(pflicht);
+        a.P("strecke");
+        x = x.Kopie();
+        x["id"] = NeueNr();
+        x["spieler"] = a.Ich;
+        x["am"] = Jetzt();
+        l.Add(x);
+        return x;
+    }
+
+    // Die beste Meldung je Spieler, sortiert.
+    static List<JsonObject> Beste(IEnumerable<JsonObject> l, string wert, bool hoch) =>
+        l.GroupBy(x => x.S("spieler")).Select(g => hoch ? g.MaxBy(x => x.I(wert)) : g.MinBy(x => x.I(wert)))
+            .OrderBy(x => hoch ? -x.I(wert) : x.I(wert)).ToList();
+
+    static JsonObject Trophaee(JsonObject x, string art) => new()
+    {
+        ["runde_id"] = art == "runde" ? x.L("id") : 0, ["spieler"] = x.S("spieler"), ["modell"] = x.S("modell"), ["autoname"] = x.S("autoname"),
+        ["zeit_ms"] = x.I("zeit_ms"), ["strecke"] = x.S("strecke"), ["streckenname"] = x.S("streckenname"), ["art"] = art, ["kmh"] = x.I("kmh"),
+    };
+
+    static JsonObject Strecke(IGrouping<string, JsonObject> g, string art) =>
+        new() { ["strecke"] = g.Key, ["name"] = g.First().S("streckenname"), ["anzahl"] = g.Count(), ["art"] = art };
+
+    static JsonNode RundeMelden(Anfrage a)
+    {
+        var x = Ablegen(Runden, a, "zeit_ms");
+        var meine = Runden.Where(r => r != x && r.S("spieler") == a.Ich && r.S("strecke") == x.S("strecke") && r.I("runden") == x.I("runden"));
+        int? vorher = meine.Select(r => (int?)r.I("zeit_ms")).Min();
+        var antwort = new JsonObject
+        {
+            ["id"] = x.L("id"), ["zeit_ms"] = x.I("zeit_ms"), ["persoenliche_bestzeit"] = vorher == null || x.I("zeit_ms") < vorher, ["vorher_ms"] = vorher,
+            ["platz"] = Beste(Runden.Where(r => r.S("strecke") == x.S("strecke") && r.I("runden") == x.I("runden")), "zeit_ms", false).FindIndex(r => r.S("spieler") == a.Ich) + 1,
+        };
+        if (x.L("herausforderung_id") is long hid)
+        {
+            try { antwort["herausforderung"] = Forderung(Gefahren(hid, x, a.Ich), a.Ich); }
+            catch (Fehler f) { antwort["herausforderung_fehler"] = f.Message; }
+        }
+        return antwort;
+    }
+
+    // --- Herausforderungen ---
+    static JsonObject ForderungVon(long id) => Forderungen.GetValueOrDefault(id) ?? throw new Fehler(404, "Herausforderung " + id + " unbekannt");
+
+    static JsonObject Forderung(JsonObject h, string ich)
+    {
+        var s = h.Kopie();
+        s["rolle"] = h.S("von") == ich ? "a" : h.S("an") == ich || h.S("angenommen_von") == ich ? "b" : null;
+        return s;
+    }
+
+    // Der Einsatz als eigene Sendung; abgegeben gilt er als bezahlt.
+    static JsonNode Einsatz(JsonObject h, string ich, string ok)
+    {
+        if (h.I("einsatz") <= 0) return null;
+        var t = Neu(new JsonObject { ["art"] = "money", ["betrag"] = h.I("einsatz"), ["herausforderung_id"] = h.L("id"), ["name"] = "Einsatz" }, ich, null, "reserviert", true);
+        t.Bei = akt => { if (akt == "abgegeben") h[ok] = true; };
+        return t.J.Kopie();
+    }
+
+    static void EinsaetzeZurueck(JsonObject h)
+    {
+        var mehr = () => new JsonObject { ["herausforderung_id"] = h.L("id"), ["name"] = "Einsatz zurück" };
+        if (h.B("einsatz_a_ok") && h.I("einsatz") > 0) Geld(h.S("von"), h.S("von"), h.S("von"), h.I("einsatz"), "zurueck", mehr());
+        if (h.B("einsatz_b_ok") && h.I("einsatz") > 0 && h.S("angenommen_von") is string b) Geld(b, b, b, h.I("einsatz"), "zurueck", mehr());
+    }
+
+    static JsonNode ForderungAktion(Anfrage a)
+    {
+        var h = ForderungVon(long.Parse(a.R("id")));
+        string ich = a.Ich, status = h.S("status"), aktion = a.R("aktion");
+        bool a_ = h.S("von") == ich, b_ = h.S("angenommen_von") == ich;
+        JsonNode tausch = null;
+        switch (aktion)
+        {
+            case "annehmen":
+                Handel.Muss(!a_ && (h.S("an") == null || h.S("an") == ich), "nicht an dich");
+                if (status is not ("neu" or "offen")) throw new Fehler(409, "Herausforderung ist '" + status + "'");
+                h["status"] = "angenommen";
+                h["angenommen_von"] = ich;
+                tausch = Einsatz(h, ich, "einsatz_b_ok");
+                break;
+            case "ablehnen":
+                Handel.Muss(h.S("an") == ich, "nicht an dich");
+                if (status != "neu") throw new Fehler(409, "Herausforderung ist '" + status + "'");
+                h["status"] = "abgelehnt";
+                EinsaetzeZurueck(h);
+                break;
+            case "abbrechen":
+            case "zurueckziehen":
+                Handel.Muss(a_, "nicht deine Herausforderung");
+                if (status is "entschieden" or "abgebrochen") throw new Fehler(409, "Herausforderung ist '" + status + "'");
+                h["status"] = "abgebrochen";
+                EinsaetzeZurueck(h);
+                break;
+            case "start":
+                Handel.Muss(a_ || b_, "nicht deine Herausforderung");
+                h["gestartet"] = true;
+                break;
+            case "revanche":
+                Handel.Muss(a_ || b_, "nicht deine Herausforderung");
+                if (status != "entschieden") throw new Fehler(409, "Herausforderung ist '" + status + "'");
+                var n = new JsonObject
+                {
+                    ["id"] = NeueNr(), ["von"] = ich, ["an"] = a_ ? h.S("angenommen_von") : h.S("von"), ["strecke"] = h.S("strecke"),
+                    ["streckenname"] = h.S("streckenname"), ["runden"] = h.I("runden"), ["einsatz"] = h.I("einsatz"), ["status"] = "neu",
+                    ["einsatz_a_ok"] = h.I("einsatz") <= 0, ["einsatz_b_ok"] = h.I("einsatz") <= 0, ["gestartet"] = false,
+                };
+                Forderungen[n.L("id").Value] = n;
+                h["revanche_id"] = n.L("id");
+                return new JsonObject { ["herausforderung"] = Forderung(n, ich), ["tausch"] = Einsatz(n, ich, "einsatz_a_ok") };
+            default:
+                throw new Fehler(400, "unbekannte Aktion '" + aktion + "'");
+        }
+        return new JsonObject { ["herausforderung"] = Forderung(h, ich), ["tausch"] = tausch };
+    }
+
+    // Eine gefahrene Runde zur Herausforderung; sind beide Zeiten da, ist sie entschieden.
+    static JsonObject Gefahren(long id, JsonObject runde, string ich)
+    {
+        var h = ForderungVon(id);
+        string s = h.S("von") == ich ? "a" : h.S("angenommen_von") == ich ? "b" : throw new Fehler(403, "nicht deine Herausforderung");
+        if (h.S("status") is not ("angenommen" or "neu" or "offen")) throw new Fehler(409, "Herausforderung ist '" + h.S("status") + "'");
+        if (h["zeit_" + s] != null) throw new Fehler(409, "Zeit schon gefahren");
+        h["zeit_" + s] = runde.I("zeit_ms");
+        h["auto_" + s] = runde.S("autoname");
+        if (s == "a") h["runde_a"] = runde.L("id");
+        if (h["zeit_a"] != null && h["zeit_b"] != null)
+        {
+            string sieger = h.I("zeit_a") <= h.I("zeit_b") ? h.S("von") : h.S("angenommen_von");
+            h["status"] = "entschieden";
+            h["gewinner"] = sieger;
+            long topf = (h.B("einsatz_a_ok") ? h.I("einsatz") : 0) + (h.B("einsatz_b_ok") ? h.I("einsatz") : 0);
+            if (topf > 0) Geld(sieger, sieger, sieger, topf, "gewonnen", new JsonObject { ["herausforderung_id"] = id, ["name"] = "Herausforderung" });
+        }
+        return h;
+    }
+
+    // --- Bau-Rennen ---
+    static JsonObject Bau(JsonObject r, string ich)
+    {
+        var s = r.Kopie();
+        var mein = r["teilnehmer"].AsArray().FirstOrDefault(t => t.S("name") == ich);
+        s["dabei"] = mein != null;
+        s["bezahlt"] = mein?.B("bezahlt") ?? false;
+        return s;
+    }
+
+    static JsonNode Beitreten(JsonObject r, string ich)
+    {
+        var t = new JsonObject { ["name"] = ich, ["bezahlt"] = r.I("startgeld") <= 0, ["status"] = "dabei", ["funde"] = 0, ["etappen"] = new JsonArray() };
+        r["teilnehmer"].AsArray().Add(t);
+        if (r.I("startgeld") <= 0) return null;
+        var s = Neu(new JsonObject { ["art"] = "money", ["betrag"] = r.I("startgeld"), ["name"] = "Startgeld Bau-Rennen #" + r.S("id") }, ich, null, "reserviert", true);
+        s.Bei = akt => { if (akt == "abgegeben") t["bezahlt"] = true; if (akt == "abbrechen") r["teilnehmer"].AsArray().Remove(t); };
+        return s.J.Kopie();
+    }
+
+    static void Austreten(JsonObject r, JsonObject t)
+    {
+        if (t.B("bezahlt") && r.I("startgeld") > 0) Geld(t.S("name"), t.S("name"), t.S("name"), r.I("startgeld"), "zurueck", new JsonObject { ["name"] = "Startgeld zurück" });
+        r["teilnehmer"].AsArray().Remove(t);
+    }
+
+    static (JsonObject, JsonObject) Teilnehmer(Anfrage a)
+    {
+        var r = BauRennen.GetValueOrDefault(long.Parse(a.R("id"))) ?? throw new Fehler(404, "Bau-Rennen " + a.R("id") + " unbekannt");
+        var t = r["teilnehmer"].AsArray().OfType<JsonObject>().FirstOrDefault(x => x.S("name") == a.Ich) ?? throw new Fehler(403, "nicht dabei");
+        return (r, t);
+    }
+
+    static JsonNode BauAktion(Anfrage a)
+    {
+        string aktion = a.R("aktion");
+        if (aktion == "beitreten")
+        {
+            var r = BauRennen.GetValueOrDefault(long.Parse(a.R("id"))) ?? throw new Fehler(404, "Bau-Rennen " + a.R("id") + " unbekannt");
+            if (r.S("status") != "offen") throw new Fehler(409, "Rennen ist '" + r.S("status") + "'");
+            if (r["teilnehmer"].AsArray().Any(x => x.S("name") == a.Ich)) throw new Fehler(409, "schon dabei");
+            var tausch = Beitreten(r, a.Ich);
+            return new JsonObject { ["rennen"] = Bau(r, a.Ich), ["tausch"] = tausch };
+        }
+        var (rr, t) = Teilnehmer(a);
+        switch (aktion)
+        {
+            case "starten":
+                Handel.Muss(rr.S("ersteller") == a.Ich, "nur der Ersteller startet");
+                if (rr.S("status") != "offen") throw new Fehler(409, "Rennen ist '" + rr.S("status") + "'");
+                rr["status"] = "laeuft";
+                rr["gestartet_am"] = Jetzt();
+                rr["endet_am"] = Zeit(DateTime.UtcNow.AddHours(rr.I("frist_stunden")));
+                break;
+            case "austreten":
+                if (rr.S("ersteller") == a.Ich && rr.S("status") == "offen")
+                {
+                    rr["status"] = "abgebrochen";
+                    foreach (var x in rr["teilnehmer"].AsArray().OfType<JsonObject>().ToList()) Austreten(rr, x);
+                }
+                else Austreten(rr, t);
+                break;
+            case "fund":
+                t["funde"] = t.I("funde") + 1;
+                if (!rr["kennzeichen"].Texte().Contains(a.P("kennzeichen"))) rr["kennzeichen"].AsArray().Add(a.P("kennzeichen"));
+                break;
+            case "etappe":
+                string etappe = a.P("etappe");
+                t["etappen"].AsArray().Add(etappe);
+                var e = rr["etappen"].AsObject();
+                if (e[etappe] == null) e[etappe] = new JsonObject { ["um"] = Jetzt(), ["kennzeichen"] = new JsonArray() };
+                if (a.B.S("kennzeichen") is string kz) e[etappe]["kennzeichen"].AsArray().Add(kz);
+                break;
+            case "bereit":
+                t["bereit"] = true;
+                t["leer"] = a.B.B("leer");
+                t["inventar"] = a.B.L("inventar");
+                break;
+            case "motor":
+                t["stand"] = a.B.DeepClone();
+                return new JsonObject { ["id"] = rr.S("id"), ["erfuellt"] = true, ["wuensche"] = new JsonArray() };
+            case "verstoss":
+                t["verstoss"] = a.P("text");
+                break;
+            default:
+                throw new Fehler(400, "unbekannte Aktion '" + aktion + "'");
+        }
+        return new JsonObject { ["rennen"] = Bau(rr, a.Ich) };
+    }
+
+    // --- Live ---
+    static JsonObject RaumVon(Anfrage a) => Raeume.GetValueOrDefault(long.Parse(a.R("id"))) ?? throw new Fehler(404, "Raum " + a.R("id") + " unbekannt");
+    static JsonObject Fahrer(JsonObject r, string name) => r["fahrer"].AsArray().OfType<JsonObject>().FirstOrDefault(f => f.S("name") == name);
+
+    static JsonObject Raum(JsonObject r, string ich)
+    {
+        var s = r.Kopie();
+        foreach (var f in s["fahrer"].AsArray().OfType<JsonObject>()) { f.Remove("auto_daten"); f.Remove("pos"); }
+        s["ich_drin"] = Fahrer(r, ich) != null;
+        return s;
+    }
+
+    static void Einsteigen(JsonObject r, string ich)
+    {
+        var f = r["fahrer"].AsArray();
+        if (r.S("zustand") != "offen") throw new Fehler(409, "Raum ist '" + r.S("zustand") + "'");
+        if (r.I("plaetze") > 0 && f.Count >= r.I("plaetze")) throw new Fehler(409, "Raum ist voll");
+        f.Add(new JsonObject { ["name"] = ich, ["bereit"] = false, ["auto_nr"] = f.Count + 1, ["runde"] = 0, ["auf_strecke"] = false });
+    }
+
+    static JsonNode LiveAktion(Anfrage a)
+    {
+        var r = RaumVon(a);
+        string aktion = a.R("aktion");
+        if (aktion == "beitreten")
+        {
+            if (Fahrer(r, a.Ich) == null) Einsteigen(r, a.Ich);
+            return Raum(r, a.Ich);
+        }
+        var f = Fahrer(r, a.Ich) ?? throw new Fehler(403, "nicht im Raum");
+        switch (aktion)
+        {
+            case "verlassen":
+                if (r.S("zustand") == "laeuft" && f["ziel_ms"] == null) f["raus"] = "verlassen";
+                else r["fahrer"].AsArray().Remove(f);
+                if (r["fahrer"].AsArray().All(x => x.S("raus") != null)) r["zustand"] = "geschlossen";
+                break;
+            case "starten":
+                Handel.Muss(r.S("anleger") == a.Ich, "nur der Anleger startet");
+                if (r.S("zustand") != "offen") throw new Fehler(409, "Raum ist '" + r.S("zustand") + "'");
+                r["zustand"] = "laeuft";
+                r["start_ms"] = Ms();
+                foreach (var x in r["fahrer"].AsArray()) x["auf_strecke"] = true;
+                break;
+            case "bereit":
+                f["bereit"] = a.B.B("bereit");
+                break;
+            case "auto":
+                f["modell"] = a.B.S("modell");
+                f["autoname"] = a.B.S("auto_name");
+                f["auto_daten"] = a.B.S("auto_daten");
+                f["save_version"] = a.B.L("save_version");
+                return new JsonObject { ["ok"] = true };
+            case "pos":
+                f["pos"] = new JsonObject { ["p"] = a.B.K("mit"), ["r"] = a.B.K("rot"), ["t"] = a.B.L("t"), ["am"] = Ms() };
+                f["runde"] = a.B.I("runde");
+                return new JsonObject
+                {
+                    ["zustand"] = r.S("zustand"), ["serverzeit_ms"] = Ms(), ["start_ms"] = r.L("start_ms"), ["raus"] = f.S("raus"), ["ergebnis"] = r.K("ergebnis"),
+                    ["andere"] = r["fahrer"].AsArray().OfType<JsonObject>().Where(x => x != f && x["pos"] != null).Select(x => new JsonObject
+                    {
+                        ["name"] = x.S("name"), ["p"] = x["pos"].K("p"), ["r"] = x["pos"].K("r"), ["t"] = x["pos"].L("t"), ["runde"] = x.I("runde"),
+                        ["alter_ms"] = Ms() - x["pos"].L("am"), ["haengt"] = false, ["auto_nr"] = x.I("auto_nr"), ["ziel_ms"] = x.L("ziel_ms"), ["raus"] = x.S("raus"),
+                    }).Liste(),
+                };
+            case "ziel":
+                if (r.S("zustand") != "laeuft") throw new Fehler(409, "Raum ist '" + r.S("zustand") + "'");
+                f["ziel_ms"] = a.PI("zeitMs");
+                f["auf_strecke"] = false;
+                var fertig = r["fahrer"].AsArray().OfType<JsonObject>().Where(x => x["ziel_ms"] != null).OrderBy(x => x.L("ziel_ms")).ToList();
+                r["ergebnis"] = fertig.Select((x, i) => new JsonObject { ["platz"] = i + 1, ["name"] = x.S("name"), ["zeit_ms"] = x.L("ziel_ms") }).Liste();
+                if (r["fahrer"].AsArray().All(x => x["ziel_ms"] != null || x.S("raus") != null)) r["zustand"] = "beendet";
+                break;
+            default:
+                throw new Fehler(400, "unbekannte Aktion '" + aktion + "'");
+        }
+        return Raum(r, a.Ich);
+    }
+}

@@ -1,0 +1,299 @@
+// Stand-in for the game's trade server: repair orders, car loans, the car pool, cases and build orders.
+using System.Text.Json.Nodes;
+using static Server.Program;
+using static Server.Speicher;
+
+namespace Server;
+
+// Auftrag, Leihe oder Pool-Auto: ein Datensatz mit den Sendungen, die an ihm haengen.
+public class Vorgang
+{
+    public string Art;
+    public JsonObject J;
+    public JsonNode Daten;
+    public int Offen;
+    public readonly HashSet<string> Entfernen = new();
+    public readonly List<Tausch> Sendungen = new();
+    public string Id => J.S("id");
+    public string F(string k) => J.S(k);
+    public string Status { get => J.S("status"); set => J["status"] = value; }
+}
+
+public static class Vorgaenge
+{
+    static readonly Dictionary<string, Vorgang> Alle = new();
+
+    public static void Karte()
+    {
+        Get("/api/auftraege", a => new JsonObject
+        {
+            ["brett"] = Liste(a, "auftrag", v => v.Status == "offen" && v.F("auftraggeber") != a.Ich),
+            ["meine"] = Liste(a, "auftrag", v => v.F("auftraggeber") == a.Ich && v.Status != "abgebrochen"),
+            ["angenommen"] = Liste(a, "auftrag", v => v.F("reparierer") == a.Ich && (v.Status is "in_arbeit" or "zur_abnahme" || v.Entfernen.Contains(a.Ich))),
+        });
+        Post("/api/auftraege", a =>
+        {
+            var b = a.B as JsonObject ?? throw new Fehler(400, "Auftrag fehlt");
+            var v = Neu("auftrag", a.Ich, new JsonObject
+            {
+                ["auftraggeber"] = a.Ich, ["preis"] = b.I("preis"), ["aufgaben"] = b.K("aufgaben") ?? new JsonArray(), ["notiz"] = b.S("notiz"), ["reklamationen"] = 0,
+            }, b["auto"], "offen");
+            if (b.I("preis") > 0) v.J["geld_tausch"] = Haengen(v, Speicher.Neu(new JsonObject { ["art"] = "money", ["betrag"] = b.I("preis") }, a.Ich, null, "reserviert", true), "offen").Id;
+            return Sicht(v, a.Ich);
+        });
+        Get("/api/leihen", a => new JsonObject
+        {
+            ["verliehen"] = Liste(a, "leihe", v => v.F("verleiher") == a.Ich && v.Status != "abgebrochen"),
+            ["geliehen"] = Liste(a, "leihe", v => v.F("empfaenger") == a.Ich && v.Status is not ("entwurf" or "abgebrochen")),
+        });
+        Post("/api/leihen", a =>
+        {
+            string an = a.P("an");
+            var auto = a.B["auto"] as JsonObject ?? throw new Fehler(400, "Feld 'auto' fehlt");
+            var v = Neu("leihe", a.Ich, new JsonObject
+            {
+                ["auftraggeber"] = a.Ich, ["verleiher"] = a.Ich, ["empfaenger"] = an, ["leih_tage"] = a.B.I("tage"), ["auto_bei"] = a.Ich,
+            }, auto, "angeboten");
+            return Sicht(v, a.Ich);
+        });
+        Get("/api/pool", a => new JsonObject
+        {
+            ["autos"] = Liste(a, "pool", v => v.Status is "frei" or "unterwegs" || v.Status == "entwurf" && v.F("besitzer") == a.Ich),
+            ["entfernen"] = Liste(a, "pool", v => v.Entfernen.Contains(a.Ich)),
+        });
+        Post("/api/pool", a =>
+        {
+            var auto = a.B["auto"] as JsonObject ?? throw new Fehler(400, "Feld 'auto' fehlt");
+            var v = Neu("pool", a.Ich, new JsonObject { ["auftraggeber"] = a.Ich, ["besitzer"] = a.Ich }, auto, "frei");
+            v.J["vorlage_tausch"] = v.J["auto_tausch"]?.DeepClone();
+            return Sicht(v, a.Ich);
+        });
+        Get("/api/faelle", a => new JsonObject { ["brett"] = new JsonArray(), ["meine"] = new JsonArray(), ["angenommen"] = new JsonArray() });
+        foreach (var (bereich, art) in new[] { ("auftraege", ""), ("leihen", "leihe"), ("pool", "pool"), ("faelle", "fall") })
+            Post("/api/" + bereich + "/{id}/{aktion}", a => Sicht(Aktion(Holen(a.R("id"), art), a.Ich, a.R("aktion"), a.B), a.Ich));
+        Get("/api/v21/leihen/{id}/daten", a =>
+        {
+            var v = Holen(a.R("id"));
+            Handel.Muss(v.Art == "leihe" && (v.F("empfaenger") == a.Ich || v.F("verleiher") == a.Ich), "nicht deine Leihe");
+            return v.Daten?.DeepClone() ?? new JsonObject();
+        });
+        Get("/api/v21/faelle/{id}/daten", a => throw new Fehler(404, "Fall " + a.R("id") + " unbekannt"));
+
+        // Bauauftraege stellt der Server selbst aus; hier gibt es keine.
+        Get("/api/bauauftraege", a => new JsonObject { ["brett"] = new JsonArray(), ["meine"] = new JsonArray(), ["max_angenommen"] = 2 });
+        Post("/api/bauauftraege/{id}/{aktion}", a => throw new Fehler(404, "Bauauftrag " + a.R("id") + " unbekannt"));
+    }
+
+    static Vorgang Holen(string id, string art = "") =>
+        Alle.TryGetValue(id ?? "", out var v) && (art == "" || v.Art == art) ? v : throw new Fehler(404, "Vorgang " + id + " unbekannt");
+
+    static JsonArray Liste(Anfrage a, string art, Func<Vorgang, bool> wo) =>
+        Alle.Values.Where(v => v.Art == art && wo(v)).Select(v => Sicht(v, a.Ich)).Liste();
+
+    // Neuer Vorgang; mit Auto haengt eine Sendung daran, die erst abgegeben sein muss.
+    static Vorgang Neu(string art, string ich, JsonObject j, JsonNode auto, string bereit)
+    {
+        j["id"] = NeueId();
+        j["status"] = "entwurf";
+        j["erstellt_am"] = Jetzt();
+        var v = new Vorgang { Art = art, J = j, Daten = auto?.DeepClone() };
+        Alle[v.Id] = v;
+        if (auto is JsonObject d)
+        {
+            j["auto"] = AutoKurz(d);
+            j["auto_tausch"] = Haengen(v, Speicher.Neu(AutoSendung(d), ich, null, "reserviert", true), bereit).Id;
+        }
+        else v.Status = bereit;
+        return v;
+    }
+
+    static Tausch Haengen(Vorgang v, Tausch t, string bereit)
+    {
+        v.Offen++;
+        v.Sendungen.Add(t);
+        t.J["auftrag_id"] = v.Id;
+        t.Bei = akt =>
+        {
+            if (akt == "abgegeben" && --v.Offen == 0 && v.Status == "entwurf") v.Status = bereit;
+            if (akt != "abbrechen" || v.Status != "entwurf") return;
+            v.Status = "abgebrochen";
+            Zurueck(v, v.F("auftraggeber"), "abgebrochen");
+        };
+        return t;
+    }
+
+    // Was der Server von einem Vorgang haelt, geht an wer zurueck.
+    static void Zurueck(Vorgang v, string wer, string status, string art = null)
+    {
+        foreach (var t in v.Sendungen.Where(t => t.Status == "gehalten" && (art == null || t.J.S("art") == art)))
+            t.Zustellen(wer, status);
+    }
+
+    // Eine Kopie des gehaltenen Autos an wer zustellen.
+    static Tausch Kopie(Vorgang v, string wer)
+    {
+        var j = AutoSendung(v.Daten ?? new JsonObject());
+        j["auftrag_id"] = v.Id;
+        var t = Speicher.Neu(j, v.F("auftraggeber"), wer, "bezahlt", true);
+        t.Zu = wer;
+        return t;
+    }
+
+    // Ein Schritt mit Auto: der Handelnde gibt es ab, erst dann gilt der Schritt.
+    static void Schritt(Vorgang v, string ich, string aktion, JsonNode auto, string an, Action fertig)
+    {
+        var t = Speicher.Neu(AutoSendung(auto), ich, an, "reserviert", true);
+        t.J["auftrag_id"] = v.Id;
+        v.J["schritt"] = aktion;
+        v.J["schritt_tausch"] = t.Id;
+        t.Bei = akt =>
+        {
+            if (akt is not ("abgegeben" or "abbrechen")) return;
+            v.J["schritt"] = null;
+            v.J["schritt_tausch"] = null;
+            if (akt != "abgegeben") return;
+            fertig();
+            t.Zustellen(an, v.Status);
+        };
+    }
+
+    static void Stand(Vorgang v, params string[] erlaubt)
+    {
+        if (!erlaubt.Contains(v.Status)) throw new Fehler(409, $"{v.Art} {v.Id} ist '{v.Status}'");
+    }
+
+    static Vorgang Aktion(Vorgang v, string ich, string aktion, JsonNode b)
+    {
+        if (aktion == "entfernt") { Handel.Muss(v.Entfernen.Remove(ich), "nichts zu entfernen"); return v; }
+        if (!Darf(v, ich).Contains(aktion))
+            throw Darf(v, "").Contains(aktion) ? new Fehler(403, $"'{aktion}' darfst du bei {v.Art} {v.Id} nicht")
+                : Bekannt[v.Art].Contains(aktion) ? new Fehler(409, $"'{aktion}' geht bei {v.Art} {v.Id} ('{v.Status}') nicht")
+                : new Fehler(400, "unbekannte Aktion '" + aktion + "'");
+        string geber = v.F("auftraggeber");
+        JsonNode auto = b?["auto"];
+        if (b?["fehlteile"] is JsonArray fehlt) v.J["fehlteile"] = fehlt.DeepClone();
+        switch (v.Art, aktion)
+        {
+            case ("auftrag", "zurueckziehen"):
+            case ("leihe", "zurueckziehen"):
+            case ("pool", "zurueckziehen"):
+                v.Status = "zurueckgezogen";
+                Zurueck(v, geber, "zurueckgezogen");
+                break;
+            case ("auftrag", "annehmen"):
+                v.Status = "in_arbeit";
+                v.J["reparierer"] = ich;
+                v.J["auto_bei"] = ich;
+                Kopie(v, ich);
+                break;
+            case ("auftrag", "fertig"):
+                if (auto != null) Schritt(v, ich, aktion, auto, geber, () => { v.Status = "zur_abnahme"; v.J["auto_bei"] = geber; });
+                else v.Status = "zur_abnahme";
+                break;
+            case ("auftrag", "aufgeben"):
+                void Aufgeben() { v.Status = "aufgegeben"; v.J["auto_bei"] = geber; Zurueck(v, geber, "aufgegeben", "money"); }
+                if (auto != null) Schritt(v, ich, aktion, auto, geber, Aufgeben);
+                else { Aufgeben(); Zurueck(v, geber, "aufgegeben"); v.Entfernen.Add(ich); }
+                break;
+            case ("auftrag", "reklamieren"):
+                void Reklamieren() { v.Status = "in_arbeit"; v.J["auto_bei"] = v.F("reparierer"); v.J["reklamationen"] = v.J.I("reklamationen") + 1; }
+                v.J["reklamation"] = b.S("reklamation") ?? b.S("grund");
+                if (auto != null) Schritt(v, ich, aktion, auto, v.F("reparierer"), Reklamieren);
+                else Reklamieren();
+                break;
+            case ("auftrag", "abnehmen"):
+                v.Status = "abgenommen";
+                foreach (var t in v.Sendungen.Where(t => t.Status == "gehalten" && t.J.S("art") == "money")) t.Zustellen(v.F("reparierer"), "bezahlt");
+                break;
+            case ("leihe", "annehmen"):
+                v.Status = "verliehen";
+                v.J["auto_bei"] = ich;
+                if (v.J.I("leih_tage") > 0) v.J["faellig_am"] = Zeit(DateTime.UtcNow.AddDays(v.J.I("leih_tage")));
+                Kopie(v, ich);
+                break;
+            case ("leihe", "ablehnen"):
+                v.Status = "abgelehnt";
+                Zurueck(v, geber, "abgelehnt");
+                break;
+            case ("leihe", "zurueckgeben"):
+                Schritt(v, ich, aktion, auto ?? v.Daten, geber, () => { v.Status = "zurueckgegeben"; v.J["auto_bei"] = geber; });
+                break;
+            case ("leihe", "zurueckfordern"):
+                v.J["gefordert"] = true;
+                break;
+            case ("leihe", "zurueckholen"):
+                v.Status = "zurueckgeholt";
+                v.J["auto_bei"] = geber;
+                Zurueck(v, geber, "zurueckgeholt");
+                v.Entfernen.Add(v.F("empfaenger"));
+                break;
+            case ("pool", "nehmen"):
+                v.Status = "unterwegs";
+                v.J["fahrer"] = ich;
+                v.J["faellig_am"] = Zeit(DateTime.UtcNow.AddDays(1));
+                v.J["kopie_angekommen"] = false;
+                var k = Kopie(v, ich);
+                v.J["kopie_tausch"] = k.Id;
+                k.Bei = akt => { if (akt == "zugestellt" && v.F("fahrer") == ich) v.J["kopie_angekommen"] = true; };
+                break;
+            case ("pool", "zurueckgeben"):
+            case ("pool", "zurueckholen"):
+                if (aktion == "zurueckholen") v.Entfernen.Add(v.F("fahrer"));
+                v.Status = "frei";
+                v.J["fahrer"] = null;
+                v.J["kopie_angekommen"] = false;
+                v.J["faellig_am"] = null;
+                break;
+        }
+        return v;
+    }
+
+    static readonly Dictionary<string, string[]> Bekannt = new()
+    {
+        ["auftrag"] = new[] { "zurueckziehen", "annehmen", "fertig", "aufgeben", "reklamieren", "abnehmen" },
+        ["leihe"] = new[] { "zurueckziehen", "annehmen", "ablehnen", "zurueckgeben", "zurueckfordern", "zurueckholen" },
+        ["pool"] = new[] { "zurueckziehen", "zurueckholen", "nehmen", "zurueckgeben" },
+    };
+
+    // Was wer gerade darf; ich == "" fragt, was ueberhaupt jemand darf.
+    static List<string> Darf(Vorgang v, string ich)
+    {
+        bool alle = ich == "", geber = alle || v.F("auftraggeber") == ich, fremd = alle || v.F("auftraggeber") != ich;
+        var d = new List<string>();
+        void Wenn(bool ok, params string[] a) { if (ok) d.AddRange(a); }
+        bool schritt = v.F("schritt") != null;
+        switch (v.Art)
+        {
+            case "auftrag":
+                Wenn(geber && v.Status is "entwurf" or "offen", "zurueckziehen");
+                Wenn(geber && v.Status == "zur_abnahme" && !schritt, "abnehmen", "reklamieren");
+                Wenn(fremd && v.Status == "offen", "annehmen");
+                Wenn((alle || v.F("reparierer") == ich) && v.Status == "in_arbeit" && !schritt, "fertig", "aufgeben");
+                break;
+            case "leihe":
+                Wenn(geber && v.Status is "entwurf" or "angeboten", "zurueckziehen");
+                Wenn(geber && v.Status == "verliehen", "zurueckfordern", "zurueckholen");
+                Wenn((alle || v.F("empfaenger") == ich) && v.Status == "angeboten", "annehmen", "ablehnen");
+                Wenn((alle || v.F("empfaenger") == ich) && v.Status == "verliehen" && !schritt, "zurueckgeben");
+                break;
+            case "pool":
+                Wenn(geber && v.Status is "entwurf" or "frei", "zurueckziehen");
+                Wenn(geber && v.Status == "unterwegs", "zurueckholen");
+                Wenn(fremd && v.Status == "frei", "nehmen");
+                Wenn((alle || v.F("fahrer") == ich) && v.Status == "unterwegs", "zurueckgeben");
+                break;
+        }
+        return d;
+    }
+
+    static JsonObject Sicht(Vorgang v, string ich)
+    {
+        var s = v.J.Kopie();
+        s["darf"] = Darf(v, ich).Texte();
+        s["entfernen"] = v.Entfernen.Contains(ich);
+        if (v.Art is "leihe" or "pool")
+            s["faellig"] = v.J.B("gefordert") || DateTime.TryParse(v.F("faellig_am"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var f) && f < DateTime.UtcNow;
+        s.Remove("gefordert");
+        return s;
+    }
+}
