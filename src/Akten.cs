@@ -490,7 +490,7 @@ namespace CMS21_Multiplayer
             var u = new AutoUebersicht { Schluessel = "Motorstaender", IstMotor = true,
                 Name = "Motor: " + (motor != null ? Spiel.Teilname(motor) : "auf dem Ständer") };
             var getunt = Lebenslauf.GetunteAmStaender();
-            foreach (var bel in belegt)
+            foreach ((string stelle, string id) bel in belegt)
             {
                 d.Stellen.TryGetValue(bel.stelle, out var a);
                 // A record without a known origin contributes only its own costs, which are added

@@ -291,6 +291,12 @@ namespace CMS21_Multiplayer
         public static Task<object> KontoLoeschen(string token, long id) =>
             Senden<object>(HttpMethod.Delete, $"/api/konten/{id}", token);
         /// <summary>
+        /// Dissolving is an action like withdrawing and sends an empty object as its body; the
+        /// reply is not used in a typed way.
+        /// </summary>
+        public static Task<object> KontoAufloesen(string token, long id) =>
+            Senden<object>(HttpMethod.Post, $"/api/konten/{id}/aufloesen", token, new { });
+        /// <summary>
         /// save_version goes with deposits so the server can tie money to the current save; stufe
         /// is optional.
         /// </summary>
@@ -359,6 +365,13 @@ namespace CMS21_Multiplayer
                                                   object inhalt = null) =>
             Senden<LeiheInfo>(HttpMethod.Post, $"/api/leihen/{leiheId}/{aktion}", token,
                 inhalt ?? new { });
+
+        // --- Rohdaten eines Eintrags (z.B. /api/leihen/{id}/daten, /api/faelle/{id}/daten) ---
+        /// <summary>
+        /// pfad goes to Senden as given, so it must begin with a slash like every other path here.
+        /// </summary>
+        public static Task<Dictionary<string, object>> GetJson(string token, string pfad) =>
+            Senden<Dictionary<string, object>>(HttpMethod.Get, pfad, token);
 
         // --- Auto-Pool: Liste, Auto einstellen, Aktionen ---
         public static Task<PoolInfo> Pool(string token) =>

@@ -106,5 +106,11 @@ namespace CMS21_Multiplayer
 
         [JsonProperty("kennzeichen")]
         public string Kennzeichen;
+
+        /// <summary>
+        /// Workshop bay the car is to be taken from; 0 when the host sends none.
+        /// </summary>
+        [JsonProperty("stellplatz")]
+        public int Stellplatz;
     }
 }

@@ -802,6 +802,13 @@ namespace CMS21_Multiplayer
             // Empty tokens count as missing and give null.
             return !tokens.TryGetValue(profil, out string t) || t.Length <= 0 ? null : t;
         }
+
+        // Das Token, mit dem der Server den laufenden Spielstand kennt: wie bei der Anmeldung
+        // null ohne Profil, in der Sandbox oder ohne Eintrag.
+        public static async System.Threading.Tasks.Task<string> TokenBeimServer()
+        {
+            return (await Tausch.Anmeldung()).Token;
+        }
     }
 
     /// <summary>

@@ -88,7 +88,7 @@ namespace CMS21_Multiplayer {
         }
 
         /// <summary>Was das Auto an Farben trägt - auf Wunsch jedes Teil einzeln.</summary>
-        public static string Auto(CarLoader c, bool teile) {
+        public static string Auto(CarLoader c, bool teile = false) {
             StringBuilder s = new StringBuilder();
             s.Append(c.carToLoad + ": Werk " + F(() => Farbe(c.GetFactoryColor())) + " " + F(() => c.GetFactoryPaintType())
                 + ", Auto " + F(() => Farbe(c.GetCarColor()))

@@ -537,6 +537,37 @@ namespace CMS21_Multiplayer
         }
 
         // ================================================================== Uhr und Stellen der anderen
+        // Alle TaktMs meine Stelle senden und die der anderen holen, solange ich in diesem Raum bin.
+        private static async Task Takt(long rid, string t)
+        {
+            try
+            {
+                while (RaumId == rid)
+                {
+                    float[] p, r;
+                    long zeit, stempel;
+                    int runde;
+                    lock (sperre) { p = meinP; r = meinR; zeit = meinT; runde = meineRunde; stempel = meinStempel; }
+                    // Steht meine Stelle still (das Spiel hängt), geht nichts raus: der Server soll es merken.
+                    if (stempel > Jetzt() - StillMs)
+                    {
+                        try
+                        {
+                            var vor = Jetzt();
+                            var antwort = await Api.LivePos(t, rid, p, r, zeit, runde);
+                            var nach = Jetzt();
+                            if (RaumId != rid) break;
+                            Uhrabgleich(vor, nach, antwort.ServerzeitMs);
+                            Verarbeiten(antwort);
+                        }
+                        catch (Exception ex) { Log.Warning($"Live: Stelle - {ex.Message}"); await Task.Delay(1000); }
+                    }
+                    await Task.Delay(TaktMs);
+                }
+            }
+            finally { taktLaeuft = false; }
+        }
+
         private static void Uhrabgleich(long vor, long nach, long server)
         {
             lock (abgleich)

@@ -9,6 +9,8 @@ using MelonLoader;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
+[assembly: MelonInfo(typeof(CMS21_Multiplayer.Mod), "CMS21_Multiplayer", "1.0.0", null)]
+
 namespace CMS21_Multiplayer
 {
     public class Mod : MelonMod

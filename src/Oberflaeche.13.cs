@@ -255,7 +255,7 @@ internal static partial class Oberflaeche
         if (bezahlt) {
             if (aufgebenBestaetigen == t.Id) {
                 if (Knopf(links, "Ja, aufgeben", Gruen) && !Tausch.Beschaeftigt) {
-                    Tausch.Aufgeben(t.Id);
+                    Tausch.Aktion(t.Id, "aufgeben");
                     aufgebenBestaetigen = null;
                 }
                 if (Knopf(rechts, "Nein", Rot)) {
@@ -643,6 +643,37 @@ internal static partial class Oberflaeche
             wert += HoechstZeilen;
         }
         return Mathf.Clamp(wert, 1, 99);
+    }
+
+    // Das Radmass waehlen: Zoll, bei Reifen Breite und Profil, bei Felgen die Einpresstiefe;
+    // true, wenn sich das Mass geaendert hat.
+    private static bool RadWahlZeile(float x, float y, float w, KatalogTeil k)
+    {
+        RadMass vorher = RadFuer(k);
+        Spiel.RadGrenzen grenzen = Spiel.RadBereich(k, vorher.G);
+        float sx = x + 80f;
+        int Stufe(string text, int wert, int schritt)
+        {
+            if (Knopf(new Rect(sx, y, 40f, 34f), "-", Grau)) {
+                wert -= schritt;
+            }
+            GUI.Label(new Rect(sx + 46f, y + 6f, 76f, 24f), text, mittel);
+            if (Knopf(new Rect(sx + 124f, y, 40f, 34f), "+", Grau)) {
+                wert += schritt;
+            }
+            sx += 172f;
+            return wert;
+        }
+        GUI.Label(new Rect(x, y + 6f, 80f, 24f), "Mass:", mittel);
+        radWahl.G = Stufe(vorher.G + " Zoll", vorher.G, 1);
+        if (k.Reifen) {
+            radWahl.B = Stufe(vorher.B + " mm", vorher.B, grenzen.BSchritt);
+            radWahl.P = Stufe(vorher.P + " %", vorher.P, grenzen.PSchritt);
+        } else {
+            radWahl.ET = Stufe("ET " + vorher.ET, vorher.ET, grenzen.EtSchritt);
+        }
+        RadMass nachher = RadFuer(k);
+        return nachher.G != vorher.G || nachher.B != vorher.B || nachher.P != vorher.P || nachher.ET != vorher.ET;
     }
 
     // Gleiche Teile desselben Anbieters mit gleichem Zustand und Preis werden eine Zeile.

@@ -392,10 +392,10 @@ namespace CMS21_Multiplayer
             for (int i = 0; i < kopf.Length; i++) GUI.Label(new Rect(E.sp[i], E.y, 150f, 24f), kopf[i], mittelGrau);
             E.y += VerschleissBand;
             // The axle row has no speed, so zeros are passed for both speed columns.
-            ais("Achse (Getriebe)", Getriebe.Achse, Getriebe.AchseNeu, 0f, 0f, ref E);
+            FaktorZeile("Achse (Getriebe)", Getriebe.Achse, Getriebe.AchseNeu, 0f, 0f, ref E);
             // Neu, TempoJetzt and TempoNeu are indexed with Jetzt's length, so they must hold at
             // least as many entries as Jetzt.
-            for (int i = 0; i < Getriebe.Jetzt.Length; i++) ais($"{i + 1}. Gang", Getriebe.Jetzt[i], Getriebe.Neu[i], Getriebe.TempoJetzt[i], Getriebe.TempoNeu[i], ref E);
+            for (int i = 0; i < Getriebe.Jetzt.Length; i++) FaktorZeile($"{i + 1}. Gang", Getriebe.Jetzt[i], Getriebe.Neu[i], Getriebe.TempoJetzt[i], Getriebe.TempoNeu[i], ref E);
             E.y += 8f;
             Color gelb = GUI.contentColor; GUI.contentColor = Gelb;
             foreach (string t in Getriebe.Hinweise.ToList())

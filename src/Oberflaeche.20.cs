@@ -64,7 +64,7 @@ namespace CMS21_Multiplayer
             if (l.AutoTausch != null) Tausch.Stockt.TryGetValue(l.AutoTausch, out stockt);
             // The local part list is only searched for a borrowed car that is with me. The match
             // ignores case.
-            var eigenerWagen = eigenes || !beiMir ? null : teile.FirstOrDefault(teil => string.Equals(teil.BauelementId, l.Auto?.TeilId, StringComparison.OrdinalIgnoreCase));
+            var eigenerWagen = eigenes || !beiMir ? null : teile.FirstOrDefault(teil => string.Equals(teil.Id, l.Auto?.TeilId, StringComparison.OrdinalIgnoreCase));
             string zeile;
             if (l.Status != "verliehen") zeile = null;
             else if (!eigenes) zeile = eigenerWagen != null ? "Das Auto steht bei dir: " + Kurzort(eigenerWagen) + "." : beiMir ? "Das Auto ist bei dir, aber nicht im Parkhaus oder vor der Werkstatt." : stockt ?? "Das Auto ist unterwegs zu dir ...";
@@ -130,6 +130,23 @@ namespace CMS21_Multiplayer
                 else hinweis = "Erledigt (" + LeiheStatusText(l) + ").";
                 GUI.Label(new Rect(x, unten + 8, breite, 26), hinweis, mittel);
             }
+
+            // Rueckfrage: Aktion merkt sie vor, Bestaetigung zeigt dann Ja/Nein an Stelle der Knoepfe.
+            void Aktion(string aktion, string frage) { auftragBestaetigen = aktion + ":" + l.Id; Tausch.Meldung = frage; }
+            bool Bestaetigung(string aktion, string ja, Action ausfuehren)
+            {
+                if (auftragBestaetigen != aktion + ":" + l.Id) return false;
+                if (Knopf(grossFeld, ja, Gruen) && !Tausch.Beschaeftigt) { auftragBestaetigen = null; ausfuehren(); }
+                if (Knopf(klein, "Nein", Rot)) auftragBestaetigen = null;
+                return true;
+            }
+        }
+
+        private static void LeiheAusfuehren(LeiheInfo l, string aktion)
+        {
+            if (aktion == "annehmen") Tausch.LeiheAnnehmen(l);
+            else if (aktion == "zurueckgeben") Tausch.LeiheZurueckgeben(l);
+            else Tausch.LeiheAktion(l, aktion);
         }
 
         /// <summary>
@@ -237,6 +254,7 @@ namespace CMS21_Multiplayer
             // The value column starts 150 pixels before the 560-pixel left column ends. The part
             // rows use the same offset so their amounts line up.
             var wx = x + 560f - 150f; // 150 Pixel Zahlenspalte rechts
+            void AntwortZeile(string text, int betrag, GUIStyle groesse = null, string zl = "") { var a = new ev { x = x, y = y, wx = wx }; BetragZeile(text, betrag, groesse, zl, ref a); y = a.y; }
             if (akte.IstMotor)
             {
                 // Parts with known cost are all listed parts minus those without a record.
@@ -290,7 +308,7 @@ namespace CMS21_Multiplayer
             // The page is pulled back when the list shrank or another car was picked with fewer
             // parts.
             if (seite >= letzte) seite = letzte - 1;
-            foreach (var z in akte.Liste.Skip(seite * zeilen).Take(zeilen))
+            foreach ((string Name, int Wert, string Stand) z in akte.Liste.Skip(seite * zeilen).Take(zeilen))
             {
                 // Teile zum Neupreis in Grau
                 var geschaetzt = z.Stand == "geschätzt";

@@ -125,6 +125,9 @@ namespace CMS21_Multiplayer
             // inner width counts the last tile without a trailing gap. With FensterBreite 720:
             // (700 + 6) / 178 = 3 tiles per row, never fewer than 1.
             int je = Mathf.Max(1, (int)((FensterBreite - 20f + 6f) / 178f));
+            // Kachel i in Reihen zu je Stueck; KachelY ist die Hoehe unter n Kacheln.
+            Rect KachelFeld(int i, float oben) => new Rect(x + 10f + i % je * (FavoritBreite + 6f), oben + i / je * (FavoritHoehe + 6f), FavoritBreite, FavoritHoehe);
+            float KachelY(int n, float oben) => oben + (n + je - 1) / je * (FavoritHoehe + 6f);
             y = AngestellterKnopf(x, y);
             GUI.Label(new Rect(x + 10f, y, 300f, 28f), "Favoriten", gross);
             y += 34f;

@@ -274,7 +274,7 @@ namespace CMS21_Multiplayer
             else if (Knopf(new Rect(x + 10, y, halb, 40), "Schliessen", Grau)) lauf = null;
         }
         // Ende und Schrittwechsel zentral, der schreibt den Schrittbericht
-        private static void SchriptEnde(string text, bool gut)
+        private static void SchriptEnde(string text, bool gut = false)
         {
             // A failure text is only stored as the step's report if the step has none yet, and
             // never once every step is done, where the index would run past the array.

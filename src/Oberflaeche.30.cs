@@ -364,7 +364,7 @@ internal static partial class Oberflaeche
     }
 
     /// <summary>Seite, Abstand und Richtung des Haufens, vom eigenen Körper aus gesehen.</summary>
-    static string HaufenWo(Vector3 ziel, Transform ich)
+    internal static string HaufenWo(Vector3 ziel, Transform ich)
     {
         var d = ziel - ich.position;
         // The height difference is dropped, so the distance and angle are measured on the ground

@@ -36,7 +36,7 @@ internal static partial class Oberflaeche
 	/// <summary>
 	/// Each entry pairs the set of ids still expected with the time the wait began.
 	/// </summary>
-	private static readonly List<(HashSet<string> Ids, float Seit)> angErwartet = new List<(HashSet<string>, float)>();
+	private static readonly List<(HashSet<string> bauteile, float bis)> angErwartet = new List<(HashSet<string>, float)>();
 
 	private static HashSet<long> angBekannt = new HashSet<long>();
 
@@ -554,7 +554,7 @@ internal static partial class Oberflaeche
 
 	private static string preisSuche = "";
 
-	private static List<(long Id, string Name, float Aktuell, string Normal, int Entf)> preisRegal = new List<(long, string, float, string, int)>();
+	private static List<(long uid, string id, float zustand, string name, int verkauf)> preisRegal = new List<(long, string, float, string, int)>();
 
 	private static float preisRegalStand = -10f;
 
@@ -571,7 +571,7 @@ internal static partial class Oberflaeche
 		["abgebrochen"] = "abgebrochen"
 	};
 
-	private static Dictionary<string, (int Anzahl, int Vormerkungen, float Bestand)> marktNachTeil = new Dictionary<string, (int, int, float)>();
+	private static Dictionary<string, (int Anzahl, int Günstigster, float Zustand)> marktNachTeil = new Dictionary<string, (int, int, float)>();
 
 	private static Dictionary<string, List<TauschInfo>> meinShopNachTeil = new Dictionary<string, List<TauschInfo>>();
 

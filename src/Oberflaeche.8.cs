@@ -297,7 +297,7 @@ namespace CMS21_Multiplayer
 			fKnopfStil.padding.left = 0; fKnopfStil.padding.right = 0;
 		}
 
-		private static void ZeileMarke(float x, float y, string art, string modell) =>
+		private static void ZeileMarke(float x, float y, string art, string modell = null) =>
 			MarkeIn(new Rect(x, y + 2, 70, 36), art, modell);
 		// eine Abbildung in ein beliebiges Feld (Zeile oder Bandzeile)
 		private static void MarkeIn(Rect feld, string art, string modell)

@@ -211,8 +211,8 @@ namespace CMS21_Multiplayer
             if (auto == null && Time.unscaledTime >= suchen)
             {
                 suchen = Time.unscaledTime + 1f;
-                auto = UnityEngine.Object.FindObjectOfType(Il2CppType.Of<VPVehicleController>())
-                    ?.TryCast<VPVehicleController>()?.transform;
+                auto = UnityEngine.Object.FindObjectOfType(Il2CppType.Of<VehiclePhysics.VPVehicleController>())
+                    ?.TryCast<VehiclePhysics.VPVehicleController>()?.transform;
                 if (auto != null)
                 {
                     autoSeit = Time.unscaledTime;

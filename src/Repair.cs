@@ -223,7 +223,7 @@ namespace CMS21_Multiplayer
             public string Fehler;
         }
 
-        private static readonly Random wuerfel = new Random();
+        private static readonly System.Random wuerfel = new System.Random();
 
         // Repariert die Auswahl je bis es reicht: bis das Teil wieder 100 % zeigt, das Teil unter 15 % faellt, das Geld nicht reicht, oder
         // die Obergrenze der Kosten erreicht ist. Jeder Schritt ist eine

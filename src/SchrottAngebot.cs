@@ -35,6 +35,12 @@ namespace CMS21_Multiplayer
         public bool DlcFehlt;
 
         /// <summary>
+        /// Who receives the price; null sends it to nobody in particular (the shop).
+        /// </summary>
+        [JsonProperty("anbieter")]
+        public string Anbieter;
+
+        /// <summary>
         /// Null when Daten is null or has no "modell" key; the cast throws if the value is not
         /// convertible to string.
         /// </summary>

@@ -999,6 +999,13 @@ namespace CMS21_Multiplayer
             Oberflaeche.Band(titel, text, 8f);
         }
 
+        // Eine Nachricht wie eine SMS aufs Handy: Absender mit Nummer. Darf vom Job-Thread
+        // kommen - der Hinweis selbst laeuft am Hauptthread.
+        public static void SmsEmpfangen(string art, string absender, string nummer, string text)
+        {
+            Mod.AufHaupt(() => { Hinweis($"{art} {absender} ({nummer})", text); return 0; });
+        }
+
         public static string Ascii(string s)
         {
             // Only German umlauts are replaced. ß and other characters stay.

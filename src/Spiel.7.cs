@@ -259,6 +259,11 @@ namespace CMS21_Multiplayer
 
         private static void KarosserieMelden(GameInventory gi, string id, string kurz)
         {
+            // Jede Id einmal ins Protokoll: was die Namenslisten des Spiels zu ihr sagen.
+            if (gi == null || !karosserieGemeldet.Add(id)) return;
+            MelonLogger.Msg($"Karosseriename {id}: Body {Zitat(() => gi.GetBodyLocalizedName(id))}/{Zitat(() => gi.GetBodyLocalizedName(kurz))}, " +
+                $"Item {Zitat(() => gi.GetItemLocalizeName(id))}/{Zitat(() => gi.GetItemLocalizeName(kurz))}, " +
+                $"Teil {TeilAngaben(Ruf2(() => gi.GetItemPropertyCached(id)))}");
         }
 
         private static string Karosseriename(GameInventory gi, PartProperty teil, string id)
@@ -332,18 +337,18 @@ namespace CMS21_Multiplayer
             // after the item names. Each id is tried in full form before its short form.
             if (istKarosserie)
             {
-                yield return Ruf(() => gi.GetBodyLocalizedName(id));
-                yield return Ruf(() => gi.GetBodyLocalizedName(kurz));
+                yield return OhneFehler(() => gi.GetBodyLocalizedName(id));
+                yield return OhneFehler(() => gi.GetBodyLocalizedName(kurz));
             }
-            yield return Ruf(() => gi.GetItemLocalizeName(id));
-            yield return Ruf(() => gi.GetItemLocalizeName(kurz));
+            yield return OhneFehler(() => gi.GetItemLocalizeName(id));
+            yield return OhneFehler(() => gi.GetItemLocalizeName(kurz));
             if (!istKarosserie)
             {
-                yield return Ruf(() => gi.GetBodyLocalizedName(id));
-                yield return Ruf(() => gi.GetBodyLocalizedName(kurz));
+                yield return OhneFehler(() => gi.GetBodyLocalizedName(id));
+                yield return OhneFehler(() => gi.GetBodyLocalizedName(kurz));
             }
-            yield return Ruf(() => gi.GetLocalizedName(id));
-            yield return Ruf(() => gi.GetLocalizedName(kurz));
+            yield return OhneFehler(() => gi.GetLocalizedName(id));
+            yield return OhneFehler(() => gi.GetLocalizedName(kurz));
             Localization ls = Ruf2(() => gi.localization);
             if (ls != null)
                 foreach (string schl in new[] { kurz, id })
@@ -368,7 +373,7 @@ namespace CMS21_Multiplayer
         }
         // Sucht unter allen Listenfenstern im Speicher das in der Szene und
         // sichtbare; auf Wunsch werden alle gefundenen ins Protokoll geschrieben.
-        private static ShopListWindow ListenFenster(bool melden)
+        private static ShopListWindow ListenFenster(bool melden = false)
         {
             ShopListWindow sichtbar = null; int gewicht = -1;
             List<string> gesehen = new List<string>();

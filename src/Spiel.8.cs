@@ -386,6 +386,96 @@ namespace CMS21_Multiplayer
             return ergebnis;
         }
 
+        // Die Motorwahl eines Autos (MotorTausch) gilt je Modell und Stellplatz.
+        public static string MotorSchluessel(string modell, int platz) => modell + "|" + platz;
+
+        // Was den Autos an den Stellplaetzen fehlt (platz -1: allen): ausgebaute Mechanik-,
+        // Karosserie- und Innenraumteile mit Radmassen, dazu die Tuningvarianten, die die Shops
+        // fuehren, und der eingebaute Motor. Nur am Hauptthread.
+        public static List<FahrzeugInfo> FehlendeTeile(int platz)
+        {
+            var ergebnis = new List<FahrzeugInfo>();
+            if (!InWerkstatt) return ergebnis;
+            GameInventory gi = Finde<GameInventory>();
+            Dictionary<string, int> imInventar = BestandZaehlen(false);
+            Dictionary<string, int> imLager = BestandZaehlen(true);
+            Dictionary<string, Fundort> karte = ShopKarte();
+            foreach (var o in UnityEngine.Object.FindObjectsOfType(UnhollowerRuntimeLib.Il2CppType.Of<CarLoader>()))
+            {
+                var auto = o.TryCast<CarLoader>();
+                if (auto == null || string.IsNullOrEmpty(auto.carToLoad)) continue;
+                if (platz >= 0 && auto.placeNo != platz) continue;
+                var fahrzeug = new FahrzeugInfo { Modell = auto.carToLoad, Name = SpielAutoname(auto.carToLoad) ?? auto.carToLoad, Platz = auto.placeNo };
+                var teile = new List<PartScript>();
+                try
+                {
+                    auto.CachePartScripts();
+                    var arr = auto.GetPartScriptCache();
+                    for (int i = 0; arr != null && i < arr.Length; i++) if (arr[i] != null && !string.IsNullOrEmpty(arr[i].id)) teile.Add(arr[i]);
+                }
+                catch (Exception e) { MelonLogger.Warning("Teile des Autos nicht lesbar: " + e.Message); }
+
+                // Ausgebaute Teile je Art; ohne Eintrag im Spiel laesst es sich nicht kaufen.
+                foreach (var g in teile.Where(t => t.IsUnmounted).GroupBy(t => OhneStelle(t.id)))
+                {
+                    PartProperty pr = null;
+                    try { pr = gi?.GetItemPropertyCached(g.Key); } catch (Exception) { }
+                    if ((pr == null || string.IsNullOrEmpty(pr.ID)) && !karte.ContainsKey(g.Key)) continue;
+                    var zeile = new EinkaufInfo
+                    {
+                        Id = g.Key,
+                        Name = Teilname(g.Key),
+                        Menge = g.Count(),
+                        Preis = pr?.Price ?? 0,
+                        ImInventar = imInventar.TryGetValue(g.Key, out int inv) ? inv : 0,
+                        ImLager = imLager.TryGetValue(g.Key, out int lag) ? lag : 0
+                    };
+                    FundortAnhaengen(zeile);
+                    fahrzeug.Fehlt.Add(zeile);
+                }
+                Karosserieteile(auto, fahrzeug, gi, imInventar, imLager);
+                RadmasseAnhaengen(auto, fahrzeug);
+                TuningDeckt(fahrzeug, imInventar);
+                foreach (EinkaufInfo k in fahrzeug.Fehlt)
+                    k.Eintragen = Math.Max(0, k.Menge - k.Da);
+                // Nach den Massen gezaehlt gilt fuer Reifen und Felgen der Bestand in dieser Groesse.
+                RadBestandNachMass(fahrzeug);
+                fahrzeug.Fehlt.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.CurrentCulture));
+
+                // Tuning: jedes noch nicht getunte Teil, dessen Tuningfassung ein Shop fuehrt.
+                foreach (var g in teile.Where(t => !Getunt(t)).GroupBy(t => OhneStelle(t.id)))
+                {
+                    string tid = "t_" + g.Key;
+                    if (!karte.TryGetValue(tid, out Fundort ort)) continue;
+                    var zeile = new EinkaufInfo
+                    {
+                        Id = tid,
+                        Name = Teilname(tid),
+                        Menge = g.Count(),
+                        Preis = ort.Preis,
+                        ImInventar = imInventar.TryGetValue(tid, out int inv) ? inv : 0,
+                        ImLager = imLager.TryGetValue(tid, out int lag) ? lag : 0
+                    };
+                    FundortAnhaengen(zeile);
+                    zeile.Eintragen = Math.Max(0, zeile.Menge - zeile.Da);
+                    fahrzeug.Tuning.Add(zeile);
+                }
+                KarosserieTuning(auto, fahrzeug, gi, imInventar, imLager);
+
+                // Der eingebaute Motor; eine andere Wahl steht in MotorTausch.
+                try { fahrzeug.Motor = string.IsNullOrEmpty(auto.EngineParams.EngineSwap) ? auto.EngineParams.Type : auto.EngineParams.EngineSwap; }
+                catch (Exception) { }
+                if (!string.IsNullOrEmpty(fahrzeug.Motor))
+                    fahrzeug.Motoren.Add(new MotorWahl { Id = fahrzeug.Motor, Name = Teilname(fahrzeug.Motor), Leistung = "", Drehmoment = "" });
+                fahrzeug.MotorGewaehlt = MotorTausch.TryGetValue(MotorSchluessel(fahrzeug.Modell, fahrzeug.Platz), out string gewaehlt) ? gewaehlt : null;
+
+                UnterteileMessen(auto, fahrzeug, teile, gi);
+                ergebnis.Add(fahrzeug);
+            }
+            ergebnis.Sort((a, b) => a.Platz.CompareTo(b.Platz));
+            return ergebnis;
+        }
+
         // der Karosserie-Tuning-Baum: die Shop-Positionen "<auto>-<teil><n>" sind Varianten
         // des Unterteils "<teil>". Sie werden als WAHL angeboten (kein Zaehler): die Varianten
         // einer Gruppe sind Geschwister, nicht Duplikate. Schon getunte Teile werden nur gemeldet.
@@ -485,7 +575,7 @@ namespace CMS21_Multiplayer
                     if (mit == null || mit.Count == 0) continue;
                     var namen = new List<string>();
                     for (int m = 0; m < mit.Count; m++)
-                        namen.Add(ajs(mit[m]));
+                        namen.Add(TeilZustand(mit[m]));
                     string zeile = t.id + " (" + Klarname(t.id) + ") nimmt mit: " +
                         string.Join(", ", namen);
                     int v;
@@ -508,7 +598,7 @@ namespace CMS21_Multiplayer
                 }
                 foreach (var z in hangt.OrderBy(k => k.Key))
                     MelonLogger.Msg("  nicht gezaehlt " + z.Value + "x " + z.Key);
-                foreach (var g in teile.Where(KleinteilOhneModell).GroupBy(t => ajs(t)).OrderBy(x => x.Key))
+                foreach (var g in teile.Where(KleinteilOhneModell).GroupBy(t => TeilZustand(t)).OrderBy(x => x.Key))
                     MelonLogger.Msg("  Kolbenring-Teil " + g.Count() + "x " + g.Key + " (" + Klarname(g.First().id) + ")");
             }
             catch (Exception e) { MelonLogger.Warning("Unterteile nicht lesbar: " + e.Message); }

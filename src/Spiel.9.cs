@@ -610,6 +610,21 @@ namespace CMS21_Multiplayer
             return w;
         }
 
+        // Nebenwerte, die ein Karosserietyp nicht kennt.
+        private static readonly HashSet<string> NebenwertNichtImSchema = new HashSet<string>();
+
+        // Rahmen ohne Text: was nach den Textrahmen übrig bleibt.
+        private static int Risszaehler(CarLoader auto, CarBodyMarkings bm) => bm == null ? 0 : bm.OW_FrameDataList.Count(x => !x.WithText);
+
+        // Die gezählten Markierungen, jede zum Quadrat.
+        private static int Bonusquadratur(CarLoader auto, Dictionary<string, object> r) => r.Values.OfType<int>().Sum(n => n * n);
+
+        // Aufgeklebt: die Rahmen mit Text.
+        private static int HinGeklebt(CarLoader auto, CarBodyMarkings bm) => bm == null ? 0 : bm.OW_FrameDataList.Count(x => x.WithText);
+
+        // Flockencarbon hat keinen Markierungsblock.
+        private static bool IstFlockencarbon(CarBodyData d) => d.BodyMarkings == null;
+
         // --- Verkaufswert: was die Werkstatt für das Auto berechnet --------
         //
         // Ausgelesen wird das Datenblatt des Verkaufsbildschirms selbst

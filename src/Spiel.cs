@@ -483,6 +483,30 @@ namespace CMS21_Multiplayer
             return info;
         }
 
+        // Ein Tuningteil im Inventar deckt die Zeile seines Originals; jedes Stück zählt nur einmal.
+        private static void TuningDeckt(FahrzeugInfo info, Dictionary<string, int> bestaende)
+        {
+            var frei = new Dictionary<string, int>(bestaende);
+            foreach (EinkaufInfo k in info.Fehlt)
+            {
+                foreach (string t in TuningFassungen(k.Id))
+                {
+                    int offen = k.Menge - k.ImInventar;
+                    if (offen <= 0) break;
+                    if (!frei.TryGetValue(t, out int n) || n <= 0) continue;
+                    int nimmt = Math.Min(n, offen);
+                    frei[t] = n - nimmt;
+                    k.DurchTuning += nimmt;
+                    k.ImInventar += nimmt;
+                }
+            }
+        }
+
+        private static bool Getunt(PartScript teil)
+        {
+            try { return teil.IsTuned(); } catch (Exception) { return false; }
+        }
+
         /// <summary>
         /// Der Inhalt einer Baugruppe: je Artikel, wie viele da sind, mit dem
         /// besten und dem schlechtesten Zustand.

@@ -69,7 +69,7 @@ namespace CMS21_Multiplayer
             {
                 try
                 {
-                    Meldung = $"Kaufe {a.Betreff} ...";
+                    Meldung = $"Kaufe {a.Name} ...";
                     string token = await Konfig.TokenBeimServer();
                     // Without a server token nothing is paid and nothing is recorded.
                     if (token == null) { Meldung = StatusLoesung.Anmeldefrist; return; }
@@ -79,7 +79,7 @@ namespace CMS21_Multiplayer
                     var art = await Mod.AufHaupt(() => new
                     {
                         Daten = a.Daten,
-                        Name = a.Betreff ?? "Schrottteil",
+                        Name = a.Name ?? "Schrottteil",
                         Epoche = StreckeZeitSpiel.Epoche()
                     });
                     // Names containing "Schlacht" take a separate path: no money is sent and no
@@ -88,10 +88,10 @@ namespace CMS21_Multiplayer
                     if (art.Name?.Contains("Schlacht") == true)
                     {
                         // Als Altteil, nie als neue Ware
-                        System.IO.Directory.CreateDirectory(Mod.Ordner);
+                        System.IO.Directory.CreateDirectory(MelonLoader.MelonUtils.UserDataDirectory);
                         // The defaults written here match those in SchrottPostenVon (condition 0.1
                         // to 0.45, seed 1), so both paths read a missing value the same way.
-                        System.IO.File.AppendAllText(System.IO.Path.Combine(Mod.Ordner, "baumarkt_durchgang.txt"),
+                        System.IO.File.AppendAllText(System.IO.Path.Combine(MelonLoader.MelonUtils.UserDataDirectory, "baumarkt_durchgang.txt"),
                             JsonConvert.SerializeObject(new
                             {
                                 art = "schrott",
@@ -107,32 +107,32 @@ namespace CMS21_Multiplayer
                             }) + "\n");
                         // The purchase is reported only after the line has been appended, so a
                         // failed write never leaves a bought offer without its record.
-                        await Api.Kauf(token, a.Id, null);
+                        await Api.SchrottKaufen(token, a.Id, null, await Mod.AufHaupt(() => (int)Spiel.SaveVersion));
                         Meldung = art.Name + " - ins Lager, lohnt im Fundbueromarkt.";
                         await Aktualisieren(token);
                         return;
                     }
                     // The same file that ErledigteMelden reads back through ErledigtDatei.
-                    string erledigtDatei = System.IO.Path.Combine(Mod.Ordner, "schrott_erledigt.txt");
+                    string erledigtDatei = ErledigtDatei;
                     MelonLoader.MelonLogger.Msg(
-                        $"Schrott kaufen: {a.Betreff} ({a.Preis} Scrap), {posten.Count} Teile");
+                        $"Schrott kaufen: {a.Name} ({a.Preis} Scrap), {posten.Count} Teile");
                     // The price is paid first; if saving fails here, GeldSendenAblauf returns
                     // false, but the purchase still goes on below.
-                    await GeldSendenAblauf(token, a.Preis, a.Anbieter?.Name ?? "",
+                    await GeldSendenAblauf(token, a.Preis, a.Anbieter ?? "",
                         anlass: "Verdichtung - " + a.Id);
                     // Buch vor der Gutschrift schreiben: Bruch zwischen beidem
                     // endet sonst als doppelte Beute
                     System.IO.File.AppendAllText(erledigtDatei, a.Id + "\n");
                     // Local state for this offer is cleared before the server marks it bought.
                     StatusSync.PlattesLoeschen(a.Id);
-                    await Api.Kauf(token, a.Id, null);
+                    await Api.SchrottKaufen(token, a.Id, null, await Mod.AufHaupt(() => (int)Spiel.SaveVersion));
                     string stoerung = null;
                     await Mod.AufHaupt(() =>
                     {
-                        // A non-null return means the parts could not be added; the scrap has
-                        // already been paid by then.
-                        string an = Spiel.NeuesAltteile(posten, art.Name ?? "Schrottteil", "geschrottet",
-                            null, art.Epoche, "Schrottverwertung");
+                        // A set `an` means the parts could not be added; the scrap has already
+                        // been paid by then.
+                        string an = null; try { Spiel.SchrottEinlagern(posten); }
+                        catch (Exception e) { an = e.Message + " -"; }
                         // The lambda returns a dummy 0 only because AufHaupt needs a value.
                         if (an != null) stoerung = an + " Scrap floss, die Ware blieb.";
                         return 0;

@@ -250,26 +250,26 @@ namespace CMS21_Multiplayer
                     {
                         // Id 0 is the pending mark for account deposits; it only covers the time
                         // until the save has finished.
-                        Offen.Setzen(0, DateTime.UtcNow.Ticks);
+                        Offen.Setzen("0", DateTime.UtcNow.Ticks);
                         Spiel.GeldBuchen(-hier, "konto", kontoName);
                         // erst nach dem Speichern geht das Geld auf dem Konto ein
                         bool ok = Spiel.Speichern();
                         if (!ok) Spiel.GeldBuchen(hier, "konto", kontoName);
-                        Offen.Entfernen(0);
+                        Offen.Entfernen("0");
                         return ok;
                     });
                     if (!gespeichert) { Meldung = "Speichern ging nicht - nicht eingezahlt."; return; }
                     // The markers are fetched after each save so the server receives the ones
                     // matching the newly saved state.
-                    var merk = await Api.KontoMaerker(login.Token);
-                    await Api.KontoBuchen(login.Token, kontoId, "einzahlung", hier, merk.Save, merk.Smart, merk.Zeit);
+                    var merk = await Mod.AufHaupt(() => (Save: (int)Spiel.SaveVersion, Stufe: Spiel.Stufe()));
+                    await Api.KontoEinzahlen(login.Token, kontoId, hier, merk.Save, merk.Stufe < 0 ? null : merk.Stufe);
                     MelonLogger.Msg($"Konto {kontoId} ({kontoName}): Einzahlung {hier}");
                     insgesamt += hier; rest -= hier; teile++;
                 }
                 // The balance shown in the message comes from the server after all parts; it stays
                 // 0 if the account is not in the list.
-                foreach (var k in await Api.Konten(login.Token) ?? new List<KontoInfo>())
-                    if (k.Id == kontoId) { were = k.Guthaben; break; }
+                foreach (var k in (await Api.Konten(login.Token))?.Konten ?? new List<KontoInfo>())
+                    if (k.Id == kontoId) { were = k.Saldo; break; }
                 string telefon = Telefonbuch.Nummer(kontoName);
                 if (telefon != null)
                     Spiel.SmsEmpfangen("Konto", kontoName, telefon,

@@ -262,7 +262,7 @@ namespace CMS21_Multiplayer
                 }
             }
 
-            await FaehigkeitAbgleichen(token);
+            await Tick(token);
 
             if (Funktionen.An("rennen"))
             {

@@ -229,7 +229,7 @@ namespace CMS21_Multiplayer
                     // Negative sums are booked as well. Only a sum of exactly 0 is skipped.
                     if (geldSumme != 0)
                     {
-                        Spiel.GeldBuchen(geldSumme, geldArt, "");
+                        Spiel.GeldBuchen((int)geldSumme, geldArt, "");
                         // This flag tells Rueckgaengig whether the money really has to be taken
                         // back.
                         geldGebucht = true;
@@ -601,18 +601,18 @@ namespace CMS21_Multiplayer
                     return;
                 }
                 // The car has to be in the garage before it can be swapped.
-                int platz = await InsParkhaus(l.Auto.Stellplatz, l.Auto.Id, "nichts angenommen");
+                int platz = await InsParkhaus(l.Auto.Stellplatz, l.Auto.TeilId, "nichts angenommen");
                 if (platz < 0) { return; }
 
                 Dictionary<string, object> daten;
-                try { daten = await Api.GetJson(token, $"api/v21/leihen/{l.Id}/daten"); }
+                try { daten = await Api.GetJson(token, $"/api/leihen/{l.Id}/daten"); }
                 catch (Exception ex) { Meldung = "Auto nicht geladen: " + ex.Message; return; }
 
-                bool weg = await AutoAbgeben(l.Auto.AutoTausch, platz, "leih-annahme-vor-speichern");
+                bool weg = await AutoAbgeben(l.AutoTausch, platz, "leih-annahme-vor-speichern");
 
                 // If saving failed, the loan is declined instead of accepted, so the car does not
                 // exist twice.
-                LeiheInfo erg = await Api.AuftragAktion(token, l.Id, weg ? "annehmen" : "ablehnen", null);
+                LeiheInfo erg = await Api.LeiheAktion(token, l.Id, weg ? "annehmen" : "ablehnen", null);
                 Meldung = weg ? "Ausgeliehen: " + erg.Autoname + ", " + erg.Restzeit +
                           "\nAm Ende wird es verglichen und du zahlst NICHTS extra."
                         : "Speichern ging nicht - das Auto bleibt beim Server.";
@@ -632,14 +632,14 @@ namespace CMS21_Multiplayer
                     Meldung = "Das geht nur in der Werkstatt.";
                     return;
                 }
-                int platz = await InsParkhaus(f.Auto.Stellplatz, f.Auto.Id, "nichts angenommen");
+                int platz = await InsParkhaus(f.Auto.Stellplatz, f.Auto.TeilId, "nichts angenommen");
                 if (platz < 0) { return; }
 
                 Dictionary<string, object> daten;
-                try { daten = await Api.GetJson(token, $"api/v21/faelle/{f.Id}/daten"); }
+                try { daten = await Api.GetJson(token, $"/api/faelle/{f.Id}/daten"); }
                 catch (Exception ex) { Meldung = "Auto nicht geladen: " + ex.Message; return; }
 
-                bool weg = await AutoAbgeben(f.Auto.AutoTausch, platz, "fall-annahme-vor-speichern");
+                bool weg = await AutoAbgeben(f.AutoTausch, platz, "fall-annahme-vor-speichern");
 
                 // Same rule for cases: the case is only accepted when the save worked, and
                 // declined otherwise.

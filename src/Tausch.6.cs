@@ -19,7 +19,7 @@ namespace CMS21_Multiplayer
                 // Only "abgeben" sends the recorded part conditions; "aufgeben" and any other
                 // action send no data.
                 var fall = await Api.FallAktion(login.Token!, e.FallId, e.Aktion,
-                    e.Aktion == "abgeben" ? new Daten<Dictionary<string, float>>(e.Zustaende) : null);
+                    e.Aktion == "abgeben" ? new { daten = e.Zustaende } : null);
                 var meldung = e.Aktion == "aufgeben" ? "Fall aufgegeben - er steht wieder auf dem Brett."
                             : fall.Status == "bestanden" ? (fall.Lohn > 0 ? $"Fall gelöst: {fall.Modell}! Der Lohn von {TauschInfo.Geld(fall.Lohn)} kommt gleich." : $"Fall gelöst: {fall.Modell}!")
                             : $"Fall nicht bestanden: {fall.Modell} - noch {fall.NochDefekt} Teil(e) defekt.";
@@ -380,9 +380,9 @@ namespace CMS21_Multiplayer
                 bool Abgelehnt(string m) => m.Contains("401") || m.Contains("eingeloggt");
                 async Task Einreichen()
                 {
-                    try { await Api.AuktionEinreichen(token, auto, schritt); Meldung = $"{auto.Name} geht an die Seite '{Schritte.Den(schritt) ?? "?"}' in die Auktion."; await AbgleichIntern(login); }
+                    try { if (await AuktionEinreichen(token, auto, schritt)) Meldung = $"{auto.Name} geht mit Bietschritt {TauschInfo.Geld(schritt)} in die Auktion."; await AbgleichIntern(login); }
                     catch (ApiFehler af) when (Abgelehnt(af.Message))
-                    { login = await Anmeldung(); if (login.Token == null) { Meldung = login.Fehlt; } else await Api.AuktionEinreichen(login.Token, auto, schritt); }
+                    { login = await Anmeldung(); if (login.Token == null) { Meldung = login.Fehlt; } else await AuktionEinreichen(login.Token, auto, schritt); }
                     catch (Exception ex) { Meldung = "Einreichen: " + ex.Message; }
                 }
                 if (!await Mod.AufHaupt(() => Spiel.InWerkstatt)) { Meldung = "Das geht nur in der Werkstatt."; return; }
@@ -394,14 +394,8 @@ namespace CMS21_Multiplayer
                 // The plate read from the game replaces the known one, so the submission carries
                 // the plate the car actually has.
                 auto.Kennzeichen = daten["kennzeichen"]?.ToString() ?? auto.Kennzeichen;
-                // Das Fenster laeuft auf dem Hauptthread, blockiert ihn aber nicht - der Rueckruf kommt aus einem Klick im Spiel.
-                await Fenster.Fenster.Start("Ersatzteil versteigern", $"{auto.Name} für welche Werkstattseite?", Schritte.Gesamt, (i, _) => Schritte.Den(i + 1), (i, _, b) =>
-                {
-                    // The callback must return right away; the submission runs on a worker task,
-                    // and declining sends nothing.
-                    _ = Task.Run(() => Senden("Versteigern", b ? Einreichen : () => Task.CompletedTask));
-                    return true;
-                });
+                // Bietschritt und "Ja, versteigern" kommen schon aus dem Tauschfenster - einreichen wie jeder Tausch, einer nach dem anderen.
+                await Einzeln("Versteigern", Einreichen);
             });
         }
 

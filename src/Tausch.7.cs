@@ -296,9 +296,9 @@ internal static partial class Tausch
             Meldung = "Das Auto muss in der Werkstatt stehen - nur dort kennt der Mod den Verkaufswert.";
             return null;
         }
-        Spiel.Verkaufswert wert = await Mod.AufHaupt(Spiel.Verkauf);
+        Spiel.Verkaufswert wert = await Mod.AufHaupt(() => Spiel.VerkaufswertLesen(auto.Stellplatz, still));
         if (wert == null) { Meldung = "Den Verkaufswert konnte der Mod nicht lesen."; return null; }
-        Spiel.BauWerte bw = await Mod.AufHaupt(Spiel.BauWertePruefen);
+        Spiel.BauWerte bw = await Mod.AufHaupt(() => Spiel.BauWerteLesen(auto.Stellplatz));
         if (bw.Fehler != null) { Meldung = bw.Fehler; return null; }
 
         // The car data is merged last and overwrites equal keys from the values above.
@@ -550,9 +550,9 @@ internal static partial class Tausch
     /// </summary>
     private static async Task<bool> PoolKopieWeg(PoolAutoInfo p, string was)
     {
-        // The car is matched by the key of its identifier against the pool car.
-        TeilInfo auto = await Mod.AufHaupt((() => Spiel.Teile().FirstOrDefault((TeilInfo a) => a.Art == "auto"
-                                   && Kennung.AufAngefasstem(Spiel.Uid(a.Teil), out string schluessel) == Kennung.Schluessel(p.Auto))));
+        // The car is matched by part id and factory plate against the pool car.
+        TeilInfo auto = await Mod.AufHaupt((() => Spiel.Teile().FirstOrDefault((TeilInfo a) => a.Art == "car"
+                                   && a.Id == p.Auto?.TeilId && !string.IsNullOrEmpty(a.Kennzeichen) && a.Kennzeichen == p.Auto?.Kennzeichen)));
         Poolstand.Eintrag stand = Poolstand.Von(p.Id);
         string hinweis = "";
         if (auto != null)
@@ -572,7 +572,7 @@ internal static partial class Tausch
             {
                 return false;
             }
-            List<Abrechnung.Posten> fehlt = await Mod.AufHaupt((() => Abrechnung.FehlteileAm(platz)));
+            List<Abrechnung.Posten> fehlt = await Mod.AufHaupt((() => Poolstand.Pruefen(p.Id, Spiel.EingebautImParkhaus(platz), Spiel.ZustaendeImParkhaus(platz))));
             if (stand == null) MelonLogger.Msg("Pool: " + p.Autoname + " - kein gemerkter Stand, Fehlteile unbekannt.");
             // Fehlteile are recorded as a begun return before saving, so that if the game stops
             // after the save, a later call finds stand.Begonnen and bills the same parts instead
@@ -580,7 +580,7 @@ internal static partial class Tausch
             Poolstand.RueckgabeBeginnt(p.Id, fehlt);
             // If saving fails the begun return is discarded again; otherwise the next try would
             // take the branch for a return already begun and bill without the car being removed.
-            bool gesichert = await Mod.AufHaupt((() => BauWerkstatt.Sichern()));
+            bool gesichert = await Mod.AufHaupt((() => { NewCarData g = Spiel.AutoNehmen(platz); if (g == null) return false; if (Spiel.Speichern()) return true; Spiel.AutoSetzen(platz, g); return false; }));
             if (!gesichert)
             {
                 Poolstand.RueckgabeAbgebrochen(p.Id);
@@ -604,7 +604,7 @@ internal static partial class Tausch
             if (stand.Verkauft.HasValue || stand.Wert > 0)
             {
                 long betrag = Math.Max(stand.Verkauft.GetValueOrDefault(), stand.Wert);
-                hinweis = await Mod.AufHaupt((() => Geldwallet.Abziehen(betrag, null)));
+                hinweis = await Mod.AufHaupt((() => { Spiel.GeldBuchen(-(int)betrag, "tausch", "Pool-Auto " + p.Autoname + " verkauft"); Spiel.Speichern(); return " " + TauschInfo.Geld(betrag) + " abgezogen."; }));
                 MelonLogger.Msg($"Pool: {p.Autoname} verkauft (Erloes {stand.Verkauft?.ToString() ?? "?"}, Wert {stand.Wert}) - {betrag} CR abgezogen.");
             }
         }
@@ -614,8 +614,8 @@ internal static partial class Tausch
         string text = was + ": " + p.Autoname + " ist wieder im Pool." + hinweis;
         Meldung = text;
         MelonLogger.Msg("Pool: " + p.Autoname + " (" + p.Auto?.Kennzeichen + ") " + (auto != null ? "aus dem Spiel genommen" : "war nicht mehr da") + ".");
-        // Refresh pool, save and test drive on the main thread.
-        await Mod.AufHaupt((() => { Spiel.PoolNeu(); Spiel.Spielstand(); Probefahrt.EinzugVorbei(); return 0; }));
+        // Save once more on the main thread, so the bill and the dropped state are in the save.
+        await Mod.AufHaupt((() => { Spiel.Speichern(); return 0; }));
         return true;
     }
 

@@ -504,7 +504,7 @@ namespace CMS21_Multiplayer
                 {
                     Login login = await Anmeldung();
                     if (login.Token == null) return;
-                    var p = await Api.MotorPruefen(login.Token, r.Id);
+                    var p = await Api.MotorPruefen(login.Token, r.Id, await Mod.AufHaupt(() => Spiel.MotorRennenStand(r.MotorTuning == "getunt")));
                     MotorErgebnis(r, p);
                 }
                 catch (Exception e) { MelonLogger.Warning("Motor-Rennen: Prüfen ging nicht - " + e.Message); }
@@ -521,7 +521,7 @@ namespace CMS21_Multiplayer
                     if (login.Token == null) return;
                     // The delivery is sent through RennenAnsagen. The race list and notice are
                     // updated only after it returns.
-                    var neu = await Oberflaeche.RennenAnsagen(() => Api.MotorAbliefern(login.Token, r.Id));
+                    var neu = await Oberflaeche.RennenAnsagen(async () => await Api.MotorAbliefern(login.Token, r.Id, await Mod.AufHaupt(() => Spiel.MotorRennenStand(r.MotorTuning == "getunt"))));
                     ErsetzeRennen(neu.Rennen);
                     var a = neu.Grand;
                     MelonLogger.Msg($"Rennen #{r.Id}: {r.Modell} abgeliefert");

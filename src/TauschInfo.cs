@@ -33,6 +33,9 @@ namespace CMS21_Multiplayer
         [JsonProperty("herausforderung_id")] public long? HerausforderungId;
         [JsonProperty("auftrag_id")] public string AuftragId;
 
+        // Hoechstbetrag einer Geldbuchung; groessere Betraege gehen in Teilen
+        public const int MaxGeld = 1000000;
+
         public bool IstGeld => Art == "money";
         public bool IstPunkte => Art == "scraps";
         public bool IstAuto => Art == "car";

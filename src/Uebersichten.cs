@@ -313,6 +313,10 @@ namespace CMS21_Multiplayer
         [JsonProperty("beschreibung")] public string Beschreibung;
         [JsonProperty("lohn")] public int Lohn;
         /// <summary>
+        /// Days to answer; 0 means by the end of the working day.
+        /// </summary>
+        [JsonProperty("frist")] public int Frist;
+        /// <summary>
         /// Null when the server gives no count, which differs from zero remaining defects.
         /// </summary>
         [JsonProperty("noch_defekt")] public int? NochDefekt;

@@ -22,6 +22,8 @@ internal sealed class VerwertTeil
     /// when scrapping.
     /// </summary>
     public int Erfolg, Bonus, Gross;
+    /// <summary>Wie bei ReparTeil; fremde Teile liest Teile() gar nicht erst ein.</summary>
+    public bool Gesperrt;
     public bool ImLager => Einheit >= 0;
     public int Einheit = -1;
 }

@@ -74,7 +74,7 @@ namespace CMS21_Multiplayer
                                 $"{abos.Count((Dictionary<string, object> a) => (string)a["art"] == "Strecke")} Strecken) - melde an den Server");
                 _ = Task.Run(async () =>
                 {
-                    try { await Api.WorkshopAbosMelden(token, new bx<List<Dictionary<string, object>>>(abos)); }
+                    try { await Api.WorkshopAbosMelden(token, new { abos }); }
                     catch (Exception e) { MelonLogger.Warning($"Workshop melden: {e.Message}"); }
                 });
             }

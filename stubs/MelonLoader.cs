@@ -37,8 +37,8 @@ namespace MelonLoader
     }
 
     // Lines look like the loader's log: "[HH:mm:ss.fff] [Name] text", warnings and errors with
-    // "[WARNING]" / "[ERROR]" after the name. Each line goes to the console, to Zeile and to
-    // GameDirectory/MelonLoader/Latest.log.
+    // "[WARNING]" / "[ERROR]" after the name. Each line goes to Zeile (or, with no one listening,
+    // to the console) and to GameDirectory/MelonLoader/Latest.log.
     public static class MelonLogger
     {
         public static string Name = "Mod";
@@ -54,7 +54,7 @@ namespace MelonLoader
             string zeile = $"[{DateTime.Now:HH:mm:ss.fff}] [{Name}] {art}{text}";
             lock (sperre)
             {
-                Console.WriteLine(zeile);
+                if (Zeile == null) Console.WriteLine(zeile);
                 try
                 {
                     string ordner = Path.Combine(MelonUtils.GameDirectory, "MelonLoader");

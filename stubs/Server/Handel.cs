@@ -60,6 +60,15 @@ public static class Handel
             k.Aufgeloest = true;
             return new JsonObject { ["ok"] = true };
         });
+        Post("/api/konten/{id}/aufloesen", a =>
+        {
+            var k = KontoVon(a, long.Parse(a.R("id")));
+            k.Aufgeloest = true;
+            if (k.Saldo > 0) Geld(a.Ich, a.Ich, a.Ich, k.Saldo, "aufgeloest", new JsonObject { ["konto_id"] = k.Id, ["name"] = k.J.S("name") });
+            k.Buchen("aufloesung", -k.Saldo, a.Ich);
+            k.Saldo = 0;
+            return k.J;
+        });
         Post("/api/konten/{id}/einzahlen", a =>
         {
             var k = KontoVon(a, long.Parse(a.R("id")));

@@ -71,13 +71,16 @@ public static class Vorgaenge
         Get("/api/faelle", a => new JsonObject { ["brett"] = new JsonArray(), ["meine"] = new JsonArray(), ["angenommen"] = new JsonArray() });
         foreach (var (bereich, art) in new[] { ("auftraege", ""), ("leihen", "leihe"), ("pool", "pool"), ("faelle", "fall") })
             Post("/api/" + bereich + "/{id}/{aktion}", a => Sicht(Aktion(Holen(a.R("id"), art), a.Ich, a.R("aktion"), a.B), a.Ich));
-        Get("/api/v21/leihen/{id}/daten", a =>
+        foreach (var vor in new[] { "/api", "/api/v21" })
         {
-            var v = Holen(a.R("id"));
-            Handel.Muss(v.Art == "leihe" && (v.F("empfaenger") == a.Ich || v.F("verleiher") == a.Ich), "nicht deine Leihe");
-            return v.Daten?.DeepClone() ?? new JsonObject();
-        });
-        Get("/api/v21/faelle/{id}/daten", a => throw new Fehler(404, "Fall " + a.R("id") + " unbekannt"));
+            Get(vor + "/leihen/{id}/daten", a =>
+            {
+                var v = Holen(a.R("id"), "leihe");
+                Handel.Muss(v.F("empfaenger") == a.Ich || v.F("verleiher") == a.Ich, "nicht deine Leihe");
+                return v.Daten?.DeepClone() ?? new JsonObject();
+            });
+            Get(vor + "/faelle/{id}/daten", a => throw new Fehler(404, "Fall " + a.R("id") + " unbekannt"));
+        }
 
         // Bauauftraege stellt der Server selbst aus; hier gibt es keine.
         Get("/api/bauauftraege", a => new JsonObject { ["brett"] = new JsonArray(), ["meine"] = new JsonArray(), ["max_angenommen"] = 2 });

@@ -1,0 +1,116 @@
+// The start: does the mod loader's and the game's part. Writes the UserData config, loads the
+// stand-in game's state, creates the mod and runs its frames; commands press keys, click
+// buttons, type text, load scenes and wait.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using CMS21_Multiplayer;
+using MelonLoader;
+using UnityEngine;
+
+namespace Beispiel
+{
+    public class Start
+    {
+        private readonly Mod mod = new Mod();
+        private readonly List<string> log = new List<string>();
+        private int szenen;
+
+        public Start(string ordner, string server, string token, string stand, string szene = "garage")
+        {
+            MelonLogger.Zeile += z => { lock (log) log.Add(z); };
+            MelonUtils.UserDataDirectory = Path.Combine(ordner, "UserData");
+            MelonUtils.GameDirectory = ordner;
+            Directory.CreateDirectory(MelonUtils.UserDataDirectory);
+            File.WriteAllText(Path.Combine(MelonUtils.UserDataDirectory, "CMS21_Multiplayer.cfg"),
+                "# CMS21_Multiplayer\nserver=" + server + "\nprofil0=" + token + "\n");
+            Spielstand.Laden(stand);
+            mod.OnInitializeMelon();
+            Szene(szene);
+        }
+
+        public void Szene(string name)
+        {
+            Steuerung.SzeneLaden(name);
+            mod.OnSceneWasLoaded(szenen++, name);
+        }
+
+        public void Frame()
+        {
+            Steuerung.FrameBeginn();
+            mod.OnUpdate();
+            mod.OnFixedUpdate();
+            mod.OnLateUpdate();
+            mod.OnGUI();
+            Steuerung.FrameEnde();
+        }
+
+        /// <summary>Frames in real time, about 30 a second.</summary>
+        public void Warten(double sekunden)
+        {
+            var uhr = Stopwatch.StartNew();
+            do { Frame(); Thread.Sleep(33); } while (uhr.Elapsed.TotalSeconds < sekunden);
+        }
+
+        /// <summary>Log lines since the last call.</summary>
+        public List<string> Log()
+        {
+            lock (log) { var neu = new List<string>(log); log.Clear(); return neu; }
+        }
+
+        /// <summary>One command: taste F6 | taste strg+F8 | klick Text | fokus 0 | tippen Text | szene Name | warte 2.</summary>
+        public void Befehl(string zeile)
+        {
+            var teile = zeile.Trim().Split(' ', 2);
+            string arg = teile.Length > 1 ? teile[1] : "";
+            switch (teile[0].ToLowerInvariant())
+            {
+                case "taste":
+                    var k = arg.Split('+');
+                    var taste = Enum.Parse<KeyCode>(k[^1], true);
+                    Steuerung.Taste(taste, Array.Exists(k, x => x.Equals("strg", StringComparison.OrdinalIgnoreCase)), Array.Exists(k, x => x.Equals("umschalt", StringComparison.OrdinalIgnoreCase)));
+                    break;
+                case "klick": Steuerung.Klick(arg); break;
+                case "fokus": Steuerung.Fokus(int.Parse(arg)); break;
+                case "tippen": Steuerung.Tippen(arg); break;
+                case "szene": Szene(arg); break;
+                case "warte": Warten(double.Parse(arg, System.Globalization.CultureInfo.InvariantCulture)); return;
+                default: throw new ArgumentException("Unbekannter Befehl: " + zeile);
+            }
+            Warten(0.3);
+        }
+    }
+
+    public static class Programm
+    {
+        public static void Main(string[] args)
+        {
+            string stand = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "Spielstand.json");
+            string server = Environment.GetEnvironmentVariable("CMS21_SERVER") ?? "http://127.0.0.1:5099";
+            string token = Environment.GetEnvironmentVariable("CMS21_TOKEN") ?? "tok-anna";
+            string ordner = Path.Combine(Path.GetTempPath(), "cms21-start-" + token);
+            var start = new Start(ordner, server, token, stand);
+            start.Warten(1);
+            Ausgeben(start);
+            string zeile;
+            while ((zeile = Console.ReadLine()) != null)
+            {
+                if (zeile.Trim().Length == 0) continue;
+                Console.WriteLine("> " + zeile);
+                try { start.Befehl(zeile); }
+                catch (Exception e) { Console.WriteLine("! " + e.Message); }
+                Ausgeben(start);
+            }
+        }
+
+        private static void Ausgeben(Start start)
+        {
+            Console.WriteLine("----- Bildschirm -----");
+            Console.WriteLine(Steuerung.Bildschirm());
+            Console.WriteLine("----- Log -----");
+            foreach (var z in start.Log()) Console.WriteLine(z);
+        }
+    }
+}

@@ -1,0 +1,97 @@
+// Stand-in for the game's save loading: builds the workshop (money, profile, inventory, warehouse,
+// shop catalogue, cars on the workshop places and in the car park) from a small JSON state file.
+using System.IO;
+using System.Text.Json;
+using UnhollowerBaseLib;
+using UnityEngine;
+using L = Il2CppSystem.Collections.Generic;
+
+public static class Spielstand
+{
+    public static void Laden(string pfad)
+    {
+        var s = JsonDocument.Parse(File.ReadAllText(pfad)).RootElement;
+        GlobalData.PlayerMoney = Zahl(s, "geld");
+        GlobalData.PlayerScraps = Zahl(s, "schrott");
+        GlobalData.PlayerLevel = Zahl(s, "level");
+        GlobalData.UnlockedParkingLevels = 1;
+        var welt = new GameObject("Spiel");
+        Object.DontDestroyOnLoad(welt);
+        welt.AddComponent<GameScript>();
+        welt.AddComponent<OrderGenerator>();
+        welt.AddComponent<GarageLoader>();
+        welt.AddComponent<NotificationCenter>();
+        welt.AddComponent<GameManager>();
+
+        var katalog = welt.AddComponent<GameInventory>();
+        var bundle = welt.AddComponent<CarBundleLoader>();
+        foreach (var k in s.GetProperty("katalog").EnumerateArray())
+        {
+            var p = new PartProperty { ID = Text(k, "id"), LocalizedName = Text(k, "name"), Price = Zahl(k, "preis"), ShopGroup = Text(k, "shop"), IsBody = Wahr(k, "karosserie"), CanPaint = Wahr(k, "karosserie") };
+            katalog.PartPropertyList[p.ID] = p;
+            int shop = Zahl(k, "shopnr");
+            if (!katalog.ShopItems.TryGetValue(shop, out var liste)) katalog.ShopItems[shop] = liste = new L.List<PartProperty>();
+            liste.Add(p);
+        }
+        foreach (var a in s.GetProperty("modelle").EnumerateArray())
+            bundle.CarNamesData.Add(new CarConfigData { CarID = Text(a, "id"), CarName = Text(a, "name"), Engine = Text(a, "motor"), AmountOfConfigs = 1, FileType = "Base" });
+
+        var profile = welt.AddComponent<ProfileManager>();
+        var parkhaus = s.GetProperty("parkhaus");
+        var profil = new ProfileData { name = Text(s, "profil"), level = GlobalData.PlayerLevel, Difficulty = DifficultyLevel.Normal, carsOnParking = new Il2CppReferenceArray<NewCarData>(10) };
+        int n = 0;
+        foreach (var a in parkhaus.EnumerateArray()) profil.carsOnParking[n++] = AutoDaten(a);
+        profile.profiles.Add(profil);
+
+        var inventar = welt.AddComponent<Inventory>();
+        foreach (var t in s.GetProperty("inventar").EnumerateArray()) inventar.Add(Teil(t), false);
+        foreach (var g in s.GetProperty("gruppen").EnumerateArray()) inventar.AddGroup(Gruppe(g));
+
+        var lager = welt.AddComponent<Warehouse>();
+        Warehouse.amountOfUnlockedWarehouses = 1;
+        lager.warehouseNames.Add("Lager 1");
+        foreach (var t in s.GetProperty("lager").EnumerateArray()) lager.Add(Teil(t));
+
+        foreach (var a in s.GetProperty("werkstatt").EnumerateArray())
+        {
+            var go = new GameObject(Text(a, "modell"));
+            var car = go.AddComponent<CarLoader>();
+            car.carToLoad = Text(a, "modell");
+            car.placeNo = Zahl(a, "platz");
+            car.carPrice = Zahl(a, "preis");
+            car.customerCar = Wahr(a, "kunde");
+            car.LicensePlatesData = new LicensePlatesData { LicensePlateNumberFront = Text(a, "kennzeichen"), LicensePlateNumberRear = Text(a, "kennzeichen"), FactoryLicensePlateNumber = Text(a, "kennzeichen") };
+            foreach (var t in a.GetProperty("teile").EnumerateArray())
+            {
+                var teil = new GameObject(Text(t, "id")).AddComponent<PartScript>();
+                teil.id = Text(t, "id");
+                teil.Condition = Kommazahl(t, "zustand");
+                teil.transform.SetParent(go.transform);
+            }
+            foreach (var k in a.GetProperty("karosserie").EnumerateArray())
+                car.carParts.Add(new CarPart { name = Text(k, "id"), Condition = Kommazahl(k, "zustand") });
+        }
+    }
+
+    private static NewCarData AutoDaten(JsonElement a)
+    {
+        var d = new NewCarData { carToLoad = Text(a, "modell"), customerCar = Wahr(a, "kunde") };
+        d.LicensePlatesData = new LicensePlatesData { LicensePlateNumberFront = Text(a, "kennzeichen"), LicensePlateNumberRear = Text(a, "kennzeichen"), FactoryLicensePlateNumber = Text(a, "kennzeichen") };
+        return d;
+    }
+
+    private static Item Teil(JsonElement t) => new Item(Text(t, "id")) { Condition = Kommazahl(t, "zustand"), ConditionToShow = Kommazahl(t, "zustand") };
+
+    private static GroupItem Gruppe(JsonElement g)
+    {
+        var gruppe = new GroupItem(Text(g, "id")) { IsNormalGroup = Wahr(g, "normal") };
+        foreach (var t in g.GetProperty("teile").EnumerateArray()) gruppe.ItemList.Add(Teil(t));
+        gruppe.Size = gruppe.ItemList.Count;
+        return gruppe;
+    }
+
+    private static string Text(JsonElement e, string n) => e.TryGetProperty(n, out var v) ? v.GetString() : "";
+    private static int Zahl(JsonElement e, string n) => e.TryGetProperty(n, out var v) ? v.GetInt32() : 0;
+    private static float Kommazahl(JsonElement e, string n) => e.TryGetProperty(n, out var v) ? v.GetSingle() : 1f;
+    private static bool Wahr(JsonElement e, string n) => e.TryGetProperty(n, out var v) && v.GetBoolean();
+}
