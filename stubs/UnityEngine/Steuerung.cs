@@ -17,6 +17,7 @@ namespace UnityEngine
         internal static Event ereignis = new();
         static string klickText, tippText;
         static int klickNummer = -1;
+        static Vector2? klickPunkt;
         static Rect? fokus;
         static bool fokusKlick;
         static readonly List<(MonoBehaviour Wer, Stack<System.Collections.IEnumerator> Stapel)> ablaeufe = new();
@@ -51,7 +52,15 @@ namespace UnityEngine
                     fokus = null;
                     var knoepfe = letzte.Where(z => z.Art == "Knopf").ToList();
                     var ziel = knoepfe.FirstOrDefault(z => z.Text.Trim() == e.Text.Trim()) ?? knoepfe.FirstOrDefault(z => z.Text.Contains(e.Text));
-                    if (ziel == null) { klickText = e.Text; klickNummer = -1; break; }
+                    if (ziel == null)
+                    {
+                        // No button with that text: a click on the drawn text hits the button under it.
+                        var stelle = letzte.FirstOrDefault(z => z.Text.Trim() == e.Text.Trim()) ?? letzte.FirstOrDefault(z => z.Text.Contains(e.Text));
+                        if (stelle == null) { klickText = e.Text; klickNummer = -1; break; }
+                        klickPunkt = stelle.Rect.center;
+                        ereignis = new Event { type = EventType.MouseDown, bildschirmMaus = stelle.Rect.center };
+                        break;
+                    }
                     klickText = ziel.Text;
                     klickNummer = knoepfe.TakeWhile(z => !ReferenceEquals(z, ziel)).Count(z => z.Text == ziel.Text);
                     ereignis = new Event { type = EventType.MouseDown, bildschirmMaus = ziel.Rect.center };
@@ -99,7 +108,7 @@ namespace UnityEngine
         static void EingabeLeeren()
         {
             taste = null; strg = umschalt = false;
-            klickText = null; klickNummer = -1; tippText = null; fokusKlick = false;
+            klickText = null; klickNummer = -1; klickPunkt = null; tippText = null; fokusKlick = false;
             ereignis = new Event();
         }
 
@@ -131,6 +140,7 @@ namespace UnityEngine
         {
             text ??= "";
             Zeichnen(r, "Knopf", text);
+            if (klickPunkt is Vector2 p && jetzt[^1].Rect.Contains(p)) { klickPunkt = null; return true; }
             if (klickText == null) return false;
             bool treffer = klickNummer >= 0
                 ? text == klickText && jetzt.Count(z => z.Art == "Knopf" && z.Text == text) - 1 == klickNummer
