@@ -17,6 +17,7 @@ namespace Beispiel
         private readonly Mod mod = new Mod();
         private readonly List<string> log = new List<string>();
         private int szenen;
+        private JunkyardGenerator schrottplatz;
 
         public Start(string ordner, string server, string token, string stand, string szene = "garage")
         {
@@ -35,6 +36,10 @@ namespace Beispiel
         {
             Steuerung.SzeneLaden(name);
             mod.OnSceneWasLoaded(szenen++, name);
+            // Der Schrottplatz des Spiels stellt beim Laden seine Autos auf; beim Verlassen sind sie weg.
+            if (schrottplatz != null) UnityEngine.Object.Destroy(schrottplatz.gameObject);
+            schrottplatz = name == "Junkyard" ? new GameObject("Schrottplatz").AddComponent<JunkyardGenerator>() : null;
+            schrottplatz?.Generate();
         }
 
         public void Frame()

@@ -295,7 +295,7 @@ namespace CMS21_Multiplayer
                         List<ReparTeil> alle = Reparatur.Teile();
                         // Parts at exactly 100 % are left out, and so are locked ones; with ab 50
                         // the range is 50 to 99 %.
-                        vorlageRepar = alle.Where(t => t.Zustand >= ab && t.Zustand < 100 && !t.Gesperrt).ToList();
+                        vorlageRepar = alle.Where(t => Mathf.RoundToInt(t.Zustand * 100) >= ab && t.Zustand < 0.999f && !t.Gesperrt).ToList();
                         // Locked parts are counted across all parts, not only in the range, to
                         // explain an empty result.
                         int gesperrt = alle.Count(t => t.Gesperrt);
@@ -316,7 +316,7 @@ namespace CMS21_Multiplayer
                         int bis = v.Wert("bis", 15);
                         // Parts with a negative condition are never offered for scrapping; the
                         // range includes the limit, so with bis 15 it is 0 to 15 %.
-                        vorlageVerwert = Verwertung.Teile(true).Where(t => t.Zustand >= 0 && t.Zustand <= bis && !t.Gesperrt).ToList();
+                        vorlageVerwert = Verwertung.Teile(true).Where(t => t.Zustand >= 0 && Mathf.RoundToInt(t.Zustand * 100) <= bis && !t.Gesperrt).ToList();
                         if (vorlageVerwert.Count == 0) { Tausch.Meldung = $"Nichts bis {bis} % im Inventar oder Lager."; return; }
                         int lager = vorlageVerwert.Count(t => t.ImLager);
                         vorlageText = $"{vorlageVerwert.Count} Teile bis {bis} % verwerten" + (lager > 0 ? $" ({lager} aus dem Lager)" : "")

@@ -118,7 +118,9 @@ namespace CMS21_Multiplayer
                         $"Schrott kaufen: {a.Name} ({a.Preis} Scrap), {posten.Count} Teile");
                     // The price is paid first; if saving fails here, GeldSendenAblauf returns
                     // false, but the purchase still goes on below.
-                    await GeldSendenAblauf(token, a.Preis, a.Anbieter ?? "",
+                    // Ein Teileposten kostet, was F5 aus dem Katalog ausrechnet und anzeigt (Spiel.SchrottPreis),
+                    // ein Auto den Preis des Servers.
+                    await GeldSendenAblauf(token, a.Art == "auto" ? a.Preis : Spiel.SchrottPreis(posten), a.Anbieter ?? "",
                         anlass: "Verdichtung - " + a.Id);
                     // Buch vor der Gutschrift schreiben: Bruch zwischen beidem
                     // endet sonst als doppelte Beute

@@ -601,14 +601,16 @@ namespace CMS21_Multiplayer
                     return;
                 }
                 // The car has to be in the garage before it can be swapped.
-                int platz = await InsParkhaus(l.Auto.Stellplatz, l.Auto.TeilId, "nichts angenommen");
-                if (platz < 0) { return; }
+                // The lent car arrives as a delivery (Zustellen) and needs a free car park slot.
+                int platz = await Mod.AufHaupt(() => Spiel.FreierPlatz());
+                if (platz < 0) { Meldung = "Im Parkhaus ist kein Platz frei - nichts angenommen."; return; }
 
                 Dictionary<string, object> daten;
                 try { daten = await Api.GetJson(token, $"/api/leihen/{l.Id}/daten"); }
                 catch (Exception ex) { Meldung = "Auto nicht geladen: " + ex.Message; return; }
 
-                bool weg = await AutoAbgeben(l.AutoTausch, platz, "leih-annahme-vor-speichern");
+                // Nothing of mine leaves the save when a loan is accepted.
+                bool weg = daten != null;
 
                 // If saving failed, the loan is declined instead of accepted, so the car does not
                 // exist twice.
@@ -632,14 +634,16 @@ namespace CMS21_Multiplayer
                     Meldung = "Das geht nur in der Werkstatt.";
                     return;
                 }
-                int platz = await InsParkhaus(f.Auto.Stellplatz, f.Auto.TeilId, "nichts angenommen");
+                // A car is handed over only when the case comes with a car tausch.
+                bool mitAuto = f.AutoTausch != null;
+                int platz = mitAuto ? await InsParkhaus(f.Auto.Stellplatz, f.Auto.TeilId, "nichts angenommen") : 0;
                 if (platz < 0) { return; }
 
                 Dictionary<string, object> daten;
-                try { daten = await Api.GetJson(token, $"/api/faelle/{f.Id}/daten"); }
+                try { daten = mitAuto ? await Api.GetJson(token, $"/api/faelle/{f.Id}/daten") : null; }
                 catch (Exception ex) { Meldung = "Auto nicht geladen: " + ex.Message; return; }
 
-                bool weg = await AutoAbgeben(f.AutoTausch, platz, "fall-annahme-vor-speichern");
+                bool weg = !mitAuto || await AutoAbgeben(f.AutoTausch, platz, "fall-annahme-vor-speichern");
 
                 // Same rule for cases: the case is only accepted when the save worked, and
                 // declined otherwise.

@@ -302,7 +302,8 @@ internal static partial class Tausch
         if (bw.Fehler != null) { Meldung = bw.Fehler; return null; }
 
         // The car data is merged last and overwrites equal keys from the values above.
-        Dictionary<string, object> daten = await Mod.AufHaupt((() => AutoDaten((int)auto.Uid)));
+        // AutoDaten reads car-park slots; a car on a workshop bay (its Uid is the bay) adds none.
+        Dictionary<string, object> daten = await Mod.AufHaupt((() => auto.AufStellplatz ? new Dictionary<string, object>() : AutoDaten((int)auto.Uid)));
         var werte = new Dictionary<string, object>
         {
             ["teil_id"] = auto.Id,
@@ -590,12 +591,13 @@ internal static partial class Tausch
             // Named crash point after saving, before billing.
             Spiel.Absturzpunkt("pool-nach-herausnehmen");
             hinweis = await AbrechnenPool(fehlt);
+            Poolstand.Abgerechnet(p.Id);
         }
         else if (stand?.Begonnen != null)
         {
             // Eine Rueckgabe war schon begonnen: sie wird hier abgeschlossen.
             MelonLogger.Msg("Pool: " + p.Autoname + " - Rueckgabe war schon begonnen, wird abgeschlossen.");
-            if (!stand.Abgerechnet) hinweis = await AbrechnenPool(stand.Begonnen);
+            if (!stand.Abgerechnet) { hinweis = await AbrechnenPool(stand.Begonnen); Poolstand.Abgerechnet(p.Id); }
         }
         else if (stand != null && !stand.Abgerechnet)
         {
@@ -604,7 +606,7 @@ internal static partial class Tausch
             if (stand.Verkauft.HasValue || stand.Wert > 0)
             {
                 long betrag = Math.Max(stand.Verkauft.GetValueOrDefault(), stand.Wert);
-                hinweis = await Mod.AufHaupt((() => { Spiel.GeldBuchen(-(int)betrag, "tausch", "Pool-Auto " + p.Autoname + " verkauft"); Spiel.Speichern(); return " " + TauschInfo.Geld(betrag) + " abgezogen."; }));
+                hinweis = await Mod.AufHaupt((() => { Spiel.GeldBuchen(-(int)betrag, "tausch", "Pool-Auto " + p.Autoname + " verkauft"); Poolstand.Abgerechnet(p.Id); Spiel.Speichern(); return " " + TauschInfo.Geld(betrag) + " abgezogen."; }));
                 MelonLogger.Msg($"Pool: {p.Autoname} verkauft (Erloes {stand.Verkauft?.ToString() ?? "?"}, Wert {stand.Wert}) - {betrag} CR abgezogen.");
             }
         }

@@ -11,14 +11,18 @@ public class StartTests
     [Fact]
     public void F6ZeigtInventarUndAngebotErreichtAndereSpieler()
     {
-        string bild = w.Fenster("F6", "Handel");
-        bild = w.Bis("Oelwanne", 5);
-        Assert.Contains("Stossdaempfer", bild);
-        w.Start.Befehl("klick Oelwanne");
+        Object.FindObjectOfType<Inventory>().Add(new Item("fanbelt_1") { Condition = 0.33f, ConditionToShow = 0.33f }, false);
+        w.Fenster("F6", "Handel");
+        w.Bis("Suchen", 5, "klick Anbieten", "fokus 0", "tippen Keilriemen");
+        string bild = w.Bis("Keilriemen", 5);
+        Assert.Contains("33%", bild);
+        w.Start.Befehl("klick Keilriemen");
         w.Start.Befehl("klick +100");
-        bild = w.Bis("angeboten", 5, "klick Verkaufen für");
-        Assert.Contains("Oelwanne 85% in den Shop angeboten.", bild);
+        bild = w.Bis("angeboten", 8, "klick Verkaufen für");
+        Assert.True(bild.Contains("Keilriemen 33% in den Shop angeboten."), bild);
         var markt = w.Als("ben", HttpMethod.Get, "/api/markt");
-        Assert.Contains(markt, a => (string)a["teil_id"] == "oilpan_1" && (string)a["von"] == "anna" && (int)a["preis"] == 100);
+        Assert.Contains(markt, a => (string)a["teil_id"] == "fanbelt_1" && (string)a["von"] == "anna" && (int)a["preis"] == 100);
+        w.Start.Befehl("fokus 0");
+        w.Start.Befehl("tippen  ");
     }
 }

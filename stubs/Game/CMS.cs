@@ -72,6 +72,13 @@ namespace CMS.UI.Windows
             this.shopType = shopType;
             type = shopType == ShopType.Tire ? ShopItemType.Tire : shopType == ShopType.Rim ? ShopItemType.Rim : ShopItemType.Part;
             currentAmount = 1;
+            shopOptions = new Il2CppSystem.Collections.Generic.List<ShopOption>();
+            if (type != ShopItemType.Part)
+                foreach (var (art, von, bis, schritt) in new[] { (ShopOptionType.Size, 12, 25, 1), (ShopOptionType.Width, 155, 355, 10), (ShopOptionType.Profile, 25, 80, 5), (ShopOptionType.ET, 0, 50, 5) })
+                {
+                    shopOptions.Add(new ShopOption { type = art, minAmount = (short)von, maxAmount = (short)bis, currentAmount = (short)von, stepValue = schritt, isEnabled = art == ShopOptionType.Size || (art == ShopOptionType.ET) == (type == ShopItemType.Rim) });
+                    OptionValueChanged(art, von);
+                }
             UpdatePrice();
         }
         public void OptionValueChanged(ShopOptionType option, int value)

@@ -47,6 +47,17 @@ public class CarLoader : MonoBehaviour
             var b = data.BodyPartsData[i];
             if (b != null) carParts.Add(new CarPart { name = b.Id, Unmounted = b.Unmounted, Condition = b.Condition });
         }
+        // The loaded car stands in the scene as a new root: its body parts and parts as children.
+        var modell = new GameObject(carToLoad);
+        foreach (var b in carParts) new GameObject(b.name).transform.SetParent(modell.transform);
+        for (int i = 0; data.PartData != null && i < data.PartData.Count; i++)
+        {
+            var p = data.PartData[i];
+            if (p == null) continue;
+            var teil = new GameObject((p.Path ?? "").Split('/')[^1]).AddComponent<PartScript>();
+            teil.id = teil.name; teil.Condition = p.Condition; teil.IsUnmounted = p.Unmounted;
+            teil.transform.SetParent(modell.transform);
+        }
         yield break;
     }
     public string GetName() => carToLoad;

@@ -81,7 +81,15 @@ public class GarageLoader : MonoBehaviour
 {
     public int SaveCount;
     public static GarageLoader instance => Object.FindObjectOfType<GarageLoader>();
-    public bool Save(bool showMessage) { SaveCount++; return true; }
+    public bool Save(bool showMessage)
+    {
+        SaveCount++;
+        string ordner = System.IO.Path.Combine(Application.persistentDataPath, "Save");
+        System.IO.Directory.CreateDirectory(ordner);
+        int profil = Object.FindObjectOfType<ProfileManager>()?.GetSelectedProfile() ?? 0;
+        System.IO.File.WriteAllText(System.IO.Path.Combine(ordner, "profile" + profil + ".cms21b"), GlobalData.PlayerMoney.ToString());
+        return true;
+    }
 }
 public class GameScript : MonoBehaviour
 {
@@ -182,7 +190,19 @@ public class JunkyardGenerator : MonoBehaviour
     public bool GenerateNewJunkyard;
     public float CarsPercentage, FluidsLevel, FluidsCondition, percMissingPanels, percRandomPartsColor;
     public Vector2 percRangeUnmountIO, rangeBodyPartsCondition, rangePartsCondition, rangeColorPartsCondition, rangeJunkCondition, rangeNegotationMod;
-    public void Generate() => GenerateNewJunkyard = false;
+    public void Generate()
+    {
+        GenerateNewJunkyard = false;
+        var autos = Object.FindObjectOfType<CarBundleLoader>()?.GetCarsForScene(SceneType.Scrapyard);
+        for (int i = 0; autos != null && i < autos.Count; i++)
+        {
+            var auto = new GameObject(autos[i].CarID).AddComponent<CarLoader>();
+            auto.carToLoad = autos[i].CarID;
+            auto.ConfigVersion = autos[i].ConfigVersion;
+            auto.transform.SetParent(transform);
+            CreateCar(auto);
+        }
+    }
     public void CreateCar(CarLoader carLoader) { }
 }
 public class DynoManager : MonoBehaviour

@@ -33,6 +33,7 @@ public class PartScript : MonoBehaviour
     {
         if (IsUnmounted) return;
         IsUnmounted = true;
+        Object.FindObjectOfType<Inventory>()?.Add(new Item(GetIDWithTuned()) { Condition = Condition, ConditionToShow = Condition }, false);
         UnblockBlockParts();
         for (int i = 0; unmountWith != null && i < unmountWith.Count; i++) unmountWith[i]?.FastUnmount();
     }

@@ -22,6 +22,27 @@ public static class Spielstand
         welt.AddComponent<GarageLoader>();
         welt.AddComponent<NotificationCenter>();
         welt.AddComponent<GameManager>();
+        var kaufen = new GameObject("Kauffenster");
+        Object.DontDestroyOnLoad(kaufen);
+        kaufen.AddComponent<CMS.UI.Windows.ShopBuyWindow>();
+        kaufen.AddComponent<CMS.UI.Logic.Shop.PartsPageManager>().shopItems = new[] { kaufen.AddComponent<CMS.UI.Logic.Shop.ShopItem>() };
+        kaufen.SetActive(false);
+        var einkaufsliste = new GameObject("Einkaufsliste");
+        Object.DontDestroyOnLoad(einkaufsliste);
+        einkaufsliste.AddComponent<CMS.UI.Windows.ShopListWindow>();
+        einkaufsliste.SetActive(false);
+        var werkbank = new GameObject("Werkbank");
+        Object.DontDestroyOnLoad(werkbank);
+        werkbank.AddComponent<CMS.UI.Windows.RepairPartWindow>();
+        werkbank.SetActive(false);
+        var aufwerten = new GameObject("Aufwerten");
+        Object.DontDestroyOnLoad(aufwerten);
+        aufwerten.AddComponent<CMS.UI.Logic.Scrap.ScrapUpgrade>();
+        aufwerten.SetActive(false);
+        var verkauf = new GameObject("Verkaufsblatt");
+        Object.DontDestroyOnLoad(verkauf);
+        verkauf.AddComponent<CMS.UI.Logic.Tabs.CarInfo.CarSummaryTab>();
+        verkauf.SetActive(false);
 
         var katalog = welt.AddComponent<GameInventory>();
         var bundle = welt.AddComponent<CarBundleLoader>();
@@ -33,6 +54,8 @@ public static class Spielstand
             if (!katalog.ShopItems.TryGetValue(shop, out var liste)) katalog.ShopItems[shop] = liste = new L.List<PartProperty>();
             liste.Add(p);
         }
+        if (s.TryGetProperty("schilder", out var schilder))
+            foreach (var sn in schilder.EnumerateArray()) katalog.LicensePlates.Add(new LicensePlate { name = sn.GetString(), color = Color.black });
         foreach (var a in s.GetProperty("modelle").EnumerateArray())
             bundle.CarNamesData.Add(new CarConfigData { CarID = Text(a, "id"), CarName = Text(a, "name"), Engine = Text(a, "motor"), AmountOfConfigs = 1, FileType = "Base" });
 
@@ -41,6 +64,7 @@ public static class Spielstand
         var profil = new ProfileData { name = Text(s, "profil"), level = GlobalData.PlayerLevel, Difficulty = DifficultyLevel.Normal, carsOnParking = new Il2CppReferenceArray<NewCarData>(10) };
         int n = 0;
         foreach (var a in parkhaus.EnumerateArray()) profil.carsOnParking[n++] = AutoDaten(a);
+        while (n < profil.carsOnParking.Length) profil.carsOnParking[n++] = new NewCarData();
         profile.profiles.Add(profil);
 
         var inventar = welt.AddComponent<Inventory>();
@@ -52,10 +76,12 @@ public static class Spielstand
         lager.warehouseNames.Add("Lager 1");
         foreach (var t in s.GetProperty("lager").EnumerateArray()) lager.Add(Teil(t));
 
+        var autos = new System.Collections.Generic.List<CarLoader>();
         foreach (var a in s.GetProperty("werkstatt").EnumerateArray())
         {
             var go = new GameObject(Text(a, "modell"));
             var car = go.AddComponent<CarLoader>();
+            autos.Add(car);
             car.carToLoad = Text(a, "modell");
             car.placeNo = Zahl(a, "platz");
             car.carPrice = Zahl(a, "preis");
@@ -66,10 +92,20 @@ public static class Spielstand
                 var teil = new GameObject(Text(t, "id")).AddComponent<PartScript>();
                 teil.id = Text(t, "id");
                 teil.Condition = Kommazahl(t, "zustand");
+                teil.IsUnmounted = Wahr(t, "ausgebaut");
                 teil.transform.SetParent(go.transform);
             }
             foreach (var k in a.GetProperty("karosserie").EnumerateArray())
                 car.carParts.Add(new CarPart { name = Text(k, "id"), Condition = Kommazahl(k, "zustand") });
+        }
+
+        var orte = welt.AddComponent<CarLoaderPlaces>();
+        orte.places = new Il2CppReferenceArray<Transform>(9);
+        orte.carLoaders = new Il2CppReferenceArray<CarLoader>(9);
+        for (int i = 0; i < 9; i++)
+        {
+            orte.places[i] = new GameObject("Platz " + i).transform;
+            orte.carLoaders[i] = autos.Find(c => c.placeNo == i);
         }
     }
 

@@ -7,7 +7,7 @@ namespace Server;
 
 public static class Handel
 {
-    static readonly string[] Laufend = { "offen", "angenommen", "bezahlt" };
+    static readonly string[] Laufend = { "angeboten", "angenommen", "bezahlt" };
     static readonly List<JsonObject> Wuensche = new();
     static readonly Dictionary<string, JsonObject> Auktionen = new();
     static readonly Dictionary<string, long> Boersenkonto = new();
@@ -26,12 +26,12 @@ public static class Handel
         Get("/api/eingang", a => Tausche(t => !t.Intern && t.An == a.Ich && Laufend.Contains(t.Status)));
         Get("/api/ausgang", a => Tausche(t => t.Von == a.Ich && (t.Status == "reserviert" || !t.Intern && Laufend.Contains(t.Status))));
         Get("/api/zustellungen", a => Tausche(t => t.Zu == a.Ich));
-        Get("/api/markt", a => Tausche(t => t.Markt && t.Status == "offen"));
+        Get("/api/markt", a => Tausche(t => t.Markt && t.Status == "angeboten"));
         Post("/api/angebote", Anbieten);
         Post("/api/markt/{id}/kaufen", a =>
         {
             var t = TauschVon(a.R("id"));
-            if (!t.Markt || t.Status != "offen") throw new Fehler(409, "nicht mehr zu haben");
+            if (!t.Markt || t.Status != "angeboten") throw new Fehler(409, "nicht mehr zu haben");
             if (t.Von == a.Ich) throw new Fehler(409, "eigenes Angebot");
             t.An = a.Ich;
             if (t.Preis > 0) t.Status = "angenommen"; else t.Zustellen(a.Ich, "bezahlt");
@@ -95,7 +95,7 @@ public static class Handel
             if (k.Saldo < betrag) throw new Fehler(409, "nicht genug Guthaben");
             k.Saldo -= betrag;
             k.Buchen("ueberweisung", -betrag, an);
-            var t = Neu(new JsonObject { ["art"] = "money", ["betrag"] = betrag, ["konto_id"] = k.Id, ["name"] = k.J.S("name") }, a.Ich, an, "offen");
+            var t = Neu(new JsonObject { ["art"] = "money", ["betrag"] = betrag, ["konto_id"] = k.Id, ["name"] = k.J.S("name") }, a.Ich, an, "angeboten");
             return t.J;
         });
         Get("/api/konten/{id}/auszug", a =>
@@ -145,19 +145,186 @@ public static class Handel
             return AuktionSicht(x);
         });
 
-        // --- Boerse: ohne AGs nur das Verrechnungskonto ---
+        // --- Boerse: die AGs des Servers, Kurs fest; gezahlt wird vom Verrechnungskonto ---
         Get("/api/boerse", a => Boerse(a.Ich));
-        Get("/api/boerse/vorschau", a => throw AgUnbekannt(a.Q("kuerzel")));
-        foreach (var seite in new[] { "kaufen", "verkaufen", "leerverkaufen", "eindecken", "limit", "beteiligung" })
-            Post("/api/boerse/" + seite, a => throw AgUnbekannt(a.P("kuerzel")));
-        Delete("/api/boerse/limit/{id}", a => throw new Fehler(404, "Limit " + a.R("id") + " unbekannt"));
+        Get("/api/boerse/vorschau", a => Order(a.Ich, a.Q("seite"), a.Q("kuerzel"), int.TryParse(a.Q("stueck"), out int n) ? n : 0, false));
+        Post("/api/boerse/kaufen", a => Order(a.Ich, "kauf", a.P("kuerzel"), a.PI("stueck"), true));
+        Post("/api/boerse/verkaufen", a => Order(a.Ich, "verkauf", a.P("kuerzel"), a.PI("stueck"), true));
+        foreach (var seite in new[] { "leerverkaufen", "eindecken" })
+            Post("/api/boerse/" + seite, a => throw new Fehler(409, "Leerverkauf bietet diese Börse nicht an"));
+        Post("/api/boerse/limit", a =>
+        {
+            string k = a.P("kuerzel"), seite = a.P("seite");
+            int stueck = a.PI("stueck");
+            double limit = a.B.D("limit");
+            double kurs = Ag(k).D("kurs");
+            Muss(seite == "kauf" || seite == "verkauf", "Seite kauf oder verkauf");
+            var l = new JsonObject { ["id"] = NeueNr(), ["kuerzel"] = k, ["seite"] = seite, ["stueck"] = stueck, ["ausgefuehrt"] = 0, ["limit"] = limit, ["status"] = "offen" };
+            if (seite == "kauf" ? kurs <= limit : kurs >= limit)
+            {
+                Order(a.Ich, seite, k, stueck, true);
+                l["ausgefuehrt"] = stueck;
+                l["status"] = "ausgefuehrt";
+            }
+            else Limits.Add((a.Ich, l));
+            return new JsonObject { ["limit"] = l.Kopie(), ["boerse"] = Boerse(a.Ich) };
+        });
+        Delete("/api/boerse/limit/{id}", a =>
+        {
+            var l = Limits.FirstOrDefault(x => x.Wer == a.Ich && x.L.S("id") == a.R("id"));
+            if (l.L == null) throw new Fehler(404, "Limit " + a.R("id") + " unbekannt");
+            Limits.Remove(l);
+            return Boerse(a.Ich);
+        });
+        Post("/api/boerse/beteiligung", a =>
+        {
+            string k = a.P("kuerzel");
+            Ag(k);
+            var konto = Konten.Values.FirstOrDefault(x => x.Besitzer == a.Ich && !x.Aufgeloest && x.J.S("ag") == k) ?? KontoNeu(a.Ich, "Beteiligung " + k, null, k);
+            return new JsonObject { ["konto"] = konto.J.Kopie() };
+        });
 
-        // --- Filialen und Schrotthandel: nur was der Server anbietet, hier nichts ---
-        Get("/api/filialen", a => new JsonObject { ["betriebe"] = new JsonArray(), ["lager_max"] = 3 });
-        Post("/api/filialen/{betrieb}/kaufen", a => throw new Fehler(404, "Betrieb " + a.R("betrieb") + " unbekannt"));
-        Post("/api/filialen/lieferung/{id}/abholen", a => throw new Fehler(404, "Lieferung " + a.R("id") + " unbekannt"));
-        Get("/api/schrotthandel", a => new JsonObject { ["angebote"] = new JsonArray(), ["gekauft"] = new JsonArray(), ["max_autos"] = 3 });
-        Post("/api/schrotthandel/{id}/{aktion}", a => throw new Fehler(404, "Schrottangebot " + a.R("id") + " unbekannt"));
+        // --- Filialen: die Betriebe des Servers; Lieferungen im Takt, hoechstens lager_max ---
+        Get("/api/filialen", a => Filialen(a.Ich));
+        Post("/api/filialen/{betrieb}/kaufen", a =>
+        {
+            var b = Betriebe.FirstOrDefault(x => x.S("art") == a.R("betrieb")) ?? throw new Fehler(404, "Betrieb " + a.R("betrieb") + " unbekannt");
+            var f = Filiale(a.Ich, b);
+            if (f.I("stufe") >= 5) throw new Fehler(409, "hoechste Stufe erreicht");
+            int preis = b.I("preis") * (f.I("stufe") + 1);
+            f["stufe"] = f.I("stufe") + 1;
+            if (f.I("stufe") == 1) f["naechste_am"] = Zeit(DateTime.UtcNow.AddHours(b.I("takt_h")));
+            var t = Neu(new JsonObject { ["art"] = "money", ["betrag"] = preis, ["name"] = b.S("name") }, a.Ich, null, "reserviert", true);
+            t.Bei = akt => { if (akt == "abbrechen") f["stufe"] = f.I("stufe") - 1; };
+            var info = Filialen(a.Ich);
+            info["tausch"] = t.J.Kopie();
+            return info;
+        });
+        Post("/api/filialen/lieferung/{id}/abholen", a =>
+        {
+            Filialen(a.Ich);
+            var f = Filialstand.Where(x => x.Key.Wer == a.Ich).Select(x => x.Value)
+                .FirstOrDefault(x => (x["lieferungen"] as JsonArray).Any(l => l.S("id") == a.R("id"))) ?? throw new Fehler(404, "Lieferung " + a.R("id") + " unbekannt");
+            var liste = (JsonArray)f["lieferungen"];
+            var l = liste.First(x => x.S("id") == a.R("id"));
+            liste.Remove(l);
+            var info = Filialen(a.Ich);
+            info["lieferung"] = l;
+            return info;
+        });
+
+        // --- Schrotthandel: die Ware des Servers fuer alle, wer zuerst kauft ---
+        Get("/api/schrotthandel", a => Schrotthandel(a.Ich));
+        Post("/api/schrotthandel/{id}/kaufen", a =>
+        {
+            var x = Schrott.FirstOrDefault(s => s.S("id") == a.R("id")) ?? throw new Fehler(404, "Schrottangebot " + a.R("id") + " unbekannt");
+            if (x.S("status") != "offen") throw new Fehler(409, "schon verkauft");
+            x["status"] = "gekauft";
+            x["kaeufer"] = a.Ich;
+            return Schrotthandel(a.Ich);
+        });
+        Post("/api/schrotthandel/{id}/aufgestellt", a =>
+        {
+            var x = Schrott.FirstOrDefault(s => s.S("id") == a.R("id") && s.S("kaeufer") == a.Ich && s.S("status") == "gekauft") ?? throw new Fehler(404, "Schrottkauf " + a.R("id") + " unbekannt");
+            x["status"] = "aufgestellt";
+            return Schrotthandel(a.Ich);
+        });
+    }
+
+    static readonly JsonObject[] Ags =
+    {
+        new() { ["kuerzel"] = "WKZ", ["name"] = "Werkzeug AG", ["branche"] = "Werkzeug", ["kurs"] = 50.0 },
+        new() { ["kuerzel"] = "RFN", ["name"] = "Reifen AG", ["branche"] = "Reifen", ["kurs"] = 20.0 },
+        new() { ["kuerzel"] = "LCK", ["name"] = "Lack AG", ["branche"] = "Lack", ["kurs"] = 80.0 },
+    };
+    static readonly Dictionary<(string Wer, string Kuerzel), (int Stueck, long Einstand)> Depot = new();
+    static readonly List<(string Wer, JsonObject L)> Limits = new();
+
+    static JsonObject Ag(string k) => Ags.FirstOrDefault(x => x.S("kuerzel") == k) ?? throw AgUnbekannt(k);
+
+    // Eine Order zum festen Kurs: Vorschau ohne, Ausfuehren mit Buchung auf dem Verrechnungskonto.
+    static JsonNode Order(string ich, string seite, string k, int stueck, bool ausfuehren)
+    {
+        var ag = Ag(k);
+        if (stueck <= 0) throw new Fehler(400, "Stückzahl muss groesser 0 sein");
+        if (seite != "kauf" && seite != "verkauf") throw new Fehler(409, "Leerverkauf bietet diese Börse nicht an");
+        double kurs = ag.D("kurs");
+        long betrag = (long)Math.Round(kurs * stueck);
+        var hat = Depot.GetValueOrDefault((ich, k));
+        if (seite == "verkauf" && hat.Stueck < stueck) throw new Fehler(409, "nur " + hat.Stueck + " Stück im Depot");
+        long einstand = seite == "verkauf" ? hat.Einstand * stueck / hat.Stueck : betrag;
+        var o = new JsonObject { ["seite"] = seite, ["kuerzel"] = k, ["stueck"] = stueck, ["betrag"] = betrag, ["courtage"] = 0, ["durchschnitt"] = kurs, ["kurs_vorher"] = kurs, ["kurs_nachher"] = kurs };
+        if (seite == "verkauf") o["gewinn"] = betrag - einstand;
+        if (!ausfuehren) return o;
+        Boerse(ich);
+        var konto = Konten[Boersenkonto[ich]];
+        if (seite == "kauf" && konto.Saldo < betrag) throw new Fehler(409, "nicht genug Guthaben auf dem Verrechnungskonto");
+        konto.Saldo += (int)(seite == "kauf" ? -betrag : betrag);
+        konto.Buchen(seite, (int)(seite == "kauf" ? -betrag : betrag), k);
+        hat = seite == "kauf" ? (hat.Stueck + stueck, hat.Einstand + betrag) : (hat.Stueck - stueck, hat.Einstand - einstand);
+        if (hat.Stueck == 0) Depot.Remove((ich, k)); else Depot[(ich, k)] = hat;
+        o["boerse"] = Boerse(ich);
+        return o;
+    }
+
+    static readonly JsonObject[] Betriebe =
+    {
+        new() { ["art"] = "teilehandel", ["name"] = "Teilehandel", ["text"] = "Kisten mit Gebrauchtteilen", ["preis"] = 5000, ["takt_h"] = 4,
+            ["daten"] = new JsonObject { ["teile"] = 3, ["tuning"] = 0.2, ["zustand_min"] = 0.3 } },
+        new() { ["art"] = "abschleppdienst", ["name"] = "Abschleppdienst", ["text"] = "bringt ein bestelltes Wrack auf den Schrottplatz", ["preis"] = 8000, ["takt_h"] = 0,
+            ["daten"] = new JsonObject { ["modell"] = "car_coupe", ["name"] = "Coupe 3.0" } },
+    };
+    static readonly Dictionary<(string Wer, string Art), JsonObject> Filialstand = new();
+
+    static JsonObject Filiale(string ich, JsonObject b)
+    {
+        if (!Filialstand.TryGetValue((ich, b.S("art")), out var f))
+            Filialstand[(ich, b.S("art"))] = f = new JsonObject { ["stufe"] = 0, ["naechste_am"] = null, ["lieferungen"] = new JsonArray() };
+        // Faellige Lieferungen ins Lager, je Takt eine
+        var liste = (JsonArray)f["lieferungen"];
+        while (f.I("stufe") > 0 && liste.Count < 3 && DateTime.Parse(f.S("naechste_am")).ToUniversalTime() <= DateTime.UtcNow)
+        {
+            var d = b["daten"].DeepClone().AsObject();
+            if (b.S("art") == "teilehandel") d["saat"] = NeueNr();
+            liste.Add(new JsonObject { ["id"] = NeueId(), ["betrieb"] = b.S("art"), ["ereignis"] = "normal", ["daten"] = d, ["bereit_am"] = f.S("naechste_am"), ["bereit"] = true });
+            f["naechste_am"] = Zeit(DateTime.Parse(f.S("naechste_am")).ToUniversalTime().AddHours(Math.Max(b.I("takt_h"), 0)));
+        }
+        return f;
+    }
+
+    static JsonObject Filialen(string ich) => new()
+    {
+        ["lager_max"] = 3,
+        ["betriebe"] = Betriebe.Select(b =>
+        {
+            var f = Filiale(ich, b);
+            return new JsonObject
+            {
+                ["art"] = b.S("art"), ["name"] = b.S("name"), ["text"] = b.S("text"), ["offen"] = true, ["stufe"] = f.I("stufe"),
+                ["preis"] = f.I("stufe") >= 5 ? null : b.I("preis") * (f.I("stufe") + 1), ["takt_h"] = b.I("takt_h"), ["naechste_am"] = f.S("naechste_am"),
+                ["zahlt"] = false, ["lieferungen"] = f["lieferungen"].DeepClone(),
+            };
+        }).Liste(),
+    };
+
+    static readonly List<JsonObject> Schrott = new()
+    {
+        new() { ["id"] = "sh1", ["art"] = "teile", ["preis"] = 150, ["status"] = "offen", ["daten"] = new JsonObject { ["kategorie"] = "Bremsen", ["teile"] = 2, ["zustand_min"] = 0.2, ["zustand_max"] = 0.5, ["saat"] = 3 } },
+        new() { ["id"] = "sh2", ["art"] = "teile", ["preis"] = 200, ["status"] = "offen", ["daten"] = new JsonObject { ["teile"] = 3, ["zustand_min"] = 0.1, ["zustand_max"] = 0.45, ["saat"] = 5 } },
+        new() { ["id"] = "sh3", ["art"] = "auto", ["preis"] = 2500, ["status"] = "offen", ["daten"] = new JsonObject { ["modell"] = "car_kombi", ["name"] = "Kombi 1.6" } },
+        new() { ["id"] = "sh4", ["art"] = "auto", ["preis"] = 3000, ["status"] = "offen", ["daten"] = new JsonObject { ["modell"] = "car_coupe", ["name"] = "Coupe 3.0", ["selten"] = true } },
+    };
+
+    static JsonObject Schrotthandel(string ich)
+    {
+        string bis = Zeit(DateTime.UtcNow.Date.AddHours((DateTime.UtcNow.Hour / 4 + 1) * 4));
+        JsonObject Sicht(JsonObject x) { var s = x.Kopie(); s["meins"] = x.S("kaeufer") == ich; s.Remove("kaeufer"); s["verfaellt_am"] = bis; return s; }
+        return new JsonObject
+        {
+            ["naechste_am"] = bis, ["max_autos"] = 3,
+            ["angebote"] = Schrott.Where(x => x.S("status") == "offen").Select(Sicht).Liste(),
+            ["gekauft"] = Schrott.Where(x => x.S("art") == "auto" && x.S("status") == "gekauft" && x.S("kaeufer") == ich).Select(Sicht).Liste(),
+        };
     }
 
     static int Betrag(Anfrage a) => a.PI("betrag") is int b && b > 0 ? b : throw new Fehler(400, "Betrag muss groesser 0 sein");
@@ -168,9 +335,9 @@ public static class Handel
         var j = a.B as JsonObject ?? throw new Fehler(400, "Angebot fehlt");
         string art = a.P("art"), an = j.S("an");
         if (art == "money" && (j.L("betrag") ?? 0) <= 0) throw new Fehler(400, "Feld 'betrag' fehlt");
-        if (art == "money" && string.IsNullOrEmpty(an)) throw new Fehler(400, "Feld 'an' fehlt");
-        var t = Neu(j.Kopie(), a.Ich, an, "reserviert");
-        t.Markt = string.IsNullOrEmpty(an);
+        // Geld ohne Empfaenger geht an den Laden (Schrotthandel), nie in den Markt.
+        var t = Neu(j.Kopie(), a.Ich, an, "reserviert", art == "money" && string.IsNullOrEmpty(an));
+        t.Markt = string.IsNullOrEmpty(an) && art != "money";
         return t.J;
     }
 
@@ -182,11 +349,11 @@ public static class Handel
             case "abbrechen":
                 Muss(t.Von == ich, "nicht deine Sendung");
                 Stand(t, "reserviert");
-                t.Status = aktion == "abbrechen" ? "abgebrochen" : t.Intern ? "gehalten" : "offen";
+                t.Status = aktion == "abbrechen" ? "abgebrochen" : t.Intern ? "gehalten" : "angeboten";
                 break;
             case "annehmen":
                 Muss(t.An == ich, "nicht an dich");
-                Stand(t, "offen");
+                Stand(t, "angeboten");
                 if (t.Preis > 0) t.Status = "angenommen"; else t.Zustellen(ich, "bezahlt");
                 break;
             case "bezahlt":
@@ -197,13 +364,13 @@ public static class Handel
                 break;
             case "ablehnen":
                 Muss(t.An == ich, "nicht an dich");
-                Stand(t, "offen", "angenommen");
-                if (t.Markt) { t.An = null; t.Status = "offen"; }
+                Stand(t, "angeboten", "angenommen");
+                if (t.Markt) { t.An = null; t.Status = "angeboten"; }
                 else t.Zustellen(t.Von, "abgelehnt");
                 break;
             case "zurueckziehen":
                 Muss(t.Von == ich, "nicht deine Sendung");
-                Stand(t, "offen");
+                Stand(t, "angeboten");
                 t.Zustellen(t.Von, "zurueckgezogen");
                 break;
             case "aufgeben":
@@ -276,9 +443,17 @@ public static class Handel
         if (!Boersenkonto.TryGetValue(ich, out long id)) Boersenkonto[ich] = id = KontoNeu(ich, "Börse", null).Id;
         return new JsonObject
         {
-            ["ags"] = new JsonArray(), ["depotwert"] = 0, ["depot"] = new JsonArray(), ["konto"] = Konten[id].J.Kopie(),
+            ["ags"] = Ags.Select(x => { var g = x.Kopie(); g["geld"] = x.D("kurs"); g["brief"] = x.D("kurs"); g["veraenderung"] = 0; return g; }).Liste(),
+            ["depotwert"] = Depot.Where(d => d.Key.Wer == ich).Sum(d => (long)Math.Round(Ag(d.Key.Kuerzel).D("kurs") * d.Value.Stueck)),
+            ["depot"] = Depot.Where(d => d.Key.Wer == ich).Select(d =>
+            {
+                long wert = (long)Math.Round(Ag(d.Key.Kuerzel).D("kurs") * d.Value.Stueck);
+                return new JsonObject { ["kuerzel"] = d.Key.Kuerzel, ["name"] = Ag(d.Key.Kuerzel).S("name"), ["stueck"] = d.Value.Stueck, ["einstand"] = d.Value.Einstand,
+                    ["wert"] = wert, ["gewinn"] = wert - d.Value.Einstand, ["gewinn_prozent"] = d.Value.Einstand == 0 ? 0 : 100.0 * (wert - d.Value.Einstand) / d.Value.Einstand };
+            }).Liste(),
+            ["konto"] = Konten[id].J.Kopie(),
             ["regeln"] = new JsonObject { ["courtage"] = 0, ["courtage_min"] = 0, ["spread"] = 0 }, ["stichtag"] = DateTime.UtcNow.ToString("yyyy-MM-dd"),
-            ["limits"] = new JsonArray(), ["ausgefuehrt"] = new JsonArray(), ["meldungen"] = new JsonArray(), ["dividenden"] = new JsonArray(),
+            ["limits"] = Limits.Where(l => l.Wer == ich).Select(l => l.L).Liste(), ["ausgefuehrt"] = new JsonArray(), ["meldungen"] = new JsonArray(), ["dividenden"] = new JsonArray(),
             ["shorts"] = new JsonArray(), ["sicherheit"] = 0, ["zins_tag"] = 0, ["hinweise"] = new JsonArray(), ["beteiligungen"] = new JsonArray(),
         };
     }

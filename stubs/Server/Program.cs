@@ -25,7 +25,8 @@ public class Anfrage
 
 public static class Program
 {
-    public const string Version = "1.0.0";
+    public static string Version = "1.0.0";
+    public static readonly Dictionary<string, byte[]> ModDateien = new();
     static readonly JsonSerializerOptions Aus = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     static WebApplication app;
 
@@ -56,9 +57,9 @@ public static class Program
             catch (InvalidOperationException e) { await Detail(h, 400, e.Message); }
         });
 
-        // Update.cs: Version melden, nie eine DLL oder Unterschrift ausliefern.
+        // Update.cs: Version melden; eine DLL mit Unterschrift nur, wenn eine hinterlegt ist.
         app.MapGet("/mod/version.txt", () => Results.Text(Version));
-        app.MapGet("/mod/{datei}", (string datei) => Results.Json(new { detail = "keine neuere Version" }, statusCode: 404));
+        app.MapGet("/mod/{datei}", (string datei) => ModDateien.TryGetValue(datei, out var b) ? Results.Bytes(b) : Results.Json(new { detail = "keine neuere Version" }, statusCode: 404));
 
         SpielerWege.Karte();
         Handel.Karte();

@@ -84,7 +84,7 @@ public static class Rennen
             var h = new JsonObject
             {
                 ["id"] = NeueNr(), ["von"] = a.Ich, ["an"] = an, ["strecke"] = a.P("strecke"), ["streckenname"] = a.B.S("streckenname"),
-                ["runden"] = a.B.I("runden"), ["einsatz"] = a.B.I("einsatz"), ["status"] = an == null ? "offen" : "neu",
+                ["runden"] = a.B.I("runden"), ["einsatz"] = a.B.I("einsatz"), ["status"] = "neu",
                 ["einsatz_a_ok"] = a.B.I("einsatz") <= 0, ["einsatz_b_ok"] = a.B.I("einsatz") <= 0, ["gestartet"] = false,
             };
             Forderungen[h.L("id").Value] = h;
@@ -131,7 +131,7 @@ public static class Rennen
         Get("/api/live", a => new JsonObject
         {
             ["serverzeit_ms"] = Ms(),
-            ["raeume"] = Raeume.Values.Where(r => r.S("zustand") != "geschlossen" && (r["eingeladen"] is not JsonArray e || e.Count == 0
+            ["raeume"] = Raeume.Values.Select(Takt).Where(r => r.S("zustand") != "geschlossen" && (r["eingeladen"] is not JsonArray e || e.Count == 0
                 || e.Texte().Contains(a.Ich) || r.S("anleger") == a.Ich)).Select(r => Raum(r, a.Ich)).Liste(),
         });
         Post("/api/live", a =>
@@ -140,7 +140,7 @@ public static class Rennen
             {
                 ["id"] = NeueNr(), ["anleger"] = a.Ich, ["strecke"] = a.P("strecke"), ["streckenname"] = a.B.S("streckenname"),
                 ["runden"] = a.B.I("runden"), ["plaetze"] = a.B.I("plaetze"), ["eingeladen"] = a.B.K("an"), ["fahrer"] = new JsonArray(),
-                ["ergebnis"] = new JsonArray(), ["zustand"] = "offen",
+                ["ergebnis"] = null, ["zustand"] = "lobby",
             };
             Raeume[r.L("id").Value] = r;
             Einsteigen(r, a.Ich);
@@ -240,22 +240,22 @@ public static class Rennen
         {
             case "annehmen":
                 Handel.Muss(!a_ && (h.S("an") == null || h.S("an") == ich), "nicht an dich");
-                if (status is not ("neu" or "offen")) throw new Fehler(409, "Herausforderung ist '" + status + "'");
+                if (status != "offen") throw new Fehler(409, "Herausforderung ist '" + status + "'");
                 h["status"] = "angenommen";
                 h["angenommen_von"] = ich;
                 tausch = Einsatz(h, ich, "einsatz_b_ok");
                 break;
             case "ablehnen":
                 Handel.Muss(h.S("an") == ich, "nicht an dich");
-                if (status != "neu") throw new Fehler(409, "Herausforderung ist '" + status + "'");
+                if (status is not ("neu" or "offen")) throw new Fehler(409, "Herausforderung ist '" + status + "'");
                 h["status"] = "abgelehnt";
                 EinsaetzeZurueck(h);
                 break;
             case "abbrechen":
             case "zurueckziehen":
                 Handel.Muss(a_, "nicht deine Herausforderung");
-                if (status is "entschieden" or "abgebrochen") throw new Fehler(409, "Herausforderung ist '" + status + "'");
-                h["status"] = "abgebrochen";
+                if (status is "entschieden" or "abgebrochen" or "zurueckgezogen") throw new Fehler(409, "Herausforderung ist '" + status + "'");
+                h["status"] = aktion == "zurueckziehen" ? "zurueckgezogen" : "abgebrochen";
                 EinsaetzeZurueck(h);
                 break;
             case "start":
@@ -280,16 +280,16 @@ public static class Rennen
         return new JsonObject { ["herausforderung"] = Forderung(h, ich), ["tausch"] = tausch };
     }
 
-    // Eine gefahrene Runde zur Herausforderung; sind beide Zeiten da, ist sie entschieden.
+    // Eine gefahrene Runde zur Herausforderung: A legt vor (dann offen), B faehrt dagegen (dann entschieden).
     static JsonObject Gefahren(long id, JsonObject runde, string ich)
     {
         var h = ForderungVon(id);
         string s = h.S("von") == ich ? "a" : h.S("angenommen_von") == ich ? "b" : throw new Fehler(403, "nicht deine Herausforderung");
-        if (h.S("status") is not ("angenommen" or "neu" or "offen")) throw new Fehler(409, "Herausforderung ist '" + h.S("status") + "'");
+        if (h.S("status") != (s == "a" ? "neu" : "angenommen")) throw new Fehler(409, "Herausforderung ist '" + h.S("status") + "'");
         if (h["zeit_" + s] != null) throw new Fehler(409, "Zeit schon gefahren");
         h["zeit_" + s] = runde.I("zeit_ms");
         h["auto_" + s] = runde.S("autoname");
-        if (s == "a") h["runde_a"] = runde.L("id");
+        if (s == "a") { h["runde_a"] = runde.L("id"); h["status"] = "offen"; h["gestartet"] = false; }
         if (h["zeit_a"] != null && h["zeit_b"] != null)
         {
             string sieger = h.I("zeit_a") <= h.I("zeit_b") ? h.S("von") : h.S("angenommen_von");
@@ -308,6 +308,8 @@ public static class Rennen
         var mein = r["teilnehmer"].AsArray().FirstOrDefault(t => t.S("name") == ich);
         s["dabei"] = mein != null;
         s["bezahlt"] = mein?.B("bezahlt") ?? false;
+        s["sperre"] = mein != null && r.S("status") == "laeuft";
+        s["bauauftrag_id"] = mein?["bauauftrag_id"]?.DeepClone();
         return s;
     }
 
@@ -354,6 +356,18 @@ public static class Rennen
                 rr["status"] = "laeuft";
                 rr["gestartet_am"] = Jetzt();
                 rr["endet_am"] = Zeit(DateTime.UtcNow.AddHours(rr.I("frist_stunden")));
+                // Gesucht wird ein Auto vom Schrottplatz des Erstellers, wie er es gemeldet hat.
+                if (rr.S("art") == "auto") rr["modell"] = Speicher.Spieler[rr.S("ersteller")].Faehigkeit?["schrottplatz"]?.AsArray().FirstOrDefault()?.DeepClone();
+                if (rr.S("art") == "auto") rr["modell_name"] = rr["modell"]?.DeepClone();
+                // Beim Motor-Rennen ein Motor, den der Ersteller bauen kann.
+                if (rr.S("art") == "motor" && Speicher.Spieler[rr.S("ersteller")].Faehigkeit?["motoren"] is JsonObject motoren && motoren.Count > 0)
+                { rr["modell"] = motoren.First().Key; rr["modell_name"] = motoren.First().Value?.DeepClone() ?? motoren.First().Key; }
+                foreach (var x in rr["teilnehmer"].AsArray().OfType<JsonObject>().ToList())
+                        x["bauauftrag_id"] = Vorgaenge.RennAuftrag(x.S("name"), rr, akt =>
+                        {
+                            if (akt != "abgeliefert") { Austreten(rr, x); return; }
+                            rr["status"] = "beendet"; rr["sieger"] = x.S("name"); x["status"] = "abgeliefert";
+                        });
                 break;
             case "austreten":
                 if (rr.S("ersteller") == a.Ich && rr.S("status") == "offen")
@@ -381,7 +395,12 @@ public static class Rennen
                 break;
             case "motor":
                 t["stand"] = a.B.DeepClone();
-                return new JsonObject { ["id"] = rr.S("id"), ["erfuellt"] = true, ["wuensche"] = new JsonArray() };
+                // Der gemeldete Stand gegen das Rennen: der gesuchte Motor, nichts fehlt, alles 100 %.
+                var w = new JsonArray(
+                    new JsonObject { ["art"] = "modell", ["ist"] = a.B.S("motor"), ["erfuellt"] = a.B.S("motor") == rr.S("modell") },
+                    new JsonObject { ["art"] = "vollstaendig", ["ist"] = a.B.I("eingebaut"), ["erfuellt"] = a.B.I("soll") > 0 && !a.B["fehlt"].Texte().Any() },
+                    new JsonObject { ["art"] = "mechanik_min", ["wert"] = 1.0, ["ist"] = a.B.D("zustand_min"), ["erfuellt"] = a.B.D("zustand_min") >= 1.0 });
+                return new JsonObject { ["id"] = rr.S("id"), ["erfuellt"] = w.All(x => x.B("erfuellt")), ["wuensche"] = w };
             case "verstoss":
                 t["verstoss"] = a.P("text");
                 break;
@@ -392,7 +411,32 @@ public static class Rennen
     }
 
     // --- Live ---
-    static JsonObject RaumVon(Anfrage a) => Raeume.GetValueOrDefault(long.Parse(a.R("id"))) ?? throw new Fehler(404, "Raum " + a.R("id") + " unbekannt");
+    static JsonObject RaumVon(Anfrage a) => Takt(Raeume.GetValueOrDefault(long.Parse(a.R("id"))) ?? throw new Fehler(404, "Raum " + a.R("id") + " unbekannt"));
+
+    // Zur Startzeit faehrt der Raum los.
+    static JsonObject Takt(JsonObject r)
+    {
+        if (r.S("zustand") == "start" && Ms() >= r.L("start_ms")) r["zustand"] = "laeuft";
+        return r;
+    }
+
+    static void Starten(JsonObject r)
+    {
+        r["zustand"] = "start";
+        r["start_ms"] = Ms() + 3000;
+        foreach (var x in r["fahrer"].AsArray()) x["auf_strecke"] = true;
+    }
+    // Das Ergebnis steht, sobald alle im Ziel oder raus sind.
+    static void Abschluss(JsonObject r)
+    {
+        var alle = r["fahrer"].AsArray().OfType<JsonObject>().ToList();
+        if (!alle.All(x => x["ziel_ms"] != null || x.S("raus") != null)) return;
+        r["ergebnis"] = alle.Where(x => x["ziel_ms"] != null).OrderBy(x => x.L("ziel_ms"))
+            .Select((x, i) => new JsonObject { ["platz"] = i + 1, ["name"] = x.S("name"), ["zeit_ms"] = x.L("ziel_ms") })
+            .Concat(alle.Where(x => x["ziel_ms"] == null).Select(x => new JsonObject { ["platz"] = null, ["name"] = x.S("name"), ["raus"] = x.S("raus") })).Liste();
+        r["zustand"] = "fertig";
+    }
+
     static JsonObject Fahrer(JsonObject r, string name) => r["fahrer"].AsArray().OfType<JsonObject>().FirstOrDefault(f => f.S("name") == name);
 
     static JsonObject Raum(JsonObject r, string ich)
@@ -406,7 +450,7 @@ public static class Rennen
     static void Einsteigen(JsonObject r, string ich)
     {
         var f = r["fahrer"].AsArray();
-        if (r.S("zustand") != "offen") throw new Fehler(409, "Raum ist '" + r.S("zustand") + "'");
+        if (r.S("zustand") != "lobby") throw new Fehler(409, "Raum ist '" + r.S("zustand") + "'");
         if (r.I("plaetze") > 0 && f.Count >= r.I("plaetze")) throw new Fehler(409, "Raum ist voll");
         f.Add(new JsonObject { ["name"] = ich, ["bereit"] = false, ["auto_nr"] = f.Count + 1, ["runde"] = 0, ["auf_strecke"] = false });
     }
@@ -427,16 +471,17 @@ public static class Rennen
                 if (r.S("zustand") == "laeuft" && f["ziel_ms"] == null) f["raus"] = "verlassen";
                 else r["fahrer"].AsArray().Remove(f);
                 if (r["fahrer"].AsArray().All(x => x.S("raus") != null)) r["zustand"] = "geschlossen";
+                else if (r.S("zustand") == "laeuft") Abschluss(r);
                 break;
             case "starten":
                 Handel.Muss(r.S("anleger") == a.Ich, "nur der Anleger startet");
-                if (r.S("zustand") != "offen") throw new Fehler(409, "Raum ist '" + r.S("zustand") + "'");
-                r["zustand"] = "laeuft";
-                r["start_ms"] = Ms();
-                foreach (var x in r["fahrer"].AsArray()) x["auf_strecke"] = true;
+                if (r.S("zustand") != "lobby") throw new Fehler(409, "Raum ist '" + r.S("zustand") + "'");
+                Starten(r);
                 break;
             case "bereit":
                 f["bereit"] = a.B.B("bereit");
+                var alle = r["fahrer"].AsArray();
+                if (r.S("zustand") == "lobby" && alle.Count >= Math.Max(2, r.I("plaetze")) && alle.All(x => x.B("bereit"))) Starten(r);
                 break;
             case "auto":
                 f["modell"] = a.B.S("modell");
@@ -460,9 +505,7 @@ public static class Rennen
                 if (r.S("zustand") != "laeuft") throw new Fehler(409, "Raum ist '" + r.S("zustand") + "'");
                 f["ziel_ms"] = a.PI("zeitMs");
                 f["auf_strecke"] = false;
-                var fertig = r["fahrer"].AsArray().OfType<JsonObject>().Where(x => x["ziel_ms"] != null).OrderBy(x => x.L("ziel_ms")).ToList();
-                r["ergebnis"] = fertig.Select((x, i) => new JsonObject { ["platz"] = i + 1, ["name"] = x.S("name"), ["zeit_ms"] = x.L("ziel_ms") }).Liste();
-                if (r["fahrer"].AsArray().All(x => x["ziel_ms"] != null || x.S("raus") != null)) r["zustand"] = "beendet";
+                Abschluss(r);
                 break;
             default:
                 throw new Fehler(400, "unbekannte Aktion '" + aktion + "'");

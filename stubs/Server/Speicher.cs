@@ -37,8 +37,10 @@ public class Spieler
     public JsonObject Angestellter;
     public JsonArray Protokoll = new();
     public JsonArray Schripts = new();
+    public JsonArray Vorlagen = new();
     public Dictionary<string, JsonObject> Geraete = new();
     public JsonNode Schildvorlagen, Faehigkeit, Abos, Vermoegen;
+    public JsonArray Schilder = new();
     public List<JsonNode> Buchungen = new(), Diagnosen = new();
 }
 

@@ -7,8 +7,9 @@ namespace Server;
 
 public static class SpielerWege
 {
-    static readonly string[] Zusatz = { "angestellte", "auktion", "bauauftraege", "parkhaus", "schrotthandel", "schrotthaufen" };
-    static readonly Dictionary<string, JsonNode> Teilelisten = new();
+    static readonly string[] Zusatz = { "angestellte", "auktion", "bauauftraege", "parkhaus", "schrotthandel", "schrotthaufen", "tuninghilfe" };
+    public static readonly Dictionary<string, JsonNode> Teilelisten = new();
+    static readonly Dictionary<string, JsonNode> Verschleiss = new();
 
     public static void Karte()
     {
@@ -34,6 +35,14 @@ public static class SpielerWege
             string k = a.P("schluessel");
             s.Favoriten.Remove(k);
             if (a.B.B("an")) s.Favoriten.Add(k);
+            return Schnellmenue(s);
+        });
+        // Webportal: Vorlagen und Schripts fuer F4 festlegen.
+        Put("/api/schnellmenue", a =>
+        {
+            var s = Ich(a);
+            if (a.B["vorlagen"] is JsonArray v) s.Vorlagen = (JsonArray)v.DeepClone();
+            if (a.B["schripts"] is JsonArray x) s.Schripts = (JsonArray)x.DeepClone();
             return Schnellmenue(s);
         });
         Delete("/api/schripts/{id}", a =>
@@ -89,7 +98,8 @@ public static class SpielerWege
         });
 
         // --- Schilder, Geraete, Meldungen ---
-        Get("/api/schilder", a => new JsonObject { ["schilder"] = new JsonArray() });
+        Get("/api/schilder", a => new JsonObject { ["schilder"] = Ich(a).Schilder.DeepClone() });
+        Post("/api/schilder", a => { var j = new JsonObject { ["id"] = NeueNr(), ["vorlage"] = a.P("vorlage"), ["text"] = a.P("text") }; Ich(a).Schilder.Add(j); return j.DeepClone(); });
         Post("/api/schilder/vorlagen", a => { Ich(a).Schildvorlagen = a.B["vorlagen"]?.DeepClone() ?? throw new Fehler(400, "Feld 'vorlagen' fehlt"); return null; });
         Post("/api/geraet", a =>
         {
@@ -109,7 +119,9 @@ public static class SpielerWege
         Post("/api/stimme", a => throw new Fehler(404, "keine Sprachausgabe"));
         Post("/api/haushalt/buchungen", a => { Ich(a).Buchungen.AddRange((a.B["buchungen"] as JsonArray ?? throw new Fehler(400, "Feld 'buchungen' fehlt")).Select(b => b?.DeepClone())); return null; });
         Post("/api/haushalt/vermoegen", a => { Ich(a).Vermoegen = a.B.DeepClone(); return null; });
-        Get("/api/verschleiss", a => new JsonObject { ["an"] = false, ["faktoren"] = new JsonObject(), ["treffer"] = 2, ["panne_runden"] = 0, ["panne_start"] = 0 });
+        Get("/api/verschleiss", a => Verschleiss.GetValueOrDefault(a.Ich)?.DeepClone() ?? new JsonObject { ["an"] = false, ["faktoren"] = new JsonObject(), ["treffer"] = 2, ["panne_runden"] = 0, ["panne_start"] = 0 });
+        // Der Verschleiss wird im Webportal eingestellt; hier haelt der Server ihn je Spieler.
+        Put("/api/verschleiss", a => Verschleiss[a.Ich] = a.B?.DeepClone() ?? throw new Fehler(400, "Einstellung fehlt"));
 
         // --- Faehigkeiten und Workshop-Abos aller Spieler ---
         Post("/api/faehigkeiten", a =>
@@ -150,7 +162,7 @@ public static class SpielerWege
 
     static JsonObject Schnellmenue(Spieler s) => new()
     {
-        ["favoriten"] = s.Favoriten.Texte(), ["vorlagen"] = new JsonArray(), ["schripts"] = s.Schripts.DeepClone(),
+        ["favoriten"] = s.Favoriten.Texte(), ["vorlagen"] = s.Vorlagen.DeepClone(), ["schripts"] = s.Schripts.DeepClone(),
     };
 
     static JsonNode Stand(Spieler s) => new JsonObject

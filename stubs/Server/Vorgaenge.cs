@@ -68,8 +68,36 @@ public static class Vorgaenge
             v.J["vorlage_tausch"] = v.J["auto_tausch"]?.DeepClone();
             return Sicht(v, a.Ich);
         });
-        Get("/api/faelle", a => new JsonObject { ["brett"] = new JsonArray(), ["meine"] = new JsonArray(), ["angenommen"] = new JsonArray() });
-        foreach (var (bereich, art) in new[] { ("auftraege", ""), ("leihen", "leihe"), ("pool", "pool"), ("faelle", "fall") })
+        // Faelle reichen Spieler im Webportal ein; hier steht je Spieler einer fest bereit.
+        Get("/api/faelle", a => new JsonObject
+        {
+            ["brett"] = new JsonArray(Fall(a.Ich).Where(f => f.S("status") == "offen").Select(f => (JsonNode)f.Kopie()).ToArray()),
+            ["meine"] = new JsonArray(),
+            ["angenommen"] = new JsonArray(Fall(a.Ich).Where(f => f.S("status") != "offen").Select(f => (JsonNode)f.Kopie()).ToArray()),
+        });
+        Post("/api/faelle/{id}/{aktion}", a =>
+        {
+            var f = Fall(a.Ich).FirstOrDefault(x => x.S("id") == a.R("id")) ?? throw new Fehler(404, "Fall " + a.R("id") + " unbekannt");
+            string aktion = a.R("aktion"), status = f.S("status");
+            void Muss(params string[] st) { if (!st.Contains(status)) throw new Fehler(409, $"Fall {f.S("id")} ist '{status}'"); }
+            switch (aktion)
+            {
+                case "annehmen": Muss("offen"); f["status"] = "in_arbeit"; f["rolle"] = "loeser"; f["loeser"] = a.Ich; break;
+                case "ablehnen": Muss("offen"); break;
+                case "aufgeben": Muss("in_arbeit"); f["status"] = "offen"; f["rolle"] = "offen"; f["loeser"] = null; break;
+                case "abgeben":
+                    Muss("in_arbeit");
+                    var z = a.B["daten"];
+                    int defekt = f["teile"].Texte().Count(t => z.D(t) < 0.9);
+                    f["noch_defekt"] = defekt;
+                    f["status"] = defekt == 0 ? "bestanden" : "nicht_bestanden";
+                    if (defekt == 0 && f.I("lohn") > 0) Geld(f.S("einreicher"), a.Ich, a.Ich, f.I("lohn"), "bezahlt", new JsonObject { ["teil_id"] = "fall", ["name"] = "Fall: " + f.S("modell") });
+                    break;
+                default: throw new Fehler(400, "unbekannte Aktion '" + aktion + "'");
+            }
+            return f.Kopie();
+        });
+        foreach (var (bereich, art) in new[] { ("auftraege", ""), ("leihen", "leihe"), ("pool", "pool") })
             Post("/api/" + bereich + "/{id}/{aktion}", a => Sicht(Aktion(Holen(a.R("id"), art), a.Ich, a.R("aktion"), a.B), a.Ich));
         foreach (var vor in new[] { "/api", "/api/v21" })
         {
@@ -82,9 +110,107 @@ public static class Vorgaenge
             Get(vor + "/faelle/{id}/daten", a => throw new Fehler(404, "Fall " + a.R("id") + " unbekannt"));
         }
 
-        // Bauauftraege stellt der Server selbst aus; hier gibt es keine.
-        Get("/api/bauauftraege", a => new JsonObject { ["brett"] = new JsonArray(), ["meine"] = new JsonArray(), ["max_angenommen"] = 2 });
-        Post("/api/bauauftraege/{id}/{aktion}", a => throw new Fehler(404, "Bauauftrag " + a.R("id") + " unbekannt"));
+        // Bauauftraege stellt der Server selbst aus: je Spieler zwei feste, schlichte Auftraege.
+        Get("/api/bauauftraege", a => new JsonObject
+        {
+            ["brett"] = Bau(a.Ich).Where(b => b.S("status") == "offen").Liste(),
+            ["meine"] = Bau(a.Ich).Where(b => b.S("status") != "offen").Liste(), ["max_angenommen"] = 2,
+        });
+        Post("/api/bauauftraege/{id}/{aktion}", a =>
+        {
+            var b = Bau(a.Ich).FirstOrDefault(x => x.S("id") == a.R("id")) ?? throw new Fehler(404, "Bauauftrag " + a.R("id") + " unbekannt");
+            string aktion = a.R("aktion"), status = b.S("status");
+            switch (aktion)
+            {
+                case "annehmen":
+                    if (status != "offen") throw new Fehler(409, $"Bauauftrag {b.S("id")} ist '{status}'");
+                    if (Bau(a.Ich).Count(x => x.S("status") == "angenommen") >= 2) throw new Fehler(409, "schon 2 Bauauftraege angenommen");
+                    b["status"] = "angenommen"; b["angenommen_am"] = Jetzt(); b["frist"] = Zeit(DateTime.UtcNow.AddDays(3));
+                    return b.Kopie();
+                case "zurueckgeben":
+                    if (status != "angenommen") throw new Fehler(409, $"Bauauftrag {b.S("id")} ist '{status}'");
+                    if (RennFolgen.TryGetValue(b.S("id"), out var folge)) { b["status"] = "zurueckgegeben"; folge(aktion); return b.Kopie(); }
+                    b["status"] = "offen"; b["angenommen_am"] = null; b["frist"] = null;
+                    return b.Kopie();
+                case "pruefen":
+                    if (status != "angenommen") throw new Fehler(409, $"Bauauftrag {b.S("id")} ist '{status}'");
+                    return BauPruefen(b, a.B);
+                case "abliefern":
+                    if (status != "angenommen") throw new Fehler(409, $"Bauauftrag {b.S("id")} ist '{status}'");
+                    if (!BauPruefen(b, a.B).B("erfuellt")) throw new Fehler(422, "nicht alle Wuensche erfuellt");
+                    var t = Speicher.Neu(AutoSendung(a.B), a.Ich, null, "reserviert", true);
+                    b["tausch_id"] = t.Id;
+                    t.Bei = akt =>
+                    {
+                        if (akt != "abgegeben") return;
+                        b["status"] = "abgeliefert"; b["lohn"] = (int)(b.D("praemie") * a.B.D("wert"));
+                        if (RennFolgen.TryGetValue(b.S("id"), out var folge)) folge("abgeliefert");
+                        Geld(b.S("auftraggeber"), a.Ich, a.Ich, b.I("lohn"), "bezahlt", new JsonObject { ["teil_id"] = "bauauftrag", ["name"] = "Bauauftrag: " + b.S("titel") });
+                    };
+                    return b.Kopie();
+            }
+            throw new Fehler(400, "unbekannte Aktion '" + aktion + "'");
+        });
+    }
+
+    static readonly Dictionary<string, List<JsonObject>> FallListen = new();
+
+    static List<JsonObject> Fall(string ich) => FallListen.TryGetValue(ich, out var l) ? l : FallListen[ich] = new List<JsonObject>
+    {
+        new()
+        {
+            ["id"] = NeueId(), ["status"] = "offen", ["rolle"] = "offen", ["einreicher"] = "Werkstattkunde", ["car_file"] = "car_kombi", ["config"] = 0,
+            ["modell"] = "Kombi 1.6", ["zustand"] = 0.6, ["beschreibung"] = "Quietscht beim Bremsen.", ["lohn"] = 500, ["frist"] = 0,
+            ["teile"] = new JsonArray("car_kombi/brakepad_1"), ["erstellt_am"] = Jetzt(),
+        },
+    };
+
+    static readonly Dictionary<string, List<JsonObject>> BauListen = new();
+    static readonly Dictionary<string, Action<string>> RennFolgen = new();
+
+    // Der Bauauftrag eines Teilnehmers am Bau-Rennen: gleich angenommen; zurueckgeben heisst
+    // aussteigen, abliefern heisst ins Ziel. folge erfaehrt beides.
+    public static string RennAuftrag(string ich, JsonObject r, Action<string> folge)
+    {
+        var b = new JsonObject
+        {
+            ["id"] = NeueId(), ["stufe"] = r.S("stufe"), ["auftraggeber"] = r.S("ersteller"), ["titel"] = "Bau-Rennen #" + r.S("id"), ["text"] = "Bau-Rennen #" + r.S("id"),
+            ["praemie"] = 0, ["art"] = r.S("art") == "motor" ? "motorrennen" : "rennen", ["modelle"] = new JsonArray(r["modell"]?.DeepClone()), ["status"] = "angenommen", ["angenommen_am"] = Jetzt(), ["frist"] = r.S("endet_am"),
+            ["wuensche"] = new JsonArray(new JsonObject { ["art"] = "mechanik_min", ["wert"] = 1.0 }, new JsonObject { ["art"] = "karosserie_min", ["wert"] = 1.0 }),
+        };
+        Bau(ich).Add(b);
+        RennFolgen[b.S("id")] = folge;
+        return b.S("id");
+    }
+
+    static List<JsonObject> Bau(string ich)
+    {
+        if (BauListen.TryGetValue(ich, out var l)) return l;
+        JsonObject Auftrag(string modell, string titel, string art, double wert, double praemie) => new()
+        {
+            ["id"] = NeueId(), ["stufe"] = "leicht", ["auftraggeber"] = "Werkstattkunde", ["titel"] = titel, ["text"] = titel, ["praemie"] = praemie,
+            ["art"] = "auftrag", ["modelle"] = new JsonArray(modell), ["status"] = "offen", ["verfaellt_am"] = Zeit(DateTime.UtcNow.AddDays(7)),
+            ["wuensche"] = new JsonArray(new JsonObject { ["art"] = art, ["wert"] = wert }),
+        };
+        return BauListen[ich] = new List<JsonObject> { Auftrag("car_kombi", "Kombi fuer die Familie", "mechanik_min", 0.1, 1.2), Auftrag("car_coupe", "Coupe wie neu", "karosserie_min", 0.99, 1.5) };
+    }
+
+    // Die Wuensche gegen die gemeldeten Werte: Modell, Mechanik, Karosserie, Bereiche.
+    static JsonObject BauPruefen(JsonObject b, JsonNode w)
+    {
+        var wuensche = new JsonArray();
+        bool alle = b["modelle"].Texte().Contains(w.S("teil_id"));
+        wuensche.Add(new JsonObject { ["art"] = "modell", ["ist"] = w.S("teil_id"), ["erfuellt"] = alle });
+        foreach (var x in b["wuensche"].AsArray())
+        {
+            double ist = x.S("art") switch { "mechanik_min" => w.D("zustand_mechanik"), "karosserie_min" => w.D("zustand_karosserie"), _ => w["bereiche"].D(x.S("bereich") ?? "") };
+            bool ok = ist >= x.D("wert");
+            alle &= ok;
+            var y = x.DeepClone().AsObject();
+            y["ist"] = ist; y["erfuellt"] = ok;
+            wuensche.Add(y);
+        }
+        return new JsonObject { ["id"] = b.S("id"), ["erfuellt"] = alle, ["wuensche"] = wuensche };
     }
 
     static Vorgang Holen(string id, string art = "") =>
@@ -275,7 +401,9 @@ public static class Vorgaenge
                 break;
             case "leihe":
                 Wenn(geber && v.Status is "entwurf" or "angeboten", "zurueckziehen");
-                Wenn(geber && v.Status == "verliehen", "zurueckfordern", "zurueckholen");
+                // The mod offers "zurueckholen" before "zurueckfordern": retrieving only once the loan is due or recalled.
+                Wenn(geber && v.Status == "verliehen" && (alle || !Faellig(v)), "zurueckfordern");
+                Wenn(geber && v.Status == "verliehen" && (alle || Faellig(v)), "zurueckholen");
                 Wenn((alle || v.F("empfaenger") == ich) && v.Status == "angeboten", "annehmen", "ablehnen");
                 Wenn((alle || v.F("empfaenger") == ich) && v.Status == "verliehen" && !schritt, "zurueckgeben");
                 break;
@@ -289,13 +417,16 @@ public static class Vorgaenge
         return d;
     }
 
+    static bool Faellig(Vorgang v) =>
+        v.J.B("gefordert") || DateTime.TryParse(v.F("faellig_am"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var f) && f < DateTime.UtcNow;
+
     static JsonObject Sicht(Vorgang v, string ich)
     {
         var s = v.J.Kopie();
         s["darf"] = Darf(v, ich).Texte();
         s["entfernen"] = v.Entfernen.Contains(ich);
         if (v.Art is "leihe" or "pool")
-            s["faellig"] = v.J.B("gefordert") || DateTime.TryParse(v.F("faellig_am"), null, System.Globalization.DateTimeStyles.AdjustToUniversal, out var f) && f < DateTime.UtcNow;
+            s["faellig"] = Faellig(v);
         s.Remove("gefordert");
         return s;
     }

@@ -252,7 +252,31 @@ namespace UnityEngine
     }
     public static class Physics
     {
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
+        // The nearest enabled, active collider whose bounds box the ray enters within maxDistance.
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default;
+            var d = direction.normalized;
+            bool treffer = false;
+            foreach (var c in Object.Lebende().OfType<Collider>().Where(c => c.enabled && c.gameObject.activeInHierarchy))
+            {
+                var b = c.bounds;
+                float ein = 0f, aus = maxDistance; int achse = -1;
+                float[] o = { origin.x, origin.y, origin.z }, r = { d.x, d.y, d.z }, lo = { b.center.x - b.extents.x, b.center.y - b.extents.y, b.center.z - b.extents.z }, hi = { b.center.x + b.extents.x, b.center.y + b.extents.y, b.center.z + b.extents.z };
+                for (int i = 0; i < 3 && ein <= aus; i++)
+                {
+                    if (Math.Abs(r[i]) < 1e-6f) { if (o[i] < lo[i] || o[i] > hi[i]) ein = float.MaxValue; continue; }
+                    float t1 = (lo[i] - o[i]) / r[i], t2 = (hi[i] - o[i]) / r[i];
+                    if (Math.Min(t1, t2) > ein) { ein = Math.Min(t1, t2); achse = i; }
+                    aus = Math.Min(aus, Math.Max(t1, t2));
+                }
+                if (ein > aus || achse < 0 || (treffer && ein >= hitInfo.distance)) continue;
+                var n = new float[3]; n[achse] = r[achse] > 0 ? -1f : 1f;
+                hitInfo = new RaycastHit { point = origin + d * ein, normal = new Vector3(n[0], n[1], n[2]), distance = ein, collider = c };
+                treffer = true;
+            }
+            return treffer;
+        }
     }
 
     public static class Random
@@ -336,7 +360,7 @@ namespace UnityEngine
     public static class Application
     {
         public static string version = "";
-        public static string persistentDataPath = System.IO.Directory.GetCurrentDirectory();
+        public static string persistentDataPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "cms21-daten-" + Environment.ProcessId);
         public static string streamingAssetsPath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "StreamingAssets");
     }
     public static class SystemInfo

@@ -52,10 +52,14 @@ namespace UnityEngine
                     fokus = null;
                     var knoepfe = letzte.Where(z => z.Art == "Knopf").ToList();
                     var ziel = knoepfe.FirstOrDefault(z => z.Text.Trim() == e.Text.Trim()) ?? knoepfe.FirstOrDefault(z => z.Text.Contains(e.Text));
+                    // "TEXT#2" (where no button has that text): the second button with the text TEXT.
+                    var nte = System.Text.RegularExpressions.Regex.Match(e.Text, @"^(.*)#(\d+)$");
+                    if (ziel == null && nte.Success) ziel = knoepfe.Where(z => z.Text.Trim() == nte.Groups[1].Value.Trim()).Skip(int.Parse(nte.Groups[2].Value) - 1).FirstOrDefault();
                     if (ziel == null)
                     {
                         // No button with that text: a click on the drawn text hits the button under it.
-                        var stelle = letzte.FirstOrDefault(z => z.Text.Trim() == e.Text.Trim()) ?? letzte.FirstOrDefault(z => z.Text.Contains(e.Text));
+                        var texte = letzte.Where(z => z.Art != "Textfeld").ToList();
+                        var stelle = texte.FirstOrDefault(z => z.Text.Trim() == e.Text.Trim()) ?? texte.FirstOrDefault(z => z.Text.Contains(e.Text));
                         if (stelle == null) { klickText = e.Text; klickNummer = -1; break; }
                         klickPunkt = stelle.Rect.center;
                         ereignis = new Event { type = EventType.MouseDown, bildschirmMaus = stelle.Rect.center };

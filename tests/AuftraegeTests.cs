@@ -1,0 +1,451 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using CMS21_Multiplayer;
+using UnhollowerBaseLib;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+
+[Collection("Werkstatt")]
+public class AuftraegeTests
+{
+    private readonly Werkstatt w;
+    public AuftraegeTests(Werkstatt w) { this.w = w; }
+
+    private static Il2CppReferenceArray<NewCarData> Parkhaus() =>
+        UnityEngine.Object.FindObjectOfType<ProfileManager>().GetSelectedProfileData(false).carsOnParking;
+
+    // Ein eigenes Auto auf den ersten freien Parkhausplatz stellen; gibt den Platz.
+    private static int Parken(string modell, string kennzeichen)
+    {
+        var park = Parkhaus();
+        int platz = Enumerable.Range(0, park.Length).First(i => string.IsNullOrEmpty(park[i]?.carToLoad));
+        park[platz] = new NewCarData { carToLoad = modell, LicensePlatesData = new LicensePlatesData { LicensePlateNumberFront = kennzeichen, LicensePlateNumberRear = kennzeichen, FactoryLicensePlateNumber = kennzeichen } };
+        return platz;
+    }
+
+    private static bool ImParkhaus(string kennzeichen) => Parkhaus().Any(d => d?.LicensePlatesData?.FactoryLicensePlateNumber == kennzeichen);
+
+    // Ein Auto, wie es ein anderer Spieler zum Server schickt (gespeicherte Daten samt Kennzeichen).
+    // Die anderen Autos dieses Modells in der Werkstatt fuer die Messung beiseite (wie "ins Parkhaus").
+    private static void Allein(CarLoader mein, Action was)
+    {
+        var andere = UnityEngine.Object.FindObjectsOfType(UnhollowerRuntimeLib.Il2CppType.Of<CarLoader>()).Select(o => o.TryCast<CarLoader>())
+            .Where(c => c != null && c != mein && c.gameObject.name == mein.carToLoad).ToList();
+        try { andere.ForEach(c => c.gameObject.name = "beiseite"); was(); }
+        finally { andere.ForEach(c => c.gameObject.name = mein.carToLoad); }
+    }
+
+    private static JObject FremdesAuto(string modell, string kennzeichen, string teil = null)
+    {
+        int platz = Parken(modell, kennzeichen);
+        if (teil != null) Parkhaus()[platz].PartData.Add(new PartData { Path = modell + "/" + teil, Condition = 0.8f });
+        string daten = Spiel.SerialisierenAuto(platz);
+        Parkhaus()[platz] = new NewCarData();
+        return new JObject { ["teil_id"] = modell, ["name"] = "Kombi 1.6", ["kennzeichen"] = kennzeichen, ["daten"] = daten };
+    }
+
+    // Ein eigenes Auto an einen Werkstattplatz, mit einem Teil und einem Karosserieteil.
+    private static CarLoader AmPlatz(int platz, string kennzeichen, float zustand, string modell = "car_kombi")
+    {
+        var go = new GameObject(modell);
+        var car = go.AddComponent<CarLoader>();
+        car.carToLoad = modell;
+        car.placeNo = platz;
+        car.carPrice = 4000;
+        car.LicensePlatesData = new LicensePlatesData { LicensePlateNumberFront = kennzeichen, LicensePlateNumberRear = kennzeichen, FactoryLicensePlateNumber = kennzeichen };
+        var teil = new GameObject("brakepad_1").AddComponent<PartScript>();
+        teil.id = "brakepad_1";
+        teil.Condition = zustand;
+        teil.transform.SetParent(go.transform);
+        car.carParts.Add(new CarPart { name = "hood_1", Condition = zustand });
+        car.CachePartScripts();
+        return car;
+    }
+
+    // Klickt, bis der Text erscheint: waehrend eines Abgleichs nimmt der Mod keine Aktion an.
+    private string Klick(string knopf, string erwartet, int versuche = 5)
+    {
+        string bild = Steuerung.Bildschirm();
+        for (int i = 0; i < versuche && !bild.Contains(erwartet); i++) bild = w.Bis(erwartet, 4, "klick " + knopf);
+        return bild;
+    }
+
+    // Auf der Bauauftragskarte das Auto an diesem Platz waehlen (die Werkstattliste folgt mit etwas Verzug).
+    private string AutoWaehlen(string platz)
+    {
+        string bild = Steuerung.Bildschirm();
+        for (int i = 0; i < 30 && !bild.Contains(platz); i++)
+        {
+            if (bild.Contains("▸]")) w.Start.Befehl("klick ▸"); else w.Start.Warten(0.5);
+            bild = Steuerung.Bildschirm();
+        }
+        Assert.True(bild.Contains(platz), bild);
+        return bild;
+    }
+
+    // Das Fenster zu und wieder auf: das Oeffnen gleicht mit dem Server ab.
+    private void Abgleich()
+    {
+        if (Steuerung.Bildschirm().Contains("Aufträge")) w.Start.Befehl("taste F8");
+        w.Fenster("F8", "Aufträge");
+    }
+
+    private JToken Auftrag(string spieler, string id) =>
+        new[] { "brett", "meine", "angenommen" }.SelectMany(l => w.Als(spieler, HttpMethod.Get, "/api/auftraege")[l]).First(a => (string)a["id"] == id);
+
+    [Fact]
+    public void J33_FremdenAuftragAnnehmenFertigMeldenUndLohnBekommen()
+    {
+        var neu = w.Als("ben", HttpMethod.Post, "/api/auftraege",
+            new JObject { ["auto"] = FremdesAuto("car_kombi", "BEN 33"), ["preis"] = 333, ["aufgaben"] = new JArray("bremsen") }.ToString());
+        string id = (string)neu["id"];
+        w.Als("ben", HttpMethod.Post, "/api/tausch/" + (string)neu["auto_tausch"] + "/abgegeben");
+        w.Als("ben", HttpMethod.Post, "/api/tausch/" + (string)neu["geld_tausch"] + "/abgegeben");
+
+        w.Fenster("F8", "Aufträge");
+        w.Bis("Brett (", 3, "klick Reparatur (");
+        w.Bis("333 CR", 8, "klick Brett (");
+        w.Bis("Annehmen - 333 CR Lohn", 3, "klick 333 CR");
+        w.Start.Befehl("klick Annehmen - 333 CR Lohn");
+        w.Bis("Ja, annehmen", 3);
+        w.Start.Befehl("klick Ja, annehmen");
+        for (int i = 0; i < 50 && !ImParkhaus("BEN 33"); i++) w.Start.Warten(0.2);
+        Assert.True(ImParkhaus("BEN 33"), "Das Auftragsauto kam nicht ins Parkhaus.");
+        Assert.Equal("in_arbeit", (string)Auftrag("anna", id)["status"]);
+
+        w.Bis("In Arbeit (1)", 8);
+        w.Start.Befehl("klick In Arbeit (");
+        w.Bis("Fertig melden", 5, "klick in Arbeit");
+        w.Start.Befehl("klick Fertig melden");
+        string bild = w.Bis("geht an ben zurück", 8, "klick Ja, fertig");
+        Assert.Contains("Fertig: Kombi 1.6 geht an ben zurück", bild);
+        Assert.False(ImParkhaus("BEN 33"), "Das fertige Auto blieb im Parkhaus.");
+        Assert.Equal("zur_abnahme", (string)Auftrag("ben", id)["status"]);
+
+        int vorher = GlobalData.PlayerMoney;
+        w.Als("ben", HttpMethod.Post, "/api/auftraege/" + id + "/abnehmen");
+        Abgleich();
+        for (int i = 0; i < 60 && GlobalData.PlayerMoney == vorher; i++) w.Start.Warten(0.2);
+        Assert.Equal(vorher + 333, GlobalData.PlayerMoney);
+    }
+
+    [Fact]
+    public void J33_AuftragErteilenUndZurueckziehen()
+    {
+        int platz = Parken("car_coupe", "ANNA 33");
+        w.Fenster("F8", "Aufträge");
+        w.Bis("Erteilen", 3, "klick Reparatur (");
+        w.Bis("Welches Auto?", 5, "klick Erteilen");
+        w.Bis("Was soll gemacht werden?", 5, "klick Parkhaus " + platz);
+        w.Start.Befehl("klick Abgas");
+        w.Start.Befehl("klick +100");
+        w.Bis("Ja", 3, "klick Auftrag erteilen - 100 CR Lohn");
+        int vorher = GlobalData.PlayerMoney;
+        string bild = w.Bis("steht auf dem Brett", 8, "klick Ja");
+        Assert.Contains("Coupe 3.0 steht auf dem Brett - 100 CR Lohn.", bild);
+        Assert.False(ImParkhaus("ANNA 33"));
+        Assert.Equal(vorher - 100, GlobalData.PlayerMoney);
+        var brett = w.Als("ben", HttpMethod.Get, "/api/auftraege")["brett"];
+        var a = brett.Single(x => (string)x["auto"]["kennzeichen"] == "ANNA 33");
+        Assert.Equal(100, (int)a["preis"]);
+        Assert.Equal("abgas", (string)a["aufgaben"][0]);
+
+        w.Bis("Meine (", 5, "klick Reparatur (");
+        w.Bis("Zurückziehen", 5, "klick Meine (", "klick auf dem Brett");
+        w.Start.Befehl("klick Zurückziehen");
+        w.Start.Befehl("klick Ja, zurückziehen");
+        for (int i = 0; i < 60 && !(ImParkhaus("ANNA 33") && GlobalData.PlayerMoney == vorher); i++) w.Start.Warten(0.2);
+        Assert.True(ImParkhaus("ANNA 33"), "Das zurückgezogene Auto kam nicht zurück.");
+        Assert.Equal(vorher, GlobalData.PlayerMoney);
+        Assert.DoesNotContain(w.Als("ben", HttpMethod.Get, "/api/auftraege")["brett"], x => (string)x["id"] == (string)a["id"]);
+    }
+
+    [Fact]
+    public void J34_BauauftragAnnehmenPruefenAbliefern()
+    {
+        var mein = AmPlatz(4, "BAU 34", 0.9f);
+        // Wie "die anderen bitte ins Parkhaus": andere Kombis in der Werkstatt fuer die Messung beiseite.
+        var andere = UnityEngine.Object.FindObjectsOfType(UnhollowerRuntimeLib.Il2CppType.Of<CarLoader>()).Select(o => o.TryCast<CarLoader>()).Where(c => c != null && c != mein && c.gameObject.name == "car_kombi").ToList();
+        try { andere.ForEach(c => c.gameObject.name = "beiseite"); BauauftragAbliefern(); }
+        finally { andere.ForEach(c => c.gameObject.name = "car_kombi"); }
+    }
+
+    private void BauauftragAbliefern()
+    {
+        w.Fenster("F8", "Aufträge");
+        string b0 = w.Bis("Kombi fuer die Familie", 5, "klick Bau (", "klick Brett (");
+        Assert.True(b0.Contains("Kombi fuer die Familie"), b0);
+        b0 = Klick("Annehmen", "Meine (1/2)");
+        Assert.True(b0.Contains("Meine (1/2)"), b0);
+        string bild = w.Bis("Prüfen", 5, "klick Meine (1/2)");
+        AutoWaehlen("Hebebühne 2: car_kombi");
+        bild = Klick("Prüfen", "alle Wünsche erfüllt");
+        Assert.True(bild.Contains("✓ Mechanik mind. 10 % (ist 90 %)"), bild);
+        int vorher = GlobalData.PlayerMoney;
+        bild = w.Bis("abgeliefert - Lohn", 10, "klick Abliefern");
+        for (int i = 0; i < 50 && GlobalData.PlayerMoney == vorher; i++) w.Start.Warten(0.2);
+        // Lohn = Verkaufswert (4000 x 90 %) x Praemie 1.2
+        Assert.Equal(vorher + 4320, GlobalData.PlayerMoney);
+        Assert.False(Spiel.WerkstattAutos().Any(t => t.Kennzeichen == "BAU 34"), "Das abgelieferte Auto steht noch in der Werkstatt.");
+        var meine = w.Als("anna", HttpMethod.Get, "/api/bauauftraege")["meine"];
+        Assert.Contains(meine, b => (string)b["status"] == "abgeliefert" && (int)b["lohn"] == 4320);
+    }
+
+    [Fact]
+    public void J36_FallAnnehmenImSpielLoesenUndLohnBekommen()
+    {
+        var og = UnityEngine.Object.FindObjectOfType<OrderGenerator>();
+        og.GenerateNewJob();
+        var car = AmPlatz(5, "FALL 36", 0.95f);
+        w.Fenster("F8", "Aufträge");
+        w.Bis("500 CR", 5, "klick Fälle (");
+        w.Bis("[Annehmen]", 3, "klick 500 CR");
+        w.Start.Befehl("klick Annehmen");
+        string bild = w.Bis("Angenommen: Kombi 1.6", 8, "klick Ja, annehmen");
+        Assert.Contains("Antwort bis spätestens Feierabend", bild);
+
+        Job job = null;
+        for (int i = 0; i < 3 && job == null; i++) { Abgleich(); w.Start.Warten(1); job = og.Jobs.FirstOrDefault(Autodoktor.IstFall); }
+        Assert.NotNull(job);
+        Assert.Equal("car_kombi", job.carFile);
+        og.TakeJob(job);
+        og.PrepareJob(car, job);
+        var teil = car.GetPartScriptCache()[0];
+        Assert.Equal(Autodoktor.Defekt, teil.Condition);
+        int vorher = GlobalData.PlayerMoney;
+        teil.Condition = 1f;
+        og.EndJob(job, car);
+        Abgleich();
+        bild = w.Bis("Fall gelöst", 8);
+        Assert.Contains("Fall gelöst: Kombi 1.6! Der Lohn von 500 CR kommt gleich.", bild);
+        Abgleich();
+        for (int i = 0; i < 50 && GlobalData.PlayerMoney == vorher; i++) w.Start.Warten(0.2);
+        Assert.Equal(vorher + 500, GlobalData.PlayerMoney);
+        UnityEngine.Object.Destroy(car.gameObject);
+    }
+
+    [Fact]
+    public void J40_PoolAutoNehmenZurueckgebenUndFehlteilAbrechnen()
+    {
+        var neu = w.Als("ben", HttpMethod.Post, "/api/pool", new JObject { ["auto"] = FremdesAuto("car_kombi", "POOL 40", "brakepad_1") }.ToString());
+        w.Als("ben", HttpMethod.Post, "/api/tausch/" + (string)neu["auto_tausch"] + "/abgegeben");
+        var inv = UnityEngine.Object.FindObjectOfType<Inventory>();
+        inv.Add(new Item("brakepad_1") { Condition = 0.9f }, false);
+        int belaege = inv.GetItems().Count(i => i.ID == "brakepad_1");
+
+        w.Fenster("F8", "Aufträge");
+        w.Bis("Pool (", 5, "klick Rennen");
+        w.Bis("von ben - frei", 5, "klick Pool (");
+        Klick("Nehmen", "Ja, nehmen", 2);
+        w.Start.Befehl("klick Ja, nehmen");
+        for (int i = 0; i < 5 && !ImParkhaus("POOL 40"); i++) { Abgleich(); w.Bis("du fährst damit", 3, "klick Rennen", "klick Pool"); }
+        Assert.True(ImParkhaus("POOL 40"), Steuerung.Bildschirm());
+        Assert.Equal("anna", (string)w.Als("ben", HttpMethod.Get, "/api/pool")["autos"].Single(p => (string)p["id"] == (string)neu["id"])["fahrer"]);
+
+        // Den Bremsbelag am Pool-Auto ausgebaut: bei der Rueckgabe kommt einer aus dem Inventar.
+        Parkhaus().First(d => d?.LicensePlatesData?.FactoryLicensePlateNumber == "POOL 40").PartData[0].Unmounted = true;
+        w.Bis("Zurückgeben", 5);
+        Klick("Zurückgeben", "Ja, zurückgeben", 2);
+        string bild = w.Bis("ist wieder im Pool", 8, "klick Ja, zurückgeben");
+        Assert.Contains("Zurueckgegeben: Kombi 1.6 ist wieder im Pool. 1 Teile ersetzt.", bild);
+        Assert.False(ImParkhaus("POOL 40"));
+        Assert.Equal(belaege - 1, inv.GetItems().Count(i => i.ID == "brakepad_1"));
+        Assert.Equal("frei", (string)w.Als("ben", HttpMethod.Get, "/api/pool")["autos"].Single(p => (string)p["id"] == (string)neu["id"])["status"]);
+    }
+
+    private JToken Rennen(string spieler, long id) =>
+        w.Als(spieler, HttpMethod.Get, "/api/bau_rennen")["rennen"].Single(r => (long)r["id"] == id);
+
+    private long RennenAnlegen(bool motor = false)
+    {
+        w.Fenster("F8", "Aufträge");
+        w.Bis("Rennen (", 5, "klick Bau (");
+        string art = w.Bis("Startgeld", 5, "klick Rennen (");
+        if (art.Contains("[Motor ▸]") != motor) Klick(motor ? "Auto ▸" : "Motor ▸", motor ? "Motor ▸" : "Auto ▸", 2);
+        long vorher = w.Als("anna", HttpMethod.Get, "/api/bau_rennen")["rennen"].Select(r => (long)r["id"]).DefaultIfEmpty(0).Max();
+        string bild = Klick("Anlegen", "wartet auf den Start");
+        var neu = w.Als("anna", HttpMethod.Get, "/api/bau_rennen")["rennen"].Select(r => (long)r["id"]).Where(i => i > vorher).ToList();
+        Assert.True(neu.Count == 1, bild);
+        return neu[0];
+    }
+
+    [Fact]
+    public void J35_BauRennenAnlegenBeitretenStartenAussteigenUndAbbrechen()
+    {
+        long id = RennenAnlegen();
+        w.Als("ben", HttpMethod.Post, "/api/bau_rennen/" + id + "/beitreten");
+        Abgleich();
+        w.Bis("Rennen (", 5, "klick Bau (");
+        w.Bis("Dabei: anna, ben", 5, "klick Rennen (");
+        string bild = Klick("Starten", "Gesucht: car_kombi");
+        Assert.Contains("Gesucht: car_kombi", bild);
+        var r = Rennen("ben", id);
+        Assert.Equal("laeuft", (string)r["status"]);
+        Assert.Equal(2, r["teilnehmer"].Count());
+
+        // Aussteigen geht im laufenden Rennen ueber dessen Bauauftrag.
+        w.Bis("Zurückgeben", 5, "klick Zum Auftrag");
+        Klick("Zurückgeben", "Ja, zurück", 2);
+        w.Start.Befehl("klick Ja, zurück");
+        for (int i = 0; i < 25 && Rennen("ben", id)["teilnehmer"].Count() > 1; i++) w.Start.Warten(0.2);
+        r = Rennen("ben", id);
+        Assert.DoesNotContain(r["teilnehmer"], t => (string)t["name"] == "anna");
+        Assert.Contains(r["teilnehmer"], t => (string)t["name"] == "ben");
+
+        // Ein zweites Rennen vor dem Start abbrechen.
+        long id2 = RennenAnlegen();
+        Klick("Abbrechen", "Ja, abbrechen", 2);
+        w.Start.Befehl("klick Ja, abbrechen");
+        for (int i = 0; i < 25 && (string)Rennen("anna", id2)["status"] != "abgebrochen"; i++) w.Start.Warten(0.2);
+        Assert.Equal("abgebrochen", (string)Rennen("anna", id2)["status"]);
+    }
+
+    [Fact]
+    public void Regel_WeggezogenerAuftragZeigtServer409UndBringtKeinAuto()
+    {
+        var neu = w.Als("ben", HttpMethod.Post, "/api/auftraege",
+            new JObject { ["auto"] = FremdesAuto("car_kombi", "BEN 409"), ["preis"] = 409, ["aufgaben"] = new JArray("motor") }.ToString());
+        w.Als("ben", HttpMethod.Post, "/api/tausch/" + (string)neu["auto_tausch"] + "/abgegeben");
+        w.Als("ben", HttpMethod.Post, "/api/tausch/" + (string)neu["geld_tausch"] + "/abgegeben");
+        w.Fenster("F8", "Aufträge");
+        w.Bis("Brett (", 3, "klick Reparatur (");
+        w.Bis("409 CR", 8, "klick Brett (");
+        w.Bis("Annehmen - 409 CR Lohn", 3, "klick 409 CR");
+        Klick("Annehmen - 409 CR Lohn", "Ja, annehmen", 2);
+        var weg = w.Als("ben", HttpMethod.Post, "/api/auftraege/" + (string)neu["id"] + "/zurueckziehen");
+        Assert.Equal("zurueckgezogen", (string)weg["status"]);
+        string bild = w.Bis("Server sagt", 8, "klick Ja, annehmen");
+        Assert.Contains("Server sagt 409 - 'annehmen' geht bei auftrag " + (string)neu["id"] + " ('zurueckgezogen') nicht", bild);
+        w.Start.Warten(1);
+        Assert.False(ImParkhaus("BEN 409"));
+        // Unbekannte Vorgaenge: 404 mit Grund; zweimal zurueckziehen geht nicht.
+        Assert.Equal("Vorgang 999999 unbekannt", (string)w.Als("anna", HttpMethod.Post, "/api/auftraege/999999/annehmen")["detail"]);
+        Assert.Contains("('zurueckgezogen') nicht", (string)w.Als("ben", HttpMethod.Post, "/api/auftraege/" + (string)neu["id"] + "/zurueckziehen")["detail"]);
+    }
+
+    [Fact]
+    public void Regel_SchonGenommenesPoolAutoZeigtServer409()
+    {
+        var neu = w.Als("ben", HttpMethod.Post, "/api/pool", new JObject { ["auto"] = FremdesAuto("car_kombi", "POOL 409") }.ToString());
+        w.Als("ben", HttpMethod.Post, "/api/tausch/" + (string)neu["auto_tausch"] + "/abgegeben");
+        w.Fenster("F8", "Aufträge");
+        Abgleich();
+        w.Bis("Pool (", 5, "klick Rennen");
+        string bild = w.Bis("[Nehmen]", 5, "klick Pool (");
+        int n = bild.Split("[Nehmen]").Length - 1;
+        Klick("Nehmen#" + n, "Ja, nehmen", 2);
+        w.Als("carl", HttpMethod.Post, "/api/pool/" + (string)neu["id"] + "/nehmen");
+        bild = w.Bis("Server sagt", 8, "klick Ja, nehmen");
+        Assert.Contains("Server sagt 409 - 'nehmen' geht bei pool " + (string)neu["id"] + " ('unterwegs') nicht", bild);
+        var p = w.Als("ben", HttpMethod.Get, "/api/pool")["autos"].Single(x => (string)x["id"] == (string)neu["id"]);
+        Assert.Equal("carl", (string)p["fahrer"]);
+        // Der Besitzer nimmt sein eigenes Auto nicht; zurueckgeben darf nur der Fahrer.
+        Assert.Contains("nicht", (string)w.Als("ben", HttpMethod.Post, "/api/pool/" + (string)neu["id"] + "/zurueckgeben")["detail"]);
+    }
+
+    [Fact]
+    public void Regel_UnerfuellterBauwunschSperrtAbliefernUndZurueckgebenGehtAufsBrett()
+    {
+        var mein = AmPlatz(3, "BAU 99", 0.5f, "car_coupe");
+        Allein(mein, () =>
+        {
+            w.Fenster("F8", "Aufträge");
+            w.Bis("Rennen (", 5, "klick Bau (");
+            w.Bis("Coupe wie neu", 5, "klick Brett (");
+            Klick("Annehmen#2", "Meine (1/2)");
+            string bild = w.Bis("Prüfen", 5, "klick Meine (1/2)");
+            AutoWaehlen("Hebebühne 1: car_coupe");
+            bild = Klick("Prüfen", "✗ Karosserie mind. 99 % (ist 50 %)");
+            Assert.True(bild.Contains("✗ Karosserie mind. 99 % (ist 50 %)"), bild);
+            bild = w.Bis("Erst \"Prüfen\"", 3, "klick Abliefern");
+            Assert.Contains("Erst \"Prüfen\" - abliefern geht, wenn alle Wünsche erfüllt sind.", bild);
+            Assert.True(Spiel.WerkstattAutos().Any(t => t.Kennzeichen == "BAU 99"));
+            Klick("Zurückgeben", "Ja, zurück", 2);
+            w.Start.Befehl("klick Ja, zurück");
+            for (int i = 0; i < 25 && !w.Als("anna", HttpMethod.Get, "/api/bauauftraege")["brett"].Any(b => (string)b["titel"] == "Coupe wie neu"); i++) w.Start.Warten(0.2);
+            Assert.Contains(w.Als("anna", HttpMethod.Get, "/api/bauauftraege")["brett"], b => (string)b["titel"] == "Coupe wie neu");
+        });
+        UnityEngine.Object.Destroy(mein.gameObject);
+    }
+
+    [Fact]
+    public void J35_MotorRennenPruefenUndAbliefern()
+    {
+        EngineStandLogic stand = null;
+        try
+        {
+            long id = RennenAnlegen(motor: true);
+            Klick("Starten", "Motor: ");
+            string motor = (string)Rennen("anna", id)["modell"];
+            Assert.False(string.IsNullOrEmpty(motor));
+            // Den gesuchten Motor komplett und neu auf den Staender (Teile wie in Motorvorlagen.json).
+            stand = new GameObject("Motorstaender").AddComponent<EngineStandLogic>();
+            stand.engineGameObject = new GameObject(motor);
+            var teile = new[] { "oilpan_1" }.Concat(Enumerable.Repeat("sparkplug_1", motor == "i4_16" ? 4 : 6)).Concat(motor == "i4_16" ? new string[0] : new[] { "clutch_1" });
+            foreach (var t in teile)
+            {
+                var ps = new GameObject(t).AddComponent<PartScript>();
+                ps.id = t; ps.Condition = 1f;
+                ps.transform.SetParent(stand.engineGameObject.transform);
+            }
+            string auftrag = (string)Rennen("anna", id)["bauauftrag_id"];
+            bool Geprueft() => Tausch.BauPruefungen.TryGetValue(auftrag, out var p) && p.Erfuellt;
+            for (int i = 0; i < 5 && !Geprueft(); i++) { w.Start.Befehl("klick Prüfen"); w.Start.Warten(1.5); }
+            Assert.True(Geprueft(), Steuerung.Bildschirm());
+            for (int i = 0; i < 5 && (string)Rennen("anna", id)["status"] == "laeuft"; i++) { w.Start.Befehl("klick Abliefern"); w.Start.Warten(1.5); }
+            var r = Rennen("anna", id);
+            Assert.Equal("beendet", (string)r["status"]);
+            Assert.Equal("anna", (string)r["sieger"]);
+        }
+        finally
+        {
+            if (stand != null) UnityEngine.Object.Destroy(stand.gameObject);
+            if (Steuerung.Bildschirm().Contains("Motor ▸")) w.Start.Befehl("klick Motor ▸");
+        }
+    }
+
+    [Fact]
+    public void J33_EigenerAuftragReklamierenUndAbnehmen()
+    {
+        int platz = Parken("car_coupe", "ANNA 77");
+        w.Fenster("F8", "Aufträge");
+        w.Bis("Erteilen", 3, "klick Reparatur (");
+        w.Bis("Welches Auto?", 5, "klick Erteilen");
+        w.Bis("Was soll gemacht werden?", 5, "klick Parkhaus " + platz);
+        w.Start.Befehl("klick Bremsen");
+        w.Bis("Ja", 3, "klick Auftrag erteilen - ohne Lohn");
+        w.Bis("steht auf dem Brett", 8, "klick Ja");
+        string id = (string)w.Als("ben", HttpMethod.Get, "/api/auftraege")["brett"].Single(x => (string)x["auto"]["kennzeichen"] == "ANNA 77")["id"];
+        w.Als("ben", HttpMethod.Post, "/api/auftraege/" + id + "/annehmen");
+        void BenSchicktZurueck()
+        {
+            var a = w.Als("ben", HttpMethod.Post, "/api/auftraege/" + id + "/fertig", new JObject { ["auto"] = FremdesAuto("car_coupe", "ANNA 77") }.ToString());
+            w.Als("ben", HttpMethod.Post, "/api/tausch/" + (string)a["schritt_tausch"] + "/abgegeben");
+            for (int i = 0; i < 5 && !ImParkhaus("ANNA 77"); i++) { Abgleich(); w.Start.Warten(1); }
+            Assert.True(ImParkhaus("ANNA 77"), "Das fertige Auto kam nicht zurück.");
+        }
+        BenSchicktZurueck();
+
+        w.Bis("Meine (", 5, "klick Reparatur (");
+        w.Bis("Reklamieren", 5, "klick Meine (", "klick zur Abnahme");
+        w.Start.Befehl("klick Reklamieren");
+        w.Bis("Was ist nicht erledigt?", 3);
+        w.Start.Befehl("klick Bremsen");
+        w.Start.Befehl("klick Zurückschicken");
+        for (int i = 0; i < 40 && (string)Auftrag("anna", id)["status"] != "in_arbeit"; i++) w.Start.Warten(0.2);
+        var auftrag = Auftrag("anna", id);
+        Assert.True((string)auftrag["status"] == "in_arbeit", auftrag.ToString() + Steuerung.Bildschirm());
+        Assert.Equal(1, (int)auftrag["reklamationen"]);
+        Assert.False(ImParkhaus("ANNA 77"), "Das reklamierte Auto blieb hier.");
+
+        BenSchicktZurueck();
+        w.Bis("Abnehmen", 5, "klick Reparatur (", "klick Meine (", "klick zur Abnahme");
+        Klick("Abnehmen", "Ja, abnehmen", 2);
+        w.Start.Befehl("klick Ja, abnehmen");
+        for (int i = 0; i < 25 && (string)Auftrag("anna", id)["status"] != "abgenommen"; i++) w.Start.Warten(0.2);
+        Assert.Equal("abgenommen", (string)Auftrag("anna", id)["status"]);
+        Assert.True(ImParkhaus("ANNA 77"));
+    }
+}

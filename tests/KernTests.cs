@@ -1,0 +1,366 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using CMS21_Multiplayer;
+using MelonLoader;
+using UnityEngine;
+using Xunit;
+
+[Collection("Werkstatt")]
+public class KernTests
+{
+    private readonly Werkstatt w;
+    public KernTests(Werkstatt w) { this.w = w; }
+
+    private static string Cfg => Path.Combine(MelonUtils.UserDataDirectory, "CMS21_Multiplayer.cfg");
+    private static Inventory Inventar => UnityEngine.Object.FindObjectOfType<Inventory>();
+    private static int Anzahl(string id) => Inventar.GetItems().Count(i => i.ID == id);
+
+    // Runs frames until the condition holds (or the time is up); returns the log lines seen.
+    private List<string> Warte(Func<bool> ok, double sekunden)
+    {
+        var log = new List<string>();
+        var ende = DateTime.UtcNow.AddSeconds(sekunden);
+        while (!ok() && DateTime.UtcNow < ende) { w.Start.Warten(0.2); log.AddRange(w.Start.Log()); }
+        log.AddRange(w.Start.Log());
+        return log;
+    }
+
+    // A player sends something to anna, and anna takes it on the server: it is then delivered to her.
+    private string Schicken(string von, string json)
+    {
+        string id = (string)w.Als(von, HttpMethod.Post, "/api/angebote", json)["id"];
+        w.Als(von, HttpMethod.Post, "/api/tausch/" + id + "/abgegeben");
+        w.Als("anna", HttpMethod.Post, "/api/tausch/" + id + "/annehmen");
+        return id;
+    }
+
+    private static string Teil(string teilId, string datenVon, int saveVersion) =>
+        "{\"art\":\"item\",\"teil_id\":\"" + teilId + "\",\"name\":\"" + teilId + "\",\"an\":\"anna\",\"save_version\":" + saveVersion
+        + ",\"daten\":\"" + Spiel.Serialisieren(new Item(datenVon) { Condition = 0.9f }) + "\"}";
+
+    private static bool Zugestellt(Werkstatt w, params string[] ids) =>
+        !w.Als("anna", HttpMethod.Get, "/api/zustellungen").Any(z => ids.Contains((string)z["id"]));
+
+    // Rewrites the settings file for the body, then puts the old file back and reloads it.
+    private static void MitKonfig(Func<string, string> aendern, Action rumpf)
+    {
+        string alt = File.ReadAllText(Cfg);
+        try { File.WriteAllText(Cfg, aendern(alt)); Konfig.Laden(); rumpf(); }
+        finally { File.WriteAllText(Cfg, alt); Konfig.Laden(); }
+    }
+
+    [Fact]
+    public void LadenLiestKonfigUndSetztDieHaken()
+    {
+        Assert.Equal(w.Server, Konfig.Server);
+        Assert.Equal("tok-anna", Konfig.TokenFuer(0));
+        Assert.Contains("geraet=" + Konfig.GeraetId, File.ReadAllLines(Cfg));
+        var geld = HarmonyLib.Harmony.GetPatchInfo(typeof(GlobalData).GetMethod(nameof(GlobalData.AddPlayerMoney)));
+        Assert.Contains("cms21_multiplayer.haushalt", geld.Owners);
+        var auftrag = HarmonyLib.Harmony.GetAllPatchedMethods().Select(m => HarmonyLib.Harmony.GetPatchInfo(m)).SelectMany(p => p.Owners);
+        Assert.Contains("cms21_multiplayer.autodoktor", auftrag);
+    }
+
+    [Fact]
+    public void TastenOeffnenWechselnUndSchliessenFenster()
+    {
+        Assert.Contains("Finanzen", w.Fenster("F3", "Finanzen"));
+        w.Start.Befehl("taste F6");
+        Assert.Equal(Oberflaeche.Fenster.Tausch, Oberflaeche.Aktuell);
+        w.Start.Befehl("taste F6");
+        Assert.False(Oberflaeche.Offen);
+        Assert.Contains("Handel", w.Bis("Handel", 3, "taste F10"));
+        Assert.Contains("Werkstatt", w.Bis("Einkauf", 3, "taste F11"));
+        w.Start.Log();
+        w.Start.Befehl("taste strg+F8");
+        Assert.Contains(w.Start.Log(), z => z.Contains("Kennungen") );
+        Assert.Equal(Oberflaeche.Fenster.Werkstatt, Oberflaeche.Aktuell);
+        w.Start.Befehl("taste F7");
+        Assert.False(Oberflaeche.Offen);
+    }
+
+    [Fact]
+    public void AbgleichStelltGeldUndTeilEinesMitspielersZu()
+    {
+        int geld = GlobalData.PlayerMoney, belaege = Anzahl("brakepad_1");
+        string a = Schicken("ben", "{\"art\":\"money\",\"betrag\":700,\"an\":\"anna\",\"name\":\"Geld\"}");
+        string b = Schicken("ben", Teil("brakepad_1", "brakepad_1", Spiel.SaveVersion));
+        var auto = new GameObject("car_kern").AddComponent<CarLoader>();
+        auto.carToLoad = "car_kern";
+        for (int i = 0; i < 20; i++)
+        {
+            var t = new GameObject("teil" + i).AddComponent<PartScript>();
+            t.id = "teil_" + i;
+            t.transform.SetParent(auto.transform);
+        }
+        bool Gemeldet() { lock (Server.Speicher.Sperre) return Server.SpielerWege.Teilelisten.ContainsKey("car_kern#0"); }
+        try
+        {
+            w.Fenster("F6", "Handel");
+            Warte(() => Zugestellt(w, a, b) && Gemeldet(), 35);
+        }
+        finally { UnityEngine.Object.Destroy(auto.gameObject); }
+        Assert.True(Gemeldet());
+        Assert.Equal(geld + 700, GlobalData.PlayerMoney);
+        Assert.Equal(belaege + 1, Anzahl("brakepad_1"));
+        Assert.True(Zugestellt(w, a, b));
+        Assert.Contains("von ben", w.Bis("von ben", 3));
+        w.Start.Befehl("taste F6");
+        string band = w.Bis("Teil erhalten", 3);
+        Assert.False(Oberflaeche.Offen);
+        Assert.Contains("Geld erhalten", band);
+        Assert.Contains("700 CR von ben", band);
+    }
+
+    [Fact]
+    public void ZustellenLaesstUnpassendeSendungenBeimServer()
+    {
+        int daempfer = Anzahl("shock_1"), kupplungen = Anzahl("clutch_1"), geld = GlobalData.PlayerMoney;
+        string fremd = Schicken("ben", Teil("shock_1", "shock_1", Spiel.SaveVersion + 1));
+        string falsch = Schicken("ben", Teil("shock_1", "clutch_1", Spiel.SaveVersion));
+        try
+        {
+            w.Fenster("F6", "Handel");
+            var log = Warte(() => Steuerung.Bildschirm().Contains("Teiledaten passen nicht"), 35);
+            Assert.Contains(log, z => z.Contains("uebersprungen: Save-Version"));
+            Assert.Contains("Teiledaten passen nicht zur Angabe", Steuerung.Bildschirm());
+            Assert.Equal(daempfer, Anzahl("shock_1"));
+            Assert.Equal(kupplungen, Anzahl("clutch_1"));
+            Assert.Equal(geld, GlobalData.PlayerMoney);
+            var offen = w.Als("anna", HttpMethod.Get, "/api/zustellungen").Select(z => (string)z["id"]).ToList();
+            Assert.Contains(fremd, offen);
+            Assert.Contains(falsch, offen);
+        }
+        finally
+        {
+            w.Als("anna", HttpMethod.Post, "/api/tausch/" + fremd + "/aufgeben");
+            w.Als("anna", HttpMethod.Post, "/api/tausch/" + falsch + "/aufgeben");
+        }
+    }
+
+    [Fact]
+    public void EinstellungenSchaltenMarkeUndZeigenWorkshopDerMitspieler()
+    {
+        w.Als("ben", HttpMethod.Post, "/api/workshop/abos", "{\"abos\":[{\"id\":\"4242\",\"art\":\"Auto\",\"name\":\"Testwagen 4242\",\"groesse\":0}]}");
+        string bild = w.Fenster("F9", "Einstellungen");
+        Assert.Contains("Haushaltsbuch  an", bild);
+        string marke = Konfig.Wunschmarke;
+        w.Start.Befehl("klick >");
+        Assert.NotEqual(marke, Konfig.Wunschmarke);
+        Assert.Contains("mind. 1 " + Konfig.Wunschmarke, Steuerung.Bildschirm());
+        Assert.Contains("wunschmarke=" + Konfig.Wunschmarke, File.ReadAllLines(Cfg));
+        w.Start.Befehl("klick <");
+        Assert.Equal(marke, Konfig.Wunschmarke);
+        Assert.Contains("(dieses Gerät)", w.Bis("(dieses Gerät)", 2, "klick +"));
+        Assert.True(Konfig.GeraetGroesse > 1f);
+        w.Start.Befehl("klick wie Web");
+        Assert.Equal(0f, Konfig.GeraetGroesse);
+        try
+        {
+            w.Start.Befehl("klick Workshop");
+            bild = w.Bis("Testwagen 4242", 5, "klick neu laden");
+            Assert.Contains("ben", bild);
+            bild = w.Bis("angefordert", 3, "klick Abonnieren");
+            Assert.Contains("angefordert", bild);
+            lock (Steamworks.SteamUGC.Abos) Assert.Contains(Steamworks.SteamUGC.Abos, a => a.m_PublishedFileId == 4242UL);
+        }
+        finally { w.Start.Befehl("klick Einstellungen"); }
+    }
+
+    [Fact]
+    public void TitelleisteMerktFavoritUndLehntUpdateOhneUnterschriftAb()
+    {
+        w.Fenster("F7", "Werkstatt");
+        if (Steuerung.Bildschirm().Contains("★ in F4 ✓")) w.Start.Befehl("klick ★ in F4 ✓");
+        List<string> Favoriten() => w.Als("anna", HttpMethod.Get, "/api/einstellungen")["schnellmenue"]["favoriten"].Select(f => (string)f).ToList();
+        Warte(() => false, 1);
+        var vorher = Favoriten();
+        w.Bis("★ in F4 ✓", 3, "klick ★ in F4");
+        Warte(() => Favoriten().Count > vorher.Count, 5);
+        string schluessel = Favoriten().Except(vorher).Single();
+        Assert.Contains("[" + schluessel + "]", w.Fenster("F4", "Favoriten"));
+        w.Fenster("F7", "Werkstatt");
+        w.Bis("★ in F4]", 3, "klick ★ in F4 ✓");
+        Warte(() => !Favoriten().Contains(schluessel), 5);
+        Assert.Equal(vorher, Favoriten());
+
+        string plugins = Path.Combine(MelonUtils.GameDirectory, "Plugins");
+        Directory.CreateDirectory(plugins);
+        File.WriteAllText(Path.Combine(plugins, Update.PluginName), "");
+        Server.Program.ModDateien[Update.DllName] = new byte[] { 1, 2, 3 };
+        Server.Program.ModDateien[Update.DllName + ".sig"] = new byte[] { 4, 5, 6 };
+        Server.Program.Version = "9.0.0";
+        var pruefung = typeof(Update).GetField("letztePruefung", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        try
+        {
+            pruefung.SetValue(null, -9999f);
+            w.Fenster("F6", "Handel");
+            string bild = w.Bis("Update v9.0.0", 5);
+            Assert.Contains("[Update v9.0.0]", bild);
+            bild = w.Bis("Update abgelehnt", 5, "klick Update v9.0.0");
+            Assert.Contains("Update abgelehnt: Die Unterschrift passt nicht.", bild);
+            Assert.False(Update.Bereit);
+            Assert.False(File.Exists(Path.Combine(MelonUtils.GameDirectory, "Mods", Update.DllName + ".neu")));
+        }
+        finally
+        {
+            Server.Program.Version = "1.0.0";
+            Server.Program.ModDateien.Clear();
+            Update.Verfuegbar = null;
+        }
+    }
+
+    [Fact]
+    public void HaushaltsbuchBuchtVerkaufUndSendetIhnNachDemSpeichern()
+    {
+        var teil = new Item("muffler_1") { Condition = 0.8f };
+        Inventar.Add(teil, false);
+        w.Start.Warten(0.5);
+        int geld = GlobalData.PlayerMoney;
+        UnityEngine.Object.FindObjectOfType<NotificationCenter>().SellItem(teil);
+        Warte(() => Haushalt.LetzteArt == "verkauf_teil" && GlobalData.PlayerMoney > geld, 3);
+        Assert.Equal("verkauf_teil", Haushalt.LetzteArt);
+        string buch = Path.Combine(MelonUtils.UserDataDirectory, "CMS21_Haushalt.txt");
+        Assert.Contains(File.ReadAllLines(buch), z => z.Split('\t')[3] == "verkauf_teil" && z.Split('\t')[4] == "muffler_1");
+        System.Threading.Thread.Sleep(20);
+        GarageLoader.instance.Save(false);
+        bool Gesendet()
+        {
+            lock (Server.Speicher.Sperre)
+                return Server.Speicher.Spieler["anna"].Buchungen.Any(b => (string)b["art"] == "verkauf_teil" && (string)b["gegenstand"] == "muffler_1");
+        }
+        w.Fenster("F9", "Einstellungen");
+        w.Start.Befehl("klick an");
+        try
+        {
+            Assert.True(Konfig.Unterwegs);
+            w.Fenster("F6", "Handel");
+            Warte(() => { lock (Server.Speicher.Sperre) return Gesendet() && Server.Speicher.Spieler["anna"].Vermoegen != null; }, 5);
+            Assert.True(Gesendet());
+            lock (Server.Speicher.Sperre) Assert.Equal(GlobalData.PlayerMoney, (int)Server.Speicher.Spieler["anna"].Vermoegen["geld"]);
+            Assert.DoesNotContain(File.ReadAllLines(buch), z => z.Split('\t')[3] == "verkauf_teil" && z.Split('\t')[4] == "muffler_1");
+        }
+        finally { Konfig.UnterwegsSetzen(false); }
+    }
+
+    [Fact]
+    public void HaushaltsbuchNenntDenGrundJederGeldbewegung()
+    {
+        string Art(Action geldBewegung)
+        {
+            geldBewegung();
+            w.Start.Warten(0.4);
+            return Haushalt.LetzteArt;
+        }
+        int geld = GlobalData.PlayerMoney;
+        var kauf = Resources.FindObjectsOfTypeAll(UnhollowerRuntimeLib.Il2CppType.Of<CMS.UI.Windows.ShopBuyWindow>())[0].Cast<CMS.UI.Windows.ShopBuyWindow>();
+        kauf.itemID = "sparkplug_1";
+        kauf.currentAmount = 1;
+        kauf.UpdatePrice();
+        Assert.Equal("kauf_teil", Art(kauf.BuyAction));
+        var auto = UnityEngine.Object.FindObjectsOfType(UnhollowerRuntimeLib.Il2CppType.Of<CarLoader>()).Select(o => o.TryCast<CarLoader>()).First(c => c != null && !c.customerCar && c.GetCarPrice() > 0);
+        Assert.Equal("kauf_auto", Art(() => UnityEngine.Object.FindObjectOfType<GameScript>().BuyCar(auto)));
+        Assert.Equal("dienstleistung", Art(() => GlobalData.AddPlayerMoney(-250)));
+        Assert.Equal("konto", Art(() => Spiel.GeldBuchen(250, "konto", "")));
+
+        var verkauft = new GameObject("car_verkauf").AddComponent<CarLoader>();
+        verkauft.carToLoad = "car_verkauf";
+        w.Start.Warten(3.5);
+        UnityEngine.Object.Destroy(verkauft.gameObject);
+        GlobalData.AddPlayerMoney(4000);
+        var log = Warte(() => false, 1.5);
+        Assert.Contains(log, z => z.Contains("Haushaltsbuch: 4000 CR als verkauf_auto (car_verkauf)"));
+        string letzte = File.ReadAllLines(Path.Combine(MelonUtils.UserDataDirectory, "CMS21_Haushalt.txt")).Last();
+        Assert.Equal(new[] { "verkauf_auto", "car_verkauf", "4000" }, letzte.Split('\t')[3..6]);
+        GlobalData.PlayerMoney = geld;
+    }
+
+    [Fact]
+    public void KonfigSetzerUeberlebenNeuesLaden()
+    {
+        int marge = Konfig.Marge, laut = Konfig.StimmeLaut;
+        bool schrift = Konfig.SchriftGross, panel = Konfig.PanelAus;
+        float groesse = Konfig.GeraetGroesse;
+        try
+        {
+            Konfig.MargeSetzen(20);
+            Konfig.StimmeLautSetzen(150);
+            Konfig.SchriftSetzen(!schrift);
+            Konfig.PanelSetzen(panel);
+            Konfig.GeraetGroesseSetzen(1.3f);
+            Konfig.RegalSetzen(3, 7);
+            File.AppendAllText(Cfg, "groesse=9\nstimmlautstaerke=999\nmarge=300\n");
+            Konfig.Laden();
+            Assert.Equal(20, Konfig.Marge);
+            Assert.Equal(200, Konfig.StimmeLaut);
+            Assert.Equal(!schrift, Konfig.SchriftGross);
+            Assert.Equal(!panel, Konfig.PanelAus);
+            Assert.Equal(1.3f, Konfig.GeraetGroesse);
+            Assert.Equal(7, Konfig.Regal(3));
+            Assert.Equal(1f, Konfig.Groesse);
+            Assert.Equal(w.Server, Konfig.Server);
+        }
+        finally
+        {
+            Konfig.MargeSetzen(marge);
+            Konfig.StimmeLautSetzen(laut);
+            Konfig.SchriftSetzen(schrift);
+            Konfig.PanelSetzen(!panel);
+            Konfig.GeraetGroesseSetzen(groesse);
+            File.WriteAllLines(Cfg, File.ReadAllLines(Cfg).Where(z => !z.StartsWith("regal3=") && !z.StartsWith("groesse=") && z != "stimmlautstaerke=999" && z != "marge=300"));
+            Konfig.Laden();
+        }
+    }
+
+    [Fact]
+    public void AbgleichZeigtServerfehlerUnerreichbarenServerUndFehlendesToken()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int zu = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        void Abgleich(string erwartet)
+        {
+            Warte(() => !Tausch.Beschaeftigt, 20);
+            w.Fenster("F6", "Handel");
+            Assert.Contains(erwartet, w.Bis(erwartet, 20));
+        }
+        MitKonfig(c => c.Replace("profil0=tok-anna", "profil0=fremd"),
+            () => Abgleich("Abgleich: Server sagt 401 - nicht eingeloggt (Token unbekannt)"));
+        MitKonfig(c => c.Replace("server=" + w.Server, "server=http://127.0.0.1:" + zu),
+            () => Abgleich("Abgleich: HttpRequestException"));
+        MitKonfig(c => c.Replace("profil0=tok-anna", "profil0="),
+            () => Abgleich("Kein Token für Profil 0 in CMS21_Multiplayer.cfg."));
+    }
+
+    [Fact]
+    public void ProbenAusDerKonfigSchreibenIhrLog()
+    {
+        MitKonfig(c => c + "parkhauswache=an\ntoenprobe=an\n", () =>
+        {
+            var log = Warte(() => false, 3);
+            Assert.Contains(log, z => z.Contains("Parkhauswache: ") && z.Contains("belegt"));
+            Assert.Contains(log, z => z.Contains("Toenprobe: CostTintWindow"));
+            File.AppendAllText(Cfg, "parkhauswache=aus\ntoenprobe=aus\n");
+            Konfig.Laden();
+        });
+        Assert.False(Parkhauswache.An);
+        Assert.False(Toenprobe.An);
+    }
+
+    [Fact]
+    public void HintergrundteileLaufenOhneFehler()
+    {
+        Oberflaeche.Feier("★  PROBE GEWINNT!  ★", "Feier-Probe", "unten");
+        var log = Warte(() => false, 3);
+        Assert.Contains("PROBE GEWINNT", Steuerung.Bildschirm());
+        typeof(Oberflaeche).GetField("feier", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+        string[] teile = { "Lebenslauf", "Akten", "Poolstand", "Leihstand", "Geraet", "Diagnose", "Stimme", "Kommentator", "Aufgabenliste", "Schrotthaufen", "Feier" };
+        Assert.DoesNotContain(log, z => (z.Contains("[WARNING]") || z.Contains("[ERROR]")) && teile.Any(z.Contains));
+        Warte(() => { lock (Server.Speicher.Sperre) return Server.Speicher.Spieler["anna"].Geraete.ContainsKey(Konfig.GeraetId); }, 12);
+        lock (Server.Speicher.Sperre) Assert.True(Server.Speicher.Spieler["anna"].Geraete.ContainsKey(Konfig.GeraetId));
+    }
+}

@@ -1,0 +1,212 @@
+using System.Linq;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using Xunit;
+
+[Collection("Werkstatt")]
+public class SchnellTests
+{
+    private readonly Werkstatt w;
+    public SchnellTests(Werkstatt w) { this.w = w; }
+
+    // Webportal: Vorlagen/Schripts fuer F4 setzen, dann F6 (Abgleich holt die Einstellungen) und F4 bis zum Knopf.
+    private string F4Mit(string json, string knopf)
+    {
+        w.Als("anna", HttpMethod.Put, "/api/schnellmenue", json);
+        w.Fenster("F6", "Handel");
+        w.Bis("Einstellungen", 1);
+        for (int i = 0; i < 10; i++)
+        {
+            w.Fenster("F4", "Schnellmenü");
+            if (w.Bis(knopf, 1).Contains(knopf)) break;
+            w.Fenster("F6", "Handel");
+            w.Start.Warten(1);
+        }
+        return Steuerung.Bildschirm();
+    }
+
+    private static Item Teil(string id, float zustand)
+    {
+        var it = new Item(id) { Condition = zustand, ConditionToShow = zustand };
+        Object.FindObjectOfType<Inventory>().Add(it, false);
+        return it;
+    }
+
+    [Fact]
+    public void FavoritAusF6StehtAlsKachelInF4UndOeffnetDenReiter()
+    {
+        string bild = w.Fenster("F6", "Handel");
+        if (!bild.Contains("★ in F4 ✓")) w.Bis("ist jetzt in F4", 3, "klick ★ in F4");
+        var ein = w.Als("anna", HttpMethod.Get, "/api/einstellungen");
+        Assert.Contains("Anbieten", ein["schnellmenue"]["favoriten"].Select(f => (string)f));
+        bild = w.Fenster("F4", "Schnellmenü");
+        Assert.Contains("[Anbieten]", bild);
+        bild = w.Bis("Handel", 3, "klick Anbieten");
+        Assert.Contains("[★ in F4 ✓]", bild);
+    }
+
+    [Fact]
+    public void ReparaturVorlageRepariertAbGrenzeInProzent()
+    {
+        var fast = Teil("shock_1", 0.992f);
+        var mittel = Teil("shock_1", 0.6f);
+        F4Mit("{\"vorlagen\":[{\"id\":\"r\",\"aktion\":\"reparieren\",\"titel\":\"Rep ab 99\",\"werte\":{\"ab\":99}}]}", "Rep ab 99");
+        string bild = w.Bis("Ja, reparieren", 3, "klick Rep ab 99");
+        Assert.Matches(@"\d+ Teile ab 99 % bis 100 % reparieren", bild);
+        int geld = GlobalData.PlayerMoney;
+        bild = w.Bis("Teile repariert", 3, "klick Ja, reparieren");
+        Assert.True(fast.Condition >= 0.999f, "99 % repariert");
+        Assert.Equal(0.6f, mittel.Condition);
+        Assert.True(GlobalData.PlayerMoney < geld);
+    }
+
+    [Fact]
+    public void EinkaufslistenVorlageKauftImSpielShop()
+    {
+        var profil = Object.FindObjectOfType<ProfileManager>().profiles[0];
+        var gespeichert = profil.ShopListItemsData;
+        profil.ShopListItemsData = new UnhollowerBaseLib.Il2CppReferenceArray<ShopListItemData>(new[] { new ShopListItemData { ID = "brakedisc_1", Amount = 3 } });
+        var fenster = Resources.FindObjectsOfTypeAll(UnhollowerRuntimeLib.Il2CppType.Of<CMS.UI.Windows.ShopListWindow>()).OfType<CMS.UI.Windows.ShopListWindow>().FirstOrDefault();
+        var liste = fenster?.items;
+        fenster?.Load();
+        var inv = Object.FindObjectOfType<Inventory>();
+        int vorher = inv.Items.Count(i => i.ID == "brakedisc_1");
+        F4Mit("{\"vorlagen\":[{\"id\":\"k\",\"aktion\":\"einkaufsliste\",\"titel\":\"Liste kaufen\"}]}", "Liste kaufen");
+        string bild = w.Bis("Ja, kaufen", 5, "klick Liste kaufen");
+        Assert.Contains("1 Einträge, 3 Teile auf der Einkaufsliste", bild);
+        int geld = GlobalData.PlayerMoney;
+        w.Bis("Meldung  ", 5, "klick Ja, kaufen"); // Kauf im Spiel-Shop laeuft sofort
+        w.Start.Warten(1);
+        Assert.Equal(vorher + 3, inv.Items.Count(i => i.ID == "brakedisc_1"));
+        Assert.True(GlobalData.PlayerMoney < geld);
+        profil.ShopListItemsData = gespeichert;
+        if (fenster != null) fenster.items = liste;
+    }
+
+    [Fact]
+    public void VerwertenVorlageNimmtNurTeileBisGrenze()
+    {
+        var schrott = Teil("muffler_1", 0.02f);
+        var gut = Teil("muffler_1", 0.05f);
+        F4Mit("{\"vorlagen\":[{\"id\":\"v\",\"aktion\":\"verwerten\",\"titel\":\"Verw bis 2\",\"werte\":{\"bis\":2}}]}", "Verw bis 2");
+        w.Bis("Ja, verwerten", 3, "klick Verw bis 2");
+        Assert.Contains("Teile verwertet", w.Bis("Teile verwertet", 3, "klick Ja, verwerten"));
+        var inv = Object.FindObjectOfType<Inventory>();
+        Assert.DoesNotContain(schrott, inv.Items);
+        Assert.Contains(gut, inv.Items);
+    }
+
+    [Fact]
+    public void SchriptZerlegtAutoUndBautEsWiederAuf()
+    {
+        var go = new GameObject("schnell_auto");
+        var auto = go.AddComponent<CarLoader>();
+        auto.carToLoad = "car_kombi";
+        auto.placeNo = 2;
+        foreach (var id in new[] { "oilpan_1", "shock_1" })
+        {
+            var t = new GameObject(id).AddComponent<PartScript>();
+            t.id = id;
+            t.transform.SetParent(go.transform);
+        }
+        var teile = go.GetComponentsInChildren<PartScript>(true);
+        F4Mit("{\"schripts\":[{\"id\":41,\"name\":\"Zerlegen und Aufbauen\",\"budget\":1000,\"schritte\":["
+            + "{\"art\":\"autozerlegen\",\"werte\":{\"platz\":2}},{\"art\":\"aufbauen\",\"werte\":{\"platz\":2,\"was\":0}}]}]}", "Zerlegen und Aufbauen");
+        w.Bis("▶ Starten", 3, "klick ▶ Zerlegen und Aufbauen");
+        string bild = w.Bis("Teile ausgebaut", 5, "klick ▶ Starten");
+        Assert.Contains("2 Teile ausgebaut.", bild);
+        bild = w.Bis("Fertig – 2 Schritte", 10);
+        Assert.Contains("2 Teile eingebaut", bild);
+        Assert.All(teile, t => Assert.False(t.IsUnmounted));
+        w.Start.Befehl("klick Schliessen");
+        Object.Destroy(go);
+    }
+
+    [Fact]
+    public void SchriptEndetBeiLeeremPlatzMitFehlerUndWirdGeloescht()
+    {
+        F4Mit("{\"schripts\":[{\"id\":42,\"name\":\"Leerer Platz\",\"budget\":0,\"schritte\":[{\"art\":\"autozerlegen\",\"werte\":{\"platz\":8}}]}]}", "Leerer Platz");
+        w.Bis("▶ Starten", 3, "klick ▶ Leerer Platz");
+        string bild = w.Bis("steht kein Auto", 5, "klick ▶ Starten");
+        Assert.Contains("✗  1.", bild);
+        Assert.Contains("Schritt 1: Auf Autowaesche steht kein Auto.", bild);
+        w.Start.Befehl("klick Schliessen");
+        // Loeschen fragt einmal nach, dann geht es an den Server.
+        w.Bis("Löschen", 3, "klick ▶ Leerer Platz");
+        bild = w.Bis("gelöscht", 5, "klick Löschen", "klick Löschen – wirklich?");
+        Assert.Contains("Schript „Leerer Platz“ gelöscht.", bild);
+        w.Start.Warten(1);
+        Assert.Empty(w.Als("anna", HttpMethod.Get, "/api/einstellungen")["schnellmenue"]["schripts"]);
+    }
+
+    [Fact]
+    public void AngestellterBautAutoAusUndLegtTeileInSeineKiste()
+    {
+        var go = new GameObject("schnell_ang");
+        var auto = go.AddComponent<CarLoader>();
+        auto.carToLoad = "car_coupe";
+        auto.placeNo = 4;
+        var teil = new GameObject("muffler_1").AddComponent<PartScript>();
+        teil.id = "muffler_1";
+        teil.transform.SetParent(go.transform);
+        w.Als("anna", HttpMethod.Delete, "/api/angestellter");
+        w.Als("anna", HttpMethod.Post, "/api/angestellter", "{\"name\":\"Max\"}");
+        F4Mit("{\"schripts\":[{\"id\":44,\"name\":\"Ausbau\",\"budget\":0,\"schritte\":[{\"art\":\"autozerlegen\",\"werte\":{\"platz\":4}}]}]}", "Ausbau");
+        w.Als("anna", HttpMethod.Put, "/api/angestellter/arbeit", "{\"platz\":4,\"schript_id\":44}");
+        string bild = w.Bis("Starten: Ausbau", 5, "klick Angestellter:");
+        Assert.Contains("Arbeitsplatz Hebebühne 2", bild);
+        bild = w.Bis("1 Teile ausgebaut", 30, "klick ▶ Starten: Ausbau");
+        Assert.True(teil.IsUnmounted);
+        Assert.Matches(@"Kiste: [1-9]\d* Teile", bild);
+        w.Als("anna", HttpMethod.Delete, "/api/angestellter");
+        w.Start.Befehl("klick Zurück");
+        Object.Destroy(go);
+    }
+
+    [Fact]
+    public void WunschmarkeAusF9StehtAufDemSchrottplatzUndKommtInAuftraegen()
+    {
+        w.Fenster("F9", "Einstellungen");
+        for (int i = 0; i < 4 && !Steuerung.Bildschirm().Contains("mind. 1 Coupe"); i++) w.Start.Befehl("klick >");
+        // Der Knopf „an“ der Kundenaufträge ist nicht der erste „an“ in F9: sein Setzer direkt.
+        CMS21_Multiplayer.Konfig.WunschAuftraegeSetzen(true);
+        string bild = w.Bis("jeder 5. ein Coupe", 2);
+        Assert.Contains("Schrottplatz  mind. 1 Coupe", bild);
+        // Kundenauftraege: das Spiel wuerfelt neue Auftraege; etwa jeder fuenfte nimmt die Wunschmarke.
+        var gen = Object.FindObjectOfType<OrderGenerator>();
+        var jobs = gen.Jobs.ToList();
+        var gewaehlt = gen.selectedJobs.ToList();
+        gen.Jobs.Clear(); gen.selectedJobs.Clear();
+        w.Start.Log();
+        bool wunsch = false;
+        for (int i = 0; i < 60 && !wunsch; i++)
+        {
+            gen.GenerateNewJob();
+            wunsch = w.Start.Log().Any(z => z.Contains("Kundenaufträge: dieser Auftrag aus 1 Coupe"));
+            if (wunsch) Assert.Equal("car_coupe", gen.Jobs[^1].carFile);
+            gen.Jobs.Clear();
+        }
+        gen.Jobs.AddRange(jobs); gen.selectedJobs.AddRange(gewaehlt);
+        Assert.True(wunsch, "ein Auftrag mit der Wunschmarke");
+        CMS21_Multiplayer.Konfig.WunschAuftraegeSetzen(false);
+        w.Start.Befehl("taste F9");
+        // Schrottplatz: nach dem Aufstellen sieht der Mod nach der Wunschmarke.
+        w.Start.Befehl("szene Junkyard");
+        bild = w.Bis("steht auf dem Schrottplatz", 12);
+        Assert.Contains("Ein Coupe 3.0 steht auf dem Schrottplatz.", bild);
+        w.Start.Befehl("szene garage");
+        w.Fenster("F9", "Einstellungen");
+        Assert.Contains("keine Wunschmarke", w.Bis("keine Wunschmarke", 2, "klick <"));
+        w.Start.Befehl("taste F9");
+    }
+
+    [Fact]
+    public void MarkeIstDasErsteWortDerModellKennung()
+    {
+        Assert.Equal("Porsche", CMS21_Multiplayer.Schrottplatz.Marke("car_porsche_911"));
+        Assert.Equal("Coupe", CMS21_Multiplayer.Schrottplatz.Marke("car_coupe"));
+        Assert.Equal("Porsche", CMS21_Multiplayer.Schrottplatz.MarkeAusAlterCfg("porsche"));
+        Assert.Equal("", CMS21_Multiplayer.Schrottplatz.Marke(""));
+    }
+}
