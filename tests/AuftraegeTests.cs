@@ -303,6 +303,73 @@ public class AuftraegeTests
     }
 
     [Fact]
+    public void J35_BauRennenFundVomSchrottplatzEtappeUndHandicap()
+    {
+        Upgrade schrauben = null;
+        foreach (var u in UnityEngine.Object.FindObjectOfType<GameManager>().UpgradeSystem.UpgradesForPoints) if (u.ID == "fast_mount") schrauben = u;
+        w.Fenster("F8", "Aufträge");
+        w.Bis("Rennen (", 5, "klick Bau (");
+        w.Bis("Startgeld", 5, "klick Rennen (");
+        Klick("Karosserie", "✓ Karosserie", 2);
+        Klick("Schrauben", "✗ Schrauben", 2);
+        long id = RennenAnlegen();
+        Klick("Starten", "Gesucht: car_kombi");
+        w.Bis("Handicap aktiv", 5);
+        Assert.Contains(w.Start.Log(), z => z.Contains("Handicap: aus: fast_mount (2)"));
+        Assert.Equal(new[] { false, false, false }, (bool[])schrauben.Unlocked);
+
+        // Auf dem Schrottplatz einen Kombi kaufen: das Spiel stellt ihn ins Parkhaus.
+        w.Start.Warten(1.5);
+        w.Start.Befehl("szene Junkyard");
+        var kombi = UnityEngine.Object.FindObjectsOfType(UnhollowerRuntimeLib.Il2CppType.Of<CarLoader>()).Select(o => o.TryCast<CarLoader>())
+            .First(c => c.carToLoad == "car_kombi" && c.transform.parent?.name == "Schrottplatz");
+        string kz = kombi.LicensePlatesData.FactoryLicensePlateNumber;
+        UnityEngine.Object.FindObjectOfType<GameScript>().BuyCar(kombi);
+        UnityEngine.Object.FindObjectOfType<NotificationCenter>().MoveCarToParking(kombi);
+        w.Start.Warten(0.5);
+        w.Start.Befehl("szene garage");
+        GameObject platz = null;
+        try
+        {
+            for (int i = 0; i < 50 && !Rennen("anna", id)["kennzeichen"].Any(k => (string)k == kz); i++) w.Start.Warten(0.2);
+            Assert.Contains(Rennen("anna", id)["kennzeichen"], k => (string)k == kz);
+            Assert.Contains(w.Start.Log(), z => z.Contains("Haushaltsbuch: Kombi 1.6 fuer 1200 CR gekauft (draussen)."));
+
+            // Der Fund an einem Werkstattplatz, die Karosserie ganz ab: die Etappe geht an den Server.
+            Abgleich();
+            platz = new GameObject("car_kombi");
+            var car = platz.AddComponent<CarLoader>();
+            car.carToLoad = "car_kombi";
+            car.LicensePlatesData = new LicensePlatesData { FactoryLicensePlateNumber = kz };
+            foreach (var n in new[] { "door_front_left", "hood" })
+            {
+                var h = new GameObject(n);
+                h.transform.SetParent(platz.transform);
+                car.carParts.Add(new CarPart { name = n, handle = h, Unmounted = true });
+            }
+            for (int i = 0; i < 60 && Rennen("anna", id)["etappen"]["karosserie"] == null; i++) w.Start.Warten(0.2);
+            Assert.Contains(Rennen("anna", id)["etappen"]["karosserie"]?["kennzeichen"] ?? new JArray(), k => (string)k == kz);
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(platz);
+            var park = Parkhaus();
+            for (int i = 0; i < park.Length; i++) if (park[i]?.LicensePlatesData?.FactoryLicensePlateNumber == kz) park[i] = new NewCarData();
+        }
+
+        // Ausgestiegen: die Kompetenzen sind wieder da.
+        w.Bis("Zurückgeben", 5, "klick Zum Auftrag");
+        Klick("Zurückgeben", "Ja, zurück", 2);
+        w.Bis("Handicap aufgehoben", 10, "klick Ja, zurück");
+        Assert.Equal(new[] { true, true, false }, (bool[])schrauben.Unlocked);
+        w.Fenster("F8", "Aufträge");
+        w.Bis("Rennen (", 5, "klick Bau (");
+        w.Bis("✓ Karosserie", 5, "klick Rennen (");
+        w.Start.Befehl("klick ✓ Karosserie");
+        Assert.DoesNotContain("✗ Schrauben", w.Bis("Schrauben", 3, "klick ✗ Schrauben"));
+    }
+
+    [Fact]
     public void Regel_WeggezogenerAuftragZeigtServer409UndBringtKeinAuto()
     {
         var neu = w.Als("ben", HttpMethod.Post, "/api/auftraege",

@@ -12,16 +12,15 @@ public class RennenTests
     private readonly Werkstatt w;
     public RennenTests(Werkstatt w) { this.w = w; }
 
-    // --- Die Rennstrecke des Spiels: Rundenzaehler, Fahrerauto, die Werkstatt-Autos ausgeblendet ---
+    // --- Die Rennstrecke des Spiels: Rundenzaehler, Fahrerauto ---
     private RaceTrackManager rtm;
     private VPVehicleController auto;
-    private readonly List<GameObject> versteckt = new List<GameObject>(), eigene = new List<GameObject>();
+    private readonly List<GameObject> eigene = new List<GameObject>();
 
     private void AufStrecke(string kennzeichen = "WS-P 303")
     {
         w.Start.Befehl("szene Race_track_1");
-        // Die Werkstatt-Autos sind auf der Strecke nicht geladen; gefahren wird das Auto aus dem Parkhaus.
-        foreach (var o in Object.FindObjectsOfType(Il2CppType.Of<CarLoader>())) { var g = ((CarLoader)o).gameObject; g.SetActive(false); versteckt.Add(g); }
+        // Gefahren wird das Auto aus dem Parkhaus.
         var strecke = new GameObject("RaceTrack");
         rtm = strecke.AddComponent<RaceTrackManager>();
         for (int i = 0; i < 3; i++) { var cp = new GameObject("checkpoint" + i).transform; cp.SetParent(strecke.transform); rtm.checkPointsList.Add(cp); }
@@ -39,8 +38,6 @@ public class RennenTests
         foreach (var g in eigene) Object.Destroy(g);
         eigene.Clear();
         w.Start.Befehl("szene garage");
-        foreach (var g in versteckt) g.SetActive(true);
-        versteckt.Clear();
     }
 
     // Eine Runde: die Uhr laeuft, die Checkpoints zaehlen hoch, an der Linie traegt das Spiel die Bestzeit ein.
@@ -266,7 +263,6 @@ public class RennenTests
     public void VMaxAnlaufWirdGemeldetUndGelistet()
     {
         w.Start.Befehl("szene SpeedTrack");
-        foreach (var o in Object.FindObjectsOfType(Il2CppType.Of<CarLoader>())) { var g = ((CarLoader)o).gameObject; g.SetActive(false); versteckt.Add(g); }
         var wagen = new GameObject("car_coupe");
         var lader = wagen.AddComponent<CarLoader>();
         lader.carToLoad = "car_coupe";

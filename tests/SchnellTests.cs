@@ -156,8 +156,11 @@ public class SchnellTests
         w.Als("anna", HttpMethod.Put, "/api/angestellter/arbeit", "{\"platz\":4,\"schript_id\":44}");
         string bild = w.Bis("Starten: Ausbau", 5, "klick Angestellter:");
         Assert.Contains("Arbeitsplatz Hebebühne 2", bild);
+        int geld = GlobalData.PlayerMoney;
         bild = w.Bis("1 Teile ausgebaut", 30, "klick ▶ Starten: Ausbau");
         Assert.True(teil.IsUnmounted);
+        // Vor dem ersten Handgriff des Tages wird sein Lohn gebucht.
+        Assert.Equal(geld - 250, GlobalData.PlayerMoney);
         Assert.Matches(@"Kiste: [1-9]\d* Teile", bild);
         w.Als("anna", HttpMethod.Delete, "/api/angestellter");
         w.Start.Befehl("klick Zurück");

@@ -199,6 +199,9 @@ public class JunkyardGenerator : MonoBehaviour
             var auto = new GameObject(autos[i].CarID).AddComponent<CarLoader>();
             auto.carToLoad = autos[i].CarID;
             auto.ConfigVersion = autos[i].ConfigVersion;
+            // Each junkyard car has its factory plate and its asking price.
+            auto.LicensePlatesData = new LicensePlatesData { FactoryLicensePlateNumber = "SY " + auto.GetInstanceID() };
+            auto.carPrice = auto.CarInfoData.BuyPrice = 1200;
             auto.transform.SetParent(transform);
             CreateCar(auto);
         }

@@ -1,6 +1,7 @@
 // Stand-in for the game's save loading: builds the workshop (money, profile, inventory, warehouse,
 // shop catalogue, cars on the workshop places and in the car park) from a small JSON state file.
 using System.IO;
+using System.Linq;
 using System.Text.Json;
 using UnhollowerBaseLib;
 using UnityEngine;
@@ -19,9 +20,12 @@ public static class Spielstand
         Object.DontDestroyOnLoad(welt);
         welt.AddComponent<GameScript>();
         welt.AddComponent<OrderGenerator>();
-        welt.AddComponent<GarageLoader>();
+        // The garage loader belongs to the workshop scene only; the rest stays across scenes.
+        new GameObject("Werkstatt").AddComponent<GarageLoader>();
         welt.AddComponent<NotificationCenter>();
-        welt.AddComponent<GameManager>();
+        var kompetenzen = welt.AddComponent<GameManager>().UpgradeSystem = welt.AddComponent<UpgradeSystem>();
+        foreach (var k in s.GetProperty("kompetenzen").EnumerateObject())
+            kompetenzen.UpgradesForPoints.Add(new Upgrade { ID = k.Name, Unlocked = new Il2CppStructArray<bool>(k.Value.EnumerateArray().Select(b => b.GetBoolean()).ToArray()) });
         var kaufen = new GameObject("Kauffenster");
         Object.DontDestroyOnLoad(kaufen);
         kaufen.AddComponent<CMS.UI.Windows.ShopBuyWindow>();

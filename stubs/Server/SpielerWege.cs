@@ -61,8 +61,9 @@ public static class SpielerWege
             if (s.Angestellter != null) throw new Fehler(409, "schon ein Angestellter da");
             s.Angestellter = new JsonObject
             {
-                ["name"] = a.P("name"), ["stufe"] = 1, ["lohn"] = 0, ["fehler_prozent"] = 0, ["handgriffe"] = 0, ["schript_id"] = null,
-                ["lohn_tag"] = Heute(), ["takt_s"] = 6, ["platz"] = 3,
+                // The first day's wage is due when he first starts work.
+                ["name"] = a.P("name"), ["stufe"] = 1, ["lohn"] = 250, ["fehler_prozent"] = 0, ["handgriffe"] = 0, ["schript_id"] = null,
+                ["lohn_tag"] = null, ["takt_s"] = 6, ["platz"] = 3,
             };
             return Stand(s);
         });

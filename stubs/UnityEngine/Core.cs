@@ -99,14 +99,16 @@ namespace UnityEngine
     public class GameObject : Object
     {
         internal readonly List<Component> teile = new();
-        internal bool aktiv = true, bleibt;
+        internal bool aktiv = true, bleibt, ruht;
+        // The scene the object was made in; "" before the first scene, which then takes it.
+        internal string szene = SceneManagement.SceneManager.GetActiveScene().name;
         public int layer;
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) { this.name = name; Anhaengen(new Transform()); }
         internal void Anhaengen(Component c) { c.go = this; teile.Add(c); }
         public Transform transform => (Transform)teile[0];
         public bool activeSelf => aktiv;
-        public bool activeInHierarchy => aktiv && (transform.eltern == null || transform.eltern.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => aktiv && !ruht && (transform.eltern == null || transform.eltern.gameObject.activeInHierarchy);
         public void SetActive(bool wert) { aktiv = wert; }
         public SceneManagement.Scene scene => transform.root.gameObject.bleibt ? SceneManagement.SceneManager.Bleibende : SceneManagement.SceneManager.GetActiveScene();
 
@@ -394,7 +396,17 @@ namespace UnityEngine.SceneManagement
         static Scene aktiv = new Scene { name = "", handle = 1 };
         internal static readonly Scene Bleibende = new Scene { name = "DontDestroyOnLoad", handle = -1 };
         public static Scene GetActiveScene() => aktiv;
-        internal static void Laden(string name) { aktiv = new Scene { name = name, handle = aktiv.handle + 1 }; }
+        // Loading a scene puts the objects of the other scenes to rest and wakes its own: the
+        // workshop built from the save comes back as it was left instead of being loaded anew.
+        internal static void Laden(string name)
+        {
+            aktiv = new Scene { name = name, handle = aktiv.handle + 1 };
+            foreach (var g in Object.Lebende().OfType<GameObject>().Where(g => g.transform.parent == null && !g.bleibt))
+            {
+                if (g.szene == "") g.szene = name;
+                g.ruht = g.szene != name;
+            }
+        }
     }
 }
 namespace UnityEngine.UI
