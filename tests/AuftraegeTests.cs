@@ -131,14 +131,20 @@ public class AuftraegeTests
         Assert.Equal(vorher + 333, GlobalData.PlayerMoney);
     }
 
-    [Fact]
-    public void J33_AuftragErteilenUndZurueckziehen()
+    // Einen Auftrag fuer ein eigenes Coupe im Parkhaus erteilen, bis zur Wahl der Aufgaben.
+    private void Erteilen(string kennzeichen)
     {
-        int platz = Parken("car_coupe", "ANNA 33");
+        int platz = Parken("car_coupe", kennzeichen);
         w.Fenster("F8", "Aufträge");
         w.Bis("Erteilen", 3, "klick Reparatur (");
         w.Bis("Welches Auto?", 5, "klick Erteilen");
         w.Bis("Was soll gemacht werden?", 5, "klick Parkhaus " + platz);
+    }
+
+    [Fact]
+    public void J33_AuftragErteilenUndZurueckziehen()
+    {
+        Erteilen("ANNA 33");
         w.Start.Befehl("klick Abgas");
         w.Start.Befehl("klick +100");
         w.Bis("Ja", 3, "klick Auftrag erteilen - 100 CR Lohn");
@@ -337,10 +343,8 @@ public class AuftraegeTests
 
             // Der Fund an einem Werkstattplatz, die Karosserie ganz ab: die Etappe geht an den Server.
             Abgleich();
-            platz = new GameObject("car_kombi");
-            var car = platz.AddComponent<CarLoader>();
-            car.carToLoad = "car_kombi";
-            car.LicensePlatesData = new LicensePlatesData { FactoryLicensePlateNumber = kz };
+            var car = AmPlatz(6, kz, 1f);
+            platz = car.gameObject;
             foreach (var n in new[] { "door_front_left", "hood" })
             {
                 var h = new GameObject(n);
@@ -476,11 +480,7 @@ public class AuftraegeTests
     [Fact]
     public void J33_EigenerAuftragReklamierenUndAbnehmen()
     {
-        int platz = Parken("car_coupe", "ANNA 77");
-        w.Fenster("F8", "Aufträge");
-        w.Bis("Erteilen", 3, "klick Reparatur (");
-        w.Bis("Welches Auto?", 5, "klick Erteilen");
-        w.Bis("Was soll gemacht werden?", 5, "klick Parkhaus " + platz);
+        Erteilen("ANNA 77");
         w.Start.Befehl("klick Bremsen");
         w.Bis("Ja", 3, "klick Auftrag erteilen - ohne Lohn");
         w.Bis("steht auf dem Brett", 8, "klick Ja");

@@ -28,7 +28,9 @@ namespace UnityEngine
             for (int i = 0; i < l.Count; i++) r[i] = l[i];
             return r;
         }
-        static IEnumerable<Object> Suche(System.Type t, bool alle) => Lebende().Where(o => t.IsInstanceOfType(o) && (alle || Aktiv(o)));
+        // Objects of a scene at rest count as unloaded: no search finds them.
+        internal static bool Ruht(Object o) => (o as GameObject ?? (o as Component)?.gameObject)?.transform.root.gameObject.ruht == true;
+        static IEnumerable<Object> Suche(System.Type t, bool alle) => Lebende().Where(o => t.IsInstanceOfType(o) && !Ruht(o) && (alle || Aktiv(o)));
 
         public static Il2CppReferenceArray<Object> FindObjectsOfType(Il2CppSystem.Type t) => Reihe(Suche(t.Typ, false).ToList());
         public static Object FindObjectOfType(Il2CppSystem.Type t) => Suche(t.Typ, false).FirstOrDefault();
@@ -388,7 +390,7 @@ namespace UnityEngine.SceneManagement
         public Il2CppReferenceArray<GameObject> GetRootGameObjects()
         {
             var s = this;
-            return Object.Reihe(Object.Lebende().OfType<GameObject>().Where(g => g.transform.parent == null && g.scene.handle == s.handle).ToList());
+            return Object.Reihe(Object.Lebende().OfType<GameObject>().Where(g => g.transform.parent == null && !g.ruht && g.scene.handle == s.handle).ToList());
         }
     }
     public static class SceneManager
