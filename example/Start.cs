@@ -25,8 +25,15 @@ namespace Beispiel
             MelonUtils.UserDataDirectory = Path.Combine(ordner, "UserData");
             MelonUtils.GameDirectory = ordner;
             Directory.CreateDirectory(MelonUtils.UserDataDirectory);
-            File.WriteAllText(Path.Combine(MelonUtils.UserDataDirectory, "CMS21_Multiplayer.cfg"),
-                "# CMS21_Multiplayer\nserver=" + server + "\nprofil0=" + token + "\n");
+            // Die Datei gehoert der Mod: nur server= und profil0= setzen oder anfuegen, der Rest bleibt.
+            string cfg = Path.Combine(MelonUtils.UserDataDirectory, "CMS21_Multiplayer.cfg");
+            var zeilen = new List<string>(File.Exists(cfg) ? File.ReadAllLines(cfg) : new[] { "# CMS21_Multiplayer" });
+            foreach (var (k, v) in new[] { ("server", server), ("profil0", token) })
+            {
+                int i = zeilen.FindIndex(z => z.Split('=', 2)[0].Trim().Equals(k, StringComparison.OrdinalIgnoreCase));
+                if (i < 0) zeilen.Add(k + "=" + v); else zeilen[i] = k + "=" + v;
+            }
+            File.WriteAllLines(cfg, zeilen);
             Spielstand.Laden(stand);
             mod.OnInitializeMelon();
             Szene(szene);

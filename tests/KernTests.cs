@@ -52,6 +52,22 @@ public class KernTests
         finally { File.WriteAllText(Cfg, alt); Konfig.Laden(); }
     }
 
+    // The README's start as its own process, as a player runs it: its folder under the temp folder
+    // TEMP, the commands on its input; answers what it printed.
+    private static string Starten(string temp, string server, params string[] befehle)
+    {
+        var info = new System.Diagnostics.ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Example.dll")) { RedirectStandardInput = true, RedirectStandardOutput = true };
+        info.Environment["TMPDIR"] = temp;
+        info.Environment["CMS21_SERVER"] = server;
+        info.Environment["CMS21_TOKEN"] = "tok-jan";
+        using var p = System.Diagnostics.Process.Start(info);
+        p.StandardInput.Write(string.Join("\n", befehle) + "\n");
+        p.StandardInput.Close();
+        string aus = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return aus;
+    }
+
     [Fact]
     public void LadenLiestKonfigUndSetztDieHaken()
     {
@@ -168,6 +184,16 @@ public class KernTests
             lock (Steamworks.SteamUGC.Abos) Assert.Contains(Steamworks.SteamUGC.Abos, a => a.m_PublishedFileId == 4242UL);
         }
         finally { w.Start.Befehl("klick Einstellungen"); }
+
+        // Restart: the start keeps the font set in F9 and a probe key the player added.
+        string temp = Directory.CreateTempSubdirectory("cms21-neustart").FullName;
+        Starten(temp, w.Server, "taste F9", "klick Schrift: kompakt");
+        string userData = Path.Combine(temp, "cms21-start-tok-jan", "UserData");
+        File.AppendAllText(Path.Combine(userData, "CMS21_Multiplayer.cfg"), "messprobe=zustand\n");
+        string aus = Starten(temp, w.Server, "taste F9");
+        Assert.Contains("[Schrift: gross]", aus.Split("> taste F9")[1]);
+        Assert.Contains("Messprobe zustand: an", aus);
+        Assert.Contains("an, Spiel", File.ReadAllText(Directory.GetFiles(Path.Combine(userData, "Messproben")).Single()));
     }
 
     [Fact]
@@ -187,30 +213,29 @@ public class KernTests
         Warte(() => !Favoriten().Contains(schluessel), 5);
         Assert.Equal(vorher, Favoriten());
 
-        string plugins = Path.Combine(MelonUtils.GameDirectory, "Plugins");
-        Directory.CreateDirectory(plugins);
-        File.WriteAllText(Path.Combine(plugins, Update.PluginName), "");
-        Server.Program.ModDateien[Update.DllName] = new byte[] { 1, 2, 3 };
-        Server.Program.ModDateien[Update.DllName + ".sig"] = new byte[] { 4, 5, 6 };
-        Server.Program.Version = "9.0.0";
-        var pruefung = typeof(Update).GetField("letztePruefung", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        // A server stand-in started with a newer version: the start's title bar offers it, the
+        // download is refused by the signature check and nothing is installed.
+        string temp = Directory.CreateTempSubdirectory("cms21-update").FullName;
+        string ordner = Path.Combine(temp, "cms21-start-tok-jan");
+        Directory.CreateDirectory(Path.Combine(ordner, "Plugins"));
+        File.WriteAllText(Path.Combine(ordner, "Plugins", Update.PluginName), "");
+        File.WriteAllText(Path.Combine(temp, "neu.dll"), "neu");
+        File.WriteAllText(Path.Combine(temp, "neu.sig"), "sig");
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        using var server = System.Diagnostics.Process.Start("dotnet", $"{Path.Combine(AppContext.BaseDirectory, "Server.dll")} {port} --update 9.0.0 {temp}/neu.dll {temp}/neu.sig");
         try
         {
-            pruefung.SetValue(null, -9999f);
-            w.Fenster("F6", "Handel");
-            string bild = w.Bis("Update v9.0.0", 5);
-            Assert.Contains("[Update v9.0.0]", bild);
-            bild = w.Bis("Update abgelehnt", 5, "klick Update v9.0.0");
-            Assert.Contains("Update abgelehnt: Die Unterschrift passt nicht.", bild);
-            Assert.False(Update.Bereit);
-            Assert.False(File.Exists(Path.Combine(MelonUtils.GameDirectory, "Mods", Update.DllName + ".neu")));
+            var http = new HttpClient();
+            Warte(() => { try { return http.GetStringAsync($"http://127.0.0.1:{port}/mod/version.txt").Result == "9.0.0"; } catch (Exception) { return false; } }, 10);
+            string aus = Starten(temp, "http://127.0.0.1:" + port, "warte 1", "taste F6", "klick Update v9.0.0", "warte 2");
+            Assert.Contains("[Update v9.0.0]", aus.Split("> taste F6")[1]);
+            Assert.Contains("Update: Unterschrift ungueltig - nichts installiert.", aus.Split("> klick Update v9.0.0")[1]);
+            Assert.False(File.Exists(Path.Combine(ordner, "Mods", Update.DllName + ".neu")));
         }
-        finally
-        {
-            Server.Program.Version = "1.0.0";
-            Server.Program.ModDateien.Clear();
-            Update.Verfuegbar = null;
-        }
+        finally { server.Kill(); }
     }
 
     [Fact]

@@ -32,11 +32,18 @@ public static class Program
 
     public static void Main(string[] args)
     {
-        // Aufruf: [PORT] [TOKEN=NAME ...] oder die ueblichen --urls/--port; Standard 5099.
+        // Aufruf: [PORT] [TOKEN=NAME ...] [--update VERSION DLL SIG] oder die ueblichen --urls/--port; Standard 5099.
         string port = args.FirstOrDefault(a => int.TryParse(a, out _)) ?? "5099";
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "--port" && i + 1 < args.Length) port = args[i + 1];
+            else if (args[i] == "--update" && i + 3 < args.Length)
+            {
+                // Eine neuere Version veroeffentlichen: DLL und Unterschrift aus den zwei Dateien.
+                Version = args[++i];
+                ModDateien["CMS21_Multiplayer.dll"] = File.ReadAllBytes(args[++i]);
+                ModDateien["CMS21_Multiplayer.dll.sig"] = File.ReadAllBytes(args[++i]);
+            }
             else if (args[i].StartsWith("--port=")) port = args[i][7..];
             else if (!args[i].StartsWith("-") && args[i].Contains('=')) { var t = args[i].Split('=', 2); Speicher.Anmelden(t[0], t[1]); }
         }
