@@ -116,12 +116,13 @@ namespace CMS21_Multiplayer
                     string erledigtDatei = ErledigtDatei;
                     MelonLoader.MelonLogger.Msg(
                         $"Schrott kaufen: {a.Name} ({a.Preis} Scrap), {posten.Count} Teile");
-                    // The price is paid first; if saving fails here, GeldSendenAblauf returns
-                    // false, but the purchase still goes on below.
+                    // The price is paid first; where nothing was paid (too little money, or saving
+                    // failed), GeldSendenAblauf returns false and the purchase stops here.
                     // Ein Teileposten kostet, was F5 aus dem Katalog ausrechnet und anzeigt (Spiel.SchrottPreis),
                     // ein Auto den Preis des Servers.
-                    await GeldSendenAblauf(token, a.Art == "auto" ? a.Preis : Spiel.SchrottPreis(posten), a.Anbieter ?? "",
-                        anlass: "Verdichtung - " + a.Id);
+                    if (!await GeldSendenAblauf(token, a.Art == "auto" ? a.Preis : Spiel.SchrottPreis(posten), a.Anbieter ?? "",
+                        anlass: "Verdichtung - " + a.Id))
+                    { Meldung = $"{art.Name}: nichts bezahlt (zu wenig Geld oder Speichern ging nicht) - nicht gekauft."; return; }
                     // Buch vor der Gutschrift schreiben: Bruch zwischen beidem
                     // endet sonst als doppelte Beute
                     System.IO.File.AppendAllText(erledigtDatei, a.Id + "\n");

@@ -376,17 +376,21 @@ namespace CMS21_Multiplayer
             {
                 var login = await Anmeldung(); var token = login.Token;
                 if (token == null) { Meldung = login.Fehlt; return; }
+                int? wert = null;
                 // Das Fenster laeuft laenger als der Login - bei Ablauf kurz neu anmelden und noch einmal einreichen.
                 bool Abgelehnt(string m) => m.Contains("401") || m.Contains("eingeloggt");
                 async Task Einreichen()
                 {
-                    try { if (await AuktionEinreichen(token, auto, schritt)) Meldung = $"{auto.Name} geht mit Bietschritt {TauschInfo.Geld(schritt)} in die Auktion."; await AbgleichIntern(login); }
+                    try { if (await AuktionEinreichen(token, auto, schritt, wert)) Meldung = $"{auto.Name} geht mit Bietschritt {TauschInfo.Geld(schritt)} in die Auktion."; await AbgleichIntern(login); }
                     catch (ApiFehler af) when (Abgelehnt(af.Message))
-                    { login = await Anmeldung(); if (login.Token == null) { Meldung = login.Fehlt; } else await AuktionEinreichen(login.Token, auto, schritt); }
+                    { login = await Anmeldung(); if (login.Token == null) { Meldung = login.Fehlt; } else await AuktionEinreichen(login.Token, auto, schritt, wert); }
                     catch (Exception ex) { Meldung = "Einreichen: " + ex.Message; }
                 }
                 if (!await Mod.AufHaupt(() => Spiel.InWerkstatt)) { Meldung = "Das geht nur in der Werkstatt."; return; }
                 if (string.IsNullOrEmpty(auto.Kennzeichen)) { Meldung = "Das Auto hat kein Werkskennzeichen - versteigern geht nicht."; return; }
+                // Den Verkaufswert kennt der Mod nur auf dem Stellplatz - lesen, bevor das Auto ins Parkhaus geht.
+                wert = auto.AufStellplatz ? await Mod.AufHaupt(() => Spiel.VerkaufswertLesen(auto.Stellplatz)?.Wert) : null;
+                if (wert == null) { Meldung = "Den Verkaufswert konnte der Mod nicht lesen - nichts eingereicht."; return; }
                 var platz = auto.AufStellplatz ? await InsParkhaus(auto.Stellplatz, auto.Id, "nichts eingereicht") : (int)auto.Uid;
                 if (platz < 0) return;
                 var daten = await Mod.AufHaupt(() => AutoDaten(platz));

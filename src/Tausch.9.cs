@@ -306,13 +306,13 @@ namespace CMS21_Multiplayer
         /// Das Auto aus dem Parkhaus in die Auktion: einstellen, dann abgeben. Laesst es sich nicht
         /// speichern, wird die Auktion abgebrochen.
         /// </summary>
-        private static async Task<bool> AuktionEinreichen(string token, TeilInfo auto, int schritt)
+        private static async Task<bool> AuktionEinreichen(string token, TeilInfo auto, int schritt, int? verkaufswert)
         {
             // Das Auto steht schon im Parkhaus - am Werkskennzeichen wiederfinden.
             var platz = await Mod.AufHaupt(() => (int)(Spiel.Autos().FirstOrDefault(t => t.Id == auto.Id && t.Kennzeichen == auto.Kennzeichen)?.Uid ?? -1));
             var daten = platz < 0 ? null : await Mod.AufHaupt(() => AutoDaten(platz));
             if (daten == null) { Meldung = "Auto nicht gefunden."; return false; }
-            AuktionInfo neu = await Api.AuktionEinstellen(token, new { auto = daten, schritt });
+            AuktionInfo neu = await Api.AuktionEinstellen(token, new { auto = daten, schritt, verkaufswert });
             bool weg = await AutoAbgeben(neu.TauschId, platz, "auktion-vor-speichern");
             await Api.Aktion(token, neu.TauschId, weg ? "abgegeben" : "abbrechen");
             Offen.Entfernen(neu.TauschId);

@@ -169,6 +169,16 @@ public class ShopFinanzTests
     {
         Shop("Schrotthandel", "Kombi 1.6");
         int geld = GlobalData.PlayerMoney;
+        // Mit 100 CR wird nichts bezahlt - und nichts gekauft.
+        try
+        {
+            GlobalData.PlayerMoney = 100;
+            w.Start.Befehl("klick 2'500 CR");
+            Assert.Contains("nicht gekauft", w.Bis("nicht gekauft", 10, "klick Ja – 2'500 CR"));
+            Assert.Equal(100, GlobalData.PlayerMoney);
+            Assert.False(File.Exists(Abschleppliste) && File.ReadAllText(Abschleppliste).Contains("|sh-sh3"));
+        }
+        finally { GlobalData.PlayerMoney = geld; }
         w.Start.Befehl("klick 2'500 CR");
         string bild = w.Bis("Wartet auf dem Schrottplatz", 10, "klick Ja – 2'500 CR");
         Assert.Contains("Kombi 1.6", bild.Split('\n').First(z => z.StartsWith("Wartet auf dem Schrottplatz")));

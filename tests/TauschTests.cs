@@ -228,6 +228,7 @@ public class TauschTests : IDisposable
         car.carToLoad = "car_coupe";
         car.placeNo = bucht;
         car.carPrice = 9000;
+        car.carParts.Add(new CarPart { name = "hood_1", Condition = 0.8f });
         car.LicensePlatesData = new LicensePlatesData { FactoryLicensePlateNumber = "T6-X 9", LicensePlateNumberFront = "T6-X 9", LicensePlateNumberRear = "T6-X 9" };
         string ort = CMS21_Multiplayer.Spiel.PlatzName(bucht);
         F6();
@@ -241,6 +242,12 @@ public class TauschTests : IDisposable
         Assert.Contains("in die Auktion", bild);
         var auktionen = w.Als("anna", HttpMethod.Get, "/api/auktionen")["auktionen"];
         Assert.Contains(auktionen, a => (string)a["kennzeichen"] == "T6-X 9" && (string)a["status"] == "laufend" && (int)a["schritt"] == 1000);
+        // Das Startgebot kommt aus dem Verkaufswert, den der Mod auf dem Stellplatz liest.
+        int? start = (int?)auktionen.First(a => (string)a["kennzeichen"] == "T6-X 9")["startgebot"];
+        Assert.True(start > 0, auktionen.ToString());
+        K("Laufend (");
+        Ruhig();
+        Assert.Contains("Start " + CMS21_Multiplayer.TauschInfo.Geld(start.Value), w.Bis("Start ", 5, "klick Versteigerungen ("));
     }
 
     [Fact]

@@ -134,7 +134,7 @@ public static class Handel
 
         // --- Auktionen ---
         Get("/api/auktionen", a => new JsonObject { ["auktionen"] = Auktionen.Values.Where(x => x.S("verkaeufer") == a.Ich).Select(AuktionSicht).Liste() });
-        Post("/api/auktionen", a => AuktionSicht(Einstellen(a.Ich, a.B["auto"] ?? a.B, a.B.L("startgebot"), a.B.I("schritt"))));
+        Post("/api/auktionen", a => AuktionSicht(Einstellen(a.Ich, a.B["auto"] ?? a.B, a.B.L("startgebot") ?? a.B.L("verkaufswert") * 95 / 100, a.B.I("schritt"))));
         Post("/api/auktionen/{id}/zurueckziehen", a =>
         {
             var x = Auktionen.GetValueOrDefault(a.R("id")) ?? throw new Fehler(404, "Auktion unbekannt");
