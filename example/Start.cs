@@ -24,6 +24,8 @@ namespace Beispiel
             MelonLogger.Zeile += z => { lock (log) log.Add(z); };
             MelonUtils.UserDataDirectory = Path.Combine(ordner, "UserData");
             MelonUtils.GameDirectory = ordner;
+            // Die Spielstaende des Spiels liegen beim Start-Ordner und ueberdauern so den Neustart.
+            Application.persistentDataPath = Path.Combine(ordner, "Spieldaten");
             Directory.CreateDirectory(MelonUtils.UserDataDirectory);
             File.WriteAllText(Path.Combine(MelonUtils.UserDataDirectory, "CMS21_Multiplayer.cfg"),
                 "# CMS21_Multiplayer\nserver=" + server + "\nprofil0=" + token + "\n");

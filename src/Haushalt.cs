@@ -115,6 +115,7 @@ namespace CMS21_Multiplayer
                     // ausfuehrt, sitzt jetzt auf dem Stapel.
                     gemerkt = stapel.Count > 0 ? string.Join(">", stapel) : "";
                     gemerktUm = Time.unscaledTime;
+                    bewegtUm = DateTime.UtcNow.Ticks;
                     return; // nicht beruehren
                 }
 
@@ -189,6 +190,7 @@ namespace CMS21_Multiplayer
         private static string gemerktesTeil;    // mitgelesener Gegenstand
         private static string gemerkteArt;      // vom Einkaufsbuch genannt, wo CMS21 sie verschweigt
         private static float gemerktUm = -999f;
+        private static long bewegtUm;           // UTC-Ticks des letzten AddPlayerMoney seit dem letzten Blick, 0: keins
 
         private static float autosGelesen = -999f;
         // Die Geldbewegung, deren Auto-Veraenderung noch aussteht. Bis zur Aufloesung
@@ -200,6 +202,7 @@ namespace CMS21_Multiplayer
             public int Betrag;
             public int Konto;
             public float Seit;
+            public long Um;
             public Dictionary<string, Spiel.AutoKennung> Vorher;
         }
         private static OffeneBuchung offen;
@@ -235,6 +238,10 @@ namespace CMS21_Multiplayer
             if (Spiel.IstSandbox()) return;
 
             int geld = Spiel.Geld;
+            // Notiert wird ab der Geldbewegung selbst, nicht ab diesem Frame: wer Geld bucht und im
+            // selben Aufruf speichert, haette sonst eine Buchung "nach" dem Speichern.
+            long um = bewegtUm > 0 ? bewegtUm : DateTime.UtcNow.Ticks;
+            bewegtUm = 0;
             if (letztesGeld == int.MinValue)
             {
                 letztesGeld = geld;
@@ -278,11 +285,11 @@ namespace CMS21_Multiplayer
                 offen = new OffeneBuchung
                 {
                     Art = art, Betrag = betrag, Teil = teil, Konto = geld,
-                    Vorher = autosZuletzt, Seit = Time.unscaledTime,
+                    Vorher = autosZuletzt, Seit = Time.unscaledTime, Um = um,
                 };
                 return;
             }
-            Notieren(art, betrag, teil, geld);
+            Notieren(art, betrag, teil, geld, um);
         }
 
         // Vergleicht den Autobestand vor und nach der offenen Geldbewegung. Ohne
@@ -341,7 +348,7 @@ namespace CMS21_Multiplayer
             if (art != null)
                 MelonLogger.Msg("Haushaltsbuch: " + o.Betrag + " CR als " + art + " (" + teil +
                     ") - am Autobestand erkannt.");
-            Notieren(art ?? o.Art, o.Betrag, teil ?? o.Teil, o.Konto);
+            Notieren(art ?? o.Art, o.Betrag, teil ?? o.Teil, o.Konto, o.Um);
         }
 
         // Beim Betreten der Werkstatt: draussen gekaufte Autos einzeln verbuchen,
@@ -445,8 +452,9 @@ namespace CMS21_Multiplayer
 
         // Gleichartige Buchungen innerhalb einer Minute laufen zusammen; Autokaeufe,
         // Autoverkaeufe und Auftraege bleiben einzeln.
-        private static void Notieren(string art, int betrag, string gegenstand, int konto)
+        private static void Notieren(string art, int betrag, string gegenstand, int konto, long notiert = 0)
         {
+            if (notiert == 0) notiert = DateTime.UtcNow.Ticks;
             try
             {
                 DateTime jetzt = DateTime.Now;
@@ -461,7 +469,7 @@ namespace CMS21_Multiplayer
                     letzte.Betrag += betrag;
                     letzte.Anzahl++;
                     letzte.KontoDanach = konto;
-                    letzte.Notiert = DateTime.UtcNow.Ticks;
+                    letzte.Notiert = notiert;
                     if (letzte.Gegenstand != gegenstand) letzte.Gegenstand = "";
                     Speichern();
                     return;
@@ -475,7 +483,7 @@ namespace CMS21_Multiplayer
                     Gegenstand = gegenstand,
                     Betrag = betrag,
                     KontoDanach = konto,
-                    Notiert = DateTime.UtcNow.Ticks,
+                    Notiert = notiert,
                 });
                 Speichern();
             }

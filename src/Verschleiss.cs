@@ -15,7 +15,9 @@ namespace CMS21_Multiplayer;
 /// </summary>
 internal static class Verschleiss
 {
-    public static volatile VerschleissInfo Stand = new();
+    // Bis der Abgleich die Einstellungen geladen hat, steht hier dieser leere Stand; so lange warten offene Runden.
+    private static readonly VerschleissInfo Ungeladen = new();
+    public static volatile VerschleissInfo Stand = Ungeladen;
     private static readonly System.Random zufall = new();
     private static float naechsterVersuch;
 
@@ -89,7 +91,7 @@ internal static class Verschleiss
     /// <summary>In der Werkstatt alle fuenf Sekunden: offene Proberunden abnutzen.</summary>
     public static void Werkstatt()
     {
-        if (Time.unscaledTime < naechsterVersuch) return;
+        if (Stand == Ungeladen || Time.unscaledTime < naechsterVersuch) return;
         // Unscaled time keeps the five-second rhythm running while the game is paused or slowed.
         naechsterVersuch = Time.unscaledTime + 5f;
         if (!File.Exists(Pfad)) return;

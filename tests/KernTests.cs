@@ -247,6 +247,19 @@ public class KernTests
     }
 
     [Fact]
+    public void HaushaltsbuchBehaeltGeldAusDerPostUeberDenNeustart()
+    {
+        // Fritz nimmt 1'000 CR von ben aus der Post: gebucht und im selben Aufruf gespeichert.
+        string id = (string)w.Als("ben", HttpMethod.Post, "/api/angebote", "{\"art\":\"money\",\"betrag\":1000,\"an\":\"fritz\",\"name\":\"Geld\"}")["id"];
+        w.Als("ben", HttpMethod.Post, "/api/tausch/" + id + "/abgegeben");
+        string ordner = Path.Combine(Path.GetTempPath(), "cms21-neustart-" + Guid.NewGuid().ToString("N"));
+        Assert.Contains("Geld +1000", w.Programm(ordner, "fritz", "taste F6", "warte 1", "klick Post (", "warte 1", "klick 1'000 CR", "klick Nehmen", "warte 2"));
+        // Der naechste Start (das Programm selbst) behaelt die Buchung und sendet sie mit dem Abgleich.
+        Assert.DoesNotContain("verworfen", w.Programm(ordner, "fritz", "warte 14"));
+        lock (Server.Speicher.Sperre) Assert.Contains(Server.Speicher.Spieler["fritz"].Buchungen, b => (string)b["art"] == "tausch" && (int)b["betrag"] == 1000);
+    }
+
+    [Fact]
     public void HaushaltsbuchNenntDenGrundJederGeldbewegung()
     {
         string Art(Action geldBewegung)

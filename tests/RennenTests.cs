@@ -350,6 +350,21 @@ public class RennenTests
     }
 
     [Fact]
+    public void OffeneRundenEinesFrueherenStartsWartenAufDieEinstellungen()
+    {
+        // Emils letzter Start liess eine Runde des Kombis offen; der Verschleiss ist im Webportal an.
+        // Der neue Start (das Programm selbst) liest die Einstellungen erst mit dem Abgleich.
+        w.Als("emil", HttpMethod.Put, "/api/verschleiss", "{\"an\":true,\"faktoren\":{\"motor\":0.1},\"treffer\":2,\"panne_runden\":0,\"panne_start\":0}");
+        string ordner = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "cms21-neustart-" + System.Guid.NewGuid().ToString("N"));
+        string runden = System.IO.Path.Combine(ordner, "cms21-start-tok-emil", "UserData", "CMS21_Multiplayer_verschleiss.txt");
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(runden));
+        System.IO.File.WriteAllText(runden, "WS-K 101\tcar_kombi\t1\n");
+        string aus = w.Programm(ordner, "emil", "warte 2", "taste F6", "warte 7");
+        Assert.Contains("Verschleiss: car_kombi, 1 Rd.: 2 Teile abgenutzt", aus);
+        Assert.Equal("", System.IO.File.ReadAllText(runden).Trim());
+    }
+
+    [Fact]
     public void GeistVonCaraFaehrtIhreSpurNach()
     {
         // Cara meldet eine Runde mit Auto und Spur: 4 m/s geradeaus entlang x, alle 50 ms ein Bild.

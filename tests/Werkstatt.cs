@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -56,6 +57,24 @@ public class Werkstatt
         Start.Befehl("taste " + taste);
         if (!Steuerung.Bildschirm().Contains(titel)) Start.Befehl("taste " + taste);
         return Bis(titel, 3);
+    }
+
+    /// <summary>
+    /// The start as its own program for player NAME (tok-NAME), its start folder under ordner (kept
+    /// for the next start): the commands, then the end. Gives back what it printed.
+    /// </summary>
+    public string Programm(string ordner, string spieler, params string[] befehle)
+    {
+        var p = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Example.dll") + "\"") { RedirectStandardInput = true, RedirectStandardOutput = true };
+        foreach (var v in new[] { "TMPDIR", "TMP", "TEMP" }) p.Environment[v] = ordner;
+        p.Environment["CMS21_SERVER"] = Server;
+        p.Environment["CMS21_TOKEN"] = "tok-" + spieler;
+        using var prozess = Process.Start(p);
+        var aus = prozess.StandardOutput.ReadToEndAsync();
+        foreach (var b in befehle) prozess.StandardInput.WriteLine(b);
+        prozess.StandardInput.Close();
+        prozess.WaitForExit();
+        return aus.Result;
     }
 
     /// <summary>A request to the server stand-in as another player (tok-NAME names the player).</summary>
