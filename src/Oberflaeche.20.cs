@@ -62,9 +62,10 @@ namespace CMS21_Multiplayer
             var beiMir = l.AutoBei == Tausch.Spielername;
             string stockt = null;
             if (l.AutoTausch != null) Tausch.Stockt.TryGetValue(l.AutoTausch, out stockt);
-            // The local part list is only searched for a borrowed car that is with me. The match
-            // ignores case.
-            var eigenerWagen = eigenes || !beiMir ? null : teile.FirstOrDefault(teil => string.Equals(teil.Id, l.Auto?.TeilId, StringComparison.OrdinalIgnoreCase));
+            // The local part list is only searched for a borrowed car that is with me. The model
+            // match ignores case; the plate must match as well, as LeiheZurueckAblauf checks it.
+            var eigenerWagen = eigenes || !beiMir ? null : teile.FirstOrDefault(teil => string.Equals(teil.Id, l.Auto?.TeilId, StringComparison.OrdinalIgnoreCase)
+                && !string.IsNullOrEmpty(teil.Kennzeichen) && teil.Kennzeichen == l.Auto?.Kennzeichen);
             string zeile;
             if (l.Status != "verliehen") zeile = null;
             else if (!eigenes) zeile = eigenerWagen != null ? "Das Auto steht bei dir: " + Kurzort(eigenerWagen) + "." : beiMir ? "Das Auto ist bei dir, aber nicht im Parkhaus oder vor der Werkstatt." : stockt ?? "Das Auto ist unterwegs zu dir ...";

@@ -387,6 +387,9 @@ public class TauschTests : IDisposable
         Assert.Contains(Parkhaus, a => a?.LicensePlatesData?.FactoryLicensePlateNumber == "T6-LA 1" && a.carToLoad == "car_coupe");
 
         K("T6 Leihwagen A");
+        // Anna hat selbst ein Coupe in der Werkstatt; "bei dir" ist das geliehene, am Kennzeichen.
+        int platz = Array.FindIndex(Parkhaus, a => a?.LicensePlatesData?.FactoryLicensePlateNumber == "T6-LA 1");
+        Assert.Contains("Das Auto steht bei dir: Parkhaus " + platz + ".", w.Bis("Das Auto steht bei dir", 3));
         K("Zurückgeben");
         K("Ja, zurückgeben");
         Assert.Equal("zurueckgegeben", (string)Bis(() => LeiheStand((string)l["id"]), x => (string)x["status"] == "zurueckgegeben", 12)["status"]);
