@@ -24,6 +24,8 @@ namespace Beispiel
             MelonLogger.Zeile += z => { lock (log) log.Add(z); };
             MelonUtils.UserDataDirectory = Path.Combine(ordner, "UserData");
             MelonUtils.GameDirectory = ordner;
+            // Die Spielstaende des Spiels liegen beim Start-Ordner und ueberdauern so den Neustart.
+            Application.persistentDataPath = Path.Combine(ordner, "Spieldaten");
             Directory.CreateDirectory(MelonUtils.UserDataDirectory);
             // Die Datei gehoert der Mod: nur server= und profil0= setzen oder anfuegen, der Rest bleibt.
             string cfg = Path.Combine(MelonUtils.UserDataDirectory, "CMS21_Multiplayer.cfg");

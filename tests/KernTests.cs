@@ -52,22 +52,6 @@ public class KernTests
         finally { File.WriteAllText(Cfg, alt); Konfig.Laden(); }
     }
 
-    // The README's start as its own process, as a player runs it: its folder under the temp folder
-    // TEMP, the commands on its input; answers what it printed.
-    private static string Starten(string temp, string server, params string[] befehle)
-    {
-        var info = new System.Diagnostics.ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Example.dll")) { RedirectStandardInput = true, RedirectStandardOutput = true };
-        info.Environment["TMPDIR"] = temp;
-        info.Environment["CMS21_SERVER"] = server;
-        info.Environment["CMS21_TOKEN"] = "tok-jan";
-        using var p = System.Diagnostics.Process.Start(info);
-        p.StandardInput.Write(string.Join("\n", befehle) + "\n");
-        p.StandardInput.Close();
-        string aus = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return aus;
-    }
-
     [Fact]
     public void LadenLiestKonfigUndSetztDieHaken()
     {
@@ -187,10 +171,10 @@ public class KernTests
 
         // Restart: the start keeps the font set in F9 and a probe key the player added.
         string temp = Directory.CreateTempSubdirectory("cms21-neustart").FullName;
-        Starten(temp, w.Server, "taste F9", "klick Schrift: kompakt");
+        w.Programm(temp, "jan", "taste F9", "klick Schrift: kompakt");
         string userData = Path.Combine(temp, "cms21-start-tok-jan", "UserData");
         File.AppendAllText(Path.Combine(userData, "CMS21_Multiplayer.cfg"), "messprobe=zustand\n");
-        string aus = Starten(temp, w.Server, "taste F9");
+        string aus = w.Programm(temp, "jan", "taste F9");
         Assert.Contains("[Schrift: gross]", aus.Split("> taste F9")[1]);
         Assert.Contains("Messprobe zustand: an", aus);
         Assert.Contains("an, Spiel", File.ReadAllText(Directory.GetFiles(Path.Combine(userData, "Messproben")).Single()));
@@ -230,7 +214,7 @@ public class KernTests
         {
             var http = new HttpClient();
             Warte(() => { try { return http.GetStringAsync($"http://127.0.0.1:{port}/mod/version.txt").Result == "9.0.0"; } catch (Exception) { return false; } }, 10);
-            string aus = Starten(temp, "http://127.0.0.1:" + port, "warte 1", "taste F6", "klick Update v9.0.0", "warte 2");
+            string aus = w.ProgrammAn("http://127.0.0.1:" + port, temp, "jan", "warte 1", "taste F6", "klick Update v9.0.0", "warte 2");
             Assert.Contains("[Update v9.0.0]", aus.Split("> taste F6")[1]);
             Assert.Contains("Update: Unterschrift ungueltig - nichts installiert.", aus.Split("> klick Update v9.0.0")[1]);
             Assert.False(File.Exists(Path.Combine(ordner, "Mods", Update.DllName + ".neu")));
@@ -269,6 +253,19 @@ public class KernTests
             Assert.DoesNotContain(File.ReadAllLines(buch), z => z.Split('\t')[3] == "verkauf_teil" && z.Split('\t')[4] == "muffler_1");
         }
         finally { Konfig.UnterwegsSetzen(false); }
+    }
+
+    [Fact]
+    public void HaushaltsbuchBehaeltGeldAusDerPostUeberDenNeustart()
+    {
+        // Fritz nimmt 1'000 CR von ben aus der Post: gebucht und im selben Aufruf gespeichert.
+        string id = (string)w.Als("ben", HttpMethod.Post, "/api/angebote", "{\"art\":\"money\",\"betrag\":1000,\"an\":\"fritz\",\"name\":\"Geld\"}")["id"];
+        w.Als("ben", HttpMethod.Post, "/api/tausch/" + id + "/abgegeben");
+        string ordner = Path.Combine(Path.GetTempPath(), "cms21-neustart-" + Guid.NewGuid().ToString("N"));
+        Assert.Contains("Geld +1000", w.Programm(ordner, "fritz", "taste F6", "warte 1", "klick Post (", "warte 1", "klick 1'000 CR", "klick Nehmen", "warte 2"));
+        // Der naechste Start (das Programm selbst) behaelt die Buchung und sendet sie mit dem Abgleich.
+        Assert.DoesNotContain("verworfen", w.Programm(ordner, "fritz", "warte 14"));
+        lock (Server.Speicher.Sperre) Assert.Contains(Server.Speicher.Spieler["fritz"].Buchungen, b => (string)b["art"] == "tausch" && (int)b["betrag"] == 1000);
     }
 
     [Fact]
