@@ -115,7 +115,9 @@ namespace CMS21_Multiplayer
                     // ausfuehrt, sitzt jetzt auf dem Stapel.
                     gemerkt = stapel.Count > 0 ? string.Join(">", stapel) : "";
                     gemerktUm = Time.unscaledTime;
-                    bewegtUm = DateTime.UtcNow.Ticks;
+                    // Dateizeiten gehen bis zu einem Uhrtakt nach: ein Speichern gleich danach
+                    // traegt sonst eine Zeit vor der Geldbewegung.
+                    bewegtUm = DateTime.UtcNow.Ticks - TimeSpan.TicksPerSecond / 50;
                     return; // nicht beruehren
                 }
 
