@@ -40,6 +40,7 @@ namespace Beispiel
             if (schrottplatz != null) UnityEngine.Object.Destroy(schrottplatz.gameObject);
             schrottplatz = name == "Junkyard" ? new GameObject("Schrottplatz").AddComponent<JunkyardGenerator>() : null;
             schrottplatz?.Generate();
+            Strecken.Laden(name);
         }
 
         public void Frame()
@@ -65,7 +66,8 @@ namespace Beispiel
             lock (log) { var neu = new List<string>(log); log.Clear(); return neu; }
         }
 
-        /// <summary>One command: taste F6 | taste strg+F8 | klick Text | fokus 0 | tippen Text | szene Name | warte 2.</summary>
+        /// <summary>One command: taste F6 | taste strg+F8 | klick Text | fokus 0 | tippen Text | szene Name | warte 2
+        /// | fahrzeug WS-K 101 | fahren 144 4 6000 0 | runde 10 | neustart | tuning WS-K 101.</summary>
         public void Befehl(string zeile)
         {
             var teile = zeile.Trim().Split(' ', 2);
@@ -82,9 +84,27 @@ namespace Beispiel
                 case "tippen": Steuerung.Tippen(arg); break;
                 case "szene": Szene(arg); break;
                 case "warte": Warten(double.Parse(arg, System.Globalization.CultureInfo.InvariantCulture)); return;
+                case "fahrzeug": Strecken.Waehlen(arg); break;
+                case "fahren": Strecken.Fahren(Zahlen(arg)); break;
+                case "runde": Runde(Zahlen(arg)); break;
+                case "neustart": Strecken.Neustart(); break;
+                case "tuning": Strecken.Tuning(arg); break;
                 default: throw new ArgumentException("Unbekannter Befehl: " + zeile);
             }
             Warten(0.3);
+        }
+
+        private static float[] Zahlen(string s) => Array.ConvertAll(s.Split(' ', StringSplitOptions.RemoveEmptyEntries), x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture));
+
+        /// <summary>One lap of the race track in z[0] seconds, past z[1] checkpoints (all where not given); the game's clock times it.</summary>
+        private void Runde(float[] z)
+        {
+            if (!Strecken.UhrLaeuft) { Strecken.Linie(); Warten(0.2); }
+            Warten(z[0] / 2);
+            Strecken.Checkpoints(z.Length > 1 ? (int)z[1] : -1);
+            Warten(z[0] / 2);
+            string runde = Strecken.Linie();
+            lock (log) log.Add("Spiel: " + runde);
         }
     }
 

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using UnhollowerRuntimeLib;
 using UnityEngine;
-using VehiclePhysics;
 using Xunit;
 
 [Collection("Werkstatt")]
@@ -12,48 +12,27 @@ public class RennenTests
     private readonly Werkstatt w;
     public RennenTests(Werkstatt w) { this.w = w; }
 
-    // --- Die Rennstrecke des Spiels: Rundenzaehler, Fahrerauto ---
-    private RaceTrackManager rtm;
-    private VPVehicleController auto;
-    private readonly List<GameObject> eigene = new List<GameObject>();
-
-    private void AufStrecke(string kennzeichen = "WS-P 303")
+    // --- Auf die Rennstrecke: das Spiel stellt das Auto aus dem Parkhaus (oder das gewaehlte) an die Linie ---
+    private void AufStrecke(string kennzeichen = null)
     {
+        if (kennzeichen != null) w.Start.Befehl("fahrzeug " + kennzeichen);
         w.Start.Befehl("szene Race_track_1");
-        // Gefahren wird das Auto aus dem Parkhaus.
-        var strecke = new GameObject("RaceTrack");
-        rtm = strecke.AddComponent<RaceTrackManager>();
-        for (int i = 0; i < 3; i++) { var cp = new GameObject("checkpoint" + i).transform; cp.SetParent(strecke.transform); rtm.checkPointsList.Add(cp); }
-        var wagen = new GameObject("car_kombi");
-        var lader = wagen.AddComponent<CarLoader>();
-        lader.carToLoad = "car_kombi";
-        lader.LicensePlatesData = new LicensePlatesData { LicensePlateNumberFront = kennzeichen, LicensePlateNumberRear = kennzeichen, FactoryLicensePlateNumber = kennzeichen };
-        auto = wagen.AddComponent<VPVehicleController>();
-        eigene.Add(strecke); eigene.Add(wagen);
         w.Start.Warten(3.5);
     }
 
-    private void Zurueck()
-    {
-        foreach (var g in eigene) Object.Destroy(g);
-        eigene.Clear();
-        w.Start.Befehl("szene garage");
-    }
+    private void Zurueck() => w.Start.Befehl("szene garage");
 
-    // Eine Runde: die Uhr laeuft, die Checkpoints zaehlen hoch, an der Linie traegt das Spiel die Bestzeit ein.
-    private long Runde(double sekunden, int checkpoints)
+    // Was Runde() schon aus dem Log gelesen hat.
+    private readonly List<string> log = new List<string>();
+
+    // Eine Runde ("1.5": in 1,5 s an allen Checkpoints vorbei, "1 1": an nur einem); die Zeit nennt das Spiel im Log.
+    private long Runde(string runde)
     {
-        if (!rtm.timer.IsRunning) { rtm.timer.Start(); w.Start.Warten(0.2); }
-        w.Start.Warten(sekunden / 2);
-        rtm.numberOfCheckpoints = checkpoints;
-        w.Start.Warten(sekunden / 2);
-        long zeit = rtm.timer.ElapsedMilliseconds;
-        if (checkpoints >= rtm.checkPointsList.Count - 1 && (rtm.lastBestTime == 0 || zeit < rtm.lastBestTime)) rtm.lastBestTime = zeit;
-        rtm.laps++;
-        rtm.numberOfCheckpoints = 0;
-        rtm.timer.Restart();
-        w.Start.Warten(1);
-        return zeit;
+        w.Start.Befehl("runde " + runde);
+        w.Start.Warten(0.7);
+        var neu = w.Start.Log();
+        log.AddRange(neu);
+        return long.Parse(Regex.Match(neu.Last(z => z.StartsWith("Spiel: Runde")), @"nach (\d+) ms").Groups[1].Value);
     }
 
     [Fact]
@@ -61,7 +40,7 @@ public class RennenTests
     {
         AufStrecke();
         long zeit;
-        try { zeit = Runde(1.5, 2); }
+        try { zeit = Runde("1.5"); }
         finally { Zurueck(); }
         var liste = w.Als("ben", HttpMethod.Get, "/api/runden/bestenliste?runden=0&strecke=Race_track_1");
         var meine = liste.First(e => (string)e["spieler"] == "anna");
@@ -77,54 +56,24 @@ public class RennenTests
         bild = w.Bis("wartet auf die Rennstrecke", 5, "klick Als Geist");
         Assert.Contains("Geist: anna, Kombi 1.6, " + Zeit((int)meine["zeit_ms"]) + " - wartet auf die Rennstrecke", bild);
         w.Start.Befehl("klick Ohne Geist");
-        // Den Pokal auf den Tisch vor der Kamera stellen.
-        var kamera = new GameObject("Kamera").AddComponent<Camera>();
-        kamera.transform.position = new Vector3(0, 1.6f, 0);
-        kamera.transform.rotation = Quaternion.Euler(45, 0, 0);
-        var tisch = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        tisch.transform.position = new Vector3(0, 0.4f, 1.2f);
-        tisch.transform.localScale = new Vector3(1.5f, 0.8f, 1f);
-        try
-        {
-            bild = w.Bis("Pokal aufgestellt", 3, "klick Pokal hier aufstellen");
-            Assert.Contains("Pokal aufgestellt.", bild);
-            Assert.NotNull(GameObject.Find("CMS21_Multiplayer Pokal"));
-        }
-        finally { Object.Destroy(kamera.gameObject); Object.Destroy(tisch); }
-    }
-
-    // Das Fahrzeugmodell: vier Gaenge, Achse 4, Radius 30 cm; es faehrt mit kmh und drehzahl im Gang.
-    private void Fahrzeug()
-    {
-        auto.gearbox.forwardGearRatios = new[] { 3f, 2f, 1.5f, 1f };
-        auto.differential.gearRatio = 4f;
-        auto.engine = new Engine { peakRpm = 4500, peakRpmTorque = 300, maxRpm = 6500, maxRpmTorque = 200 };
-        var kurve = new TireFriction { settings = new TireFriction.Settings { peak = new Vector2(0.1f, 1f) } };
-        auto.wheels = new[] { new VehiclePhysics.Wheel { radius = 0.3f, grip = 1f, tireFriction = kurve }, new VehiclePhysics.Wheel { radius = 0.3f, grip = 1f, tireFriction = kurve } };
-        auto.wheelState = new[] { new VehicleBase.WheelState { steerable = true, grounded = true }, new VehicleBase.WheelState { grounded = true, driveTorque = 100 } };
-    }
-
-    private void Fahren(float kmh, int gang, float drehzahl, float schlupf)
-    {
-        auto.data.werte[Channel.Vehicle, VehicleData.Speed] = (int)(kmh / 3.6f * 1000);
-        auto.data.werte[Channel.Vehicle, VehicleData.GearboxGear] = gang;
-        auto.data.werte[Channel.Vehicle, VehicleData.EngineRpm] = (int)(drehzahl * 1000);
-        auto.wheelState[1].tireSlip = new Vector2(schlupf, 0);
+        // Die Kamera der Werkstatt schaut auf den Tisch: dorthin kommt der Pokal.
+        bild = w.Bis("Pokal aufgestellt", 3, "klick Pokal hier aufstellen");
+        Assert.Contains("Pokal aufgestellt.", bild);
+        Assert.NotNull(GameObject.Find("CMS21_Multiplayer Pokal"));
     }
 
     [Fact]
     public void GetriebeVorschlagVergleichUndTuninghilfeAusDerRunde()
     {
-        AufStrecke();
+        // Der Kombi der Werkstatt (Modell laut Spielstand: vier Gaenge, Achse 4, Radius 30 cm).
+        AufStrecke("WS-K 101");
         long zeit;
         try
         {
-            Fahrzeug();
-            rtm.timer.Start();
-            Fahren(60, 1, 6000, 0.3f);   // im 1. Gang drehen die Raeder durch
+            w.Start.Befehl("fahren 60 1 6000 0.3");   // los: im 1. Gang drehen die Raeder durch
             w.Start.Warten(2);
-            Fahren(144, 4, 6000, 0f);    // oben raus 144 km/h bei 6000 U/min
-            zeit = Runde(10, 2);
+            w.Start.Befehl("fahren 144 4 6000 0");    // oben raus 144 km/h bei 6000 U/min
+            zeit = Runde("10");
         }
         finally { Zurueck(); }
         w.Fenster("F8", "Aufträge");
@@ -138,34 +87,26 @@ public class RennenTests
         Assert.Contains("192 PS bei 4500 U/min", bild);
         // Der Vorschlag bleibt je Auto fuer die Tuninghilfe gemerkt.
         var gemerkt = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(MelonLoader.MelonUtils.UserDataDirectory, "CMS21_Multiplayer_getriebe.json")));
-        Assert.Equal(2.41, (double)gemerkt["WS-P 303"]["Gaenge"][0], 2);
-        Assert.Equal(4.49, (double)gemerkt["WS-P 303"]["Achse"], 2);
+        Assert.Equal(2.41, (double)gemerkt["WS-K 101"]["Gaenge"][0], 2);
+        Assert.Equal(4.49, (double)gemerkt["WS-K 101"]["Achse"], 2);
         // Der Vergleich fuehrt die Einstellung mit ihrer Runde (vom Stand, also nicht fliegend).
-        bild = w.Bis("(WS-P 303)", 3, "klick Vergleich");
+        bild = w.Bis("(WS-K 101)", 3, "klick Vergleich");
         Assert.Contains("4.00  4: 3.00 … 1.00  190  0 +1", bild);
         bild = w.Bis("Kombi 1.6  anna  4.00", 5, "klick alle Spieler");
         Assert.Contains("Kombi 1.6  anna  4.00  1  " + Zeit(zeit), bild);
         w.Start.Befehl("klick meine");
         w.Start.Befehl("taste F8");
         // Im Tuning-Fenster des Spiels (Getriebe-Reiter) stellt die Tuninghilfe den Vorschlag auf die Schieber.
-        var fenster = new GameObject("TuneWindow").AddComponent<CMS.UI.Windows.TuneWindow>();
-        var reiter = fenster.gameObject.AddComponent<GearboxTab>();
-        CMS.UI.Logic.Tune.GearboxSlider Schieber() { var g = new GameObject("Schieber").AddComponent<CMS.UI.Logic.Tune.GearboxSlider>(); g.Slider = g.gameObject.AddComponent<CMS.UI.Controls.Slider>(); g.Slider.minValue = 0.5f; g.Slider.maxValue = 6f; g.transform.SetParent(fenster.transform); return g; }
-        reiter.isActive = true; reiter.hasGearbox = true; reiter.gearsAmount = 4;
-        reiter.gearsFinalRatioSlider = Schieber();
-        reiter.gearsSliders = new[] { Schieber(), Schieber(), Schieber(), Schieber() };
-        fenster.gearboxTab = reiter;
-        fenster.carLoader = new GameObject("Pruefstand").AddComponent<CarLoader>();
-        fenster.carLoader.LicensePlatesData = new LicensePlatesData { FactoryLicensePlateNumber = "WS-P 303" };
         try
         {
-            bild = w.Bis("Achse 4.49, Gänge 2.41 / 2.00 / 1.50 / 1.00", 5);
+            bild = w.Bis("Achse 4.49, Gänge 2.41 / 2.00 / 1.50 / 1.00", 5, "tuning WS-K 101");
             Assert.Contains("[Getriebe-Vorschlag einstellen]", bild);
             bild = w.Bis("mit Enter übernehmen", 3, "klick Getriebe-Vorschlag einstellen");
+            var reiter = Object.FindObjectOfType<CMS.UI.Windows.TuneWindow>().gearboxTab;
             Assert.Equal(4.49f, reiter.gearsFinalRatioSlider.Slider.Value);
             Assert.Equal(new[] { 2.41f, 2f, 1.5f, 1f }, reiter.gearsSliders.Select(g => g.Slider.Value).ToArray());
         }
-        finally { Object.Destroy(fenster.carLoader.gameObject); Object.Destroy(fenster.gameObject); }
+        finally { w.Start.Befehl("tuning"); }
     }
 
     [Fact]
@@ -174,8 +115,7 @@ public class RennenTests
         AufStrecke();
         try
         {
-            var gas = auto.gameObject.AddComponent<CarInputManager>();
-            rtm.isLoadingRace = true;   // an der Startlinie, die Uhr steht
+            w.Start.Befehl("neustart");   // an der Startlinie, die Uhr steht
             w.Fenster("F8", "Aufträge");
             w.Bis("Geist", 3, "klick Rennen");
             w.Bis("Live-Rennen anlegen", 3, "klick Live");
@@ -189,15 +129,15 @@ public class RennenTests
             w.Als("ben", HttpMethod.Post, $"/api/live/{id}/bereit", "{\"bereit\":true}");
             // Ben faehrt mit; der Mod gibt zur Startzeit Gas, das Spiel laesst dann die Uhr laufen.
             Newtonsoft.Json.Linq.JToken stelle = null;
-            for (int i = 0; i < 60 && gas.throttle < 1f; i++)
+            for (int i = 0; i < 60 && !log.Any(z => z.Contains("Live: Gas fuer")); i++)
             {
                 stelle = w.Als("ben", HttpMethod.Post, $"/api/live/{id}/pos", "{\"mit\":[1,0,2],\"rot\":[0,0,0,1],\"t\":0,\"runde\":0}");
                 w.Start.Warten(0.2);
+                log.AddRange(w.Start.Log());
             }
-            Assert.Equal(1f, gas.throttle);
+            Assert.Contains(log, z => z.Contains("Live: Gas fuer"));
             Assert.Contains(stelle["andere"], x => (string)x["name"] == "anna" && x["p"].Count() == 3);
-            rtm.isLoadingRace = false;
-            long zeit = Runde(2, 2);
+            long zeit = Runde("2");
             w.Als("ben", HttpMethod.Post, $"/api/live/{id}/ziel", "{\"zeitMs\":" + (zeit + 5000) + "}");
             bild = w.Bis("1. du", 5);
             Assert.Contains($"Rennstrecke, 1 R.: 1. du {Zeit(zeit)}, 2. ben {Zeit(zeit + 5000)}", bild);
@@ -214,7 +154,6 @@ public class RennenTests
     public void RundenregelnUnvollstaendigZaehltNichtBestzeitBleibt()
     {
         AufStrecke();
-        List<string> log;
         long schnell, langsam;
         int vorher;
         long? beste;
@@ -222,11 +161,11 @@ public class RennenTests
         {
             vorher = MeineRunden();
             beste = Beste();
-            Runde(1, 1);                  // nur 1 von 2 noetigen Checkpoints
-            schnell = Runde(1, 2);
-            langsam = Runde(2, 2);
+            Runde("1 1");                 // nur 1 von 2 noetigen Checkpoints
+            schnell = Runde("1");
+            langsam = Runde("2");
             w.Start.Warten(1);
-            log = w.Start.Log();
+            log.AddRange(w.Start.Log());
         }
         finally { Zurueck(); }
         Assert.Contains(log, z => z.Contains("Checkpoints 1/2, nicht vollstaendig"));
@@ -262,19 +201,16 @@ public class RennenTests
     [Fact]
     public void VMaxAnlaufWirdGemeldetUndGelistet()
     {
+        // Mit dem Coupe der Werkstatt auf die V-Max-Strecke.
+        w.Start.Befehl("fahrzeug WS-C 202");
         w.Start.Befehl("szene SpeedTrack");
-        var wagen = new GameObject("car_coupe");
-        var lader = wagen.AddComponent<CarLoader>();
-        lader.carToLoad = "car_coupe";
-        lader.LicensePlatesData = new LicensePlatesData { FactoryLicensePlateNumber = "WS-V 404" };
-        var ftm = wagen.AddComponent<FreeTrackManager>();
-        eigene.Add(wagen);
         try
         {
             w.Start.Warten(1.5);
-            for (int kmh = 20; kmh <= 187; kmh += 10) { ftm.topSpeed = System.Math.Min(kmh, 187); w.Start.Warten(0.1); }
-            ftm.topSpeed = 187; w.Start.Warten(0.2);
-            ftm.topSpeed = 0; w.Start.Warten(1);   // neu gestartet: der Anlauf ist zu Ende
+            w.Start.Befehl("fahren 120 3 6000 0");
+            w.Start.Befehl("fahren 187 5 6500 0");
+            w.Start.Befehl("neustart");   // neu gestartet: der Anlauf ist zu Ende
+            w.Start.Warten(1);
         }
         finally { Zurueck(); }
         var liste = w.Als("ben", HttpMethod.Get, "/api/vmax/bestenliste?strecke=SpeedTrack");
@@ -291,7 +227,6 @@ public class RennenTests
     {
         AufStrecke();
         long zeit;
-        List<string> log;
         try
         {
             w.Fenster("F8", "Aufträge");
@@ -302,9 +237,9 @@ public class RennenTests
             string bild = w.Bis("du fährst zuerst", 5, "klick Ja");
             Assert.Contains("Du -> alle", bild);
             w.Start.Log();
-            zeit = Runde(1.5, 2);
+            zeit = Runde("1.5");
             w.Start.Warten(0.5);
-            log = w.Start.Log();
+            log.AddRange(w.Start.Log());
         }
         finally { Zurueck(); }
         Assert.Contains(log, z => z.Contains($"Herausforderung steht: {Zeit(zeit)} vorgelegt"));
@@ -333,7 +268,7 @@ public class RennenTests
             foreach (var t in teile) zustand[t] = t.Condition;
             float vorher = teile.Sum(t => t.Condition);
             AufStrecke("WS-K 101");
-            try { Runde(1, 2); }
+            try { Runde("1"); }
             finally { Zurueck(); }
             for (int i = 0; i < 10 && teile.Sum(t => t.Condition) >= vorher; i++) w.Start.Warten(1);
             Assert.True(teile.Sum(t => t.Condition) < vorher);
@@ -378,8 +313,8 @@ public class RennenTests
             var geist = GameObject.Find("car_coupe");
             Assert.NotNull(geist);
             Assert.Empty(geist.GetComponentsInChildren<Collider>(true));
-            rtm.timer.Start();
-            w.Start.Warten(2.5);
+            w.Start.Befehl("fahren 15 1 2000 0");   // ueber die Linie: die Uhr laeuft
+            w.Start.Warten(2.2);
             // Nach gut 2 s auf der Uhr steht der Geist rund 10 m weiter die Gerade hinunter.
             Assert.InRange(geist.transform.position.x, 7f, 13f);
         }

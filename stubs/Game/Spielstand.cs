@@ -1,5 +1,6 @@
 // Stand-in for the game's save loading: builds the workshop (money, profile, inventory, warehouse,
-// shop catalogue, cars on the workshop places and in the car park) from a small JSON state file.
+// shop catalogue, cars on the workshop places and in the car park, the cars' vehicle models) from a
+// small JSON state file.
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -22,6 +23,14 @@ public static class Spielstand
         welt.AddComponent<OrderGenerator>();
         // The garage loader belongs to the workshop scene only; the rest stays across scenes.
         new GameObject("Werkstatt").AddComponent<GarageLoader>();
+        // The player's view in the workshop: at the workbench, away from the cars' places, looking down onto the table.
+        var kamera = new GameObject("Kamera").AddComponent<Camera>();
+        kamera.transform.position = new Vector3(0, 1.6f, 8f);
+        kamera.transform.rotation = Quaternion.Euler(45, 0, 0);
+        var tisch = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        tisch.name = "Tisch";
+        tisch.transform.position = new Vector3(0, 0.4f, 9.2f);
+        tisch.transform.localScale = new Vector3(1.5f, 0.8f, 1f);
         welt.AddComponent<NotificationCenter>();
         var kompetenzen = welt.AddComponent<GameManager>().UpgradeSystem = welt.AddComponent<UpgradeSystem>();
         foreach (var k in s.GetProperty("kompetenzen").EnumerateObject())
@@ -61,7 +70,10 @@ public static class Spielstand
         if (s.TryGetProperty("schilder", out var schilder))
             foreach (var sn in schilder.EnumerateArray()) katalog.LicensePlates.Add(new LicensePlate { name = sn.GetString(), color = Color.black });
         foreach (var a in s.GetProperty("modelle").EnumerateArray())
+        {
             bundle.CarNamesData.Add(new CarConfigData { CarID = Text(a, "id"), CarName = Text(a, "name"), Engine = Text(a, "motor"), AmountOfConfigs = 1, FileType = "Base" });
+            if (a.TryGetProperty("fahrwerk", out var f)) Strecken.Fahrwerke[Text(a, "id")] = f.Clone();
+        }
 
         var profile = welt.AddComponent<ProfileManager>();
         var parkhaus = s.GetProperty("parkhaus");
