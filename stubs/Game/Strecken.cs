@@ -23,13 +23,16 @@ public static class Strecken
     /// <summary>The player picks the car for the next drive by its plate: from the car park or the workshop.</summary>
     public static void Waehlen(string kennzeichen)
     {
-        var lader = Object.FindObjectsOfType(UnhollowerRuntimeLib.Il2CppType.Of<CarLoader>()).Select(o => (CarLoader)o)
-            .FirstOrDefault(c => c.LicensePlatesData?.FactoryLicensePlateNumber == kennzeichen);
+        var lader = Werkstattauto(kennzeichen);
         gewaehlt = lader != null
             ? new NewCarData { carToLoad = lader.carToLoad, customerCar = lader.customerCar, CarInfoData = lader.CarInfoData, LicensePlatesData = lader.LicensePlatesData }
             : Parkhaus().FirstOrDefault(d => d.LicensePlatesData?.FactoryLicensePlateNumber == kennzeichen)
               ?? throw new System.ArgumentException("Kein Auto mit dem Kennzeichen " + kennzeichen);
     }
+
+    // The car on a workshop place with that factory plate, while the workshop is loaded.
+    static CarLoader Werkstattauto(string kennzeichen) => (CarLoaderPlaces.Get()?.carLoaders?.AsEnumerable() ?? Enumerable.Empty<CarLoader>())
+        .FirstOrDefault(c => c != null && c.gameObject.activeInHierarchy && c.LicensePlatesData?.FactoryLicensePlateNumber == kennzeichen);
 
     static IEnumerable<NewCarData> Parkhaus() =>
         Object.FindObjectOfType<ProfileManager>()?.GetSelectedProfileData(false)?.carsOnParking?.Where(d => !string.IsNullOrEmpty(d?.carToLoad)) ?? Enumerable.Empty<NewCarData>();
@@ -151,13 +154,11 @@ public static class Strecken
     /// </summary>
     public static void Tuning(string kennzeichen)
     {
+        if (string.IsNullOrEmpty(kennzeichen)) { if (tuning != null) tuning.gameObject.SetActive(tuning.IsActive = false); return; }
+        var lader = Werkstattauto(kennzeichen) ?? throw new System.ArgumentException("Kein Auto in der Werkstatt mit dem Kennzeichen " + kennzeichen);
+        // The window belongs to the workshop, where it is first opened.
         if (tuning == null) { tuning = new GameObject("TuneWindow").AddComponent<CMS.UI.Windows.TuneWindow>(); tuning.gearboxTab = tuning.gameObject.AddComponent<GearboxTab>(); }
-        tuning.IsActive = !string.IsNullOrEmpty(kennzeichen);
-        tuning.gameObject.SetActive(tuning.IsActive);
-        if (!tuning.IsActive) return;
-        var lader = Object.FindObjectsOfType(UnhollowerRuntimeLib.Il2CppType.Of<CarLoader>()).Select(o => (CarLoader)o)
-            .FirstOrDefault(c => c.LicensePlatesData?.FactoryLicensePlateNumber == kennzeichen);
-        if (lader == null) { tuning.gameObject.SetActive(tuning.IsActive = false); throw new System.ArgumentException("Kein Auto in der Werkstatt mit dem Kennzeichen " + kennzeichen); }
+        tuning.gameObject.SetActive(tuning.IsActive = true);
         var reiter = tuning.gearboxTab;
         for (int i = tuning.transform.childCount - 1; i >= 0; i--) Object.Destroy(tuning.transform.GetChild(i).gameObject);
         bool getriebe = Fahrwerke.TryGetValue(lader.carToLoad ?? "", out var f);
