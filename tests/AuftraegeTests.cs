@@ -274,6 +274,8 @@ public class AuftraegeTests
         string bild = Klick("Anlegen", "wartet auf den Start");
         var neu = w.Als("anna", HttpMethod.Get, "/api/bau_rennen")["rennen"].Select(r => (long)r["id"]).Where(i => i > vorher).ToList();
         Assert.True(neu.Count == 1, bild);
+        // Eine noch offene Ansage eines frueheren Rennens wegklicken, sonst wartet die naechste.
+        if (bild.Contains("[Verstanden]")) w.Start.Befehl("klick Verstanden");
         return neu[0];
     }
 
@@ -290,6 +292,12 @@ public class AuftraegeTests
         var r = Rennen("ben", id);
         Assert.Equal("laeuft", (string)r["status"]);
         Assert.Equal(2, r["teilnehmer"].Count());
+        // hard: alles ausser F8 ist gesperrt; der Kommentator sagt den Start mit Stimme an.
+        w.Start.Befehl("taste F8");
+        Assert.Contains("F6 ist im Bau-Rennen #" + id + " (hard) gesperrt", w.Bis("ist im Bau-Rennen", 3, "taste F6"));
+        w.Fenster("F8", "Aufträge");
+        for (int i = 0; i < 25 && GameObject.Find("CMS21_Kommentatorstimme")?.GetComponent<AudioSource>()?.clip == null; i++) w.Start.Warten(0.2);
+        Assert.True(GameObject.Find("CMS21_Kommentatorstimme")?.GetComponent<AudioSource>()?.clip?.length > 1, string.Join("\n", w.Start.Log()));
 
         // Aussteigen geht im laufenden Rennen ueber dessen Bauauftrag.
         w.Bis("Zurückgeben", 5, "klick Zum Auftrag");
@@ -299,6 +307,16 @@ public class AuftraegeTests
         r = Rennen("ben", id);
         Assert.DoesNotContain(r["teilnehmer"], t => (string)t["name"] == "anna");
         Assert.Contains(r["teilnehmer"], t => (string)t["name"] == "ben");
+
+        // ben liefert als Erster ab: 50 % Bonus auf den Verkaufswert, das Rennen ist fertig.
+        string bau = (string)r["teilnehmer"].Single(t => (string)t["name"] == "ben")["bauauftrag_id"];
+        var ab = w.Als("ben", HttpMethod.Post, "/api/bauauftraege/" + bau + "/abliefern",
+            new JObject { ["teil_id"] = "car_kombi", ["zustand_mechanik"] = 1, ["zustand_karosserie"] = 1, ["wert"] = 4000, ["daten"] = "{}" }.ToString());
+        w.Als("ben", HttpMethod.Post, "/api/tausch/" + (string)ab["tausch_id"] + "/abgegeben");
+        Assert.Equal(6000, (int)w.Als("ben", HttpMethod.Get, "/api/bauauftraege")["meine"].Single(b => (string)b["id"] == bau)["lohn"]);
+        Abgleich();
+        w.Bis("Rennen (", 5, "klick Bau (");
+        Assert.Contains("Sieger ben", w.Bis("Sieger ben", 5, "klick Rennen ("));
 
         // Ein zweites Rennen vor dem Start abbrechen.
         long id2 = RennenAnlegen();
@@ -319,7 +337,10 @@ public class AuftraegeTests
         Klick("Karosserie", "✓ Karosserie", 2);
         Klick("Schrauben", "✗ Schrauben", 2);
         long id = RennenAnlegen();
+        Assert.Contains("Etappe: Karosserie.", Steuerung.Bildschirm());
+        Assert.Contains("Handicap (die ganze Rennzeit aus): Schrauben.", Steuerung.Bildschirm());
         Klick("Starten", "Gesucht: car_kombi");
+        Assert.Contains("Etappen: Karosserie.", w.Bis("Etappen: Karosserie.", 5));
         w.Bis("Handicap aktiv", 5);
         Assert.Contains(w.Start.Log(), z => z.Contains("Handicap: aus: fast_mount (2)"));
         Assert.Equal(new[] { false, false, false }, (bool[])schrauben.Unlocked);
@@ -467,8 +488,10 @@ public class AuftraegeTests
             Assert.True(Geprueft(), Steuerung.Bildschirm());
             for (int i = 0; i < 5 && (string)Rennen("anna", id)["status"] == "laeuft"; i++) { w.Start.Befehl("klick Abliefern"); w.Start.Warten(1.5); }
             var r = Rennen("anna", id);
-            Assert.Equal("beendet", (string)r["status"]);
+            Assert.Equal("fertig", (string)r["status"]);
             Assert.Equal("anna", (string)r["sieger"]);
+            Assert.False(string.IsNullOrEmpty((string)r["modell_name"]));
+            Assert.Contains("Dein " + (string)r["modell_name"] + " war als Erster fertig", w.Bis("war als Erster fertig", 10));
         }
         finally
         {

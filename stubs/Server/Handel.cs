@@ -25,7 +25,7 @@ public static class Handel
         // --- Tausch ---
         Get("/api/eingang", a => Tausche(t => !t.Intern && t.An == a.Ich && Laufend.Contains(t.Status)));
         Get("/api/ausgang", a => Tausche(t => t.Von == a.Ich && (t.Status == "reserviert" || !t.Intern && Laufend.Contains(t.Status))));
-        Get("/api/zustellungen", a => Tausche(t => t.Zu == a.Ich));
+        Get("/api/zustellungen", a => { AuktionenTakt(); return Tausche(t => t.Zu == a.Ich); });
         Get("/api/markt", a => Tausche(t => t.Markt && t.Status == "angeboten"));
         Post("/api/angebote", Anbieten);
         Post("/api/markt/{id}/kaufen", a =>
@@ -133,13 +133,17 @@ public static class Handel
         });
 
         // --- Auktionen ---
-        Get("/api/auktionen", a => new JsonObject { ["auktionen"] = Auktionen.Values.Where(x => x.S("verkaeufer") == a.Ich).Select(AuktionSicht).Liste() });
-        Post("/api/auktionen", a => AuktionSicht(Einstellen(a.Ich, a.B["auto"] ?? a.B, a.B.L("startgebot"), a.B.I("schritt"))));
+        Get("/api/auktionen", a => { AuktionenTakt(); return new JsonObject { ["auktionen"] = Auktionen.Values.Where(x => x.S("verkaeufer") == a.Ich).Select(AuktionSicht).Liste() }; });
+        // Das Startgebot liegt knapp unter dem Verkaufswert, den der Mod schickt; ohne ihn gilt ein geschicktes Startgebot.
+        Post("/api/auktionen", a => AuktionSicht(Einstellen(a.Ich, a.B["auto"] ?? a.B,
+            (a.B.L("verkaufswert") ?? a.B["auto"]?.L("verkaufswert")) is long wert ? wert * 95 / 100 : a.B.L("startgebot") ?? a.B["auto"]?.L("startgebot"), a.B.I("schritt"))));
         Post("/api/auktionen/{id}/zurueckziehen", a =>
         {
             var x = Auktionen.GetValueOrDefault(a.R("id")) ?? throw new Fehler(404, "Auktion unbekannt");
             Muss(x.S("verkaeufer") == a.Ich, "nicht deine Auktion");
+            AuktionenTakt();
             if (x.S("status") != "laufend") throw new Fehler(409, "Auktion ist '" + x.S("status") + "'");
+            if (x.B("gebote_laufen")) throw new Fehler(409, "es wird schon geboten");
             x["status"] = "zurueckgezogen";
             if (x.S("tausch_id") is string tid) TauschVon(tid).Zustellen(a.Ich, "zurueckgezogen");
             return AuktionSicht(x);
@@ -418,23 +422,52 @@ public static class Handel
             ["erstellt_am"] = Jetzt(), ["gebote_laufen"] = false,
         };
         Auktionen[x.S("id")] = x;
-        if (auto.S("daten") == null && auto["auto"] == null) { x["status"] = "laufend"; return x; }
+        if (auto.S("daten") == null && auto["auto"] == null) { Laufen(x); return x; }
         var t = Neu(AutoSendung(auto), ich, null, "reserviert", true);
         t.J["auftrag_id"] = x.S("id");
         x["tausch_id"] = t.Id;
         t.Bei = akt =>
         {
-            if (akt == "abgegeben") x["status"] = "laufend";
+            if (akt == "abgegeben") Laufen(x);
             if (akt == "abbrechen") x["status"] = "abgebrochen";
         };
         return x;
+    }
+
+    // Die Dauer einer Auktion (Aufruf --auktion=SEKUNDEN); geboten wird ab der Haelfte, der Zuschlag faellt am Ende.
+    public static TimeSpan AuktionDauer = TimeSpan.FromMinutes(15);
+
+    static void Laufen(JsonObject x)
+    {
+        x["status"] = "laufend";
+        x["gebote_ab"] = Zeit(DateTime.UtcNow + AuktionDauer / 2);
+        x["zuschlag_am"] = Zeit(DateTime.UtcNow + AuktionDauer);
+    }
+
+    // NPCs bieten ab gebote_ab je Zehntel der Dauer einen Schritt mehr; am Ende bekommt das hoechste
+    // Gebot den Zuschlag, der Erloes geht als Zustellung an den Verkaeufer.
+    static void AuktionenTakt()
+    {
+        foreach (var x in Auktionen.Values.Where(x => x.S("status") == "laufend" && x["gebote_ab"] != null))
+        {
+            DateTime ab = DateTime.Parse(x.S("gebote_ab")).ToUniversalTime(), ende = DateTime.Parse(x.S("zuschlag_am")).ToUniversalTime();
+            x["gebote_laufen"] = DateTime.UtcNow >= ab;
+            if (DateTime.UtcNow < ende) continue;
+            long schritt = x.I("schritt") > 0 ? x.I("schritt") : 500, gebote = 1 + (long)((ende - ab) / (AuktionDauer / 10));
+            long preis = x.L("startgebot") is long start ? start + (gebote - 1) * schritt : gebote * schritt;
+            x["status"] = "verkauft";
+            x["endpreis"] = preis;
+            if (x.S("tausch_id") is string tid) { var t = TauschVon(tid); t.Zu = null; t.Status = "verkauft"; }
+            Geld("Auktionshaus", x.S("verkaeufer"), x.S("verkaeufer"), preis, "verkauft",
+                new JsonObject { ["teil_id"] = "auktion", ["name"] = x.S("name"), ["preis"] = preis });
+        }
     }
 
     static JsonObject AuktionSicht(JsonObject x)
     {
         var s = x.Kopie();
         s.Remove("verkaeufer");
-        s["darf_zurueckziehen"] = x.S("status") == "laufend";
+        s["darf_zurueckziehen"] = x.S("status") == "laufend" && !x.B("gebote_laufen");
         return s;
     }
 

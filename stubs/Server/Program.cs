@@ -38,6 +38,7 @@ public static class Program
         {
             if (args[i] == "--port" && i + 1 < args.Length) port = args[i + 1];
             else if (args[i].StartsWith("--port=")) port = args[i][7..];
+            else if (args[i].StartsWith("--auktion=")) Handel.AuktionDauer = TimeSpan.FromSeconds(double.Parse(args[i][10..], System.Globalization.CultureInfo.InvariantCulture));
             else if (!args[i].StartsWith("-") && args[i].Contains('=')) { var t = args[i].Split('=', 2); Speicher.Anmelden(t[0], t[1]); }
         }
         var urls = args.SkipWhile(a => a != "--urls").Skip(1).FirstOrDefault()
@@ -82,6 +83,16 @@ public static class Program
     public static void Put(string muster, Func<Anfrage, JsonNode> f) => Weg("PUT", muster, f);
     public static void Patch(string muster, Func<Anfrage, JsonNode> f) => Weg("PATCH", muster, f);
     public static void Delete(string muster, Func<Anfrage, JsonNode> f) => Weg("DELETE", muster, f);
+
+    // Ein Weg, der rohe Bytes (z.B. Audio) statt JSON antwortet.
+    public static void PostRoh(string muster, string typ, Func<Anfrage, byte[]> f) =>
+        app.MapPost(muster, async (HttpContext h) =>
+        {
+            var a = new Anfrage { H = h, Ich = Speicher.Wer(h.Request.Headers.Authorization.ToString()) };
+            string text = await new StreamReader(h.Request.Body).ReadToEndAsync();
+            a.B = string.IsNullOrWhiteSpace(text) ? new JsonObject() : JsonNode.Parse(text) ?? new JsonObject();
+            return Results.Bytes(f(a), typ);
+        });
 
     static void Weg(string methode, string muster, Func<Anfrage, JsonNode> f) =>
         app.MapMethods(muster, new[] { methode }, async (HttpContext h) =>

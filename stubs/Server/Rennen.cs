@@ -55,22 +55,31 @@ public static class Rennen
             }).Liste());
         Get("/api/setups", a =>
         {
+            // Je Modell und Einstellung eine Zeile, sortiert nach dem Median der fliegenden Runden; ohne
+            // nur_modell die aehnlichen Autos: gleicher Antrieb, Leistung +-15 %.
             bool nurModell = a.Q("nur_modell") == "true";
-            var l = Runden.Concat(VMax).Where(x => x["setup"] is JsonObject && x.S("strecke") == a.Q("strecke") && (!nurModell || x.S("modell") == a.Q("modell")))
-                .Select(x =>
+            int ps = int.TryParse(a.Q("ps"), out int p) ? p : 0;
+            string antrieb = a.Q("antrieb") ?? "";
+            bool Passt(JsonObject x) => nurModell ? x.S("modell") == a.Q("modell")
+                : (antrieb == "" || x["setup"].S("antrieb") == antrieb) && (ps <= 0 || Math.Abs(x["setup"].I("ps") - ps) <= ps * 0.15);
+            var l = Runden.Concat(VMax).Where(x => x["setup"] is JsonObject && x.S("strecke") == a.Q("strecke") && Passt(x))
+                .GroupBy(x => x.S("modell") + "|" + x["setup"].S("schluessel"))
+                .Select(g =>
                 {
-                    var s = (JsonObject)x["setup"].DeepClone();
-                    s["vmax_grenze"] = s.S("grenze") ?? "";
+                    var s = (JsonObject)g.Last()["setup"].DeepClone();
+                    var fliegend = g.Where(x => x["zeit_ms"] != null && x["setup"].S("art") == "fliegend").Select(x => x.L("zeit_ms").Value).OrderBy(z => z).ToList();
+                    s["vmax_grenze"] = g.Where(x => x["kmh"] != null).Select(x => x["setup"].S("grenze")).LastOrDefault() ?? "";
                     foreach (var k in new[] { "schluessel", "art", "grenze", "max_rpm" }) s.Remove(k);
-                    s["modell"] = x.S("modell") ?? "";
-                    s["autoname"] = x.S("autoname") ?? "";
-                    s["spieler"] = new JsonArray(x.S("spieler"));
-                    s["runden"] = x["zeit_ms"] != null ? 1 : 0;
-                    s["beste_ms"] = x.L("zeit_ms") ?? 0;
-                    s["median_ms"] = x.L("zeit_ms") ?? 0;
-                    s["vmax"] = x.I("kmh");
+                    s["modell"] = g.First().S("modell") ?? "";
+                    s["autoname"] = g.First().S("autoname") ?? "";
+                    s["spieler"] = g.Select(x => x.S("spieler")).Distinct().Texte();
+                    s["runden"] = fliegend.Count;
+                    s["andere"] = g.Count(x => x["zeit_ms"] != null) - fliegend.Count;
+                    s["beste_ms"] = fliegend.FirstOrDefault();
+                    s["median_ms"] = fliegend.Count == 0 ? 0 : fliegend.Count % 2 == 1 ? fliegend[fliegend.Count / 2] : (fliegend[fliegend.Count / 2 - 1] + fliegend[fliegend.Count / 2]) / 2;
+                    s["vmax"] = g.Select(x => x.I("kmh")).Max();
                     return s;
-                }).ToList();
+                }).OrderBy(s => s.L("median_ms") > 0 ? s.L("median_ms") : long.MaxValue).ToList();
             return new JsonObject { ["nur_modell"] = nurModell, ["gesamt"] = l.Count, ["einstellungen"] = l.Liste() };
         });
 
@@ -104,8 +113,9 @@ public static class Rennen
             {
                 ["id"] = NeueNr(), ["art"] = a.B.S("art") ?? "auto", ["ersteller"] = a.Ich, ["stufe"] = a.P("stufe"),
                 ["frist_stunden"] = a.B.I("frist_stunden"), ["startgeld"] = a.B.I("startgeld"), ["status"] = "offen",
-                ["bedingungen"] = a.B.K("bedingungen") ?? new JsonArray(),
-                ["handicaps"] = a.B["handicaps"].Texte().Select(h => new JsonObject { ["art"] = h }).Liste(),
+                ["bedingungen"] = (a.B["bedingungen"] as JsonArray ?? new JsonArray()).OfType<JsonObject>()
+                    .Select(b => new JsonObject { ["art"] = b.S("art"), ["wert"] = b.L("wert"), ["text"] = BedingungText(b.S("art"), b.L("wert")) }).Liste(),
+                ["handicaps"] = a.B["handicaps"].Texte().Select(h => new JsonObject { ["art"] = h, ["text"] = HandicapNamen.GetValueOrDefault(h, h) }).Liste(),
                 ["teilnehmer"] = new JsonArray(), ["kennzeichen"] = new JsonArray(), ["etappen"] = new JsonObject(), ["gesperrt"] = new JsonArray(),
             };
             BauRennen[r.L("id").Value] = r;
@@ -119,8 +129,8 @@ public static class Rennen
             if (r.S("status") != "laeuft") throw new Fehler(409, "Rennen ist '" + r.S("status") + "'");
             t["stand"] = a.B.DeepClone();
             t["status"] = "abgeliefert";
-            r["status"] = "beendet";
-            r["sieger"] = a.Ich;
+            r["status"] = "fertig";
+            r["sieger"] ??= a.Ich;
             long topf = r["teilnehmer"].AsArray().Count(x => x.B("bezahlt")) * (long)r.I("startgeld");
             t["lohn"] = topf;
             if (topf > 0) Geld(a.Ich, a.Ich, a.Ich, topf, "gewonnen", new JsonObject { ["name"] = "Bau-Rennen #" + r.S("id") });
@@ -179,7 +189,7 @@ public static class Rennen
 
     static JsonObject Trophaee(JsonObject x, string art) => new()
     {
-        ["runde_id"] = art == "runde" ? x.L("id") : 0, ["spieler"] = x.S("spieler"), ["modell"] = x.S("modell"), ["autoname"] = x.S("autoname"),
+        ["runde_id"] = x.L("id"), ["spieler"] = x.S("spieler"), ["modell"] = x.S("modell"), ["autoname"] = x.S("autoname"),
         ["zeit_ms"] = x.I("zeit_ms"), ["strecke"] = x.S("strecke"), ["streckenname"] = x.S("streckenname"), ["art"] = art, ["kmh"] = x.I("kmh"),
     };
 
@@ -361,12 +371,24 @@ public static class Rennen
                 if (rr.S("art") == "auto") rr["modell_name"] = rr["modell"]?.DeepClone();
                 // Beim Motor-Rennen ein Motor, den der Ersteller bauen kann.
                 if (rr.S("art") == "motor" && Speicher.Spieler[rr.S("ersteller")].Faehigkeit?["motoren"] is JsonObject motoren && motoren.Count > 0)
-                { rr["modell"] = motoren.First().Key; rr["modell_name"] = motoren.First().Value?.DeepClone() ?? motoren.First().Key; }
+                { rr["modell"] = motoren.First().Key; rr["modell_name"] = motoren.First().Value?.ToString() is string n && n.Length > 0 ? n : motoren.First().Key; }
+                // Gesperrt ist, was die Karte des Mods je Stufe nennt: leicht F4, mittel F3 F4 F6 F7, hard alles ausser F8.
+                rr["gesperrt"] = (rr.S("stufe") == "leicht" ? new[] { "F4" } : rr.S("stufe") == "mittel" && rr.S("art") != "motor" ? new[] { "F3", "F4", "F6", "F7" }
+                    : new[] { "F3", "F4", "F5", "F6", "F7", "F9" }).Texte();
                 foreach (var x in rr["teilnehmer"].AsArray().OfType<JsonObject>().ToList())
                         x["bauauftrag_id"] = Vorgaenge.RennAuftrag(x.S("name"), rr, akt =>
                         {
                             if (akt != "abgeliefert") { Austreten(rr, x); return; }
-                            rr["status"] = "beendet"; rr["sieger"] = x.S("name"); x["status"] = "abgeliefert";
+                            x["status"] = "abgeliefert";
+                            x["lohn"] = Vorgaenge.BauVon(x.S("name"), x.S("bauauftrag_id")).I("lohn");
+                            if (rr.S("sieger") != null) return;
+                            // Wer zuerst abliefert, gewinnt: 50 % Bonus und alle Startgelder; die anderen liefern zum Verkaufswert.
+                            rr["status"] = "fertig"; rr["sieger"] = x.S("name");
+                            long topf = rr["teilnehmer"].AsArray().Count(y => y.B("bezahlt")) * (long)rr.I("startgeld");
+                            x["lohn"] = x.I("lohn") + topf;
+                            if (topf > 0) Geld(x.S("name"), x.S("name"), x.S("name"), topf, "gewonnen", new JsonObject { ["name"] = "Bau-Rennen #" + rr.S("id") });
+                            foreach (var y in rr["teilnehmer"].AsArray().OfType<JsonObject>().Where(y => y != x && y.S("bauauftrag_id") != null))
+                                Vorgaenge.BauVon(y.S("name"), y.S("bauauftrag_id"))["praemie"] = 1.0;
                         });
                 break;
             case "austreten":
@@ -409,6 +431,26 @@ public static class Rennen
         }
         return new JsonObject { ["rennen"] = Bau(rr, a.Ich) };
     }
+
+    // Die Texte der Bedingungen und Handicaps, wie die Karte des Mods sie zeigt.
+    static readonly Dictionary<string, string> HandicapNamen = new()
+    {
+        ["fast_movement"] = "Bewegung", ["fast_mount"] = "Schrauben", ["fast_partremove"] = "Montage", ["fix"] = "Reparaturchance",
+        ["fast_examine"] = "Untersuchen", ["shop_discount"] = "Rabatt",
+    };
+    static readonly Dictionary<string, string> BedingungNamen = new()
+    {
+        ["vollstaendig"] = "vollständig", ["original"] = "Original (kein Tuning)", ["ausgerichtet"] = "Ausgerichtet", ["originalfarbe"] = "Originalfarbe",
+        ["fluessigkeiten"] = "Flüssigkeiten", ["schilder"] = "Schilder", ["gewaschen"] = "Gewaschen", ["motor"] = "Motor", ["getriebe"] = "Getriebe",
+        ["abgas"] = "Abgas", ["bremsen"] = "Bremsen", ["raeder"] = "Räder", ["fahrwerk"] = "Fahrwerk", ["karosserie"] = "Karosserie",
+        ["innenraum"] = "Innenraum", ["gestrippt"] = "Gestrippt",
+    };
+    static string BedingungText(string art, long? wert) => art switch
+    {
+        "tuning_min" => "Tuning mind. " + (wert ?? 0).ToString("#,0", System.Globalization.CultureInfo.InvariantCulture).Replace(",", "'") + " CR",
+        string e when e.StartsWith("etappe_") => "Etappe: " + BedingungNamen.GetValueOrDefault(e[7..], e[7..]),
+        _ => BedingungNamen.GetValueOrDefault(art ?? "", art),
+    };
 
     // --- Live ---
     static JsonObject RaumVon(Anfrage a) => Takt(Raeume.GetValueOrDefault(long.Parse(a.R("id"))) ?? throw new Fehler(404, "Raum " + a.R("id") + " unbekannt"));

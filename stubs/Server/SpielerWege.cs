@@ -117,7 +117,15 @@ public static class SpielerWege
         });
         Post("/api/diagnose", a => { Ich(a).Diagnosen.Add(a.B.DeepClone()); return null; });
         Post("/api/modelle/teile", a => { Teilelisten[a.B.S("CarFile") + "#" + a.B.S("Config")] = a.B.DeepClone(); return null; });
-        Post("/api/stimme", a => throw new Fehler(404, "keine Sprachausgabe"));
+        // Sprachausgabe: eine stille WAV (16 bit mono, 22050 Hz), so lang, wie man den Text spricht (15 Zeichen je Sekunde).
+        PostRoh("/api/stimme", "audio/wav", a =>
+        {
+            int daten = (int)(a.P("text").Length / 15.0 * 22050) * 2;
+            var w = new BinaryWriter(new MemoryStream());
+            w.Write("RIFF"u8); w.Write(36 + daten); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
+            w.Write(22050); w.Write(22050 * 2); w.Write((short)2); w.Write((short)16); w.Write("data"u8); w.Write(daten); w.Write(new byte[daten]);
+            return ((MemoryStream)w.BaseStream).ToArray();
+        });
         Post("/api/haushalt/buchungen", a => { Ich(a).Buchungen.AddRange((a.B["buchungen"] as JsonArray ?? throw new Fehler(400, "Feld 'buchungen' fehlt")).Select(b => b?.DeepClone())); return null; });
         Post("/api/haushalt/vermoegen", a => { Ich(a).Vermoegen = a.B.DeepClone(); return null; });
         Get("/api/verschleiss", a => Verschleiss.GetValueOrDefault(a.Ich)?.DeepClone() ?? new JsonObject { ["an"] = false, ["faktoren"] = new JsonObject(), ["treffer"] = 2, ["panne_runden"] = 0, ["panne_start"] = 0 });

@@ -107,7 +107,14 @@ public static class Vorgaenge
                 Handel.Muss(v.F("empfaenger") == a.Ich || v.F("verleiher") == a.Ich, "nicht deine Leihe");
                 return v.Daten?.DeepClone() ?? new JsonObject();
             });
-            Get(vor + "/faelle/{id}/daten", a => throw new Fehler(404, "Fall " + a.R("id") + " unbekannt"));
+            // Die Angaben des Fall-Autos, wie der Fall sie traegt: Modell, Konfiguration, Zustand, die kaputten Teile.
+            Get(vor + "/faelle/{id}/daten", a =>
+            {
+                var f = Fall(a.Ich).FirstOrDefault(x => x.S("id") == a.R("id")) ?? throw new Fehler(404, "Fall " + a.R("id") + " unbekannt");
+                var d = new JsonObject();
+                foreach (var k in new[] { "car_file", "config", "modell", "zustand", "teile" }) d[k] = f.K(k);
+                return d;
+            });
         }
 
         // Bauauftraege stellt der Server selbst aus: je Spieler zwei feste, schlichte Auftraege.
@@ -175,13 +182,15 @@ public static class Vorgaenge
         var b = new JsonObject
         {
             ["id"] = NeueId(), ["stufe"] = r.S("stufe"), ["auftraggeber"] = r.S("ersteller"), ["titel"] = "Bau-Rennen #" + r.S("id"), ["text"] = "Bau-Rennen #" + r.S("id"),
-            ["praemie"] = 0, ["art"] = r.S("art") == "motor" ? "motorrennen" : "rennen", ["modelle"] = new JsonArray(r["modell"]?.DeepClone()), ["status"] = "angenommen", ["angenommen_am"] = Jetzt(), ["frist"] = r.S("endet_am"),
+            ["praemie"] = 1.5, ["art"] = r.S("art") == "motor" ? "motorrennen" : "rennen", ["modelle"] = new JsonArray(r["modell"]?.DeepClone()), ["status"] = "angenommen", ["angenommen_am"] = Jetzt(), ["frist"] = r.S("endet_am"),
             ["wuensche"] = new JsonArray(new JsonObject { ["art"] = "mechanik_min", ["wert"] = 1.0 }, new JsonObject { ["art"] = "karosserie_min", ["wert"] = 1.0 }),
         };
         Bau(ich).Add(b);
         RennFolgen[b.S("id")] = folge;
         return b.S("id");
     }
+
+    public static JsonObject BauVon(string ich, string id) => Bau(ich).First(b => b.S("id") == id);
 
     static List<JsonObject> Bau(string ich)
     {
@@ -312,8 +321,11 @@ public static class Vorgaenge
             case ("auftrag", "annehmen"):
                 v.Status = "in_arbeit";
                 v.J["reparierer"] = ich;
-                v.J["auto_bei"] = ich;
-                Kopie(v, ich);
+                // Das Auto ist beim Reparierer, sobald seine Kopie zugestellt ist; bis dahin traegt
+                // der Auftrag diese Sendung als auto_tausch.
+                var kopie = Kopie(v, ich);
+                v.J["auto_tausch"] = kopie.Id;
+                kopie.Bei = akt => { if (akt == "zugestellt" && v.Status == "in_arbeit") v.J["auto_bei"] = ich; };
                 break;
             case ("auftrag", "fertig"):
                 if (auto != null) Schritt(v, ich, aktion, auto, geber, () => { v.Status = "zur_abnahme"; v.J["auto_bei"] = geber; });
@@ -322,7 +334,12 @@ public static class Vorgaenge
             case ("auftrag", "aufgeben"):
                 void Aufgeben() { v.Status = "aufgegeben"; v.J["auto_bei"] = geber; Zurueck(v, geber, "aufgegeben", "money"); }
                 if (auto != null) Schritt(v, ich, aktion, auto, geber, Aufgeben);
-                else { Aufgeben(); Zurueck(v, geber, "aufgegeben"); v.Entfernen.Add(ich); }
+                else
+                {
+                    // Ohne Auto: die steckende Kopie kommt nicht mehr an.
+                    if (Speicher.Tausche.GetValueOrDefault(v.F("auto_tausch") ?? "") is { Zu: not null } steckt) { steckt.Zu = null; steckt.Status = "abgebrochen"; }
+                    Aufgeben(); Zurueck(v, geber, "aufgegeben"); v.Entfernen.Add(ich);
+                }
                 break;
             case ("auftrag", "reklamieren"):
                 void Reklamieren() { v.Status = "in_arbeit"; v.J["auto_bei"] = v.F("reparierer"); v.J["reklamationen"] = v.J.I("reklamationen") + 1; }
