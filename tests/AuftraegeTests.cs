@@ -131,6 +131,32 @@ public class AuftraegeTests
         Assert.Equal(vorher + 333, GlobalData.PlayerMoney);
     }
 
+    [Fact]
+    public void J33_SteckendesAuftragsautoOhneAutoAufgeben()
+    {
+        var neu = w.Als("ben", HttpMethod.Post, "/api/auftraege", new JObject { ["auto"] = FremdesAuto("car_kombi", "BEN 34"), ["aufgaben"] = new JArray("bremsen") }.ToString());
+        string id = (string)neu["id"];
+        w.Als("ben", HttpMethod.Post, "/api/tausch/" + (string)neu["auto_tausch"] + "/abgegeben");
+        w.Als("anna", HttpMethod.Post, "/api/auftraege/" + id + "/annehmen");
+        // Das Parkhaus ist inzwischen voll: das Auto steckt beim Server, aufgeben geht ohne Auto.
+        var park = Parkhaus();
+        var frei = Enumerable.Range(0, park.Length).Where(i => string.IsNullOrEmpty(park[i]?.carToLoad)).ToList();
+        frei.ForEach(i => Parken("car_coupe", "VOLL " + i));
+        try
+        {
+            Abgleich();
+            w.Bis("In Arbeit (1)", 8, "klick Reparatur (");
+            Assert.Contains("Kein freier Platz im Parkhaus.", w.Bis("Kein freier Platz", 5, "klick In Arbeit (", "klick in Arbeit"));
+            Klick("Aufgeben", "Ja, aufgeben", 2);
+            Assert.Contains("Auftrag Kombi 1.6 aufgegeben - das Auto geht an ben zurück.", w.Bis("aufgegeben - das Auto", 8, "klick Ja, aufgeben"));
+            Assert.Equal("aufgegeben", (string)Auftrag("ben", id)["status"]);
+            Assert.Contains(w.Als("ben", HttpMethod.Get, "/api/zustellungen"), t => (string)t["auftrag_id"] == id && (string)t["art"] == "car");
+        }
+        finally { frei.ForEach(i => park[i] = new NewCarData()); }
+        Abgleich();
+        Assert.False(ImParkhaus("BEN 34"));
+    }
+
     // Einen Auftrag fuer ein eigenes Coupe im Parkhaus erteilen, bis zur Wahl der Aufgaben.
     private void Erteilen(string kennzeichen)
     {
@@ -211,6 +237,8 @@ public class AuftraegeTests
         w.Start.Befehl("klick Annehmen");
         string bild = w.Bis("Angenommen: Kombi 1.6", 8, "klick Ja, annehmen");
         Assert.Contains("Antwort bis spätestens Feierabend", bild);
+        var fall = w.Als("anna", HttpMethod.Get, "/api/faelle")["angenommen"].First(f => (string)f["status"] == "in_arbeit");
+        Assert.Equal("car_kombi/brakepad_1", (string)w.Als("anna", HttpMethod.Get, "/api/faelle/" + (string)fall["id"] + "/daten")["teile"][0]);
 
         Job job = null;
         for (int i = 0; i < 3 && job == null; i++) { Abgleich(); w.Start.Warten(1); job = og.Jobs.FirstOrDefault(Autodoktor.IstFall); }

@@ -144,7 +144,15 @@ public class RennenTests
         bild = w.Bis("(WS-P 303)", 3, "klick Vergleich");
         Assert.Contains("4.00  4: 3.00 … 1.00  190  0 +1", bild);
         bild = w.Bis("Kombi 1.6  anna  4.00", 5, "klick alle Spieler");
-        Assert.Contains("Kombi 1.6  anna  4.00  1  " + Zeit(zeit), bild);
+        Assert.Contains("Kombi 1.6  anna  4.00  0 +1  -  -", bild);
+        // ben faehrt ein aehnliches Auto (Leistung +-15 %) fliegend, cara ein doppelt so starkes: ben steht nach Median vorn, cara fehlt.
+        var mein = w.Als("anna", HttpMethod.Get, "/api/setups?strecke=Race_track_1&modell=car_kombi&nur_modell=true")["einstellungen"][0];
+        foreach (var (wer, ps) in new[] { ("ben", (int)mein["ps"] + 10), ("cara", (int)mein["ps"] * 2) })
+            w.Als(wer, HttpMethod.Post, "/api/runden", new Newtonsoft.Json.Linq.JObject { ["strecke"] = "Race_track_1", ["zeit_ms"] = zeit + 500, ["runden"] = 99, ["modell"] = "car_coupe",
+                ["autoname"] = "Coupe " + wer, ["setup"] = new Newtonsoft.Json.Linq.JObject { ["schluessel"] = wer, ["ps"] = ps, ["antrieb"] = mein["antrieb"], ["art"] = "fliegend" } }.ToString());
+        bild = w.Bis("Coupe ben", 5, "klick neu laden");
+        Assert.True(bild.IndexOf("Coupe ben  ben") >= 0 && bild.IndexOf("Coupe ben  ben") < bild.IndexOf("Kombi 1.6  anna"), bild);
+        Assert.DoesNotContain("Coupe cara", bild);
         w.Start.Befehl("klick meine");
         w.Start.Befehl("taste F8");
         // Im Tuning-Fenster des Spiels (Getriebe-Reiter) stellt die Tuninghilfe den Vorschlag auf die Schieber.
@@ -283,7 +291,7 @@ public class RennenTests
         w.Bis("Geist", 3, "klick Rennen");
         string bild = w.Bis("Strecke:", 5, "klick Geist");
         for (int i = 0; i < 4 && !bild.Contains("187 km/h"); i++) bild = w.Bis("187 km/h", 2, "klick >");
-        Assert.Contains("anna  Coupe 3.0  187 km/h", bild);
+        Assert.Contains("anna  Coupe 3.0  187 km/h  Pokal", bild);
     }
 
     [Fact]

@@ -241,6 +241,13 @@ public class TauschTests : IDisposable
         Assert.Contains("in die Auktion", bild);
         var auktionen = w.Als("anna", HttpMethod.Get, "/api/auktionen")["auktionen"];
         Assert.Contains(auktionen, a => (string)a["kennzeichen"] == "T6-X 9" && (string)a["status"] == "laufend" && (int)a["schritt"] == 1000);
+        // NPCs bieten ab der halben Laufzeit (--auktion=30: nach 15 s), nach 30 s faellt der Zuschlag; der Erloes kommt mit dem Abgleich.
+        int geld = GlobalData.PlayerMoney;
+        var x = Bis(() => w.Als("anna", HttpMethod.Get, "/api/auktionen")["auktionen"].First(a => (string)a["kennzeichen"] == "T6-X 9"), a => (string)a["status"] == "verkauft", 40);
+        Assert.True((int?)x["endpreis"] > 0, x.ToString());
+        F6();
+        for (int i = 0; i < 50 && GlobalData.PlayerMoney == geld; i++) w.Start.Warten(0.2);
+        Assert.Equal(geld + (int)x["endpreis"], GlobalData.PlayerMoney);
     }
 
     [Fact]

@@ -28,7 +28,7 @@ public class Werkstatt
         int port = ((IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
         Server = "http://127.0.0.1:" + port;
-        new Thread(() => global::Server.Program.Main(new[] { port.ToString() })) { IsBackground = true }.Start();
+        new Thread(() => global::Server.Program.Main(new[] { port.ToString(), "--auktion=30" })) { IsBackground = true }.Start();
         for (int i = 0; i < 100 && !Erreichbar(); i++) Thread.Sleep(100);
         string ordner = Path.Combine(Path.GetTempPath(), "cms21-test-" + Guid.NewGuid().ToString("N"));
         Start = new Start(ordner, Server, "tok-anna", Path.Combine(AppContext.BaseDirectory, "Spielstand.json"));
