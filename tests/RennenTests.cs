@@ -146,8 +146,8 @@ public class RennenTests
         bild = w.Bis("Kombi 1.6  anna  4.00", 5, "klick alle Spieler");
         Assert.Contains("Kombi 1.6  anna  4.00  0 +1  -  -", bild);
         // ben faehrt ein aehnliches Auto (Leistung +-15 %) fliegend, cara ein doppelt so starkes: ben steht nach Median vorn, cara fehlt.
-        var mein = w.Als("anna", HttpMethod.Get, "/api/setups?strecke=Race_track_1&modell=car_kombi&nur_modell=true")["einstellungen"][0];
-        foreach (var (wer, ps) in new[] { ("ben", (int)mein["ps"] + 10), ("cara", (int)mein["ps"] * 2) })
+        var mein = w.Als("anna", HttpMethod.Get, "/api/setups?strecke=Race_track_1&modell=car_kombi&nur_modell=true")["einstellungen"].First(e => (int)e["ps"] == 190);
+        foreach (var (wer, ps) in new[] { ("ben", 200), ("cara", 380) })
             w.Als(wer, HttpMethod.Post, "/api/runden", new Newtonsoft.Json.Linq.JObject { ["strecke"] = "Race_track_1", ["zeit_ms"] = zeit + 500, ["runden"] = 99, ["modell"] = "car_coupe",
                 ["autoname"] = "Coupe " + wer, ["setup"] = new Newtonsoft.Json.Linq.JObject { ["schluessel"] = wer, ["ps"] = ps, ["antrieb"] = mein["antrieb"], ["art"] = "fliegend" } }.ToString());
         bild = w.Bis("Coupe ben", 5, "klick neu laden");
