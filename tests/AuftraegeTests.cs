@@ -131,6 +131,32 @@ public class AuftraegeTests
         Assert.Equal(vorher + 333, GlobalData.PlayerMoney);
     }
 
+    [Fact]
+    public void J33_SteckendesAuftragsautoOhneAutoAufgeben()
+    {
+        var neu = w.Als("ben", HttpMethod.Post, "/api/auftraege", new JObject { ["auto"] = FremdesAuto("car_kombi", "BEN 34"), ["aufgaben"] = new JArray("bremsen") }.ToString());
+        string id = (string)neu["id"];
+        w.Als("ben", HttpMethod.Post, "/api/tausch/" + (string)neu["auto_tausch"] + "/abgegeben");
+        w.Als("anna", HttpMethod.Post, "/api/auftraege/" + id + "/annehmen");
+        // Das Parkhaus ist inzwischen voll: das Auto steckt beim Server, aufgeben geht ohne Auto.
+        var park = Parkhaus();
+        var frei = Enumerable.Range(0, park.Length).Where(i => string.IsNullOrEmpty(park[i]?.carToLoad)).ToList();
+        frei.ForEach(i => Parken("car_coupe", "VOLL " + i));
+        try
+        {
+            Abgleich();
+            w.Bis("In Arbeit (1)", 8, "klick Reparatur (");
+            Assert.Contains("Kein freier Platz im Parkhaus.", w.Bis("Kein freier Platz", 5, "klick In Arbeit (", "klick in Arbeit"));
+            Klick("Aufgeben", "Ja, aufgeben", 2);
+            Assert.Contains("Auftrag Kombi 1.6 aufgegeben - das Auto geht an ben zurück.", w.Bis("aufgegeben - das Auto", 8, "klick Ja, aufgeben"));
+            Assert.Equal("aufgegeben", (string)Auftrag("ben", id)["status"]);
+            Assert.Contains(w.Als("ben", HttpMethod.Get, "/api/zustellungen"), t => (string)t["auftrag_id"] == id && (string)t["art"] == "car");
+        }
+        finally { frei.ForEach(i => park[i] = new NewCarData()); }
+        Abgleich();
+        Assert.False(ImParkhaus("BEN 34"));
+    }
+
     // Einen Auftrag fuer ein eigenes Coupe im Parkhaus erteilen, bis zur Wahl der Aufgaben.
     private void Erteilen(string kennzeichen)
     {
@@ -211,6 +237,8 @@ public class AuftraegeTests
         w.Start.Befehl("klick Annehmen");
         string bild = w.Bis("Angenommen: Kombi 1.6", 8, "klick Ja, annehmen");
         Assert.Contains("Antwort bis spätestens Feierabend", bild);
+        var fall = w.Als("anna", HttpMethod.Get, "/api/faelle")["angenommen"].First(f => (string)f["status"] == "in_arbeit");
+        Assert.Equal("car_kombi/brakepad_1", (string)w.Als("anna", HttpMethod.Get, "/api/faelle/" + (string)fall["id"] + "/daten")["teile"][0]);
 
         Job job = null;
         for (int i = 0; i < 3 && job == null; i++) { Abgleich(); w.Start.Warten(1); job = og.Jobs.FirstOrDefault(Autodoktor.IstFall); }
@@ -274,6 +302,8 @@ public class AuftraegeTests
         string bild = Klick("Anlegen", "wartet auf den Start");
         var neu = w.Als("anna", HttpMethod.Get, "/api/bau_rennen")["rennen"].Select(r => (long)r["id"]).Where(i => i > vorher).ToList();
         Assert.True(neu.Count == 1, bild);
+        // Eine noch offene Ansage eines frueheren Rennens wegklicken, sonst wartet die naechste.
+        if (bild.Contains("[Verstanden]")) w.Start.Befehl("klick Verstanden");
         return neu[0];
     }
 
@@ -290,6 +320,12 @@ public class AuftraegeTests
         var r = Rennen("ben", id);
         Assert.Equal("laeuft", (string)r["status"]);
         Assert.Equal(2, r["teilnehmer"].Count());
+        // hard: alles ausser F8 ist gesperrt; der Kommentator sagt den Start mit Stimme an.
+        w.Start.Befehl("taste F8");
+        Assert.Contains("F6 ist im Bau-Rennen #" + id + " (hard) gesperrt", w.Bis("ist im Bau-Rennen", 3, "taste F6"));
+        w.Fenster("F8", "Aufträge");
+        for (int i = 0; i < 25 && GameObject.Find("CMS21_Kommentatorstimme")?.GetComponent<AudioSource>()?.clip == null; i++) w.Start.Warten(0.2);
+        Assert.True(GameObject.Find("CMS21_Kommentatorstimme")?.GetComponent<AudioSource>()?.clip?.length > 1, string.Join("\n", w.Start.Log()));
 
         // Aussteigen geht im laufenden Rennen ueber dessen Bauauftrag.
         w.Bis("Zurückgeben", 5, "klick Zum Auftrag");
@@ -299,6 +335,16 @@ public class AuftraegeTests
         r = Rennen("ben", id);
         Assert.DoesNotContain(r["teilnehmer"], t => (string)t["name"] == "anna");
         Assert.Contains(r["teilnehmer"], t => (string)t["name"] == "ben");
+
+        // ben liefert als Erster ab: 50 % Bonus auf den Verkaufswert, das Rennen ist fertig.
+        string bau = (string)r["teilnehmer"].Single(t => (string)t["name"] == "ben")["bauauftrag_id"];
+        var ab = w.Als("ben", HttpMethod.Post, "/api/bauauftraege/" + bau + "/abliefern",
+            new JObject { ["teil_id"] = "car_kombi", ["zustand_mechanik"] = 1, ["zustand_karosserie"] = 1, ["wert"] = 4000, ["daten"] = "{}" }.ToString());
+        w.Als("ben", HttpMethod.Post, "/api/tausch/" + (string)ab["tausch_id"] + "/abgegeben");
+        Assert.Equal(6000, (int)w.Als("ben", HttpMethod.Get, "/api/bauauftraege")["meine"].Single(b => (string)b["id"] == bau)["lohn"]);
+        Abgleich();
+        w.Bis("Rennen (", 5, "klick Bau (");
+        Assert.Contains("Sieger ben", w.Bis("Sieger ben", 5, "klick Rennen ("));
 
         // Ein zweites Rennen vor dem Start abbrechen.
         long id2 = RennenAnlegen();
@@ -319,7 +365,10 @@ public class AuftraegeTests
         Klick("Karosserie", "✓ Karosserie", 2);
         Klick("Schrauben", "✗ Schrauben", 2);
         long id = RennenAnlegen();
+        Assert.Contains("Etappe: Karosserie.", Steuerung.Bildschirm());
+        Assert.Contains("Handicap (die ganze Rennzeit aus): Schrauben.", Steuerung.Bildschirm());
         Klick("Starten", "Gesucht: car_kombi");
+        Assert.Contains("Etappen: Karosserie.", w.Bis("Etappen: Karosserie.", 5));
         w.Bis("Handicap aktiv", 5);
         Assert.Contains(w.Start.Log(), z => z.Contains("Handicap: aus: fast_mount (2)"));
         Assert.Equal(new[] { false, false, false }, (bool[])schrauben.Unlocked);
@@ -467,8 +516,10 @@ public class AuftraegeTests
             Assert.True(Geprueft(), Steuerung.Bildschirm());
             for (int i = 0; i < 5 && (string)Rennen("anna", id)["status"] == "laeuft"; i++) { w.Start.Befehl("klick Abliefern"); w.Start.Warten(1.5); }
             var r = Rennen("anna", id);
-            Assert.Equal("beendet", (string)r["status"]);
+            Assert.Equal("fertig", (string)r["status"]);
             Assert.Equal("anna", (string)r["sieger"]);
+            Assert.False(string.IsNullOrEmpty((string)r["modell_name"]));
+            Assert.Contains("Dein " + (string)r["modell_name"] + " war als Erster fertig", w.Bis("war als Erster fertig", 10));
         }
         finally
         {
