@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace Beispiel
 {
-    public class Start
+    public partial class Start
     {
         private readonly Mod mod = new Mod();
         private readonly List<string> log = new List<string>();
@@ -40,6 +40,7 @@ namespace Beispiel
             if (schrottplatz != null) UnityEngine.Object.Destroy(schrottplatz.gameObject);
             schrottplatz = name == "Junkyard" ? new GameObject("Schrottplatz").AddComponent<JunkyardGenerator>() : null;
             schrottplatz?.Generate();
+            SzeneDesSpiels(name);
         }
 
         public void Frame()
@@ -50,6 +51,7 @@ namespace Beispiel
             mod.OnLateUpdate();
             mod.OnGUI();
             Steuerung.FrameEnde();
+            Spieluhr();
         }
 
         /// <summary>Frames in real time, about 30 a second.</summary>
@@ -81,6 +83,8 @@ namespace Beispiel
                 case "fokus": Steuerung.Fokus(int.Parse(arg)); break;
                 case "tippen": Steuerung.Tippen(arg); break;
                 case "szene": Szene(arg); break;
+                case "holen": case "parken": case "abnehmen": case "autokauf": case "auftrag": case "ablehnen": case "erneuern": case "abgeben": case "absagen":
+                case "einkaufen": case "verkaufen": case "lackieren": case "ausrichten": case "scheinwerfer": case "speichern": Spielzug(teile[0].ToLowerInvariant(), arg); break;
                 case "warte": Warten(double.Parse(arg, System.Globalization.CultureInfo.InvariantCulture)); return;
                 default: throw new ArgumentException("Unbekannter Befehl: " + zeile);
             }

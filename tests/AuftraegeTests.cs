@@ -203,8 +203,6 @@ public class AuftraegeTests
     public void J36_FallAnnehmenImSpielLoesenUndLohnBekommen()
     {
         var og = UnityEngine.Object.FindObjectOfType<OrderGenerator>();
-        og.GenerateNewJob();
-        var car = AmPlatz(5, "FALL 36", 0.95f);
         w.Fenster("F8", "Aufträge");
         w.Bis("500 CR", 5, "klick Fälle (");
         w.Bis("[Annehmen]", 3, "klick 500 CR");
@@ -216,20 +214,20 @@ public class AuftraegeTests
         for (int i = 0; i < 3 && job == null; i++) { Abgleich(); w.Start.Warten(1); job = og.Jobs.FirstOrDefault(Autodoktor.IstFall); }
         Assert.NotNull(job);
         Assert.Equal("car_kombi", job.carFile);
-        og.TakeJob(job);
-        og.PrepareJob(car, job);
-        var teil = car.GetPartScriptCache()[0];
+        // Im Spiel annehmen: das Auto kommt an einen freien Platz; den Bremsbelag erneuern und abgeben.
+        w.Start.Befehl("auftrag " + job.id);
+        int platz = job.carLoaderID;
+        var teil = CarLoaderPlaces.Get().carLoaders[platz].GetPartScriptCache().First(p => p.id == "brakepad_1");
         Assert.Equal(Autodoktor.Defekt, teil.Condition);
+        w.Start.Befehl("erneuern " + platz);
+        w.Start.Befehl("abgeben " + platz);
         int vorher = GlobalData.PlayerMoney;
-        teil.Condition = 1f;
-        og.EndJob(job, car);
         Abgleich();
         bild = w.Bis("Fall gelöst", 8);
         Assert.Contains("Fall gelöst: Kombi 1.6! Der Lohn von 500 CR kommt gleich.", bild);
         Abgleich();
         for (int i = 0; i < 50 && GlobalData.PlayerMoney == vorher; i++) w.Start.Warten(0.2);
         Assert.Equal(vorher + 500, GlobalData.PlayerMoney);
-        UnityEngine.Object.Destroy(car.gameObject);
     }
 
     [Fact]
@@ -327,36 +325,30 @@ public class AuftraegeTests
         // Auf dem Schrottplatz einen Kombi kaufen: das Spiel stellt ihn ins Parkhaus.
         w.Start.Warten(1.5);
         w.Start.Befehl("szene Junkyard");
-        var kombi = UnityEngine.Object.FindObjectsOfType(UnhollowerRuntimeLib.Il2CppType.Of<CarLoader>()).Select(o => o.TryCast<CarLoader>())
-            .First(c => c.carToLoad == "car_kombi" && c.transform.parent?.name == "Schrottplatz");
-        string kz = kombi.LicensePlatesData.FactoryLicensePlateNumber;
-        UnityEngine.Object.FindObjectOfType<GameScript>().BuyCar(kombi);
-        UnityEngine.Object.FindObjectOfType<NotificationCenter>().MoveCarToParking(kombi);
+        var kombis = UnityEngine.Object.FindObjectsOfType(UnhollowerRuntimeLib.Il2CppType.Of<CarLoader>()).Select(o => o.TryCast<CarLoader>())
+            .Where(c => c.carToLoad == "car_kombi" && c.transform.parent?.name == "Schrottplatz").ToList();
+        w.Start.Befehl("autokauf car_kombi");
+        string kz = kombis.First(c => string.IsNullOrEmpty(c.carToLoad)).LicensePlatesData.FactoryLicensePlateNumber;
         w.Start.Warten(0.5);
         w.Start.Befehl("szene garage");
-        GameObject platz = null;
+        int platz = -1;
         try
         {
             for (int i = 0; i < 50 && !Rennen("anna", id)["kennzeichen"].Any(k => (string)k == kz); i++) w.Start.Warten(0.2);
             Assert.Contains(Rennen("anna", id)["kennzeichen"], k => (string)k == kz);
             Assert.Contains(w.Start.Log(), z => z.Contains("Haushaltsbuch: Kombi 1.6 fuer 1200 CR gekauft (draussen)."));
 
-            // Der Fund an einem Werkstattplatz, die Karosserie ganz ab: die Etappe geht an den Server.
+            // Den Fund aus dem Parkhaus an einen Werkstattplatz holen, die Karosserie ganz ab: die Etappe geht an den Server.
             Abgleich();
-            var car = AmPlatz(6, kz, 1f);
-            platz = car.gameObject;
-            foreach (var n in new[] { "door_front_left", "hood" })
-            {
-                var h = new GameObject(n);
-                h.transform.SetParent(platz.transform);
-                car.carParts.Add(new CarPart { name = n, handle = h, Unmounted = true });
-            }
+            w.Start.Befehl("holen " + Array.FindIndex(Parkhaus().ToArray(), d => d?.LicensePlatesData?.FactoryLicensePlateNumber == kz));
+            platz = Array.FindIndex(CarLoaderPlaces.Get().carLoaders.ToArray(), c => c != null && c.carToLoad == "car_kombi" && c.LicensePlatesData?.FactoryLicensePlateNumber == kz);
+            w.Start.Befehl("abnehmen " + platz);
             for (int i = 0; i < 60 && Rennen("anna", id)["etappen"]["karosserie"] == null; i++) w.Start.Warten(0.2);
             Assert.Contains(Rennen("anna", id)["etappen"]["karosserie"]?["kennzeichen"] ?? new JArray(), k => (string)k == kz);
         }
         finally
         {
-            UnityEngine.Object.Destroy(platz);
+            if (platz >= 0) w.Start.Befehl("parken " + platz);
             var park = Parkhaus();
             for (int i = 0; i < park.Length; i++) if (park[i]?.LicensePlatesData?.FactoryLicensePlateNumber == kz) park[i] = new NewCarData();
         }

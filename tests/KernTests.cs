@@ -216,17 +216,16 @@ public class KernTests
     [Fact]
     public void HaushaltsbuchBuchtVerkaufUndSendetIhnNachDemSpeichern()
     {
-        var teil = new Item("muffler_1") { Condition = 0.8f };
-        Inventar.Add(teil, false);
+        w.Start.Befehl("einkaufen muffler_1");
         w.Start.Warten(0.5);
         int geld = GlobalData.PlayerMoney;
-        UnityEngine.Object.FindObjectOfType<NotificationCenter>().SellItem(teil);
+        w.Start.Befehl("verkaufen muffler_1");
         Warte(() => Haushalt.LetzteArt == "verkauf_teil" && GlobalData.PlayerMoney > geld, 3);
         Assert.Equal("verkauf_teil", Haushalt.LetzteArt);
         string buch = Path.Combine(MelonUtils.UserDataDirectory, "CMS21_Haushalt.txt");
         Assert.Contains(File.ReadAllLines(buch), z => z.Split('\t')[3] == "verkauf_teil" && z.Split('\t')[4] == "muffler_1");
         System.Threading.Thread.Sleep(20);
-        GarageLoader.instance.Save(false);
+        w.Start.Befehl("speichern");
         bool Gesendet()
         {
             lock (Server.Speicher.Sperre)
@@ -256,14 +255,17 @@ public class KernTests
             return Haushalt.LetzteArt;
         }
         int geld = GlobalData.PlayerMoney;
-        var kauf = Resources.FindObjectsOfTypeAll(UnhollowerRuntimeLib.Il2CppType.Of<CMS.UI.Windows.ShopBuyWindow>())[0].Cast<CMS.UI.Windows.ShopBuyWindow>();
-        kauf.itemID = "sparkplug_1";
-        kauf.currentAmount = 1;
-        kauf.UpdatePrice();
-        Assert.Equal("kauf_teil", Art(kauf.BuyAction));
-        var auto = UnityEngine.Object.FindObjectsOfType(UnhollowerRuntimeLib.Il2CppType.Of<CarLoader>()).Select(o => o.TryCast<CarLoader>()).First(c => c != null && !c.customerCar && c.GetCarPrice() > 0);
-        Assert.Equal("kauf_auto", Art(() => UnityEngine.Object.FindObjectOfType<GameScript>().BuyCar(auto)));
-        Assert.Equal("dienstleistung", Art(() => GlobalData.AddPlayerMoney(-250)));
+        string buch = Path.Combine(MelonUtils.UserDataDirectory, "CMS21_Haushalt.txt");
+        Assert.Equal("kauf_teil", Art(() => w.Start.Befehl("einkaufen sparkplug_1")));
+        // Ein Auto kauft man draussen; zurueck in der Werkstatt steht es im Buch.
+        w.Start.Befehl("szene Junkyard");
+        w.Start.Befehl("autokauf car_coupe");
+        w.Start.Befehl("szene garage");
+        Warte(() => File.ReadAllLines(buch).Last().Contains("kauf_auto\tcar_coupe"), 3);
+        Assert.Equal(new[] { "kauf_auto", "car_coupe", "-1200" }, File.ReadAllLines(buch).Last().Split('\t')[3..6]);
+        var park = UnityEngine.Object.FindObjectOfType<ProfileManager>().GetSelectedProfileData(false).carsOnParking;
+        for (int i = 0; i < park.Length; i++) if (park[i]?.carToLoad == "car_coupe" && park[i].LicensePlatesData?.FactoryLicensePlateNumber?.StartsWith("SY ") == true) park[i] = new NewCarData();
+        Assert.Equal("dienstleistung", Art(() => w.Start.Befehl("lackieren 0")));
         Assert.Equal("konto", Art(() => Spiel.GeldBuchen(250, "konto", "")));
 
         var verkauft = new GameObject("car_verkauf").AddComponent<CarLoader>();
@@ -273,7 +275,7 @@ public class KernTests
         GlobalData.AddPlayerMoney(4000);
         var log = Warte(() => false, 1.5);
         Assert.Contains(log, z => z.Contains("Haushaltsbuch: 4000 CR als verkauf_auto (car_verkauf)"));
-        string letzte = File.ReadAllLines(Path.Combine(MelonUtils.UserDataDirectory, "CMS21_Haushalt.txt")).Last();
+        string letzte = File.ReadAllLines(buch).Last();
         Assert.Equal(new[] { "verkauf_auto", "car_verkauf", "4000" }, letzte.Split('\t')[3..6]);
         GlobalData.PlayerMoney = geld;
     }

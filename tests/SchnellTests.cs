@@ -176,22 +176,20 @@ public class SchnellTests
         CMS21_Multiplayer.Konfig.WunschAuftraegeSetzen(true);
         string bild = w.Bis("jeder 5. ein Coupe", 2);
         Assert.Contains("Schrottplatz  mind. 1 Coupe", bild);
-        // Kundenauftraege: das Spiel wuerfelt neue Auftraege; etwa jeder fuenfte nimmt die Wunschmarke.
+        // Kundenauftraege: das Spiel bringt neue Auftraege (die angebotenen abgelehnt); etwa jeder fuenfte nimmt die Wunschmarke.
         var gen = Object.FindObjectOfType<OrderGenerator>();
-        var jobs = gen.Jobs.ToList();
-        var gewaehlt = gen.selectedJobs.ToList();
-        gen.Jobs.Clear(); gen.selectedJobs.Clear();
         w.Start.Log();
-        bool wunsch = false;
-        for (int i = 0; i < 60 && !wunsch; i++)
+        string wunsch = null;
+        for (int i = 0; i < 40 && wunsch == null; i++)
         {
-            gen.GenerateNewJob();
-            wunsch = w.Start.Log().Any(z => z.Contains("Kundenaufträge: dieser Auftrag aus 1 Coupe"));
-            if (wunsch) Assert.Equal("car_coupe", gen.Jobs[^1].carFile);
-            gen.Jobs.Clear();
+            foreach (var j in gen.Jobs.ToList()) w.Start.Befehl("ablehnen " + j.id);
+            w.Start.Warten(1.2);
+            var log = w.Start.Log();
+            int k = log.FindIndex(z => z.Contains("Kundenaufträge: dieser Auftrag aus 1 Coupe"));
+            if (k >= 0) wunsch = log.Skip(k).First(z => z.Contains("Spiel: Auftrag "));
         }
-        gen.Jobs.AddRange(jobs); gen.selectedJobs.AddRange(gewaehlt);
-        Assert.True(wunsch, "ein Auftrag mit der Wunschmarke");
+        Assert.True(wunsch != null, "ein Auftrag mit der Wunschmarke");
+        Assert.Contains(" - car_coupe:", wunsch);
         CMS21_Multiplayer.Konfig.WunschAuftraegeSetzen(false);
         w.Start.Befehl("taste F9");
         // Schrottplatz: nach dem Aufstellen sieht der Mod nach der Wunschmarke.

@@ -303,11 +303,7 @@ public class WerkstattTests
             w.Start.Befehl("klick Fertig");
 
             // The player fetches the car in the game's parking window: it goes to the wished bay.
-            orte.carLoaders[3] = new GameObject("Hebebuehne 1").AddComponent<CarLoader>();
-            orte.carLoaders[3].placeNo = 3;
-            var fenster = new GameObject("Parkhausfenster").AddComponent<CMS.UI.Windows.ParkingManagementWindow>();
-            fenster.currentSelectedSourceIndex = 0;
-            fenster.MoveCarFromParking();
+            w.Start.Befehl("holen 0");
             Assert.Equal("car_kombi", orte.GetCarLoaderForPlace(CarPlace.FLOOR_1).carToLoad);
             Assert.Null(ParkhausBucht.Wunsch);
 
@@ -318,7 +314,7 @@ public class WerkstattTests
         finally
         {
             ParkhausMarken.Setzen("WS-P 303", "");
-            if (orte.carLoaders[3] != null) { orte.carLoaders[3].carToLoad = ""; UnityEngine.Object.Destroy(orte.carLoaders[3].gameObject); orte.carLoaders[3] = null; }
+            if (CMS.Managers.CarPlaceManager.GetPlaceIsOccupied(3)) w.Start.Befehl("parken 3");
             park[0] = gespeichert;
             w.Start.Befehl("klick < Zurück");
         }

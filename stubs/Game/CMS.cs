@@ -204,7 +204,8 @@ namespace CMS.UI.Windows
         public void PrepareCarLoader(CarLoader carLoader) { this.carLoader = carLoader; }
         public void OnMeasureClick() { }
         public void ActivateMeasure() { }
-        public void ApplyCurrentMeasure() { }
+        // The measured correction set on all four wheels: the car runs straight.
+        public void ApplyCurrentMeasure() { if (carLoader != null) carLoader.WheelsAlignment = new WheelsAlignment(); }
         public void UpdateCarWheelAlignment() { }
         public void ApplyValueAction() { }
         public void SelectWheelAction() { }
@@ -218,13 +219,22 @@ namespace CMS.UI.Windows
         public void Hide() { IsActive = false; }
         public void PrepareCarLoader(CarLoader carLoader) { this.carLoader = carLoader; }
         public bool CanStartAlignment() => carLoader != null;
-        public void OnLampChange() { }
-        public void ChangeLamp() { }
+        public bool rechts;
+        public void OnLampChange() { ChangeLamp(); }
+        public void ChangeLamp() { rechts = !rechts; }
         public void AlignmentCheck() { }
-        public void OnUpArrowClick() { }
-        public void OnDownArrowClick() { }
-        public void OnLeftArrowClick() { }
-        public void OnRightArrowClick() { }
+        // Each arrow click moves the chosen lamp one step.
+        private void Stellen(float h, float v)
+        {
+            if (carLoader == null) return;
+            var l = rechts ? carLoader.HeadlampRightAlignment : carLoader.HeadlampLeftAlignment;
+            l.horizontal += h; l.vertical += v;
+            if (rechts) carLoader.HeadlampRightAlignment = l; else carLoader.HeadlampLeftAlignment = l;
+        }
+        public void OnUpArrowClick() { Stellen(0f, 0.01f); }
+        public void OnDownArrowClick() { Stellen(0f, -0.01f); }
+        public void OnLeftArrowClick() { Stellen(-0.01f, 0f); }
+        public void OnRightArrowClick() { Stellen(0.01f, 0f); }
     }
 
     public class WheelBalanceWindow : Base.Window
@@ -285,20 +295,7 @@ namespace CMS.UI.Windows
     {
         public string currentSelectedSourceCar = "";
         public int currentSelectedSourceSaveIndex, currentSelectedSourceIndex, currentSelectedSourceParkingLevel;
-        public void MoveCarFromParking()
-        {
-            var park = Object.FindObjectOfType<ProfileManager>()?.GetSelectedProfileData(false)?.carsOnParking;
-            var orte = CarLoaderPlaces.Get();
-            int i = currentSelectedSourceIndex;
-            if (park == null || orte == null || i < 0 || i >= park.Length || string.IsNullOrEmpty(park[i]?.carToLoad)) return;
-            var ziel = orte.GetFreePlace();
-            var lader = ziel == null ? null : orte.GetCarLoaderForPlace(orte.TransformToCarPlace(ziel));
-            if (lader == null) return;
-            var d = park[i];
-            lader.carToLoad = d.carToLoad; lader.ConfigVersion = d.configVersion; lader.customerCar = d.customerCar;
-            lader.CarInfoData = d.CarInfoData; lader.LicensePlatesData = d.LicensePlatesData;
-            park[i] = new NewCarData();
-        }
+        public void MoveCarFromParking() { Object.FindObjectOfType<ParkingManager>()?.MoveCarToGarage(currentSelectedSourceIndex); }
     }
 }
 namespace CMS.UI.Logic.Scrap
@@ -449,7 +446,14 @@ namespace CMS.Managers
             GlobalData.AddPlayerMoney(-GlobalData.CostPaintCar);
             return true;
         }
-        public void SubmitColor() { TryGetMoneyForPaint(); }
+        public Color color;
+        // Paid, the car's body parts take the chosen colour and paint.
+        public void SubmitColor()
+        {
+            if (carLoader == null || !TryGetMoneyForPaint()) return;
+            carLoader.color = color;
+            foreach (var p in carLoader.GetCarParts()) if (p != null) { carLoader.SetCarColor(p, color); carLoader.SetCarPaintType(p, paintType); }
+        }
     }
     public static class CarPlaceManager
     {

@@ -28,20 +28,56 @@ public class OrderGenerator : MonoBehaviour
     public float nextOrderTime, orderTimer, ChanceToEasyMode, ChanceMod;
     public Job GetJobForCarLoader(int placeNo) => selectedJobs.Find(j => j != null && j.carLoaderID == placeNo);
     public void Prepare() { foreach (var j in Jobs) if (j != null && j.id > LastUId) LastUId = j.id; foreach (var j in selectedJobs) if (j != null && j.id > LastUId) LastUId = j.id; }
+    /// <summary>Seconds between two new jobs and how many are offered at most (state file).</summary>
+    public float orderInterval;
+    public int maxJobs;
+    // The game's clock in the workshop: offered jobs run out, and a new one comes every orderInterval.
+    public void Update()
+    {
+        foreach (var j in Jobs) if (j != null) j.timeToEnd -= Time.deltaTime;
+        Jobs.RemoveAll(j => j == null || j.timeToEnd <= 0f);
+        if (Time.time < nextOrderTime) return;
+        nextOrderTime = Time.time + orderInterval;
+        if (Jobs.Count < maxJobs) GenerateNewJob();
+    }
+    // A customer's car with one worn part of its model, paid at twice the part's price.
     public void GenerateNewJob()
     {
         var autos = Object.FindObjectOfType<CarBundleLoader>()?.GetAllAvailableCars();
         if (autos == null || autos.Count == 0) return;
         var auto = autos[Random.Range(0, autos.Count)];
+        var gi = Object.FindObjectOfType<GameInventory>();
+        var teile = System.Array.FindAll(Werkstattplatz.Modellteile.TryGetValue(auto.CarID, out var t) ? t : new string[0], id => gi != null && !gi.IsBody(id));
+        var aufgabe = new JobTask { type = "Engine", subtype = "General", desc = "" };
+        if (teile.Length > 0)
+        {
+            string teil = teile[Random.Range(0, teile.Length)];
+            aufgabe.Parts.Add(new JobPart { ID = auto.CarID + "/" + teil, Name = gi.GetItemLocalizeName(teil) });
+            aufgabe.desc = gi.GetItemLocalizeName(teil);
+            aufgabe.partsCount = 1;
+        }
+        int lohn = 0;
+        foreach (var p in aufgabe.Parts) lohn += 2 * (gi?.GetItemPropertyCached(p.ID.Split('/')[^1])?.Price ?? 0);
         var aufgaben = new Il2CppReferenceArray<JobTask>(1);
-        aufgaben[0] = new JobTask();
-        AddJob(new Job { id = ++LastUId, carFile = auto.CarID, configVersion = auto.ConfigVersion, jobTasks = aufgaben, timeToEnd = orderTimer });
+        aufgaben[0] = aufgabe;
+        AddJob(new Job { id = ++LastUId, carFile = auto.CarID, configVersion = auto.ConfigVersion, jobTasks = aufgaben, jobPartsCount = aufgabe.partsCount,
+            globalCondition = Random.Range(0.4f, 0.9f), TotalPayout = lohn, timeToEnd = orderTimer });
     }
+    public void DeclineJob(Job job) => Jobs.Remove(job);
     public void AddJob(Job job) => Jobs.Add(job);
     public void TakeJob(Job job) { Jobs.Remove(job); selectedJobs.Add(job); }
     public void TakeMission(Job job) => TakeJob(job);
     public void GenerateMission(int missionID) => AddJob(new Job { id = ++LastUId, IsMission = true, MissionID = missionID });
-    public void PrepareJob(CarLoader carLoader, Job job) { if (carLoader != null && job != null) job.carLoaderID = carLoader.placeNo; }
+    // The job's car on its place: its parts worn to the job's condition, the asked-for parts broken.
+    public void PrepareJob(CarLoader carLoader, Job job)
+    {
+        if (carLoader == null || job == null) return;
+        job.carLoaderID = carLoader.placeNo;
+        var gefragt = new System.Collections.Generic.HashSet<string>();
+        foreach (var a in job.jobTasks ?? new Il2CppReferenceArray<JobTask>(0)) if (a?.Parts != null) foreach (var p in a.Parts) if (p != null) gefragt.Add(p.ID);
+        foreach (var ps in carLoader.GetComponentsInChildren<PartScript>(true))
+            ps.Condition = gefragt.Contains(ps.transform.parent?.name + "/" + ps.name) ? Random.Range(0.05f, 0.3f) : job.globalCondition;
+    }
     public void PrepareBodyParts(Job job) { if (job?.jobTasks != null) foreach (var t in job.jobTasks) if (t?.Parts != null) foreach (var p in t.Parts) PreparePart(p); }
     public void PreparePart(JobPart part) { if (part != null) { part.Done = false; part.Found = false; } }
     public void EndJob(Job job, CarLoader carLoader)

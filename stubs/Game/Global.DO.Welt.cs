@@ -88,8 +88,11 @@ public class GarageLoader : MonoBehaviour
         System.IO.Directory.CreateDirectory(ordner);
         int profil = Object.FindObjectOfType<ProfileManager>()?.GetSelectedProfile() ?? 0;
         System.IO.File.WriteAllText(System.IO.Path.Combine(ordner, "profile" + profil + ".cms21b"), GlobalData.PlayerMoney.ToString());
+        Object.FindObjectOfType<GameManager>()?.UpgradeSystem?.Save();
         return true;
     }
+    // Loading the workshop reads the bought skills back from the profile.
+    public void Load() { Object.FindObjectOfType<GameManager>()?.UpgradeSystem?.Load(); }
 }
 public class GameScript : MonoBehaviour
 {
@@ -102,7 +105,14 @@ public class GameScript : MonoBehaviour
     public CarLoader GetIOMouseOverCarLoader2() => IOMouseOverCarLoader;
     public int GetCurrentExamineType() => ExamineType;
     public void ExamineMode(int examineType) => ExamineType = examineType;
-    public void BuyCar(CarLoader carLoader) { if (carLoader != null) GlobalData.AddPlayerMoney(-carLoader.GetCarPrice()); }
+    // Paid, the bought car goes into the car park.
+    public void BuyCar(CarLoader carLoader)
+    {
+        if (carLoader == null || string.IsNullOrEmpty(carLoader.carToLoad) || GlobalData.PlayerMoney < carLoader.GetCarPrice()) return;
+        GlobalData.AddPlayerMoney(-carLoader.GetCarPrice());
+        var parken = Object.FindObjectOfType<NotificationCenter>()?.MoveCarToParking(carLoader);
+        while (parken != null && parken.MoveNext()) { }
+    }
 }
 public class NotificationCenter : MonoBehaviour
 {

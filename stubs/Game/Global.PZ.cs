@@ -16,7 +16,16 @@ public class PaintData : Il2CppSystem.Object { }
 public enum PaintType { NoPaint, AllSurface, Custom }
 public class ParkingManager : MonoBehaviour
 {
-    public void MoveCarToGarage(int index) { }
+    // The car of this car-park place goes onto the workshop place that the game finds free.
+    public void MoveCarToGarage(int index)
+    {
+        var park = FindObjectOfType<ProfileManager>()?.GetSelectedProfileData(false)?.carsOnParking;
+        var orte = CarLoaderPlaces.Get();
+        if (park == null || orte == null || index < 0 || index >= park.Length || string.IsNullOrEmpty(park[index]?.carToLoad)) return;
+        var ziel = orte.GetFreePlace();
+        if (ziel == null || Werkstattplatz.Aufstellen(park[index], (int)orte.TransformToCarPlace(ziel)) == null) return;
+        park[index] = new NewCarData();
+    }
 }
 public class PathTestManager : MonoBehaviour
 {

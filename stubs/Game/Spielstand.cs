@@ -22,6 +22,16 @@ public static class Spielstand
         welt.AddComponent<OrderGenerator>();
         // The garage loader belongs to the workshop scene only; the rest stays across scenes.
         new GameObject("Werkstatt").AddComponent<GarageLoader>();
+        // So are the car park's lift, the paint shop and the alignment stands with their windows.
+        var halle = new GameObject("Halle");
+        halle.AddComponent<ParkingManager>(); halle.AddComponent<CMS.UI.Windows.ParkingManagementWindow>();
+        halle.AddComponent<CMS.Managers.PaintshopManager>(); GlobalData.CostPaintCar = Zahl(s, "lackierpreis");
+        halle.AddComponent<CMS.UI.Windows.WheelsAlignmentWindow>(); halle.AddComponent<CMS.UI.Windows.LampAlignmentWindow>();
+        var auftraege = s.GetProperty("auftraege");
+        var og = welt.GetComponent<OrderGenerator>();
+        og.orderInterval = Kommazahl(auftraege, "alle"); og.orderTimer = Kommazahl(auftraege, "dauer"); og.maxJobs = Zahl(auftraege, "hoechstens");
+        foreach (var m in s.GetProperty("modellteile").EnumerateObject())
+            Werkstattplatz.Modellteile[m.Name] = m.Value.EnumerateArray().Select(x => x.GetString()).ToArray();
         welt.AddComponent<NotificationCenter>();
         var kompetenzen = welt.AddComponent<GameManager>().UpgradeSystem = welt.AddComponent<UpgradeSystem>();
         foreach (var k in s.GetProperty("kompetenzen").EnumerateObject())
@@ -70,6 +80,9 @@ public static class Spielstand
         foreach (var a in parkhaus.EnumerateArray()) profil.carsOnParking[n++] = AutoDaten(a);
         while (n < profil.carsOnParking.Length) profil.carsOnParking[n++] = new NewCarData();
         profile.profiles.Add(profil);
+        // The bought skills stand in the profile too; loading the workshop reads them from there.
+        profil.upgradeForPointsData = new UpgradeForPointsData { id = kompetenzen.UpgradesForPoints.ToArray().Select(u => u.ID).ToArray(), unlocked = new L.List<Il2CppStructArray<bool>>() };
+        foreach (var u in kompetenzen.UpgradesForPoints) profil.upgradeForPointsData.unlocked.Add(new Il2CppStructArray<bool>((bool[])((bool[])u.Unlocked).Clone()));
 
         var inventar = welt.AddComponent<Inventory>();
         foreach (var t in s.GetProperty("inventar").EnumerateArray()) inventar.Add(Teil(t), false);
