@@ -46,7 +46,7 @@ namespace Beispiel
         private static Job Auftrag(Il2CppSystem.Collections.Generic.List<Job> liste, string id) =>
             liste.Find(j => j != null && j.id.ToString() == id) ?? throw new ArgumentException("Kein Auftrag " + id + ".");
 
-        // The customer drives off with the car.
+        // The car drives off its place.
         private static void Wegfahren(CarLoader car)
         {
             CarLoaderPlaces.Get().carLoaders[car.placeNo] = null;
@@ -68,9 +68,12 @@ namespace Beispiel
                     Melden($"{AmPlatz(da.ToString()).carToLoad} aus dem Parkhaus auf Platz {da}");
                     break;
                 case "parken":
-                    var weg = Da<NotificationCenter>("Das Parkhaus").MoveCarToParking(AmPlatz(arg));
+                    var geparkt = AmPlatz(arg);
+                    var weg = Da<NotificationCenter>("Das Parkhaus").MoveCarToParking(geparkt);
                     while (weg.MoveNext()) { }
-                    Melden("Platz " + arg + (CMS.Managers.CarPlaceManager.GetPlaceIsOccupied(int.Parse(arg)) ? ": Parkhaus voll" : " ins Parkhaus gefahren"));
+                    bool voll = !string.IsNullOrEmpty(geparkt.carToLoad);
+                    if (!voll) Wegfahren(geparkt);
+                    Melden("Platz " + arg + (voll ? ": Parkhaus voll" : " ins Parkhaus gefahren"));
                     break;
                 case "abnehmen":
                     var ab = AmPlatz(arg);
