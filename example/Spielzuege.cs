@@ -116,22 +116,28 @@ namespace Beispiel
                     var seite = kauf.GetComponent<CMS.UI.Logic.Shop.PartsPageManager>();
                     CMS.UI.Helpers.ItemHelper.FillShopItem(teil, seite.shopItems[0]);
                     kauf.PrepareForItem(seite.shopItems[0], (CMS.UI.Logic.ShopType)gi.ShopItems.First(l => l.Value.Exists(p => p.ID == arg)).Key);
+                    int geld = GlobalData.PlayerMoney;
                     kauf.BuyAction();
+                    Melden($"{arg} gekauft für {geld - GlobalData.PlayerMoney} CR");
                     break;
                 case "verkaufen":
                     var ware = Object.FindObjectOfType<Inventory>().GetItems().Find(i => i != null && i.ID == arg) ?? throw new ArgumentException("Kein " + arg + " im Inventar.");
+                    int vorher = GlobalData.PlayerMoney;
                     Object.FindObjectOfType<NotificationCenter>().SellItem(ware);
+                    Melden($"{arg} verkauft für {GlobalData.PlayerMoney - vorher} CR");
                     break;
                 case "lackieren":
                     var lack = Da<CMS.Managers.PaintshopManager>("Die Lackiererei");
                     lack.carLoader = AmPlatz(arg);
                     lack.PaintshopType = CMS.Managers.PaintshopType.Car; lack.paintType = PaintType.AllSurface; lack.color = new Color(0.8f, 0.1f, 0.1f);
                     lack.SubmitColor();
+                    Melden($"Platz {arg}: " + (lack.carLoader.CarIsInFactoryColor() ? "nicht lackiert" : "rot lackiert"));
                     break;
                 case "ausrichten":
                     var spur = Da<CMS.UI.Windows.WheelsAlignmentWindow>("Die Achsvermessung");
                     spur.PrepareCarLoader(AmPlatz(arg));
                     spur.Show(); spur.OnMeasureClick(); spur.ApplyCurrentMeasure(); spur.UpdateCarWheelAlignment(); spur.Hide();
+                    Melden($"Platz {arg}: Spur " + (spur.carLoader.WheelsAlignment.IsCorrect() ? "stimmt" : "stimmt nicht"));
                     break;
                 case "scheinwerfer":
                     var lampen = Da<CMS.UI.Windows.LampAlignmentWindow>("Der Scheinwerfertester");
@@ -149,8 +155,9 @@ namespace Beispiel
                             else break;
                         }
                     lampen.AlignmentCheck(); lampen.Hide();
+                    Melden($"Platz {arg}: Scheinwerfer " + (car.HeadlampLeftAlignment.IsCorrect() && car.HeadlampRightAlignment.IsCorrect() ? "stimmen" : "stimmen nicht"));
                     break;
-                case "speichern": (GarageLoader.instance ?? throw new ArgumentException("Speichern geht nur in der Werkstatt.")).Save(true); break;
+                case "speichern": (GarageLoader.instance ?? throw new ArgumentException("Speichern geht nur in der Werkstatt.")).Save(true); Melden("gespeichert"); break;
             }
         }
     }
