@@ -444,7 +444,9 @@ public class AuftraegeTests
     [Fact]
     public void J35_MotorRennenPruefenUndAbliefern()
     {
-        EngineStandLogic stand = null;
+        // The workshop's engine stand; its engine from the state goes back afterwards.
+        var stand = UnityEngine.Object.FindObjectOfType<EngineStandLogic>();
+        var (vorher, gruppe) = (stand.engineGameObject, stand.GroupOnEngineStand);
         try
         {
             long id = RennenAnlegen(motor: true);
@@ -452,7 +454,7 @@ public class AuftraegeTests
             string motor = (string)Rennen("anna", id)["modell"];
             Assert.False(string.IsNullOrEmpty(motor));
             // Den gesuchten Motor komplett und neu auf den Staender (Teile wie in Motorvorlagen.json).
-            stand = new GameObject("Motorstaender").AddComponent<EngineStandLogic>();
+            stand.ClearEngineStand();
             stand.engineGameObject = new GameObject(motor);
             var teile = new[] { "oilpan_1" }.Concat(Enumerable.Repeat("sparkplug_1", motor == "i4_16" ? 4 : 6)).Concat(motor == "i4_16" ? new string[0] : new[] { "clutch_1" });
             foreach (var t in teile)
@@ -472,7 +474,8 @@ public class AuftraegeTests
         }
         finally
         {
-            if (stand != null) UnityEngine.Object.Destroy(stand.gameObject);
+            if (stand.engineGameObject != vorher) UnityEngine.Object.Destroy(stand.engineGameObject);
+            (stand.engineGameObject, stand.GroupOnEngineStand) = (vorher, gruppe);
             if (Steuerung.Bildschirm().Contains("Motor ▸")) w.Start.Befehl("klick Motor ▸");
         }
     }

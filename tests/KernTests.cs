@@ -76,7 +76,11 @@ public class KernTests
         Assert.Contains("Werkstatt", w.Bis("Einkauf", 3, "taste F11"));
         w.Start.Log();
         w.Start.Befehl("taste strg+F8");
-        Assert.Contains(w.Start.Log(), z => z.Contains("Kennungen") );
+        var kennungen = w.Start.Log();
+        Assert.Contains(kennungen, z => z.Contains("Kennungen"));
+        // The plates of the state's cars, parked and in the workshop.
+        Assert.Contains(kennungen, z => z.Contains("Parkhaus 0: car_kombi km=201000  LicensePlatesData={FactoryLicensePlateNumber=WS-P 303 LicensePlateNumberFront=WS-P 303"));
+        Assert.Contains(kennungen, z => z.Contains("Stellplatz 1: car_coupe kunde=False") && z.Contains("LicensePlatesData={FactoryLicensePlateNumber=WS-C 202"));
         Assert.Equal(Oberflaeche.Fenster.Werkstatt, Oberflaeche.Aktuell);
         w.Start.Befehl("taste F7");
         Assert.False(Oberflaeche.Offen);

@@ -111,13 +111,20 @@ public class SchnellTests
             t.transform.SetParent(go.transform);
         }
         var teile = go.GetComponentsInChildren<PartScript>(true);
+        // Then the wheels of the inventory apart (the state's wheel has its size) and upgrades for
+        // up to 30 scrap points, parts under 100 CR among them.
+        int reserve = GlobalData.PlayerScraps - 30;
         F4Mit("{\"schripts\":[{\"id\":41,\"name\":\"Zerlegen und Aufbauen\",\"budget\":1000,\"schritte\":["
-            + "{\"art\":\"autozerlegen\",\"werte\":{\"platz\":2}},{\"art\":\"aufbauen\",\"werte\":{\"platz\":2,\"was\":0}}]}]}", "Zerlegen und Aufbauen");
+            + "{\"art\":\"autozerlegen\",\"werte\":{\"platz\":2}},{\"art\":\"aufbauen\",\"werte\":{\"platz\":2,\"was\":0}},"
+            + "{\"art\":\"zerlegen\",\"werte\":{\"was\":2}},{\"art\":\"aufwerten\",\"werte\":{\"reserve\":" + reserve + "}}]}]}", "Zerlegen und Aufbauen");
         w.Bis("▶ Starten", 3, "klick ▶ Zerlegen und Aufbauen");
         string bild = w.Bis("Teile ausgebaut", 5, "klick ▶ Starten");
         Assert.Contains("2 Teile ausgebaut.", bild);
-        bild = w.Bis("Fertig – 2 Schritte", 10);
+        bild = w.Bis("Fertig – 4 Schritte", 20);
         Assert.Contains("2 Teile eingebaut", bild);
+        Assert.Matches(@"Räder im Inventar\n[1-9]\d* Baugruppen in \d+ Teile zerlegt\.", bild);
+        Assert.Matches(@"\n[1-9]\d* Sterne für \d+ Punkte vergeben – Reserve von " + reserve + " Punkten erreicht", bild);
+        Assert.Contains(Object.FindObjectOfType<Inventory>().Items, i => i.ID == "rim_1" && i.WheelData.Size == 15);
         Assert.All(teile, t => Assert.False(t.IsUnmounted));
         w.Start.Befehl("klick Schliessen");
         Object.Destroy(go);
@@ -198,6 +205,8 @@ public class SchnellTests
         w.Start.Befehl("szene Junkyard");
         bild = w.Bis("steht auf dem Schrottplatz", 12);
         Assert.Contains("Ein Coupe 3.0 steht auf dem Schrottplatz.", bild);
+        // The junkyard's places hold only kombis: the mod swapped one for the wish brand.
+        Assert.Contains(w.Start.Log(), z => z.Contains("Schrottplatz: car_kombi -> car_coupe (Wunschmarke Coupe)"));
         w.Start.Befehl("szene garage");
         w.Fenster("F9", "Einstellungen");
         Assert.Contains("keine Wunschmarke", w.Bis("keine Wunschmarke", 2, "klick <"));

@@ -31,16 +31,8 @@ public class TauschTests : IDisposable
         new NewCarData { carToLoad = modell, LicensePlatesData = new LicensePlatesData { FactoryLicensePlateNumber = kz, LicensePlateNumberFront = kz, LicensePlateNumberRear = kz } };
     private static Inventory Inventar => UnityEngine.Object.FindObjectOfType<Inventory>();
     private static NewCarData[] Parkhaus => UnityEngine.Object.FindObjectOfType<ProfileManager>().GetSelectedProfileData(false).carsOnParking.ToArray();
+    private static int Platz(string kz) => Array.FindIndex(Parkhaus, a => a?.LicensePlatesData?.FactoryLicensePlateNumber == kz);
     private static int Teile(string id, float zustand) => Inventar.GetItems().Count(i => i.ID == id && Math.Abs(i.Condition - zustand) < 0.001f);
-
-    /// <summary>Puts a car into the first free car park slot and gives the slot back.</summary>
-    private static int Parken(string modell, string kz)
-    {
-        var park = UnityEngine.Object.FindObjectOfType<ProfileManager>().GetSelectedProfileData(false).carsOnParking;
-        int frei = Enumerable.Range(0, park.Length).First(i => string.IsNullOrEmpty(park[i]?.carToLoad));
-        park[frei] = Auto(modell, kz);
-        return frei;
-    }
 
     /// <summary>A part another player hands in: reserved, then "abgegeben" (now open).</summary>
     private JToken Angebot(string von, string an, string id, string name, float zustand, int preis, int version = 0)
@@ -187,7 +179,8 @@ public class TauschTests : IDisposable
     public void J07_AutoAnMitspielerVerleihen()
     {
         w.Als("ben", HttpMethod.Get, "/api/ich");
-        int platz = Parken("car_kombi", "T6-V 7");
+        // The state's parked coupe, with its parts.
+        int platz = Platz("WS-P 304");
         F6();
         Ruhig();
         w.Bis("Parkhaus " + platz, 5, "klick Anbieten");
@@ -199,14 +192,18 @@ public class TauschTests : IDisposable
         string bild = w.Bis("muss noch annehmen", 8, "klick Ja, verleihen");
         Assert.Contains("an ben verliehen", bild);
         var geliehen = w.Als("ben", HttpMethod.Get, "/api/leihen")["geliehen"];
-        Assert.Contains(geliehen, l => (string)l["auto"]["kennzeichen"] == "T6-V 7" && (string)l["status"] == "angeboten" && (string)l["verleiher"] == "anna");
-        Assert.DoesNotContain(Parkhaus, a => a?.LicensePlatesData?.FactoryLicensePlateNumber == "T6-V 7" && !string.IsNullOrEmpty(a.carToLoad));
+        var leihe = geliehen.Single(l => (string)l["auto"]["kennzeichen"] == "WS-P 304");
+        Assert.Equal("angeboten", (string)leihe["status"]);
+        Assert.Equal("anna", (string)leihe["verleiher"]);
+        Assert.Contains(leihe["auto"]["angaben"], x => x.ToString(Newtonsoft.Json.Formatting.None) == "[\"Teile\",\"2 verbaut\"]");
+        Assert.Equal(-1, Platz("WS-P 304"));
     }
 
     [Fact]
     public void J08_AutoInDenPool()
     {
-        int platz = Parken("car_kombi", "T6-P 8");
+        // The state's parked kombi: one of its two parts is off.
+        int platz = Platz("WS-P 305");
         F6();
         Ruhig();
         w.Bis("Parkhaus " + platz, 5, "klick Anbieten");
@@ -217,7 +214,10 @@ public class TauschTests : IDisposable
         string bild = w.Bis("steht im Pool", 8, "klick Ja, in den Pool");
         Assert.Contains("steht im Pool", bild);
         var pool = w.Als("ben", HttpMethod.Get, "/api/pool")["autos"];
-        Assert.Contains(pool, p => (string)p["auto"]["kennzeichen"] == "T6-P 8" && (string)p["status"] == "frei" && (string)p["besitzer"] == "anna");
+        var p = pool.Single(x => (string)x["auto"]["kennzeichen"] == "WS-P 305");
+        Assert.Equal("frei", (string)p["status"]);
+        Assert.Equal("anna", (string)p["besitzer"]);
+        Assert.Contains(p["auto"]["angaben"], x => x.ToString(Newtonsoft.Json.Formatting.None) == "[\"Teile\",\"1 verbaut\"]");
     }
 
     [Fact]
@@ -229,6 +229,10 @@ public class TauschTests : IDisposable
         car.placeNo = bucht;
         car.carPrice = 9000;
         car.LicensePlatesData = new LicensePlatesData { FactoryLicensePlateNumber = "T6-X 9", LicensePlateNumberFront = "T6-X 9", LicensePlateNumberRear = "T6-X 9" };
+        var kupplung = new GameObject("clutch_1").AddComponent<PartScript>();
+        kupplung.id = "clutch_1";
+        kupplung.transform.SetParent(car.transform);
+        w.Start.Log();
         string ort = CMS21_Multiplayer.Spiel.PlatzName(bucht);
         F6();
         Ruhig();
@@ -241,6 +245,8 @@ public class TauschTests : IDisposable
         Assert.Contains("in die Auktion", bild);
         var auktionen = w.Als("anna", HttpMethod.Get, "/api/auktionen")["auktionen"];
         Assert.Contains(auktionen, a => (string)a["kennzeichen"] == "T6-X 9" && (string)a["status"] == "laufend" && (int)a["schritt"] == 1000);
+        // Parked for the auction, the car kept its part.
+        Assert.Contains(w.Start.Log(), z => z.Contains("Angaben Auto car_coupe") && z.Contains("1 Teile-Eintraege, 1 verbaut: car_coupe/clutch_1"));
     }
 
     [Fact]

@@ -135,16 +135,7 @@ public class WerkstattTests
     [Fact]
     public void MotorbauZeigtStuecklisteDesMotorsAufDemStaender()
     {
-        var vorhanden = UnityEngine.Object.FindObjectOfType<EngineStandLogic>();
-        var staender = vorhanden ?? new GameObject("Motorstaender").AddComponent<EngineStandLogic>();
-        var motor = new GameObject("i4_16(Clone)");
-        foreach (var (id, aus) in new[] { ("oilpan_1", false), ("sparkplug_1", false), ("sparkplug_1", true) })
-        {
-            var p = new GameObject(id).AddComponent<PartScript>();
-            p.id = id; p.IsUnmounted = aus;
-            p.transform.SetParent(motor.transform);
-        }
-        staender.engineGameObject = motor;
+        // The state puts an i4_16 on the workshop's engine stand, two of its five parts on.
         var tuning = Teil("t_sparkplug_1", 1f);
         try
         {
@@ -155,7 +146,7 @@ public class WerkstattTests
             // A tuned spark plug in the inventory covers one of the three (TuningDeckt).
             Assert.Contains("1 als Tuningteil", bild);
         }
-        finally { Inventar.Delete(tuning); staender.engineGameObject = null; UnityEngine.Object.Destroy(motor); if (vorhanden == null) UnityEngine.Object.Destroy(staender.gameObject); w.Start.Befehl("klick < Motor wählen"); }
+        finally { Inventar.Delete(tuning); w.Start.Befehl("klick < Motor wählen"); }
     }
 
     [Fact]
@@ -268,11 +259,10 @@ public class WerkstattTests
     [Fact]
     public void KostenZeigtKaufpreisUndGewinnJeAuto()
     {
-        var kombi = Auto("car_kombi");
-        kombi.CarInfoData.BuyPrice = 6000;
+        // Name, purchase price and origin of the state's kombi.
         string bild = Reiter("Kosten", "Verkaufswert laut Spiel");
-        bild = w.Bis("6'000", 3, "klick car_kombi");
-        Assert.Contains("Kaufpreis  6'000 CR", bild);
+        bild = w.Bis("6'000", 3, "klick Kombi 1.6");
+        Assert.Contains("Kombi 1.6\nHerkunft: Schrottplatz\nKaufpreis  6'000 CR", bild);
         Assert.Contains("Verkaufswert laut Spiel  8'000 CR", bild);
         Assert.Contains("Gewinn, wenn jetzt verkauft  +2'000 CR", bild);
     }

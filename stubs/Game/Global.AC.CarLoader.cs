@@ -60,7 +60,8 @@ public class CarLoader : MonoBehaviour
         }
         yield break;
     }
-    public string GetName() => carToLoad;
+    // The car's name as the game lists its models ("Coupe 3.0"), the model id where none is known.
+    public string GetName() => FindObjectOfType<CarBundleLoader>()?.GetCarName(carToLoad) ?? carToLoad;
 
     // parts
     public void CachePartScripts() { partScriptCache = GetComponentsInChildren<PartScript>(true); }

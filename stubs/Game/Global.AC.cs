@@ -129,7 +129,16 @@ public class CarBundleLoader : MonoBehaviour
         foreach (var c in GetAllAvailableCars()) if (c.DLC == dlc) liste.Add(c);
         return liste;
     }
-    public Il2CppSystem.Collections.Generic.List<CarsIdWithConfig> GetCarsForScene(SceneType scene) => GetAllAvailableCars();
+    // The junkyard's models and the cars on its places, from the state.
+    public System.Collections.Generic.List<string> SchrottplatzModelle = new System.Collections.Generic.List<string>(), SchrottplatzPlaetze = new System.Collections.Generic.List<string>();
+    // At the junkyard the game answers the cars for its places, elsewhere the models the junkyard carries.
+    public Il2CppSystem.Collections.Generic.List<CarsIdWithConfig> GetCarsForScene(SceneType scene)
+    {
+        var liste = new Il2CppSystem.Collections.Generic.List<CarsIdWithConfig>();
+        foreach (var id in UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Junkyard" ? SchrottplatzPlaetze : SchrottplatzModelle)
+            if (Config(id) != null) liste.Add(new CarsIdWithConfig { CarID = id, ConfigVersion = 0, DLC = Config(id).DLC });
+        return liste;
+    }
     public Il2CppSystem.Collections.Generic.List<string> CarNamesWithCheckDLC()
     {
         var liste = new Il2CppSystem.Collections.Generic.List<string>();

@@ -139,7 +139,15 @@ public class Localization : Il2CppSystem.Object
     public string GetLocalizedValue(string key) => key != null && Values.TryGetValue(key, out var v) ? v : key;
 }
 public class LicensePlate : Il2CppSystem.Object { public string name; public Texture2D texture; public Color color; }
-public class LicensePlatesData : Il2CppSystem.Object { public string FactoryLicensePlateNumber, LicensePlateNumberFront, LicensePlateNumberRear, LicensePlateFrontTex, LicensePlateRearTex; }
+// Il2Cpp interop shows the game's fields as properties; the mod reads them so.
+public class LicensePlatesData : Il2CppSystem.Object
+{
+    public string FactoryLicensePlateNumber { get; set; }
+    public string LicensePlateNumberFront { get; set; }
+    public string LicensePlateNumberRear { get; set; }
+    public string LicensePlateFrontTex { get; set; }
+    public string LicensePlateRearTex { get; set; }
+}
 public static class GlobalData
 {
     public static int PlayerMoney, PlayerScraps, PlayerLevel, PlayerExp, CostPaintCar, CostTintWindow, UnlockedParkingLevels;
@@ -150,7 +158,7 @@ public static class GlobalData
     public static void AddPlayerMoney(int money) => PlayerMoney += money;
     public static void AddPlayerScraps(int scraps) => PlayerScraps += scraps;
     public static int GetScrapFromItem(Item item, ScrapType scrapType) => item == null ? 0 : (int)scrapType + 1;
-    public static int GetCostForScrapUpgrade(int quality, int value) => quality * value / 100;
+    public static int GetCostForScrapUpgrade(int quality, int value) => Mathf.CeilToInt(quality * value / 100f);
     public static int GetMaxParkingPlacesAmount() => UnlockedParkingLevels * ParkingPlacesPerLevel;
 }
 public static class Helper

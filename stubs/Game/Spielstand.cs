@@ -1,5 +1,6 @@
 // Stand-in for the game's save loading: builds the workshop (money, profile, inventory, warehouse,
-// shop catalogue, cars on the workshop places and in the car park) from a small JSON state file.
+// shop catalogue, cars on the workshop places and in the car park, the engine stand, the junkyard's
+// models) from a small JSON state file.
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -22,6 +23,7 @@ public static class Spielstand
         welt.AddComponent<OrderGenerator>();
         // The garage loader belongs to the workshop scene only; the rest stays across scenes.
         new GameObject("Werkstatt").AddComponent<GarageLoader>();
+        Motorstaender(s);
         welt.AddComponent<NotificationCenter>();
         var kompetenzen = welt.AddComponent<GameManager>().UpgradeSystem = welt.AddComponent<UpgradeSystem>();
         foreach (var k in s.GetProperty("kompetenzen").EnumerateObject())
@@ -62,6 +64,11 @@ public static class Spielstand
             foreach (var sn in schilder.EnumerateArray()) katalog.LicensePlates.Add(new LicensePlate { name = sn.GetString(), color = Color.black });
         foreach (var a in s.GetProperty("modelle").EnumerateArray())
             bundle.CarNamesData.Add(new CarConfigData { CarID = Text(a, "id"), CarName = Text(a, "name"), Engine = Text(a, "motor"), AmountOfConfigs = 1, FileType = "Base" });
+        if (s.TryGetProperty("schrottplatz", out var schrott))
+        {
+            bundle.SchrottplatzModelle.AddRange(schrott.GetProperty("modelle").EnumerateArray().Select(m => m.GetString()));
+            bundle.SchrottplatzPlaetze.AddRange(schrott.GetProperty("plaetze").EnumerateArray().Select(m => m.GetString()));
+        }
 
         var profile = welt.AddComponent<ProfileManager>();
         var parkhaus = s.GetProperty("parkhaus");
@@ -90,6 +97,7 @@ public static class Spielstand
             car.placeNo = Zahl(a, "platz");
             car.carPrice = Zahl(a, "preis");
             car.customerCar = Wahr(a, "kunde");
+            car.CarInfoData = Kauf(a);
             car.LicensePlatesData = new LicensePlatesData { LicensePlateNumberFront = Text(a, "kennzeichen"), LicensePlateNumberRear = Text(a, "kennzeichen"), FactoryLicensePlateNumber = Text(a, "kennzeichen") };
             foreach (var t in a.GetProperty("teile").EnumerateArray())
             {
@@ -115,12 +123,48 @@ public static class Spielstand
 
     private static NewCarData AutoDaten(JsonElement a)
     {
-        var d = new NewCarData { carToLoad = Text(a, "modell"), customerCar = Wahr(a, "kunde") };
+        var d = new NewCarData { carToLoad = Text(a, "modell"), customerCar = Wahr(a, "kunde"), CarInfoData = Kauf(a) };
         d.LicensePlatesData = new LicensePlatesData { LicensePlateNumberFront = Text(a, "kennzeichen"), LicensePlateNumberRear = Text(a, "kennzeichen"), FactoryLicensePlateNumber = Text(a, "kennzeichen") };
+        if (a.TryGetProperty("teile", out var teile))
+            foreach (var t in teile.EnumerateArray()) d.PartData.Add(new PartData { Path = d.carToLoad + "/" + Text(t, "id"), Condition = Kommazahl(t, "zustand"), Unmounted = Wahr(t, "ausgebaut") });
+        if (a.TryGetProperty("karosserie", out var karosserie))
+            foreach (var k in karosserie.EnumerateArray()) d.BodyPartsData.Add(new BodyPartData { Id = Text(k, "id"), Condition = Kommazahl(k, "zustand"), Unmounted = Wahr(k, "ausgebaut") });
         return d;
     }
 
-    private static Item Teil(JsonElement t) => new Item(Text(t, "id")) { Condition = Kommazahl(t, "zustand"), ConditionToShow = Kommazahl(t, "zustand") };
+    // Purchase price, origin (CarFrom by name, an order where none is given) and mileage of a car.
+    private static CarInfoData Kauf(JsonElement a) => new CarInfoData { BuyPrice = Zahl(a, "kaufpreis"), Mileage = Zahl(a, "km"),
+        CarFrom = System.Enum.TryParse<CarFrom>(Text(a, "herkunft"), out var h) ? h : CarFrom.Order };
+
+    // The workshop's engine stand; the state can put an engine with its parts on it.
+    private static void Motorstaender(JsonElement s)
+    {
+        var stand = new GameObject("Motorstaender").AddComponent<EngineStandLogic>();
+        if (!s.TryGetProperty("motorstaender", out var m)) return;
+        var motor = new GameObject(Text(m, "motor"));
+        motor.transform.SetParent(stand.transform);
+        var gruppe = new GroupItem(motor.name) { IsNormalGroup = true };
+        foreach (var t in m.GetProperty("teile").EnumerateArray())
+        {
+            var teil = new GameObject(Text(t, "id")).AddComponent<PartScript>();
+            teil.id = Text(t, "id");
+            teil.Condition = Kommazahl(t, "zustand");
+            teil.IsUnmounted = Wahr(t, "ausgebaut");
+            teil.transform.SetParent(motor.transform);
+            if (!teil.IsUnmounted) gruppe.ItemList.Add(Teil(t));
+        }
+        gruppe.Size = gruppe.ItemList.Count;
+        stand.SetGroupOnEngineStand(gruppe);
+        stand.engineGameObject = motor;
+    }
+
+    private static Item Teil(JsonElement t)
+    {
+        var i = new Item(Text(t, "id")) { Condition = Kommazahl(t, "zustand"), ConditionToShow = Kommazahl(t, "zustand") };
+        // Rims and tyres carry their size (inches), width, profile and offset.
+        if (t.TryGetProperty("rad", out var r)) i.WheelData = new WheelData { Size = Zahl(r, "zoll"), Width = Zahl(r, "breite"), Profile = Zahl(r, "profil"), ET = Zahl(r, "et") };
+        return i;
+    }
 
     private static GroupItem Gruppe(JsonElement g)
     {
