@@ -186,7 +186,7 @@ public class AuftraegeTests
         b0 = Klick("Annehmen", "Meine (1/2)");
         Assert.True(b0.Contains("Meine (1/2)"), b0);
         string bild = w.Bis("Prüfen", 5, "klick Meine (1/2)");
-        AutoWaehlen("Hebebühne 2: car_kombi");
+        AutoWaehlen("Hebebühne 2: Kombi 1.6");
         bild = Klick("Prüfen", "alle Wünsche erfüllt");
         Assert.True(bild.Contains("✓ Mechanik mind. 10 % (ist 90 %)"), bild);
         int vorher = GlobalData.PlayerMoney;
@@ -427,7 +427,7 @@ public class AuftraegeTests
             w.Bis("Coupe wie neu", 5, "klick Brett (");
             Klick("Annehmen#2", "Meine (1/2)");
             string bild = w.Bis("Prüfen", 5, "klick Meine (1/2)");
-            AutoWaehlen("Hebebühne 1: car_coupe");
+            AutoWaehlen("Hebebühne 1: Coupe 3.0");
             bild = Klick("Prüfen", "✗ Karosserie mind. 99 % (ist 50 %)");
             Assert.True(bild.Contains("✗ Karosserie mind. 99 % (ist 50 %)"), bild);
             bild = w.Bis("Erst \"Prüfen\"", 3, "klick Abliefern");

@@ -177,6 +177,13 @@ public class SchnellTests
     [Fact]
     public void WunschmarkeAusF9StehtAufDemSchrottplatzUndKommtInAuftraegen()
     {
+        // Cars still ordered for the junkyard come on a first visit, so the next one shows the swap.
+        string bestellt = System.IO.Path.Combine(MelonLoader.MelonUtils.UserDataDirectory, "CMS21_Abschleppdienst.txt");
+        if (System.IO.File.Exists(bestellt) && System.IO.File.ReadAllLines(bestellt).Length > 0)
+        {
+            w.Bis("kaufen wie jedes Schrottplatz-Auto", 15, "szene Junkyard");
+            w.Start.Befehl("szene garage");
+        }
         w.Fenster("F9", "Einstellungen");
         for (int i = 0; i < 4 && !Steuerung.Bildschirm().Contains("mind. 1 Coupe"); i++) w.Start.Befehl("klick >");
         // Der Knopf „an“ der Kundenaufträge ist nicht der erste „an“ in F9: sein Setzer direkt.
@@ -203,7 +210,7 @@ public class SchnellTests
         w.Start.Befehl("taste F9");
         // Schrottplatz: nach dem Aufstellen sieht der Mod nach der Wunschmarke.
         w.Start.Befehl("szene Junkyard");
-        bild = w.Bis("steht auf dem Schrottplatz", 12);
+        bild = w.Bis("Ein Coupe 3.0 steht auf dem Schrottplatz.", 12);
         Assert.Contains("Ein Coupe 3.0 steht auf dem Schrottplatz.", bild);
         // The junkyard's places hold only kombis: the mod swapped one for the wish brand.
         Assert.Contains(w.Start.Log(), z => z.Contains("Schrottplatz: car_kombi -> car_coupe (Wunschmarke Coupe)"));

@@ -131,11 +131,12 @@ public class CarBundleLoader : MonoBehaviour
     }
     // The junkyard's models and the cars on its places, from the state.
     public System.Collections.Generic.List<string> SchrottplatzModelle = new System.Collections.Generic.List<string>(), SchrottplatzPlaetze = new System.Collections.Generic.List<string>();
-    // At the junkyard the game answers the cars for its places, elsewhere the models the junkyard carries.
+    internal bool schrottplatzAufbau;
+    // While the junkyard is set up the game answers the cars for its places, else the models it carries.
     public Il2CppSystem.Collections.Generic.List<CarsIdWithConfig> GetCarsForScene(SceneType scene)
     {
         var liste = new Il2CppSystem.Collections.Generic.List<CarsIdWithConfig>();
-        foreach (var id in UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Junkyard" ? SchrottplatzPlaetze : SchrottplatzModelle)
+        foreach (var id in schrottplatzAufbau ? SchrottplatzPlaetze : SchrottplatzModelle)
             if (Config(id) != null) liste.Add(new CarsIdWithConfig { CarID = id, ConfigVersion = 0, DLC = Config(id).DLC });
         return liste;
     }

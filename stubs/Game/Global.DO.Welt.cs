@@ -198,7 +198,10 @@ public class JunkyardGenerator : MonoBehaviour
     public void Generate()
     {
         GenerateNewJunkyard = false;
-        var autos = Object.FindObjectOfType<CarBundleLoader>()?.GetCarsForScene(SceneType.Scrapyard);
+        var bundle = Object.FindObjectOfType<CarBundleLoader>();
+        if (bundle != null) bundle.schrottplatzAufbau = true;
+        var autos = bundle?.GetCarsForScene(SceneType.Scrapyard);
+        if (bundle != null) bundle.schrottplatzAufbau = false;
         for (int i = 0; autos != null && i < autos.Count; i++)
         {
             var auto = new GameObject(autos[i].CarID).AddComponent<CarLoader>();
