@@ -212,7 +212,7 @@ public class AuftraegeTests
         b0 = Klick("Annehmen", "Meine (1/2)");
         Assert.True(b0.Contains("Meine (1/2)"), b0);
         string bild = w.Bis("Prüfen", 5, "klick Meine (1/2)");
-        AutoWaehlen("Hebebühne 2: car_kombi");
+        AutoWaehlen("Hebebühne 2: Kombi 1.6");
         bild = Klick("Prüfen", "alle Wünsche erfüllt");
         Assert.True(bild.Contains("✓ Mechanik mind. 10 % (ist 90 %)"), bild);
         int vorher = GlobalData.PlayerMoney;
@@ -468,7 +468,7 @@ public class AuftraegeTests
             w.Bis("Coupe wie neu", 5, "klick Brett (");
             Klick("Annehmen#2", "Meine (1/2)");
             string bild = w.Bis("Prüfen", 5, "klick Meine (1/2)");
-            AutoWaehlen("Hebebühne 1: car_coupe");
+            AutoWaehlen("Hebebühne 1: Coupe 3.0");
             bild = Klick("Prüfen", "✗ Karosserie mind. 99 % (ist 50 %)");
             Assert.True(bild.Contains("✗ Karosserie mind. 99 % (ist 50 %)"), bild);
             bild = w.Bis("Erst \"Prüfen\"", 3, "klick Abliefern");
@@ -485,7 +485,9 @@ public class AuftraegeTests
     [Fact]
     public void J35_MotorRennenPruefenUndAbliefern()
     {
-        EngineStandLogic stand = null;
+        // The workshop's engine stand; its engine from the state goes back afterwards.
+        var stand = UnityEngine.Object.FindObjectOfType<EngineStandLogic>();
+        var (vorher, gruppe) = (stand.engineGameObject, stand.GroupOnEngineStand);
         try
         {
             long id = RennenAnlegen(motor: true);
@@ -493,7 +495,7 @@ public class AuftraegeTests
             string motor = (string)Rennen("anna", id)["modell"];
             Assert.False(string.IsNullOrEmpty(motor));
             // Den gesuchten Motor komplett und neu auf den Staender (Teile wie in Motorvorlagen.json).
-            stand = new GameObject("Motorstaender").AddComponent<EngineStandLogic>();
+            stand.ClearEngineStand();
             stand.engineGameObject = new GameObject(motor);
             var teile = new[] { "oilpan_1" }.Concat(Enumerable.Repeat("sparkplug_1", motor == "i4_16" ? 4 : 6)).Concat(motor == "i4_16" ? new string[0] : new[] { "clutch_1" });
             foreach (var t in teile)
@@ -515,7 +517,8 @@ public class AuftraegeTests
         }
         finally
         {
-            if (stand != null) UnityEngine.Object.Destroy(stand.gameObject);
+            if (stand.engineGameObject != vorher) UnityEngine.Object.Destroy(stand.engineGameObject);
+            (stand.engineGameObject, stand.GroupOnEngineStand) = (vorher, gruppe);
             if (Steuerung.Bildschirm().Contains("Motor ▸")) w.Start.Befehl("klick Motor ▸");
         }
     }
