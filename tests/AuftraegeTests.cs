@@ -137,13 +137,13 @@ public class AuftraegeTests
         var neu = w.Als("ben", HttpMethod.Post, "/api/auftraege", new JObject { ["auto"] = FremdesAuto("car_kombi", "BEN 34"), ["aufgaben"] = new JArray("bremsen") }.ToString());
         string id = (string)neu["id"];
         w.Als("ben", HttpMethod.Post, "/api/tausch/" + (string)neu["auto_tausch"] + "/abgegeben");
-        w.Als("anna", HttpMethod.Post, "/api/auftraege/" + id + "/annehmen");
-        // Das Parkhaus ist inzwischen voll: das Auto steckt beim Server, aufgeben geht ohne Auto.
+        // Das Parkhaus ist voll: das Auto steckt beim Server, aufgeben geht ohne Auto.
         var park = Parkhaus();
         var frei = Enumerable.Range(0, park.Length).Where(i => string.IsNullOrEmpty(park[i]?.carToLoad)).ToList();
         frei.ForEach(i => Parken("car_coupe", "VOLL " + i));
         try
         {
+            w.Als("anna", HttpMethod.Post, "/api/auftraege/" + id + "/annehmen");
             Abgleich();
             w.Bis("In Arbeit (1)", 8, "klick Reparatur (");
             Assert.Contains("Kein freier Platz im Parkhaus.", w.Bis("Kein freier Platz", 5, "klick In Arbeit (", "klick in Arbeit"));

@@ -285,12 +285,12 @@ public class KernTests
         Assert.Equal("kauf_teil", Art(() => w.Start.Befehl("einkaufen sparkplug_1")));
         // Ein Auto kauft man draussen; zurueck in der Werkstatt steht es im Buch.
         w.Start.Befehl("szene Junkyard");
-        w.Start.Befehl("autokauf car_coupe");
+        w.Start.Befehl("autokauf car_kombi");
         w.Start.Befehl("szene garage");
-        Warte(() => File.ReadAllLines(buch).Last().Contains("kauf_auto\tcar_coupe"), 3);
-        Assert.Equal(new[] { "kauf_auto", "car_coupe", "-1200" }, File.ReadAllLines(buch).Last().Split('\t')[3..6]);
+        Warte(() => File.ReadAllLines(buch).Last().Contains("kauf_auto\tcar_kombi"), 3);
+        Assert.Equal(new[] { "kauf_auto", "car_kombi", "-1200" }, File.ReadAllLines(buch).Last().Split('\t')[3..6]);
         var park = UnityEngine.Object.FindObjectOfType<ProfileManager>().GetSelectedProfileData(false).carsOnParking;
-        for (int i = 0; i < park.Length; i++) if (park[i]?.carToLoad == "car_coupe" && park[i].LicensePlatesData?.FactoryLicensePlateNumber?.StartsWith("SY ") == true) park[i] = new NewCarData();
+        for (int i = 0; i < park.Length; i++) if (park[i]?.carToLoad == "car_kombi" && park[i].LicensePlatesData?.FactoryLicensePlateNumber?.StartsWith("SY ") == true) park[i] = new NewCarData();
         Assert.Equal("dienstleistung", Art(() => w.Start.Befehl("lackieren 0")));
         Assert.Equal("konto", Art(() => Spiel.GeldBuchen(250, "konto", "")));
 

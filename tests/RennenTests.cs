@@ -304,7 +304,7 @@ public class RennenTests
         System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(runden));
         System.IO.File.WriteAllText(runden, "WS-K 101\tcar_kombi\t1\n");
         string aus = w.Programm(ordner, "emil", "warte 2", "taste F6", "warte 7");
-        Assert.Contains("Verschleiss: car_kombi, 1 Rd.: 2 Teile abgenutzt", aus);
+        Assert.Contains("Verschleiss: Kombi 1.6, 1 Rd.: 2 Teile abgenutzt", aus);
         Assert.Equal("", System.IO.File.ReadAllText(runden).Trim());
     }
 
