@@ -123,14 +123,7 @@ public static class Spielstand
             car.customerCar = Wahr(a, "kunde");
             car.CarInfoData = Kauf(a);
             car.LicensePlatesData = new LicensePlatesData { LicensePlateNumberFront = Text(a, "kennzeichen"), LicensePlateNumberRear = Text(a, "kennzeichen"), FactoryLicensePlateNumber = Text(a, "kennzeichen") };
-            foreach (var t in a.GetProperty("teile").EnumerateArray())
-            {
-                var teil = new GameObject(Text(t, "id")).AddComponent<PartScript>();
-                teil.id = Text(t, "id");
-                teil.Condition = Kommazahl(t, "zustand");
-                teil.IsUnmounted = Wahr(t, "ausgebaut");
-                teil.transform.SetParent(go.transform);
-            }
+            foreach (var t in a.GetProperty("teile").EnumerateArray()) Einbauen(t, go.transform);
             foreach (var k in a.GetProperty("karosserie").EnumerateArray())
                 car.carParts.Add(new CarPart { name = Text(k, "id"), Condition = Kommazahl(k, "zustand") });
         }
@@ -160,6 +153,17 @@ public static class Spielstand
     private static CarInfoData Kauf(JsonElement a) => new CarInfoData { BuyPrice = Zahl(a, "kaufpreis"), Mileage = Zahl(a, "km"),
         CarFrom = System.Enum.TryParse<CarFrom>(Text(a, "herkunft"), out var h) ? h : CarFrom.Order };
 
+    // A part of the state, built into a car or an engine.
+    private static PartScript Einbauen(JsonElement t, Transform eltern)
+    {
+        var teil = new GameObject(Text(t, "id")).AddComponent<PartScript>();
+        teil.id = Text(t, "id");
+        teil.Condition = Kommazahl(t, "zustand");
+        teil.IsUnmounted = Wahr(t, "ausgebaut");
+        teil.transform.SetParent(eltern);
+        return teil;
+    }
+
     // The workshop's engine stand; the state can put an engine with its parts on it.
     private static void Motorstaender(JsonElement s)
     {
@@ -169,14 +173,7 @@ public static class Spielstand
         motor.transform.SetParent(stand.transform);
         var gruppe = new GroupItem(motor.name) { IsNormalGroup = true };
         foreach (var t in m.GetProperty("teile").EnumerateArray())
-        {
-            var teil = new GameObject(Text(t, "id")).AddComponent<PartScript>();
-            teil.id = Text(t, "id");
-            teil.Condition = Kommazahl(t, "zustand");
-            teil.IsUnmounted = Wahr(t, "ausgebaut");
-            teil.transform.SetParent(motor.transform);
-            if (!teil.IsUnmounted) gruppe.ItemList.Add(Teil(t));
-        }
+            if (!Einbauen(t, motor.transform).IsUnmounted) gruppe.ItemList.Add(Teil(t));
         gruppe.Size = gruppe.ItemList.Count;
         stand.SetGroupOnEngineStand(gruppe);
         stand.engineGameObject = motor;
