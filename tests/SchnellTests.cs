@@ -26,11 +26,14 @@ public class SchnellTests
         return Steuerung.Bildschirm();
     }
 
-    private static Item Teil(string id, float zustand)
+    // A part of the state's inventory.
+    private static Item Teil(string id, float zustand) => Object.FindObjectOfType<Inventory>().Items.First(i => i.ID == id && System.Math.Abs(i.Condition - zustand) < 0.0001f);
+
+    // Fetches the car with that plate from the car park onto the free workshop place: gives the place.
+    private int Holen(string kz)
     {
-        var it = new Item(id) { Condition = zustand, ConditionToShow = zustand };
-        Object.FindObjectOfType<Inventory>().Add(it, false);
-        return it;
+        w.Start.Befehl("holen " + System.Array.FindIndex(Object.FindObjectOfType<ProfileManager>().GetSelectedProfileData(false).carsOnParking.ToArray(), a => a?.LicensePlatesData?.FactoryLicensePlateNumber == kz));
+        return System.Array.FindIndex(CarLoaderPlaces.Get().carLoaders.ToArray(), c => c?.LicensePlatesData?.FactoryLicensePlateNumber == kz);
     }
 
     [Fact]
@@ -100,34 +103,26 @@ public class SchnellTests
     [Fact]
     public void SchriptZerlegtAutoUndBautEsWiederAuf()
     {
-        var go = new GameObject("schnell_auto");
-        var auto = go.AddComponent<CarLoader>();
-        auto.carToLoad = "car_kombi";
-        auto.placeNo = 2;
-        foreach (var id in new[] { "oilpan_1", "shock_1" })
-        {
-            var t = new GameObject(id).AddComponent<PartScript>();
-            t.id = id;
-            t.transform.SetParent(go.transform);
-        }
-        var teile = go.GetComponentsInChildren<PartScript>(true);
+        // The state's parked kombi, fetched onto a workshop place.
+        int platz = Holen("WS-P 303");
+        var teile = CarLoaderPlaces.Get().carLoaders[platz].GetComponentsInChildren<PartScript>(true);
         // Then the wheels of the inventory apart (the state's wheel has its size) and upgrades for
         // up to 30 scrap points, parts under 100 CR among them.
         int reserve = GlobalData.PlayerScraps - 30;
         F4Mit("{\"schripts\":[{\"id\":41,\"name\":\"Zerlegen und Aufbauen\",\"budget\":1000,\"schritte\":["
-            + "{\"art\":\"autozerlegen\",\"werte\":{\"platz\":2}},{\"art\":\"aufbauen\",\"werte\":{\"platz\":2,\"was\":0}},"
+            + "{\"art\":\"autozerlegen\",\"werte\":{\"platz\":" + platz + "}},{\"art\":\"aufbauen\",\"werte\":{\"platz\":" + platz + ",\"was\":0}},"
             + "{\"art\":\"zerlegen\",\"werte\":{\"was\":2}},{\"art\":\"aufwerten\",\"werte\":{\"reserve\":" + reserve + "}}]}]}", "Zerlegen und Aufbauen");
         w.Bis("▶ Starten", 3, "klick ▶ Zerlegen und Aufbauen");
         string bild = w.Bis("Teile ausgebaut", 5, "klick ▶ Starten");
-        Assert.Contains("2 Teile ausgebaut.", bild);
+        Assert.Contains(teile.Length + " Teile ausgebaut.", bild);
         bild = w.Bis("Fertig – 4 Schritte", 20);
-        Assert.Contains("2 Teile eingebaut", bild);
+        Assert.Contains(teile.Length + " Teile eingebaut", bild);
         Assert.Matches(@"Räder im Inventar\n[1-9]\d* Baugruppen in \d+ Teile zerlegt\.", bild);
         Assert.Matches(@"\n[1-9]\d* Sterne für \d+ Punkte vergeben – Reserve von " + reserve + " Punkten erreicht", bild);
         Assert.Contains(Object.FindObjectOfType<Inventory>().Items, i => i.ID == "rim_1" && i.WheelData.Size == 15);
         Assert.All(teile, t => Assert.False(t.IsUnmounted));
         w.Start.Befehl("klick Schliessen");
-        Object.Destroy(go);
+        w.Start.Befehl("parken " + platz);
     }
 
     [Fact]
@@ -150,28 +145,28 @@ public class SchnellTests
     [Fact]
     public void AngestellterBautAutoAusUndLegtTeileInSeineKiste()
     {
-        var go = new GameObject("schnell_ang");
-        var auto = go.AddComponent<CarLoader>();
-        auto.carToLoad = "car_coupe";
-        auto.placeNo = 4;
-        var teil = new GameObject("muffler_1").AddComponent<PartScript>();
-        teil.id = "muffler_1";
-        teil.transform.SetParent(go.transform);
+        // A kombi bought on the junkyard, fetched onto a workshop place.
+        w.Start.Befehl("szene Junkyard");
+        w.Start.Befehl("autokauf car_kombi");
+        w.Start.Befehl("szene garage");
+        var park = Object.FindObjectOfType<ProfileManager>().GetSelectedProfileData(false).carsOnParking.ToArray();
+        int platz = Holen(park.Last(a => a?.LicensePlatesData?.FactoryLicensePlateNumber?.StartsWith("SY ") == true).LicensePlatesData.FactoryLicensePlateNumber);
+        var teile = CarLoaderPlaces.Get().carLoaders[platz].GetComponentsInChildren<PartScript>(true);
         w.Als("anna", HttpMethod.Delete, "/api/angestellter");
         w.Als("anna", HttpMethod.Post, "/api/angestellter", "{\"name\":\"Max\"}");
-        F4Mit("{\"schripts\":[{\"id\":44,\"name\":\"Ausbau\",\"budget\":0,\"schritte\":[{\"art\":\"autozerlegen\",\"werte\":{\"platz\":4}}]}]}", "Ausbau");
-        w.Als("anna", HttpMethod.Put, "/api/angestellter/arbeit", "{\"platz\":4,\"schript_id\":44}");
+        F4Mit("{\"schripts\":[{\"id\":44,\"name\":\"Ausbau\",\"budget\":0,\"schritte\":[{\"art\":\"autozerlegen\",\"werte\":{\"platz\":" + platz + "}}]}]}", "Ausbau");
+        w.Als("anna", HttpMethod.Put, "/api/angestellter/arbeit", "{\"platz\":" + platz + ",\"schript_id\":44}");
         string bild = w.Bis("Starten: Ausbau", 5, "klick Angestellter:");
-        Assert.Contains("Arbeitsplatz Hebebühne 2", bild);
+        Assert.Contains("Arbeitsplatz " + CMS21_Multiplayer.Spiel.PlatzName(platz).Replace("Hebebuehne", "Hebebühne"), bild);
         int geld = GlobalData.PlayerMoney;
-        bild = w.Bis("1 Teile ausgebaut", 30, "klick ▶ Starten: Ausbau");
-        Assert.True(teil.IsUnmounted);
+        bild = w.Bis(teile.Length + " Teile ausgebaut", 30, "klick ▶ Starten: Ausbau");
+        Assert.All(teile, t => Assert.True(t.IsUnmounted));
         // Vor dem ersten Handgriff des Tages wird sein Lohn gebucht.
         Assert.Equal(geld - 250, GlobalData.PlayerMoney);
         Assert.Matches(@"Kiste: [1-9]\d* Teile", bild);
         w.Als("anna", HttpMethod.Delete, "/api/angestellter");
         w.Start.Befehl("klick Zurück");
-        Object.Destroy(go);
+        w.Start.Befehl("parken " + platz);
     }
 
     [Fact]

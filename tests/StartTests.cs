@@ -11,7 +11,7 @@ public class StartTests
     [Fact]
     public void F6ZeigtInventarUndAngebotErreichtAndereSpieler()
     {
-        Object.FindObjectOfType<Inventory>().Add(new Item("fanbelt_1") { Condition = 0.33f, ConditionToShow = 0.33f }, false);
+        // The state's inventory holds a fan belt at 33 %.
         w.Fenster("F6", "Handel");
         w.Bis("Suchen", 5, "klick Anbieten", "fokus 0", "tippen Keilriemen");
         string bild = w.Bis("Keilriemen", 5);

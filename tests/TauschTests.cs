@@ -126,11 +126,7 @@ public class TauschTests : IDisposable
     public void J06_GruppeAnMitspielerZumPreisMitMarge()
     {
         w.Als("ben", HttpMethod.Get, "/api/ich");
-        var g = new GroupItem("wheel_1");
-        g.ItemList.Add(new Item("rim_1") { Condition = 0.9f, ConditionToShow = 0.9f });
-        g.ItemList.Add(new Item("tire_1") { Condition = 0.8f, ConditionToShow = 0.8f });
-        g.Size = 2;
-        Inventar.AddGroup(g);
+        // The state's inventory holds wheels (rim and tyre) as groups.
         F6();
         Ruhig();
         w.Bis("Rad", 5, "klick Anbieten");
@@ -156,13 +152,12 @@ public class TauschTests : IDisposable
     [Fact]
     public void GleicheTeileBuendelnUndTeilmengeZumPreisJeStueckAnbieten()
     {
-        // 57.6 %, 58 % and 58.4 % round to the same whole percent: one bundle of three.
-        foreach (float z in new[] { 0.576f, 0.58f, 0.584f }) Inventar.Add(new Item("sparkplug_1") { Condition = z, ConditionToShow = z }, false);
+        // The state's 57.6 %, 58 % and 58.4 % round to the same whole percent: one bundle of three.
         bool Meins(JToken a) => (string)a["teil_id"] == "sparkplug_1" && Math.Abs((float)a["zustand"] - 0.58f) < 0.0045f && (string)a["von"] == "anna";
         int vorher = w.Als("ben", HttpMethod.Get, "/api/markt").Count(Meins);
         F6();
         Ruhig();
-        w.Bis("58%", 5, "klick Anbieten");
+        w.Bis("58%", 5, "klick Anbieten", "fokus 0", "tippen Zuendkerze");
         K("58%");
         Assert.Contains("3 Stück - je 58%", w.Bis("3 Stück", 3));
         K("+");
@@ -173,6 +168,8 @@ public class TauschTests : IDisposable
         Assert.Equal(vorher + 2, markt.Count(Meins));
         Assert.All(markt.Where(Meins), a => Assert.Equal(10, (int)a["preis"]));
         Assert.Equal(1, Inventar.GetItems().Count(i => i.ID == "sparkplug_1" && Math.Abs(i.Condition - 0.58f) < 0.0045f));
+        w.Start.Befehl("fokus 0");
+        w.Start.Befehl("tippen  ");
     }
 
     [Fact]
@@ -223,16 +220,14 @@ public class TauschTests : IDisposable
     [Fact]
     public void J09_AutoAusDerWerkstattVersteigern()
     {
-        int bucht = Enumerable.Range(2, 20).First(n => CMS21_Multiplayer.Spiel.AutoAufStellplatz(n) == null);
-        var car = new GameObject("car_coupe").AddComponent<CarLoader>();
-        car.carToLoad = "car_coupe";
-        car.placeNo = bucht;
-        car.carPrice = 9000;
-        car.carParts.Add(new CarPart { name = "hood_1", Condition = 0.8f });
-        car.LicensePlatesData = new LicensePlatesData { FactoryLicensePlateNumber = "T6-X 9", LicensePlateNumberFront = "T6-X 9", LicensePlateNumberRear = "T6-X 9" };
-        var kupplung = new GameObject("clutch_1").AddComponent<PartScript>();
-        kupplung.id = "clutch_1";
-        kupplung.transform.SetParent(car.transform);
+        // A kombi bought on the junkyard, fetched from the car park onto a free place.
+        w.Start.Befehl("szene Junkyard");
+        w.Start.Befehl("autokauf car_kombi");
+        w.Start.Befehl("szene garage");
+        int p = Array.FindIndex(Parkhaus, a => a?.LicensePlatesData?.FactoryLicensePlateNumber?.StartsWith("SY ") == true);
+        string kz = Parkhaus[p].LicensePlatesData.FactoryLicensePlateNumber;
+        w.Start.Befehl("holen " + p);
+        int bucht = Array.FindIndex(CarLoaderPlaces.Get().carLoaders.ToArray(), c => c?.LicensePlatesData?.FactoryLicensePlateNumber == kz);
         w.Start.Log();
         string ort = CMS21_Multiplayer.Spiel.PlatzName(bucht);
         F6();
@@ -245,18 +240,18 @@ public class TauschTests : IDisposable
         string bild = w.Bis("in die Auktion", 10, "klick Ja, versteigern");
         Assert.Contains("in die Auktion", bild);
         var auktionen = w.Als("anna", HttpMethod.Get, "/api/auktionen")["auktionen"];
-        Assert.Contains(auktionen, a => (string)a["kennzeichen"] == "T6-X 9" && (string)a["status"] == "laufend" && (int)a["schritt"] == 1000);
-        // Parked for the auction, the car kept its part.
-        Assert.Contains(w.Start.Log(), z => z.Contains("Angaben Auto car_coupe") && z.Contains("1 Teile-Eintraege, 1 verbaut: car_coupe/clutch_1"));
+        Assert.Contains(auktionen, a => (string)a["kennzeichen"] == kz && (string)a["status"] == "laufend" && (int)a["schritt"] == 1000);
+        // Parked for the auction, the car kept its parts.
+        Assert.Contains(w.Start.Log(), z => z.Contains("Angaben Auto car_kombi") && z.Contains("4 Teile-Eintraege, 4 verbaut: car_kombi/oilpan_1"));
         // Das Startgebot kommt aus dem Verkaufswert, den der Mod auf dem Stellplatz liest.
-        int? start = (int?)auktionen.First(a => (string)a["kennzeichen"] == "T6-X 9")["startgebot"];
+        int? start = (int?)auktionen.First(a => (string)a["kennzeichen"] == kz)["startgebot"];
         Assert.True(start > 0, auktionen.ToString());
         K("Laufend (");
         Ruhig();
         Assert.Contains("Start " + CMS21_Multiplayer.TauschInfo.Geld(start.Value), w.Bis("Start ", 5, "klick Versteigerungen ("));
         // NPCs bieten ab der halben Laufzeit (--auktion=30: nach 15 s), nach 30 s faellt der Zuschlag; der Erloes kommt mit dem Abgleich.
         int geld = GlobalData.PlayerMoney;
-        var x = Bis(() => w.Als("anna", HttpMethod.Get, "/api/auktionen")["auktionen"].First(a => (string)a["kennzeichen"] == "T6-X 9"), a => (string)a["status"] == "verkauft", 40);
+        var x = Bis(() => w.Als("anna", HttpMethod.Get, "/api/auktionen")["auktionen"].First(a => (string)a["kennzeichen"] == kz), a => (string)a["status"] == "verkauft", 40);
         Assert.True((int?)x["endpreis"] > 0, x.ToString());
         F6();
         for (int i = 0; i < 50 && GlobalData.PlayerMoney == geld; i++) w.Start.Warten(0.2);
@@ -328,9 +323,7 @@ public class TauschTests : IDisposable
     [Fact]
     public void J12_RegalInDenShopMitFestemUndAutomatischemPreis()
     {
-        var lager = UnityEngine.Object.FindObjectOfType<Warehouse>();
-        lager.Add(new Item("brakedisc_1") { Condition = 0.47f, ConditionToShow = 0.47f });
-        lager.Add(new Item("muffler_1") { Condition = 0.82f, ConditionToShow = 0.82f });
+        // The state's warehouse holds a brake disc at 47 % and a muffler at 82 %.
         CMS21_Multiplayer.Festpreise.Setzen("brakedisc_1", 200);
         try
         {
@@ -353,7 +346,7 @@ public class TauschTests : IDisposable
     [Fact]
     public void J13_WunschlisteGebenUndEigenenWunschLoeschen()
     {
-        Inventar.Add(new Item("shock_1") { Condition = 0.66f, ConditionToShow = 0.66f }, false);
+        // The state's inventory holds shock absorbers to give.
         w.Als("ben", HttpMethod.Post, "/api/wuensche", "{\"wuensche\":[{\"teil_id\":\"shock_1\",\"name\":\"Stossdaempfer\",\"menge\":7}]}");
         w.Als("anna", HttpMethod.Post, "/api/wuensche", "{\"wuensche\":[{\"teil_id\":\"tire_1\",\"name\":\"Reifen T6\",\"menge\":5}]}");
         F6();

@@ -84,6 +84,7 @@ public static class Spielstand
         {
             bundle.CarNamesData.Add(new CarConfigData { CarID = Text(a, "id"), CarName = Text(a, "name"), Engine = Text(a, "motor"), AmountOfConfigs = 1, FileType = "Base" });
             if (a.TryGetProperty("fahrwerk", out var f)) Strecken.Fahrwerke[Text(a, "id")] = f.Clone();
+            Werkstattplatz.Modellpreise[Text(a, "id")] = Zahl(a, "preis");
         }
         if (s.TryGetProperty("schrottplatz", out var schrott))
         {

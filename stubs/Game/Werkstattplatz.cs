@@ -7,6 +7,8 @@ public static class Werkstattplatz
 {
     /// <summary>The parts of each model, from the state file ("modellteile").</summary>
     public static readonly Dictionary<string, string[]> Modellteile = new Dictionary<string, string[]>();
+    /// <summary>The base price of each model, from the state file ("preis" of "modelle").</summary>
+    public static readonly Dictionary<string, int> Modellpreise = new Dictionary<string, int>();
 
     public static CarLoader Aufstellen(NewCarData d, int platz, float zustand = 1f)
     {
@@ -17,6 +19,7 @@ public static class Werkstattplatz
         orte.carLoaders[platz] = car;
         car.placeNo = platz;
         car.carToLoad = d.carToLoad; car.ConfigVersion = d.configVersion; car.customerCar = d.customerCar;
+        car.carPrice = Modellpreise.TryGetValue(d.carToLoad ?? "", out int preis) ? preis : 0;
         car.CarInfoData = d.CarInfoData ?? new CarInfoData();
         car.LicensePlatesData = d.LicensePlatesData ?? new LicensePlatesData();
         var gi = Object.FindObjectOfType<GameInventory>();
