@@ -27,14 +27,16 @@ public class AuftraegeTests
 
     private static bool ImParkhaus(string kennzeichen) => Parkhaus().Any(d => d?.LicensePlatesData?.FactoryLicensePlateNumber == kennzeichen);
 
-    // Ein Auto, wie es ein anderer Spieler zum Server schickt (gespeicherte Daten samt Kennzeichen).
-    // Die anderen Autos dieses Modells in der Werkstatt fuer die Messung beiseite (wie "ins Parkhaus").
-    private static void Allein(CarLoader mein, Action was)
+    private static int Stellplatz(string kz) => Array.FindIndex(CarLoaderPlaces.Get().carLoaders.ToArray(), c => c?.LicensePlatesData?.FactoryLicensePlateNumber == kz);
+
+    // Die anderen Autos dieses Modells in der Werkstatt fuer die Messung ins Parkhaus, danach wieder an ihre Plaetze.
+    private void Allein(string modell, string kz, Action was)
     {
-        var andere = UnityEngine.Object.FindObjectsOfType(UnhollowerRuntimeLib.Il2CppType.Of<CarLoader>()).Select(o => o.TryCast<CarLoader>())
-            .Where(c => c != null && c != mein && c.gameObject.name == mein.carToLoad).ToList();
-        try { andere.ForEach(c => c.gameObject.name = "beiseite"); was(); }
-        finally { andere.ForEach(c => c.gameObject.name = mein.carToLoad); }
+        var andere = CarLoaderPlaces.Get().carLoaders.ToArray().Where(c => c?.carToLoad == modell && c.LicensePlatesData?.FactoryLicensePlateNumber != kz)
+            .Select(c => c.LicensePlatesData.FactoryLicensePlateNumber).ToList();
+        foreach (var a in andere) w.Start.Befehl("parken " + Stellplatz(a));
+        try { was(); }
+        finally { foreach (var a in andere) w.Start.Befehl("holen " + Array.FindIndex(Parkhaus().ToArray(), d => d?.LicensePlatesData?.FactoryLicensePlateNumber == a)); }
     }
 
     private static JObject FremdesAuto(string modell, string kennzeichen, string teil = null)
@@ -44,24 +46,6 @@ public class AuftraegeTests
         string daten = Spiel.SerialisierenAuto(platz);
         Parkhaus()[platz] = new NewCarData();
         return new JObject { ["teil_id"] = modell, ["name"] = "Kombi 1.6", ["kennzeichen"] = kennzeichen, ["daten"] = daten };
-    }
-
-    // Ein eigenes Auto an einen Werkstattplatz, mit einem Teil und einem Karosserieteil.
-    private static CarLoader AmPlatz(int platz, string kennzeichen, float zustand, string modell = "car_kombi")
-    {
-        var go = new GameObject(modell);
-        var car = go.AddComponent<CarLoader>();
-        car.carToLoad = modell;
-        car.placeNo = platz;
-        car.carPrice = 4000;
-        car.LicensePlatesData = new LicensePlatesData { LicensePlateNumberFront = kennzeichen, LicensePlateNumberRear = kennzeichen, FactoryLicensePlateNumber = kennzeichen };
-        var teil = new GameObject("brakepad_1").AddComponent<PartScript>();
-        teil.id = "brakepad_1";
-        teil.Condition = zustand;
-        teil.transform.SetParent(go.transform);
-        car.carParts.Add(new CarPart { name = "hood_1", Condition = zustand });
-        car.CachePartScripts();
-        return car;
     }
 
     // Klickt, bis der Text erscheint: waehrend eines Abgleichs nimmt der Mod keine Aktion an.
@@ -197,14 +181,16 @@ public class AuftraegeTests
     [Fact]
     public void J34_BauauftragAnnehmenPruefenAbliefern()
     {
-        var mein = AmPlatz(4, "BAU 34", 0.9f);
-        // Wie "die anderen bitte ins Parkhaus": andere Kombis in der Werkstatt fuer die Messung beiseite.
-        var andere = UnityEngine.Object.FindObjectsOfType(UnhollowerRuntimeLib.Il2CppType.Of<CarLoader>()).Select(o => o.TryCast<CarLoader>()).Where(c => c != null && c != mein && c.gameObject.name == "car_kombi").ToList();
-        try { andere.ForEach(c => c.gameObject.name = "beiseite"); BauauftragAbliefern(); }
-        finally { andere.ForEach(c => c.gameObject.name = "car_kombi"); }
+        // Ein Kombi vom Schrottplatz an einen freien Werkstattplatz.
+        w.Start.Befehl("szene Junkyard");
+        w.Start.Befehl("autokauf car_kombi");
+        w.Start.Befehl("szene garage");
+        string kz = Parkhaus().Last(d => d?.LicensePlatesData?.FactoryLicensePlateNumber?.StartsWith("SY ") == true).LicensePlatesData.FactoryLicensePlateNumber;
+        w.Start.Befehl("holen " + Array.FindIndex(Parkhaus().ToArray(), d => d?.LicensePlatesData?.FactoryLicensePlateNumber == kz));
+        Allein("car_kombi", kz, () => BauauftragAbliefern(kz));
     }
 
-    private void BauauftragAbliefern()
+    private void BauauftragAbliefern(string kz)
     {
         w.Fenster("F8", "Aufträge");
         string b0 = w.Bis("Kombi fuer die Familie", 5, "klick Bau (", "klick Brett (");
@@ -212,17 +198,17 @@ public class AuftraegeTests
         b0 = Klick("Annehmen", "Meine (1/2)");
         Assert.True(b0.Contains("Meine (1/2)"), b0);
         string bild = w.Bis("Prüfen", 5, "klick Meine (1/2)");
-        AutoWaehlen("Hebebühne 2: Kombi 1.6");
+        AutoWaehlen(Spiel.PlatzName(Stellplatz(kz)).Replace("Hebebuehne", "Hebebühne") + ": Kombi 1.6");
         bild = Klick("Prüfen", "alle Wünsche erfüllt");
-        Assert.True(bild.Contains("✓ Mechanik mind. 10 % (ist 90 %)"), bild);
+        Assert.True(bild.Contains("✓ Mechanik mind. 10 % (ist 100 %)"), bild);
         int vorher = GlobalData.PlayerMoney;
         bild = w.Bis("abgeliefert - Lohn", 10, "klick Abliefern");
         for (int i = 0; i < 50 && GlobalData.PlayerMoney == vorher; i++) w.Start.Warten(0.2);
-        // Lohn = Verkaufswert (4000 x 90 %) x Praemie 1.2
-        Assert.Equal(vorher + 4320, GlobalData.PlayerMoney);
-        Assert.False(Spiel.WerkstattAutos().Any(t => t.Kennzeichen == "BAU 34"), "Das abgelieferte Auto steht noch in der Werkstatt.");
+        // Lohn = Verkaufswert (8000 x 100 %) x Praemie 1.2
+        Assert.Equal(vorher + 9600, GlobalData.PlayerMoney);
+        Assert.False(Spiel.WerkstattAutos().Any(t => t.Kennzeichen == kz), "Das abgelieferte Auto steht noch in der Werkstatt.");
         var meine = w.Als("anna", HttpMethod.Get, "/api/bauauftraege")["meine"];
-        Assert.Contains(meine, b => (string)b["status"] == "abgeliefert" && (int)b["lohn"] == 4320);
+        Assert.Contains(meine, b => (string)b["status"] == "abgeliefert" && (int)b["lohn"] == 9600);
     }
 
     [Fact]
@@ -264,7 +250,7 @@ public class AuftraegeTests
         var neu = w.Als("ben", HttpMethod.Post, "/api/pool", new JObject { ["auto"] = FremdesAuto("car_kombi", "POOL 40", "brakepad_1") }.ToString());
         w.Als("ben", HttpMethod.Post, "/api/tausch/" + (string)neu["auto_tausch"] + "/abgegeben");
         var inv = UnityEngine.Object.FindObjectOfType<Inventory>();
-        inv.Add(new Item("brakepad_1") { Condition = 0.9f }, false);
+        w.Start.Befehl("einkaufen brakepad_1");
         int belaege = inv.GetItems().Count(i => i.ID == "brakepad_1");
 
         w.Fenster("F8", "Aufträge");
@@ -460,26 +446,25 @@ public class AuftraegeTests
     [Fact]
     public void Regel_UnerfuellterBauwunschSperrtAbliefernUndZurueckgebenGehtAufsBrett()
     {
-        var mein = AmPlatz(3, "BAU 99", 0.5f, "car_coupe");
-        Allein(mein, () =>
+        // Das Coupe der Werkstatt, seine Haube bei 50 %.
+        Allein("car_coupe", "WS-C 202", () =>
         {
             w.Fenster("F8", "Aufträge");
             w.Bis("Rennen (", 5, "klick Bau (");
             w.Bis("Coupe wie neu", 5, "klick Brett (");
             Klick("Annehmen#2", "Meine (1/2)");
             string bild = w.Bis("Prüfen", 5, "klick Meine (1/2)");
-            AutoWaehlen("Hebebühne 1: Coupe 3.0");
+            AutoWaehlen(Spiel.PlatzName(Stellplatz("WS-C 202")) + ": Coupe 3.0");
             bild = Klick("Prüfen", "✗ Karosserie mind. 99 % (ist 50 %)");
             Assert.True(bild.Contains("✗ Karosserie mind. 99 % (ist 50 %)"), bild);
             bild = w.Bis("Erst \"Prüfen\"", 3, "klick Abliefern");
             Assert.Contains("Erst \"Prüfen\" - abliefern geht, wenn alle Wünsche erfüllt sind.", bild);
-            Assert.True(Spiel.WerkstattAutos().Any(t => t.Kennzeichen == "BAU 99"));
+            Assert.True(Spiel.WerkstattAutos().Any(t => t.Kennzeichen == "WS-C 202"));
             Klick("Zurückgeben", "Ja, zurück", 2);
             w.Start.Befehl("klick Ja, zurück");
             for (int i = 0; i < 25 && !w.Als("anna", HttpMethod.Get, "/api/bauauftraege")["brett"].Any(b => (string)b["titel"] == "Coupe wie neu"); i++) w.Start.Warten(0.2);
             Assert.Contains(w.Als("anna", HttpMethod.Get, "/api/bauauftraege")["brett"], b => (string)b["titel"] == "Coupe wie neu");
         });
-        UnityEngine.Object.Destroy(mein.gameObject);
     }
 
     [Fact]
