@@ -153,11 +153,11 @@ public class TauschTests : IDisposable
     public void GleicheTeileBuendelnUndTeilmengeZumPreisJeStueckAnbieten()
     {
         // The state's 57.6 %, 58 % and 58.4 % round to the same whole percent: one bundle of three.
-        bool Meins(JToken a) => (string)a["teil_id"] == "sparkplug_1" && Math.Abs((float)a["zustand"] - 0.58f) < 0.0045f && (string)a["von"] == "anna";
+        bool Meins(JToken a) => (string)a["teil_id"] == "brakedisc_1" && Math.Abs((float)a["zustand"] - 0.58f) < 0.0045f && (string)a["von"] == "anna";
         int vorher = w.Als("ben", HttpMethod.Get, "/api/markt").Count(Meins);
         F6();
         Ruhig();
-        w.Bis("58%", 5, "klick Anbieten", "fokus 0", "tippen Zuendkerze");
+        w.Bis("58%", 5, "klick Anbieten", "fokus 0", "tippen Bremsscheibe");
         K("58%");
         Assert.Contains("3 Stück - je 58%", w.Bis("3 Stück", 3));
         K("+");
@@ -167,7 +167,7 @@ public class TauschTests : IDisposable
         var markt = w.Als("ben", HttpMethod.Get, "/api/markt");
         Assert.Equal(vorher + 2, markt.Count(Meins));
         Assert.All(markt.Where(Meins), a => Assert.Equal(10, (int)a["preis"]));
-        Assert.Equal(1, Inventar.GetItems().Count(i => i.ID == "sparkplug_1" && Math.Abs(i.Condition - 0.58f) < 0.0045f));
+        Assert.Equal(1, Inventar.GetItems().Count(i => i.ID == "brakedisc_1" && Math.Abs(i.Condition - 0.58f) < 0.0045f));
         w.Start.Befehl("fokus 0");
         w.Start.Befehl("tippen  ");
     }
