@@ -95,20 +95,25 @@ public static class Program
     public static void PostRoh(string muster, string typ, Func<Anfrage, byte[]> f) =>
         app.MapPost(muster, async (HttpContext h) =>
         {
-            var a = new Anfrage { H = h, Ich = Speicher.Wer(h.Request.Headers.Authorization.ToString()) };
-            string text = await new StreamReader(h.Request.Body).ReadToEndAsync();
-            a.B = string.IsNullOrWhiteSpace(text) ? new JsonObject() : JsonNode.Parse(text) ?? new JsonObject();
+            var a = await Lesen(h);
             return Results.Bytes(f(a), typ);
         });
 
     static void Weg(string methode, string muster, Func<Anfrage, JsonNode> f) =>
         app.MapMethods(muster, new[] { methode }, async (HttpContext h) =>
         {
-            var a = new Anfrage { H = h, Ich = Speicher.Wer(h.Request.Headers.Authorization.ToString()) };
-            string text = await new StreamReader(h.Request.Body).ReadToEndAsync();
-            a.B = string.IsNullOrWhiteSpace(text) ? new JsonObject() : JsonNode.Parse(text) ?? new JsonObject();
+            var a = await Lesen(h);
             JsonNode antwort;
             lock (Speicher.Sperre) antwort = f(a);
             return Results.Text((antwort ?? new JsonObject()).ToJsonString(Aus), "application/json");
         });
+
+    // Wer fragt und was er schickt (leer: ein leeres Objekt).
+    static async Task<Anfrage> Lesen(HttpContext h)
+    {
+        var a = new Anfrage { H = h, Ich = Speicher.Wer(h.Request.Headers.Authorization.ToString()) };
+        string text = await new StreamReader(h.Request.Body).ReadToEndAsync();
+        a.B = string.IsNullOrWhiteSpace(text) ? new JsonObject() : JsonNode.Parse(text) ?? new JsonObject();
+        return a;
+    }
 }
