@@ -155,15 +155,8 @@ public static class Spielstand
         CarFrom = System.Enum.TryParse<CarFrom>(Text(a, "herkunft"), out var h) ? h : CarFrom.Order };
 
     // A part of the state, built into a car or an engine.
-    private static PartScript Einbauen(JsonElement t, Transform eltern)
-    {
-        var teil = new GameObject(Text(t, "id")).AddComponent<PartScript>();
-        teil.id = Text(t, "id");
-        teil.Condition = Kommazahl(t, "zustand");
-        teil.IsUnmounted = Wahr(t, "ausgebaut");
-        teil.transform.SetParent(eltern);
-        return teil;
-    }
+    private static PartScript Einbauen(JsonElement t, Transform eltern) =>
+        Werkstattplatz.Teil(eltern, Text(t, "id"), Kommazahl(t, "zustand"), Wahr(t, "ausgebaut"));
 
     // The workshop's engine stand; the state can put an engine with its parts on it.
     private static void Motorstaender(JsonElement s)

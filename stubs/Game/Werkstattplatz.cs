@@ -26,13 +26,13 @@ public static class Werkstattplatz
         var teile = new Dictionary<string, PartScript>();
         foreach (var id in Modellteile.TryGetValue(d.carToLoad ?? "", out var t) ? t : new string[0])
             if (gi != null && gi.IsBody(id)) Karosserie(car, id, zustand, false);
-            else teile[id] = Teil(car, id, zustand, false);
+            else teile[id] = Teil(car.transform, id, zustand, false);
         foreach (var p in d.PartData)
         {
             string id = (p?.Path ?? "").Split('/')[^1];
             if (p == null || id.Length == 0) continue;
             if (teile.TryGetValue(id, out var ps)) { ps.Condition = p.Condition; ps.IsUnmounted = p.Unmounted; }
-            else teile[id] = Teil(car, id, p.Condition, p.Unmounted);
+            else teile[id] = Teil(car.transform, id, p.Condition, p.Unmounted);
         }
         foreach (var b in d.BodyPartsData)
         {
@@ -45,11 +45,12 @@ public static class Werkstattplatz
         return car;
     }
 
-    private static PartScript Teil(CarLoader car, string id, float zustand, bool ab)
+    /// <summary>A part built into a car or an engine.</summary>
+    public static PartScript Teil(Transform eltern, string id, float zustand, bool ab)
     {
         var ps = new GameObject(id).AddComponent<PartScript>();
         ps.id = id; ps.Condition = zustand; ps.IsUnmounted = ab;
-        ps.transform.SetParent(car.transform);
+        ps.transform.SetParent(eltern);
         return ps;
     }
 
