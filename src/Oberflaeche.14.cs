@@ -199,11 +199,11 @@ namespace CMS21_Multiplayer
 
         private static void Shop(float x, float y)
         {
-            // The scrap source is used only while its addon is on. If the addon is off, the source
-            // falls back to the players and the normal list is shown.
+            // The scrap source is used only while its addon is on. If the read settings say the
+            // addon is off, the source falls back to the players and the normal list is shown.
             if (Konfig.ShopQuelle == "schrott")
             {
-                if (Funktionen.AddonAn("schrotthandel")) { SchrotthandelListe(x, y); return; }
+                if (Funktionen.AddonAn("schrotthandel") || Tausch.Einstellungen == Tausch.Ungelesen) { SchrotthandelListe(x, y); return; }
                 Konfig.ShopQuelleSetzen("mitspieler");   // Addon abgeschaltet: auf die Mitspieler zurueck
             }
             ShopDatenPruefen();

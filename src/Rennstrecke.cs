@@ -777,7 +777,7 @@ namespace CMS21_Multiplayer
             var fahrer = FahrerLader();
             if (daten == null || fahrer == null)
             {
-                GeistStand = "Geist: Auto nicht aufbaubar.";
+                GeistStand = "Auto nicht aufbaubar.";
                 return;
             }
             // The roots present before loading are noted so the newly loaded car can be told apart
@@ -814,7 +814,7 @@ namespace CMS21_Multiplayer
                         && !IstEigenesAuto(o)) { gefunden = o; break; }
                 if (gefunden == null)
                 {
-                    if (Time.unscaledTime > geistBauBis) { geistBauBis = -1; GeistStand = "Geist: nach 15 s nicht aufgebaut."; }
+                    if (Time.unscaledTime > geistBauBis) { geistBauBis = -1; GeistStand = "nach 15 s nicht aufgebaut."; }
                     return;
                 }
                 geistBauBis = -1f;

@@ -18,7 +18,9 @@ namespace CMS21_Multiplayer
         /// <summary>Die Statuszeile der Fenster.</summary>
         public static volatile string Meldung = "";
 
-        public static volatile EinstellungenInfo Einstellungen = new EinstellungenInfo();
+        /// <summary>Die Einstellungen, bis der Server sie geliefert hat.</summary>
+        public static readonly EinstellungenInfo Ungelesen = new EinstellungenInfo();
+        public static volatile EinstellungenInfo Einstellungen = Ungelesen;
         public static volatile List<string> Mitspieler = new List<string>();
         public static volatile List<string> Selten = new List<string>();
 

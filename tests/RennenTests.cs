@@ -309,6 +309,36 @@ public class RennenTests
     }
 
     [Fact]
+    public void GeistOhneAufbaubaresAutoSagtEsEinmal()
+    {
+        // Gero meldet eine langsame Runde mit Spur, aber Autodaten, aus denen kein Auto wird.
+        w.Als("gero", HttpMethod.Post, "/api/runden", "{\"strecke\":\"Race_track_1\",\"modell\":\"car_coupe\",\"autoname\":\"Coupe Bruch\",\"zeit_ms\":540000,\"runden\":0,"
+            + "\"auto_daten\":\"AAAA\",\"spur\":\"" + System.Convert.ToBase64String(new byte[32]) + "\",\"save_version\":" + GlobalData.CurrentSaveVersion + "}");
+        w.Fenster("F8", "Aufträge");
+        w.Bis("[Geist]", 3, "klick Rennen");
+        w.Bis("Liste: beste Runden", 3, "klick Geist");
+        string liste = w.Bis("Coupe Bruch", 5, "klick Liste: beste Runden");
+        // Der Knopf einer Zeile steht eine Bildschirmzeile ueber ihrem Text.
+        int knopf = System.Text.RegularExpressions.Regex.Matches(liste.Substring(0, liste.IndexOf("Coupe Bruch")), @"\[Als Geist\]").Count;
+        w.Bis("wartet auf die Rennstrecke", 5, "klick Als Geist#" + knopf);
+        w.Start.Befehl("taste F8");
+        AufStrecke();
+        try
+        {
+            string bild = w.Fenster("F8", "Aufträge");
+            bild = w.Bis("nicht aufbaubar", 5, "klick Rennen", "klick Geist");
+            Assert.Contains("Geist: Auto nicht aufbaubar.", bild);
+            Assert.DoesNotContain("Geist: Geist:", bild);
+        }
+        finally
+        {
+            w.Start.Befehl("klick Ohne Geist");
+            w.Start.Befehl("taste F8");
+            Zurueck();
+        }
+    }
+
+    [Fact]
     public void GeistVonCaraFaehrtIhreSpurNach()
     {
         // Cara meldet eine Runde mit Auto und Spur: 4 m/s geradeaus entlang x, alle 50 ms ein Bild.

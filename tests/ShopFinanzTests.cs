@@ -196,6 +196,17 @@ public class ShopFinanzTests
     }
 
     [Fact]
+    public void GewaehlterSchrotthandelBleibtNachDemNeustart()
+    {
+        // Bis der Abgleich die Einstellungen gelesen hat, bleibt die gemerkte Quelle.
+        string ordner = Directory.CreateTempSubdirectory("cms21-shopquelle").FullName;
+        w.Programm(ordner, "gerd", "taste F5", "warte 3", "klick Schrotthandel", "warte 1");
+        string aus = w.Programm(ordner, "gerd", "taste F5");
+        Assert.Contains("Schrotthandel – für alle", aus.Split("> taste F5")[1]);
+        Assert.Contains("shopquelle=schrott", File.ReadAllText(Path.Combine(ordner, "cms21-start-tok-gerd", "UserData", "CMS21_Multiplayer.cfg")));
+    }
+
+    [Fact]
     public void GeldAnEinenMitspielerUndAnAlle()
     {
         w.Als("ben", HttpMethod.Get, "/api/ich");
