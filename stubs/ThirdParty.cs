@@ -1,5 +1,7 @@
 // Stand-ins for VehiclePhysics, Rewired and Steamworks: the few members the mod calls.
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using UnhollowerBaseLib;
 namespace VehiclePhysics
 {
@@ -78,10 +80,19 @@ namespace Steamworks
         public ulong m_PublishedFileId;
         public PublishedFileId_t(ulong id) { m_PublishedFileId = id; }
     }
+    // Steam keeps the subscriptions across starts: Workshop/abos.txt in the start's folder (one id a
+    // line) and each item's download folder Workshop/ID beside it, whose files can be put there by hand.
     public static class SteamUGC
     {
         public static readonly List<PublishedFileId_t> Abos = new List<PublishedFileId_t>();
-        public static uint GetNumSubscribedItems() { lock (Abos) return (uint)Abos.Count; }
+        static string Ordner => Path.Combine(MelonLoader.MelonUtils.GameDirectory, "Workshop");
+        static void Lesen()
+        {
+            Abos.Clear();
+            string datei = Path.Combine(Ordner, "abos.txt");
+            if (File.Exists(datei)) foreach (var z in File.ReadAllLines(datei)) if (ulong.TryParse(z, out ulong id)) Abos.Add(new PublishedFileId_t(id));
+        }
+        public static uint GetNumSubscribedItems() { lock (Abos) { Lesen(); return (uint)Abos.Count; } }
         public static uint GetSubscribedItems(Il2CppStructArray<PublishedFileId_t> ids, uint max)
         {
             lock (Abos)
@@ -93,9 +104,20 @@ namespace Steamworks
         }
         public static bool GetItemInstallInfo(PublishedFileId_t id, out ulong groesse, out string ordner, uint ordnerLaenge, out uint zeit)
         {
-            groesse = 0; ordner = null; zeit = 0;
-            return false;
+            ordner = Path.Combine(Ordner, id.m_PublishedFileId.ToString()); zeit = 0;
+            groesse = Directory.Exists(ordner) ? (ulong)new DirectoryInfo(ordner).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length) : 0;
+            return Directory.Exists(ordner);
         }
-        public static void SubscribeItem(PublishedFileId_t id) { lock (Abos) if (!Abos.Contains(id)) Abos.Add(id); }
+        public static void SubscribeItem(PublishedFileId_t id)
+        {
+            lock (Abos)
+            {
+                Lesen();
+                if (Abos.Contains(id)) return;
+                Abos.Add(id);
+                Directory.CreateDirectory(Path.Combine(Ordner, id.m_PublishedFileId.ToString()));
+                File.AppendAllText(Path.Combine(Ordner, "abos.txt"), id.m_PublishedFileId + "\n");
+            }
+        }
     }
 }

@@ -173,12 +173,16 @@ public class KernTests
         }
         finally { w.Start.Befehl("klick Einstellungen"); }
 
-        // Restart: the start keeps the font set in F9 and a probe key the player added.
+        // Restart: the start keeps the font set in F9, a probe key the player added and the workshop
+        // subscription, whose item folder holds a car put there by hand.
         string temp = Directory.CreateTempSubdirectory("cms21-neustart").FullName;
-        w.Programm(temp, "jan", "taste F9", "klick Schrift: kompakt");
+        w.Programm(temp, "jan", "taste F9", "klick Schrift: kompakt", "klick Workshop", "warte 2", "klick Abonnieren");
         string userData = Path.Combine(temp, "cms21-start-tok-jan", "UserData");
         File.AppendAllText(Path.Combine(userData, "CMS21_Multiplayer.cfg"), "messprobe=zustand\n");
+        string abo = Directory.CreateDirectory(Path.Combine(temp, "cms21-start-tok-jan", "Workshop", "4242")).FullName;
+        File.WriteAllText(Path.Combine(abo, "wagen.cms"), "");
         string aus = w.Programm(temp, "jan", "taste F9");
+        Assert.Contains("Workshop: 1 Abos (1 Autos, 0 Strecken)", aus);
         Assert.Contains("[Schrift: gross]", aus.Split("> taste F9")[1]);
         Assert.Contains("Messprobe zustand: an", aus);
         Assert.Contains("an, Spiel", File.ReadAllText(Directory.GetFiles(Path.Combine(userData, "Messproben")).Single()));
