@@ -1,6 +1,7 @@
-// The start's part of the player in the game: fetch and park cars, buy a junkyard car, take and
-// finish customer jobs, shop, sell, paint, align and save, each through the game's own calls; and
-// the game's clock that makes customer jobs in the workshop. What the game shows goes to the log.
+// The start's part of the player in the game: fetch, park and sell cars, buy a junkyard car, take
+// and finish customer jobs, renew parts (of a car or the stand's engine), shop, sell, paint, align
+// and save, each through the game's own calls; and the game's clock that makes customer jobs in the
+// workshop. What the game shows goes to the log.
 using System;
 using System.Linq;
 using UnhollowerRuntimeLib;
@@ -53,20 +54,25 @@ namespace Beispiel
             Object.Destroy(car.gameObject);
         }
 
+        // The car of car-park place nr onto the free workshop place; answers that place.
+        private int Holen(string nr)
+        {
+            var fenster = Da<CMS.UI.Windows.ParkingManagementWindow>("Das Parkhaus");
+            var frei = Enumerable.Range(0, 9).Where(i => !CMS.Managers.CarPlaceManager.GetPlaceIsOccupied(i)).ToList();
+            fenster.currentSelectedSourceIndex = int.Parse(nr);
+            fenster.MoveCarFromParking();
+            int da = frei.FirstOrDefault(i => CMS.Managers.CarPlaceManager.GetPlaceIsOccupied(i), -1);
+            if (da < 0) throw new ArgumentException("Nichts geholt: Parkplatz " + nr + " leer oder kein Platz frei.");
+            Melden($"{AmPlatz(da.ToString()).carToLoad} aus dem Parkhaus auf Platz {da}");
+            return da;
+        }
+
         private void Spielzug(string wort, string arg)
         {
             var og = Object.FindObjectOfType<OrderGenerator>();
             switch (wort)
             {
-                case "holen":
-                    var fenster = Da<CMS.UI.Windows.ParkingManagementWindow>("Das Parkhaus");
-                    var frei = Enumerable.Range(0, 9).Where(i => !CMS.Managers.CarPlaceManager.GetPlaceIsOccupied(i)).ToList();
-                    fenster.currentSelectedSourceIndex = int.Parse(arg);
-                    fenster.MoveCarFromParking();
-                    int da = frei.FirstOrDefault(i => CMS.Managers.CarPlaceManager.GetPlaceIsOccupied(i), -1);
-                    if (da < 0) throw new ArgumentException("Nichts geholt: Parkplatz " + arg + " leer oder kein Platz frei.");
-                    Melden($"{AmPlatz(da.ToString()).carToLoad} aus dem Parkhaus auf Platz {da}");
-                    break;
+                case "holen": Holen(arg); break;
                 case "parken":
                     var geparkt = AmPlatz(arg);
                     var weg = Da<NotificationCenter>("Das Parkhaus").MoveCarToParking(geparkt);
@@ -98,9 +104,27 @@ namespace Beispiel
                     break;
                 case "ablehnen": og.DeclineJob(Auftrag(og.Jobs, arg)); break;
                 case "erneuern":
+                    // "erneuern motor": the engine on the engine stand, whose missing parts are fitted too.
+                    bool motor = arg == "motor";
+                    var wo = motor ? Da<EngineStandLogic>("Der Motorstaender").engineGameObject ?? throw new ArgumentException("Auf dem Motorstaender steht kein Motor.") : AmPlatz(arg).gameObject;
                     int neu = 0;
-                    foreach (var ps in AmPlatz(arg).GetComponentsInChildren<PartScript>(true)) if (ps.Condition < 1f) { ps.Condition = 1f; neu++; }
-                    Melden($"Platz {arg}: {neu} Teile erneuert");
+                    foreach (var ps in wo.GetComponentsInChildren<PartScript>(true))
+                    {
+                        if (motor && ps.IsUnmounted) ps.FastMount(); else if (ps.Condition >= 1f) continue;
+                        ps.SetConditionNormal(); neu++;
+                    }
+                    Melden($"{(motor ? "Motorstaender" : "Platz " + arg)}: {neu} Teile erneuert");
+                    break;
+                case "autoverkauf":
+                    // A car of a workshop place, or of the car park (it comes onto a free place first), goes
+                    // for the value that the game's sale sheet gives it.
+                    var verkauft = AmPlatz(arg.StartsWith("parkhaus ") ? Holen(arg.Substring(9)).ToString() : arg);
+                    if (verkauft.customerCar) throw new ArgumentException("Ein Kundenauto verkauft man nicht.");
+                    var blatt = Resources.FindObjectsOfTypeAll(Il2CppType.Of<CMS.UI.Logic.Tabs.CarInfo.CarSummaryTab>())[0].Cast<CMS.UI.Logic.Tabs.CarInfo.CarSummaryTab>();
+                    blatt.SetupForSell(verkauft);
+                    Wegfahren(verkauft);
+                    GlobalData.AddPlayerMoney(blatt.sellPrice);
+                    Melden($"{verkauft.carToLoad} von Platz {verkauft.placeNo} verkauft für {blatt.sellPrice} CR");
                     break;
                 case "abgeben": case "absagen":
                     var wagen = AmPlatz(arg);

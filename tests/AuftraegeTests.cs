@@ -470,25 +470,15 @@ public class AuftraegeTests
     [Fact]
     public void J35_MotorRennenPruefenUndAbliefern()
     {
-        // The workshop's engine stand; its engine from the state goes back afterwards.
-        var stand = UnityEngine.Object.FindObjectOfType<EngineStandLogic>();
-        var (vorher, gruppe) = (stand.engineGameObject, stand.GroupOnEngineStand);
+        // The state's i4_16 on the workshop's engine stand; its parts go back as they were afterwards.
+        var teile = UnityEngine.Object.FindObjectOfType<EngineStandLogic>().engineGameObject.GetComponentsInChildren<PartScript>(true).Select(p => (p, p.Condition, p.IsUnmounted)).ToList();
         try
         {
             long id = RennenAnlegen(motor: true);
-            Klick("Starten", "Motor: ");
-            string motor = (string)Rennen("anna", id)["modell"];
-            Assert.False(string.IsNullOrEmpty(motor));
-            // Den gesuchten Motor komplett und neu auf den Staender (Teile wie in Motorvorlagen.json).
-            stand.ClearEngineStand();
-            stand.engineGameObject = new GameObject(motor);
-            var teile = new[] { "oilpan_1" }.Concat(Enumerable.Repeat("sparkplug_1", motor == "i4_16" ? 4 : 6)).Concat(motor == "i4_16" ? new string[0] : new[] { "clutch_1" });
-            foreach (var t in teile)
-            {
-                var ps = new GameObject(t).AddComponent<PartScript>();
-                ps.id = t; ps.Condition = 1f;
-                ps.transform.SetParent(stand.engineGameObject.transform);
-            }
+            Klick("Starten", "Motor: Vierzylinder 1.6");
+            Assert.Equal("i4_16", (string)Rennen("anna", id)["modell"]);
+            // Den gesuchten Motor komplett und neu machen: fehlende Teile rein, alte erneuert.
+            w.Start.Befehl("erneuern motor");
             string auftrag = (string)Rennen("anna", id)["bauauftrag_id"];
             bool Geprueft() => Tausch.BauPruefungen.TryGetValue(auftrag, out var p) && p.Erfuellt;
             for (int i = 0; i < 5 && !Geprueft(); i++) { w.Start.Befehl("klick Prüfen"); w.Start.Warten(1.5); }
@@ -497,13 +487,11 @@ public class AuftraegeTests
             var r = Rennen("anna", id);
             Assert.Equal("fertig", (string)r["status"]);
             Assert.Equal("anna", (string)r["sieger"]);
-            Assert.False(string.IsNullOrEmpty((string)r["modell_name"]));
-            Assert.Contains("Dein " + (string)r["modell_name"] + " war als Erster fertig", w.Bis("war als Erster fertig", 10));
+            Assert.Contains("Dein Vierzylinder 1.6 war als Erster fertig", w.Bis("war als Erster fertig", 10));
         }
         finally
         {
-            if (stand.engineGameObject != vorher) UnityEngine.Object.Destroy(stand.engineGameObject);
-            (stand.engineGameObject, stand.GroupOnEngineStand) = (vorher, gruppe);
+            foreach (var (p, zustand, ab) in teile) (p.Condition, p.IsUnmounted) = (zustand, ab);
             if (Steuerung.Bildschirm().Contains("Motor ▸")) w.Start.Befehl("klick Motor ▸");
         }
     }

@@ -289,20 +289,14 @@ public class KernTests
         w.Start.Befehl("szene garage");
         Warte(() => File.ReadAllLines(buch).Last().Contains("kauf_auto\tcar_kombi"), 3);
         Assert.Equal(new[] { "kauf_auto", "car_kombi", "-1200" }, File.ReadAllLines(buch).Last().Split('\t')[3..6]);
-        var park = UnityEngine.Object.FindObjectOfType<ProfileManager>().GetSelectedProfileData(false).carsOnParking;
-        for (int i = 0; i < park.Length; i++) if (park[i]?.carToLoad == "car_kombi" && park[i].LicensePlatesData?.FactoryLicensePlateNumber?.StartsWith("SY ") == true) park[i] = new NewCarData();
+        // Aus dem Parkhaus wieder verkauft: das Buch erkennt den Verkauf am Autobestand.
+        var park = UnityEngine.Object.FindObjectOfType<ProfileManager>().GetSelectedProfileData(false).carsOnParking.ToArray();
+        int vorher = GlobalData.PlayerMoney;
+        w.Start.Befehl("autoverkauf parkhaus " + Array.FindIndex(park, d => d?.carToLoad == "car_kombi" && d.LicensePlatesData?.FactoryLicensePlateNumber?.StartsWith("SY ") == true));
+        Warte(() => File.ReadAllLines(buch).Last().Contains("verkauf_auto"), 5);
+        Assert.Equal(new[] { "verkauf_auto", "car_kombi", (GlobalData.PlayerMoney - vorher).ToString() }, File.ReadAllLines(buch).Last().Split('\t')[3..6]);
         Assert.Equal("dienstleistung", Art(() => w.Start.Befehl("lackieren 0")));
         Assert.Equal("konto", Art(() => Spiel.GeldBuchen(250, "konto", "")));
-
-        var verkauft = new GameObject("car_verkauf").AddComponent<CarLoader>();
-        verkauft.carToLoad = "car_verkauf";
-        w.Start.Warten(3.5);
-        UnityEngine.Object.Destroy(verkauft.gameObject);
-        GlobalData.AddPlayerMoney(4000);
-        var log = Warte(() => false, 1.5);
-        Assert.Contains(log, z => z.Contains("Haushaltsbuch: 4000 CR als verkauf_auto (car_verkauf)"));
-        string letzte = File.ReadAllLines(buch).Last();
-        Assert.Equal(new[] { "verkauf_auto", "car_verkauf", "4000" }, letzte.Split('\t')[3..6]);
         GlobalData.PlayerMoney = geld;
     }
 

@@ -139,9 +139,9 @@ public class WerkstattTests
         var tuning = Teil("t_sparkplug_1", 1f);
         try
         {
-            string bild = Reiter("Motorbau", "Motorstaender: i4_16");
-            bild = w.Bis("auf dem Ständer", 5, "klick Motorstaender: i4_16");
-            Assert.Contains("i4_16: auf dem Ständer - 2 von 5 Teilen eingebaut", bild);
+            string bild = Reiter("Motorbau", "Motorstaender: Vierzylinder 1.6");
+            bild = w.Bis("auf dem Ständer", 5, "klick Motorstaender: Vierzylinder 1.6");
+            Assert.Contains("Vierzylinder 1.6: auf dem Ständer - 2 von 5 Teilen eingebaut", bild);
             Assert.Contains("3x fehlt", bild);
             // A tuned spark plug in the inventory covers one of the three (TuningDeckt).
             Assert.Contains("1 als Tuningteil", bild);

@@ -74,6 +74,8 @@ public static class Spielstand
         {
             var p = new PartProperty { ID = Text(k, "id"), LocalizedName = Text(k, "name"), Price = Zahl(k, "preis"), ShopGroup = Text(k, "shop"), IsBody = Wahr(k, "karosserie"), CanPaint = Wahr(k, "karosserie") };
             katalog.PartPropertyList[p.ID] = p;
+            // An entry without a shop (an engine) is named in the catalogue but sold nowhere.
+            if (p.ShopGroup == "") continue;
             int shop = Zahl(k, "shopnr");
             if (!katalog.ShopItems.TryGetValue(shop, out var liste)) katalog.ShopItems[shop] = liste = new L.List<PartProperty>();
             liste.Add(p);
