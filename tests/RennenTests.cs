@@ -76,6 +76,8 @@ public class RennenTests
             zeit = Runde("10");
         }
         finally { Zurueck(); }
+        // Die Raeder tragen die Reifen des Autos laut Spielstand.
+        Assert.Contains(log, z => z.Contains("Reifen erkannt vorne 'sport', hinten 'sport'"));
         w.Fenster("F8", "Aufträge");
         w.Bis("Geist", 3, "klick Rennen");
         w.Bis("Vergleich", 3, "klick Tuning");
@@ -111,11 +113,13 @@ public class RennenTests
             bild = w.Bis("Achse 4.49, Gänge 2.41 / 2.00 / 1.50 / 1.00", 5, "tuning WS-K 101");
             Assert.Contains("[Getriebe-Vorschlag einstellen]", bild);
             bild = w.Bis("mit Enter übernehmen", 3, "klick Getriebe-Vorschlag einstellen");
-            var reiter = Object.FindObjectOfType<CMS.UI.Windows.TuneWindow>().gearboxTab;
-            Assert.Equal(4.49f, reiter.gearsFinalRatioSlider.Slider.Value);
-            Assert.Equal(new[] { 2.41f, 2f, 1.5f, 1f }, reiter.gearsSliders.Select(g => g.Slider.Value).ToArray());
+            Assert.Contains(w.Start.Log(), z => z.Contains("Fenster jetzt Achse 4.49, Gaenge 2.41/2/1.5/1"));
         }
         finally { w.Start.Befehl("tuning"); }
+        // Die naechste Fahrt faehrt mit dem eingestellten Getriebe.
+        AufStrecke("WS-K 101");
+        Zurueck();
+        Assert.Contains(w.Start.Log(), z => z.Contains("(WS-K 101) auf Rennstrecke - Achse 4.49, Gaenge 2.41/2.00/1.50/1.00"));
     }
 
     [Fact]

@@ -352,7 +352,8 @@ namespace CMS.UI.Logic.Tune
     public class GearboxSlider : MonoBehaviour
     {
         public CMS.UI.Controls.Slider Slider;
-        public void SetValue(float wert, bool melden) { if (Slider != null) Slider.Value = Mathf.Clamp(wert, Slider.minValue, Slider.maxValue); }
+        // The tuning window's gearbox tab and the car take the value set.
+        public void SetValue(float wert, bool melden) { if (Slider == null) return; Slider.Value = Mathf.Clamp(wert, Slider.minValue, Slider.maxValue); Strecken.Gesetzt(this); }
     }
     // A click raises (or lowers) its bar by one step and moves every other active bar of the tab
     // one step the other way, all wrapping around between min and max.

@@ -91,6 +91,9 @@ public static class Spielstand
             bundle.SchrottplatzModelle.AddRange(schrott.GetProperty("modelle").EnumerateArray().Select(m => m.GetString()));
             bundle.SchrottplatzPlaetze.AddRange(schrott.GetProperty("plaetze").EnumerateArray().Select(m => m.GetString()));
         }
+        // The tyres on the wheels of the workshop's and the car park's cars.
+        foreach (var a in s.GetProperty("werkstatt").EnumerateArray().Concat(s.GetProperty("parkhaus").EnumerateArray()))
+            if (a.TryGetProperty("reifen", out var r)) Strecken.Reifen[Text(a, "kennzeichen")] = r.Clone();
 
         var profile = welt.AddComponent<ProfileManager>();
         var parkhaus = s.GetProperty("parkhaus");

@@ -2,7 +2,8 @@
 // with its checkpoints), loading SpeedTrack the top-speed track (FreeTrackManager); either puts the
 // player's car on it (the first car of the car park, or the car the player picked) with its input
 // and vehicle model, built from the model's data in the state file (gears, axle, torque curve,
-// wheels). The tuning window's gearbox tab for a workshop car reads the same data.
+// wheels, with the car's tyres). The tuning window's gearbox tab for a workshop car reads the same
+// data; a ratio set there goes into the car's gearbox.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,6 +15,10 @@ public static class Strecken
 {
     // The vehicle model of each car model, as the state file gives it ("fahrwerk").
     internal static readonly Dictionary<string, JsonElement> Fahrwerke = new();
+    // The tyres on a car's wheels, by its plate, as the state file gives them ("reifen").
+    internal static readonly Dictionary<string, JsonElement> Reifen = new();
+    // The gearbox set in the tuning window, by the car's plate; the car drives with it.
+    static readonly Dictionary<string, (float Achse, float[] Gaenge)> Eingestellt = new();
     static readonly List<GameObject> objekte = new();
     static NewCarData gewaehlt;
     static RaceTrackManager bahn;
@@ -65,9 +70,22 @@ public static class Strecken
         wagen.AddComponent<CarInputManager>();
         var a = wagen.AddComponent<VPVehicleController>();
         angetrieben = new int[0];
+        // The wheels carry the car's tyres: the wheel data names them, each wheel's tyre shows them as its material.
+        if (Reifen.TryGetValue(d.LicensePlatesData?.FactoryLicensePlateNumber ?? "", out var r))
+        {
+            string id = r.GetProperty("id").GetString();
+            var mass = r.GetProperty("rad");
+            lader.WheelsData = new CarWheelsData { Wheels = Enumerable.Range(0, 4).Select(_ => new Wheel { Tire = id, Size = mass.GetProperty("zoll").GetSingle(), Width = mass.GetProperty("breite").GetSingle(), Profile = mass.GetProperty("profil").GetSingle() }).ToArray() };
+            for (int i = 0; i < 4; i++)
+            {
+                var reifen = new GameObject("tire");
+                reifen.transform.SetParent(wagen.transform);
+                reifen.transform.localPosition = new Vector3(i % 2 == 0 ? -0.8f : 0.8f, 0.3f, i < 2 ? 1.3f : -1.3f);
+                reifen.AddComponent<Renderer>().sharedMaterial = new Material(null) { name = id };
+            }
+        }
         if (!Fahrwerke.TryGetValue(d.carToLoad ?? "", out var f)) return a;
-        a.gearbox.forwardGearRatios = Gaenge(f);
-        a.differential.gearRatio = f.GetProperty("achse").GetSingle();
+        (a.differential.gearRatio, a.gearbox.forwardGearRatios) = Getriebe(d.LicensePlatesData?.FactoryLicensePlateNumber, f);
         var m = f.GetProperty("drehmoment");
         a.engine = new Engine { peakRpm = m[0][0].GetSingle(), peakRpmTorque = m[0][1].GetSingle(), maxRpm = m[1][0].GetSingle(), maxRpmTorque = m[1][1].GetSingle() };
         var kurve = new TireFriction { settings = new TireFriction.Settings { peak = new Vector2(f.GetProperty("reifenkurve")[0].GetSingle(), f.GetProperty("reifenkurve")[1].GetSingle()) } };
@@ -81,6 +99,10 @@ public static class Strecken
     static int[] angetrieben = new int[0];
 
     static float[] Gaenge(JsonElement f) => f.GetProperty("gaenge").EnumerateArray().Select(g => g.GetSingle()).ToArray();
+
+    // A car's axle and gears: as set in the tuning window, else its model's.
+    static (float, float[]) Getriebe(string kennzeichen, JsonElement f) =>
+        Eingestellt.TryGetValue(kennzeichen ?? "", out var g) ? (g.Achse, g.Gaenge.ToArray()) : (f.GetProperty("achse").GetSingle(), Gaenge(f));
 
     /// <summary>The player drives: km/h, gear, rpm and the slip of the drive wheels (missing values are 0).</summary>
     public static void Fahren(float[] werte)
@@ -162,14 +184,26 @@ public static class Strecken
         var reiter = tuning.gearboxTab;
         for (int i = tuning.transform.childCount - 1; i >= 0; i--) Object.Destroy(tuning.transform.GetChild(i).gameObject);
         bool getriebe = Fahrwerke.TryGetValue(lader.carToLoad ?? "", out var f);
-        var gaenge = getriebe ? Gaenge(f) : new float[0];
+        var (achse, gaenge) = getriebe ? Getriebe(kennzeichen, f) : (0f, new float[0]);
         reiter.isActive = true; reiter.hasGearbox = getriebe;
         reiter.gearsAmount = gaenge.Length; reiter.gears = gaenge;
-        reiter.gearsFinalRatio = getriebe ? f.GetProperty("achse").GetSingle() : 0;
+        reiter.gearsFinalRatio = achse;
         reiter.gearsFinalRatioSlider = Schieber(reiter.gearsFinalRatio);
         reiter.gearsSliders = gaenge.Select(Schieber).ToArray();
         tuning.carLoader = lader;
         tuning.carName = lader.carToLoad;
+    }
+
+    /// <summary>A slider of the window is set: the gearbox tab shows its ratio, and the car takes it into its gearbox.</summary>
+    internal static void Gesetzt(CMS.UI.Logic.Tune.GearboxSlider s)
+    {
+        var reiter = tuning?.gearboxTab;
+        if (reiter == null) return;
+        int i = System.Array.IndexOf((CMS.UI.Logic.Tune.GearboxSlider[])reiter.gearsSliders, s);
+        if (s == reiter.gearsFinalRatioSlider) reiter.gearsFinalRatio = s.Slider.Value;
+        else if (i >= 0) reiter.gears[i] = s.Slider.Value;
+        else return;
+        Eingestellt[tuning.carLoader.LicensePlatesData.FactoryLicensePlateNumber] = (reiter.gearsFinalRatio, reiter.gears.ToArray());
     }
 
     // A ratio slider of the window, from 0.5 to 6.
