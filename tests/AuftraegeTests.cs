@@ -294,6 +294,10 @@ public class AuftraegeTests
     [Fact]
     public void J35_BauRennenAnlegenBeitretenStartenAussteigenUndAbbrechen()
     {
+        w.Fenster("F8", "Aufträge");
+        w.Bis("Rennen (", 5, "klick Bau (");
+        w.Bis("Startgeld", 5, "klick Rennen (");
+        Klick("Vollständig: egal", "Vollständig: ja", 2);
         long id = RennenAnlegen();
         w.Als("ben", HttpMethod.Post, "/api/bau_rennen/" + id + "/beitreten");
         Abgleich();
@@ -320,10 +324,14 @@ public class AuftraegeTests
         Assert.DoesNotContain(r["teilnehmer"], t => (string)t["name"] == "anna");
         Assert.Contains(r["teilnehmer"], t => (string)t["name"] == "ben");
 
-        // ben liefert als Erster ab: 50 % Bonus auf den Verkaufswert, das Rennen ist fertig.
+        // ben liefert ab: ohne gemeldeten Fund und mit ausgebauten Teilen nicht; dann als Erster,
+        // 50 % Bonus auf den Verkaufswert, das Rennen ist fertig.
         string bau = (string)r["teilnehmer"].Single(t => (string)t["name"] == "ben")["bauauftrag_id"];
-        var ab = w.Als("ben", HttpMethod.Post, "/api/bauauftraege/" + bau + "/abliefern",
-            new JObject { ["teil_id"] = "car_kombi", ["zustand_mechanik"] = 1, ["zustand_karosserie"] = 1, ["wert"] = 4000, ["daten"] = "{}" }.ToString());
+        var auto = new JObject { ["teil_id"] = "car_kombi", ["kennzeichen"] = "BEN 35", ["teile_aus"] = 2, ["zustand_mechanik"] = 1, ["zustand_karosserie"] = 1, ["wert"] = 4000, ["daten"] = "{}" };
+        Assert.Equal("nicht alle Wuensche erfuellt", (string)w.Als("ben", HttpMethod.Post, "/api/bauauftraege/" + bau + "/abliefern", auto.ToString())["detail"]);
+        w.Als("ben", HttpMethod.Post, "/api/bau_rennen/" + id + "/fund", "{\"kennzeichen\":\"BEN 35\",\"teil_id\":\"car_kombi\"}");
+        auto["teile_aus"] = 0;
+        var ab = w.Als("ben", HttpMethod.Post, "/api/bauauftraege/" + bau + "/abliefern", auto.ToString());
         w.Als("ben", HttpMethod.Post, "/api/tausch/" + (string)ab["tausch_id"] + "/abgegeben");
         Assert.Equal(6000, (int)w.Als("ben", HttpMethod.Get, "/api/bauauftraege")["meine"].Single(b => (string)b["id"] == bau)["lohn"]);
         Abgleich();
@@ -331,6 +339,7 @@ public class AuftraegeTests
         Assert.Contains("Sieger ben", w.Bis("Sieger ben", 5, "klick Rennen ("));
 
         // Ein zweites Rennen vor dem Start abbrechen.
+        Klick("Vollständig: ja", "Vollständig: egal", 2);
         long id2 = RennenAnlegen();
         Klick("Abbrechen", "Ja, abbrechen", 2);
         w.Start.Befehl("klick Ja, abbrechen");

@@ -271,7 +271,8 @@ public class RennenTests
         {
             w.Fenster("F6", "Handel");
             Assert.Contains("Verschleiss ist AN", w.Bis("Verschleiss ist AN", 5));
-            w.Start.Befehl("taste F6");
+            Assert.Contains(", Verschleiss an", w.Fenster("F9", "Einstellungen"));
+            w.Start.Befehl("taste F9");
             var kombi = Object.FindObjectsOfType(Il2CppType.Of<CarLoader>()).Select(o => (CarLoader)o).First(c => c.carToLoad == "car_kombi");
             var teile = kombi.GetComponentsInChildren<PartScript>().ToList();
             foreach (var t in teile) zustand[t] = t.Condition;

@@ -333,6 +333,30 @@ public static class Rennen
         return s.J.Kopie();
     }
 
+    // Die Bedingungen des Rennens, wie seine Karte sie bei der Abgabe nennt, gegen das Gemeldete: der Fund
+    // und die Etappen des Teilnehmers, die ausgebauten Teile und das Tuning des abgelieferten Autos.
+    // Was der Mod nicht meldet, ist nicht erfuellt.
+    static IEnumerable<JsonObject> Bedingungen(JsonObject r, JsonObject t, JsonNode w)
+    {
+        var liste = r["bedingungen"].AsArray().Select(b => b.AsObject().Kopie());
+        if (r.S("art") == "auto") liste = liste.Prepend(new JsonObject { ["art"] = "fund", ["text"] = "Fund gemeldet", ["ist"] = w.S("kennzeichen") });
+        foreach (var b in liste)
+        {
+            string art = b.S("art");
+            if (art == "vollstaendig") b["ist"] = w.I("teile_aus");
+            if (art is "original" or "tuning_min") b["ist"] = w.I("tuning");
+            b["erfuellt"] = art switch
+            {
+                "fund" => r["kennzeichen"].Texte().Contains(w.S("kennzeichen")),
+                "vollstaendig" => w.I("teile_aus") == 0,
+                "original" => w.I("tuning") == 0,
+                "tuning_min" => w.I("tuning") >= b.L("wert"),
+                _ => art?.StartsWith("etappe_") == true && t["etappen"].Texte().Contains(art[7..]),
+            };
+            yield return b;
+        }
+    }
+
     static void Austreten(JsonObject r, JsonObject t)
     {
         if (t.B("bezahlt") && r.I("startgeld") > 0) Geld(t.S("name"), t.S("name"), t.S("name"), r.I("startgeld"), "zurueck", new JsonObject { ["name"] = "Startgeld zurück" });
@@ -389,7 +413,7 @@ public static class Rennen
                             if (topf > 0) Geld(x.S("name"), x.S("name"), x.S("name"), topf, "gewonnen", new JsonObject { ["name"] = "Bau-Rennen #" + rr.S("id") });
                             foreach (var y in rr["teilnehmer"].AsArray().OfType<JsonObject>().Where(y => y != x && y.S("bauauftrag_id") != null))
                                 Vorgaenge.BauVon(y.S("name"), y.S("bauauftrag_id"))["praemie"] = 1.0;
-                        });
+                        }, w => Bedingungen(rr, x, w));
                 break;
             case "austreten":
                 if (rr.S("ersteller") == a.Ich && rr.S("status") == "offen")

@@ -26,7 +26,7 @@ public static class SpielerWege
             ["funktionen"] = new JsonObject(Zusatz.Select(z => KeyValuePair.Create(z, (JsonNode)true))),
             ["geld_heute"] = Tausche.Values.Where(t => t.Von == a.Ich && !t.Intern && t.J.S("art") == "money" && t.Status != "reserviert" && t.Status != "abgebrochen"
                 && t.J.S("erstellt_am").StartsWith(DateTime.UtcNow.ToString("yyyy-MM-dd"))).Sum(t => t.J.I("betrag")),
-            ["verschleiss"] = false,
+            ["verschleiss"] = Verschleiss.GetValueOrDefault(a.Ich).B("an"),
             ["schnellmenue"] = Schnellmenue(Ich(a)),
         });
         Put("/api/schnellmenue/favorit", a =>

@@ -174,10 +174,12 @@ public static class Vorgaenge
 
     static readonly Dictionary<string, List<JsonObject>> BauListen = new();
     static readonly Dictionary<string, Action<string>> RennFolgen = new();
+    static readonly Dictionary<string, Func<JsonNode, IEnumerable<JsonObject>>> RennBedingungen = new();
 
     // Der Bauauftrag eines Teilnehmers am Bau-Rennen: gleich angenommen; zurueckgeben heisst
-    // aussteigen, abliefern heisst ins Ziel. folge erfaehrt beides.
-    public static string RennAuftrag(string ich, JsonObject r, Action<string> folge)
+    // aussteigen, abliefern heisst ins Ziel. folge erfaehrt beides; bedingungen prueft die
+    // gemeldeten Werte gegen die Bedingungen des Rennens.
+    public static string RennAuftrag(string ich, JsonObject r, Action<string> folge, Func<JsonNode, IEnumerable<JsonObject>> bedingungen)
     {
         var b = new JsonObject
         {
@@ -187,6 +189,7 @@ public static class Vorgaenge
         };
         Bau(ich).Add(b);
         RennFolgen[b.S("id")] = folge;
+        RennBedingungen[b.S("id")] = bedingungen;
         return b.S("id");
     }
 
@@ -204,7 +207,7 @@ public static class Vorgaenge
         return BauListen[ich] = new List<JsonObject> { Auftrag("car_kombi", "Kombi fuer die Familie", "mechanik_min", 0.1, 1.2), Auftrag("car_coupe", "Coupe wie neu", "karosserie_min", 0.99, 1.5) };
     }
 
-    // Die Wuensche gegen die gemeldeten Werte: Modell, Mechanik, Karosserie, Bereiche.
+    // Die Wuensche gegen die gemeldeten Werte: Modell, Mechanik, Karosserie, Bereiche, beim Bau-Rennen dessen Bedingungen.
     static JsonObject BauPruefen(JsonObject b, JsonNode w)
     {
         var wuensche = new JsonArray();
@@ -217,6 +220,11 @@ public static class Vorgaenge
             alle &= ok;
             var y = x.DeepClone().AsObject();
             y["ist"] = ist; y["erfuellt"] = ok;
+            wuensche.Add(y);
+        }
+        foreach (var y in RennBedingungen.TryGetValue(b.S("id"), out var bedingungen) ? bedingungen(w) : [])
+        {
+            alle &= y.B("erfuellt");
             wuensche.Add(y);
         }
         return new JsonObject { ["id"] = b.S("id"), ["erfuellt"] = alle, ["wuensche"] = wuensche };
