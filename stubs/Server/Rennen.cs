@@ -335,7 +335,7 @@ public static class Rennen
 
     // Die Bedingungen des Rennens, wie seine Karte sie bei der Abgabe nennt, gegen das Gemeldete: der Fund
     // und die Etappen des Teilnehmers, die ausgebauten Teile und das Tuning des abgelieferten Autos.
-    // Was der Mod nicht meldet, ist nicht erfuellt.
+    // Was der Mod nicht meldet (ausgerichtet, gewaschen ...), kann hier niemand beurteilen: es bleibt ungeprueft.
     static IEnumerable<JsonObject> Bedingungen(JsonObject r, JsonObject t, JsonNode w)
     {
         var liste = r["bedingungen"].AsArray().Select(b => b.AsObject().Kopie());
@@ -343,6 +343,7 @@ public static class Rennen
         foreach (var b in liste)
         {
             string art = b.S("art");
+            if (art is not ("fund" or "vollstaendig" or "original" or "tuning_min") && art?.StartsWith("etappe_") != true) continue;
             if (art == "vollstaendig") b["ist"] = w.I("teile_aus");
             if (art is "original" or "tuning_min") b["ist"] = w.I("tuning");
             b["erfuellt"] = art switch
@@ -351,7 +352,7 @@ public static class Rennen
                 "vollstaendig" => w.I("teile_aus") == 0,
                 "original" => w.I("tuning") == 0,
                 "tuning_min" => w.I("tuning") >= b.L("wert"),
-                _ => art?.StartsWith("etappe_") == true && t["etappen"].Texte().Contains(art[7..]),
+                _ => t["etappen"].Texte().Contains(art[7..]),
             };
             yield return b;
         }
