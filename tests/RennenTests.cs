@@ -323,6 +323,9 @@ public class RennenTests
         w.Bis("[Geist]", 3, "klick Rennen");
         w.Bis("Liste: beste Runden", 3, "klick Geist");
         string liste = w.Bis("Coupe Bruch", 5, "klick Liste: beste Runden");
+        // Die langsame Runde steht hinten: weiterblaettern (der letzte Knopf ">"), bis sie zu sehen ist.
+        for (int i = 0; i < 5 && !liste.Contains("Coupe Bruch"); i++)
+            liste = w.Bis("Coupe Bruch", 2, "klick >#" + System.Text.RegularExpressions.Regex.Matches(liste, @"\[>\]").Count);
         // Der Knopf einer Zeile steht eine Bildschirmzeile ueber ihrem Text.
         int knopf = System.Text.RegularExpressions.Regex.Matches(liste.Substring(0, liste.IndexOf("Coupe Bruch")), @"\[Als Geist\]").Count;
         w.Bis("wartet auf die Rennstrecke", 5, "klick Als Geist#" + knopf);
