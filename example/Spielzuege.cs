@@ -51,6 +51,7 @@ namespace Beispiel
         {
             CarLoaderPlaces.Get().carLoaders[car.placeNo] = null;
             Object.Destroy(car.gameObject);
+            Werkstattplatz.Merken();
         }
 
         private void Spielzug(string wort, string arg)

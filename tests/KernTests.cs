@@ -377,6 +377,11 @@ public class KernTests
         });
         Assert.False(Parkhauswache.An);
         Assert.False(Toenprobe.An);
+        // Die Motortausch-Probe im eigenen Start: das Auto auf Platz 4 steht mit Motor, Shift+F3 nimmt ihn mit dem Kran heraus.
+        string ordner = Directory.CreateTempSubdirectory("cms21-motortausch").FullName;
+        string userData = Directory.CreateDirectory(Path.Combine(ordner, "cms21-start-tok-max", "UserData")).FullName;
+        File.WriteAllText(Path.Combine(userData, "CMS21_Multiplayer.cfg"), "motortauschprobe=an\nmotortauschtest=i4_16\n");
+        Assert.Contains("Motortausch-Test: UseEngineCrane() aufgerufen", w.Programm(ordner, "max", "holen 0", "holen 1", "holen 2", "taste umschalt+F3", "warte 1"));
     }
 
     [Fact]

@@ -311,14 +311,12 @@ public class RennenTests
     [Fact]
     public void GeistVonCaraFaehrtIhreSpurNach()
     {
-        // Cara meldet eine Runde mit Auto und Spur: 4 m/s geradeaus entlang x, alle 50 ms ein Bild.
-        var ms = new System.IO.MemoryStream();
-        var bw = new Il2CppSystem.IO.BinaryWriter(ms);
-        var coupe = new NewCarData { carToLoad = "car_coupe" };
-        coupe.BodyPartsData.Add(new BodyPartData { Id = "hood_1", Condition = 1f });
-        coupe.Serialize(bw, GlobalData.CurrentSaveVersion);
-        bw.Flush();
-        string daten = System.Convert.ToBase64String(ms.ToArray());
+        // Cara faehrt in ihrem Start eine Runde mit dem Coupe ihrer Werkstatt; ihr Mod meldet das Auto mit.
+        string aus = w.Programm(System.IO.Directory.CreateTempSubdirectory("cms21-cara").FullName, "cara", "fahrzeug WS-C 202", "szene Race_track_1", "warte 3.5", "runde 1", "warte 1");
+        Assert.Contains("Rennauto gefunden: Werkstatt-Platz 1", aus);
+        var runde = w.Als("cara", HttpMethod.Get, "/api/runden/bestenliste?runden=0&strecke=Race_track_1").First(e => (string)e["spieler"] == "cara");
+        string daten = (string)w.Als("cara", HttpMethod.Get, $"/api/runden/{(long)runde["id"]}/geist")["auto_daten"];
+        // Mit dem Auto meldet sie eine Runde mit Spur: 4 m/s geradeaus entlang x, alle 50 ms ein Bild.
         var spur = new System.IO.MemoryStream();
         var sw = new System.IO.BinaryWriter(spur);
         for (int t = 0; t <= 20000; t += 50) { sw.Write(t); sw.Write(t * 0.004f); sw.Write(0f); sw.Write(0f); sw.Write(0f); sw.Write(0f); sw.Write(0f); sw.Write(1f); }

@@ -135,7 +135,7 @@ public class WerkstattTests
     [Fact]
     public void MotorbauZeigtStuecklisteDesMotorsAufDemStaender()
     {
-        // The state puts an i4_16 on the workshop's engine stand, two of its five parts on.
+        // The state puts an i4_16 on the workshop's engine stand, two of its five parts on (the spark plug a tuned one).
         var tuning = Teil("t_sparkplug_1", 1f);
         try
         {

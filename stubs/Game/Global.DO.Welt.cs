@@ -157,14 +157,10 @@ public class NotificationCenter : MonoBehaviour
             if (park[i] == null || string.IsNullOrEmpty(park[i].carToLoad)) frei = i;
         if (carLoader != null && !string.IsNullOrEmpty(carLoader.carToLoad) && frei >= 0)
         {
-            var d = park[frei] = new NewCarData { carToLoad = carLoader.carToLoad, configVersion = carLoader.ConfigVersion, customerCar = carLoader.customerCar,
-                CarInfoData = carLoader.CarInfoData, LicensePlatesData = carLoader.LicensePlatesData };
-            // The parked car keeps its parts and body parts as they are.
-            foreach (var p in carLoader.GetComponentsInChildren<PartScript>(true))
-                if (!string.IsNullOrEmpty(p.id)) d.PartData.Add(new PartData { Path = carLoader.carToLoad + "/" + p.id, TunedID = p.tunedID, Condition = p.Condition, Unmounted = p.IsUnmounted });
-            foreach (var b in carLoader.carParts)
-                if (b != null) d.BodyPartsData.Add(new BodyPartData { Id = b.name, Condition = b.Condition, Unmounted = b.Unmounted });
+            // The parked car keeps its parts and body parts as they are; its workshop place is empty.
+            park[frei] = Werkstattplatz.Daten(carLoader);
             carLoader.carToLoad = null;
+            Werkstattplatz.Merken();
         }
         return new object[0].GetEnumerator();
     }

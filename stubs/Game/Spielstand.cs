@@ -127,6 +127,7 @@ public static class Spielstand
             foreach (var t in a.GetProperty("teile").EnumerateArray()) Einbauen(t, go.transform);
             foreach (var k in a.GetProperty("karosserie").EnumerateArray())
                 car.carParts.Add(new CarPart { name = Text(k, "id"), Condition = Kommazahl(k, "zustand") });
+            Werkstattplatz.Motor(car);
         }
 
         var orte = welt.AddComponent<CarLoaderPlaces>();
@@ -137,6 +138,7 @@ public static class Spielstand
             orte.places[i] = new GameObject("Platz " + i).transform;
             orte.carLoaders[i] = autos.Find(c => c.placeNo == i);
         }
+        Werkstattplatz.Merken();
     }
 
     private static NewCarData AutoDaten(JsonElement a)

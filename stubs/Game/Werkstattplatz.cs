@@ -1,5 +1,6 @@
 // Stand-in for the game's putting of a car onto a workshop place (from the car park or as a
-// customer's car): the car stands with its model's parts, the saved states laid over them.
+// customer's car): the car stands with its model's parts and its engine, the saved states laid
+// over them; the game keeps the data of the cars on its workshop places.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -42,14 +43,47 @@ public static class Werkstattplatz
             else { k.Condition = b.Condition; k.Unmounted = b.Unmounted; car.UpdateCarBodyPart(k); }
         }
         car.CachePartScripts();
+        Motor(car);
+        Merken();
         return car;
     }
 
-    /// <summary>A part built into a car or an engine.</summary>
+    /// <summary>The car stands with its engine: an object of its model's engine.</summary>
+    public static void Motor(CarLoader car)
+    {
+        var motor = new GameObject(Object.FindObjectOfType<CarBundleLoader>()?.GetCarEngine(car.carToLoad, car.ConfigVersion) ?? "engine");
+        motor.transform.SetParent(car.transform);
+        car.SetEngine(motor);
+    }
+
+    /// <summary>The game's data of a car as it stands: its parts and body parts as they are.</summary>
+    public static NewCarData Daten(CarLoader carLoader)
+    {
+        var d = new NewCarData { carToLoad = carLoader.carToLoad, configVersion = carLoader.ConfigVersion, customerCar = carLoader.customerCar,
+            CarInfoData = carLoader.CarInfoData, LicensePlatesData = carLoader.LicensePlatesData };
+        foreach (var p in carLoader.GetComponentsInChildren<PartScript>(true))
+            if (!string.IsNullOrEmpty(p.id)) d.PartData.Add(new PartData { Path = carLoader.carToLoad + "/" + p.id, TunedID = p.tunedID, Condition = p.Condition, Unmounted = p.IsUnmounted });
+        foreach (var b in carLoader.carParts)
+            if (b != null) d.BodyPartsData.Add(new BodyPartData { Id = b.name, Condition = b.Condition, Unmounted = b.Unmounted });
+        return d;
+    }
+
+    /// <summary>The game keeps the data of the car on each workshop place (none where a place is empty).</summary>
+    public static void Merken()
+    {
+        var liste = Object.FindObjectOfType<GameManager>()?.GameDataManager.CarsInGarage;
+        var autos = CarLoaderPlaces.Get()?.carLoaders;
+        if (liste == null || autos == null) return;
+        liste.Clear();
+        foreach (var c in autos) liste.Add(string.IsNullOrEmpty(c?.carToLoad) ? null : Daten(c));
+    }
+
+    /// <summary>A part built into a car or an engine; a tuning part ("t_" and the part's id) is that part, tuned.</summary>
     public static PartScript Teil(Transform eltern, string id, float zustand, bool ab)
     {
-        var ps = new GameObject(id).AddComponent<PartScript>();
-        ps.id = id; ps.Condition = zustand; ps.IsUnmounted = ab;
+        string teil = id.StartsWith("t_") ? id.Substring(2) : id;
+        var ps = new GameObject(teil).AddComponent<PartScript>();
+        ps.id = teil; ps.tunedID = teil != id ? id : null; ps.Condition = zustand; ps.IsUnmounted = ab;
         ps.transform.SetParent(eltern);
         return ps;
     }
