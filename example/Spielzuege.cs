@@ -52,6 +52,7 @@ namespace Beispiel
         {
             CarLoaderPlaces.Get().carLoaders[car.placeNo] = null;
             Object.Destroy(car.gameObject);
+            Werkstattplatz.Merken();
         }
 
         // The car of car-park place nr onto the free workshop place; answers that place.
