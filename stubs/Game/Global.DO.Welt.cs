@@ -89,6 +89,7 @@ public class GarageLoader : MonoBehaviour
         int profil = Object.FindObjectOfType<ProfileManager>()?.GetSelectedProfile() ?? 0;
         System.IO.File.WriteAllText(System.IO.Path.Combine(ordner, "profile" + profil + ".cms21b"), GlobalData.PlayerMoney.ToString());
         Object.FindObjectOfType<GameManager>()?.UpgradeSystem?.Save();
+        Werkstattplatz.Merken();
         return true;
     }
     // Loading the workshop reads the bought skills back from the profile.
