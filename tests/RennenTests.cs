@@ -321,11 +321,15 @@ public class RennenTests
             + "\"auto_daten\":\"AAAA\",\"spur\":\"" + System.Convert.ToBase64String(new byte[32]) + "\",\"save_version\":" + GlobalData.CurrentSaveVersion + "}");
         w.Fenster("F8", "Aufträge");
         w.Bis("[Geist]", 3, "klick Rennen");
-        w.Bis("Liste: beste Runden", 3, "klick Geist");
-        string liste = w.Bis("Coupe Bruch", 5, "klick Liste: beste Runden");
+        // Auf die Rennstrecke und alle Autos (ein frueherer Test kann die V-Max-Strecke oder ein Auto gewaehlt haben).
+        string liste = w.Bis("Liste: beste Runden", 3, "klick Geist");
+        for (int i = 0; i < 3 && !liste.Contains("Liste: beste Runden"); i++) liste = w.Bis("Liste: beste Runden", 2, "klick >");
+        if (liste.Contains("[alle]")) w.Start.Befehl("klick alle");
+        liste = w.Bis("Coupe Bruch", 5, "klick Liste: beste Runden");
         // Die langsame Runde steht hinten: weiterblaettern (der letzte Knopf ">"), bis sie zu sehen ist.
         for (int i = 0; i < 5 && !liste.Contains("Coupe Bruch"); i++)
             liste = w.Bis("Coupe Bruch", 2, "klick >#" + System.Text.RegularExpressions.Regex.Matches(liste, @"\[>\]").Count);
+        Assert.True(liste.Contains("Coupe Bruch"), liste);
         // Der Knopf einer Zeile steht eine Bildschirmzeile ueber ihrem Text.
         int knopf = System.Text.RegularExpressions.Regex.Matches(liste.Substring(0, liste.IndexOf("Coupe Bruch")), @"\[Als Geist\]").Count;
         w.Bis("wartet auf die Rennstrecke", 5, "klick Als Geist#" + knopf);
