@@ -32,8 +32,11 @@ public static class Werkstattplatz
         {
             string id = (p?.Path ?? "").Split('/')[^1];
             if (p == null || id.Length == 0) continue;
-            if (teile.TryGetValue(id, out var ps)) { ps.Condition = p.Condition; ps.IsUnmounted = p.Unmounted; }
-            else teile[id] = Teil(car.transform, id, p.Condition, p.Unmounted);
+            // A tuned part (its tuning id, or "t_" and the part's id) is that part, tuned.
+            string getunt = !string.IsNullOrEmpty(p.TunedID) ? p.TunedID : id.StartsWith("t_") ? id : null;
+            if (getunt == id) id = id.Substring(2);
+            if (!teile.TryGetValue(id, out var ps)) teile[id] = ps = Teil(car.transform, id, p.Condition, p.Unmounted);
+            ps.Condition = p.Condition; ps.IsUnmounted = p.Unmounted; ps.tunedID = getunt;
         }
         foreach (var b in d.BodyPartsData)
         {
