@@ -343,17 +343,19 @@ public static class Rennen
         foreach (var b in liste)
         {
             string art = b.S("art");
-            if (art is not ("fund" or "vollstaendig" or "original" or "tuning_min") && art?.StartsWith("etappe_") != true) continue;
-            if (art == "vollstaendig") b["ist"] = w.I("teile_aus");
-            if (art is "original" or "tuning_min") b["ist"] = w.I("tuning");
-            b["erfuellt"] = art switch
+            bool? erfuellt = art switch
             {
                 "fund" => r["kennzeichen"].Texte().Contains(w.S("kennzeichen")),
                 "vollstaendig" => w.I("teile_aus") == 0,
                 "original" => w.I("tuning") == 0,
                 "tuning_min" => w.I("tuning") >= b.L("wert"),
-                _ => t["etappen"].Texte().Contains(art[7..]),
+                _ when art?.StartsWith("etappe_") == true => t["etappen"].Texte().Contains(art[7..]),
+                _ => null,
             };
+            if (erfuellt == null) continue;
+            if (art == "vollstaendig") b["ist"] = w.I("teile_aus");
+            if (art is "original" or "tuning_min") b["ist"] = w.I("tuning");
+            b["erfuellt"] = erfuellt;
             yield return b;
         }
     }
