@@ -151,7 +151,11 @@ public static class Spielstand
         var d = new NewCarData { carToLoad = Text(a, "modell"), customerCar = Wahr(a, "kunde"), CarInfoData = Kauf(a) };
         d.LicensePlatesData = new LicensePlatesData { LicensePlateNumberFront = Text(a, "kennzeichen"), LicensePlateNumberRear = Text(a, "kennzeichen"), FactoryLicensePlateNumber = Text(a, "kennzeichen") };
         if (a.TryGetProperty("teile", out var teile))
-            foreach (var t in teile.EnumerateArray()) d.PartData.Add(new PartData { Path = d.carToLoad + "/" + Text(t, "id"), Condition = Kommazahl(t, "zustand"), Unmounted = Wahr(t, "ausgebaut") });
+            foreach (var t in teile.EnumerateArray())
+            {
+                var (teil, getunt) = Werkstattplatz.Kennung(Text(t, "id"));
+                d.PartData.Add(new PartData { Path = d.carToLoad + "/" + teil, TunedID = getunt, Condition = Kommazahl(t, "zustand"), Unmounted = Wahr(t, "ausgebaut") });
+            }
         if (a.TryGetProperty("karosserie", out var karosserie))
             foreach (var k in karosserie.EnumerateArray()) d.BodyPartsData.Add(new BodyPartData { Id = Text(k, "id"), Condition = Kommazahl(k, "zustand"), Unmounted = Wahr(k, "ausgebaut") });
         return d;

@@ -32,11 +32,8 @@ public static class Werkstattplatz
         {
             string id = (p?.Path ?? "").Split('/')[^1];
             if (p == null || id.Length == 0) continue;
-            // A tuned part (its tuning id, or "t_" and the part's id) is that part, tuned.
-            string getunt = !string.IsNullOrEmpty(p.TunedID) ? p.TunedID : id.StartsWith("t_") ? id : null;
-            if (getunt == id) id = id.Substring(2);
             if (!teile.TryGetValue(id, out var ps)) teile[id] = ps = Teil(car.transform, id, p.Condition, p.Unmounted);
-            ps.Condition = p.Condition; ps.IsUnmounted = p.Unmounted; ps.tunedID = getunt;
+            ps.Condition = p.Condition; ps.IsUnmounted = p.Unmounted; ps.tunedID = p.TunedID;
         }
         foreach (var b in d.BodyPartsData)
         {
@@ -81,12 +78,15 @@ public static class Werkstattplatz
         foreach (var c in autos) liste.Add(string.IsNullOrEmpty(c?.carToLoad) ? null : Daten(c));
     }
 
-    /// <summary>A part built into a car or an engine; a tuning part ("t_" and the part's id) is that part, tuned.</summary>
+    /// <summary>A part's id in the state: a tuning part ("t_" and the part's id) is that part, tuned.</summary>
+    public static (string Teil, string Getunt) Kennung(string id) => id.StartsWith("t_") ? (id.Substring(2), id) : (id, null);
+
+    /// <summary>A part built into a car or an engine, by its id in the state.</summary>
     public static PartScript Teil(Transform eltern, string id, float zustand, bool ab)
     {
-        string teil = id.StartsWith("t_") ? id.Substring(2) : id;
+        var (teil, getunt) = Kennung(id);
         var ps = new GameObject(teil).AddComponent<PartScript>();
-        ps.id = teil; ps.tunedID = teil != id ? id : null; ps.Condition = zustand; ps.IsUnmounted = ab;
+        ps.id = teil; ps.tunedID = getunt; ps.Condition = zustand; ps.IsUnmounted = ab;
         ps.transform.SetParent(eltern);
         return ps;
     }
