@@ -1,7 +1,7 @@
 // The start's part of the player in the game: fetch, park and sell cars, buy a junkyard car, take
-// and finish customer jobs, renew parts (of a car or the stand's engine), shop, sell, paint, align
-// and save, each through the game's own calls; and the game's clock that makes customer jobs in the
-// workshop. What the game shows goes to the log.
+// and finish customer jobs, renew parts (of a car or the stand's engine), take the stand's engine
+// apart, shop, sell, paint, align and save, each through the game's own calls; and the game's clock
+// that makes customer jobs in the workshop. What the game shows goes to the log.
 using System;
 using System.Linq;
 using UnhollowerRuntimeLib;
@@ -43,6 +43,9 @@ namespace Beispiel
         }
 
         private static T Da<T>(string was) where T : Object => Object.FindObjectOfType<T>() ?? throw new ArgumentException(was + " gibt es nur in der Werkstatt.");
+
+        private static GameObject Staendermotor() =>
+            Da<EngineStandLogic>("Der Motorstaender").engineGameObject ?? throw new ArgumentException("Auf dem Motorstaender steht kein Motor.");
 
         private static Job Auftrag(Il2CppSystem.Collections.Generic.List<Job> liste, string id) =>
             liste.Find(j => j != null && j.id.ToString() == id) ?? throw new ArgumentException("Kein Auftrag " + id + ".");
@@ -107,7 +110,7 @@ namespace Beispiel
                 case "erneuern":
                     // "erneuern motor": the engine on the engine stand, whose missing parts are fitted too.
                     bool motor = arg == "motor";
-                    var wo = motor ? Da<EngineStandLogic>("Der Motorstaender").engineGameObject ?? throw new ArgumentException("Auf dem Motorstaender steht kein Motor.") : AmPlatz(arg).gameObject;
+                    var wo = motor ? Staendermotor() : AmPlatz(arg).gameObject;
                     int neu = 0;
                     foreach (var ps in wo.GetComponentsInChildren<PartScript>(true))
                     {
@@ -115,6 +118,13 @@ namespace Beispiel
                         ps.SetConditionNormal(); neu++;
                     }
                     Melden($"{(motor ? "Motorstaender" : "Platz " + arg)}: {neu} Teile erneuert");
+                    break;
+                case "abbauen":
+                    // "abbauen motor": every part off the engine on the engine stand, into the inventory; the block stays.
+                    if (arg != "motor") throw new ArgumentException("Abbauen geht am Motor auf dem Staender: abbauen motor");
+                    var dran = Staendermotor().GetComponentsInChildren<PartScript>(true).Where(ps => !ps.IsUnmounted).ToList();
+                    foreach (var ps in dran) ps.FastUnmount();
+                    Melden($"Motorstaender: {dran.Count} Teile abgebaut");
                     break;
                 case "autoverkauf":
                     // A car of a workshop place, or of the car park (it comes onto a free place first), goes

@@ -94,7 +94,7 @@ namespace Beispiel
                 case "fokus": Steuerung.Fokus(int.Parse(arg)); break;
                 case "tippen": Steuerung.Tippen(arg); break;
                 case "szene": Szene(arg); break;
-                case "holen": case "parken": case "abnehmen": case "autokauf": case "auftrag": case "ablehnen": case "erneuern": case "autoverkauf": case "abgeben": case "absagen":
+                case "holen": case "parken": case "abnehmen": case "autokauf": case "auftrag": case "ablehnen": case "erneuern": case "abbauen": case "autoverkauf": case "abgeben": case "absagen":
                 case "einkaufen": case "verkaufen": case "lackieren": case "ausrichten": case "scheinwerfer": case "speichern": Spielzug(teile[0].ToLowerInvariant(), arg); break;
                 case "warte": Warten(double.Parse(arg, System.Globalization.CultureInfo.InvariantCulture)); return;
                 case "fahrzeug": Strecken.Waehlen(arg); break;

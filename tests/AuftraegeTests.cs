@@ -479,28 +479,43 @@ public class AuftraegeTests
     [Fact]
     public void J35_MotorRennenPruefenUndAbliefern()
     {
-        // The state's i4_16 on the workshop's engine stand; its parts go back as they were afterwards.
+        // The state's i4_16 on the workshop's engine stand (two of five parts on, Motorbau counts them): its parts,
+        // and the inventory that takes them off, go back as they were afterwards.
         var teile = UnityEngine.Object.FindObjectOfType<EngineStandLogic>().engineGameObject.GetComponentsInChildren<PartScript>(true).Select(p => (p, p.Condition, p.IsUnmounted)).ToList();
+        var inventar = UnityEngine.Object.FindObjectOfType<Inventory>().GetItems().ToList();
         try
         {
             long id = RennenAnlegen(motor: true);
             Klick("Starten", "Motor: Vierzylinder 1.6");
             Assert.Equal("i4_16", (string)Rennen("anna", id)["modell"]);
-            // Den gesuchten Motor komplett und neu machen: fehlende Teile rein, alte erneuert.
-            w.Start.Befehl("erneuern motor");
             string auftrag = (string)Rennen("anna", id)["bauauftrag_id"];
-            bool Geprueft() => Tausch.BauPruefungen.TryGetValue(auftrag, out var p) && p.Erfuellt;
-            for (int i = 0; i < 5 && !Geprueft(); i++) { w.Start.Befehl("klick Prüfen"); w.Start.Warten(1.5); }
-            Assert.True(Geprueft(), Steuerung.Bildschirm());
+            bool Geprueft(bool erfuellt) => Tausch.BauPruefungen.TryGetValue(auftrag, out var p) && p.Erfuellt == erfuellt;
+            void Pruefen(bool erfuellt) { for (int i = 0; i < 5 && !Geprueft(erfuellt); i++) { w.Start.Befehl("klick Prüfen"); w.Start.Warten(1.5); } }
+            // Nach dem Start noch nie leer gesehen: die Bedingung fehlt.
+            Pruefen(false);
+            Assert.False(Tausch.BauPruefungen[auftrag].Wuensche.Single(x => x.Art == "leer").Erfuellt, Steuerung.Bildschirm());
+            // Alles ab vom Block: der Mod meldet den leeren Staender; dann komplett und neu aufbauen.
+            w.Start.Befehl("abbauen motor");
+            var log = w.Start.Log();
+            for (int i = 0; i < 75 && !log.Any(z => z.Contains("i4_16 leer auf dem Staender gemeldet")); i++) { w.Start.Warten(0.2); log.AddRange(w.Start.Log()); }
+            Assert.Contains(log, z => z.Contains("i4_16 leer auf dem Staender gemeldet"));
+            w.Start.Befehl("erneuern motor");
+            Pruefen(true);
+            Assert.True(Geprueft(true), Steuerung.Bildschirm());
             for (int i = 0; i < 5 && (string)Rennen("anna", id)["status"] == "laeuft"; i++) { w.Start.Befehl("klick Abliefern"); w.Start.Warten(1.5); }
             var r = Rennen("anna", id);
             Assert.Equal("fertig", (string)r["status"]);
             Assert.Equal("anna", (string)r["sieger"]);
             Assert.Contains("Dein Vierzylinder 1.6 war als Erster fertig", w.Bis("war als Erster fertig", 10));
+            // Der Lohn: 50 % des gemeldeten Neupreises und die Startgelder.
+            var t = r["teilnehmer"].Single();
+            Assert.True((long)t["stand"]["preis"] > 0 && (long)t["lohn"] == (long)t["stand"]["preis"] / 2 + (long)r["startgeld"], t.ToString());
         }
         finally
         {
             foreach (var (p, zustand, ab) in teile) (p.Condition, p.IsUnmounted) = (zustand, ab);
+            var inv = UnityEngine.Object.FindObjectOfType<Inventory>();
+            foreach (var i in inv.GetItems().ToList().Except(inventar)) inv.Delete(i);
             if (Steuerung.Bildschirm().Contains("Motor ▸")) w.Start.Befehl("klick Motor ▸");
         }
     }

@@ -127,14 +127,16 @@ public static class Rennen
         {
             var (r, t) = Teilnehmer(a);
             if (r.S("status") != "laeuft") throw new Fehler(409, "Rennen ist '" + r.S("status") + "'");
+            if (!MotorPruefen(r, t, a.B).B("erfuellt")) throw new Fehler(422, "nicht alle Wuensche erfuellt");
             t["stand"] = a.B.DeepClone();
             t["status"] = "abgeliefert";
             r["status"] = "fertig";
             r["sieger"] ??= a.Ich;
-            long topf = r["teilnehmer"].AsArray().Count(x => x.B("bezahlt")) * (long)r.I("startgeld");
-            t["lohn"] = topf;
-            if (topf > 0) Geld(a.Ich, a.Ich, a.Ich, topf, "gewonnen", new JsonObject { ["name"] = "Bau-Rennen #" + r.S("id") });
-            return new JsonObject { ["rennen"] = Bau(r, a.Ich), ["lohn"] = topf, ["sieger"] = true };
+            // Der Sieger bekommt 50 % des gemeldeten Neupreises und alle Startgelder.
+            long lohn = (a.B.L("preis") ?? 0) / 2 + r["teilnehmer"].AsArray().Count(x => x.B("bezahlt")) * (long)r.I("startgeld");
+            t["lohn"] = lohn;
+            if (lohn > 0) Geld(a.Ich, a.Ich, a.Ich, lohn, "gewonnen", new JsonObject { ["name"] = "Bau-Rennen #" + r.S("id") });
+            return new JsonObject { ["rennen"] = Bau(r, a.Ich), ["lohn"] = lohn, ["sieger"] = true };
         });
 
         // --- Live-Rennen ---
@@ -360,6 +362,18 @@ public static class Rennen
         }
     }
 
+    // Der gemeldete Stand gegen das Motor-Rennen: der gesuchte Motor, nach dem Start einmal leer gesehen,
+    // nichts fehlt, alles 100 %.
+    static JsonObject MotorPruefen(JsonObject r, JsonObject t, JsonNode w)
+    {
+        var l = new JsonArray(
+            new JsonObject { ["art"] = "modell", ["ist"] = w.S("motor"), ["erfuellt"] = w.S("motor") == r.S("modell") },
+            new JsonObject { ["art"] = "leer", ["text"] = "Leer auf dem Ständer (nach dem Start)", ["erfuellt"] = t.B("leer") },
+            new JsonObject { ["art"] = "vollstaendig", ["ist"] = w.I("eingebaut"), ["erfuellt"] = w.I("soll") > 0 && !w["fehlt"].Texte().Any() },
+            new JsonObject { ["art"] = "mechanik_min", ["wert"] = 1.0, ["ist"] = w.D("zustand_min"), ["erfuellt"] = w.D("zustand_min") >= 1.0 });
+        return new JsonObject { ["id"] = r.S("id"), ["erfuellt"] = l.All(x => x.B("erfuellt")), ["wuensche"] = l };
+    }
+
     static void Austreten(JsonObject r, JsonObject t)
     {
         if (t.B("bezahlt") && r.I("startgeld") > 0) Geld(t.S("name"), t.S("name"), t.S("name"), r.I("startgeld"), "zurueck", new JsonObject { ["name"] = "Startgeld zurück" });
@@ -438,18 +452,15 @@ public static class Rennen
                 if (a.B.S("kennzeichen") is string kz) e[etappe]["kennzeichen"].AsArray().Add(kz);
                 break;
             case "bereit":
-                t["bereit"] = true;
-                t["leer"] = a.B.B("leer");
+                // Gemeldet wird das Inventar: leer heisst hier Inventar leer, nicht der Staender.
+                t["bereit"] = a.B.B("leer");
                 t["inventar"] = a.B.L("inventar");
                 break;
             case "motor":
                 t["stand"] = a.B.DeepClone();
-                // Der gemeldete Stand gegen das Rennen: der gesuchte Motor, nichts fehlt, alles 100 %.
-                var w = new JsonArray(
-                    new JsonObject { ["art"] = "modell", ["ist"] = a.B.S("motor"), ["erfuellt"] = a.B.S("motor") == rr.S("modell") },
-                    new JsonObject { ["art"] = "vollstaendig", ["ist"] = a.B.I("eingebaut"), ["erfuellt"] = a.B.I("soll") > 0 && !a.B["fehlt"].Texte().Any() },
-                    new JsonObject { ["art"] = "mechanik_min", ["wert"] = 1.0, ["ist"] = a.B.D("zustand_min"), ["erfuellt"] = a.B.D("zustand_min") >= 1.0 });
-                return new JsonObject { ["id"] = rr.S("id"), ["erfuellt"] = w.All(x => x.B("erfuellt")), ["wuensche"] = w };
+                // Einmal nach dem Start leer auf dem Staender gesehen, bleibt es gesehen.
+                if (a.B.B("leer") && rr.S("status") == "laeuft") t["leer"] = true;
+                return MotorPruefen(rr, t, a.B);
             case "verstoss":
                 t["verstoss"] = a.P("text");
                 break;
