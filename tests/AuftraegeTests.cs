@@ -222,7 +222,7 @@ public class AuftraegeTests
         string bild = w.Bis("Angenommen: Kombi 1.6", 8, "klick Ja, annehmen");
         Assert.Contains("Antwort bis spätestens Feierabend", bild);
         var fall = w.Als("anna", HttpMethod.Get, "/api/faelle")["angenommen"].First(f => (string)f["status"] == "in_arbeit");
-        Assert.Equal("car_kombi/brakepad_1", (string)w.Als("anna", HttpMethod.Get, "/api/faelle/" + (string)fall["id"] + "/daten")["teile"][0]);
+        Assert.Equal("suspension/klocki_1", (string)w.Als("anna", HttpMethod.Get, "/api/faelle/" + (string)fall["id"] + "/daten")["teile"][0]);
 
         Job job = null;
         for (int i = 0; i < 3 && job == null; i++) { Abgleich(); w.Start.Warten(1); job = og.Jobs.FirstOrDefault(Autodoktor.IstFall); }
@@ -231,7 +231,7 @@ public class AuftraegeTests
         // Im Spiel annehmen: das Auto kommt an einen freien Platz; den Bremsbelag erneuern und abgeben.
         w.Start.Befehl("auftrag " + job.id);
         int platz = job.carLoaderID;
-        var teil = CarLoaderPlaces.Get().carLoaders[platz].GetPartScriptCache().First(p => p.id == "brakepad_1");
+        var teil = CarLoaderPlaces.Get().carLoaders[platz].GetPartScriptCache().First(p => p.id == "klocki_1");
         Assert.Equal(Autodoktor.Defekt, teil.Condition);
         w.Start.Befehl("erneuern " + platz);
         w.Start.Befehl("abgeben " + platz);
@@ -247,11 +247,11 @@ public class AuftraegeTests
     [Fact]
     public void J40_PoolAutoNehmenZurueckgebenUndFehlteilAbrechnen()
     {
-        var neu = w.Als("ben", HttpMethod.Post, "/api/pool", new JObject { ["auto"] = FremdesAuto("car_kombi", "POOL 40", "brakepad_1") }.ToString());
+        var neu = w.Als("ben", HttpMethod.Post, "/api/pool", new JObject { ["auto"] = FremdesAuto("car_kombi", "POOL 40", "klocki_1") }.ToString());
         w.Als("ben", HttpMethod.Post, "/api/tausch/" + (string)neu["auto_tausch"] + "/abgegeben");
         var inv = UnityEngine.Object.FindObjectOfType<Inventory>();
-        w.Start.Befehl("einkaufen brakepad_1");
-        int belaege = inv.GetItems().Count(i => i.ID == "brakepad_1");
+        w.Start.Befehl("einkaufen klocki_1");
+        int belaege = inv.GetItems().Count(i => i.ID == "klocki_1");
 
         w.Fenster("F8", "Aufträge");
         w.Bis("Pool (", 5, "klick Rennen");
@@ -269,7 +269,7 @@ public class AuftraegeTests
         string bild = w.Bis("ist wieder im Pool", 8, "klick Ja, zurückgeben");
         Assert.Contains("Zurueckgegeben: Kombi 1.6 ist wieder im Pool. 1 Teile ersetzt.", bild);
         Assert.False(ImParkhaus("POOL 40"));
-        Assert.Equal(belaege - 1, inv.GetItems().Count(i => i.ID == "brakepad_1"));
+        Assert.Equal(belaege - 1, inv.GetItems().Count(i => i.ID == "klocki_1"));
         Assert.Equal("frei", (string)w.Als("ben", HttpMethod.Get, "/api/pool")["autos"].Single(p => (string)p["id"] == (string)neu["id"])["status"]);
     }
 
@@ -410,6 +410,53 @@ public class AuftraegeTests
     }
 
     [Fact]
+    public void J35_BauRennenEtappeBremsenNachSchriptAutoZerlegen()
+    {
+        // Ein Kombi vom Schrottplatz an einen Werkstattplatz; F4s Schript baut seine Bremsen aus.
+        w.Start.Befehl("szene Junkyard");
+        w.Start.Befehl("autokauf car_kombi");
+        w.Start.Befehl("szene garage");
+        string kz = Parkhaus().Last(d => d?.LicensePlatesData?.FactoryLicensePlateNumber?.StartsWith("SY ") == true).LicensePlatesData.FactoryLicensePlateNumber;
+        w.Start.Befehl("holen " + Array.FindIndex(Parkhaus().ToArray(), d => d?.LicensePlatesData?.FactoryLicensePlateNumber == kz));
+        int platz = Stellplatz(kz);
+        try
+        {
+            SchnellTests.F4Mit(w, "{\"schripts\":[{\"id\":45,\"name\":\"Bremsen ab\",\"budget\":0,\"schritte\":[{\"art\":\"autozerlegen_bremsen\",\"werte\":{\"platz\":" + platz + "}}]}]}", "Bremsen ab");
+            w.Bis("▶ Starten", 3, "klick ▶ Bremsen ab");
+            Assert.Contains("1 Teile ausgebaut.", w.Bis("Teile ausgebaut", 5, "klick ▶ Starten"));
+            w.Start.Befehl("klick Schliessen");
+
+            // Ein Rennen mit der Etappe Bremsen (im Rennen ist F4 gesperrt, darum vorher zerlegt); der Fund geht wie die
+            // Meldung des Mods an den Server. Der Mod meldet dann die Etappe, der Server fuehrt sie.
+            w.Fenster("F8", "Aufträge");
+            w.Bis("Rennen (", 5, "klick Bau (");
+            w.Bis("Startgeld", 5, "klick Rennen (");
+            Klick("Bremsen", "✓ Bremsen", 2);
+            long id = RennenAnlegen();
+            Klick("Starten", "Gesucht: car_kombi");
+            w.Als("anna", HttpMethod.Post, "/api/bau_rennen/" + id + "/fund", new JObject { ["kennzeichen"] = kz, ["teil_id"] = "car_kombi" }.ToString());
+            Abgleich();
+            for (int i = 0; i < 60 && Rennen("anna", id)["etappen"]["bremsen"] == null; i++) w.Start.Warten(0.2);
+            Assert.Contains(Rennen("anna", id)["etappen"]["bremsen"]?["kennzeichen"] ?? new JArray(), k => (string)k == kz);
+            Assert.Contains(w.Start.Log(), z => z.Contains("Bau-Rennen #" + id + ": Etappe bremsen an " + kz + " erreicht"));
+            w.Bis("Zurückgeben", 5, "klick Zum Auftrag");
+            Klick("Zurückgeben", "Ja, zurück", 2);
+            w.Start.Befehl("klick Ja, zurück");
+            for (int i = 0; i < 25 && Rennen("anna", id)["teilnehmer"].Any(t => (string)t["name"] == "anna"); i++) w.Start.Warten(0.2);
+            w.Fenster("F8", "Aufträge");
+            w.Bis("Rennen (", 5, "klick Bau (");
+            w.Bis("✓ Bremsen", 5, "klick Rennen (");
+            w.Bis("[Bremsen]", 3, "klick ✓ Bremsen");
+        }
+        finally
+        {
+            w.Start.Befehl("parken " + platz);
+            var park = Parkhaus();
+            for (int i = 0; i < park.Length; i++) if (park[i]?.LicensePlatesData?.FactoryLicensePlateNumber == kz) park[i] = new NewCarData();
+        }
+    }
+
+    [Fact]
     public void Regel_WeggezogenerAuftragZeigtServer409UndBringtKeinAuto()
     {
         var neu = w.Als("ben", HttpMethod.Post, "/api/auftraege",
@@ -479,13 +526,13 @@ public class AuftraegeTests
     [Fact]
     public void J35_MotorRennenPruefenUndAbliefern()
     {
-        // The state's i4_16 on the workshop's engine stand; its parts go back as they were afterwards.
+        // The state's engine_i4_16 on the workshop's engine stand; its parts go back as they were afterwards.
         var teile = UnityEngine.Object.FindObjectOfType<EngineStandLogic>().engineGameObject.GetComponentsInChildren<PartScript>(true).Select(p => (p, p.Condition, p.IsUnmounted)).ToList();
         try
         {
             long id = RennenAnlegen(motor: true);
             Klick("Starten", "Motor: Vierzylinder 1.6");
-            Assert.Equal("i4_16", (string)Rennen("anna", id)["modell"]);
+            Assert.Equal("engine_i4_16", (string)Rennen("anna", id)["modell"]);
             // Den gesuchten Motor komplett und neu machen: fehlende Teile rein, alte erneuert.
             w.Start.Befehl("erneuern motor");
             string auftrag = (string)Rennen("anna", id)["bauauftrag_id"];

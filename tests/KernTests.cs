@@ -89,9 +89,9 @@ public class KernTests
     [Fact]
     public void AbgleichStelltGeldUndTeilEinesMitspielersZu()
     {
-        int geld = GlobalData.PlayerMoney, belaege = Anzahl("brakepad_1");
+        int geld = GlobalData.PlayerMoney, belaege = Anzahl("klocki_1");
         string a = Schicken("ben", "{\"art\":\"money\",\"betrag\":700,\"an\":\"anna\",\"name\":\"Geld\"}");
-        string b = Schicken("ben", Teil("brakepad_1", "brakepad_1", Spiel.SaveVersion));
+        string b = Schicken("ben", Teil("klocki_1", "klocki_1", Spiel.SaveVersion));
         var auto = new GameObject("car_kern").AddComponent<CarLoader>();
         auto.carToLoad = "car_kern";
         for (int i = 0; i < 20; i++)
@@ -109,7 +109,7 @@ public class KernTests
         finally { UnityEngine.Object.Destroy(auto.gameObject); }
         Assert.True(Gemeldet());
         Assert.Equal(geld + 700, GlobalData.PlayerMoney);
-        Assert.Equal(belaege + 1, Anzahl("brakepad_1"));
+        Assert.Equal(belaege + 1, Anzahl("klocki_1"));
         Assert.True(Zugestellt(w, a, b));
         Assert.Contains("von ben", w.Bis("von ben", 3));
         w.Start.Befehl("taste F6");
@@ -378,7 +378,7 @@ public class KernTests
         // Die Motortausch-Probe im eigenen Start: das Auto auf Platz 4 steht mit Motor, Shift+F3 nimmt ihn mit dem Kran heraus.
         string ordner = Directory.CreateTempSubdirectory("cms21-motortausch").FullName;
         string userData = Directory.CreateDirectory(Path.Combine(ordner, "cms21-start-tok-max", "UserData")).FullName;
-        File.WriteAllText(Path.Combine(userData, "CMS21_Multiplayer.cfg"), "motortauschprobe=an\nmotortauschtest=i4_16\n");
+        File.WriteAllText(Path.Combine(userData, "CMS21_Multiplayer.cfg"), "motortauschprobe=an\nmotortauschtest=engine_i4_16\n");
         Assert.Contains("Motortausch-Test: UseEngineCrane() aufgerufen", w.Programm(ordner, "max", "holen 0", "holen 1", "holen 2", "taste umschalt+F3", "warte 1"));
     }
 

@@ -11,7 +11,8 @@ public class SchnellTests
     public SchnellTests(Werkstatt w) { this.w = w; }
 
     // Webportal: Vorlagen/Schripts fuer F4 setzen, dann F6 (Abgleich holt die Einstellungen) und F4 bis zum Knopf.
-    private string F4Mit(string json, string knopf)
+    private string F4Mit(string json, string knopf) => F4Mit(w, json, knopf);
+    internal static string F4Mit(Werkstatt w, string json, string knopf)
     {
         w.Als("anna", HttpMethod.Put, "/api/schnellmenue", json);
         w.Fenster("F6", "Handel");
@@ -69,19 +70,19 @@ public class SchnellTests
     {
         var profil = Object.FindObjectOfType<ProfileManager>().profiles[0];
         var gespeichert = profil.ShopListItemsData;
-        profil.ShopListItemsData = new UnhollowerBaseLib.Il2CppReferenceArray<ShopListItemData>(new[] { new ShopListItemData { ID = "brakedisc_1", Amount = 3 } });
+        profil.ShopListItemsData = new UnhollowerBaseLib.Il2CppReferenceArray<ShopListItemData>(new[] { new ShopListItemData { ID = "tarcza_1", Amount = 3 } });
         var fenster = Resources.FindObjectsOfTypeAll(UnhollowerRuntimeLib.Il2CppType.Of<CMS.UI.Windows.ShopListWindow>()).OfType<CMS.UI.Windows.ShopListWindow>().FirstOrDefault();
         var liste = fenster?.items;
         fenster?.Load();
         var inv = Object.FindObjectOfType<Inventory>();
-        int vorher = inv.Items.Count(i => i.ID == "brakedisc_1");
+        int vorher = inv.Items.Count(i => i.ID == "tarcza_1");
         F4Mit("{\"vorlagen\":[{\"id\":\"k\",\"aktion\":\"einkaufsliste\",\"titel\":\"Liste kaufen\"}]}", "Liste kaufen");
         string bild = w.Bis("Ja, kaufen", 5, "klick Liste kaufen");
         Assert.Contains("1 Einträge, 3 Teile auf der Einkaufsliste", bild);
         int geld = GlobalData.PlayerMoney;
         w.Bis("Meldung  ", 5, "klick Ja, kaufen"); // Kauf im Spiel-Shop laeuft sofort
         w.Start.Warten(1);
-        Assert.Equal(vorher + 3, inv.Items.Count(i => i.ID == "brakedisc_1"));
+        Assert.Equal(vorher + 3, inv.Items.Count(i => i.ID == "tarcza_1"));
         Assert.True(GlobalData.PlayerMoney < geld);
         profil.ShopListItemsData = gespeichert;
         if (fenster != null) fenster.items = liste;
@@ -159,7 +160,7 @@ public class SchnellTests
         string bild = w.Bis("Starten: Ausbau", 5, "klick Angestellter:");
         Assert.Contains("Arbeitsplatz " + CMS21_Multiplayer.Spiel.PlatzName(platz).Replace("Hebebuehne", "Hebebühne"), bild);
         int geld = GlobalData.PlayerMoney;
-        bild = w.Bis(teile.Length + " Teile ausgebaut", 30, "klick ▶ Starten: Ausbau");
+        bild = w.Bis(teile.Length + " Teile ausgebaut", 60, "klick ▶ Starten: Ausbau");
         Assert.All(teile, t => Assert.True(t.IsUnmounted));
         // Vor dem ersten Handgriff des Tages wird sein Lohn gebucht.
         Assert.Equal(geld - 250, GlobalData.PlayerMoney);

@@ -153,7 +153,7 @@ public class TauschTests : IDisposable
     public void GleicheTeileBuendelnUndTeilmengeZumPreisJeStueckAnbieten()
     {
         // The state's 57.6 %, 58 % and 58.4 % round to the same whole percent: one bundle of three.
-        bool Meins(JToken a) => (string)a["teil_id"] == "brakedisc_1" && Math.Abs((float)a["zustand"] - 0.58f) < 0.0045f && (string)a["von"] == "anna";
+        bool Meins(JToken a) => (string)a["teil_id"] == "tarcza_1" && Math.Abs((float)a["zustand"] - 0.58f) < 0.0045f && (string)a["von"] == "anna";
         int vorher = w.Als("ben", HttpMethod.Get, "/api/markt").Count(Meins);
         F6();
         Ruhig();
@@ -167,7 +167,7 @@ public class TauschTests : IDisposable
         var markt = w.Als("ben", HttpMethod.Get, "/api/markt");
         Assert.Equal(vorher + 2, markt.Count(Meins));
         Assert.All(markt.Where(Meins), a => Assert.Equal(10, (int)a["preis"]));
-        Assert.Equal(1, Inventar.GetItems().Count(i => i.ID == "brakedisc_1" && Math.Abs(i.Condition - 0.58f) < 0.0045f));
+        Assert.Equal(1, Inventar.GetItems().Count(i => i.ID == "tarcza_1" && Math.Abs(i.Condition - 0.58f) < 0.0045f));
         w.Start.Befehl("fokus 0");
         w.Start.Befehl("tippen  ");
     }
@@ -242,7 +242,7 @@ public class TauschTests : IDisposable
         var auktionen = w.Als("anna", HttpMethod.Get, "/api/auktionen")["auktionen"];
         Assert.Contains(auktionen, a => (string)a["kennzeichen"] == kz && (string)a["status"] == "laufend" && (int)a["schritt"] == 1000);
         // Parked for the auction, the car kept its parts.
-        Assert.Contains(w.Start.Log(), z => z.Contains("Angaben Auto car_kombi") && z.Contains("4 Teile-Eintraege, 4 verbaut: car_kombi/oilpan_1"));
+        Assert.Contains(w.Start.Log(), z => z.Contains("Angaben Auto car_kombi") && z.Contains("8 Teile-Eintraege, 8 verbaut: car_kombi/engine_i4_16/oilpan_1"));
         // Das Startgebot kommt aus dem Verkaufswert, den der Mod auf dem Stellplatz liest.
         int? start = (int?)auktionen.First(a => (string)a["kennzeichen"] == kz)["startgebot"];
         Assert.True(start > 0, auktionen.ToString());
@@ -261,8 +261,8 @@ public class TauschTests : IDisposable
     [Fact]
     public void J10_AngebotAusDerPostKaufen()
     {
-        var t = Angebot("ben", "anna", "brakepad_1", "Bremsbelag T6", 0.77f, 250);
-        int geld = GlobalData.PlayerMoney, vorher = Teile("brakepad_1", 0.77f);
+        var t = Angebot("ben", "anna", "klocki_1", "Bremsbelag T6", 0.77f, 250);
+        int geld = GlobalData.PlayerMoney, vorher = Teile("klocki_1", 0.77f);
         F6();
         Ruhig();
         w.Bis("Bremsbelag T6 77%", 5, "klick Post (");
@@ -271,7 +271,7 @@ public class TauschTests : IDisposable
         Ruhig();
         w.Bis("Erhalten: Bremsbelag T6", 10, "klick Ja");
         Assert.Equal(geld - 250, GlobalData.PlayerMoney);
-        Assert.Equal(vorher + 1, Teile("brakepad_1", 0.77f));
+        Assert.Equal(vorher + 1, Teile("klocki_1", 0.77f));
         var bens = w.Als("ben", HttpMethod.Get, "/api/zustellungen");
         Assert.Contains(bens, z => (string)z["art"] == "money" && (int)z["betrag"] == 250 && (string)z["status"] == "verkauft");
     }
@@ -324,7 +324,7 @@ public class TauschTests : IDisposable
     public void J12_RegalInDenShopMitFestemUndAutomatischemPreis()
     {
         // The state's warehouse holds a brake disc at 47 % and a muffler at 82 %.
-        CMS21_Multiplayer.Festpreise.Setzen("brakedisc_1", 200);
+        CMS21_Multiplayer.Festpreise.Setzen("tarcza_1", 200);
         try
         {
             F6();
@@ -335,12 +335,12 @@ public class TauschTests : IDisposable
             Ruhig();
             w.Bis("in den Shop angeboten", 10, "klick Ja, einstellen");
             var markt = w.Als("ben", HttpMethod.Get, "/api/markt");
-            Assert.True(markt.Any(a => (string)a["teil_id"] == "brakedisc_1" && Math.Abs((float)a["zustand"] - 0.47f) < 0.001f), Steuerung.Bildschirm() + markt);
+            Assert.True(markt.Any(a => (string)a["teil_id"] == "tarcza_1" && Math.Abs((float)a["zustand"] - 0.47f) < 0.001f), Steuerung.Bildschirm() + markt);
             // Fixed price 200 at 47 % rounds up to 94; without a fixed price the game's value plus margin.
-            Assert.Contains(markt, a => (string)a["teil_id"] == "brakedisc_1" && Math.Abs((float)a["zustand"] - 0.47f) < 0.001f && (int)a["preis"] == 94);
+            Assert.Contains(markt, a => (string)a["teil_id"] == "tarcza_1" && Math.Abs((float)a["zustand"] - 0.47f) < 0.001f && (int)a["preis"] == 94);
             Assert.Contains(markt, a => (string)a["teil_id"] == "muffler_1" && Math.Abs((float)a["zustand"] - 0.82f) < 0.001f && (int)a["preis"] > 0);
         }
-        finally { CMS21_Multiplayer.Festpreise.Setzen("brakedisc_1", 0); }
+        finally { CMS21_Multiplayer.Festpreise.Setzen("tarcza_1", 0); }
     }
 
     [Fact]

@@ -82,7 +82,7 @@ public class WerkstattTests
             Assert.Equal(geld - 15 * menge, GlobalData.PlayerMoney);
             Assert.DoesNotContain(Liste.items, z => z.ID == "sparkplug_1");
 
-            Liste.AddToShopList("brakepad_1", "", new CMS.Containers.ShopListItemDataEx());
+            Liste.AddToShopList("klocki_1", "", new CMS.Containers.ShopListItemDataEx());
             w.Bis("Bremsbelag", 10);
             Klick("Liste leeren", "wirklich?");
             bild = Klick("Leeren – wirklich?", "Einkaufsliste geleert");
@@ -135,7 +135,7 @@ public class WerkstattTests
     [Fact]
     public void MotorbauZeigtStuecklisteDesMotorsAufDemStaender()
     {
-        // The state puts an i4_16 on the workshop's engine stand, two of its five parts on (the spark plug a tuned one).
+        // The state puts an engine_i4_16 on the workshop's engine stand, two of its five parts on (the spark plug a tuned one).
         var tuning = Teil("t_sparkplug_1", 1f);
         try
         {

@@ -51,9 +51,10 @@ public class OrderGenerator : MonoBehaviour
         var aufgabe = new JobTask { type = "Engine", subtype = "General", desc = "" };
         if (teile.Length > 0)
         {
-            string teil = teile[Random.Range(0, teile.Length)];
-            aufgabe.Parts.Add(new JobPart { ID = auto.CarID + "/" + teil, Name = gi.GetItemLocalizeName(teil) });
-            aufgabe.desc = gi.GetItemLocalizeName(teil);
+            // The part by its place in the car: the object it sits under and its id.
+            var platz = (auto.CarID + "/" + teile[Random.Range(0, teile.Length)]).Split('/')[^2..];
+            aufgabe.Parts.Add(new JobPart { ID = string.Join("/", platz), Name = gi.GetItemLocalizeName(platz[1]) });
+            aufgabe.desc = gi.GetItemLocalizeName(platz[1]);
             aufgabe.partsCount = 1;
         }
         int lohn = 0;

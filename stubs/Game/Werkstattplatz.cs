@@ -1,6 +1,8 @@
 // Stand-in for the game's putting of a car onto a workshop place (from the car park or as a
 // customer's car): the car stands with its model's parts and its engine, the saved states laid
-// over them; the game keeps the data of the cars on its workshop places.
+// over them; the game keeps the data of the cars on its workshop places. A part sits where the
+// state names it ("place/id": under the car's child object of that name, the engine's being the
+// car's engine).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -27,12 +29,12 @@ public static class Werkstattplatz
         var teile = new Dictionary<string, PartScript>();
         foreach (var id in Modellteile.TryGetValue(d.carToLoad ?? "", out var t) ? t : new string[0])
             if (gi != null && gi.IsBody(id)) Karosserie(car, id, zustand, false);
-            else teile[id] = Teil(car.transform, id, zustand, false);
+            else { var ps = Teil(car.transform, id, zustand, false); teile[ps.id] = ps; }
         foreach (var p in d.PartData)
         {
-            string id = (p?.Path ?? "").Split('/')[^1];
+            string pfad = p?.Path ?? "", id = pfad.Split('/')[^1];
             if (p == null || id.Length == 0) continue;
-            if (!teile.TryGetValue(id, out var ps)) teile[id] = ps = Teil(car.transform, id, p.Condition, p.Unmounted);
+            if (!teile.TryGetValue(id, out var ps)) teile[id] = ps = Teil(car.transform, pfad.Substring(pfad.IndexOf('/') + 1), p.Condition, p.Unmounted);
             ps.Condition = p.Condition; ps.IsUnmounted = p.Unmounted; ps.tunedID = p.TunedID;
         }
         foreach (var b in d.BodyPartsData)
@@ -48,12 +50,10 @@ public static class Werkstattplatz
         return car;
     }
 
-    /// <summary>The car stands with its engine: an object of its model's engine.</summary>
+    /// <summary>The car stands with its engine: its object of its model's engine (the place of its engine parts).</summary>
     public static void Motor(CarLoader car)
     {
-        var motor = new GameObject(Object.FindObjectOfType<CarBundleLoader>()?.GetCarEngine(car.carToLoad, car.ConfigVersion) ?? "engine");
-        motor.transform.SetParent(car.transform);
-        car.SetEngine(motor);
+        car.SetEngine(Ort(car.transform, Object.FindObjectOfType<CarBundleLoader>()?.GetCarEngine(car.carToLoad, car.ConfigVersion) ?? "engine").gameObject);
     }
 
     /// <summary>The game's data of a car as it stands: its parts and body parts as they are.</summary>
@@ -62,7 +62,7 @@ public static class Werkstattplatz
         var d = new NewCarData { carToLoad = carLoader.carToLoad, configVersion = carLoader.ConfigVersion, customerCar = carLoader.customerCar,
             CarInfoData = carLoader.CarInfoData, LicensePlatesData = carLoader.LicensePlatesData };
         foreach (var p in carLoader.GetComponentsInChildren<PartScript>(true))
-            if (!string.IsNullOrEmpty(p.id)) d.PartData.Add(new PartData { Path = carLoader.carToLoad + "/" + p.id, TunedID = p.tunedID, Condition = p.Condition, Unmounted = p.IsUnmounted });
+            if (!string.IsNullOrEmpty(p.id)) d.PartData.Add(new PartData { Path = carLoader.carToLoad + "/" + Stelle(p.transform.parent, carLoader.transform) + p.id, TunedID = p.tunedID, Condition = p.Condition, Unmounted = p.IsUnmounted });
         foreach (var b in carLoader.carParts)
             if (b != null) d.BodyPartsData.Add(new BodyPartData { Id = b.name, Condition = b.Condition, Unmounted = b.Unmounted });
         return d;
@@ -78,18 +78,36 @@ public static class Werkstattplatz
         foreach (var c in autos) liste.Add(string.IsNullOrEmpty(c?.carToLoad) ? null : Daten(c));
     }
 
-    /// <summary>A part's id in the state: a tuning part ("t_" and the part's id) is that part, tuned.</summary>
-    public static (string Teil, string Getunt) Kennung(string id) => id.StartsWith("t_") ? (id.Substring(2), id) : (id, null);
+    /// <summary>A part's id in the state: a tuning part ("t_" and the part's id, after its place) is that part, tuned.</summary>
+    public static (string Teil, string Getunt) Kennung(string id)
+    {
+        string n = id.Split('/')[^1];
+        return n.StartsWith("t_") ? (id[..^n.Length] + n.Substring(2), n) : (id, null);
+    }
 
-    /// <summary>A part built into a car or an engine, by its id in the state.</summary>
+    /// <summary>A part built into a car or an engine, by its id in the state ("place/id": under that child object).</summary>
     public static PartScript Teil(Transform eltern, string id, float zustand, bool ab)
     {
-        var (teil, getunt) = Kennung(id);
+        var (pfad, getunt) = Kennung(id);
+        var orte = pfad.Split('/');
+        foreach (var o in orte[..^1]) eltern = Ort(eltern, o);
+        string teil = orte[^1];
         var ps = new GameObject(teil).AddComponent<PartScript>();
         ps.id = teil; ps.tunedID = getunt; ps.Condition = zustand; ps.IsUnmounted = ab;
         ps.transform.SetParent(eltern);
         return ps;
     }
+
+    /// <summary>The child object of that name, made where there is none.</summary>
+    private static Transform Ort(Transform eltern, string name)
+    {
+        var t = eltern.Find(name);
+        if (t == null) (t = new GameObject(name).transform).SetParent(eltern);
+        return t;
+    }
+
+    /// <summary>The places between a car and its part ("engine_i4_16/"), empty where it sits on the car.</summary>
+    private static string Stelle(Transform t, Transform auto) => t == null || t == auto ? "" : Stelle(t.parent, auto) + t.name + "/";
 
     private static void Karosserie(CarLoader car, string id, float zustand, bool ab)
     {

@@ -168,7 +168,7 @@ public static class Vorgaenge
         {
             ["id"] = NeueId(), ["status"] = "offen", ["rolle"] = "offen", ["einreicher"] = "Werkstattkunde", ["car_file"] = "car_kombi", ["config"] = 0,
             ["modell"] = "Kombi 1.6", ["zustand"] = 0.6, ["beschreibung"] = "Quietscht beim Bremsen.", ["lohn"] = 500, ["frist"] = 0,
-            ["teile"] = new JsonArray("car_kombi/brakepad_1"), ["erstellt_am"] = Jetzt(),
+            ["teile"] = new JsonArray("suspension/klocki_1"), ["erstellt_am"] = Jetzt(),
         },
     };
 
