@@ -410,9 +410,9 @@ public class AuftraegeTests
     }
 
     [Fact]
-    public void J35_BauRennenEtappeBremsenNachSchriptAutoZerlegen()
+    public void J35_BauRennenEtappenBremsenUndInnenraumNachSchriptZerlegen()
     {
-        // Ein Kombi vom Schrottplatz an einen Werkstattplatz; F4s Schript baut seine Bremsen aus.
+        // Ein Kombi vom Schrottplatz an einen Werkstattplatz; F4s Schript baut seine Bremsen und seinen Innenraum aus.
         w.Start.Befehl("szene Junkyard");
         w.Start.Befehl("autokauf car_kombi");
         w.Start.Befehl("szene garage");
@@ -421,23 +421,27 @@ public class AuftraegeTests
         int platz = Stellplatz(kz);
         try
         {
-            SchnellTests.F4Mit(w, "{\"schripts\":[{\"id\":45,\"name\":\"Bremsen ab\",\"budget\":0,\"schritte\":[{\"art\":\"autozerlegen_bremsen\",\"werte\":{\"platz\":" + platz + "}}]}]}", "Bremsen ab");
+            SchnellTests.F4Mit(w, "{\"schripts\":[{\"id\":45,\"name\":\"Bremsen ab\",\"budget\":0,\"schritte\":[{\"art\":\"autozerlegen_bremsen\",\"werte\":{\"platz\":" + platz + "}},{\"art\":\"karosserieab\",\"werte\":{\"platz\":" + platz + ",\"teil\":1}}]}]}", "Bremsen ab");
             w.Bis("▶ Starten", 3, "klick ▶ Bremsen ab");
             Assert.Contains("1 Teile ausgebaut.", w.Bis("Teile ausgebaut", 5, "klick ▶ Starten"));
+            Assert.Contains("1 Innenraumteile abgenommen.", w.Bis("Innenraumteile abgenommen", 5));
             w.Start.Befehl("klick Schliessen");
 
-            // Ein Rennen mit der Etappe Bremsen (im Rennen ist F4 gesperrt, darum vorher zerlegt); der Fund geht wie die
+            // Ein Rennen mit den Etappen Bremsen und Innenraum (im Rennen ist F4 gesperrt, darum vorher zerlegt); der Fund geht wie die
             // Meldung des Mods an den Server. Der Mod meldet dann die Etappe, der Server fuehrt sie.
             w.Fenster("F8", "Aufträge");
             w.Bis("Rennen (", 5, "klick Bau (");
             w.Bis("Startgeld", 5, "klick Rennen (");
             Klick("Bremsen", "✓ Bremsen", 2);
+            Klick("Innenraum", "✓ Innenraum", 2);
             long id = RennenAnlegen();
             Klick("Starten", "Gesucht: car_kombi");
             w.Als("anna", HttpMethod.Post, "/api/bau_rennen/" + id + "/fund", new JObject { ["kennzeichen"] = kz, ["teil_id"] = "car_kombi" }.ToString());
             Abgleich();
             for (int i = 0; i < 60 && Rennen("anna", id)["etappen"]["bremsen"] == null; i++) w.Start.Warten(0.2);
             Assert.Contains(Rennen("anna", id)["etappen"]["bremsen"]?["kennzeichen"] ?? new JArray(), k => (string)k == kz);
+            for (int i = 0; i < 60 && Rennen("anna", id)["etappen"]["innenraum"] == null; i++) w.Start.Warten(0.2);
+            Assert.Contains(Rennen("anna", id)["etappen"]["innenraum"]?["kennzeichen"] ?? new JArray(), k => (string)k == kz);
             Assert.Contains(w.Start.Log(), z => z.Contains("Bau-Rennen #" + id + ": Etappe bremsen an " + kz + " erreicht"));
             w.Bis("Zurückgeben", 5, "klick Zum Auftrag");
             Klick("Zurückgeben", "Ja, zurück", 2);
@@ -447,6 +451,7 @@ public class AuftraegeTests
             w.Bis("Rennen (", 5, "klick Bau (");
             w.Bis("✓ Bremsen", 5, "klick Rennen (");
             w.Bis("[Bremsen]", 3, "klick ✓ Bremsen");
+            w.Bis("[Innenraum]", 3, "klick ✓ Innenraum");
         }
         finally
         {

@@ -47,7 +47,7 @@ public class OrderGenerator : MonoBehaviour
         if (autos == null || autos.Count == 0) return;
         var auto = autos[Random.Range(0, autos.Count)];
         var gi = Object.FindObjectOfType<GameInventory>();
-        var teile = System.Array.FindAll(Werkstattplatz.Modellteile.TryGetValue(auto.CarID, out var t) ? t : new string[0], id => gi != null && !gi.IsBody(id));
+        var teile = System.Array.FindAll(Werkstattplatz.Modellteile.TryGetValue(auto.CarID, out var t) ? t : new string[0], id => gi != null && !gi.IsBody(id.Split('/')[^1]));
         var aufgabe = new JobTask { type = "Engine", subtype = "General", desc = "" };
         if (teile.Length > 0)
         {

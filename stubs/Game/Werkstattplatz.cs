@@ -28,7 +28,7 @@ public static class Werkstattplatz
         var gi = Object.FindObjectOfType<GameInventory>();
         var teile = new Dictionary<string, PartScript>();
         foreach (var id in Modellteile.TryGetValue(d.carToLoad ?? "", out var t) ? t : new string[0])
-            if (gi != null && gi.IsBody(id)) Karosserie(car, id, zustand, false);
+            if (gi != null && gi.IsBody(id.Split('/')[^1])) Karosserie(car, id, zustand, false);
             else { var ps = Teil(car.transform, id, zustand, false); teile[ps.id] = ps; }
         foreach (var p in d.PartData)
         {
@@ -109,11 +109,14 @@ public static class Werkstattplatz
     /// <summary>The places between a car and its part ("engine_i4_16/"), empty where it sits on the car.</summary>
     private static string Stelle(Transform t, Transform auto) => t == null || t == auto ? "" : Stelle(t.parent, auto) + t.name + "/";
 
+    /// <summary>A body part on its handle; "place/id" is an interior part on its place (seatLeft ...), the handle carrying its id.</summary>
     private static void Karosserie(CarLoader car, string id, float zustand, bool ab)
     {
-        var h = new GameObject(id);
+        string platz = id.Split('/')[0];
+        var h = new GameObject(platz);
         h.transform.SetParent(car.transform);
-        var k = new CarPart { name = id, handle = h, Condition = zustand, Unmounted = ab };
+        if (platz != id) h.AddComponent<InteractiveObject>().id = id.Split('/')[^1];
+        var k = new CarPart { name = platz, handle = h, Condition = zustand, Unmounted = ab };
         car.carParts.Add(k);
         car.UpdateCarBodyPart(k);
     }
