@@ -181,13 +181,19 @@ public class AuftraegeTests
     [Fact]
     public void J34_BauauftragAnnehmenPruefenAbliefern()
     {
-        // Ein Kombi vom Schrottplatz an einen freien Werkstattplatz.
+        string kz = SchrottKombiHolen();
+        Allein("car_kombi", kz, () => BauauftragAbliefern(kz));
+    }
+
+    // Ein Kombi vom Schrottplatz an einen freien Werkstattplatz: gibt sein Kennzeichen.
+    private string SchrottKombiHolen()
+    {
         w.Start.Befehl("szene Junkyard");
         w.Start.Befehl("autokauf car_kombi");
         w.Start.Befehl("szene garage");
         string kz = Parkhaus().Last(d => d?.LicensePlatesData?.FactoryLicensePlateNumber?.StartsWith("SY ") == true).LicensePlatesData.FactoryLicensePlateNumber;
         w.Start.Befehl("holen " + Array.FindIndex(Parkhaus().ToArray(), d => d?.LicensePlatesData?.FactoryLicensePlateNumber == kz));
-        Allein("car_kombi", kz, () => BauauftragAbliefern(kz));
+        return kz;
     }
 
     private void BauauftragAbliefern(string kz)
@@ -413,11 +419,7 @@ public class AuftraegeTests
     public void J35_BauRennenEtappenBremsenUndInnenraumNachSchriptZerlegen()
     {
         // Ein Kombi vom Schrottplatz an einen Werkstattplatz; F4s Schript baut seine Bremsen und seinen Innenraum aus.
-        w.Start.Befehl("szene Junkyard");
-        w.Start.Befehl("autokauf car_kombi");
-        w.Start.Befehl("szene garage");
-        string kz = Parkhaus().Last(d => d?.LicensePlatesData?.FactoryLicensePlateNumber?.StartsWith("SY ") == true).LicensePlatesData.FactoryLicensePlateNumber;
-        w.Start.Befehl("holen " + Array.FindIndex(Parkhaus().ToArray(), d => d?.LicensePlatesData?.FactoryLicensePlateNumber == kz));
+        string kz = SchrottKombiHolen();
         int platz = Stellplatz(kz);
         try
         {

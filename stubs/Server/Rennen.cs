@@ -133,7 +133,7 @@ public static class Rennen
             r["status"] = "fertig";
             r["sieger"] ??= a.Ich;
             // Der Sieger bekommt 50 % des gemeldeten Neupreises und alle Startgelder.
-            long lohn = (a.B.L("preis") ?? 0) / 2 + r["teilnehmer"].AsArray().Count(x => x.B("bezahlt")) * (long)r.I("startgeld");
+            long lohn = (a.B.L("preis") ?? 0) / 2 + Startgelder(r);
             t["lohn"] = lohn;
             if (lohn > 0) Geld(a.Ich, a.Ich, a.Ich, lohn, "gewonnen", new JsonObject { ["name"] = "Bau-Rennen #" + r.S("id") });
             return new JsonObject { ["rennen"] = Bau(r, a.Ich), ["lohn"] = lohn, ["sieger"] = true };
@@ -362,6 +362,9 @@ public static class Rennen
         }
     }
 
+    // Alle Startgelder des Rennens: was die zahlenden Teilnehmer eingesetzt haben, für den Sieger.
+    static long Startgelder(JsonObject r) => r["teilnehmer"].AsArray().Count(x => x.B("bezahlt")) * (long)r.I("startgeld");
+
     // Der gemeldete Stand gegen das Motor-Rennen: der gesuchte Motor, nach dem Start einmal leer gesehen,
     // nichts fehlt, alles 100 %.
     static JsonObject MotorPruefen(JsonObject r, JsonObject t, JsonNode w)
@@ -425,7 +428,7 @@ public static class Rennen
                             if (rr.S("sieger") != null) return;
                             // Wer zuerst abliefert, gewinnt: 50 % Bonus und alle Startgelder; die anderen liefern zum Verkaufswert.
                             rr["status"] = "fertig"; rr["sieger"] = x.S("name");
-                            long topf = rr["teilnehmer"].AsArray().Count(y => y.B("bezahlt")) * (long)rr.I("startgeld");
+                            long topf = Startgelder(rr);
                             x["lohn"] = x.I("lohn") + topf;
                             if (topf > 0) Geld(x.S("name"), x.S("name"), x.S("name"), topf, "gewonnen", new JsonObject { ["name"] = "Bau-Rennen #" + rr.S("id") });
                             foreach (var y in rr["teilnehmer"].AsArray().OfType<JsonObject>().Where(y => y != x && y.S("bauauftrag_id") != null))
