@@ -1,6 +1,6 @@
 // The start's part of the player in the game: fetch, park and sell cars, buy a junkyard car, take
-// and finish customer jobs, renew parts (of a car or the stand's engine), take the stand's engine
-// apart, shop, sell, paint, align and save, each through the game's own calls; and the game's clock
+// and finish customer jobs, renew parts (of a car or the stand's engine), take a car's or the stand's engine's
+// parts off, shop, sell, paint, align and save, each through the game's own calls; and the game's clock
 // that makes customer jobs in the workshop. What the game shows goes to the log.
 using System;
 using System.Linq;
@@ -121,10 +121,11 @@ namespace Beispiel
                     break;
                 case "abbauen":
                     // "abbauen motor": every part off the engine on the engine stand, into the inventory; the block stays.
-                    if (arg != "motor") throw new ArgumentException("Abbauen geht am Motor auf dem Staender: abbauen motor");
-                    var dran = Staendermotor().GetComponentsInChildren<PartScript>(true).Where(ps => !ps.IsUnmounted).ToList();
+                    // "abbauen N": every part off the car on workshop place N.
+                    bool staender = arg == "motor";
+                    var dran = (staender ? Staendermotor() : AmPlatz(arg).gameObject).GetComponentsInChildren<PartScript>(true).Where(ps => !ps.IsUnmounted).ToList();
                     foreach (var ps in dran) ps.FastUnmount();
-                    Melden($"Motorstaender: {dran.Count} Teile abgebaut");
+                    Melden($"{(staender ? "Motorstaender" : "Platz " + arg)}: {dran.Count} Teile abgebaut");
                     break;
                 case "autoverkauf":
                     // A car of a workshop place, or of the car park (it comes onto a free place first), goes

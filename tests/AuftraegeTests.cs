@@ -416,30 +416,28 @@ public class AuftraegeTests
     }
 
     [Fact]
-    public void J35_BauRennenEtappenBremsenUndInnenraumNachSchriptZerlegen()
+    public void J35_BauRennenEtappenBremsenUndInnenraumAmFundImRennen()
     {
-        // Ein Kombi vom Schrottplatz an einen Werkstattplatz; F4s Schript baut seine Bremsen und seinen Innenraum aus.
+        // Ein Rennen mit den Etappen Bremsen und Innenraum; der Kombi vom Schrottplatz zaehlt, wenn der Mod den Fund meldet.
+        w.Fenster("F8", "Aufträge");
+        w.Bis("Rennen (", 5, "klick Bau (");
+        w.Bis("Startgeld", 5, "klick Rennen (");
+        Klick("Bremsen", "✓ Bremsen", 2);
+        Klick("Innenraum", "✓ Innenraum", 2);
+        long id = RennenAnlegen();
+        Klick("Starten", "Gesucht: car_kombi");
+        w.Start.Warten(1.5);
         string kz = SchrottKombiHolen();
         int platz = Stellplatz(kz);
         try
         {
-            SchnellTests.F4Mit(w, "{\"schripts\":[{\"id\":45,\"name\":\"Bremsen ab\",\"budget\":0,\"schritte\":[{\"art\":\"autozerlegen_bremsen\",\"werte\":{\"platz\":" + platz + "}},{\"art\":\"karosserieab\",\"werte\":{\"platz\":" + platz + ",\"teil\":1}}]}]}", "Bremsen ab");
-            w.Bis("▶ Starten", 3, "klick ▶ Bremsen ab");
-            Assert.Contains("1 Teile ausgebaut.", w.Bis("Teile ausgebaut", 5, "klick ▶ Starten"));
-            Assert.Contains("1 Innenraumteile abgenommen.", w.Bis("Innenraumteile abgenommen", 5));
-            w.Start.Befehl("klick Schliessen");
-
-            // Ein Rennen mit den Etappen Bremsen und Innenraum (im Rennen ist F4 gesperrt, darum vorher zerlegt); der Fund geht wie die
-            // Meldung des Mods an den Server. Der Mod meldet dann die Etappe, der Server fuehrt sie.
-            w.Fenster("F8", "Aufträge");
-            w.Bis("Rennen (", 5, "klick Bau (");
-            w.Bis("Startgeld", 5, "klick Rennen (");
-            Klick("Bremsen", "✓ Bremsen", 2);
-            Klick("Innenraum", "✓ Innenraum", 2);
-            long id = RennenAnlegen();
-            Klick("Starten", "Gesucht: car_kombi");
-            w.Als("anna", HttpMethod.Post, "/api/bau_rennen/" + id + "/fund", new JObject { ["kennzeichen"] = kz, ["teil_id"] = "car_kombi" }.ToString());
+            string fund = "Bau-Rennen #" + id + ": Fund car_kombi " + kz + " gemeldet";
+            for (int i = 0; i < 60 && !w.Start.Log().Any(z => z.Contains(fund)); i++) w.Start.Warten(0.2);
+            Assert.Contains(Rennen("anna", id)["kennzeichen"], k => (string)k == kz);
             Abgleich();
+            // Im Rennen ist F4 gesperrt: Innenraum und Bremsen von Hand ab. Der Mod meldet die Etappen, der Server fuehrt sie.
+            w.Start.Befehl("abnehmen " + platz);
+            w.Start.Befehl("abbauen " + platz);
             for (int i = 0; i < 60 && Rennen("anna", id)["etappen"]["bremsen"] == null; i++) w.Start.Warten(0.2);
             Assert.Contains(Rennen("anna", id)["etappen"]["bremsen"]?["kennzeichen"] ?? new JArray(), k => (string)k == kz);
             for (int i = 0; i < 60 && Rennen("anna", id)["etappen"]["innenraum"] == null; i++) w.Start.Warten(0.2);
