@@ -223,6 +223,7 @@ namespace CMS21_Multiplayer
             if (!An) return;
             if (!Spiel.InWerkstatt)
             {
+                if (offen != null) Aufloesen(true);
                 // Den letzten Stand in der Werkstatt fuer die Rueckkehr merken.
                 if (letztesGeld != int.MinValue && autosZuletzt != null)
                 {
@@ -230,7 +231,6 @@ namespace CMS21_Multiplayer
                     draussenAutos = autosZuletzt;
                     draussenProfil = Spiel.Profil();
                 }
-                if (offen != null) Aufloesen(true);
                 // int.MinValue means "money not yet read". The next time in the workshop, the
                 // first read only sets the baseline and records what happened outside.
                 letztesGeld = int.MinValue;
@@ -465,7 +465,7 @@ namespace CMS21_Multiplayer
                 // Car and job bookings carry a single car as their item and therefore stay
                 // separate.
                 bool einzeln = art == "kauf_auto" || art == "verkauf_auto" || art == "auftrag";
-                if (!einzeln && letzte != null && letzte.Art == art && letzte.Profil == profil &&
+                if (!einzeln && !laufendGesendet && letzte != null && letzte.Art == art && letzte.Profil == profil &&
                     (jetzt - DateTime.Parse(letzte.Zeit, CultureInfo.InvariantCulture)).TotalSeconds <= 60)
                 {
                     letzte.Betrag += betrag;
