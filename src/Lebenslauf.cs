@@ -353,12 +353,18 @@ namespace CMS21_Multiplayer
                             long uid = it.UID;
                             // A known UID keeps its earlier entry, so condition, quality and
                             // repair changes of shelved parts are not seen here. Quality and
-                            // repairs stay 0 for parts first read from storage.
+                            // repairs fall back to 0 if reading them fails.
                             if (lagerTeile[l].TryGetValue(uid, out var alt))
                                 // Bekannte Teile behalten ihren gelesenen Stand.
                                 fq[uid] = alt;
                             // Neu im Regal: die Eigenschaften jetzt holen.
-                            else fq[uid] = new Teil { Id = it.ID, Ort = quelle, Zustand = it.Condition };
+                            else
+                            {
+                                int q = 0, r = 0;
+                                try { q = it.Quality; r = it.RepairAmount; }
+                                catch (Exception) { }
+                                fq[uid] = new Teil { Id = it.ID, Ort = quelle, Zustand = it.Condition, Qualitaet = q, Reparaturen = r };
+                            }
                         }
                         lagerTeile[l] = fq;
                         lagerAnzahl[l] = fp;
@@ -467,7 +473,7 @@ namespace CMS21_Multiplayer
         {
             // Die Quellen nur alle fuenf Sekunden neu suchen, oder wenn eine
             // davon nicht mehr da ist.
-            if (UnityEngine.Time.unscaledTime >= naechsteQuellen || quellenCache == null
+            if (UnityEngine.Time.unscaledTime >= naechsteQuellen || quellenCache == null || eingebautVorher == null
                 || !quellenCache.All(q => q.go != null))
             {
                 naechsteQuellen = UnityEngine.Time.unscaledTime + 5f;
