@@ -28,6 +28,7 @@ namespace CMS21_Multiplayer
 
         private static Dictionary<string, Eintrag> zwischen;
         private static float naechsterBlick;
+        private static bool nichtSchreiben;
         private static readonly object sperre = new object();
 
         private static string Pfad => Path.Combine(MelonUtils.UserDataDirectory, "CMS21_Leihstand.json");
@@ -62,12 +63,17 @@ namespace CMS21_Multiplayer
             catch (Exception e)
             {
                 MelonLogger.Warning("Leihstand nicht lesbar: " + e.Message);
+                nichtSchreiben = true;
             }
             return zwischen = aus;
         }
 
         private static void Schreiben()
         {
+            if (nichtSchreiben)
+            {
+                return;
+            }
             try
             {
                 // The whole record is rewritten on every change, so each write costs the full file
@@ -162,7 +168,7 @@ namespace CMS21_Multiplayer
                 }
                 // With nothing owed the entry is removed at once; otherwise it stays, marked
                 // returned, until the debt is settled.
-                if (e.Ausgleich == null || e.Ausgleich.Count == 0)
+                if ((e.Ausgleich == null || e.Ausgleich.Count == 0) && e.AusgleichGeld <= 0)
                 {
                     Lesen().Remove(leiheId);
                 }
