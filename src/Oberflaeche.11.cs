@@ -48,9 +48,9 @@ namespace CMS21_Multiplayer
             if (neuB != kontoBetrag) { kontoBetrag = neuB; ueberweisenBestaetigen = false; }
             zeile += 36;
             if (Knopf(new Rect(x, zeile, 160, VerschleissBand), "= Spielkonto",
-                      Grau)) kontoBetrag = Mathf.Max(1, Spiel.Geld);
+                      Grau)) { kontoBetrag = Mathf.Max(1, Spiel.Geld); ueberweisenBestaetigen = false; }
             if (Knopf(new Rect(x + 166, zeile, 160, VerschleissBand), "= Kontostand",
-                      Grau)) kontoBetrag = Mathf.Max(1, k.Saldo);
+                      Grau)) { kontoBetrag = Mathf.Max(1, k.Saldo); ueberweisenBestaetigen = false; }
             zeile += 36;
 
             float huelfte = (breite - 6) / 2;
@@ -331,7 +331,7 @@ namespace CMS21_Multiplayer
             else
             {
                 y += 40;
-                Blaettern(x + 280, y, liste.Count, je);
+                Blaettern(x + 280, y, liste.Count, je - 1);
                 Treffer(x + 10, y, liste.Count);
                 // In one column the pager takes an extra line, so one row fewer fits on each page.
                 je--;
