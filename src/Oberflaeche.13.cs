@@ -683,7 +683,7 @@ internal static partial class Oberflaeche
         Dictionary<string, MarktZeile> nachSorte = new Dictionary<string, MarktZeile>();
         foreach (TauschInfo t in markt) {
             string sorte = t.Art == "item"
-                ? string.Format("{0}|{1}|{2}|{3}", t.Von, t.TeilId, Mathf.RoundToInt(t.Zustand.GetValueOrDefault() * 100f), t.Preis.GetValueOrDefault())
+                ? string.Format("{0}|{1}|{2}|{3}|{4}", t.Von, t.TeilId, Mathf.RoundToInt(t.Zustand.GetValueOrDefault() * 100f), t.Preis.GetValueOrDefault(), RadmassAus(t))
                 : t.Id;
             if (!nachSorte.TryGetValue(sorte, out MarktZeile zeile)) {
                 zeile = new MarktZeile { T = t, Sorte = sorte };
