@@ -379,7 +379,7 @@ internal static partial class Oberflaeche
         var winkel = Vector3.SignedAngle(vorn, d, Vector3.up);   // + = rechts
         var seite = Mathf.Abs(winkel) <= 30f ? "vor dir"
             : Mathf.Abs(winkel) >= 150f ? "hinter dir"
-            : winkel > 0f ? winkel < 60f ? "rechts vorne" : winkel > AngMeldenTakt ? "rechts hinten" : "rechts von dir"
+            : winkel > 0f ? winkel < 60f ? "rechts vorne" : winkel > 120f ? "rechts hinten" : "rechts von dir"
             : winkel > -60f ? "links vorne" : winkel < -120f ? "links hinten" : "links von dir";
         return abstand < FeierDauer ? $"{abstand:0} m {seite}" : $"etwa {Mathf.Round(abstand / 5f) * 5f:0} m {seite}";
     }
