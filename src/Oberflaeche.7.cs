@@ -193,7 +193,7 @@ internal static partial class Oberflaeche
             ? "Saison-Punkte nach Abgabe-Reihenfolge: 10 · 6 · 4 · danach 2. Jeder Verstoss −5."
             : $"Saison-Punkte ×{f:0.##} ({r.Stufe}"
                + (r.Handicaps.Count > 0 ? $", {r.Handicaps.Count} Handicap{(r.Handicaps.Count > 1 ? "s" : "")}" : "")
-               + $"): {P(Oberflaeche.HoechstZeilen)} · {P(6)} · {P(4)} · danach {P(2)}. Jeder Verstoss −5.";
+               + $"): {P(10)} · {P(6)} · {P(4)} · danach {P(2)}. Jeder Verstoss −5.";
     }
 
     private static void Ansagen(BauRennenInfo r)
