@@ -34,15 +34,17 @@ namespace CMS21_Multiplayer
             catch (Exception ex)
             {
                 MelonLogger.Warning("Poolstand nicht lesbar: " + ex.Message);
+                return new Dictionary<string, Eintrag>();
             }
-            // After a read error or a "null" file the cache becomes empty, and the next write
-            // replaces the file.
+            // After a "null" file the cache becomes empty, and the next write replaces the file.
+            // After a read error nothing is cached or written until a read succeeds.
             zwischen = zwischen ?? new Dictionary<string, Eintrag>();
             return zwischen;
         }
 
         private static void Schreiben()
         {
+            if (zwischen == null) return;
             try
             {
                 File.WriteAllText(Pfad, JsonConvert.SerializeObject(zwischen ?? new Dictionary<string, Eintrag>()));
