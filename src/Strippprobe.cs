@@ -641,6 +641,11 @@ namespace CMS21_Multiplayer
                             if (kind != null) { kind.SetCondition(it.Condition, true); kind.IsExamined = it.IsExamined; text.Add(it.ID + " ein"); }
                             else text.Add(it.ID + " NICHT eingebaut");
                         }
+                        // liegt die Gruppe danach noch im Inventar, selbst loeschen (sonst doppelt)
+                        bool gruppeNoch = false;
+                        var groups3 = inv.GetGroups();
+                        for (int j = 0; groups3 != null && j < groups3.Count && !gruppeNoch; j++) if (groups3[j] != null && groups3[j].UID == best.UID) gruppeNoch = true;
+                        if (gruppeNoch) inv.DeleteGroup(best.UID);
                         MelonLogger.Msg($"Einbau-Runde {rDurchgang}: {rPfad[t]} Gruppe {Zusammenbau.GruppeText(best)} -> {Zustand(t)} | {string.Join(", ", text)}");
                         rRein++;
                         rWeiter = true;
