@@ -409,15 +409,16 @@ namespace CMS21_Multiplayer
             {
                 var uid = Offen.Uid(t.Id);
                 bool bezahlt = uid.HasValue && Spiel.GespeichertSeit(login.Profil, uid.Value);
-                Offen.Entfernen(t.Id);
                 geaendert = true;
                 if (bezahlt)
                 {
                     await Api.Aktion(token, t.Id, "bezahlt");
+                    Offen.Entfernen(t.Id);
                     MelonLogger.Msg("Haengender Kauf " + t.Anzeige + ": war bezahlt, nachgemeldet.");
                 }
                 else
                 {
+                    Offen.Entfernen(t.Id);
                     MelonLogger.Msg("Haengender Kauf " + t.Anzeige + ": nicht bezahlt, neuer Versuch.");
                     await Bezahlen(login, t);
                 }
@@ -571,7 +572,10 @@ namespace CMS21_Multiplayer
                         if (c is null)
                             return false;
                         if (Spiel.Speichern())
+                        {
+                            Leihstand.Abgerechnet(a.Id);
                             return true;
+                        }
                         Spiel.AutoSetzen(platz, c);
                         return false;
                     });
