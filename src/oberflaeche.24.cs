@@ -210,7 +210,7 @@ namespace CMS21_Multiplayer
             float kx = x + FensterBreite - 196;
             GUI.Label(new Rect(sx + 66 + 264 + 10, y + 6, kx - (sx + 66 + 264 + 10) - 6, 24),
                 $"{anzeige.Count} Sorten, {fehltStueck} Stk", mittelKnapp);
-            Blaettern(kx, y, anzeige.Count, zeilen * spalten);
+            float blaetternY = y;
             y += 40;
 
             wunschAuto = auto.Name;
@@ -418,6 +418,7 @@ namespace CMS21_Multiplayer
                 zeilen = Mathf.Max(1, zeilen - 1);
             }
 
+            Blaettern(kx, blaetternY, anzeige.Count, zeilen * spalten);
             if (anzeige.Count == 0)
             {
                 GUI.Label(new Rect(x + 10, y + 6, FensterBreite - 20, VerschleissBand),
