@@ -280,7 +280,7 @@ namespace CMS21_Multiplayer
                         // neither lost nor half removed.
                         var daten = Spiel.AutoNehmen(platz);
                         if (daten == null) return false;
-                        if (Spiel.Speichern()) return true;
+                        if (Spiel.Speichern()) { Leihstand.Abgerechnet(l.Id); return true; }
                         Spiel.AutoSetzen(platz, daten);
                         return false;
                     })) continue;
