@@ -72,7 +72,7 @@ namespace CMS21_Multiplayer
                     : new Daten();
                 Lebenslauf.Schreiben($"AKTEN geladen: {d.Teile.Count} Teile, {d.Stellen.Count} Einbaustellen, Topf {d.TopfPunkte} Punkte / {d.TopfKosten} CR");
             }
-            catch (Exception e) { d = new Daten(); MelonLogger.Warning("Akten nicht lesbar: " + e.Message); }
+            catch (Exception e) { d = new Daten(); profil = -1; MelonLogger.Warning("Akten nicht lesbar: " + e.Message); }
         }
         static long ungespeichertSeit;
         /// <summary>
