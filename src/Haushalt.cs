@@ -451,6 +451,8 @@ namespace CMS21_Multiplayer
 
         private static int laufendeNummer;
         private static bool laufendGesendet;
+        // Set when the file could not be read, so it is not replaced by this session's queue.
+        private static bool nichtSchreiben;
 
         // Gleichartige Buchungen innerhalb einer Minute laufen zusammen; Autokaeufe,
         // Autoverkaeufe und Auftraege bleiben einzeln.
@@ -494,6 +496,7 @@ namespace CMS21_Multiplayer
 
         private static void Speichern()
         {
+            if (nichtSchreiben) return;
             try
             {
                 // The whole queue is rewritten after every change, so the file always matches the
@@ -516,7 +519,7 @@ namespace CMS21_Multiplayer
                 if (warteschlange.Count > 0)
                     MelonLogger.Msg("Haushaltsbuch: " + warteschlange.Count + " Buchungen aus der letzten Sitzung.");
             }
-            catch (Exception e) { MelonLogger.Warning("Haushaltsbuch nicht lesbar: " + e.Message); }
+            catch (Exception e) { nichtSchreiben = true; MelonLogger.Warning("Haushaltsbuch nicht lesbar: " + e.Message); }
         }
 
         // ---- Senden ----
