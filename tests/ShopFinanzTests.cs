@@ -261,6 +261,11 @@ public class ShopFinanzTests
         Sichtbar("[Überweisen]", "F3");
         for (int i = 0; i < 10 && !Steuerung.Bildschirm().Contains("[An: ben]  [Überweisen]"); i++) w.Start.Befehl("klick An: " + Regex.Match(Steuerung.Bildschirm(), @"\[An: ([^\]]+)\]  \[Überweisen\]").Groups[1].Value);
         w.Start.Befehl("klick Überweisen");
+        // Ein anderer Betrag nimmt die Frage zurueck: bestaetigt wird nur, was sie nannte.
+        w.Start.Befehl("klick = Spielkonto");
+        Assert.DoesNotContain("[Ja, überweisen]", Steuerung.Bildschirm());
+        w.Start.Befehl("klick = Kontostand");
+        w.Start.Befehl("klick Überweisen");
         w.Start.Befehl("klick Ja, überweisen");
         Assert.True(Warte(() => (int?)Konto(name)?["saldo"] == 0, 10), Spur());
         Assert.Contains(w.Als("ben", HttpMethod.Get, "/api/eingang"), t => (string)t["art"] == "money" && (string)t["name"] == name && (int)t["betrag"] == betrag);
