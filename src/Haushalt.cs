@@ -128,7 +128,7 @@ namespace CMS21_Multiplayer
 
                 if (name == "Add" && __args != null && __args.Length > 0 && __args[0] is Item item)
                 {
-                    gemerktesTeil = ((BaseItem)item).ID;
+                    gemerktesTeil = item.ID;
                     gemerktUm = Time.unscaledTime;
                 }
                 else if (name == "BuyCar" && __args != null && __args.Length > 0)
@@ -139,7 +139,7 @@ namespace CMS21_Multiplayer
                 }
                 else if (name == "SellItem" && __args != null && __args.Length > 0 && __args[0] is Item sold)
                 {
-                    gemerktesTeil = ((BaseItem)sold).ID;
+                    gemerktesTeil = sold.ID;
                 }
             }
             catch (Exception) { }

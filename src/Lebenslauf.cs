@@ -534,9 +534,8 @@ namespace CMS21_Multiplayer
             EinbaustellenLesen(q3.name, q3.go, q3.c);
         }
 
-        private static void EinbaustellenLesen(string quelleName, GameObject quelleGo, CarLoader quelleLader)
+        private static void EinbaustellenLesen(string name, GameObject go, CarLoader lader)
         {
-            var (name, go, lader) = (quelleName, quelleGo, quelleLader);
             var jetzt = Lesen(name, go, lader);
             if (jetzt == null) return;
             string vorn = name + "/";
