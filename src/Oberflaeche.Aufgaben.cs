@@ -342,7 +342,7 @@ namespace CMS21_Multiplayer
         {
             var info = Tausch.Bauauftraege;
             var meine = info.Meine.Where(b => b.Status == "angenommen").ToList();
-            float breite = FensterBreite - FeierDauer;
+            float breite = FensterBreite - 20f;
             // The starting tab is picked only once, so a tab the player chose is not overridden on
             // later frames.
             if (!bauSeiteGewaehlt)
@@ -434,7 +434,7 @@ namespace CMS21_Multiplayer
         {
             if (info.Brett.Count == 0)
             {
-                GUI.Label(new Rect(x + 10, y, breite, VerschleissBand),
+                GUI.Label(new Rect(x + 10, y, breite, 28f),
                     "Gerade hängt kein Auftrag am Brett - alle paar Stunden kommt ein neuer.", mittel);
                 return;
             }

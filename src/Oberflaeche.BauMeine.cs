@@ -12,7 +12,7 @@ namespace CMS21_Multiplayer
         {
             if (meine.Count == 0)
             {
-                GUI.Label(new Rect(x + 10, y, breite, VerschleissBand), "Du hast gerade keinen Bauauftrag - siehe \"Brett\".", mittel);
+                GUI.Label(new Rect(x + 10, y, breite, 28f), "Du hast gerade keinen Bauauftrag - siehe \"Brett\".", mittel);
                 y += 34;
             }
 
@@ -33,7 +33,7 @@ namespace CMS21_Multiplayer
                     BauKopf(x, y, breite, a, 190);
                     GUI.Label(new Rect(x + breite - 180, y + 3, 176, 24), "Frist: " + BauRest(a.Frist), mittelGrau);
                     GUI.Label(new Rect(x + 16, y + 34, breite - 200, 24), "Prüfen und Abliefern auf der Rennkarte – der Motor bleibt bei dir.", mittelKnapp);
-                    if (Knopf(new Rect(x + breite - 180, y + 32, 180, VerschleissBand), "Zum Rennen", Blau))
+                    if (Knopf(new Rect(x + breite - 180, y + 32, 180, 28f), "Zum Rennen", Blau))
                     {
                         bauSicht = 2;
                     }
@@ -99,7 +99,7 @@ namespace CMS21_Multiplayer
                     // very car; switching the car after checking turns the button grey again until
                     // it is checked anew.
                     bool geprueftGut = pruefung != null && pruefung.Erfuellt && geprueftesAuto == Tausch.BauAutoText(teil);
-                    if (Knopf(new Rect(x + 428, zeile, AngMeldenTakt, 30), "Abliefern", geprueftGut ? Gruen : Grau) && !Tausch.Beschaeftigt)
+                    if (Knopf(new Rect(x + 428, zeile, 120f, 30), "Abliefern", geprueftGut ? Gruen : Grau) && !Tausch.Beschaeftigt)
                     {
                         if (geprueftGut)
                         {

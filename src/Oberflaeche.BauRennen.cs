@@ -17,7 +17,7 @@ namespace CMS21_Multiplayer
             {
                 // The toggle only exists while a season is known. Without one, the table view is
                 // reset at the else branch.
-                if (Knopf(new Rect(x + breite - 150, y, 150, VerschleissBand), rennenTabelle ? "◂ Rennen" : "Tabelle ▸", rennenTabelle ? Blau : Grau)) rennenTabelle = !rennenTabelle;
+                if (Knopf(new Rect(x + breite - 150, y, 150, 28f), rennenTabelle ? "◂ Rennen" : "Tabelle ▸", rennenTabelle ? Blau : Grau)) rennenTabelle = !rennenTabelle;
                 string kopf = saison.Tabelle.Count == 0 ? "noch keine gewerteten Rennen (ab 2 Teilnehmern)"
                     : string.Join("  ·  ", saison.Tabelle.Take(3).Select(e => $"{e.Rang}. {e.Name} {e.Punkte} P"));
                 GUI.Label(new Rect(x + 10, y + 2, breite - 170, 24), $"Saison {MonatName(saison.Monat)}:  {kopf}", mittelKnapp);
@@ -36,7 +36,7 @@ namespace CMS21_Multiplayer
                 if (Knopf(new Rect(x + 10, y, 114, 30), rennenMotor ? "Motor ▸" : "Auto ▸", rennenMotor ? Gelb : Blau)) { rennenMotor = !rennenMotor; if (rennenMotor && rennenStufe == 1) rennenStufe = 2; }
                 // For engine races the button toggles between 0 and 2 and skips 1. Car races step
                 // through every entry and wrap around, e.g. 0 → 1 → 2 → 0 for three levels.
-                if (Knopf(new Rect(x + 130, y, AngMeldenTakt, 30), RennenStufen[rennenStufe] + " ▸", rennenStufe == 2 ? Rot : rennenStufe == 1 ? Gelb : Gruen))
+                if (Knopf(new Rect(x + 130, y, 120f, 30), RennenStufen[rennenStufe] + " ▸", rennenStufe == 2 ? Rot : rennenStufe == 1 ? Gelb : Gruen))
                     rennenStufe = rennenMotor ? (rennenStufe == 0 ? 2 : 0) : (rennenStufe + 1) % RennenStufen.Length;
                 if (Knopf(new Rect(x + 256, y, 30, 30), "−", Grau) && rennenFrist > 0) rennenFrist--;
                 GUI.Label(new Rect(x + 290, y + 4, 90, 24), RennzeitText(RennenStunden[rennenFrist], false), mittel);
@@ -44,18 +44,18 @@ namespace CMS21_Multiplayer
                 if (Knopf(new Rect(x + 418, y, 190, 30), "Startgeld " + TauschInfo.Geld(RennenGelder[rennenGeld]) + " ▸", Grau)) rennenGeld = (rennenGeld + 1) % RennenGelder.Length;
                 // Engine races send an empty condition list, because the engine and the tuning
                 // target are drawn when the race starts. Handicaps are sent for both race kinds.
-                if (Knopf(new Rect(x + 614, y, AngMeldenTakt, 30), "Anlegen", Gruen))
+                if (Knopf(new Rect(x + 614, y, 120f, 30), "Anlegen", Gruen))
                     Tausch.BauRennenAnlegen(RennenStufen[rennenStufe], RennenStunden[rennenFrist], RennenGelder[rennenGeld],
                         rennenMotor ? new List<Dictionary<string, object>>()
                             : RennenBedingungen(), RennenHandicapListe(), rennenMotor ? "motor" : "auto");
                 GUI.Label(new Rect(x + 744, y + 4, breite - 734, 24), RennenStufeText(RennenStufen[rennenStufe], rennenMotor), mittelGrau);
                 y += 36;
                 if (rennenMotor) { GUI.Label(new Rect(x + 130, y, breite - 130, 44), "Das System zieht beim Start einen Motor und die Tuning-Vorgabe (egal, Original oder komplett getunt). Vorher leeren alle ihr Inventar (F7 › Lager), im Rennen bleibt die Lagerhalle zu (Griff hinein: −5 Punkte). Block kaufen, leer auf den Ständer, komplett aufbauen, alles 100 %.", mittelUmbruchGrau); y += 50; }
-                else { GUI.Label(new Rect(x + 130, y, breite - 130, 24), RennenRegelText, mittelUmbruchGrau); y += VerschleissBand; }
+                else { GUI.Label(new Rect(x + 130, y, breite - 130, 24), RennenRegelText, mittelUmbruchGrau); y += 28f; }
                 // This brace opens a block that closes at the end of line 64, so only car races
                 // show the extra conditions, finishing types and stages. The handicap row below is
                 // shown for both car and engine races.
-                if (!rennenMotor) { GUI.Label(new Rect(x + 10, y + 4, AngMeldenTakt, 24), "Zusätzlich:", mittel);
+                if (!rennenMotor) { GUI.Label(new Rect(x + 10, y + 4, 120f, 24), "Zusätzlich:", mittel);
                 if (Knopf(new Rect(x + 130, y, 200, 30), rennenVollstaendig ? "Vollständig: ja" : "Vollständig: egal", rennenVollstaendig ? Blau : Grau)) rennenVollstaendig = !rennenVollstaendig;
                 // The tuning choice cycles through RennenTuning.Length + 2 states. State 0 counts
                 // as "not set" and is drawn grey.
@@ -66,7 +66,7 @@ namespace CMS21_Multiplayer
                 // "Komplett" flips every finishing type and the completeness flag to the same
                 // value, which is the opposite of the current combined state.
                 if (Knopf(new Rect(x + 130 + 5 * 138, y, 132, 30), "Komplett", RennenKomplett ? Blau : Grau)) { bool voll = !RennenKomplett; rennenVollstaendig = voll; for (int i = 0; i < rennenFertig.Length; i++) rennenFertig[i] = voll; }
-                y += 36; GUI.Label(new Rect(x + 10, y + 4, AngMeldenTakt, 24), "Etappen:", mittel);
+                y += 36; GUI.Label(new Rect(x + 10, y + 4, 120f, 24), "Etappen:", mittel);
                 float bn = 104; float ex = x + 130;
                 for (int i = 0; i < Etappen.Namen.Length; i++)
                 {
@@ -78,13 +78,13 @@ namespace CMS21_Multiplayer
                 }
                 y += 34;
                 GUI.Label(new Rect(x + 130, y, breite - 130, 22), "Ganz zerlegen + wieder zusammenbauen  ·  Motor zählt auch auf dem Ständer  ·  Gestrippt = alle Mechanik gleichzeitig ab", mittelGrau); y += 30;}
-                GUI.Label(new Rect(x + 10, y + 4, AngMeldenTakt, 24), "Handicap:", mittel);
+                GUI.Label(new Rect(x + 10, y + 4, 120f, 24), "Handicap:", mittel);
                 float hx = x + 130;
                 for (int i = 0; i < RennenHandicaps.Length; i++) { if (hx + 140 > x + breite) { hx = x + 130; y += 34; } if (Knopf(new Rect(hx, y, 136, 30), (rennenHandicap[i] ? "✗ " : "") + Handicap.Name(RennenHandicaps[i]), rennenHandicap[i] ? Rot : Grau)) rennenHandicap[i] = !rennenHandicap[i]; hx += 140; }
                 y += 34; GUI.Label(new Rect(x + 130, y, breite - 130, 22), "Gekaufte Kompetenzen sind bei allen die ganze Rennzeit aus – nach der Abgabe wieder da, im Spielstand bleibt alles", mittelGrau); y += 30;
             }
             // Creating a race stays possible above this empty-list hint.
-            if (liste.Count == 0) { GUI.Label(new Rect(x + 10, y, breite, VerschleissBand), "Gerade kein Rennen – leg eines an, die anderen sehen es hier.", mittel); return; }
+            if (liste.Count == 0) { GUI.Label(new Rect(x + 10, y, breite, 28f), "Gerade kein Rennen – leg eines an, die anderen sehen es hier.", mittel); return; }
             var offene = liste.Where(r => r.Status == "offen" || r.Status == "laeuft").ToList();
             var vorbei = liste.Where(r => r.Status == "fertig" || r.Status == "abgebrochen").ToList();
             foreach (var r in offene)
@@ -120,7 +120,7 @@ namespace CMS21_Multiplayer
                 GUI.Label(new Rect(x + 16, y + 56, breite - 12, 24), RennenStufeText(r.Stufe, r.Motor), mittelGrau);
                 GUI.Label(new Rect(x + 16, y + 80, breite - 24, hoehe), hinweiszeile, mittelUmbruchHell);
                 for (int i = 0; i < tick.Count; i++) GUI.Label(new Rect(x + 16, y + 80 + hoehe + i * 24, breite - 24, 24), "▸ " + tick[i], i == 0 ? mittelKnapp : mittelGrau);
-                Rect aktion = new Rect(x + breite - 260, y + 2, AngMeldenTakt, VerschleissBand), rechts = new Rect(x + breite - 136, y + 2, 132, VerschleissBand);
+                Rect aktion = new Rect(x + breite - 260, y + 2, 120f, 28f), rechts = new Rect(x + breite - 136, y + 2, 132, 28f);
                 if (r.Status == "offen")
                 {
                     if (!r.Dabei) { if (Knopf(rechts, "Beitreten", Gruen)) Tausch.BauRennenAktion(r, "beitreten"); }
@@ -168,12 +168,12 @@ namespace CMS21_Multiplayer
         // dazu die vergangenen Monate mit ihren Pokalen.
         private static void SaisonTabelle(RennSaison saison, float x, float y, float breite)
         {
-            GUI.Label(new Rect(x + 10, y, breite - FeierDauer, 22), "Punkte nach Abgabe-Reihenfolge: 10 · 6 · 4 · danach 2 – mittel ×1.5, hard ×2, je Handicap +25 %  ·  Verstoss −5  ·  zählt ab 2 Teilnehmern  ·  jeden Monat neu, der Erste holt den Pokal", mittelGrau);
+            GUI.Label(new Rect(x + 10, y, breite - 20f, 22), "Punkte nach Abgabe-Reihenfolge: 10 · 6 · 4 · danach 2 – mittel ×1.5, hard ×2, je Handicap +25 %  ·  Verstoss −5  ·  zählt ab 2 Teilnehmern  ·  jeden Monat neu, der Erste holt den Pokal", mittelGrau);
             y += 30;
             float[] spalten = { 10, 70, 300, 400, 490, 580 };
             string[] kopf = { "Rang", "Name", "Punkte", "Siege", "Rennen", "Strafen" };
             for (int i = 0; i < kopf.Length; i++) GUI.Label(new Rect(x + spalten[i], y, 200, 24), kopf[i], mittel);
-            y += VerschleissBand;
+            y += 28f;
             if (saison.Tabelle.Count == 0) { GUI.Label(new Rect(x + 10, y, breite, 24), "Diesen Monat noch kein gewertetes Rennen.", mittelGrau); y += 30; }
             int nr = 0;
             foreach (var e in saison.Tabelle)
@@ -186,13 +186,13 @@ namespace CMS21_Multiplayer
                     GUI.DrawTexture(new Rect(x + 4, y, breite - 4, 26), Texture2D.whiteTexture, ScaleMode.StretchToFill, false, 0, new Color(1, 1, 1, ich ? .12f : .05f), 0, 4);
                 string[] zelle = { $"{e.Rang}.", e.Name, $"{e.Punkte}", $"{e.Siege}", $"{e.Rennen}", e.Strafen > 0 ? $"{e.Strafen}" : "–" };
                 for (int i = 0; i < zelle.Length; i++) GUI.Label(new Rect(x + spalten[i], y + 2, 220, 24), zelle[i], mittelKnapp);
-                y += VerschleissBand;
+                y += 28f;
             }
             if (saison.Pokale.Count > 0)
             {
                 y += 10;
                 // The trophies are listed in reverse of their stored order.
-                GUI.Label(new Rect(x + 10, y, breite - FeierDauer, 24), "Pokale:  " + string.Join("  ·  ", saison.Pokale.AsEnumerable().Reverse().Select(p => $"{MonatName(p.Monat)} {p.Name} ({p.Punkte} P)")), mittelKnapp);
+                GUI.Label(new Rect(x + 10, y, breite - 20f, 24), "Pokale:  " + string.Join("  ·  ", saison.Pokale.AsEnumerable().Reverse().Select(p => $"{MonatName(p.Monat)} {p.Name} ({p.Punkte} P)")), mittelKnapp);
             }
         }
 
@@ -203,7 +203,7 @@ namespace CMS21_Multiplayer
             // Finished races are paged by how many 26-px-high rows fit, with at least one per page
             // so the page count never divides by zero. For example, 7 races at 3 per page give (7
             // + 2) / 3 = 3 pages.
-            int pro = Mathf.Max(1, Mathf.FloorToInt((inhaltUnten - y - 30) / VerschleissBand));
+            int pro = Mathf.Max(1, Mathf.FloorToInt((inhaltUnten - y - 30) / 28f));
             int seiten = (vorbei.Count + pro - 1) / pro;
             // The page is clamped on every draw, so it stays valid when the list gets shorter,
             // e.g. when page 3 of 3 no longer exists.
@@ -240,7 +240,7 @@ namespace CMS21_Multiplayer
                 GUI.Label(new Rect(x + 80, y + 2, breite - 76, 24),
                     $"#{r.Id}  ·  {datum}{wie}  ·  {RennzeitText(r.Stunden, false)}  ·  {r.Teilnehmer.Count} dabei  ·  {sieger}" + lohn,
                     r.Status == "abgebrochen" ? mittelGrau : mittelKnapp);
-                y += VerschleissBand;
+                y += 28f;
             }
         }
 

@@ -35,7 +35,7 @@ namespace CMS21_Multiplayer
                     // Actions also require Tausch.Beschaeftigt to be false, so a second request
                     // cannot start while one is running; the confirmation then stays open.
                     if (Knopf(new Rect(knopf.x, knopf.y, knopf.width - 130, knopf.height), "Ja, aufgeben", Gruen) && !Tausch.Beschaeftigt) { Tausch.AuftragAufgebenOhneAuto(a.Id); auftragBestaetigen = null; }
-                    if (Knopf(new Rect(knopf.xMax - AngMeldenTakt, knopf.y, AngMeldenTakt, knopf.height), "Nein", Rot)) { auftragBestaetigen = null; return; }
+                    if (Knopf(new Rect(knopf.xMax - 120f, knopf.y, 120f, knopf.height), "Nein", Rot)) { auftragBestaetigen = null; return; }
                 }
                 else if (stockt != null && Knopf(knopf, "Aufgeben", Grau)) { auftragBestaetigen = a.Id; Tausch.Meldung = "Auftrag aufgeben? Das Auto und der Lohn gehen an " + a.Auftraggeber + " zurück."; return; }
             }
@@ -48,7 +48,7 @@ namespace CMS21_Multiplayer
                 // marked as here but not found gets only a hint.
                 if (a.Status == "in_arbeit" && auto && wo != null)
                 {
-                    Rect links = new Rect(knopf.x, knopf.y, knopf.width - 130, knopf.height), rechts = new Rect(knopf.xMax - AngMeldenTakt, knopf.y, AngMeldenTakt, knopf.height);
+                    Rect links = new Rect(knopf.x, knopf.y, knopf.width - 130, knopf.height), rechts = new Rect(knopf.xMax - 120f, knopf.y, 120f, knopf.height);
                     // Keys are prefixed with the action, since both confirmations share
                     // auftragBestaetigen and the same order id.
                     if (auftragBestaetigen == "fertig:" + a.Id)
@@ -247,7 +247,7 @@ namespace CMS21_Multiplayer
                     // just offered must drop out of it.
                     teileStand = 0;
                 }
-                if (Knopf(new Rect(knopf.xMax - AngMeldenTakt, knopf.y, AngMeldenTakt, knopf.height), "Nein", Rot)) { auftragBestaetigen = null; return; }
+                if (Knopf(new Rect(knopf.xMax - 120f, knopf.y, 120f, knopf.height), "Nein", Rot)) { auftragBestaetigen = null; return; }
             }
             else if (Knopf(knopf, preis > 0 ? "Auftrag erteilen - " + TauschInfo.Geld(preis) + " Lohn" : "Auftrag erteilen - ohne Lohn", Gruen))
             {
@@ -279,13 +279,13 @@ namespace CMS21_Multiplayer
                 if (auftragBestaetigen == a.Id)
                 {
                     if (Knopf(new Rect(knopf.x, knopf.y, knopf.width - 130, knopf.height), "Ja, zurückziehen", Gruen) && !Tausch.Beschaeftigt) { Tausch.AuftragZurueckziehen(a.Id); auftragBestaetigen = null; }
-                    if (Knopf(new Rect(knopf.xMax - AngMeldenTakt, knopf.y, AngMeldenTakt, knopf.height), "Nein", Rot)) { auftragBestaetigen = null; return; }
+                    if (Knopf(new Rect(knopf.xMax - 120f, knopf.y, 120f, knopf.height), "Nein", Rot)) { auftragBestaetigen = null; return; }
                 }
                 else if (Knopf(knopf, "Zurückziehen", Grau)) { auftragBestaetigen = a.Id; Tausch.Meldung = a.Autoname + " vom Brett nehmen? Auto" + (a.Preis > 0 ? " und Lohn" : "") + " kommen zu dir zurück."; }
             }
             else if (a.DarfJetzt("abnehmen"))
             {
-                Rect links = new Rect(knopf.x, knopf.y, knopf.width - 130, knopf.height), rechts = new Rect(knopf.xMax - AngMeldenTakt, knopf.y, AngMeldenTakt, knopf.height);
+                Rect links = new Rect(knopf.x, knopf.y, knopf.width - 130, knopf.height), rechts = new Rect(knopf.xMax - 120f, knopf.y, 120f, knopf.height);
                 if (reklamierenBei == a.Id)
                 {
                     // The complaint list holds the order's tasks plus one catch-all entry; a null
@@ -387,7 +387,7 @@ namespace CMS21_Multiplayer
             {
                 bool annehmen = auftragBestaetigen.StartsWith("fallannehmen");
                 if (Knopf(new Rect(knopf.x, knopf.y, knopf.width - 130, 40), annehmen ? "Ja, annehmen" : "Ja, aufgeben", Gruen) && !Tausch.Beschaeftigt) { if (annehmen) Tausch.FallAnnehmen(a); else Tausch.FallAufgeben(a); auftragBestaetigen = null; }
-                if (Knopf(new Rect(knopf.xMax - AngMeldenTakt, knopf.y, AngMeldenTakt, 40), "Nein", Rot)) { auftragBestaetigen = null; return; }
+                if (Knopf(new Rect(knopf.xMax - 120f, knopf.y, 120f, 40), "Nein", Rot)) { auftragBestaetigen = null; return; }
             }
             else if (a.Status == "offen" && a.Rolle == "offen")
             {

@@ -27,7 +27,7 @@ namespace CMS21_Multiplayer
                 GUI.Label(new Rect(x + 10, y + 2, FensterBreite - 280, 24), rechnung, mittelKnapp);
             // The total turns red when it exceeds the account; in that case only Close is offered
             // below, so an unaffordable plan can never be started from here.
-            GUI.Label(new Rect(x + 10, y + VerschleissBand, FensterBreite - 280, 24), summe, gesamt > geld ? mittelRot : mittelKnapp);
+            GUI.Label(new Rect(x + 10, y + 28f, FensterBreite - 280, 24), summe, gesamt > geld ? mittelRot : mittelKnapp);
 
             float bx = x + FensterBreite - 20 - 230;
             // With nothing the mod can buy, the first reason from the rows that cannot be bought
@@ -168,7 +168,7 @@ namespace CMS21_Multiplayer
             }
             if (auto.Fehlt.Count == 0)
             {
-                GUI.Label(new Rect(x + 10, y + 40, 540, VerschleissBand), "An " + auto.Name + " ist alles montiert.", mittel);
+                GUI.Label(new Rect(x + 10, y + 40, 540, 28f), "An " + auto.Name + " ist alles montiert.", mittel);
                 return;
             }
 
@@ -421,7 +421,7 @@ namespace CMS21_Multiplayer
             Blaettern(kx, blaetternY, anzeige.Count, zeilen * spalten);
             if (anzeige.Count == 0)
             {
-                GUI.Label(new Rect(x + 10, y + 6, FensterBreite - 20, VerschleissBand),
+                GUI.Label(new Rect(x + 10, y + 6, FensterBreite - 20, 28f),
                     tuning ? "Alle Tuningteile liegen im Inventar - einbauen oder aufwerten, dann weiter mit \"Alle Teile\"."
                     : "Alles, was fehlt, liegt im Inventar - jetzt einbauen.", mittel);
                 return;

@@ -45,10 +45,10 @@ internal static partial class Oberflaeche
             if (reiter == Oberflaeche.Reiter.Einkauf)
             {
                 // The missing-parts scan reruns only when parts, shopping list or money change, or
-                // after UhrHaltDauer. teileStand is still 0 on the first pass, which forces a
+                // after 15 seconds. teileStand is still 0 on the first pass, which forces a
                 // read.
                 var schluessel = $"{teile.Count}/{teile.Sum(z => z.Anzahl)}/{einkauf.Count}/{einkauf.Sum(z => z.Menge)}/{Spiel.Geld}";
-                if (teileStand == 0f || schluessel != fehlteileSchluessel || UnityEngine.Time.unscaledTime - fehlteileStand > UhrHaltDauer)
+                if (teileStand == 0f || schluessel != fehlteileSchluessel || UnityEngine.Time.unscaledTime - fehlteileStand > 15f)
                 {
                     using (var af = F7FuerIhn ? AngKiste.FuerIhn() : null)
                         fahrzeuge = Spiel.FehlendeTeile(-1);
@@ -63,7 +63,7 @@ internal static partial class Oberflaeche
                 // share fehlteileSchluessel; switching between the two tabs therefore always
                 // forces a fresh read.
                 var schluessel = $"m/{teile.Count}/{teile.Sum(z => z.Anzahl)}/{einkauf.Count}/{einkauf.Sum(z => z.Menge)}/{Spiel.Geld}";
-                if (teileStand == 0f || schluessel != fehlteileSchluessel || UnityEngine.Time.unscaledTime - fehlteileStand > UhrHaltDauer)
+                if (teileStand == 0f || schluessel != fehlteileSchluessel || UnityEngine.Time.unscaledTime - fehlteileStand > 15f)
                 {
                     using (var af = F7FuerIhn ? AngKiste.FuerIhn() : null)
                         MotorLesen();

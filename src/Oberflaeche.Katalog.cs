@@ -16,18 +16,18 @@ internal static partial class Oberflaeche
             // Minus buttons run from the largest step down, the plus row from the smallest up, so
             // matching magnitudes sit on opposite ends.
             int stufe = Schritte[Schritte.Length - 1 - i];
-            if (Knopf(new Rect(x + 70f + 16f + i * SchrottZeile, y, 52f, 32f), "-" + Kurz(stufe), Grau)) {
+            if (Knopf(new Rect(x + 70f + 16f + i * 56, y, 52f, 32f), "-" + Kurz(stufe), Grau)) {
                 schritt(-stufe);
             }
         }
         for (int i = 0; i < Schritte.Length; i++) {
             int stufe = Schritte[i];
-            if (Knopf(new Rect(x + 70f + 16f + i * SchrottZeile, y + 38f, 52f, 32f), "+" + Kurz(stufe), Grau)) {
+            if (Knopf(new Rect(x + 70f + 16f + i * 56, y + 38f, 52f, 32f), "+" + Kurz(stufe), Grau)) {
                 schritt(stufe);
             }
         }
-        GUI.Label(new Rect(x + 380f, y + 16f, 170f, VerschleissBand), wert > 0 ? TauschInfo.Geld(wert) : null_text, gross);
-        if (wert > 0 && Knopf(new Rect(x + 380f, y + 50f, 170f, VerschleissBand), "zuruecksetzen", Grau)) {
+        GUI.Label(new Rect(x + 380f, y + 16f, 170f, 28f), wert > 0 ? TauschInfo.Geld(wert) : null_text, gross);
+        if (wert > 0 && Knopf(new Rect(x + 380f, y + 50f, 170f, 28f), "zuruecksetzen", Grau)) {
             // Passing -wert brings the price back to exactly zero through the same step callback.
             schritt(-wert);
         }
@@ -63,11 +63,11 @@ internal static partial class Oberflaeche
         if (Knopf(new Rect(x + 70f + 16f, y, 50f, 34f), "-10k", Grau)) {
             Betrag(-10000, konto);
         }
-        if (Knopf(new Rect(x + 70f + 70f, y, AufgabenTakt, 34f), "-1k", Grau)) {
+        if (Knopf(new Rect(x + 70f + 70f, y, 45f, 34f), "-1k", Grau)) {
             Betrag(-1000, konto);
         }
-        GUI.Label(new Rect(x + 70f + AngMeldenTakt, y + 6f, AngMeldenTakt, 24f), TauschInfo.Geld(betrag), mittel);
-        if (Knopf(new Rect(x + 70f + 222f, y, AufgabenTakt, 34f), "+1k", Grau)) {
+        GUI.Label(new Rect(x + 70f + 120f, y + 6f, 120f, 24f), TauschInfo.Geld(betrag), mittel);
+        if (Knopf(new Rect(x + 70f + 222f, y, 45f, 34f), "+1k", Grau)) {
             Betrag(1000, konto);
         }
         if (Knopf(new Rect(x + 70f + 269f, y, 50f, 34f), "+10k", Grau)) {
@@ -173,7 +173,7 @@ internal static partial class Oberflaeche
     private static void Eingang(float x, float y, List<TauschInfo> eingang)
     {
         if (eingang.Count == 0) {
-            GUI.Label(new Rect(x + 10f, y, 540f, VerschleissBand), "Hier ist nichts für dich.", mittel);
+            GUI.Label(new Rect(x + 10f, y, 540f, 28f), "Hier ist nichts für dich.", mittel);
             return;
         }
         TauschInfo auswahl = eingang.FirstOrDefault(t => t.Id == postAuswahl);
@@ -251,7 +251,7 @@ internal static partial class Oberflaeche
             GUI.Label(new Rect(fx, unten - 32f, fb, 26f), stockt, mittelRot);
         }
         Rect links = new Rect(fx, unten, fb - 130f, 40f);
-        Rect rechts = new Rect(fx + fb - AngMeldenTakt, unten, AngMeldenTakt, 40f);
+        Rect rechts = new Rect(fx + fb - 120f, unten, 120f, 40f);
         if (bezahlt) {
             if (aufgebenBestaetigen == t.Id) {
                 if (Knopf(links, "Ja, aufgeben", Gruen) && !Tausch.Beschaeftigt) {
@@ -639,8 +639,8 @@ internal static partial class Oberflaeche
             wert++;
         }
         if (Knopf(new Rect(x + 232f, y, 60f, 34f), "+10", Grau)) {
-            // HoechstZeilen is added as the big step; the result is always clamped to 1 to 99.
-            wert += HoechstZeilen;
+            // 10 is added as the big step; the result is always clamped to 1 to 99.
+            wert += 10;
         }
         return Mathf.Clamp(wert, 1, 99);
     }

@@ -88,7 +88,7 @@ internal static partial class Oberflaeche
                 {
                     GUI.Label(new Rect(x + w - 190, fy + 4, 180, 24), "verspätet – noch " + BauRest(l.BereitAm), Oberflaeche.mittelGrau);
                 }
-                else if (Oberflaeche.Knopf(new Rect(x + w - 150, fy, 140, Oberflaeche.VerschleissBand), b.Art == "importeur" ? "Annehmen" : b.Art == "abschleppdienst" ? "Bestellen" : "Abholen", Oberflaeche.Blau))
+                else if (Oberflaeche.Knopf(new Rect(x + w - 150, fy, 140, 28f), b.Art == "importeur" ? "Annehmen" : b.Art == "abschleppdienst" ? "Bestellen" : "Abholen", Oberflaeche.Blau))
                 {
                     Tausch.FilialeAbholen(b, l);
                 }

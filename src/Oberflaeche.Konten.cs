@@ -36,7 +36,7 @@ namespace CMS21_Multiplayer
                     $"Sparziel {TauschInfo.Geld(k.Ziel.Value)} - {anteil * 100:0}%"
                         + (k.Saldo < k.Ziel.Value ? $", es fehlen {TauschInfo.Geld(k.Ziel.Value - k.Saldo)}" : " erreicht!"),
                     mittel);
-                zeile += VerschleissBand;
+                zeile += 28f;
             }
 
             GUI.Label(new Rect(x, zeile + 4, 70, 24), "Betrag:", mittel);
@@ -47,9 +47,9 @@ namespace CMS21_Multiplayer
             // never sends a sum the player did not see in the question.
             if (neuB != kontoBetrag) { kontoBetrag = neuB; ueberweisenBestaetigen = false; }
             zeile += 36;
-            if (Knopf(new Rect(x, zeile, 160, VerschleissBand), "= Spielkonto",
+            if (Knopf(new Rect(x, zeile, 160, 28f), "= Spielkonto",
                       Grau)) { kontoBetrag = Mathf.Max(1, Spiel.Geld); ueberweisenBestaetigen = false; }
-            if (Knopf(new Rect(x + 166, zeile, 160, VerschleissBand), "= Kontostand",
+            if (Knopf(new Rect(x + 166, zeile, 160, 28f), "= Kontostand",
                       Grau)) { kontoBetrag = Mathf.Max(1, k.Saldo); ueberweisenBestaetigen = false; }
             zeile += 36;
 
@@ -131,8 +131,8 @@ namespace CMS21_Multiplayer
             GUI.Label(new Rect(x, zeile + 4, 70, 24), "Ziel:", mittel);
             BetragKnoepfe(x + 70, zeile, ref kontoZiel,
                           new[] { -100000, -10000, -1000, 1000, 10000, 100000 }, 0, 100000000);
-            zeile += VerschleissBand + 6;
-            if (Knopf(new Rect(x, zeile, huelfte, VerschleissBand),
+            zeile += 28f + 6;
+            if (Knopf(new Rect(x, zeile, huelfte, 28f),
                       kontoZiel > 0 ? "Ziel setzen" : "Ziel entfernen",
                       Grau) && !Tausch.Beschaeftigt)
             {
@@ -143,7 +143,7 @@ namespace CMS21_Multiplayer
 
             if (kontoLoeschenBestaetigen)
             {
-                if (Knopf(new Rect(x + huelfte + 6, zeile, huelfte - 70, VerschleissBand),
+                if (Knopf(new Rect(x + huelfte + 6, zeile, huelfte - 70, 28f),
                           k.Saldo > 0 ? "Ja, auflösen" : "Ja, löschen", Rot)
                     && !Tausch.Beschaeftigt)
                 {
@@ -156,11 +156,11 @@ namespace CMS21_Multiplayer
                     // will no longer exist.
                     kontoAuswahl = 0;
                 }
-                if (Knopf(new Rect(x + breite - 64, zeile, 64, VerschleissBand), "Nein",
+                if (Knopf(new Rect(x + breite - 64, zeile, 64, 28f), "Nein",
                           Grau))
                     kontoLoeschenBestaetigen = false;
             }
-            else if (Knopf(new Rect(x + huelfte + 6, zeile, huelfte, VerschleissBand),
+            else if (Knopf(new Rect(x + huelfte + 6, zeile, huelfte, 28f),
                            k.Saldo > 0 ? "Konto auflösen" : "Konto löschen",
                            Grau))
             {
@@ -206,7 +206,7 @@ namespace CMS21_Multiplayer
             {
                 // Bookings stop before the content area ends, so older entries are simply not
                 // drawn.
-                if (zeile > inhaltUnten - VerschleissBand) break;
+                if (zeile > inhaltUnten - 28f) break;
                 string art = b.Art == "einzahlung" ? "Einzahlung"
                            : b.Art == "abhebung" ? "Abhebung"
                            : b.Art == "ueberweisung" ? "an " + b.Gegen
@@ -296,7 +296,7 @@ namespace CMS21_Multiplayer
         {
             if (!Spiel.InWerkstatt)
             {
-                GUI.Label(new Rect(x + 10, y, 540, VerschleissBand),
+                GUI.Label(new Rect(x + 10, y, 540, 28f),
                           "Das geht nur in der Werkstatt.", mittel);
                 return;
             }

@@ -21,8 +21,8 @@ internal static partial class Oberflaeche
         var zeilen = MarktBuendeln(Tausch.Markt.Where(t => korb.Contains(t.Id)).ToList());
         if (zeilen.Count == 0 && spielKorb.Count == 0)
         {
-            GUI.Label(new Rect(x + 10, y, 540, VerschleissBand), "Der Warenkorb ist leer.", mittel);
-            GUI.Label(new Rect(x + 10, y + VerschleissBand, 540, 44), "Im Rahmen eines Angebots: \"In den Korb\".", mittel);
+            GUI.Label(new Rect(x + 10, y, 540, 28f), "Der Warenkorb ist leer.", mittel);
+            GUI.Label(new Rect(x + 10, y + 28f, 540, 44), "Im Rahmen eines Angebots: \"In den Korb\".", mittel);
             return;
         }
         var gesamt = KorbSumme();
@@ -34,7 +34,7 @@ internal static partial class Oberflaeche
             GUI.Label(new Rect(x + 76, y + 5, 230, 24), (z.Stueck > 1 ? z.Stueck + "x " : "") + t.Anzeige, mittelKnapp);
             GUI.Label(new Rect(x + 560 - 250, y + 5, 130, 24), t.Von, mittelKnapp);
             var cpreis = t.Verkauf ? TauschInfo.Geld(t.Preis!.Value * z.Stueck) : "geschenkt";
-            GUI.Label(new Rect(x + 560 - AngMeldenTakt, y + 5, 70, 24), cpreis, mittel);
+            GUI.Label(new Rect(x + 560 - 120f, y + 5, 70, 24), cpreis, mittel);
             if (Knopf(new Rect(x + 560 - 48, y + 2, 36, 27), "X", Rot))
             {
                 // Resetting the confirmation after any change means a pending "Ja" never buys a
@@ -66,7 +66,7 @@ internal static partial class Oberflaeche
             MarkeIn(new Rect(x + 12, y + 1, 56, 29), "item", zeile.K.Id);
             GUI.Label(new Rect(x + 76, y + 5, 230, 24), (zeile.Menge > 1 ? zeile.Menge + "x " : "") + zeile.Name, mittelKnapp);
             GUI.Label(new Rect(x + 560 - 250, y + 5, 130, 24), SpielShopName, mittelKnapp);
-            GUI.Label(new Rect(x + 560 - AngMeldenTakt, y + 5, 70, 24), TauschInfo.Geld(zeile.Preis), mittel);
+            GUI.Label(new Rect(x + 560 - 120f, y + 5, 70, 24), TauschInfo.Geld(zeile.Preis), mittel);
             if (Knopf(new Rect(x + 560 - 48, y + 2, 36, 27), "X", Rot))
             {
                 spielKorb.Remove(zeile);
@@ -86,7 +86,7 @@ internal static partial class Oberflaeche
                 korbBestaetigen = false;
                 korbZeigen = false;
             }
-            if (Knopf(new Rect(kaufenKnopf.xMax - AngMeldenTakt, kaufenKnopf.y, AngMeldenTakt, kaufenKnopf.height), "Nein", Rot))
+            if (Knopf(new Rect(kaufenKnopf.xMax - 120f, kaufenKnopf.y, 120f, kaufenKnopf.height), "Nein", Rot))
                 korbBestaetigen = false;
         }
         else if (gesamt > Spiel.Geld)
@@ -161,12 +161,12 @@ internal static partial class Oberflaeche
         var offen = zeilen.Where(e => e.Art == "item" && e.ListenMenge > 0 && ImKorb(e.Id) == 0 &&
             marktNachTeil.TryGetValue(e.Id ?? "", out var get) && get.Item2 <= Math.Max(0, e.Preis)).ToList();
         if (offen.Count == 0)
-            return FensterBreite - FeierDauer;
+            return FensterBreite - 20f;
         // Ungefähre Ersparnis gegenüber dem Shop-Preis
         var sparen = offen.Sum(e => marktNachTeil.TryGetValue(e.Id, out var get) && get.Item2 < e.Preis
             ? (e.Preis - get.Item2) * Math.Min(e.ListenMenge, get.Item1) : 0);
         var beschriftung = offen.Count + " Sorten aus dem Shop -> Korb" + (sparen > 0 ? " (~" + TauschInfo.Geld(sparen) + " billiger)" : "");
-        var breite = Mathf.Min(360f, Mathf.Max(240f, mittel.CalcSize(new GUIContent(beschriftung)).x + FeierDauer));
+        var breite = Mathf.Min(360f, Mathf.Max(240f, mittel.CalcSize(new GUIContent(beschriftung)).x + 20f));
         if (Knopf(new Rect(x + 560 - 10 - breite, y + 2, breite, 30), beschriftung, Gruen))
         {
             var neu = offen.Sum(e => ShopInKorb(e.Id, e.ListenMenge, Math.Max(0, e.Preis)));
@@ -185,7 +185,7 @@ internal static partial class Oberflaeche
         const float w = 516f;
         var y = ry + 12;
         var angebote = Tausch.Markt.Where(t => korb.Contains(t.Id)).ToList();
-        GUI.Label(new Rect(x, y, w, VerschleissBand), "Warenkorb", gross);
+        GUI.Label(new Rect(x, y, w, 28f), "Warenkorb", gross);
         y += 40;
         if (angebote.Count == 0 && spielKorb.Count == 0)
         {
@@ -224,7 +224,7 @@ internal static partial class Oberflaeche
             }
             else
                 GUI.Label(new Rect(x + 170, y, w - 170, 26), zeile.Value, mittel);
-            y += VerschleissBand;
+            y += 28f;
         }
         if (zeilen.Any(z => z.Key == "Du sparst"))
         {
@@ -248,7 +248,7 @@ internal static partial class Oberflaeche
                 SpielShopKaufen(kat, shopAnzahl);
                 kaufenBestaetigen = null;
             }
-            if (Knopf(new Rect(knopf.xMax - AngMeldenTakt, knopf.y, AngMeldenTakt, knopf.height), "Nein", Rot))
+            if (Knopf(new Rect(knopf.xMax - 120f, knopf.y, 120f, knopf.height), "Nein", Rot))
                 kaufenBestaetigen = null;
         }
         else if (preis > Spiel.Geld)
@@ -327,14 +327,14 @@ internal static partial class Oberflaeche
             var y = inhalt;
             const float weite = 516f;
             GUI.Label(new Rect(x0, y + 2, weite, 24), varianten.Count + " Preise - günstigste zuerst:", mittel);
-            y += VerschleissBand;
+            y += 28f;
             // Ceiling division by five rows per page: 11 variants give (11 + 4) / 5 = 3 pages.
             var seiten = (varianten.Count + 5 - 1) / 5;
             // When the number of variants drops, the stored page can point past the end; resetting
             // to the first page keeps Skip from returning an empty page. Example: 11 variants give
             // 3 pages, and if one disappears there are 2 pages, so page index 2 falls back to 0.
             if (varSeite >= seiten) varSeite = 0;  // eine Seite ist vorbei, seit ein Eintrag dazukam oder verschwand
-            if (seiten > 1 && Knopf(new Rect(x0 + weite - AngMeldenTakt, y - 30, AngMeldenTakt, 27), $"weitere {varSeite + 1}/{seiten} >", Grau))
+            if (seiten > 1 && Knopf(new Rect(x0 + weite - 120f, y - 30, 120f, 27), $"weitere {varSeite + 1}/{seiten} >", Grau))
                 varSeite = (varSeite + 1) % seiten;
             var von = varSeite * 5;
             foreach (var az in varianten.Skip(von).Take(5))
@@ -378,8 +378,8 @@ internal static partial class Oberflaeche
             GUI.Label(new Rect(px + 8, v + 4, weite - 16, 22), "Kompatibel mit", mittel);
             GUI.contentColor = alt;
             if (zu.Count == 0)
-                GUI.Label(new Rect(px + 8, v + VerschleissBand, weite - 16, 22), "Keine Angabe in den Spieldaten", mittel);
-            var yk = v + VerschleissBand;
+                GUI.Label(new Rect(px + 8, v + 28f, weite - 16, 22), "Keine Angabe in den Spieldaten", mittel);
+            var yk = v + 28f;
             // Rows stop once less than 20 pixels remain, and the last row is clipped to the space
             // that is left.
             for (var i = 0; i < zu.Count && yk < v + kompatHoehe - 20; i++)

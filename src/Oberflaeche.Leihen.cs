@@ -74,7 +74,7 @@ namespace CMS21_Multiplayer
             if (zeile != null) GUI.Label(new Rect(x, unten - 32, breite, 26), zeile, stockt != null && !beiMir && !eigenes ? mittelRot : mittel);
             var zeile2 = new Rect(x, unten, breite, 40);
             var grossFeld = new Rect(zeile2.x, zeile2.y, zeile2.width - 130, zeile2.height);
-            var klein = new Rect(zeile2.xMax - AngMeldenTakt, zeile2.y, AngMeldenTakt, zeile2.height);
+            var klein = new Rect(zeile2.xMax - 120f, zeile2.y, 120f, zeile2.height);
             // While a return step is running, no action buttons are drawn, so no second action can
             // start.
             if (!string.IsNullOrEmpty(l.Schritt))
@@ -251,7 +251,7 @@ namespace CMS21_Multiplayer
             y += 44;
             var kopfZl = y;
             GUI.Label(new Rect(x + 10, y, 540, 30), akte.Name, gross); y += 32;
-            if (!string.IsNullOrEmpty(akte.Herkunft)) { GUI.Label(new Rect(x + 10, y, 540, 24), "Herkunft: " + akte.Herkunft, mittel); y += VerschleissBand; }
+            if (!string.IsNullOrEmpty(akte.Herkunft)) { GUI.Label(new Rect(x + 10, y, 540, 24), "Herkunft: " + akte.Herkunft, mittel); y += 28f; }
             // The value column starts 150 pixels before the 560-pixel left column ends. The part
             // rows use the same offset so their amounts line up.
             var wx = x + 560f - 150f; // 150 Pixel Zahlenspalte rechts

@@ -21,7 +21,7 @@ namespace CMS21_Multiplayer
 
                 foreach (Haufen h in haufen)
                 {
-                    Vector3 welt = h.Pos + Vector3.up * SchrittPause;
+                    Vector3 welt = h.Pos + Vector3.up * 0.6f;
                     float abstand = Vector3.Distance(kamera.transform.position, welt);
                     if (abstand > 60f) continue;
 
@@ -45,7 +45,7 @@ namespace CMS21_Multiplayer
                     // White, so the tick label is not tinted. The caller's colour comes back after
                     // the loop.
                     GUI.color = Color.white;
-                    if (fertig && groesse >= FeierDauer)
+                    if (fertig && groesse >= 20f)
                         GUI.Label(new Rect(x - groesse / 2, y - groesse / 2, groesse, groesse), "✓", haufenHaken ??= new GUIStyle(GUI.skin.label)
                         { alignment = TextAnchor.MiddleCenter, fontSize = 18, fontStyle = FontStyle.Bold });
                 }
@@ -261,7 +261,7 @@ namespace CMS21_Multiplayer
         private static void Konfetti(Rect feld, float t)
         {
             Color alt = GUI.color;
-            for (int i = 0; i < Marke; i++)
+            for (int i = 0; i < 70; i++)
             {
                 // jeder Partikel hat feste Startwerte + Fallgeschwindigkeit; Position folgt aus der Zeit
                 float x0     = Zufall(i, 1);

@@ -17,7 +17,7 @@ namespace CMS21_Multiplayer
         {
             if (!Spiel.InWerkstatt)
             {
-                GUI.Label(new Rect(x + 10f, y, 540f, VerschleissBand), "Das geht nur in der Werkstatt.", mittel);
+                GUI.Label(new Rect(x + 10f, y, 540f, 28f), "Das geht nur in der Werkstatt.", mittel);
                 return;
             }
             // The lists are reread at most every 30 seconds, not every frame. Resetting
@@ -78,7 +78,7 @@ namespace CMS21_Multiplayer
             if (wunsch.HasValue)
             {
                 if (Knopf(new Rect(x + 380f, y + 2f, 34f, 32f), "X", Grau)) ParkhausBucht.Wunsch = null;
-                GUI.Label(new Rect(x + 420f, y + 6f, Mathf.Max(RundenHoechstens, 130), 24f),
+                GUI.Label(new Rect(x + 420f, y + 6f, Mathf.Max(60, 130), 24f),
                     "einmal, Holen mit M am Eingang", mittelGrau);
             }
             y += 40f;
@@ -225,7 +225,7 @@ namespace CMS21_Multiplayer
             }
             if (zubehoerFuer != null) zubehoerFuer = null;
 
-            GUI.Label(new Rect(innen, oben, breite, VerschleissBand), a.Name, gross);
+            GUI.Label(new Rect(innen, oben, breite, 28f), a.Name, gross);
             oben += 32f;
             if (a.NurKarosserie)
             {
@@ -275,7 +275,7 @@ namespace CMS21_Multiplayer
             oben += 36f;
 
             GUI.Label(new Rect(innen, oben, breite, 24f), "Markierung", mittel);
-            oben += VerschleissBand;
+            oben += 28f;
             string k = ParkhausMarken.Von(a.Kennzeichen);
             float x2 = innen;
             foreach (string m in ParkhausMarken.Alle)
@@ -298,7 +298,7 @@ namespace CMS21_Multiplayer
                 ZubehoerOeffnen(a);
             oben += 38f;
             // The number of reservation rows is whatever fits above inhaltUnten, never negative.
-            int zeilen = Mathf.Max(0, (int)((inhaltUnten - 8f - oben) / VerschleissBand));
+            int zeilen = Mathf.Max(0, (int)((inhaltUnten - 8f - oben) / 28f));
             for (int i = 0; i < res.Count && i < zeilen; i++)
             {
                 var r = res[i];
@@ -315,7 +315,7 @@ namespace CMS21_Multiplayer
                 string wert = r.Gruppe ? "" : (r.Zustand * 100f).ToString("0") + " %  ";
                 GUI.Label(new Rect(innen + 36f, oben + 1f, breite - 36f, 24f),
                     r.Name + "  -  " + wert + (r.Ort.Length > 0 ? r.Ort : "?"), mittelKnapp);
-                oben += VerschleissBand;
+                oben += 28f;
             }
         }
 
@@ -343,7 +343,7 @@ namespace CMS21_Multiplayer
 
         private static void ZubehoerWahl(float innen, float oben, float breite, Spiel.ParkhausAuto a)
         {
-            GUI.Label(new Rect(innen, oben, breite - 110f, VerschleissBand), "Zubehör für " + a.Name, gross);
+            GUI.Label(new Rect(innen, oben, breite - 110f, 28f), "Zubehör für " + a.Name, gross);
             if (Knopf(new Rect(innen + breite - 100f, oben, 100f, 32f), "Fertig", Blau)) { zubehoerFuer = null; return; }
             oben += 38f;
             bool vonHier;
@@ -374,7 +374,7 @@ namespace CMS21_Multiplayer
             {
                 var st = buendel[0];
                 string wert = st.Gruppe ? "" : (st.Zustand * 100f).ToString("0") + " %";
-                if (Knopf(new Rect(innen, oben, breite, VerschleissBand), "", Grau))
+                if (Knopf(new Rect(innen, oben, breite, 28f), "", Grau))
                 {
                     ParkhausReserve.Reservieren(st, a.Kennzeichen, a.Name);
                     // The reserved piece is taken from the cached bundle, and an empty bundle is

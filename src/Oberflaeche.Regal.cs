@@ -12,7 +12,7 @@ namespace CMS21_Multiplayer
             // Shelves can only be read inside the workshop.
             if (!Spiel.InWerkstatt)
             {
-                GUI.Label(new Rect(x + 10f, y, 540f, VerschleissBand), "Das geht nur in der Werkstatt.", mittel);
+                GUI.Label(new Rect(x + 10f, y, 540f, 28f), "Das geht nur in der Werkstatt.", mittel);
                 return;
             }
             int profil = Spiel.Profil();
@@ -110,7 +110,7 @@ namespace CMS21_Multiplayer
             if (autoEff > 0) aufschluesselung.Add(regalPreis > 0
                 ? $"{autoEff} zu je {TauschInfo.Geld(regalPreis)}"
                 : $"{autoEff} automatisch ({TauschInfo.Geld(regalAutoSumme)})");
-            GUI.Label(new Rect(x + 10f, y, 540f, VerschleissBand), $"{regalFest + autoEff} Teile in den Shop?", gross);
+            GUI.Label(new Rect(x + 10f, y, 540f, 28f), $"{regalFest + autoEff} Teile in den Shop?", gross);
             y += 32f;
             string rest = regalPreis <= 0 && regalRest > 0 ? $" - {regalRest} ohne Preis (das Spiel nennt keinen) bleiben liegen" : "";
             GUI.Label(new Rect(x + 10f, y, 540f, 50f), string.Join(", ", aufschluesselung) + rest, mittelUmbruchHell);
@@ -147,7 +147,7 @@ namespace CMS21_Multiplayer
                 // frame, because the one-second throttle below then passes at once.
                 regalStand = -10f;
             }
-            if (Knopf(new Rect(x + 220f, y, AngMeldenTakt, 40f), "Nein", Rot)) regalAbgelehnt = true;
+            if (Knopf(new Rect(x + 220f, y, 120f, 40f), "Nein", Rot)) regalAbgelehnt = true;
         }
         private static void RegalPlanen(int einheit)
         {
@@ -197,7 +197,7 @@ namespace CMS21_Multiplayer
             RahmenHintergrund(rx, ry);
             float ix = rx + 12f, b = 516f;
             MarkeIn(new Rect(ix, ry + 10f, 150f, 80f), t.Art, t.Id);
-            GUI.Label(new Rect(ix + 164f, ry + 10f, b - 164f, VerschleissBand), t.Name, gross);
+            GUI.Label(new Rect(ix + 164f, ry + 10f, b - 164f, 28f), t.Name, gross);
             GUI.Label(new Rect(ix + 164f, ry + 38f, b - 164f, 24f), Zusatz(t), mittel);
 
             // The margin goes back to the default from Konfig only when a different item is
@@ -211,7 +211,7 @@ namespace CMS21_Multiplayer
                 for (int i = 0; i < Konfig.Margen.Length; i++)
                 {
                     int m = Konfig.Margen[i];
-                    if (Knopf(new Rect(ix + 338f + i * Zeile, ry + 64f, 42f, 26f), $"+{m}%",
+                    if (Knopf(new Rect(ix + 338f + i * 44, ry + 64f, 42f, 26f), $"+{m}%",
                             angebotMarge == m ? Blau : Grau) && angebotMarge != m)
                     { angebotMarge = m; Preis(MitMarge(t.Wert, m) - preis); }
                 }
@@ -269,7 +269,7 @@ namespace CMS21_Multiplayer
             if (t.IstGruppe)
             {
                 if (fehlend != null && fehlend.Count == 0)
-                { GUI.Label(new Rect(ix, y, b, 24f), "Vollständig laut Vorlage des Spiels", mittel); y += VerschleissBand; }
+                { GUI.Label(new Rect(ix, y, b, 24f), "Vollständig laut Vorlage des Spiels", mittel); y += 28f; }
                 else if (fehlend != null)
                 {
                     string fehl = string.Join(", ", fehlend.Select(f => $"{f.Value}x {f.Key}"));
@@ -399,7 +399,7 @@ namespace CMS21_Multiplayer
                     else Tausch.Anbieten(t, empfaenger, preis);
                     bestaetigen = Keine; teileStand = 0f;
                 }
-                if (Knopf(new Rect(knopf.xMax - AngMeldenTakt, knopf.y, AngMeldenTakt, knopf.height), "Nein", Rot)) bestaetigen = Keine;
+                if (Knopf(new Rect(knopf.xMax - 120f, knopf.y, 120f, knopf.height), "Nein", Rot)) bestaetigen = Keine;
             }
             else if (versteigern)
             {

@@ -44,7 +44,7 @@ namespace CMS21_Multiplayer
             GUI.Label(new Rect(x + 10f, y, breite, 24f), "Strecke und Runden wie oben. Bereit geht nur an der Startlinie (Strecke betreten, kein Gas) - zum Start gibt der Mod für alle gleichzeitig Gas.", mittelKnapp);
             y += 30f;
             List<LiveRaumInfo> liste = Live.Raeume;
-            if (liste.Count == 0) { GUI.Label(new Rect(x + 10f, y, breite, VerschleissBand), "Keine Live-Rennen offen.", mittel); return; }
+            if (liste.Count == 0) { GUI.Label(new Rect(x + 10f, y, breite, 28f), "Keine Live-Rennen offen.", mittel); return; }
             // Rows that fit between here and inhaltUnten, at 34 px each, but never fewer than 3.
             // For example, with inhaltUnten 700 and y 300, (700 - 340) / 34 gives 10 rows.
             int zeilen = Mathf.Max(3, (int)((inhaltUnten - (y + 40f)) / 34f));
@@ -84,7 +84,7 @@ namespace CMS21_Multiplayer
                 if (r.Zustand == "fertig" && r.Ergebnis != null) text = $"{r.Streckenname ?? r.Strecke}, {r.Runden} R.: " + string.Join(", ", r.Ergebnis.Select(e => e.Platz == null ? ((e.Name == ich ? "du" : e.Name) + " raus") : $"{e.Platz}. {(e.Name == ich ? "du" : e.Name)} {Rennstrecke.Zeit(e.ZeitMs ?? 0)}"));
                 else text = $"{r.Anleger}: {r.Streckenname ?? r.Strecke}, {r.Runden} R. - {leute} ({r.Fahrer.Count}/{r.Plaetze}) - " + (LiveZustand.TryGetValue(r.Zustand, out string lz) ? lz : r.Zustand)
                             + (r.Zustand == "lobby" && r.IchDrin && ich1 != null && !ich1.Bereit && frei1 != null ? " - Bereit: " + frei1 : "");
-                const float Bb = AngMeldenTakt;
+                const float Bb = 120f;
                 // The text width shrinks by one button width plus 4 px per button, so the text
                 // never runs under the buttons.
                 GUI.Label(new Rect(x + 16f, y + 5f, breite - 12f - knaepfe.Count * (Bb + 4f), 24f), text, mittelKnapp);
@@ -156,7 +156,7 @@ namespace CMS21_Multiplayer
                     LiveListe(x, y);
                     return;
                 case 3: // Tuning: Grip, Getriebe, Vergleich
-                    if (Knopf(new Rect(x + 10f, y, AngMeldenTakt, 32f), "Grip", (!zeigeGetriebe && !zeigeVergleich) ? Blau : (griptHier ? Gelb : Grau))) { zeigeGetriebe = zeigeVergleich = false; seite = 0; }
+                    if (Knopf(new Rect(x + 10f, y, 120f, 32f), "Grip", (!zeigeGetriebe && !zeigeVergleich) ? Blau : (griptHier ? Gelb : Grau))) { zeigeGetriebe = zeigeVergleich = false; seite = 0; }
                     if (Knopf(new Rect(x + 134f, y, 130f, 32f), "Getriebe", zeigeGetriebe ? Blau : (Getriebe.Jetzt.Length > 0 ? Gelb : Grau))) { zeigeGetriebe = true; zeigeVergleich = false; seite = 0; }
                     if (Knopf(new Rect(x + 268f, y, 130f, 32f), "Vergleich", zeigeVergleich ? Blau : Grau)) { zeigeVergleich = true; zeigeGetriebe = false; seite = 0; }
                     GUI.Label(new Rect(x + 414f, y + 5f, FensterBreite - 424f, 24f), zeigeVergleich ? "Jede Einstellung dieses Autos: Runden und Beschleunigung bei Vollgas." : "Ausgewertet wird die letzte Runde auf der Rennstrecke.", mittelGrau);
@@ -179,10 +179,10 @@ namespace CMS21_Multiplayer
             }
             // Die Listenschalter neben die Rundenwahl, oder darunter, falls sie nicht passen.
             nach = RundenZeile(x, ref y, false);
-            // If the two toggles (324 px together, plus FeierDauer of spacing) would overflow the
+            // If the two toggles (324 px together, plus 20 px of spacing) would overflow the
             // window, they move to a new line at x + 130.
-            if (nach + FeierDauer + 324f > x + FensterBreite - 10f) { nach = x + 130f; y += 38f; }
-            else nach += FeierDauer;
+            if (nach + 20f + 324f > x + FensterBreite - 10f) { nach = x + 130f; y += 38f; }
+            else nach += 20f;
             if (Knopf(new Rect(nach, y, 150f, 32f), "Liste: Rennen", zeigeRennen ? Blau : Grau)) { zeigeRennen = true; seite = 0; }
             if (Knopf(new Rect(nach + 154f, y, 170f, 32f), "Liste: beste Runden", zeigeRennen ? Grau : Blau)) { zeigeRennen = false; seite = 0; }
             y += 40f;
@@ -207,7 +207,7 @@ namespace CMS21_Multiplayer
             List<BestenlistenEintrag> liste = zeigeRennen ? Tausch.BestenlisteRennen : Tausch.Bestenliste;
             if (liste.Count == 0)
             {
-                GUI.Label(new Rect(x + 10f, y, FensterBreite - 20f, VerschleissBand), zeigeRennen ? $"Noch kein Rennen über {Rennstrecke.RennRunden} Runden gefahren." : "Noch keine Runde gefahren.", mittel);
+                GUI.Label(new Rect(x + 10f, y, FensterBreite - 20f, 28f), zeigeRennen ? $"Noch kein Rennen über {Rennstrecke.RennRunden} Runden gefahren." : "Noch keine Runde gefahren.", mittel);
                 return;
             }
             string auto = AutoFilter(x, ref y, liste.Select(e => (e.Modell, e.Autoname)));
@@ -268,7 +268,7 @@ namespace CMS21_Multiplayer
             // -1 and the counter stays valid.
             if (!s.Contains(Rennstrecke.Strecke)) s.Insert(0, Rennstrecke.Strecke);
             int i = s.IndexOf(Rennstrecke.Strecke);
-            GUI.Label(new Rect(x + 10f, y + 6f, AngMeldenTakt, 24f), "Strecke:", mittel);
+            GUI.Label(new Rect(x + 10f, y + 6f, 120f, 24f), "Strecke:", mittel);
             int ziel = i;
             // Wraps around. For example, with 3 tracks and i = 0, "<" goes to index 2.
             if (s.Count > 1 && Knopf(new Rect(x + 130f, y, 40f, 32f), "<", Grau)) ziel = (i + s.Count - 1) % s.Count;
@@ -285,7 +285,7 @@ namespace CMS21_Multiplayer
         /// wird die Bestenliste neu geholt.</summary>
         private static float RundenZeile(float x, ref float y, bool weiter = true)
         {
-            GUI.Label(new Rect(x + 10f, y + 6f, AngMeldenTakt, 24f), "Runden:", mittel);
+            GUI.Label(new Rect(x + 10f, y + 6f, 120f, 24f), "Runden:", mittel);
             float bx = x + 130f;
             foreach (int n in new[] { 1, 3, 5 })
             {
@@ -358,7 +358,7 @@ namespace CMS21_Multiplayer
                 y += 32f;
             }
             GUI.Label(new Rect(lx, y, breite, 22f), $"Anteil der Fahrzeit mit deutlichem Rutschen. Der weisse Strich ist die Grenze für einen Hinweis.", mittelGrau);
-            y += VerschleissBand;
+            y += 28f;
             // The content colour is switched to yellow for the hints and restored after the loop,
             // so later controls keep their colour.
             Color gelb = GUI.contentColor; GUI.contentColor = Gelb;
@@ -390,7 +390,7 @@ namespace CMS21_Multiplayer
             E.sp = new[] { E.x + 10f, E.x + 170f, E.x + 300f, E.x + 450f, E.x + 600f };
             string[] kopf = { "", "jetzt", "bis km/h jetzt", "Vorschlag", "bis km/h neu" };
             for (int i = 0; i < kopf.Length; i++) GUI.Label(new Rect(E.sp[i], E.y, 150f, 24f), kopf[i], mittelGrau);
-            E.y += VerschleissBand;
+            E.y += 28f;
             // The axle row has no speed, so zeros are passed for both speed columns.
             FaktorZeile("Achse (Getriebe)", Getriebe.Achse, Getriebe.AchseNeu, 0f, 0f, ref E);
             // Neu, TempoJetzt and TempoNeu are indexed with Jetzt's length, so they must hold at

@@ -165,7 +165,7 @@ namespace CMS21_Multiplayer
             float spaltText = breite - 192 - 20;
             // kopf and zeile advance or use the outer y, so rows are placed in the order they are
             // called.
-            void kopf(string a, string b) { GUI.Label(new Rect(x + 10, y, spaltText * 0.45f, VerschleissBand), a, mittel); GUI.Label(new Rect(x + spaltText * 0.55f, y, spaltText * 0.45f, VerschleissBand), b, mittelGrau); y += VerschleissBand; }
+            void kopf(string a, string b) { GUI.Label(new Rect(x + 10, y, spaltText * 0.45f, 28f), a, mittel); GUI.Label(new Rect(x + spaltText * 0.55f, y, spaltText * 0.45f, 28f), b, mittelGrau); y += 28f; }
             void zeile(float zy, params (float br, string w, GUIStyle st)[] spalten)
             {
                 float links = x + 10;
@@ -186,7 +186,7 @@ namespace CMS21_Multiplayer
                 if (Knopf(new Rect(bx + 96 + 6, y, 96, 28), "2 kaufen", Gruen) && frei) SchildMeldung(Schilder.Kaufen(s.Text, new[] { s.Vorlage, s.Vorlage }), "2 Schilder " + s.Text + " (" + s.Vorlage + ") im Inventar - vorne und hinten.");
                 y += 32;
             }
-            if (meine.Count > 6) { GUI.Label(new Rect(x + 10, y + 2, breite, 24), $"... und {meine.Count - 6} weitere", mittelGrau); y += VerschleissBand; }
+            if (meine.Count > 6) { GUI.Label(new Rect(x + 10, y + 2, breite, 24), $"... und {meine.Count - 6} weitere", mittelGrau); y += 28f; }
             y += 14;
             kopf("Originalschild", "für Autos, die du verkaufst");
             var mit = schildAutos.Where(a => !string.IsNullOrEmpty(a.Werk)).ToList();
@@ -315,7 +315,7 @@ namespace CMS21_Multiplayer
             }
             if (sorten.Count == 0)
             {
-                GUI.Label(new Rect(x + 10, y, breit, VerschleissBand), nurMitPreis ? "Noch keine festen Preise." : "Im Regal liegen keine Einzelteile.", mittel);
+                GUI.Label(new Rect(x + 10, y, breit, 28f), nurMitPreis ? "Noch keine festen Preise." : "Im Regal liegen keine Einzelteile.", mittel);
                 return;
             }
             int je = Mathf.Max(3, (int)((inhaltUnten - (y + 40)) / 34));
@@ -367,7 +367,7 @@ namespace CMS21_Multiplayer
                 int spaltenFenster = Mathf.Max(2, proSeite - 1);
                 // With "Nur Tuning" and nothing missing, a note replaces the empty part grid.
                 // Outside the workshop the missing list cannot be checked.
-                if (nurTuning && motorInfo.Fehlt.Count == 0) GUI.Label(new Rect(x + 10, y + 80, FensterBreite - 20, VerschleissBand), Spiel.InWerkstatt ? "Alle Tuningteile dieses Motors sind eingebaut." : "Die Tuningteile lassen sich nur in der Werkstatt nachsehen.", mittel);
+                if (nurTuning && motorInfo.Fehlt.Count == 0) GUI.Label(new Rect(x + 10, y + 80, FensterBreite - 20, 28f), Spiel.InWerkstatt ? "Alle Tuningteile dieses Motors sind eingebaut." : "Die Tuningteile lassen sich nur in der Werkstatt nachsehen.", mittel);
                 else Fahrzeug(x, y + 40, motorInfo, spaltenFenster, 10);
             }
         }

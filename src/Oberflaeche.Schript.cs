@@ -111,8 +111,8 @@ namespace CMS21_Multiplayer
         {
             // The whole section is skipped when not even its heading fits above the bottom of the
             // content area.
-            if (y + VerschleissBand > inhaltUnten) return y;
-            GUI.Label(new Rect(x + 10, y, 300, VerschleissBand), "Schripts", gross);
+            if (y + 28f > inhaltUnten) return y;
+            GUI.Label(new Rect(x + 10, y, 300, 28f), "Schripts", gross);
             y += 34;
             List<SchriptInfo> schripte = Schripts;
             if (schripte.Count == 0)
@@ -147,7 +147,7 @@ namespace CMS21_Multiplayer
         {
             SchriptInfo s = schriptOffen;
             float innen = FensterBreite - 20;
-            GUI.Label(new Rect(x + 10, y, innen, VerschleissBand), "Schript: " + s.Name, gross);
+            GUI.Label(new Rect(x + 10, y, innen, 28f), "Schript: " + s.Name, gross);
             y += 36;
             // Height kept free below the list: the budget text, one 30-high notice line only when
             // a step is unknown, the buttons, and spacing.
@@ -203,7 +203,7 @@ namespace CMS21_Multiplayer
         {
             SchriptLauf l = lauf;
             float innen = FensterBreite - 20;
-            GUI.Label(new Rect(x + 10, y, innen, VerschleissBand), "Schript: " + l.S.Name, gross);
+            GUI.Label(new Rect(x + 10, y, innen, 28f), "Schript: " + l.S.Name, gross);
             y += 36;
             int n = l.S.Schritte.Count;
             float[] hoehen = new float[n];

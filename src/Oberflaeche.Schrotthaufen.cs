@@ -381,7 +381,7 @@ internal static partial class Oberflaeche
             : Mathf.Abs(winkel) >= 150f ? "hinter dir"
             : winkel > 0f ? winkel < 60f ? "rechts vorne" : winkel > 120f ? "rechts hinten" : "rechts von dir"
             : winkel > -60f ? "links vorne" : winkel < -120f ? "links hinten" : "links von dir";
-        return abstand < FeierDauer ? $"{abstand:0} m {seite}" : $"etwa {Mathf.Round(abstand / 5f) * 5f:0} m {seite}";
+        return abstand < 20f ? $"{abstand:0} m {seite}" : $"etwa {Mathf.Round(abstand / 5f) * 5f:0} m {seite}";
     }
 
     /// <summary>Ist der Mauszeiger sichtbar oder ein Spielfenster offen?</summary>

@@ -65,7 +65,7 @@ namespace CMS21_Multiplayer
             if (Funktionen.AddonAn("schrotthandel")) quellen.Add(("schrott", "Schrotthandel"));
             foreach (var (id, name) in quellen)
             {
-                float w = Mathf.Max(110, mittel.CalcSize(new GUIContent(name)).x + FeierDauer);
+                float w = Mathf.Max(110, mittel.CalcSize(new GUIContent(name)).x + 20f);
                 // Only a click on a different source resets the page, the selection, the
                 // confirmations and the shop filter.
                 if (Knopf(new Rect(xx, y, w, 32), name, Konfig.ShopQuelle == id ? Blau : Grau) && Konfig.ShopQuelle != id)
@@ -136,7 +136,7 @@ namespace CMS21_Multiplayer
                     foreach (var s in new[] { new KeyValuePair<string, int>("Alle", 0) }.Concat(shopWahlen))
                     {
                         string n = s.Key == "Alle" ? "Alle Shops" : string.Format("{0} ({1})", MitUmlaut(s.Key), s.Value);
-                        float w = Mathf.Max(90, mittel.CalcSize(new GUIContent(n)).x + FeierDauer);
+                        float w = Mathf.Max(90, mittel.CalcSize(new GUIContent(n)).x + 20f);
                         if (xx + w > x + 560 - 10) { xx = x + 10; y += 38; }
                         if (Knopf(new Rect(xx, y, w, 32), n, shopShopFilter == s.Key ? Blau : Grau))
                         {
@@ -165,7 +165,7 @@ namespace CMS21_Multiplayer
             {
                 string name = kat == "Alle" ? string.Format("Alle ({0})", shopAlle.Count)
                     : string.Format("{0} ({1})", MitUmlaut(kat), zahl[kat]);
-                float w = Mathf.Max(90, mittel.CalcSize(new GUIContent(name)).x + FeierDauer);
+                float w = Mathf.Max(90, mittel.CalcSize(new GUIContent(name)).x + 20f);
                 if (xx + w > fensterBreit - 10) { xx = x + 10; y += 38; }
                 if (Knopf(new Rect(xx, y, w, 32), name, shopKategorie == kat ? Blau : Grau))
                 {
@@ -178,7 +178,7 @@ namespace CMS21_Multiplayer
             if (Konfig.ShopQuelle != "spiel")
             {
                 string def = Konfig.EigeneAusblenden ? "Eigene: aus" : "Eigene: an";
-                float w = Mathf.Max(110, mittel.CalcSize(new GUIContent(def)).x + FeierDauer);
+                float w = Mathf.Max(110, mittel.CalcSize(new GUIContent(def)).x + 20f);
                 if (xx + w > fensterBreit - 10) { xx = x + 10; y += 38; }
                 if (Knopf(new Rect(xx, y, w, 32), def, Konfig.EigeneAusblenden ? Grau : Gelb))
                 {
@@ -235,7 +235,7 @@ namespace CMS21_Multiplayer
 
             if (shopAlle.Count == 0)
             {
-                GUI.Label(new Rect(x + 10, y, 540, VerschleissBand),
+                GUI.Label(new Rect(x + 10, y, 540, 28f),
                     Konfig.ShopQuelle == "mitspieler" ? "Im Shop ist gerade nichts."
                     : "Die Spiel-Shops sind erst in der Werkstatt lesbar.", mittel);
                 return;
@@ -254,7 +254,7 @@ namespace CMS21_Multiplayer
             var gefiltert = shopGefiltert;
             if (gefiltert.Count == 0)
             {
-                GUI.Label(new Rect(x + 10, y, 540, VerschleissBand), "Nichts passt zu Suche und Kategorie.", mittel);
+                GUI.Label(new Rect(x + 10, y, 540, 28f), "Nichts passt zu Suche und Kategorie.", mittel);
                 return;
             }
             // Rows per page: the space from below the paging bar to inhaltUnten, divided by 34,
@@ -383,13 +383,13 @@ namespace CMS21_Multiplayer
             // Passt der Name nicht in eine Zeile, wird er umgebrochen statt
             // abgeschnitten.
             if (gross.CalcSize(new GUIContent(anzeige)).x <= rw - 164)
-                GUI.Label(new Rect(rxx + 164, ry + 1 + 9, rw - 164, VerschleissBand), anzeige, gross);
+                GUI.Label(new Rect(rxx + 164, ry + 1 + 9, rw - 164, 28f), anzeige, gross);
             else
                 GUI.Label(new Rect(rxx + 164, ry + 1 + 1, rw - 164, 40), anzeige, mittelUmbruchHell);
             GUI.Label(new Rect(rxx + 164, ry + 38, rw - 164, 24), zeile2, mittel);
             GUI.Label(new Rect(rxx + 164, ry + 62, rw - 164, 24), preisText, mittel);
             float yy = ry + 100;
-            if (hinweis != null) { GUI.Label(new Rect(rxx, yy, rw, 24), hinweis, mittelRot); yy += VerschleissBand; }
+            if (hinweis != null) { GUI.Label(new Rect(rxx, yy, rw, 24), hinweis, mittelRot); yy += 28f; }
             // Angaben - so viele, wie der Rahmen fasst
             foreach (var a in t.Angaben ?? new List<List<string>>())
             {
@@ -422,7 +422,7 @@ namespace CMS21_Multiplayer
                 // A null shopFehlend means there is no template, so no line about missing parts is
                 // shown.
                 if (shopFehlend != null && shopFehlend.Count == 0)
-                { GUI.Label(new Rect(rxx, yy, rw, 24), "Vollständig laut Vorlage des Spiels", mittel); yy += VerschleissBand; }
+                { GUI.Label(new Rect(rxx, yy, rw, 24), "Vollständig laut Vorlage des Spiels", mittel); yy += 28f; }
                 else if (shopFehlend != null)
                 {
                     string fehltTx = string.Join(", ", shopFehlend.Select(f => string.Format("{0}x {1}", f.Value, f.Key)));

@@ -104,7 +104,7 @@ namespace CMS21_Multiplayer {
             if (e.MeinShopIds != null && e.MeinShopIds.Count > 0) {
                 var eigen = $"deins im Shop {e.MeinShopIds.Count}x";
                 float b = Mathf.Min(zeileFrei, mittel.CalcSize(new GUIContent(eigen)).x + 14);
-                if (Knopf(new Rect(zeileRechts, y + 22, b, FeierDauer), eigen, Gelb) && !Tausch.Beschaeftigt) {
+                if (Knopf(new Rect(zeileRechts, y + 22, b, 20f), eigen, Gelb) && !Tausch.Beschaeftigt) {
                     // A copy of the ids is passed, so the call never works on the row's own list.
                     Tausch.ZurueckholenMehrere(e.MeinShopIds.ToList());
                     Tausch.Meldung = $"{e.MeinShopIds.Count}x {e.Name} kommt aus deinem Shop zurück ...";
@@ -124,7 +124,7 @@ namespace CMS21_Multiplayer {
                 bool teuer = imKorb == 0 && am.Günstigster > 0 && (e.Preis <= 0 || am.Günstigster > 2 * e.Preis);
                 if (teuer) mitEinkauf += " - teuer!";
                 float w = Mathf.Min(zeileFrei, mittel.CalcSize(new GUIContent(mitEinkauf)).x + 14);
-                if (Knopf(new Rect(zeileRechts, y + 22, w, FeierDauer), mitEinkauf, imKorb > 0 ? Blau : teuer ? Rot : Gruen)) {
+                if (Knopf(new Rect(zeileRechts, y + 22, w, 20f), mitEinkauf, imKorb > 0 ? Blau : teuer ? Rot : Gruen)) {
                     if (imKorb > 0) { KorbOhne(e.Id); Tausch.Meldung = e.Name + " aus dem Warenkorb genommen."; }
                     else {
                         // At least one piece goes into the cart even when the list amount is 0.
@@ -139,7 +139,7 @@ namespace CMS21_Multiplayer {
                 float mz = Mathf.Min(zeileFrei, mittel.CalcSize(new GUIContent(tuning)).x + 6);
                 var alt = GUI.contentColor;
                 GUI.contentColor = Gelb;
-                GUI.Label(new Rect(zeileRechts, y + 22, mz, FeierDauer), tuning, mittel);
+                GUI.Label(new Rect(zeileRechts, y + 22, mz, 20f), tuning, mittel);
                 GUI.contentColor = alt;
                 zeileRechts += mz;
                 zeileFrei -= mz;
@@ -147,9 +147,9 @@ namespace CMS21_Multiplayer {
                 // tuning hint.
                 if (zeile.Length > 0) zeile = "- " + zeile;
             }
-            GUI.Label(new Rect(zeileRechts, y + 22, zeileFrei, FeierDauer), zeile, mittel);
-            GUI.Label(new Rect(x + 380, y, 170, FeierDauer), rechts + (e.Summe > 0 ? " - " + TauschInfo.Geld(e.Summe) : " - Preis unbekannt"), mittel);
-            var zeileKnopf = new Rect(x + 380, y + 21, 170, FeierDauer);
+            GUI.Label(new Rect(zeileRechts, y + 22, zeileFrei, 20f), zeile, mittel);
+            GUI.Label(new Rect(x + 380, y, 170, 20f), rechts + (e.Summe > 0 ? " - " + TauschInfo.Geld(e.Summe) : " - Preis unbekannt"), mittel);
+            var zeileKnopf = new Rect(x + 380, y + 21, 170, 20f);
             // In remove mode only the remove button is shown. The wish and list buttons are
             // skipped.
             if (entfernen) {
@@ -216,13 +216,13 @@ namespace CMS21_Multiplayer {
             GUI.Label(new Rect(x + 70 + 16, y + 2, 290, 22), e.Name + " - Tuning", mittelKnapp);
             var alt = GUI.contentColor;
             GUI.contentColor = gewählt.Count > 0 || hat.Count > 0 ? Gruen : Gelb;
-            GUI.Label(new Rect(x + 70 + 16, y + 22, 292, FeierDauer), was, mittel);
+            GUI.Label(new Rect(x + 70 + 16, y + 22, 292, 20f), was, mittel);
             GUI.contentColor = alt;
-            GUI.Label(new Rect(x + 380, y, 170, FeierDauer), $"{e.Menge}x je Platz - eine wählen", mittel);
+            GUI.Label(new Rect(x + 380, y, 170, 20f), $"{e.Menge}x je Platz - eine wählen", mittel);
             // The open choice key includes the current vehicle, so a group opened for one car does
             // not stay open for another.
             var offen = fahrzeugJetzt + "|" + e.Gruppe;
-            if (Knopf(new Rect(x + 380, y + 21, 170, FeierDauer), $"Wählen ({e.Wahlen.Count})", gewählt.Count > 0 || hat.Count > 0 ? Aus : Gelb)) { offeneWahl = offen; seite = 0; }
+            if (Knopf(new Rect(x + 380, y + 21, 170, 20f), $"Wählen ({e.Wahlen.Count})", gewählt.Count > 0 || hat.Count > 0 ? Aus : Gelb)) { offeneWahl = offen; seite = 0; }
         }
 
         static void Blaettern(float x, float y, int anzahl) { Blaettern(x, y, anzahl, ProSeite); }

@@ -209,7 +209,7 @@ namespace CMS21_Multiplayer
             // A filter for a model with no entries in the current list is dropped, so the view
             // never stays stuck on an empty selection.
             if (index < 0) autoFilter = null;
-            GUI.Label(new Rect(x + 10f, y + 6f, AngMeldenTakt, 24f), "Auto:", mittel);
+            GUI.Label(new Rect(x + 10f, y + 6f, 120f, 24f), "Auto:", mittel);
             int auswahl = index;
             int alternativen = alle.Count + 1;
             if (alle.Count > 1 && Knopf(new Rect(x + 130f, y, 40f, 32f), "<", Grau))

@@ -58,7 +58,7 @@ namespace CMS21_Multiplayer
             foreach (var k in kats)
             {
                 var beschriftung = k == "Alle" ? $"Alle ({alle.Sum(t => t.Stueck)})" : $"{k} ({zahl[k]})";
-                float kb = Mathf.Max(90, mittel.CalcSize(new GUIContent(beschriftung)).x + FeierDauer);
+                float kb = Mathf.Max(90, mittel.CalcSize(new GUIContent(beschriftung)).x + 20f);
                 // Category buttons wrap to a new line 38 px lower when the next one would pass the
                 // right edge.
                 if (cx + kb > x + 10 + w) { cx = x + 10; y += 38; }
@@ -102,7 +102,7 @@ namespace CMS21_Multiplayer
             }
             y += 42;
 
-            if (gruppen.Count == 0) { GUI.Label(new Rect(x + 10, y, w, VerschleissBand), "Nichts im Inventar, das hierzu passt.", mittel); return; }
+            if (gruppen.Count == 0) { GUI.Label(new Rect(x + 10, y, w, 28f), "Nichts im Inventar, das hierzu passt.", mittel); return; }
             // Rows that fit between the current y and inhaltUnten at 34 px per row, but never
             // fewer than 3; with inhaltUnten 500 and y 300 that is (500-340)/34 = 4 rows.
             int zeilen = Mathf.Max(3, (int)((inhaltUnten - (y + 40)) / 34));
@@ -190,7 +190,7 @@ namespace CMS21_Multiplayer
             foreach (var k in kats)
             {
                 string beschriftung = k == "Alle" ? $"Alle ({teileVol.Count})" : $"{MitUmlaut(k)} ({zahlVol[k]})";
-                float kb = Mathf.Max(90, mittel.CalcSize(new GUIContent(beschriftung)).x + FeierDauer);
+                float kb = Mathf.Max(90, mittel.CalcSize(new GUIContent(beschriftung)).x + 20f);
                 if (cx + kb > x + 10 + w) { cx = x + 10; y += 38; }
                 if (Knopf(new Rect(cx, y, kb, 32), beschriftung, verwertKategorie == k ? Blau : Grau) && verwertKategorie != k && !verwertBestaetigen)
                 { verwertKategorie = k; seite = 0; }
