@@ -20,22 +20,22 @@ namespace CMS21_Multiplayer
                 AngKisteAnsichtZeigen(x, y, a);
                 return;
             }
-            GUI.Label(new Rect(x + 20f / 2, y, breite - 110, 28f),
+            GUI.Label(new Rect(x + 10f, y, breite - 110, 28f),
                 a == null ? "Angestellter" : $"{a.Name} · {a.StufeName}", gross);
             if (Knopf(new Rect(x + breite - 90, y, 100, 30), "Zurück", Grau)) { angOffenAnsicht = false; return; }
             y += 38;
             if (a == null)
             {
-                GUI.Label(new Rect(x + 20f / 2, y, breite, 60),
+                GUI.Label(new Rect(x + 10f, y, breite, 60),
                     "Noch keiner eingestellt. Einstellen, Arbeitsplatz und Schript zuweisen: Webportal › Funktionen › Angestellter. Angestellten-Schripts legst du dort bei den Schripts an (Häkchen „Für den Angestellten“).", mittelUmbruchGrau);
                 return;
             }
             var schript = stand.Schripts.FirstOrDefault(x2 => x2.Id == a.SchriptId);
-            GUI.Label(new Rect(x + 20f / 2, y, breite, 24),
+            GUI.Label(new Rect(x + 10f, y, breite, 24),
                 $"{a.Handgriffe} Handgriffe{(a.NaechsteStufeAb.HasValue ? $", noch {a.NaechsteStufeAb.Value - a.Handgriffe} bis zum Aufstieg" : "")} · ~{a.TaktS} s je Handgriff · Fehler {a.FehlerProzent} % · " +
                 "Lohn " + TauschInfo.Geld(a.Lohn) + " je Spieltag", mittel);
             y += 28f;
-            GUI.Label(new Rect(x + 20f / 2, y, breite, 24),
+            GUI.Label(new Rect(x + 10f, y, breite, 24),
                 "Arbeitsplatz " + PlatzText(a.Platz) + " · Schript " + (schript == null ? "– keins zugewiesen –" : $"„{schript.Name}“"), mittel);
             y += 30;
             y = AngKisteZeile(x, y, breite, a);
@@ -44,11 +44,11 @@ namespace CMS21_Multiplayer
                 var lauf = angLauf;
                 if (lauf.Ende == null)
                 {
-                    GUI.Label(new Rect(x + 20f / 2, y, breite, 48),
+                    GUI.Label(new Rect(x + 10f, y, breite, 48),
                         angPause == null ? (angText ?? "arbeitet …") : $"Pause: {angPause}", mittelUmbruchHell);
                     y += 52;
                 }
-                else GUI.Label(new Rect(x + 20f / 2, y, breite, 24), lauf.Ende, mittel);
+                else GUI.Label(new Rect(x + 10f, y, breite, 24), lauf.Ende, mittel);
                 // A finished run adds one row for its end text; a running one already advanced 52
                 // for the status.
                 if (lauf.Ende != null) y += 28f;
@@ -83,55 +83,55 @@ namespace CMS21_Multiplayer
                 }
                 if (anfang > 0)
                 {
-                    GUI.Label(new Rect(x + 20f / 2, y, breite, 22), $"…  {anfang} Schritte davor erledigt", mittelGrau);
+                    GUI.Label(new Rect(x + 10f, y, breite, 22), $"…  {anfang} Schritte davor erledigt", mittelGrau);
                     y += 22;
                 }
                 for (int i = anfang; i <= ende; i++)
                 {
                     var s = lauf.S.Schritte[i];
                     string e = lauf.Ergebnis[i];
-                    GUI.Label(new Rect(x + 20f / 2, y, breite, 22),
+                    GUI.Label(new Rect(x + 10f, y, breite, 22),
                         $"{(e != null ? "✓" : (i == lauf.Schritt ? "▶" : " "))} {i + 1}. {SchrittText(s)}", mittel);
                     y += 22;
                     if (e != null) { GUI.Label(new Rect(x + 30, y, breite - 20f, 22), e, mittelGrau); y += 22; }
                 }
                 if (ende < n - 1)
                 {
-                    GUI.Label(new Rect(x + 20f / 2, y, breite, 22), $"…  noch {n - 1 - ende} Schritte", mittelGrau);
+                    GUI.Label(new Rect(x + 10f, y, breite, 22), $"…  noch {n - 1 - ende} Schritte", mittelGrau);
                     y += 22;
                 }
                 y += 6;
                 if (lauf.Frage != null)
                 {
-                    GUI.Label(new Rect(x + 20f / 2, y, breite, 48), lauf.Frage, mittelUmbruchHell);
+                    GUI.Label(new Rect(x + 10f, y, breite, 48), lauf.Frage, mittelUmbruchHell);
                     y += 52;
                     // Ja is moved into JaWartet for the running script to pick up. Clearing Frage
                     // hides the question from the next frame on.
-                    if (Knopf(new Rect(x + 20f / 2, y, 120, 36), "Ja", Gruen)) { lauf.JaWartet = lauf.Ja; lauf.Frage = null; lauf.Ja = null; }
-                    if (Knopf(new Rect(x + 20f / 2 + 130, y, 120, 36), "Nein", Rot))
+                    if (Knopf(new Rect(x + 10f, y, 120, 36), "Ja", Gruen)) { lauf.JaWartet = lauf.Ja; lauf.Frage = null; lauf.Ja = null; }
+                    if (Knopf(new Rect(x + 10f + 130, y, 120, 36), "Nein", Rot))
                     { lauf.Frage = null; lauf.Ja = null; AngAnhalten("Budget – du hast „Nein“ gesagt"); }
                     y += 44;
                 }
             }
             if (angFehlteile.Count > 0)
             {
-                GUI.Label(new Rect(x + 20f / 2, y, breite, 48),
+                GUI.Label(new Rect(x + 10f, y, breite, 48),
                     "Fehlt in Kiste und Lager (besorgen musst du): " + string.Join(", ", angFehlteile.Take(12))
                     + (angFehlteile.Count > 12 ? $" … und {angFehlteile.Count - 12} weitere" : ""), mittelUmbruchHell);
                 y += 52;
             }
             if (AngestellterArbeitet)
             {
-                if (Knopf(new Rect(x + 20f / 2, y, 200, 40), "■ Anhalten", Rot)) AngAnhalten("von dir angehalten");
+                if (Knopf(new Rect(x + 10f, y, 200, 40), "■ Anhalten", Rot)) AngAnhalten("von dir angehalten");
             }
-            else if (schript != null && Knopf(new Rect(x + 20f / 2, y, 300, 40), $"▶ Starten: {schript.Name}", Gruen) && !Tausch.Beschaeftigt)
+            else if (schript != null && Knopf(new Rect(x + 10f, y, 300, 40), $"▶ Starten: {schript.Name}", Gruen) && !Tausch.Beschaeftigt)
                 AngStarten();
             y += 50;
             foreach (var z in stand.Protokoll.Take(8))
             {
                 // Log lines stop at the content bottom instead of drawing over the frame.
                 if (y + 22 > inhaltUnten) break;
-                GUI.Label(new Rect(x + 20f / 2, y, breite, 22), (z.Am ?? "").Replace("T", " ") + "  " + z.Text, mittelGrau);
+                GUI.Label(new Rect(x + 10f, y, breite, 22), (z.Am ?? "").Replace("T", " ") + "  " + z.Text, mittelGrau);
                 y += 22;
             }
         }

@@ -78,7 +78,7 @@ namespace CMS21_Multiplayer
             if (wunsch.HasValue)
             {
                 if (Knopf(new Rect(x + 380f, y + 2f, 34f, 32f), "X", Grau)) ParkhausBucht.Wunsch = null;
-                GUI.Label(new Rect(x + 420f, y + 6f, Mathf.Max(60, 130), 24f),
+                GUI.Label(new Rect(x + 420f, y + 6f, 130f, 24f),
                     "einmal, Holen mit M am Eingang", mittelGrau);
             }
             y += 40f;
