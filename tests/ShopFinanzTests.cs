@@ -18,12 +18,12 @@ public class ShopFinanzTests
     private static Inventory Inventar => UnityEngine.Object.FindObjectOfType<Inventory>();
 
     // Ein Teil, das ein anderer Spieler in den Shop stellt (mit den Daten, aus denen die Zustellung es baut).
-    private string Angebot(string von, string teilId, string name, float zustand, int preis)
+    private string Angebot(string von, string teilId, string name, float zustand, int preis, string angaben = null)
     {
         string daten = Spiel.Serialisieren(new Item(teilId) { Condition = zustand, ConditionToShow = zustand });
         string id = (string)w.Als(von, HttpMethod.Post, "/api/angebote", "{\"art\":\"item\",\"teil_id\":\"" + teilId + "\",\"name\":\"" + name
             + "\",\"zustand\":" + zustand.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\"preis\":" + preis
-            + ",\"save_version\":" + Spiel.SaveVersion + ",\"daten\":\"" + daten + "\"}")["id"];
+            + ",\"save_version\":" + Spiel.SaveVersion + (angaben != null ? ",\"angaben\":" + angaben : "") + ",\"daten\":\"" + daten + "\"}")["id"];
         w.Als(von, HttpMethod.Post, "/api/tausch/" + id + "/abgegeben");
         return id;
     }
@@ -116,6 +116,12 @@ public class ShopFinanzTests
             w.Start.Befehl("klick Felge 33%");
             w.Bis("zurueckgeholt", 10, "klick Zurückholen");
             Assert.DoesNotContain(w.Als("ben", HttpMethod.Get, "/api/markt"), t => (string)t["id"] == meins);
+
+            // Dieselbe Felge in zwei Massen, gleicher Zustand und Preis: zwei Zeilen, je mit ihrem Mass.
+            Angebot("ben", "rim_1", "Felge", 0.44f, 9, "[[\"Felge\",\"15 Zoll\"]]");
+            Angebot("ben", "rim_1", "Felge", 0.44f, 9, "[[\"Felge\",\"17 Zoll\"]]");
+            Suchen("Felge");
+            Assert.Contains("Felge 44% - 15 Zoll", Sichtbar("Felge 44% - 17 Zoll"));
         }
         finally { Suchen(""); }
     }
