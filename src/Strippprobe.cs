@@ -379,10 +379,10 @@ namespace CMS21_Multiplayer
                 }
                 // Gruppe noch im Inventar?
                 bool rest = false;
-                var groups2 = inv.GetGroups();
+                var gruppenNachher = inv.GetGroups();
                 // The group is only reported if it is still in the inventory; it is not deleted
                 // here.
-                for (int j = 0; groups2 != null && j < groups2.Count && !rest; j++) if (groups2[j] != null && groups2[j].UID == best.UID) rest = true;
+                for (int j = 0; gruppenNachher != null && j < gruppenNachher.Count && !rest; j++) if (gruppenNachher[j] != null && gruppenNachher[j].UID == best.UID) rest = true;
                 MelonLogger.Msg($"Strippprobe Gruppe: nach FastMount {Zustand(ziel)} {Angaben(ziel).Split(',')[0]} | Kinder: {KinderText()} | {Schrauben(ziel)} | Gruppe #{best.UID} {(rest ? "NOCH im Inventar" : "weg")}");
                 Tausch.Meldung = $"Probe Gruppe: {ziel.id} – Ergebnis im Log. Bitte anschauen.";
                 // Fresh state is logged again 3 s later by EinbauNachpruefen.
@@ -576,23 +576,23 @@ namespace CMS21_Multiplayer
                         // The best matching item by condition is taken; its UID goes into genommen
                         // so the same item is never picked twice for one assembly.
                         Item Nimm(string stelle) { Item erg = null; var liste = inv.GetItems(); for (int i = 0; liste != null && i < liste.Count; i++) { Item x = liste[i]; if (x == null || genommen.Contains(x.UID) || AngKiste.FremdImInventar(x.UID) || !Passt(gi, stelle, x.ID)) continue; if (erg == null || x.Condition > erg.Condition) erg = x; } if (erg != null) genommen.Add(erg.UID); return erg; }
-                        var summe = Nimm(t.id);
-                        if (summe != null)
+                        var haupt = Nimm(t.id);
+                        if (haupt != null)
                         {
-                            var teile = new List<Item> { summe };
+                            var teile = new List<Item> { haupt };
                             foreach (var r in raeder)
                             {
                                 Item ri = Nimm(r.id);
                                 // A tire of the wrong size is given back to genommen and the best
                                 // unused tire of the rim's size is taken instead; if none exists
                                 // the slot stays empty.
-                                if (ri != null && Zusammenbau.IstFelge(summe) && Zusammenbau.IstReifen(ri) && ri.WheelData.Size != summe.WheelData.Size)
-                                { genommen.Remove(ri.UID); ri = null; var alle = inv.GetItems(); for (int i = 0; alle != null && i < alle.Count; i++) { Item x = alle[i]; if (x == null || genommen.Contains(x.UID) || AngKiste.FremdImInventar(x.UID) || !Zusammenbau.IstReifen(x) || x.WheelData.Size != summe.WheelData.Size || (ri != null && x.Condition <= ri.Condition)) continue; ri = x; } if (ri != null) genommen.Add(ri.UID); }
+                                if (ri != null && Zusammenbau.IstFelge(haupt) && Zusammenbau.IstReifen(ri) && ri.WheelData.Size != haupt.WheelData.Size)
+                                { genommen.Remove(ri.UID); ri = null; var alle = inv.GetItems(); for (int i = 0; alle != null && i < alle.Count; i++) { Item x = alle[i]; if (x == null || genommen.Contains(x.UID) || AngKiste.FremdImInventar(x.UID) || !Zusammenbau.IstReifen(x) || x.WheelData.Size != haupt.WheelData.Size || (ri != null && x.Condition <= ri.Condition)) continue; ri = x; } if (ri != null) genommen.Add(ri.UID); }
                                 if (ri != null) teile.Add(ri);
                             }
                             // A group is only built when at least one child item joined the main
                             // item; a lone item falls through to the single-part path below.
-                            if (teile.Count > 1) { best = Zusammenbau.Bauen(summe.ID, teile, out string warum); if (best == null) MelonLogger.Warning($"Einbau-Runde: Gruppe {summe.ID} nicht gebaut - {warum}"); }
+                            if (teile.Count > 1) { best = Zusammenbau.Bauen(haupt.ID, teile, out string warum); if (best == null) MelonLogger.Warning($"Einbau-Runde: Gruppe {haupt.ID} nicht gebaut - {warum}"); }
                         }
                     }
                     if (best != null)
@@ -602,16 +602,16 @@ namespace CMS21_Multiplayer
                         var vor = rTeile.Where(x => x.IsUnmounted).ToList();
                         // je Unterteil der Baugruppe (ItemList[1..n]) das passende Kind-Teil vorbelegen
                         var belegt = new Dictionary<int, PartScript>();
-                        var kinder2 = raeder.ToList();
+                        var freieRaeder = raeder.ToList();
                         for (int n = 1; best.ItemList != null && n < best.ItemList.Count; n++)
                         {
                             var it = best.ItemList[n];
                             if (it == null) continue;
-                            var pass = kinder2.FirstOrDefault(x => Passt(gi, x.id, it.ID))
-                                ?? (Zusammenbau.IstReifen(it) ? kinder2.FirstOrDefault(x => x.id != null && (x.id.StartsWith("tire_") || x.id.StartsWith("t_tire_"))) : null);
+                            var pass = freieRaeder.FirstOrDefault(x => Passt(gi, x.id, it.ID))
+                                ?? (Zusammenbau.IstReifen(it) ? freieRaeder.FirstOrDefault(x => x.id != null && (x.id.StartsWith("tire_") || x.id.StartsWith("t_tire_"))) : null);
                             // Each child part is reserved for one group entry only and gets its ID
                             // set before mounting, so FastMount shows the right variant.
-                            if (pass != null) { kinder2.Remove(pass); belegt[n] = pass; Kennung(pass, it.ID); }
+                            if (pass != null) { freieRaeder.Remove(pass); belegt[n] = pass; Kennung(pass, it.ID); }
                         }
                         if (best.ItemList != null && best.ItemList.Count > 0 && best.ItemList[0] != null) Kennung(t, best.ItemList[0].ID);
                         // SelectedToMount must be set before FastMount and cleared right after;
@@ -643,8 +643,8 @@ namespace CMS21_Multiplayer
                         }
                         // liegt die Gruppe danach noch im Inventar, selbst loeschen (sonst doppelt)
                         bool gruppeNoch = false;
-                        var groups3 = inv.GetGroups();
-                        for (int j = 0; groups3 != null && j < groups3.Count && !gruppeNoch; j++) if (groups3[j] != null && groups3[j].UID == best.UID) gruppeNoch = true;
+                        var gruppenNachher = inv.GetGroups();
+                        for (int j = 0; gruppenNachher != null && j < gruppenNachher.Count && !gruppeNoch; j++) if (gruppenNachher[j] != null && gruppenNachher[j].UID == best.UID) gruppeNoch = true;
                         if (gruppeNoch) inv.DeleteGroup(best.UID);
                         MelonLogger.Msg($"Einbau-Runde {rDurchgang}: {rPfad[t]} Gruppe {Zusammenbau.GruppeText(best)} -> {Zustand(t)} | {string.Join(", ", text)}");
                         rRein++;
@@ -652,46 +652,46 @@ namespace CMS21_Multiplayer
                         continue;
                     }
                     // Einzelteil: bestes passendes Inventarteil (auch Tuning-Variante)
-                    Item it2 = null;
+                    Item einzelteil = null;
                     var its = inv.GetItems();
                     for (int j = 0; its != null && j < its.Count; j++)
                     {
                         Item x = its[j];
                         if (x == null || AngKiste.FremdImInventar(x.UID)) continue;
                         if (!Passt(gi, t.id, x.ID)) continue;
-                        if (it2 == null || x.Condition > it2.Condition) it2 = x;
+                        if (einzelteil == null || x.Condition > einzelteil.Condition) einzelteil = x;
                     }
                     // Once a path is in rFehlt it is never tried again in this round, even if a
                     // matching item turns up in the inventory later.
-                    if (it2 == null) { rFehlt.Add(rPfad[t]); continue; }
-                    Kennung(t, it2.ID);
-                    gscript.SelectedToMount = it2;
+                    if (einzelteil == null) { rFehlt.Add(rPfad[t]); continue; }
+                    Kennung(t, einzelteil.ID);
+                    gscript.SelectedToMount = einzelteil;
                     t.FastMount();
                     gscript.SelectedToMount = null;
                     SchraubenFest(t);
                     t.ShowMountAnimation();
-                    t.SetCondition(it2.Condition, true);
-                    t.IsExamined = it2.IsExamined;
+                    t.SetCondition(einzelteil.Condition, true);
+                    t.IsExamined = einzelteil.IsExamined;
                     // liegt das Item danach noch im Inventar, selbst loeschen (sonst doppelt)
                     bool noch = false;
-                    var its2 = inv.GetItems();
+                    var nachher = inv.GetItems();
                     // Searched by UID, not by ID, so another item of the same kind in the
                     // inventory is not deleted.
-                    for (int j = 0; its2 != null && j < its2.Count && !noch; j++) if (its2[j] != null && its2[j].UID == it2.UID) noch = true;
-                    if (noch) inv.Delete(it2);
-                    MelonLogger.Msg($"Einbau-Runde {rDurchgang}: {rPfad[t]} mit {it2.ID}#{it2.UID} {it2.Condition:0.000}{(noch ? " (selbst geloescht)" : "")} -> {Zustand(t)}");
+                    for (int j = 0; nachher != null && j < nachher.Count && !noch; j++) if (nachher[j] != null && nachher[j].UID == einzelteil.UID) noch = true;
+                    if (noch) inv.Delete(einzelteil);
+                    MelonLogger.Msg($"Einbau-Runde {rDurchgang}: {rPfad[t]} mit {einzelteil.ID}#{einzelteil.UID} {einzelteil.Condition:0.000}{(noch ? " (selbst geloescht)" : "")} -> {Zustand(t)}");
                     rRein++;
                     rWeiter = true;
                 }
                 // Each pass walks every part once; after a pass that mounted something another
-                // pass starts, capped at ProBild (40) passes, so a chain of parents and blockers
+                // pass starts, capped at 40 passes, so a chain of parents and blockers
                 // deeper than 40 levels stops with parts still out.
-                if (rWeiter && rDurchgang < ProBild) { rDurchgang++; rWeiter = false; return; }
-                int noch2 = rTeile.Count(t => t.IsUnmounted);
+                if (rWeiter && rDurchgang < 40) { rDurchgang++; rWeiter = false; return; }
+                int nochAus = rTeile.Count(t => t.IsUnmounted);
                 var ids = rTeile.Where(t => t.IsUnmounted && rFehlt.Contains(rPfad[t])).Select(t => t.id).Distinct().OrderBy(x => x).ToList();
-                MelonLogger.Msg($"Einbau-Runde fertig: {rRein} eingebaut in {rDurchgang} Durchgaengen, {rUhr.ElapsedMilliseconds} ms, noch AUS {noch2}, fehlt im Inventar {ids.Count}: {string.Join(", ", ids)}");
+                MelonLogger.Msg($"Einbau-Runde fertig: {rRein} eingebaut in {rDurchgang} Durchgaengen, {rUhr.ElapsedMilliseconds} ms, noch AUS {nochAus}, fehlt im Inventar {ids.Count}: {string.Join(", ", ids)}");
                 foreach (var t in rTeile.Where(t => t.IsUnmounted && !rFehlt.Contains(rPfad[t]))) MelonLogger.Msg($"Einbau-Runde: wartet {rPfad[t]} (Eltern {(rEltern[t] == null ? "-" : rEltern[t].id)}, sitzt auf {string.Join(", ", rSitztAuf.TryGetValue(t, out var s) ? s.Where(x => x.IsUnmounted).Select(x => x.id) : new string[0])})");
-                Tausch.Meldung = $"Einbau-Runde: {rRein} Teile eingebaut, {ids.Count} fehlen im Inventar, noch {noch2} AUS – Details im Log.";
+                Tausch.Meldung = $"Einbau-Runde: {rRein} Teile eingebaut, {ids.Count} fehlen im Inventar, noch {nochAus} AUS – Details im Log.";
                 rTeile = null;
             }
             catch (Exception ex) { MelonLogger.Warning($"Einbau-Runde: {ex}"); Tausch.Meldung = $"Einbau-Runde: Fehler {ex.Message}"; rTeile = null; }
@@ -796,10 +796,10 @@ namespace CMS21_Multiplayer
                 }
                 int itemsNach = Spiel.Inventar()?.GetItems()?.Count ?? -1;
                 int gruppenNach = Spiel.Inventar()?.GetGroups()?.Count ?? -1;
-                int ausNach = 0;
-                // Counts the parts still mounted, despite the name.
-                for (int i = 0; teile != null && i < teile.Length; i++) if (teile[i] != null && !teile[i].IsUnmounted) ausNach++;
-                var text = $"{frei.Count} frei, {gemacht} ausgebaut, {blieb} blieben drin; noch {ausNach} eingebaut; " +
+                int nochEingebaut = 0;
+                // Counts the parts still mounted.
+                for (int i = 0; teile != null && i < teile.Length; i++) if (teile[i] != null && !teile[i].IsUnmounted) nochEingebaut++;
+                var text = $"{frei.Count} frei, {gemacht} ausgebaut, {blieb} blieben drin; noch {nochEingebaut} eingebaut; " +
                     $"Inventar {itemsVor}->{itemsNach} Teile, {gruppenVor}->{gruppenNach} Gruppen; {(Time.realtimeSinceStartup - t0) * 1000:0} ms";
                 MelonLogger.Msg("Strippprobe Runde: " + text);
                 Tausch.Meldung = "Probe Runde: " + text;
@@ -931,7 +931,7 @@ namespace CMS21_Multiplayer
                 if (neu) car.CachePartScripts();
                 var teile = car.GetPartScriptCache();
                 var jetzt = new Dictionary<string, string>();
-                var ob = new Dictionary<string, PartScript>();
+                var teilNachPfad = new Dictionary<string, PartScript>();
                 for (int i = 0; teile != null && i < teile.Length; i++)
                 {
                     var ps = teile[i];
@@ -940,9 +940,9 @@ namespace CMS21_Multiplayer
                     // Example: the second part with path "a/b" at index 7 is stored as "a/b#7";
                     // the key depends on the index, so a reordered cache shows up as "neu" and
                     // "weg".
-                    if (ob.ContainsKey(p)) p += "#" + i; // gleiche Stelle doppelt: Zaehler dran, sonst ist der aeltere Eintrag weg
+                    if (teilNachPfad.ContainsKey(p)) p += "#" + i; // gleiche Stelle doppelt: Zaehler dran, sonst ist der aeltere Eintrag weg
                     jetzt[p] = Zustand(ps);
-                    ob[p] = ps;
+                    teilNachPfad[p] = ps;
                 }
                 if (neu)
                 {
@@ -950,14 +950,14 @@ namespace CMS21_Multiplayer
                     MelonLogger.Msg($"Strippprobe: {auto} auf Hebebuehne 1, {jetzt.Count} Teile " +
                         $"({jetzt.Values.Count(v => v.StartsWith("ein"))} eingebaut, {jetzt.Values.Count(v => v.EndsWith("frei") && v.StartsWith("ein"))} frei)");
                     foreach (var kv in jetzt.OrderBy(x => x.Key))
-                        MelonLogger.Msg($"Strippprobe:   {kv.Key} | {kv.Value} | {Angaben(ob[kv.Key])}");
+                        MelonLogger.Msg($"Strippprobe:   {kv.Key} | {kv.Value} | {Angaben(teilNachPfad[kv.Key])}");
                 }
                 else
                 {
                     foreach (var kv in jetzt.Where(x => stand.TryGetValue(x.Key, out var a) && a != x.Value))
-                        MelonLogger.Msg($"Strippprobe: {kv.Key} {stand[kv.Key]} -> {kv.Value} | {Angaben(ob[kv.Key])}");
+                        MelonLogger.Msg($"Strippprobe: {kv.Key} {stand[kv.Key]} -> {kv.Value} | {Angaben(teilNachPfad[kv.Key])}");
                     foreach (var kv in jetzt.Where(x => !stand.ContainsKey(x.Key)))
-                        MelonLogger.Msg($"Strippprobe: neu {kv.Key} {kv.Value} | {Angaben(ob[kv.Key])}");
+                        MelonLogger.Msg($"Strippprobe: neu {kv.Key} {kv.Value} | {Angaben(teilNachPfad[kv.Key])}");
                     foreach (var kv in stand.Where(x => !jetzt.ContainsKey(x.Key)))
                         MelonLogger.Msg($"Strippprobe: weg {kv.Key} ({kv.Value})");
                 }
