@@ -31,20 +31,20 @@ namespace CMS21_Multiplayer
             if (park == null) return null;
 
             // Leere Plätze zuerst (höchstens 5), dann belegte (höchstens 3).
-            var fremde = new List<int>();
-            var eigene = new List<int>();
+            var leere = new List<int>();
+            var belegte = new List<int>();
             // The scan stops as soon as both quotas are full, so on a large garage at most 8
             // templates are tried. Example: empties at slots 0, 2 and 4 plus occupied slots 1 and
             // 3 give the order 0, 2, 4, 1, 3.
-            for (int i = 0; i < park.Length && (fremde.Count < 5 || eigene.Count < 3); i++)
+            for (int i = 0; i < park.Length && (leere.Count < 5 || belegte.Count < 3); i++)
             {
                 if (park[i] == null) continue;
-                if (!Belegt(park[i])) { if (fremde.Count < 5) fremde.Add(i); }
-                else if (eigene.Count < 3) eigene.Add(i);
+                if (!Belegt(park[i])) { if (leere.Count < 5) leere.Add(i); }
+                else if (belegte.Count < 3) belegte.Add(i);
             }
             // Empty slots come first in the try order. An empty template is the preferred base,
             // and only an empty one may become the fallback.
-            var reihenfolge = fremde.Concat(eigene);
+            var reihenfolge = leere.Concat(belegte);
 
             NewCarData vorlage = null;
             int nummer = -1;
@@ -66,9 +66,9 @@ namespace CMS21_Multiplayer
                     if (echo == daten)
                     {
                         // When the very first empty template already matches, nothing is logged,
-                        // because that is the expected case. When fremde is empty, FirstOrDefault
+                        // because that is the expected case. When leere is empty, FirstOrDefault
                         // gives 0, and slot 0 is then occupied, so !leer still makes it log.
-                        if (nr != fremde.FirstOrDefault() || !leer)
+                        if (nr != leere.FirstOrDefault() || !leer)
                             MelonLogger.Msg($"Auto aufgebaut mit Vorlage Parkhaus {nr} " +
                                             $"({(leer ? "leer" : "belegt")}), Gegenprobe gleich.");
                         return auto;
@@ -399,7 +399,7 @@ namespace CMS21_Multiplayer
             }
             catch (Exception e) { MelonLogger.Warning("Bauwerte Motor: " + e.Message); }
 
-            var byX = new Dictionary<int, List<PartScript>>();
+            var jeWurzel = new Dictionary<int, List<PartScript>>();
             // FindObjectsOfTypeAll also returns assets and prefabs. The scene check below keeps
             // only instances that live in the scene.
             var alle = UnityEngine.Resources.FindObjectsOfTypeAll(Il2CppType.Of<PartScript>());
@@ -415,12 +415,12 @@ namespace CMS21_Multiplayer
                 // Grouping by the instance ID of the root separates cars of the same model. More
                 // than one group means the parts cannot be told apart.
                 int x = p.transform.root.gameObject.GetInstanceID();
-                if (!byX.ContainsKey(x)) byX[x] = new List<PartScript>();
-                byX[x].Add(p);
+                if (!jeWurzel.ContainsKey(x)) jeWurzel[x] = new List<PartScript>();
+                jeWurzel[x].Add(p);
             }
-            if (byX.Count != 1)
+            if (jeWurzel.Count != 1)
             {
-                b.Fehler = byX.Count == 0
+                b.Fehler = jeWurzel.Count == 0
                     ? "Teile des Autos nicht gefunden."
                     : "Dieses Modell steht mehrmals in der Werkstatt - die anderen bitte ins Parkhaus.";
                 return b;
@@ -428,7 +428,7 @@ namespace CMS21_Multiplayer
 
             var summen = new Dictionary<string, float>();
             var zahl = new Dictionary<string, int>();
-            foreach (var p in byX.Values.First())
+            foreach (var p in jeWurzel.Values.First())
             {
                 // Unmounted parts are only counted and do not go into the average condition.
                 if (p.IsUnmounted) { b.TeileAus++; continue; }
@@ -474,13 +474,13 @@ namespace CMS21_Multiplayer
             {
                 var dd = auto.DamageRotationData;
                 if (dd == null) return;
-                w["Unterseite"] = (object)dd.baseDamage;
-                w["Griffstueck"] = (object)dd.handleDamage;
-                w["Interieurteile"] = (object)dd.interiorDamage;
-                w["Deckel"] = (object)dd.lidDamage;
+                w["Unterseite"] = dd.baseDamage;
+                w["Griffstueck"] = dd.handleDamage;
+                w["Interieurteile"] = dd.interiorDamage;
+                w["Deckel"] = dd.lidDamage;
             });
 
-            Frage("Farbe", () => w["Nachlackierung"] = (object)new List<string> { "metallic", "unifarben" });
+            Frage("Farbe", () => w["Nachlackierung"] = new List<string> { "metallic", "unifarben" });
 
             Frage("Etappen", () =>
             {
@@ -520,7 +520,7 @@ namespace CMS21_Multiplayer
                         zuege[art] = (zuege.TryGetValue(art, out int v) ? v : 0) + 1;
                     }
                 else Frage("Etappen", () => { throw new InvalidOperationException("keiner der Pfade liefert eine Liste"); });
-                w["Etappen"] = (object)zuege;
+                w["Etappen"] = zuege;
             });
 
             Frage("Fluessigkeiten", () =>
@@ -534,7 +534,7 @@ namespace CMS21_Multiplayer
                 if (fl.WindshieldWasherFluidLevel == MaxFluidsLevel.Full) lr.Add("ScheibenwischwasserMax");
                 if (fl.CoolantLevel == MaxFluidsLevel.Empty) lr.Add("KuehlfluessigkeitMin");
                 if (fl.WindshieldWasherFluidLevel == MaxFluidsLevel.Empty) lr.Add("ScheibenwischwasserMin");
-                w["Fluessigkeiten"] = (object)lr;
+                w["Fluessigkeiten"] = lr;
             });
 
             Frage("Karosserie/Schilder", () =>
@@ -577,8 +577,8 @@ namespace CMS21_Multiplayer
                 // already read the finished dictionary r.
                 r["BonusQuadraturRest"] = Bonusquadratur(auto, r);
                 r["BonusQuadraturRest"] = (int)r["BonusQuadraturRest"]
-                    + (int)HinGeklebt(auto, bm);
-                w["Automarkantenzahl"] = (object)r;
+                    + HinGeklebt(auto, bm);
+                w["Automarkantenzahl"] = r;
 
                 // Not every body type has every marking. For flock carbon, these three secondary
                 // values are marked as outside the schema.
@@ -599,7 +599,7 @@ namespace CMS21_Multiplayer
                     case 4: stufe = "sehr sauber"; break;
                     default: stufe = "ungewaschen"; break;
                 }
-                w["WaschglanzJumboStufe"] = (object)stufe;
+                w["WaschglanzJumboStufe"] = stufe;
             });
 
             MelonLogger.Msg($"Fertig-Werte {auto.carToLoad} Platz {stellplatz}: " +
@@ -637,16 +637,16 @@ namespace CMS21_Multiplayer
             var cl = AutoAufStellplatz(stellplatz);
             // Customer cars cannot be sold, so they have no sale value.
             if (cl == null || cl.customerCar) return null;
-            CarSummaryTab bla = null;
+            CarSummaryTab datenblatt = null;
             var alle = UnityEngine.Resources.FindObjectsOfTypeAll(Il2CppType.Of<CarSummaryTab>());
             for (int i = 0; alle != null && i < alle.Length; i++)
             {
                 var t = alle[i]?.TryCast<CarSummaryTab>();
                 // Only a summary tab that lives in the scene is used. Prefab copies would not give
                 // a real value.
-                if (t != null && t.gameObject.scene.IsValid()) { bla = t; break; }
+                if (t != null && t.gameObject.scene.IsValid()) { datenblatt = t; break; }
             }
-            if (bla == null)
+            if (datenblatt == null)
             {
                 MelonLogger.Warning("Verkaufswert: Datenblatt nicht gefunden");
                 return null;
@@ -655,11 +655,11 @@ namespace CMS21_Multiplayer
             {
                 // SetupForSell fills the tab with the game's own figures for this car. The price
                 // is read, not calculated here.
-                bla.SetupForSell(cl);
+                datenblatt.SetupForSell(cl);
                 var w = new Verkaufswert
                 {
-                    Wert = bla.sellPrice,
-                    Bonus = bla.restorationBonus,
+                    Wert = datenblatt.sellPrice,
+                    Bonus = datenblatt.restorationBonus,
                     Grundpreis = cl.GetCarPrice(),
                     Mechanik = cl.GetPartsGlobalCondition(),
                     Karosserie = cl.GetBodyCondition(),
