@@ -141,11 +141,11 @@ namespace CMS21_Multiplayer
 				// Each distinct change line is logged only once per session.
 				if (radmassGemeldet.Add(zeile)) MelonLogger.Msg(zeile);
 			}
-			int lageInGruppe = z.ZaehltGruppen ? v.LagerGruppe.Count(t => t.Id == z.Id && PasstMass(t, z)) : 0;
+			int lagerInGruppe = z.ZaehltGruppen ? v.LagerGruppe.Count(t => t.Id == z.Id && PasstMass(t, z)) : 0;
 			z.ImInventar = inv; z.ImLager = lag; z.InGruppe = grp;
 			// Stock inside groups is capped at what is still missing after inventory and storage,
 			// never below zero; with Menge 4, inventory 1 and storage 1, at most 2 count.
-			z.LagerInGruppe = Math.Min(lageInGruppe, Math.Max(0, z.Menge - inv - lag));
+			z.LagerInGruppe = Math.Min(lagerInGruppe, Math.Max(0, z.Menge - inv - lag));
 		}
 		private static void RadBestandNachMass(FahrzeugInfo fahrzeug)
 		{
@@ -298,7 +298,7 @@ namespace CMS21_Multiplayer
 					: (teilId.StartsWith("rim_") || teilId.StartsWith("tire_")) ? "Raeder" : "Gruppen";
 			// Results are cached per ID, but a lookup that finds no record or throws is not
 			// cached, so it is tried again later.
-			if (kategorien.TryGetValue(teilId, out string hart)) return hart;
+			if (kategorien.TryGetValue(teilId, out string gemerkt)) return gemerkt;
 			string k = "Sonstiges";
 			try
 			{

@@ -143,14 +143,14 @@ namespace CMS21_Multiplayer
             var liste = new List<KeyValuePair<string, string>>();
             try
             {
-                int keilometer = -1;
+                int kilometer = -1;
                 CarFrom woher = 0;
                 string motor = null, teile = null;
                 if (t.AufStellplatz)
                 {
                     var auto = AutoAufStellplatz(t.Stellplatz);
                     if (auto == null) return liste;
-                    keilometer = auto.CarInfoData.Mileage;
+                    kilometer = auto.CarInfoData.Mileage;
                     woher = auto.CarInfoData.CarFrom;
                     motor = auto.EngineParams.EngineSwap;
                     if (String.IsNullOrEmpty(motor)) motor = auto.EngineParams.Type;
@@ -184,7 +184,7 @@ namespace CMS21_Multiplayer
                     // empty list is not called a bare body.
                     teile = teileAnzahl > 0 && teileVerbaut * 10 <= teileAnzahl
                         ? NurKarosserie : teileVerbaut + " verbaut";
-                    keilometer = mein.CarInfoData.Mileage;
+                    kilometer = mein.CarInfoData.Mileage;
                     woher = mein.CarInfoData.CarFrom;
                     motor = mein.engineSwap;
                     if (String.IsNullOrEmpty(motor))
@@ -195,7 +195,7 @@ namespace CMS21_Multiplayer
                 }
                 // Mileage is written with apostrophes as thousands separators, so 123456 becomes
                 // "123'456". A value of -1 means no mileage was read, and no line is added.
-                if (keilometer >= 0) liste.Add(new KeyValuePair<string, string>("Kilometer", keilometer.ToString("#,0", CultureInfo.InvariantCulture).Replace(",", "'")));
+                if (kilometer >= 0) liste.Add(new KeyValuePair<string, string>("Kilometer", kilometer.ToString("#,0", CultureInfo.InvariantCulture).Replace(",", "'")));
                 string h;
                 if (herkunft.TryGetValue(woher, out h)) liste.Add(new KeyValuePair<string, string>("Herkunft", h));
 
@@ -505,22 +505,22 @@ namespace CMS21_Multiplayer
                     if (getuntJetzt) { getunt.Add(teil.name + "=" + teil.TunedID); continue; }
                     // "car_gauntlet-cone" trifft auch "cone2" (Shop-Praefix "cone", Nummer 2) -
                     // daher ueber das Endmuster: nur Zahlen dahinter
-                    string ohne = vorn + teil.name;
+                    string grundId = vorn + teil.name;
                     // The pattern is anchored at both ends and allows only digits after the
                     // escaped name. A plain prefix test would also match an entry that merely
                     // continues the name with more letters. Regex.Escape keeps dots or plus signs
                     // in a part name from acting as pattern syntax.
-                    var endmuster = new Regex("^" + Regex.Escape(ohne) + "([0-9]+)$");
+                    var endmuster = new Regex("^" + Regex.Escape(grundId) + "([0-9]+)$");
                     foreach (string eintrag in sichtbar)
                     {
                         var m = endmuster.Match(eintrag);
                         if (!m.Success) continue;
                         PartProperty preisteil = null, postenteil = null;
                         try { preisteil = gi == null ? null : gi.GetItemPropertyCached(eintrag);
-                             postenteil = gi == null ? null : gi.GetItemPropertyCached(ohne); }
+                             postenteil = gi == null ? null : gi.GetItemPropertyCached(grundId); }
                         catch (Exception) { }
                         string anzeige = postenteil != null && !String.IsNullOrEmpty(postenteil.ID)
-                            ? Karosseriename(gi, postenteil, ohne) : teil.name;
+                            ? Karosseriename(gi, postenteil, grundId) : teil.name;
                         var tun = new EinkaufInfo { Id = eintrag, Name = anzeige + " - Variante " + m.Groups[1].Value,
                             Menge = 1, Preis = preisteil == null ? 0 : preisteil.Price,
                             Art = "body", Wahl = true, Gruppe = anzeige,
@@ -584,7 +584,7 @@ namespace CMS21_Multiplayer
                 foreach (var z in ausMit.OrderBy(k => k.Key))
                     MelonLogger.Msg("  " + z.Value + "x " + z.Key);
                 // Teile, die an einem ausgebauten Teil haengen, selbst aber nicht ausgebaut sind
-                var hangt = new Dictionary<string, int>();
+                var haengt = new Dictionary<string, int>();
                 foreach (PartScript t in teile)
                 {
                     PartScript vater = null;
@@ -594,9 +594,9 @@ namespace CMS21_Multiplayer
                     if (vater == null || t.IsUnmounted || !vater.IsUnmounted) continue;
                     string zeile = t.id + " (" + Klarname(t.id) + ") hängt an ausgebautem " + vater.id + " (" + Klarname(vater.id) + ")";
                     int v;
-                    hangt[zeile] = (hangt.TryGetValue(zeile, out v) ? v : 0) + 1;
+                    haengt[zeile] = (haengt.TryGetValue(zeile, out v) ? v : 0) + 1;
                 }
-                foreach (var z in hangt.OrderBy(k => k.Key))
+                foreach (var z in haengt.OrderBy(k => k.Key))
                     MelonLogger.Msg("  nicht gezaehlt " + z.Value + "x " + z.Key);
                 foreach (var g in teile.Where(KleinteilOhneModell).GroupBy(t => TeilZustand(t)).OrderBy(x => x.Key))
                     MelonLogger.Msg("  Kolbenring-Teil " + g.Count() + "x " + g.Key + " (" + Klarname(g.First().id) + ")");

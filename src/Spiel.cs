@@ -90,13 +90,13 @@ namespace CMS21_Multiplayer
             {
                 UnhollowerBaseLib.Il2CppReferenceArray<UnityEngine.Object> inv =
                     UnityEngine.Object.FindObjectsOfType(UnhollowerRuntimeLib.Il2CppType.Of<Inventory>());
-                UnhollowerBaseLib.Il2CppReferenceArray<UnityEngine.Object> lauf =
+                UnhollowerBaseLib.Il2CppReferenceArray<UnityEngine.Object> spielInv =
                     UnityEngine.Object.FindObjectsOfType(UnhollowerRuntimeLib.Il2CppType.Of<GameInventory>());
                 Inventory fuehrend = Inventar();
                 // -1 means no inventory was found, as distinct from an empty one with 0 entries.
                 int teile = fuehrend?.GetItems()?.Count ?? -1;
                 int grup = fuehrend?.GetGroups()?.Count ?? -1;
-                return string.Format("Inventory {0}x, GameInventory {1}x, ", inv?.Length ?? 0, lauf?.Length ?? 0)
+                return string.Format("Inventory {0}x, GameInventory {1}x, ", inv?.Length ?? 0, spielInv?.Length ?? 0)
                      + string.Format("darin {0} Teile und {1} Baugruppen", teile, grup);
             }
             catch (Exception e) { return "nicht lesbar: " + e.Message; }
@@ -284,15 +284,15 @@ namespace CMS21_Multiplayer
             }
             // 2 lies above any condition in 0..1 and marks "no required part found"; anything
             // above 1.5 is reported as null.
-            float bestZ = 2f;
-            EngineStandLogic zust = Finde<EngineStandLogic>();
-            HashSet<string> solBlatt = new HashSet<string>(soll.Select(p => p.Key));
+            float minZustand = 2f;
+            EngineStandLogic staender = Finde<EngineStandLogic>();
+            HashSet<string> sollIds = new HashSet<string>(soll.Select(p => p.Key));
             // Only mounted parts whose plain id is on the required list count toward the worst
             // condition.
-            foreach (var teil in zust.engineGameObject.GetComponentsInChildren<PartScript>(true))
+            foreach (var teil in staender.engineGameObject.GetComponentsInChildren<PartScript>(true))
             {
-                if (teil == null || string.IsNullOrEmpty(teil.id) || teil.IsUnmounted || !solBlatt.Contains(OhneStelle(teil.id))) continue;
-                bestZ = Math.Min(bestZ, teil.Condition);
+                if (teil == null || string.IsNullOrEmpty(teil.id) || teil.IsUnmounted || !sollIds.Contains(OhneStelle(teil.id))) continue;
+                minZustand = Math.Min(minZustand, teil.Condition);
             }
             // This counts every tuned part that is mounted, including surplus ones and kinds not
             // on the required list.
@@ -303,7 +303,7 @@ namespace CMS21_Multiplayer
             bericht["fehlt"] = fehlt.Take(40).ToList();
             // The worst condition is clamped to 0..1 and rounded to four places, e.g. 0.73456
             // becomes 0.7346.
-            bericht["zustand_min"] = bestZ > 1.5f ? null : (object)Math.Round((double)Math.Max(0f, Math.Min(1f, bestZ)), 4);
+            bericht["zustand_min"] = minZustand > 1.5f ? null : (object)Math.Round((double)Math.Max(0f, Math.Min(1f, minZustand)), 4);
             bericht["tunebar"] = tunebar;
             bericht["getunt"] = getunt;
             bericht["tuning_teile"] = ueberzaehlig;
@@ -450,7 +450,7 @@ namespace CMS21_Multiplayer
                 soll = soll.Where(paar => karte.ContainsKey("t_" + paar.Key))
                            .Select(paar => new KeyValuePair<string, int>("t_" + paar.Key, paar.Value)).ToList();
             }
-            GameInventory laufw = Finde<GameInventory>();
+            GameInventory spielInv = Finde<GameInventory>();
             Dictionary<string, int> bestaende = BestandZaehlen(false);
             Dictionary<string, int> lager = BestandZaehlen(true);
             foreach (var paar in soll)
@@ -460,7 +460,7 @@ namespace CMS21_Multiplayer
                 int fehlt = paar.Value - da;
                 if (fehlt <= 0) continue;
                 PartProperty pr = null;
-                try { pr = laufw?.GetItemPropertyCached(paar.Key); } catch (Exception) { }
+                try { pr = spielInv?.GetItemPropertyCached(paar.Key); } catch (Exception) { }
                 info.Fehlt.Add(new EinkaufInfo
                 {
                     Id = paar.Key,
