@@ -476,13 +476,13 @@ namespace CMS21_Multiplayer
         public static float Angezeigt(Item it)
         {
             if (it == null) return 0f;
-            float likeNew = it.Condition;
+            float zustand = it.Condition;
             float dent;
             try { dent = it.Dent; }
-            catch (Exception) { return likeNew; }   // altes Stueck ohne das Feld
+            catch (Exception) { return zustand; }   // altes Stueck ohne das Feld
             // Example: condition 0.9 and dent 0.6 show 0.6; a dent of 0 or at most 0.001 counts as
             // not set.
-            return dent > 0.001f && dent < likeNew ? dent : likeNew;
+            return dent > 0.001f && dent < zustand ? dent : zustand;
         }
 
         /// <summary>Reicht der Zustand fürs Lager? Grenze 0 nimmt alles.</summary>
@@ -677,19 +677,19 @@ namespace CMS21_Multiplayer
                     RegalNeuZeichnen(aktiv);
                     return $"Das Kauffenster zeigt {b.itemID} statt {id} - nichts gekauft.";
                 }
-                int preis0 = Mathf.RoundToInt(b.currentPrice);
+                int fensterPreis = Mathf.RoundToInt(b.currentPrice);
                 // Checked against the window price before buying, so a purchase the player cannot
                 // afford is refused with a message.
-                if (vorher < preis0)
+                if (vorher < fensterPreis)
                 {
                     RegalNeuZeichnen(aktiv);
-                    return $"{name} kostet {preis0} CR, du hast {vorher} CR.";
+                    return $"{name} kostet {fensterPreis} CR, du hast {vorher} CR.";
                 }
                 b.BuyItem();
                 // The amount paid is read from the change in money, not from the window price, so
                 // it is what the game actually took.
                 bezahlt = vorher - GlobalData.PlayerMoney;
-                MelonLogger.Msg($"Kauf {id}: Fensterpreis {preis0}, bezahlt {bezahlt}, Konto {GlobalData.PlayerMoney}");
+                MelonLogger.Msg($"Kauf {id}: Fensterpreis {fensterPreis}, bezahlt {bezahlt}, Konto {GlobalData.PlayerMoney}");
                 RegalNeuZeichnen(aktiv);
                 return null;
             }

@@ -715,11 +715,11 @@ namespace CMS21_Multiplayer
                 try { statisch = Warehouse.amountOfUnlockedWarehouses; } catch (System.Exception) { }
                 LagerKnoepfeZaehlen();
                 // If the unit-change window has not been seen open yet, 6 buttons are assumed.
-                int wo = lagerKnoepfe > 0 ? lagerKnoepfe : 6;
+                int knoepfe = lagerKnoepfe > 0 ? lagerKnoepfe : 6;
                 // The result is the static unlocked count capped by the number of buttons, and it
                 // is never below 1. For example, static 4 with 6 buttons gives 4; static 0 with no
                 // buttons counted gives 6.
-                lagerFrei = System.Math.Max(1, statisch > 0 ? System.Math.Min(statisch, wo) : wo);
+                lagerFrei = System.Math.Max(1, statisch > 0 ? System.Math.Min(statisch, knoepfe) : knoepfe);
                 // The result is logged only when it changes, so the log is not repeated every 2
                 // seconds.
                 if (lagerFrei != lagerFreiGemeldet)

@@ -226,7 +226,7 @@ namespace CMS21_Multiplayer
             // window and a filled shelf nothing is probed.
             if (shop == null || tmpl == null)
                 return "Radprobe: Kauffenster nicht in der Szene";
-            var ausgang = UiLesen();
+            var uiVor = UiLesen();
             foreach (string id in ids)
             {
                 try
@@ -284,8 +284,8 @@ namespace CMS21_Multiplayer
             // PrepareForItem hat das sichtbare Regal entvalert, die Zeilen bleiben bis zum Neuzeichnen stehen.
             RegalNeuZeichnen(seiten);
             var danach = UiLesen();
-            if (danach.Block != ausgang.Block || danach.RaycasterFlag != ausgang.RaycasterFlag)
-                UiZurueck(ausgang, "Radprobe");
+            if (danach.Block != uiVor.Block || danach.RaycasterFlag != uiVor.RaycasterFlag)
+                UiZurueck(uiVor, "Radprobe");
             return "Radprobe: " + string.Join(", ", items) + " - siehe Log.";
         }
 
@@ -362,15 +362,15 @@ namespace CMS21_Multiplayer
         // Die Zeile des angesehenen Artikels, sonst der erste belegte Platz im Regal
         private static CMS.UI.Logic.Shop.ShopItem Regalzeile(CMS.UI.Logic.Shop.PartsPageManager seiten, CMS.UI.Windows.ShopBuyWindow shop)
         {
-            var platze = seiten?.shopItems;
-            if (platze == null)
+            var plaetze = seiten?.shopItems;
+            if (plaetze == null)
                 return null;
             CMS.UI.Logic.Shop.ShopItem erster = null;
             // Empty slots and entries that are not a ShopItem are skipped; if no row matches the
             // window's itemID, the first occupied row is returned.
-            for (int i = 0; i < platze.Length; i++)
+            for (int i = 0; i < plaetze.Length; i++)
             {
-                var kandidat = platze[i]?.TryCast<CMS.UI.Logic.Shop.ShopItem>();
+                var kandidat = plaetze[i]?.TryCast<CMS.UI.Logic.Shop.ShopItem>();
                 if (kandidat == null)
                     continue;
                 if (erster == null)
@@ -452,7 +452,7 @@ namespace CMS21_Multiplayer
                             + " - nicht in der Liste, weil es sich nicht kaufen liesse.");
                         continue;
                     }
-                    var hinweis = new EinkaufInfo
+                    var zeile = new EinkaufInfo
                     {
                         Id = eintrag.Key,
                         Name = Karosseriename(gi, pp, eintrag.Key),
@@ -462,8 +462,8 @@ namespace CMS21_Multiplayer
                         ImInventar = imInventar.TryGetValue(eintrag.Key, out int a) ? a : 0,
                         ImLager = imLager.TryGetValue(eintrag.Key, out int b) ? b : 0
                     };
-                    FundortAnhaengen(hinweis);
-                    fahrzeug.Fehlt.Add(hinweis);
+                    FundortAnhaengen(zeile);
+                    fahrzeug.Fehlt.Add(zeile);
                 }
             }
             catch (Exception e) { MelonLogger.Warning("Karosserieteile nicht lesbar: " + e.Message); }

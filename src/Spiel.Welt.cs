@@ -13,7 +13,7 @@ namespace CMS21_Multiplayer
 {
     static partial class Spiel
     {
-        // ---------- 1. die Welt ----------
+        // ---------- die Welt ----------
 
         /// <summary>
         /// Zustand eines Autos im Parkhaus: Mechanik und Karosserie gesondert
