@@ -149,11 +149,11 @@ namespace CMS21_Multiplayer {
             List<Lagerstueck> raus = new List<Lagerstueck>();
             try {
                 Warehouse w = Spiel.Lagerhaus();
-                var formteile = w?.warehouseList;
+                var einzelteile = w?.warehouseList;
                 // Null outer lists or null warehouse units end the loop rather than throwing.
-                for (int ort = 0; formteile != null && ort < formteile.Count; ort++)
-                    for (int i = 0; formteile[ort] != null && i < formteile[ort].Count; i++) {
-                        Item t = formteile[ort][i];
+                for (int ort = 0; einzelteile != null && ort < einzelteile.Count; ort++)
+                    for (int i = 0; einzelteile[ort] != null && i < einzelteile[ort].Count; i++) {
+                        Item t = einzelteile[ort][i];
                         if (t == null) continue;
                         // Single parts carry condition; groups carry their part count instead,
                         // matching what Abgleichen compares.
@@ -264,7 +264,7 @@ namespace CMS21_Multiplayer {
                 try {
                     // Stops at the first failure so no part is handed over twice; parts already
                     // moved stay counted.
-                    if (!Spiel.LagerTeilInsInventar(r.Uid, out string see)) { fehler = r.Name + ": " + see + " - abgebrochen, nichts doppelt."; break; }
+                    if (!Spiel.LagerTeilInsInventar(r.Uid, out string grund)) { fehler = r.Name + ": " + grund + " - abgebrochen, nichts doppelt."; break; }
                     r.Ort = "Inventar";
                     getan++;
                 } catch (Exception e) { fehler = r.Name + ": " + e.Message; MelonLogger.Warning("Parkhaus-Reservierung holen: " + e); break; }

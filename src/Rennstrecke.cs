@@ -220,10 +220,10 @@ namespace CMS21_Multiplayer
                 }
             }
 
-            var t2 = rtm.timer;
-            if (t2 == null) return;
-            bool an = t2.IsRunning;
-            long ms = t2.ElapsedMilliseconds;
+            var uhr = rtm.timer;
+            if (uhr == null) return;
+            bool an = uhr.IsRunning;
+            long ms = uhr.ElapsedMilliseconds;
             int runde = rtm.laps;
             int cp = rtm.numberOfCheckpoints;
 
@@ -243,15 +243,15 @@ namespace CMS21_Multiplayer
             {
                 // Hat das Spiel eine neue Bestzeit eingetragen, ist sie die genaue Rundenzeit;
                 // sonst gilt der letzte Uhrenstand plus das letzte Bild.
-                long gueltig = rtm.lastBestTime != letzteBestzeit ? rtm.lastBestTime
+                long rundenMs = rtm.lastBestTime != letzteBestzeit ? rtm.lastBestTime
                     : letzteMs + (long)Math.Round((double)letztesBild);
-                bool gueltigeRunde = RundeZuEnde(gueltig);
-                Grip.RundeZuEnde(gueltig);
+                bool gueltigeRunde = RundeZuEnde(rundenMs);
+                Grip.RundeZuEnde(rundenMs);
                 StehenderStart = false;
                 if (rennLaeuft)
                 {
                     if (an)
-                        RennRundeZuEnde(gueltig, gueltigeRunde);
+                        RennRundeZuEnde(rundenMs, gueltigeRunde);
                     else
                         RennenAbbrechen("die Uhr ist stehen geblieben");
                 }
@@ -592,14 +592,14 @@ namespace CMS21_Multiplayer
             if (offen == null || offen.Strecke != befahren) return;
             RennRunden = offen.Runden;
             // Nur der erste Start zählt.
-            bool sechon = offen.Gestartet;
+            bool schonGestartet = offen.Gestartet;
             offen.Gestartet = true;
-            if (!sechon) rennHerausforderung = offen.Id;
-            MelonLogger.Msg($"Herausforderung #{offen.Id}: Ampelstart ({(sechon ? "zweiter - Versuch verbraucht" : "zaehlt")}).");
-            Spiel.Hinweis("Herausforderung", sechon
+            if (!schonGestartet) rennHerausforderung = offen.Id;
+            MelonLogger.Msg($"Herausforderung #{offen.Id}: Ampelstart ({(schonGestartet ? "zweiter - Versuch verbraucht" : "zaehlt")}).");
+            Spiel.Hinweis("Herausforderung", schonGestartet
                 ? "Neu gestartet - dein Versuch ist verbraucht."
                 : $"Los! {offen.Runden} Runde{(offen.Runden > 1 ? "n" : "")} gegen {(offen.Rolle == "a" ? "die Uhr - " + (offen.An ?? "alle") + " faehrt danach" : offen.Von)}. Dieser Start zählt.");
-            if (sechon) Aktiv = null;
+            if (schonGestartet) Aktiv = null;
 
             int profil = Spiel.Profil();
             var token = profil >= 0 ? Konfig.TokenFuer(profil) : null;

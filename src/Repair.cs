@@ -54,7 +54,7 @@ namespace CMS21_Multiplayer
             get
             {
                 // Falls back to 80 when the settings or their repair section are missing.
-                return (float?)Tausch.Einstellungen?.Reparatur?.Treffer ?? 80f;
+                return Tausch.Einstellungen?.Reparatur?.Treffer ?? 80f;
             }
         }
 
@@ -167,16 +167,16 @@ namespace CMS21_Multiplayer
         // Die Delle, wenn der Wurf trifft.
         private static float DelleBeiTreffer(RepairPartWindow w, Item it)
         {
-            float getroffen = it.Dent;
+            float delle = it.Dent;
             // A dent at 0.999 or above counts as none, so the item's dent is left at full.
-            if (getroffen >= 0.999f) return 1f;
+            if (delle >= 0.999f) return 1f;
             if (!infoKaputt)
             {
                 try
                 {
                     // Die Werkbank fuellt ihren Satz im Karosseriemodus; daraus
                     // kommt die Delle bei Erfolg.
-                    var aufgang = w.currentRepairType;
+                    var vorherTyp = w.currentRepairType;
                     RepairPart.PartInfo satz;
                     try
                     {
@@ -186,15 +186,15 @@ namespace CMS21_Multiplayer
                         w.FillItemData(it);
                         satz = w.currentItemInfo;
                     }
-                    finally { w.currentRepairType = aufgang; }
+                    finally { w.currentRepairType = vorherTyp; }
                     // The value is accepted only if it does not make the dent worse and does not
                     // exceed 1, each with a tolerance of 0.001.
-                    if (satz.DentSuccessCondition >= getroffen - 0.001f
+                    if (satz.DentSuccessCondition >= delle - 0.001f
                         && satz.DentSuccessCondition <= 1.001f)
                         return satz.DentSuccessCondition;
                     MelonLogger.Warning("Reparieren: Werkbank lieferte Delle "
                         + satz.DentSuccessCondition.ToString("0.000") + " fuer " + it.ID + " ("
-                        + getroffen.ToString("0.000") + ") - rechne selbst.");
+                        + delle.ToString("0.000") + ") - rechne selbst.");
                     infoKaputt = true;
                 }
                 catch (Exception e)
@@ -206,7 +206,7 @@ namespace CMS21_Multiplayer
             bool ignoriert;
             // The fallback rolls the same success formula on the dent value that the repair roll
             // uses on the condition.
-            return w.CalculateSuccessCondition(wuerfel.Next(), getroffen, out ignoriert);
+            return w.CalculateSuccessCondition(wuerfel.Next(), delle, out ignoriert);
         }
 
         // Die Delle, wenn der Wurf daneben liegt.

@@ -106,7 +106,7 @@ namespace CMS21_Multiplayer
                     string wagenId = placeNo + "/" + loader.carToLoad;
                     if (gelistet.Add(wagenId))
                     {
-                        var glasahnlich = new List<string>();
+                        var glasaehnlich = new List<string>();
                         for (int i = 0; i < liste.Count; i++)
                         {
                             var p = liste[i];
@@ -115,9 +115,9 @@ namespace CMS21_Multiplayer
                             if (p == null || scheiben.Contains(p)) continue;
                             string n = p.name.ToLowerInvariant();
                             if (n.Contains("window") || n.Contains("glass") || n.Contains("szyb") || n.Contains("shield"))
-                                glasahnlich.Add(p.name);
+                                glasaehnlich.Add(p.name);
                         }
-                        MelonLogger.Msg($"{wer}: {scheiben.Count} Scheiben ({string.Join(", ", scheiben.Select(p => p.name))}); glasaehnlich ohne IsWindow: {(glasahnlich.Count == 0 ? "-" : string.Join(", ", glasahnlich))}");
+                        MelonLogger.Msg($"{wer}: {scheiben.Count} Scheiben ({string.Join(", ", scheiben.Select(p => p.name))}); glasaehnlich ohne IsWindow: {(glasaehnlich.Count == 0 ? "-" : string.Join(", ", glasaehnlich))}");
                     }
                     for (int i = 0; i < liste.Count; i++)
                     {
@@ -241,11 +241,11 @@ namespace CMS21_Multiplayer
         static string Pfad(GameObject g)
         {
             if (g == null) return "-";
-            var noetig = new List<string>();
+            var eltern = new List<string>();
             // Shows at most four parents, nearest first, marking each one switched off itself.
-            for (var t = g.transform.parent; t != null && noetig.Count < 4; t = t.parent)
-                noetig.Add(t.name + (t.gameObject.activeSelf ? "" : "(aus)"));
-            return string.Join(" < ", noetig);
+            for (var t = g.transform.parent; t != null && eltern.Count < 4; t = t.parent)
+                eltern.Add(t.name + (t.gameObject.activeSelf ? "" : "(aus)"));
+            return string.Join(" < ", eltern);
         }
 
         static void Fenster()
