@@ -188,7 +188,7 @@ namespace CMS21_Multiplayer
         }
 
         // Baender (von, bis) in km/h; das Band ab 0 beginnt bei 1 km/h
-        private static readonly (float ber, float oben)[] Baender = { (0, 100), (100, 200) };
+        private static readonly (float unten, float oben)[] Baender = { (0, 100), (100, 200) };
         private static readonly float[] start = new float[2], beste = new float[2];
         private static readonly bool[] misst = new bool[2];
         private static float vorher = -1f, laufMax = 0f;     // laufMax: hoechstes Tempo im laufenden Band
@@ -228,9 +228,9 @@ namespace CMS21_Multiplayer
             float bremse = data.Get(Channel.Input, InputData.Brake) / 10000f;
             float zeit = Time.time;
             // VehicleData.EngineRpm ist 1/min * 1000
-            float go = data.Get(Channel.Vehicle, VehicleData.EngineLimiter);
+            float begrenzer = data.Get(Channel.Vehicle, VehicleData.EngineLimiter);
             float rpm = data.Get(Channel.Vehicle, VehicleData.EngineRpm) / 1000f;
-            if (go != 0) begrenzerZuletzt = zeit;
+            if (begrenzer != 0) begrenzerZuletzt = zeit;
             // Verlauf: je Viertelsekunde ein Wert, die letzten zwei Sekunden
             if (zeit >= probeZeit)
             {
@@ -247,10 +247,10 @@ namespace CMS21_Multiplayer
                 laufHoechst = kmh;
                 // Motordaten zu diesem Tempo festhalten fuer die Grenze: Drehzahl, Begrenzer, Zunahme
                 hoechstRpm = rpm;
-                var pruefung = auto.engine;
-                float begrenzt = pruefung != null && pruefung.rpmLimiter && pruefung.rpmLimiterMax > 0
-                               ? pruefung.rpmLimiterMax
-                               : (pruefung?.maxRpm ?? 0f);
+                var motor = auto.engine;
+                float begrenzt = motor != null && motor.rpmLimiter && motor.rpmLimiterMax > 0
+                               ? motor.rpmLimiterMax
+                               : (motor?.maxRpm ?? 0f);
                 // The top speed counts as limited when the limiter acted in the last 0.5 s, or
                 // when the rpm is within 1.5 % of the limiter or maximum rpm. Example: limiter at
                 // 7000 rpm gives a threshold of 6895 rpm.
@@ -284,17 +284,17 @@ namespace CMS21_Multiplayer
             {
                 for (int i = 0; i < Baender.Length; i++)
                 {
-                    var (ber, oben) = Baender[i];
+                    var (unten, oben) = Baender[i];
                     if (misst[i] && abgebrochen) { misst[i] = false; }
                     // The 0–100 band starts when 1 km/h is crossed, not 0, because standing still
                     // already counts as 0. The upper band starts when its lower limit is crossed
                     // from below.
-                    bool war = ber <= 0 ? vorher < 1f && kmh >= 1f : vorher < ber && kmh >= ber;
+                    bool war = unten <= 0 ? vorher < 1f && kmh >= 1f : vorher < unten && kmh >= unten;
                     // A band only starts under full throttle; crossing the limit while coasting
                     // does not start a measurement.
                     if (!misst[i] && war && fliegend)
                     {
-                        float g = ber <= 0 ? 1f : ber;
+                        float g = unten <= 0 ? 1f : unten;
                         start[i] = Zwischen(vorher, kmh, g, zeit - Time.deltaTime, zeit);
                         misst[i] = true; laufMax = kmh;
                     }

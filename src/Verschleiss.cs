@@ -281,9 +281,9 @@ internal static class Verschleiss
         // Breakdowns alone produce no in-game notice.
         if (gesamt == 0) return;
         // Schwaechstes der bevorzugten Pannenteile, sofern es nicht gerade selbst eine Panne hatte.
-        var name = teile.Where(p => !p.IsUnmounted && !pannenTeile.Contains(p) && Startteile.Any(s => (p.id ?? "").StartsWith(s))).OrderBy(p => p.Condition).FirstOrDefault();
+        var schwaechstesStartteil = teile.Where(p => !p.IsUnmounted && !pannenTeile.Contains(p) && Startteile.Any(s => (p.id ?? "").StartsWith(s))).OrderBy(p => p.Condition).FirstOrDefault();
         var meldung = $"{auto.Name}, {runden} Rd.: {gesamt} Teil{(gesamt > 1 ? "e" : "")} abgenutzt - " +
-            (name != null && name.Condition < 0.3f ? $"Achtung, {Spiel.Teilname(name.id)} nur noch {name.Condition * 100:0} %" : $"am schwächsten {schwaechstes} {niedrigsterWert * 100:0} %");
+            (schwaechstesStartteil != null && schwaechstesStartteil.Condition < 0.3f ? $"Achtung, {Spiel.Teilname(schwaechstesStartteil.id)} nur noch {schwaechstesStartteil.Condition * 100:0} %" : $"am schwächsten {schwaechstes} {niedrigsterWert * 100:0} %");
         Spiel.Hinweis("Verschleiss", meldung);
     }
 

@@ -53,7 +53,7 @@ namespace CMS21_Multiplayer
                 {
                     var cl = o.TryCast<CarLoader>();
                     if (cl == null || string.IsNullOrEmpty(cl.carToLoad)) continue;
-                    string schuessel = $"{cl.placeNo}/{cl.carToLoad}";
+                    string schluessel = $"{cl.placeNo}/{cl.carToLoad}";
                     // drei Nachkommastellen, damit kleine Schwankungen nicht als Aenderung gelten
                     string was = $"Staub {cl.GetDustValue():0.000}, Glanz {cl.GetWashFactorValue():0.000}, " +
                                  $"waschen noetig {cl.NeedToWashCar()}, " +
@@ -61,8 +61,8 @@ namespace CMS21_Multiplayer
                                  $"Innenreinigung kostet {cl.GetInteriorDetailingCost()}";
                     // Logs only when the formatted text differs from the last one; the first
                     // sighting is always logged, with "-" as the previous value.
-                    if (zuletzt.TryGetValue(schuessel, out string vorher) && vorher == was) continue;
-                    zuletzt[schuessel] = was;
+                    if (zuletzt.TryGetValue(schluessel, out string vorher) && vorher == was) continue;
+                    zuletzt[schluessel] = was;
                     MelonLogger.Msg($"Waschprobe: placeNo {cl.placeNo} {cl.carToLoad}: {was} (vorher {vorher ?? "-"}), " +
                                     $"Konto {Spiel.Geld}");
                 }

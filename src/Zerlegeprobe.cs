@@ -88,12 +88,12 @@ namespace CMS21_Multiplayer
                 {
                     var g = gl[i];
                     if (g == null) continue;
-                    // This local hides the static teile field inside the loop; the comparison
-                    // below uses the field.
-                    var teile = new List<string>();
+                    // The group's items, one line each; the comparison below uses the static
+                    // teile field.
+                    var inhalt = new List<string>();
                     var gst = g.ItemList;
-                    for (int j = 0; gst != null && j < gst.Count; j++) if (gst[j] != null) teile.Add($"#{gst[j].UID} {Angaben(gst[j])}");
-                    neuGruppen[g.UID] = $"{g.ID} normal={g.IsNormalGroup} size {g.Size} [{string.Join(", ", teile)}]";
+                    for (int j = 0; gst != null && j < gst.Count; j++) if (gst[j] != null) inhalt.Add($"#{gst[j].UID} {Angaben(gst[j])}");
+                    neuGruppen[g.UID] = $"{g.ID} normal={g.IsNormalGroup} size {g.Size} [{string.Join(", ", inhalt)}]";
                 }
                 if (teileZahl >= 0)
                 {

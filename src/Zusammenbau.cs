@@ -118,13 +118,13 @@ namespace CMS21_Multiplayer
             HashSet<long> vergeben = new HashSet<long>();
             foreach (var paar in Federbeine)
             {
-                Item feder = Lose(items, paar.Key, vergeben);
-                if (feder == null) continue;
-                Item d1 = Lose(items, paar.Value[0], vergeben);
-                Item d2 = Lose(items, paar.Value[1], vergeben);
-                if (d1 == null || d2 == null) continue;
+                Item daempfer = Lose(items, paar.Key, vergeben);
+                if (daempfer == null) continue;
+                Item feder = Lose(items, paar.Value[0], vergeben);
+                Item kappe = Lose(items, paar.Value[1], vergeben);
+                if (feder == null || kappe == null) continue;
                 // The group takes the damper's ID.
-                return Bauen(feder.ID, new List<Item> { feder, d1, d2 }, out fehler);
+                return Bauen(daempfer.ID, new List<Item> { daempfer, feder, kappe }, out fehler);
             }
             return null;
         }
@@ -150,18 +150,18 @@ namespace CMS21_Multiplayer
             {
                 // Unlike AlleRaeder, this only requires the same size, with no width/profile
                 // preference. Rims are tried in inventory order.
-                Item reifen1 = reifen.Where(x => x.WheelData.Size == felge.WheelData.Size)
+                Item passenderReifen = reifen.Where(x => x.WheelData.Size == felge.WheelData.Size)
                                      .OrderByDescending(x => x.Condition)
                                      .FirstOrDefault();
-                if (reifen1 == null) continue;
-                foreach (Item teil in new[] { felge, reifen1 })
+                if (passenderReifen == null) continue;
+                foreach (Item teil in new[] { felge, passenderReifen })
                 {
                     WheelData w = teil.WheelData;
                     w.IsBalanced = false;
                     teil.WheelData = w;
                 }
                 // The group takes the rim's ID.
-                return Bauen(felge.ID, new List<Item> { felge, reifen1 }, out fehler);
+                return Bauen(felge.ID, new List<Item> { felge, passenderReifen }, out fehler);
             }
             return null;
         }
@@ -187,23 +187,23 @@ namespace CMS21_Multiplayer
             {
                 while (true)
                 {
-                    Item feder = Lose(items, paar.Key, vergeben);
-                    if (feder == null) break;
+                    Item daempfer = Lose(items, paar.Key, vergeben);
+                    if (daempfer == null) break;
                     // The damper's UID is reserved before its spring and cap are looked up. If
                     // either is missing, the loop goes on to the next damper. Without this
                     // reservation, Lose would return the same damper again and the loop would
                     // never end.
-                    vergeben.Add(feder.UID);
-                    Item d1 = Lose(items, paar.Value[0], vergeben);
-                    Item d2 = Lose(items, paar.Value[1], vergeben);
+                    vergeben.Add(daempfer.UID);
+                    Item feder = Lose(items, paar.Value[0], vergeben);
+                    Item kappe = Lose(items, paar.Value[1], vergeben);
                     // Once springs or caps run out, every remaining damper of this sort is counted
                     // in ohne.
-                    if (d1 == null || d2 == null) { ohne++; continue; }
+                    if (feder == null || kappe == null) { ohne++; continue; }
                     // Reserving spring and cap matters because amortyzator_double and
                     // amortyzatorPrzod_1 share the same spring and cap IDs. Without it, both sorts
                     // would be planned with the same parts.
-                    vergeben.Add(d1.UID); vergeben.Add(d2.UID);
-                    plan.Add((feder.ID, new List<Item> { feder, d1, d2 }));
+                    vergeben.Add(feder.UID); vergeben.Add(kappe.UID);
+                    plan.Add((daempfer.ID, new List<Item> { daempfer, feder, kappe }));
                 }
             }
             foreach (var (id, teile) in plan)
@@ -247,27 +247,27 @@ namespace CMS21_Multiplayer
                 // Sorting a bool descending puts true first, so an exact width/profile match beats
                 // condition. For example, a matching tyre at 0.6 wins over a non-matching one at
                 // 0.9.
-                Item reifen1 = reifen.Where(x => x.WheelData.Size == fw.Size)
+                Item passenderReifen = reifen.Where(x => x.WheelData.Size == fw.Size)
                                      .OrderByDescending(x => x.WheelData.Width == fw.Width && x.WheelData.Profile == fw.Profile)
                                      .ThenByDescending(x => x.Condition)
                                      .FirstOrDefault();
                 // No tyre of the same size is left for this rim. Rims are visited best condition
                 // first, so worse rims are the ones left without a tyre.
-                if (reifen1 == null) { ohne++; continue; }
+                if (passenderReifen == null) { ohne++; continue; }
                 // Removed from the candidates so each tyre is paired with at most one rim.
-                reifen.Remove(reifen1);
-                plan.Add((felge, reifen1));
+                reifen.Remove(passenderReifen);
+                plan.Add((felge, passenderReifen));
             }
-            foreach (var (felge, reifen1) in plan)
+            foreach (var (felge, passenderReifen) in plan)
             {
                 // Vor dem Bauen als nicht ausgewuchtet markieren.
-                foreach (Item teil in new[] { felge, reifen1 })
+                foreach (Item teil in new[] { felge, passenderReifen })
                 {
                     WheelData w = teil.WheelData;
                     w.IsBalanced = false;
                     teil.WheelData = w;
                 }
-                GroupItem g = Bauen(felge.ID, new List<Item> { felge, reifen1 }, out fehler);
+                GroupItem g = Bauen(felge.ID, new List<Item> { felge, passenderReifen }, out fehler);
                 if (g == null) { fehler = $"nach {gebaut} Rädern abgebrochen: {fehler}"; break; }
                 MelonLogger.Msg("Zusammenbauen Rad: " + GruppeText(g));
                 gebaut++;
