@@ -72,7 +72,7 @@ namespace CMS21_Multiplayer
                     Meldung = $"Kaufe {a.Name} ...";
                     string token = await Konfig.TokenBeimServer();
                     // Without a server token nothing is paid and nothing is recorded.
-                    if (token == null) { Meldung = StatusLoesung.Anmeldefrist; return; }
+                    if (token == null) { Meldung = Texte.OhneToken; return; }
                     var posten = SchrottPostenVon(a);
                     // Offer data, name and epoch are read on the main thread; the name falls back
                     // to "Schrottteil" when the offer has no subject.
@@ -80,7 +80,7 @@ namespace CMS21_Multiplayer
                     {
                         Daten = a.Daten,
                         Name = a.Name ?? "Schrottteil",
-                        Epoche = StreckeZeitSpiel.Epoche()
+                        Epoche = StreckeZeitSpiel.UnixJetzt()
                     });
                     // Names containing "Schlacht" take a separate path: no money is sent and no
                     // parts go into the warehouse; a line is written for the hardware-store pass
@@ -127,7 +127,7 @@ namespace CMS21_Multiplayer
                     // endet sonst als doppelte Beute
                     System.IO.File.AppendAllText(erledigtDatei, a.Id + "\n");
                     // Local state for this offer is cleared before the server marks it bought.
-                    StatusSync.PlattesLoeschen(a.Id);
+                    StatusSync.SchrottAngebotEntfernen(a.Id);
                     await Api.SchrottKaufen(token, a.Id, null, await Mod.AufHaupt(() => (int)Spiel.SaveVersion));
                     string stoerung = null;
                     await Mod.AufHaupt(() =>
@@ -649,7 +649,7 @@ namespace CMS21_Multiplayer
                     string token = await Konfig.TokenBeimServer();
                     // Uses the server token, unlike Anmeldung, and runs outside Einzeln, so it can
                     // overlap with other trades.
-                    if (token == null) { Meldung = StatusLoesung.Anmeldefrist; return; }
+                    if (token == null) { Meldung = Texte.OhneToken; return; }
                     await GeldSendenAblauf(token, betrag, an);
                     await Aktualisieren(token);
                 }

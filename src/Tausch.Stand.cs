@@ -325,9 +325,9 @@ namespace CMS21_Multiplayer
         // ---------------------------------------------------------------- Kleinzeug
 
         /// <summary>Die Meldung, wenn es kein Token gibt.</summary>
-        private static class StatusLoesung
+        private static class Texte
         {
-            public const string Anmeldefrist = "Kein Token - ohne Spielstand, in der Sandbox oder ohne Token in CMS21_Multiplayer.cfg geht das nicht.";
+            public const string OhneToken = "Kein Token - ohne Spielstand, in der Sandbox oder ohne Token in CMS21_Multiplayer.cfg geht das nicht.";
         }
 
         private static class StatusSync
@@ -336,7 +336,7 @@ namespace CMS21_Multiplayer
             /// Ein gekauftes Angebot gleich aus der eigenen Schrotthandel-Liste nehmen, bis der
             /// Abgleich die neue bringt - die Liste wird ersetzt, nicht geaendert.
             /// </summary>
-            public static void PlattesLoeschen(string angebotId)
+            public static void SchrottAngebotEntfernen(string angebotId)
             {
                 var s = Schrott;
                 Schrott = new SchrotthandelInfo
@@ -353,7 +353,7 @@ namespace CMS21_Multiplayer
         private static class StreckeZeitSpiel
         {
             /// <summary>Jetzt, als Unix-Zeit in Sekunden.</summary>
-            public static long Epoche() => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            public static long UnixJetzt() => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         }
 
         /// <summary>Jedes Konto hat eine Nummer aus seiner Id; unter ihr meldet es Einzahlungen.</summary>
