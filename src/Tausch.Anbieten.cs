@@ -76,7 +76,7 @@ namespace CMS21_Multiplayer
                     var posten = SchrottPostenVon(a);
                     // Offer data, name and epoch are read on the main thread; the name falls back
                     // to "Schrottteil" when the offer has no subject.
-                    var art = await Mod.AufHaupt(() => new
+                    var angebot = await Mod.AufHaupt(() => new
                     {
                         Daten = a.Daten,
                         Name = a.Name ?? "Schrottteil",
@@ -85,7 +85,7 @@ namespace CMS21_Multiplayer
                     // Names containing "Schlacht" take a separate path: no money is sent and no
                     // parts go into the warehouse; a line is written for the hardware-store pass
                     // instead.
-                    if (art.Name?.Contains("Schlacht") == true)
+                    if (angebot.Name?.Contains("Schlacht") == true)
                     {
                         // Als Altteil, nie als neue Ware
                         System.IO.Directory.CreateDirectory(MelonLoader.MelonUtils.UserDataDirectory);
@@ -95,7 +95,7 @@ namespace CMS21_Multiplayer
                             JsonConvert.SerializeObject(new
                             {
                                 art = "schrott",
-                                name = art.Name,
+                                name = angebot.Name,
                                 kategorie = a.Daten?["kategorie"]?.ToString(),
                                 teile = (int?)a.Daten?["teile"] ?? 0,
                                 saat = (int?)a.Daten?["saat"] ?? 1,
@@ -103,12 +103,12 @@ namespace CMS21_Multiplayer
                                 angebot_id = a.Id,
                                 zustand_min = (double?)a.Daten?["zustand_min"] ?? 0.1,
                                 zustand_max = (double?)a.Daten?["zustand_max"] ?? 0.45,
-                                epoche = art.Epoche
+                                epoche = angebot.Epoche
                             }) + "\n");
                         // The purchase is reported only after the line has been appended, so a
                         // failed write never leaves a bought offer without its record.
                         await Api.SchrottKaufen(token, a.Id, null, await Mod.AufHaupt(() => (int)Spiel.SaveVersion));
-                        Meldung = art.Name + " - ins Lager, lohnt im Fundbueromarkt.";
+                        Meldung = angebot.Name + " - ins Lager, lohnt im Fundbueromarkt.";
                         await Aktualisieren(token);
                         return;
                     }
@@ -122,7 +122,7 @@ namespace CMS21_Multiplayer
                     // ein Auto den Preis des Servers.
                     if (!await GeldSendenAblauf(token, a.Art == "auto" ? a.Preis : Spiel.SchrottPreis(posten), a.Anbieter ?? "",
                         anlass: "Verdichtung - " + a.Id))
-                    { Meldung = $"{art.Name}: nichts bezahlt (zu wenig Geld oder Speichern ging nicht) - nicht gekauft."; return; }
+                    { Meldung = $"{angebot.Name}: nichts bezahlt (zu wenig Geld oder Speichern ging nicht) - nicht gekauft."; return; }
                     // Buch vor der Gutschrift schreiben: Bruch zwischen beidem
                     // endet sonst als doppelte Beute
                     System.IO.File.AppendAllText(erledigtDatei, a.Id + "\n");
@@ -132,12 +132,12 @@ namespace CMS21_Multiplayer
                     string stoerung = null;
                     await Mod.AufHaupt(() =>
                     {
-                        // A set `an` means the parts could not be added; the scrap has already
+                        // A set `fehler` means the parts could not be added; the scrap has already
                         // been paid by then.
-                        string an = null; try { Spiel.SchrottEinlagern(posten); }
-                        catch (Exception e) { an = e.Message + " -"; }
+                        string fehler = null; try { Spiel.SchrottEinlagern(posten); }
+                        catch (Exception e) { fehler = e.Message + " -"; }
                         // The lambda returns a dummy 0 only because AufHaupt needs a value.
-                        if (an != null) stoerung = an + " Scrap floss, die Ware blieb.";
+                        if (fehler != null) stoerung = fehler + " Scrap floss, die Ware blieb.";
                         return 0;
                     });
                     try
@@ -152,9 +152,9 @@ namespace CMS21_Multiplayer
                             System.IO.File.WriteAllLines(erledigtDatei, bleibt);
                     }
                     catch (Exception) { }
-                    Meldung = $"{art.Name} gekauft - {posten.Count} Teile ins Lager."
+                    Meldung = $"{angebot.Name} gekauft - {posten.Count} Teile ins Lager."
                               + (stoerung != null ? " " + stoerung : "");
-                    MelonLoader.MelonLogger.Msg($"Schrott kaufen: {art.Name} angekommen, erledigt gebucht");
+                    MelonLoader.MelonLogger.Msg($"Schrott kaufen: {angebot.Name} angekommen, erledigt gebucht");
                     // Also reports older purchases whose report was interrupted on an earlier run.
                     await ErledigteMelden(token);
                     await Aktualisieren(token);
@@ -396,7 +396,7 @@ namespace CMS21_Multiplayer
                     {
                         ["an"] = an,
                         ["art"] = "group",
-                        ["teil_id"] = ((BaseItem)g).ID,
+                        ["teil_id"] = g.ID,
                         ["name"] = g.GetLocalizedName(),
                         ["zustand"] = UnityEngine.Mathf.Clamp01(g.GetCondition()),
                         ["quelle_uid"] = uid,
@@ -416,7 +416,7 @@ namespace CMS21_Multiplayer
                 {
                     ["an"] = an,
                     ["art"] = "item",
-                    ["teil_id"] = ((BaseItem)it).ID,
+                    ["teil_id"] = it.ID,
                     ["name"] = it.GetLocalizedName(),
                     ["zustand"] = UnityEngine.Mathf.Clamp01(it.Condition),
                     ["quelle_uid"] = uid,
@@ -462,24 +462,24 @@ namespace CMS21_Multiplayer
                     Offen.Entfernen(vormerk.Id);
                     return false;
                 }
-                var taus = inv.GetItem(uid);
-                if (taus != null)
+                var teil = inv.GetItem(uid);
+                if (teil != null)
                 {
                     Offen.Setzen(vormerk.Id, DateTime.UtcNow.Ticks);
-                    inv.Delete(taus);
+                    inv.Delete(teil);
                     Spiel.Absturzpunkt("abgabe-vor-speichern");
                     if (Spiel.Speichern())
                     {
                         Spiel.Absturzpunkt("abgabe-nach-speichern");
                         return true;
                     }
-                    inv.Add(taus, false);   // Speichern ging schief: Teil bleibt
+                    inv.Add(teil, false);   // Speichern ging schief: Teil bleibt
                     Offen.Entfernen(vormerk.Id);
                     return false;
                 }
                 // From the warehouse: the item's index is kept so it can go back to the same
                 // place.
-                var lag = Spiel.LagerNehmen(uid, out int postenIdx);
+                var lag = Spiel.LagerNehmen(uid, out int einheit);
                 if (lag == null) return false;
                 Offen.Setzen(vormerk.Id, DateTime.UtcNow.Ticks);
                 Spiel.Absturzpunkt("abgabe-vor-speichern");
@@ -488,7 +488,7 @@ namespace CMS21_Multiplayer
                     Spiel.Absturzpunkt("abgabe-nach-speichern");
                     return true;
                 }
-                Spiel.LagerZurueck(lag, postenIdx);   // Speichern ging schief: Teil bleibt
+                Spiel.LagerZurueck(lag, einheit);   // Speichern ging schief: Teil bleibt
                 Offen.Entfernen(vormerk.Id);
                 return false;
             });
@@ -542,7 +542,7 @@ namespace CMS21_Multiplayer
         {
             HashSet<int> vorher = null;
             string fehler = await Mod.AufHaupt(
-                () => (string)Spiel.InsParkhausFahren(stellplatz, modell, out vorher));
+                () => Spiel.InsParkhausFahren(stellplatz, modell, out vorher));
             if (fehler != null) { Meldung = fehler; return -1; }
             Meldung = $"{Spiel.Autoname(modell)} wird ins Parkhaus gestellt...";
             int neu = -1;
