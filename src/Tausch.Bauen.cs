@@ -43,10 +43,10 @@ internal static partial class Tausch
                                 + " (50 % des Neupreises" + (r.Startgeld > 0 ? " und alle Startgelder" : "") + ")") : "50 % des Neupreises");
                 }
                 string ueber = ich ? "★  DU HAST GEWONNEN!  ★" : "★  " + r.Sieger.ToUpperInvariant() + " GEWINNT!  ★";
-                string etappe = r.Motor ? "Motor-Rennen" : "Bau-Rennen";
+                string art = r.Motor ? "Motor-Rennen" : "Bau-Rennen";
                 string text = ich
-                    ? $"Dein {r.ModellName} war als Erster fertig – {etappe} #{r.Id} gehört dir."
-                    : $"{r.Sieger} hat den {r.ModellName} als Erster abgeliefert – {etappe} #{r.Id}.";
+                    ? $"Dein {r.ModellName} war als Erster fertig – {art} #{r.Id} gehört dir."
+                    : $"{r.Sieger} hat den {r.ModellName} als Erster abgeliefert – {art} #{r.Id}.";
                 // Only a player who is not the winner and is still in "angenommen" status is told
                 // that they can still deliver.
                 bool noch = r.Teilnehmer.Any((BauRennenTeilnehmer t) => t.Name == Spielername && t.Status == "angenommen");
@@ -234,9 +234,7 @@ internal static partial class Tausch
             }
             finally
             {
-                // Copied to a local, so the callback on the main thread reads the settled value.
-                bool gut = ok;
-                Mod.AufHaupt((() => { Etappen.Melden(schluessel, gut); return 0; }));
+                Mod.AufHaupt((() => { Etappen.Melden(schluessel, ok); return 0; }));
             }
         }));
     }

@@ -232,20 +232,20 @@ namespace CMS21_Multiplayer
             {
                 var login = await Anmeldung();
                 if (login.Token == null) { Meldung = login.Fehlt; return; }
-                int rest = betrag, insgesamt = 0, teile = 0, were = 0;
+                int rest = betrag, insgesamt = 0, teile = 0, saldo = 0;
                 while (rest > 0)
                 {
                     // Large amounts are split into parts of at most TauschInfo.MaxGeld, each saved
                     // and booked on its own. For example 250 with a limit of 100 gives 100, 100
                     // and 50, so teile is 3.
                     int hier = Math.Min(rest, TauschInfo.MaxGeld);
-                    string geht = await Mod.AufHaupt(() =>
+                    string grund = await Mod.AufHaupt(() =>
                         Spiel.InWerkstatt
                             ? (Spiel.Geld >= hier ? null : "Nicht genug Geld (" + TauschInfo.Geld(Spiel.Geld) + ").")
                             : "Einzahlen geht nur in der Werkstatt (dort wird gespeichert).");
                     // The workshop and money check is repeated for every part; a failure stops the
                     // loop, and parts already booked stay in the account.
-                    if (geht != null) { Meldung = geht; return; }
+                    if (grund != null) { Meldung = grund; return; }
                     bool gespeichert = await Mod.AufHaupt(() =>
                     {
                         // Id 0 is the pending mark for account deposits; it only covers the time
@@ -269,11 +269,11 @@ namespace CMS21_Multiplayer
                 // The balance shown in the message comes from the server after all parts; it stays
                 // 0 if the account is not in the list.
                 foreach (var k in (await Api.Konten(login.Token))?.Konten ?? new List<KontoInfo>())
-                    if (k.Id == kontoId) { were = k.Saldo; break; }
+                    if (k.Id == kontoId) { saldo = k.Saldo; break; }
                 string telefon = Telefonbuch.Nummer(kontoName);
                 if (telefon != null)
                     Spiel.SmsEmpfangen("Konto", kontoName, telefon,
-                        "Hallo! Einzahlung: " + TauschInfo.Geld(insgesamt) + ", Kontostand " + TauschInfo.Geld(were));
+                        "Hallo! Einzahlung: " + TauschInfo.Geld(insgesamt) + ", Kontostand " + TauschInfo.Geld(saldo));
                 Meldung = teile > 1 ? $"{teile} Einzahlungen ({TauschInfo.Geld(insgesamt)}) - die Konten sind groesser als das Geld passt."
                                     : TauschInfo.Geld(insgesamt) + " eingezahlt.";
                 await AbgleichIntern(login);

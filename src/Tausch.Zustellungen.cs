@@ -364,16 +364,16 @@ namespace CMS21_Multiplayer
                     await Mod.AufHaupt(() => { Spiel.Hinweis(leihTitel, text); return 0; });
                     continue;
                 }
-                var auftrag = z.AuftragId != null && Auftraege.Meine.Any(a => a.Id == z.AuftragId);
+                var meinAuftrag = z.AuftragId != null && Auftraege.Meine.Any(a => a.Id == z.AuftragId);
                 if (z.AuftragId != null && z.IstAuto && !rueckgabe)
                 {
                     var erledigt = Auftraege.Meine.Any(a => a.Id == z.AuftragId && a.Status == "aufgeloest");
                     // A job car can be a foreign car brought in for repair, or the player's own
                     // car returning from a job they created.
-                    text = !auftrag ? $"{z.Name} von {z.Von} - Auftrag"
+                    text = !meinAuftrag ? $"{z.Name} von {z.Von} - Auftrag"
                         : erledigt ? $"{z.Name} zurück - vom Verwalter aufgelöst"
                         : $"{z.Name} zurück von {z.Von} - prüfen, dann F8 \"Meine\"";
-                    string zeile = auftrag ? "Dein Auto: " : "Auftragsauto im Parkhaus: ";
+                    string zeile = meinAuftrag ? "Dein Auto: " : "Auftragsauto im Parkhaus: ";
                     Meldung = zeile + text;
                 }
                 else if (z.IstGeld && z.TeilId == "auktion")
@@ -407,7 +407,7 @@ namespace CMS21_Multiplayer
                 }
                 // The title follows the same order as the branches above, and a race title takes
                 // priority over all of them.
-                string titel = rennmeldung ?? (z.AuftragId != null && z.IstAuto && !rueckgabe ? (auftrag ? "Auto zurück" : "Auftragsauto")
+                string titel = rennmeldung ?? (z.AuftragId != null && z.IstAuto && !rueckgabe ? (meinAuftrag ? "Auto zurück" : "Auftragsauto")
                     : z.IstGeld && z.TeilId == "auktion" ? "Auktion: Geld erhalten"
                     : z.IstGeld && z.TeilId == "bauauftrag" ? "Bauauftrag: Lohn erhalten"
                     : z.AuftragId != null && z.IstGeld && !rueckgabe ? "Lohn erhalten"
@@ -610,12 +610,12 @@ namespace CMS21_Multiplayer
                 catch (Exception ex) { Meldung = "Auto nicht geladen: " + ex.Message; return; }
 
                 // Nothing of mine leaves the save when a loan is accepted.
-                bool weg = daten != null;
+                bool datenDa = daten != null;
 
                 // If saving failed, the loan is declined instead of accepted, so the car does not
                 // exist twice.
-                LeiheInfo erg = await Api.LeiheAktion(token, l.Id, weg ? "annehmen" : "ablehnen", null);
-                Meldung = weg ? "Ausgeliehen: " + erg.Autoname + ", " + erg.Restzeit +
+                LeiheInfo erg = await Api.LeiheAktion(token, l.Id, datenDa ? "annehmen" : "ablehnen", null);
+                Meldung = datenDa ? "Ausgeliehen: " + erg.Autoname + ", " + erg.Restzeit +
                           "\nAm Ende wird es verglichen und du zahlst NICHTS extra."
                         : "Speichern ging nicht - das Auto bleibt beim Server.";
                 await Aktualisieren(token);
