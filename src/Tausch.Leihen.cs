@@ -20,10 +20,9 @@ namespace CMS21_Multiplayer
                 // action send no data.
                 var fall = await Api.FallAktion(login.Token!, e.FallId, e.Aktion,
                     e.Aktion == "abgeben" ? new { daten = e.Zustaende } : null);
-                var meldung = e.Aktion == "aufgeben" ? "Fall aufgegeben - er steht wieder auf dem Brett."
-                            : fall.Status == "bestanden" ? (fall.Lohn > 0 ? $"Fall gelöst: {fall.Modell}! Der Lohn von {TauschInfo.Geld(fall.Lohn)} kommt gleich." : $"Fall gelöst: {fall.Modell}!")
-                            : $"Fall nicht bestanden: {fall.Modell} - noch {fall.NochDefekt} Teil(e) defekt.";
-                Meldung = meldung;
+                Meldung = e.Aktion == "aufgeben" ? "Fall aufgegeben - er steht wieder auf dem Brett."
+                        : fall.Status == "bestanden" ? (fall.Lohn > 0 ? $"Fall gelöst: {fall.Modell}! Der Lohn von {TauschInfo.Geld(fall.Lohn)} kommt gleich." : $"Fall gelöst: {fall.Modell}!")
+                        : $"Fall nicht bestanden: {fall.Modell} - noch {fall.NochDefekt} Teil(e) defekt.";
                 MelonLoader.MelonLogger.Msg($"Autodoktor: {e.Aktion} Fall {e.FallId} gemeldet -> {fall.Status}");
                 // Gemeldet - erst jetzt loeschen: ein Fehlschlag vorher wuerde den Lohn kosten.
                 Autodoktor.AusstehendLoeschen();
@@ -62,12 +61,11 @@ namespace CMS21_Multiplayer
                     spur.Remove(neu.AutoTausch);
                     Stockt = spur;
                 }
-                string text = aktion == "ablehnen" ? $"Abgelehnt - {neu.Autoname} geht an {neu.Verleiher} zurück."
+                Meldung = aktion == "ablehnen" ? $"Abgelehnt - {neu.Autoname} geht an {neu.Verleiher} zurück."
                     : aktion == "zurueckziehen" ? $"Zurückgezogen - {neu.Autoname} kommt zu dir zurück."
                     : aktion == "zurueckfordern" ? $"Zurückgefordert - {neu.Empfaenger} gibt {neu.Autoname} beim nächsten Spielen zurück."
                     : aktion == "zurueckholen" ? $"Zurückgeholt - {neu.Autoname} kommt zu dir, bei {neu.Empfaenger} verschwindet es."
                     : $"{aktion}: {neu.Autoname}";
-                Meldung = text;
                 await AbgleichIntern(login);
             }));
         }
