@@ -28,7 +28,7 @@ namespace CMS21_Multiplayer
         }
 
         /// <summary>Eine Abgabe im Motor-Rennen abschicken und ansagen: zurück kommen das Rennen und die Ansage.</summary>
-        internal static async Task<(BauRennenInfo Rennen, (string Text, bool Sieger) Grand)> RennenAnsagen(Func<Task<MotorAbgabe>> abgeben)
+        internal static async Task<(BauRennenInfo Rennen, (string Text, bool Sieger) Ansage)> RennenAnsagen(Func<Task<MotorAbgabe>> abgeben)
         {
             MotorAbgabe a = await abgeben();
             string text = a.Sieger

@@ -523,9 +523,8 @@ namespace CMS21_Multiplayer
                     // updated only after it returns.
                     var neu = await Oberflaeche.RennenAnsagen(async () => await Api.MotorAbliefern(login.Token, r.Id, await Mod.AufHaupt(() => Spiel.MotorRennenStand(r.MotorTuning == "getunt"))));
                     ErsetzeRennen(neu.Rennen);
-                    var a = neu.Grand;
                     MelonLogger.Msg($"Rennen #{r.Id}: {r.Modell} abgeliefert");
-                    BandAufHaupt("Motor-Rennen", a.Text);
+                    BandAufHaupt("Motor-Rennen", neu.Ansage.Text);
                     await Aktualisieren(login.Token);
                 }
                 catch (Exception e) { MelonLogger.Warning($"Rennen #{r.Id}: Abliefern ging nicht - {e.Message}"); }
