@@ -73,7 +73,7 @@ namespace CMS21_Multiplayer
                 // The search text is a comma-separated list of patterns, and a row matches if any
                 // non-empty pattern matches its name plus location.
                 var sicht = liste
-                    .Where(r => pin.Length == 0 || pin.Split(',').Any(b => b.Trim().Length > 0 && FU.FnmTrifft(r.Name + " " + r.Ort, b.Trim())))
+                    .Where(r => pin.Length == 0 || pin.Split(',').Any(b => b.Trim().Length > 0 && Muster.Trifft(r.Name + " " + r.Ort, b.Trim())))
                     .OrderBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase)
                     .ThenByDescending(r => r.Zustand)
                     .ToList();
@@ -121,11 +121,11 @@ namespace CMS21_Multiplayer
             }
             var sicht2 = new List<(string Name, string Z, string Ort, List<long> Uids, List<ParkhausReserve.Lagerstueck> Teile)>();
             foreach (var t in angKisteMeine ?? new List<TeilInfo>())
-                if (pin.Length == 0 || pin.Split(',').Any(b => b.Trim().Length > 0 && FU.FnmTrifft(t.Name, b.Trim())))
+                if (pin.Length == 0 || pin.Split(',').Any(b => b.Trim().Length > 0 && Muster.Trifft(t.Name, b.Trim())))
                     sicht2.Add((t.Name, t.IstGruppe ? t.Anzahl + " Teile" : (t.Zustand * 100f).ToString("0") + " %",
                         "Inventar", t.Gleiche ?? new List<long> { t.Uid }, null));
             foreach (var b in angKisteLager ?? new List<List<ParkhausReserve.Lagerstueck>>())
-                if (pin.Length == 0 || pin.Split(',').Any(w => w.Trim().Length > 0 && FU.FnmTrifft(b[0].Name, w.Trim())))
+                if (pin.Length == 0 || pin.Split(',').Any(w => w.Trim().Length > 0 && Muster.Trifft(b[0].Name, w.Trim())))
                     sicht2.Add((b[0].Name, b[0].Gruppe ? b[0].Teile + " Teile" : (b[0].Zustand * 100f).ToString("0") + " %",
                         b[0].Ort, null, b));
             if (sicht2.Count == 0)

@@ -273,8 +273,8 @@ internal static partial class Oberflaeche
         // A window counts as done for deck 0 when it has hardly any film. Otherwise it needs film
         // with the same colour and the same percentage.
         Func<CarPart, bool> schonSo = s => deck == 0
-            ? Tontasche.GetCondition(s) < 0.05f
-            : Tontasche.GetCondition(s) >= 0.05f && Tontasche.GetColorIndex(s) == farbNr && Tontasche.GetCoverRatio(s) == prozent;
+            ? Toenfolie.GetCondition(s) < 0.05f
+            : Toenfolie.GetCondition(s) >= 0.05f && Toenfolie.GetColorIndex(s) == farbNr && Toenfolie.GetCoverRatio(s) == prozent;
         var teile = auto.GetCarParts();
         for (int i = 0; teile != null && i < teile.Count; i++)
         {
@@ -297,14 +297,14 @@ internal static partial class Oberflaeche
         if (kosten > Spiel.Geld) { SchriptEnde($"Schritt {nr}: Tönen kostet {TauschInfo.Geld(kosten)}, auf dem Konto sind {TauschInfo.Geld(Spiel.Geld)}."); return; }
         Action eben = () =>
         {
-            if (deck == 0) Tontasche.RemoveFilm(ziel);
-            else Werkstatt.TintWindowsEasy(auto, ziel, farbNr, prozent / 100f, removeButton: true);
+            if (deck == 0) Toenfolie.RemoveFilm(ziel);
+            else Toenfolienwerkzeug.Aufbringen(auto, ziel, farbNr, prozent / 100f, alteAbziehen: true);
             if (Lebenslauf.An) Akten.SelbstGebucht(-kosten);
             Spiel.GeldBuchen(-kosten, "dienstleistung", "Tönen " + auto.carToLoad);
-            Eigentum.Geaendert(auto, "getönt");
+            Eigentum.AutoNeuZeichnen(auto, "getönt");
             L.Ausgegeben += kosten;
             if (!Spiel.Speichern()) { SchriptEnde($"Schritt {nr}: Speichern ging nicht – bitte im Spiel speichern."); return; }
-            MelonLogger.Msg($"Starten auf {ort}: {auto.carToLoad} {string.Join(", ", ziel.Select(c => Tasche.Teil(c)))}, {kosten} CR abgebucht (Budget {L.Ausgegeben} von {L.S.Budget})");
+            MelonLogger.Msg($"Starten auf {ort}: {auto.carToLoad} {string.Join(", ", ziel.Select(c => Tasche.TeilText(c)))}, {kosten} CR abgebucht (Budget {L.Ausgegeben} von {L.S.Budget})");
             SchrittErledigt($"{ziel.Count} Scheiben {ToenFarbName(farbNr)} getönt auf {prozent} %, {TauschInfo.Geld(kosten)}.");
         };
         if (L.Ausgegeben + kosten <= L.S.Budget) eben.Invoke();
@@ -353,7 +353,7 @@ internal static partial class Oberflaeche
         if (ges > Spiel.Geld) { SchriptEnde($"Schritt {nr}: {neu.Count} Schilder kosten {TauschInfo.Geld(ges)}, auf dem Konto sind {TauschInfo.Geld(Spiel.Geld)}."); return; }
         // All spots are set with gesetzt false and then applied in one UpdateCarLicensePlates
         // call. Unlike the other steps, there is no Akten entry and no save here.
-        Action eben = () => { foreach (var p in neu) { auto.SetLicensePlateText(p, text, gesetzt: false); auto.SetLicensePlateTemplateTextureFront(p, vVorne, gesetzt: false); auto.SetLicensePlateTemplateTextureRear(p, vHinten, gesetzt: false); } auto.UpdateCarLicensePlates(); Eigentum.Geaendert(auto, "Nummernschild"); Spiel.GeldBuchen(-ges, "dienstleistung", "Nummernschilder " + auto.carToLoad); L.Ausgegeben += ges; MelonLogger.Msg($"Starten auf {ort}: {auto.carToLoad} {string.Join(", ", neu.Select(c => Tasche.Teil(c)))}, {ges} CR abgebucht (Budget {L.Ausgegeben} von {L.S.Budget})"); SchrittErledigt($"{neu.Count} Schilder »{text}« {(schildId == 0 ? "Original" : "Eigen " + schildId)}, {TauschInfo.Geld(ges)}."); };
+        Action eben = () => { foreach (var p in neu) { auto.SetLicensePlateText(p, text, gesetzt: false); auto.SetLicensePlateTemplateTextureFront(p, vVorne, gesetzt: false); auto.SetLicensePlateTemplateTextureRear(p, vHinten, gesetzt: false); } auto.UpdateCarLicensePlates(); Eigentum.AutoNeuZeichnen(auto, "Nummernschild"); Spiel.GeldBuchen(-ges, "dienstleistung", "Nummernschilder " + auto.carToLoad); L.Ausgegeben += ges; MelonLogger.Msg($"Starten auf {ort}: {auto.carToLoad} {string.Join(", ", neu.Select(c => Tasche.TeilText(c)))}, {ges} CR abgebucht (Budget {L.Ausgegeben} von {L.S.Budget})"); SchrittErledigt($"{neu.Count} Schilder »{text}« {(schildId == 0 ? "Original" : "Eigen " + schildId)}, {TauschInfo.Geld(ges)}."); };
         if (L.Ausgegeben + ges <= L.S.Budget) eben.Invoke();
         else { L.Frage = $"Nummernschilder auf {ort}: {neu.Count} Schilder kosten {TauschInfo.Geld(ges)}. Das geht über das Budget " + $"({TauschInfo.Geld(L.Ausgegeben)} von {TauschInfo.Geld(L.S.Budget)} schon ausgegeben) – trotzdem kaufen?"; L.Ja = eben; Tausch.Meldung = "Schript " + L.S.Name + " wartet: Budget erreicht – in F4 „Ja“ oder „Nein“."; }
     }

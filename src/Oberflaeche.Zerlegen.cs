@@ -242,16 +242,16 @@ namespace CMS21_Multiplayer
         // ---------------------------------------------------------------- Helfer der Schritte
 
         // Suche mit Platzhaltern: * beliebig viel, ? ein Zeichen, irgendwo im Text, ohne Gross/klein.
-        private static class FU
+        private static class Muster
         {
-            public static bool FnmTrifft(string text, string muster) =>
+            public static bool Trifft(string text, string muster) =>
                 System.Text.RegularExpressions.Regex.IsMatch(text ?? "",
                     System.Text.RegularExpressions.Regex.Escape(muster).Replace("\\*", ".*").Replace("\\?", "."),
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
         }
 
         // Die Toenfolie einer Scheibe: die Deckung steckt im Alpha der Toenfarbe.
-        private static class Tontasche
+        private static class Toenfolie
         {
             public static float GetCondition(CarPart s) => s.IsTinted ? s.TintColor.a : 0f;
             public static int GetCoverRatio(CarPart s) => Mathf.RoundToInt(GetCondition(s) * 100f);
@@ -276,13 +276,13 @@ namespace CMS21_Multiplayer
             }
         }
 
-        private static class Werkstatt
+        private static class Toenfolienwerkzeug
         {
-            // Toent die Scheiben in Farbe farbe mit der Deckung 0-1; removeButton zieht alte Folie vorher ab.
-            // Neu gezeichnet wird in Eigentum.Geaendert.
-            public static void TintWindowsEasy(CarLoader auto, List<CarPart> scheiben, int farbe, float deckung, bool removeButton)
+            // Toent die Scheiben in Farbe farbe mit der Deckung 0-1; alteAbziehen zieht alte Folie vorher ab.
+            // Neu gezeichnet wird in Eigentum.AutoNeuZeichnen.
+            public static void Aufbringen(CarLoader auto, List<CarPart> scheiben, int farbe, float deckung, bool alteAbziehen)
             {
-                if (removeButton) Tontasche.RemoveFilm(scheiben);
+                if (alteAbziehen) Toenfolie.RemoveFilm(scheiben);
                 Color f = ToenFarben[farbe >= 0 && farbe < ToenFarben.Length ? farbe : 0];
                 foreach (CarPart s in scheiben) { s.IsTinted = true; s.TintColor = new Color(f.r, f.g, f.b, deckung); }
             }
@@ -291,7 +291,7 @@ namespace CMS21_Multiplayer
         private static class Eigentum
         {
             // Am Auto wurde etwas geaendert: neu zeichnen lassen und ins Protokoll.
-            public static void Geaendert(CarLoader auto, string was)
+            public static void AutoNeuZeichnen(CarLoader auto, string was)
             {
                 var teile = auto.GetCarParts();
                 for (int i = 0; teile != null && i < teile.Count; i++)
@@ -303,7 +303,7 @@ namespace CMS21_Multiplayer
         private static class Tasche
         {
             // Ein Karosserieteil fuers Protokoll: Name, Toenung, Schild.
-            public static string Teil(CarPart c) => c.name
+            public static string TeilText(CarPart c) => c.name
                 + (c.IsTinted ? $" getönt {c.TintColor.a * 100f:0} %" : "")
                 + (string.IsNullOrEmpty(c.licenseplateText) ? "" : " »" + c.licenseplateText + "«");
         }
