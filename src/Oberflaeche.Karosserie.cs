@@ -178,7 +178,7 @@ internal static partial class Oberflaeche
         {
             // The values are read before welding, so the log and the message can show the state
             // before and after.
-            float zust = body.Condition, beuls = body.Dent;
+            float zust = body.Condition, delle = body.Dent;
             // The dent is set to 1 before UseWelder. The percentage in the message is taken from
             // the worse of condition and dent.
             auto.SetDent(body, 1f);
@@ -187,8 +187,8 @@ internal static partial class Oberflaeche
             Spiel.GeldBuchen(-kosten, "dienstleistung", "Schweissen " + auto.carToLoad);
             L.Ausgegeben += kosten;
             if (!Spiel.Speichern()) { SchriptEnde($"Schritt {nr}: Speichern ging nicht – bitte im Spiel speichern."); return; }
-            MelonLogger.Msg($"Schweissen {auto.carToLoad} ({ort}): Zustand {zust:0.000} -> {body.Condition:0.000}, Delle {beuls:0.000} -> {body.Dent:0.000}, {kosten} CR");
-            SchrittErledigt($"Karosserie von {Mathf.RoundToInt(Mathf.Min(zust, beuls) * 100f)} % auf 100 % geschweisst, {TauschInfo.Geld(kosten)}.");
+            MelonLogger.Msg($"Schweissen {auto.carToLoad} ({ort}): Zustand {zust:0.000} -> {body.Condition:0.000}, Delle {delle:0.000} -> {body.Dent:0.000}, {kosten} CR");
+            SchrittErledigt($"Karosserie von {Mathf.RoundToInt(Mathf.Min(zust, delle) * 100f)} % auf 100 % geschweisst, {TauschInfo.Geld(kosten)}.");
         };
         if (L.Ausgegeben + kosten <= L.S.Budget) eben.Invoke();
         else { L.Frage = "Schweissen auf " + ort + " kostet " + TauschInfo.Geld(kosten) + ". Das geht über das Budget (" + TauschInfo.Geld(L.Ausgegeben) + " von " + TauschInfo.Geld(L.S.Budget) + " schon ausgegeben) – trotzdem schweissen?"; L.Ja = eben; Tausch.Meldung = "Schript " + L.S.Name + " wartet: Budget erreicht – in F4 „Ja“ oder „Nein“."; }
