@@ -611,12 +611,12 @@ internal static partial class Oberflaeche
 	/// entry of AutoZerlegen.Bereiche. It is built once at type initialisation, so
 	/// AutoZerlegen.Bereiche must already be filled by then.
 	/// </summary>
-	private static readonly string[] BekannteBausteine = ((IEnumerable<string>)new string[22]
+	private static readonly string[] BekannteBausteine = new string[22]
 	{
 		"reparieren", "verwerten", "einlagern", "konfiguration", "fehlteile", "motor", "regal", "waschen", "zerlegen", "motorzerlegen",
 		"autozerlegen", "karosserieab", "schweissen", "zusammenbauen", "auswuchten", "aufbauen", "fluessigkeiten", "aufwerten", "ausrichten", "lackieren",
 		"toenen", "schilder"
-	}).Concat(from b in AutoZerlegen.Bereiche.Concat<string>(new string[2] { "karosserie", "innenraum" })
+	}.Concat(from b in AutoZerlegen.Bereiche.Concat<string>(new string[2] { "karosserie", "innenraum" })
 			select "aufbauen_" + b).Concat(from b in AutoZerlegen.Bereiche
 			select "autozerlegen_" + b)
 		.ToArray();
@@ -680,24 +680,24 @@ internal static partial class Oberflaeche
 		return " ✓ leer";
 	}
 
-	private static void FaktorZeile(string name, float jetzt, float neu, float vJetzt, float vNeu, ref em a)
+	private static void FaktorZeile(string name, float jetzt, float neu, float vJetzt, float vNeu, ref FaktorStand a)
 	{
 		// Counts as a change only when the relative difference is at least 3%. The divisor is
 		// floored at 0.01 so a current value of zero does not divide by zero. Example: jetzt 2.00
 		// and neu 2.05 differ by 2.5%, so the column shows "bleibt"; neu 2.10 differs by 5% and is
 		// shown in yellow.
-		bool flag = Mathf.Abs(neu - jetzt) / Mathf.Max(0.01f, jetzt) >= 0.03f;
-		GUI.DrawTexture(new Rect(a.x + 10f, a.y, 720f, 25f), (Texture)(object)Texture2D.whiteTexture, (ScaleMode)0, alphaBlend: false, 0f, new Color(1f, 1f, 1f, 0.04f), 0f, 4f);
+		bool geaendert = Mathf.Abs(neu - jetzt) / Mathf.Max(0.01f, jetzt) >= 0.03f;
+		GUI.DrawTexture(new Rect(a.x + 10f, a.y, 720f, 25f), Texture2D.whiteTexture, ScaleMode.StretchToFill, alphaBlend: false, 0f, new Color(1f, 1f, 1f, 0.04f), 0f, 4f);
 		GUI.Label(new Rect(a.sp[0] + 6f, a.y + 1f, 150f, 24f), name, mittel);
 		GUI.Label(new Rect(a.sp[1], a.y + 1f, 120f, 24f), jetzt.ToString("0.00"), mittel);
 		// Keeps the caller's content colour so that only the new-value label is tinted; it is
 		// restored right after that label.
 		Color contentColor = GUI.contentColor;
-		if (flag)
+		if (geaendert)
 		{
 			GUI.contentColor = Gelb;
 		}
-		GUI.Label(new Rect(a.sp[3], a.y + 1f, 140f, 24f), flag ? neu.ToString("0.00") : "bleibt", mittel);
+		GUI.Label(new Rect(a.sp[3], a.y + 1f, 140f, 24f), geaendert ? neu.ToString("0.00") : "bleibt", mittel);
 		GUI.contentColor = contentColor;
 		// A value of zero or below draws nothing, leaving the column blank rather than showing
 		// "0".
@@ -718,7 +718,7 @@ internal static partial class Oberflaeche
 	/// A null style falls back to mittel for both labels. The prefix string, such as a sign, is
 	/// placed in front of the formatted amount.
 	/// </summary>
-	private static void BetragZeile(string text, int betrag, [Optional][DefaultParameterValue(null)] GUIStyle stil, [Optional][DefaultParameterValue("")] string vorzeichen, ref ev a)
+	private static void BetragZeile(string text, int betrag, [Optional][DefaultParameterValue(null)] GUIStyle stil, [Optional][DefaultParameterValue("")] string vorzeichen, ref BetragStand a)
 	{
 		GUI.Label(new Rect(a.x + 10f, a.y, 390f, 24f), text, stil ?? mittel);
 		GUI.Label(new Rect(a.wx, a.y, 140f, 24f), vorzeichen + TauschInfo.Geld(betrag), stil ?? mittel);
@@ -729,18 +729,18 @@ internal static partial class Oberflaeche
 	/// The optional right-hand text is placed after the measured width of the title plus a 14-pixel
 	/// gap, so it always follows the title whatever its length.
 	/// </summary>
-	private static void Abschnitt(string titel, string? rechts, ref fd a)
+	private static void Abschnitt(string titel, string? rechts, ref SpaltenStand a)
 	{
 		GUI.Label(new Rect(a.x + 10f, a.y, a.spalteText, 26f), titel, gross);
-		float num = gross.CalcSize(new GUIContent(titel)).x;
+		float titelBreite = gross.CalcSize(new GUIContent(titel)).x;
 		if (rechts != null)
 		{
-			GUI.Label(new Rect(a.x + 10f + num + 14f, a.y + 3f, a.breite - num - 14f, 24f), rechts, mittelGrau);
+			GUI.Label(new Rect(a.x + 10f + titelBreite + 14f, a.y + 3f, a.breite - titelBreite - 14f, 24f), rechts, mittelGrau);
 		}
 		// Advances 30 for the title, draws a 1-pixel separator, then 6 more. Each section header
 		// therefore consumes 36 pixels in total.
 		a.y += 30f;
-		GUI.DrawTexture(new Rect(a.x + 10f, a.y, a.breite, 1f), (Texture)(object)Texture2D.whiteTexture, (ScaleMode)0, alphaBlend: false, 0f, new Color(1f, 1f, 1f, 0.12f), 0f, 0f);
+		GUI.DrawTexture(new Rect(a.x + 10f, a.y, a.breite, 1f), Texture2D.whiteTexture, ScaleMode.StretchToFill, alphaBlend: false, 0f, new Color(1f, 1f, 1f, 0.12f), 0f, 0f);
 		a.y += 6f;
 	}
 
@@ -749,16 +749,15 @@ internal static partial class Oberflaeche
 	/// and 0.25 give columns of 300 and 150. Text is shortened to the column width minus 8 pixels
 	/// of padding.
 	/// </summary>
-	private static void SpaltenZeile(float yy, (float, string, GUIStyle)[] sp, ref fd a)
+	private static void SpaltenZeile(float yy, (float, string, GUIStyle)[] sp, ref SpaltenStand a)
 	{
-		float num = a.x + 10f;
-		(float, string, GUIStyle)[] array = sp;
-		for (int i = 0; i < array.Length; i++)
+		float links = a.x + 10f;
+		for (int i = 0; i < sp.Length; i++)
 		{
-			var (num2, text, stil) = array[i];
-			float num3 = a.spalteText * num2;
-			GUI.Label(new Rect(num, yy + 4f, num3 - 8f, 24f), Gekuerzt(text, num3 - 8f), stil);
-			num += num3;
+			var (anteil, text, stil) = sp[i];
+			float spaltenBreite = a.spalteText * anteil;
+			GUI.Label(new Rect(links, yy + 4f, spaltenBreite - 8f, 24f), Gekuerzt(text, spaltenBreite - 8f), stil);
+			links += spaltenBreite;
 		}
 	}
 
@@ -783,7 +782,7 @@ internal static partial class Oberflaeche
 		return p.name.Contains("front");
 	}
 
-	private struct em
+	private struct FaktorStand
 	{
 		public float x;
 
@@ -792,7 +791,7 @@ internal static partial class Oberflaeche
 		public float[] sp;
 	}
 
-	private struct ev
+	private struct BetragStand
 	{
 		public float x;
 
@@ -801,7 +800,7 @@ internal static partial class Oberflaeche
 		public float wx;
 	}
 
-	private struct fd
+	private struct SpaltenStand
 	{
 		public float x;
 

@@ -255,7 +255,7 @@ namespace CMS21_Multiplayer
             // The value column starts 150 pixels before the 560-pixel left column ends. The part
             // rows use the same offset so their amounts line up.
             var wx = x + 560f - 150f; // 150 Pixel Zahlenspalte rechts
-            void AntwortZeile(string text, int betrag, GUIStyle groesse = null, string zl = "") { var a = new ev { x = x, y = y, wx = wx }; BetragZeile(text, betrag, groesse, zl, ref a); y = a.y; }
+            void AntwortZeile(string text, int betrag, GUIStyle groesse = null, string zl = "") { var a = new BetragStand { x = x, y = y, wx = wx }; BetragZeile(text, betrag, groesse, zl, ref a); y = a.y; }
             if (akte.IstMotor)
             {
                 // Parts with known cost are all listed parts minus those without a record.

@@ -379,7 +379,7 @@ namespace CMS21_Multiplayer
         /// je mit der Geschwindigkeit), dann die Hinweise.</summary>
         private static void GetriebeAnsicht(float x, float y)
         {
-            em E = new em { x = x, y = y };
+            FaktorStand E = new FaktorStand { x = x, y = y };
             float breite = Mathf.Min(FensterBreite - 20f, 1100f);
             if (Getriebe.Jetzt.Length == 0)
             {
