@@ -15,44 +15,44 @@ namespace CMS21_Multiplayer
         /// </summary>
         private static void BoerseReiter(float x, float y)
         {
-            float rows = FensterBreite - 20;
-            bool schmal = rows < 760;   // Namen, Geld/Brief und der Hinweis fallen weg
+            float breit = FensterBreite - 20;
+            bool schmal = breit < 760;   // Namen, Geld/Brief und der Hinweis fallen weg
             if (boerseGruen == null) { boerseGruen = new GUIStyle(mittel); boerseGruen.normal.textColor = new Color(0.45f, 0.85f, 0.45f); }
             BoerseInfo info = Tausch.Boerse;
             if (info.Konto == null || info.Ags.Count == 0)
             {
-                GUI.Label(new Rect(x + 10, y + 2, rows, 26), "Lädt … (oder der Server kennt die Börse noch nicht).", mittel);
+                GUI.Label(new Rect(x + 10, y + 2, breit, 26), "Lädt … (oder der Server kennt die Börse noch nicht).", mittel);
                 if (Knopf(new Rect(x + 10, y + 34, 200, 30), "Aktualisieren", Grau) && !Tausch.Beschaeftigt) Tausch.BoerseAktualisieren();
                 return;
             }
-            GUI.Label(new Rect(x + 10, y + 2, rows - 170, 26), (info.Index?.Name ?? "Index") + ": " + Kurs(info.Index != null ? info.Index.Stand : 1000)
+            GUI.Label(new Rect(x + 10, y + 2, breit - 170, 26), (info.Index?.Name ?? "Index") + ": " + Kurs(info.Index != null ? info.Index.Stand : 1000)
                 + "   ·   Verrechnungskonto: " + TauschInfo.Geld(info.Konto.Saldo) + "   ·   Depot: " + TauschInfo.Geld(info.Depotwert)
                 + (info.Sicherheit > 0 ? "   ·   davon Sicherheit: " + TauschInfo.Geld(info.Sicherheit) : ""), mittelKnapp);
-            if (Knopf(new Rect(x + rows - 150, y, 150, 30), "Aktualisieren", Grau) && !Tausch.Beschaeftigt) Tausch.BoerseAktualisieren();
+            if (Knopf(new Rect(x + breit - 150, y, 150, 30), "Aktualisieren", Grau) && !Tausch.Beschaeftigt) Tausch.BoerseAktualisieren();
             y += 36;
-            string nb = SuchFeld(new Rect(x + 10, y, 200, 30), BoerseBetragFeld, boerseBetrag, out bool abistBetrag);
+            string nb = SuchFeld(new Rect(x + 10, y, 200, 30), BoerseBetragFeld, boerseBetrag, out bool tipptBetrag);
             // Digits only, at most 9, so the value always fits in int (max 999,999,999 <
             // 2,147,483,647) and TryParse cannot overflow.
             if (nb != boerseBetrag) { boerseBetrag = new string(nb.Where(char.IsDigit).Take(9).ToArray()); }
-            if (!abistBetrag && boerseBetrag.Length == 0) GUI.Label(new Rect(x + 18, y + 3, 190, 24), "Betrag in CR …", mittelGrau);
+            if (!tipptBetrag && boerseBetrag.Length == 0) GUI.Label(new Rect(x + 18, y + 3, 190, 24), "Betrag in CR …", mittelGrau);
             // A failed parse leaves 0, which keeps both buttons grey and inert.
             int boerseBetragZahl; int.TryParse(boerseBetrag, out boerseBetragZahl);
             if (Knopf(new Rect(x + 216, y, 150, 30), "Einzahlen", boerseBetragZahl > 0 ? Gruen : Grau) && boerseBetragZahl > 0 && !Tausch.Beschaeftigt)
             { Tausch.KontoEinzahlen(info.Konto.Id, info.Konto.Name, boerseBetragZahl); boerseBetrag = ""; SucheBeenden(); }
             if (Knopf(new Rect(x + 372, y, 150, 30), "Abheben", boerseBetragZahl > 0 ? Blau : Grau) && boerseBetragZahl > 0 && !Tausch.Beschaeftigt)
             { Tausch.KontoAbheben(info.Konto.Id, info.Konto.Name, boerseBetragZahl); boerseBetrag = ""; SucheBeenden(); }
-            if (!schmal) GUI.Label(new Rect(x + 532, y + 3, rows - 532, 24), "Einzahlen geht nur in der Werkstatt (wird gespeichert).", mittelGrau);
+            if (!schmal) GUI.Label(new Rect(x + 532, y + 3, breit - 532, 24), "Einzahlen geht nur in der Werkstatt (wird gespeichert).", mittelGrau);
             y += 40;
 
             // Kopfzeile der AG-Liste
-            float nameX = x + 80, kursX = x + (schmal ? 90 : 380), dXf = kursX + 120, cXf = dXf + 90;
-            float bestandX = schmal ? dXf + 90 : cXf + 170;
+            float nameX = x + 80, kursX = x + (schmal ? 90 : 380), aenderungX = kursX + 120, geldBriefX = aenderungX + 90;
+            float bestandX = schmal ? aenderungX + 90 : geldBriefX + 170;
             GUI.Label(new Rect(x + 14, y, 70, 22), "AG", mittelGrau);
             if (!schmal) GUI.Label(new Rect(nameX, y, nameX + 290 - nameX, 22), "Name", mittelGrau);
             GUI.Label(new Rect(kursX, y, 110, 22), "Kurs", mittelGrau);
-            GUI.Label(new Rect(dXf, y, 90, 22), "24 h", mittelGrau);
-            if (!schmal) GUI.Label(new Rect(cXf, y, 170, 22), "Geld / Brief", mittelGrau);
-            GUI.Label(new Rect(bestandX, y, x + rows - bestandX, 22), "Mein Bestand", mittelGrau);
+            GUI.Label(new Rect(aenderungX, y, 90, 22), "24 h", mittelGrau);
+            if (!schmal) GUI.Label(new Rect(geldBriefX, y, 170, 22), "Geld / Brief", mittelGrau);
+            GUI.Label(new Rect(bestandX, y, x + breit - bestandX, 22), "Mein Bestand", mittelGrau);
             y += 24;
             foreach (BoerseAg a in info.Ags)
             {
@@ -63,21 +63,21 @@ namespace CMS21_Multiplayer
                 // The row button is drawn first with an empty label so the texts drawn over it
                 // stay clickable as one row. Selecting another share discards any preview for the
                 // previous one.
-                if (Knopf(new Rect(x + 10, y, rows, 30), "", gewaehlt ? Blau : Grau) && !gewaehlt) { boerseAuswahl = a.Kuerzel; Tausch.BoerseVorschau = null; }
+                if (Knopf(new Rect(x + 10, y, breit, 30), "", gewaehlt ? Blau : Grau) && !gewaehlt) { boerseAuswahl = a.Kuerzel; Tausch.BoerseVorschau = null; }
                 BoersePosten posten = info.Depot.FirstOrDefault(d => d.Kuerzel == a.Kuerzel);
                 BoerseShort kurz = info.Shorts.FirstOrDefault(s => s.Kuerzel == a.Kuerzel);
                 GUI.Label(new Rect(x + 14, y + 4, 70, 24), (IstWunschAg(a) ? "★ " : "") + a.Kuerzel, mittelKnapp);
                 if (!schmal) GUI.Label(new Rect(nameX, y + 4, 290, 24), a.Name, mittelKnapp);
                 GUI.Label(new Rect(kursX, y + 4, 110, 24), Kurs(a.Kurs), mittelKnapp);
-                GUI.Label(new Rect(dXf, y + 4, 90, 24), (a.Veraenderung > 0 ? "+" : "") + a.Veraenderung.ToString("0.00", CultureInfo.InvariantCulture) + " %",
+                GUI.Label(new Rect(aenderungX, y + 4, 90, 24), (a.Veraenderung > 0 ? "+" : "") + a.Veraenderung.ToString("0.00", CultureInfo.InvariantCulture) + " %",
                     a.Veraenderung > 0 ? boerseGruen : a.Veraenderung < 0 ? mittelRot : mittel);
-                if (!schmal) GUI.Label(new Rect(cXf, y + 4, 170, 24), Kurs(a.Geld) + " / " + Kurs(a.Brief), mittelGrau);
+                if (!schmal) GUI.Label(new Rect(geldBriefX, y + 4, 170, 24), Kurs(a.Geld) + " / " + Kurs(a.Brief), mittelGrau);
                 // A short takes precedence over a long holding in the same share, so only one of
                 // the two is ever shown.
                 if (kurz != null)
-                    GUI.Label(new Rect(bestandX, y + 4, x + rows - bestandX, 24), "−" + kurz.Stueck + " (leer)  ·  " + (kurz.Gewinn >= 0 ? "+" : "−") + TauschInfo.Geld(Math.Abs(kurz.Gewinn)), kurz.Gewinn >= 0 ? boerseGruen : mittelRot);
+                    GUI.Label(new Rect(bestandX, y + 4, x + breit - bestandX, 24), "−" + kurz.Stueck + " (leer)  ·  " + (kurz.Gewinn >= 0 ? "+" : "−") + TauschInfo.Geld(Math.Abs(kurz.Gewinn)), kurz.Gewinn >= 0 ? boerseGruen : mittelRot);
                 else if (posten != null)
-                    GUI.Label(new Rect(bestandX, y + 4, x + rows - bestandX, 24), posten.Stueck + "  ·  " + (posten.Gewinn >= 0 ? "+" : "−") + TauschInfo.Geld(Math.Abs(posten.Gewinn)), posten.Gewinn >= 0 ? boerseGruen : mittelRot);
+                    GUI.Label(new Rect(bestandX, y + 4, x + breit - bestandX, 24), posten.Stueck + "  ·  " + (posten.Gewinn >= 0 ? "+" : "−") + TauschInfo.Geld(Math.Abs(posten.Gewinn)), posten.Gewinn >= 0 ? boerseGruen : mittelRot);
                 y += 34;
             }
             y += 6;
@@ -87,7 +87,7 @@ namespace CMS21_Multiplayer
             {
                 if (info.Limits.All(l => l.Status != "offen") && info.Shorts.Count == 0)
                 {
-                    GUI.Label(new Rect(x + 10, y + 4, rows, 24), "AG anklicken: Marken, Beteiligung, Kauf und Verkauf – mit Limit wartet die Order auf deinen Preis. ★ = deine Wunschmarke.", mittelGrau);
+                    GUI.Label(new Rect(x + 10, y + 4, breit, 24), "AG anklicken: Marken, Beteiligung, Kauf und Verkauf – mit Limit wartet die Order auf deinen Preis. ★ = deine Wunschmarke.", mittelGrau);
                     y += 30;
                 }
             }
@@ -98,17 +98,17 @@ namespace CMS21_Multiplayer
                 // Holdings are shown negative for a short, e.g. 40 shares short displays "Bestand
                 // -40".
                 GUI.Label(new Rect(x + 10, y + 4, 220, 24), ag.Kuerzel + "  ·  Bestand " + (kurz != null ? -kurz.Stueck : posten != null ? posten.Stueck : 0), mittel);
-                string neuStueck = SuchFeld(new Rect(x + 230, y, 120, 30), BoerseStueckFeld, boerseStueck, out bool abistStueck);
+                string neuStueck = SuchFeld(new Rect(x + 230, y, 120, 30), BoerseStueckFeld, boerseStueck, out bool tipptStueck);
                 // Any edit to quantity or limit drops both the server preview and an armed limit
                 // question. Otherwise a second click could confirm an order that was priced for
                 // different input.
                 if (neuStueck != boerseStueck) { boerseStueck = new string(neuStueck.Where(char.IsDigit).Take(7).ToArray()); Tausch.BoerseVorschau = null; boerseLimitFrage = null; }
-                if (!abistStueck && boerseStueck.Length == 0) GUI.Label(new Rect(x + 238, y + 3, 110, 24), "Stück …", mittelGrau);
-                string neuLimit = SuchFeld(new Rect(x + 356, y, 130, 30), BoerseLimitFeld, boerseLimit, out bool abistLimit);
+                if (!tipptStueck && boerseStueck.Length == 0) GUI.Label(new Rect(x + 238, y + 3, 110, 24), "Stück …", mittelGrau);
+                string neuLimit = SuchFeld(new Rect(x + 356, y, 130, 30), BoerseLimitFeld, boerseLimit, out bool tipptLimit);
                 // Only digits and dots are kept. A string like "1.2.3" therefore survives
                 // filtering but fails TryParse, and it is then treated as having no limit.
                 if (neuLimit != boerseLimit) { boerseLimit = new string(neuLimit.Where(c => char.IsDigit(c) || c == '.').Take(10).ToArray()); Tausch.BoerseVorschau = null; boerseLimitFrage = null; }
-                if (!abistLimit && boerseLimit.Length == 0) GUI.Label(new Rect(x + 364, y + 3, 120, 24), "Limit (frei)", mittelGrau);
+                if (!tipptLimit && boerseLimit.Length == 0) GUI.Label(new Rect(x + 364, y + 3, 120, 24), "Limit (frei)", mittelGrau);
                 int stueck; int.TryParse(boerseStueck, out stueck);
                 double limit;
                 // Limit 0 or an unparseable text counts as a market order, so an empty field and
@@ -164,12 +164,12 @@ namespace CMS21_Multiplayer
                     zeile = ag.Name + "  ·  24 h: " + Kurs(ag.Tief) + " – " + Kurs(ag.Hoch) + "  ·  Geschäft 30 Tage: " + TauschInfo.Geld(ag.Umsatz30.GetValueOrDefault())
                         + (ag.Fair > 0 ? "  ·  zieht Richtung " + Kurs(ag.Fair) : "")
                         + (ag.DividendeErwartet > 0 && info.Stichtag != null ? "  ·  Dividende ~" + Kurs(ag.DividendeErwartet) + " je Aktie am " + StichtagText(info.Stichtag) : "");
-                GUI.Label(new Rect(x + 10, y + 2, rows, 24), zeile, bestaetigen || boerseLimitFrage != null ? mittelKnapp : mittelGrau);
+                GUI.Label(new Rect(x + 10, y + 2, breit, 24), zeile, bestaetigen || boerseLimitFrage != null ? mittelKnapp : mittelGrau);
                 y += 26;
                 BoerseOrderbuch buch = ag.Orderbuch;
                 if (buch != null && (buch.Kauf.Count > 0 || buch.Verkauf.Count > 0))
                 {
-                    GUI.Label(new Rect(x + 10, y + 2, rows, 24), "Orderbuch  ·  Kauf: " + (buch.Kauf.Count == 0 ? "–" : string.Join(", ", buch.Kauf.Take(3).Select(o => o.Stueck + " bis " + Kurs(o.Limit))))
+                    GUI.Label(new Rect(x + 10, y + 2, breit, 24), "Orderbuch  ·  Kauf: " + (buch.Kauf.Count == 0 ? "–" : string.Join(", ", buch.Kauf.Take(3).Select(o => o.Stueck + " bis " + Kurs(o.Limit))))
                         + "  ·  Verkauf: " + (buch.Verkauf.Count == 0 ? "–" : string.Join(", ", buch.Verkauf.Take(3).Select(o => o.Stueck + " ab " + Kurs(o.Limit)))), mittelGrau);
                     y += 26;
                 }
@@ -181,7 +181,7 @@ namespace CMS21_Multiplayer
                 // and withdraw controls.
                 if (info.ZinsTag <= 0)
                 {
-                    GUI.Label(new Rect(x + 10, y + 2, rows, 24), marken, mittelGrau);
+                    GUI.Label(new Rect(x + 10, y + 2, breit, 24), marken, mittelGrau);
                     y += 26;
                 }
                 else
@@ -189,7 +189,7 @@ namespace CMS21_Multiplayer
                     // An existing stake shows its own daily rate; otherwise the share's offered
                     // rate is shown.
                     double zins = bet != null ? bet.ZinsTag : ag.BeteiligungZins;
-                    GUI.Label(new Rect(x + 10, y + 2, rows, 24), marken + "  ·  Beteiligung: " + (bet != null ? TauschInfo.Geld(bet.Konto.Saldo) + ", " : "keine – ohne Kursrisiko, ")
+                    GUI.Label(new Rect(x + 10, y + 2, breit, 24), marken + "  ·  Beteiligung: " + (bet != null ? TauschInfo.Geld(bet.Konto.Saldo) + ", " : "keine – ohne Kursrisiko, ")
                         + "Zins heute " + Prozent(zins) + " pro Tag (Sparkonto " + Prozent(info.ZinsTag) + ") – folgt dem Geschäft der Marke", bet != null ? mittelKnapp : mittelGrau);
                     y += 28;
                     if (bet == null)
@@ -198,15 +198,15 @@ namespace CMS21_Multiplayer
                     }
                     else
                     {
-                        string neuBet = SuchFeld(new Rect(x + 10, y, 200, 30), BoerseBeteiligungFeld, boerseBetBetrag, out bool abistBet);
+                        string neuBet = SuchFeld(new Rect(x + 10, y, 200, 30), BoerseBeteiligungFeld, boerseBetBetrag, out bool tipptBet);
                         if (neuBet != boerseBetBetrag) { boerseBetBetrag = new string(neuBet.Where(char.IsDigit).Take(9).ToArray()); }
-                        if (!abistBet && boerseBetBetrag.Length == 0) GUI.Label(new Rect(x + 18, y + 3, 190, 24), "Betrag in CR …", mittelGrau);
+                        if (!tipptBet && boerseBetBetrag.Length == 0) GUI.Label(new Rect(x + 18, y + 3, 190, 24), "Betrag in CR …", mittelGrau);
                         int betZahl; int.TryParse(boerseBetBetrag, out betZahl);
                         if (Knopf(new Rect(x + 216, y, 150, 30), "Einzahlen", betZahl > 0 ? Gruen : Grau) && betZahl > 0 && !Tausch.Beschaeftigt)
                         { Tausch.KontoEinzahlen(bet.Konto.Id, bet.Konto.Name, betZahl); boerseBetBetrag = ""; SucheBeenden(); }
                         if (Knopf(new Rect(x + 372, y, 150, 30), "Abheben", betZahl > 0 ? Blau : Grau) && betZahl > 0 && !Tausch.Beschaeftigt)
                         { Tausch.KontoAbheben(bet.Konto.Id, bet.Konto.Name, betZahl); boerseBetBetrag = ""; SucheBeenden(); }
-                        if (!schmal) GUI.Label(new Rect(x + 532, y + 3, rows - 532, 24), "Auflösen: F3 › Geld (ist ein Konto).", mittelGrau);
+                        if (!schmal) GUI.Label(new Rect(x + 532, y + 3, breit - 532, 24), "Auflösen: F3 › Geld (ist ein Konto).", mittelGrau);
                     }
                     y += 36;
                 }
@@ -257,7 +257,7 @@ namespace CMS21_Multiplayer
             if (boerseSeite >= seiten) boerseSeite = seiten - 1;
             if (filter.Count > 0 && zeilen.Count == 0)
             {
-                GUI.Label(new Rect(x + 10, y + 3, rows, 24), "Keine Aufträge für diesen Filter.", mittelGrau);
+                GUI.Label(new Rect(x + 10, y + 3, breit, 24), "Keine Aufträge für diesen Filter.", mittelGrau);
                 y += 30;
             }
             foreach ((string art, string kuerzelOffen, BoerseLimit offen, BoerseShort leer) in zeilen.Skip(boerseSeite * zeilenJeSeite).Take(zeilenJeSeite))
@@ -267,17 +267,17 @@ namespace CMS21_Multiplayer
             if (offen != null)
             {
                 BoerseLimit o = offen;
-                GUI.Label(new Rect(x + 10, y + 3, rows - 140, 24), "• Limit-" + (o.Seite == "kauf" ? "Kauf" : "Verkauf") + " " + o.Kuerzel + ": "
+                GUI.Label(new Rect(x + 10, y + 3, breit - 140, 24), "• Limit-" + (o.Seite == "kauf" ? "Kauf" : "Verkauf") + " " + o.Kuerzel + ": "
                     + (o.Stueck - o.Ausgefuehrt) + " Stück " + (o.Seite == "kauf" ? "bis" : "ab") + " " + Kurs(o.Limit) + (o.Ausgefuehrt > 0 ? "  (schon " + o.Ausgefuehrt + ")" : ""), mittelKnapp);
-                if (Knopf(new Rect(x + rows - 120, y, 120, 26), "Löschen", Grau) && !Tausch.Beschaeftigt) Tausch.BoerseLimitLoeschen(o);
+                if (Knopf(new Rect(x + breit - 120, y, 120, 26), "Löschen", Grau) && !Tausch.Beschaeftigt) Tausch.BoerseLimitLoeschen(o);
             }
             else
             {
                 BoerseShort s = leer;
-                GUI.Label(new Rect(x + 10, y + 3, rows - 140, 24), "• Leerverkauf " + s.Kuerzel + ": −" + s.Stueck + " Stück  ·  Erlös " + TauschInfo.Geld(s.Erloes)
+                GUI.Label(new Rect(x + 10, y + 3, breit - 140, 24), "• Leerverkauf " + s.Kuerzel + ": −" + s.Stueck + " Stück  ·  Erlös " + TauschInfo.Geld(s.Erloes)
                     + "  ·  Rückkauf " + TauschInfo.Geld(s.Rueckkauf) + "  ·  " + (s.Gewinn >= 0 ? "+" : "−") + TauschInfo.Geld(Math.Abs(s.Gewinn)), s.Gewinn >= 0 ? boerseGruen : mittelRot);
                 bool gew = s.Kuerzel == boerseAuswahl;
-                if (Knopf(new Rect(x + rows - 120, y, 120, 26), gew ? "Gewählt" : "Wählen", gew ? Blau : Grau) && !gew) { boerseAuswahl = s.Kuerzel; Tausch.BoerseVorschau = null; }
+                if (Knopf(new Rect(x + breit - 120, y, 120, 26), gew ? "Gewählt" : "Wählen", gew ? Blau : Grau) && !gew) { boerseAuswahl = s.Kuerzel; Tausch.BoerseVorschau = null; }
             }
             y += 28;
             }
@@ -295,7 +295,7 @@ namespace CMS21_Multiplayer
                 if (y + 24 > inhaltUnten) return;
                 // Wirkung is a fraction, e.g. -0.05 shows as "(−5 %)". Zero counts as negative for
                 // sign and colour.
-                GUI.Label(new Rect(x + 10, y + 2, rows, 24), "▸ " + UhrLokal(m.Stunde) + "  " + m.Kuerzel + ": " + m.Text + "  (" + (m.Wirkung > 0 ? "+" : "−") + Math.Abs(m.Wirkung * 100).ToString("0") + " %)", m.Wirkung > 0 ? boerseGruen : mittelRot);
+                GUI.Label(new Rect(x + 10, y + 2, breit, 24), "▸ " + UhrLokal(m.Stunde) + "  " + m.Kuerzel + ": " + m.Text + "  (" + (m.Wirkung > 0 ? "+" : "−") + Math.Abs(m.Wirkung * 100).ToString("0") + " %)", m.Wirkung > 0 ? boerseGruen : mittelRot);
                 y += 24;
             }
         }

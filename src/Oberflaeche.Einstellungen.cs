@@ -321,8 +321,8 @@ namespace CMS21_Multiplayer
 
         private static void SuchZeile(float x, float y, int treffer)
         {
-            bool frueher;
-            string neu = SuchFeld(new Rect(x + 10, y + 4, 200, 30), Suchfeld, suche, out frueher);
+            bool tippt;
+            string neu = SuchFeld(new Rect(x + 10, y + 4, 200, 30), Suchfeld, suche, out tippt);
             if (neu != suche)
             {
                 suche = neu;
@@ -330,7 +330,7 @@ namespace CMS21_Multiplayer
             }
             // The placeholder is drawn on top of the field and only while it is inactive and
             // empty.
-            if (!frueher && suche.Length == 0)
+            if (!tippt && suche.Length == 0)
                 GUI.Label(new Rect(x + 18, y + 8, 190, 26), "Suchen ...", mittel);
             if (suche.Length > 0 && Knopf(new Rect(x + 214, y + 4, 40, 30), "X", Grau))
             {

@@ -37,11 +37,11 @@ namespace CMS21_Multiplayer
 
             // The search field is at most 200 px wide, so the sort buttons still fit in the row.
             float suchBreite = Mathf.Min(200f, SuchBreite);
-            bool vonHier;
-            string neu = SuchFeld(new Rect(x + 10f, y + 2f, suchBreite, 32f), ParkhausSuchfeld, parkhausSuche, out vonHier);
+            bool tippt;
+            string neu = SuchFeld(new Rect(x + 10f, y + 2f, suchBreite, 32f), ParkhausSuchfeld, parkhausSuche, out tippt);
             // Any change to the search text returns the list to the first page.
             if (neu != parkhausSuche) { parkhausSuche = neu; seite = 0; }
-            if (!vonHier && parkhausSuche.Length == 0)
+            if (!tippt && parkhausSuche.Length == 0)
                 GUI.Label(new Rect(x + 18f, y + 6f, suchBreite - 10f, 24f), "Suchen ...", mittel);
             float kx = x + 16f + suchBreite;
             if (parkhausSuche.Length > 0)
@@ -346,10 +346,10 @@ namespace CMS21_Multiplayer
             GUI.Label(new Rect(innen, oben, breite - 110f, 28f), "Zubehör für " + a.Name, gross);
             if (Knopf(new Rect(innen + breite - 100f, oben, 100f, 32f), "Fertig", Blau)) { zubehoerFuer = null; return; }
             oben += 38f;
-            bool vonHier;
-            string neu = SuchFeld(new Rect(innen, oben, breite, 32f), ZubehoerSuchfeld, zubehoerSuche, out vonHier);
+            bool tippt;
+            string neu = SuchFeld(new Rect(innen, oben, breite, 32f), ZubehoerSuchfeld, zubehoerSuche, out tippt);
             if (neu != zubehoerSuche) { zubehoerSuche = neu; zubehoerSeite = 0; }
-            if (!vonHier && zubehoerSuche.Length == 0)
+            if (!tippt && zubehoerSuche.Length == 0)
                 GUI.Label(new Rect(innen + 8f, oben + 4f, breite - 16f, 24f), "Im Lager suchen ...", mittel);
             oben += 40f;
             string s = zubehoerSuche.Trim();

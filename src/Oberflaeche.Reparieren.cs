@@ -31,9 +31,9 @@ namespace CMS21_Multiplayer
                 reparTeile = Reparatur.Teile();
             }
             float breite = FensterBreite - 20;
-            var suche = SuchFeld(new Rect(x + 10, y + 2, SuchBreite, 32), ReparSuchfeld, reparSuche, out bool reparRaus);
+            var suche = SuchFeld(new Rect(x + 10, y + 2, SuchBreite, 32), ReparSuchfeld, reparSuche, out bool tippt);
             if (suche != reparSuche) { reparSuche = suche; seite = 0; reparBestaetigen = false; }
-            if (!reparRaus && reparSuche.Length == 0)
+            if (!tippt && reparSuche.Length == 0)
                 GUI.Label(new Rect(x + 18, y + 6, SuchBreite - 10, 24), "Suchen ...", mittel);
             if (reparSuche.Length > 0 && Knopf(new Rect(x + 14 + SuchBreite, y + 2, 40, 32), "X", Grau))
             { reparSuche = ""; seite = 0; reparBestaetigen = false; }
@@ -245,9 +245,9 @@ namespace CMS21_Multiplayer
             }
             // Shelf contents are re-read at most once a second.
             if (Time.unscaledTime - preisRegalStand > 1) { preisRegalStand = Time.unscaledTime; preisRegal = Spiel.RegalInhalt(welche); }
-            var suche = SuchFeld(new Rect(x + 10, y + 2, SuchBreite, 32), PreisSuchfeld, preisSuche, out bool preisRaus);
+            var suche = SuchFeld(new Rect(x + 10, y + 2, SuchBreite, 32), PreisSuchfeld, preisSuche, out bool tippt);
             if (suche != preisSuche) { preisSuche = suche; seite = 0; }
-            if (!preisRaus && preisSuche.Length == 0)
+            if (!tippt && preisSuche.Length == 0)
                 GUI.Label(new Rect(x + 18, y + 6, SuchBreite - 10, 24), "Suchen ...", mittel);
             if (preisSuche.Length > 0 && Knopf(new Rect(x + 14 + SuchBreite, y + 2, 40, 32), "X", Grau))
             { preisSuche = ""; seite = 0; }

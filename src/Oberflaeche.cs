@@ -545,7 +545,7 @@ internal static partial class Oberflaeche
     {
         var inv = Spiel.Inventar();
         var items = inv?.GetItems();
-        var angezahlt = (items?.Count ?? 0) + (inv?.GetGroups()?.Count ?? 0);
+        var inventarNachher = (items?.Count ?? 0) + (inv?.GetGroups()?.Count ?? 0);
         var griffe = 0;
         var neue = 0;
         for (var i = 0; items != null && i < items.Count; i++)
@@ -620,7 +620,7 @@ internal static partial class Oberflaeche
         }
         // The cost is the larger of changed parts and the change in inventory size, plus each
         // repair; a swap of one part out and one in gives max(2, 0) = 2.
-        return Mathf.Max(neue, Math.Abs(angezahlt - vorher.Inventar)) + griffe;
+        return Mathf.Max(neue, Math.Abs(inventarNachher - vorher.Inventar)) + griffe;
     }
 
     static void AngFehlteileMerken(IEnumerable<string> namen, IEnumerable<EinkaufInfo> zeilen)
