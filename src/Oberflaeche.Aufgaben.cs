@@ -31,11 +31,11 @@ namespace CMS21_Multiplayer
             var zeilen = new System.Collections.Generic.List<(string T, int Ok)>();
             BauPruefung p = null;
             if (b != null) Tausch.BauPruefungen.TryGetValue(b.Id, out p);
-            string p0 = null;
-            if (b != null) Tausch.BauGeprueftesAuto.TryGetValue(b.Id, out p0);
+            string geprueftesAuto = null;
+            if (b != null) Tausch.BauGeprueftesAuto.TryGetValue(b.Id, out geprueftesAuto);
             // A stored check only counts as fresh if it was made for the car now shown; a check of
             // another car in the workshop must not tick the boxes.
-            bool frisch = p != null && aufgabenAutoText != null && p0 == aufgabenAutoText;
+            bool frisch = p != null && aufgabenAutoText != null && geprueftesAuto == aufgabenAutoText;
             if (r.Motor)
             {
                 // Motor races may have no matching order in Meine, so the check is looked up by

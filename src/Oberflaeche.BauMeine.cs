@@ -64,8 +64,8 @@ namespace CMS21_Multiplayer
                 GUI.Label(new Rect(x + breite - 180, y + 3, 176, 24), "Frist: " + BauRest(a.Frist), mittelGrau);
 
                 float zeile = y + 30;
-                int familie;
-                int wahl = bauAutoWahl.TryGetValue(a.Id, out familie) ? familie : 0;
+                int gemerkt;
+                int wahl = bauAutoWahl.TryGetValue(a.Id, out gemerkt) ? gemerkt : 0;
                 if (teile.Count == 0)
                 {
                     // Im Lager liegt kein Auto dieses Auftrags

@@ -52,7 +52,7 @@ namespace CMS21_Multiplayer
                 y += 36;
                 if (rennenMotor) { GUI.Label(new Rect(x + 130, y, breite - 130, 44), "Das System zieht beim Start einen Motor und die Tuning-Vorgabe (egal, Original oder komplett getunt). Vorher leeren alle ihr Inventar (F7 › Lager), im Rennen bleibt die Lagerhalle zu (Griff hinein: −5 Punkte). Block kaufen, leer auf den Ständer, komplett aufbauen, alles 100 %.", mittelUmbruchGrau); y += 50; }
                 else { GUI.Label(new Rect(x + 130, y, breite - 130, 24), RennenRegelText, mittelUmbruchGrau); y += 28f; }
-                // This brace opens a block that closes at the end of line 64, so only car races
+                // This brace opens a block that ends after the "Ganz zerlegen" hint, so only car races
                 // show the extra conditions, finishing types and stages. The handicap row below is
                 // shown for both car and engine races.
                 if (!rennenMotor) { GUI.Label(new Rect(x + 10, y + 4, 120f, 24), "Zusätzlich:", mittel);
@@ -96,8 +96,8 @@ namespace CMS21_Multiplayer
                 // Ticker lines are limited to the ones that still fit above inhaltUnten, at 24 px
                 // each, with at most 3. For example, 100 px of free space gives 4, which is
                 // clamped to 3, and negative space gives 0.
-                int paesse = Mathf.Clamp(Mathf.FloorToInt((inhaltUnten - (y + 84 + hoehe)) / 24f), 0, 3);
-                var tick = r.Status == "laeuft" ? Ticker(r.Id, paesse) : new List<string>();
+                int tickerZeilen = Mathf.Clamp(Mathf.FloorToInt((inhaltUnten - (y + 84 + hoehe)) / 24f), 0, 3);
+                var tick = r.Status == "laeuft" ? Ticker(r.Id, tickerZeilen) : new List<string>();
                 // The card height has to include the ticker lines. Otherwise the next card would
                 // be drawn over them.
                 float karte = 84f + hoehe + tick.Count * 24;

@@ -27,20 +27,20 @@ namespace CMS21_Multiplayer
             }
 
             string id = auswahl;
-            AuftragInfo theAuftrag = liste.FirstOrDefault(a => a.Id == id);
+            AuftragInfo offenerAuftrag = liste.FirstOrDefault(a => a.Id == id);
             // If the selected entry is no longer in the list, the selection and any pending
             // confirmation are reset. This stops a later "Ja" from acting on an entry that has
             // disappeared.
-            if (theAuftrag == null && auswahl != null) { auswahl = null; auftragBestaetigen = null; }
+            if (offenerAuftrag == null && auswahl != null) { auswahl = null; auftragBestaetigen = null; }
             bool zweispaltig = spalten > 1;
 
             // Schmales Fenster: der gewählte Eintrag nimmt die ganze Breite ein, mit "Zurück" nach oben.
-            if (!zweispaltig && theAuftrag != null)
+            if (!zweispaltig && offenerAuftrag != null)
             {
                 // "Zurück" also drops a pending confirmation, so it cannot fire after the job is
                 // reopened.
                 if (Knopf(new Rect(x + 10, y, 160, 34), "< Zurück", Grau)) { auswahl = null; auftragBestaetigen = null; }
-                rahmen(x + 10, y + 40, theAuftrag);
+                rahmen(x + 10, y + 40, offenerAuftrag);
                 return;
             }
 
@@ -77,7 +77,7 @@ namespace CMS21_Multiplayer
                 float rx = x + 560;
                 // In two columns the detail frame starts at the original top, level with the
                 // pager, not below it.
-                if (theAuftrag != null) { rahmen(rx, obenOhneAuswahl, theAuftrag); return; }
+                if (offenerAuftrag != null) { rahmen(rx, obenOhneAuswahl, offenerAuftrag); return; }
                 RahmenHintergrund(rx, obenOhneAuswahl);
                 GUI.Label(new Rect(rx + 12, obenOhneAuswahl + 12, 516, 52), hinweis, mittel);
             }
@@ -161,14 +161,14 @@ namespace CMS21_Multiplayer
             { brettAlle = !brettAlle; seite = 0; }
 
             // Jobs that cannot be done are appended after all doable ones, not mixed in.
-            List<AuftragInfo> antik = brettAlle ? machbar.Concat(alle.Where(a => BrettGrund(a) != null)).ToList() : machbar;
+            List<AuftragInfo> gezeigt = brettAlle ? machbar.Concat(alle.Where(a => BrettGrund(a) != null)).ToList() : machbar;
             string hinweis = alle.Count == 0
                 ? "Gerade vergibt niemand einen Auftrag. Eigene Aufträge erteilst du unter \"Erteilen\"."
                 : "Gerade gibt es keinen Auftrag, den du machen kannst.";
             // When the toggle button is shown and the list is empty, the list moves down 40 so the
             // empty message does not sit under the button. When the list has entries, the pager
             // sits to the right of the 260-wide button instead.
-            AuftragsListe(x, y + (draussen > 0 && antik.Count == 0 ? 40 : 0), antik, ref brettAuswahl,
+            AuftragsListe(x, y + (draussen > 0 && gezeigt.Count == 0 ? 40 : 0), gezeigt, ref brettAuswahl,
                 a => BrettGrund(a) != null ? "geht nicht" : PreisOderNichts(a.Preis),
                 BrettRahmen, hinweis,
                 "Links einen Auftrag anklicken.\nHier stehen dann Auto, Aufgaben und Lohn.");
@@ -351,40 +351,40 @@ namespace CMS21_Multiplayer
 
         private static void AuktionReiter(float x, float y)
         {
-            List<AuktionInfo> ausgewaehlt = Tausch.Auktionen.Auktionen;
+            List<AuktionInfo> auktionen = Tausch.Auktionen.Auktionen;
             float breit = FensterBreite - 20;
             GUI.Label(new Rect(x + 10, y, breit, 24), "Versteigern: F6 \"Anbieten\", Auto in der Werkstatt, \"Versteigern\". Höchstens 2 gleichzeitig.", mittelKnapp);
             y += 34;
-            if (ausgewaehlt.Count == 0) { GUI.Label(new Rect(x + 10, y, breit, 28), "Noch keine Auktionen.", mittel); return; }
+            if (auktionen.Count == 0) { GUI.Label(new Rect(x + 10, y, breit, 28), "Noch keine Auktionen.", mittel); return; }
 
             const float Zeile = 34, Hoehe = 31;
             // Auctions have no pager, and only as many as fit on one page are shown.
             int proSeite = Mathf.Max(3, (int)((inhaltUnten - y) / Zeile));
-            foreach (AuktionInfo abk in ausgewaehlt.Take(proSeite))
+            foreach (AuktionInfo auktion in auktionen.Take(proSeite))
             {
-                bool aktiv = abk.Status == "laufend" || abk.Status == "entwurf";
+                bool aktiv = auktion.Status == "laufend" || auktion.Status == "entwurf";
                 GUI.DrawTexture(new Rect(x + 10, y, breit, Hoehe), Texture2D.whiteTexture, ScaleMode.StretchToFill, false, 0f,
                     new Color(1, 1, 1, aktiv ? 0.1f : 0.04f), 0f, 4f);
-                MarkeIn(new Rect(x + 12, y + 1, 56, Hoehe - 2), "car", abk.TeilId);
-                GUI.Label(new Rect(x + 76, y + 5, 260, 24), abk.Name ?? abk.TeilId, mittelKnapp);
-                string stand = abk.Status == "entwurf" ? "wird eingestellt ..."
-                    : abk.Status == "laufend" ? (abk.GeboteLaufen ? "Gebote laufen - Start " + Geld(abk.Startgebot)
-                    : "Start " + Geld(abk.Startgebot) + ", Gebote ab " + Ortszeit(abk.GeboteAb))
-                    : abk.Status == "verkauft" ? "Zuschlag " + Ortszeit(abk.ZuschlagAm) + ": " + Geld(abk.Endpreis)
-                    : abk.Status == "zurueckgezogen" ? "zurückgezogen" : "abgebrochen";
-                GUI.Label(new Rect(x + 340, y + 5, breit - 340 - (abk.DarfZurueckziehen ? 210 : 0), 24), stand, mittelKnapp);
-                if (abk.DarfZurueckziehen)
+                MarkeIn(new Rect(x + 12, y + 1, 56, Hoehe - 2), "car", auktion.TeilId);
+                GUI.Label(new Rect(x + 76, y + 5, 260, 24), auktion.Name ?? auktion.TeilId, mittelKnapp);
+                string stand = auktion.Status == "entwurf" ? "wird eingestellt ..."
+                    : auktion.Status == "laufend" ? (auktion.GeboteLaufen ? "Gebote laufen - Start " + Geld(auktion.Startgebot)
+                    : "Start " + Geld(auktion.Startgebot) + ", Gebote ab " + Ortszeit(auktion.GeboteAb))
+                    : auktion.Status == "verkauft" ? "Zuschlag " + Ortszeit(auktion.ZuschlagAm) + ": " + Geld(auktion.Endpreis)
+                    : auktion.Status == "zurueckgezogen" ? "zurückgezogen" : "abgebrochen";
+                GUI.Label(new Rect(x + 340, y + 5, breit - 340 - (auktion.DarfZurueckziehen ? 210 : 0), 24), stand, mittelKnapp);
+                if (auktion.DarfZurueckziehen)
                 {
                     var knopf = new Rect(x + breit - 200, y + 2, 200, Hoehe - 4);
-                    if (auktionBestaetigen == abk.Id)
+                    if (auktionBestaetigen == auktion.Id)
                     {
                         // The busy guard here works the same as for accepting a job: the
                         // confirmation stays open until a request can be sent.
-                        if (Knopf(new Rect(knopf.x, knopf.y, 120, knopf.height), "Ja, zurück", Gruen) && !Tausch.Beschaeftigt) { auktionBestaetigen = null; Tausch.AuktionZurueckziehen(abk); }
+                        if (Knopf(new Rect(knopf.x, knopf.y, 120, knopf.height), "Ja, zurück", Gruen) && !Tausch.Beschaeftigt) { auktionBestaetigen = null; Tausch.AuktionZurueckziehen(auktion); }
                         if (Knopf(new Rect(knopf.x + 124, knopf.y, 76, knopf.height), "Nein", Rot)) auktionBestaetigen = null;
                     }
                     else if (Knopf(knopf, "Zurückziehen", Grau))
-                    { auktionBestaetigen = abk.Id; Tausch.Meldung = abk.Name + " aus der Auktion nehmen? Es kommt in dein Parkhaus zurück."; }
+                    { auktionBestaetigen = auktion.Id; Tausch.Meldung = auktion.Name + " aus der Auktion nehmen? Es kommt in dein Parkhaus zurück."; }
                 }
                 y += Zeile;
             }
@@ -400,18 +400,18 @@ namespace CMS21_Multiplayer
         /// <summary>Angebotene Autos: nehmen, zurückgeben, oder nach dem Tag um zurückziehen und zurückholen.</summary>
         private static void PoolListe(float x, float y)
         {
-            List<PoolAutoInfo> ausgewaehlt = Tausch.Pool.Autos;
+            List<PoolAutoInfo> autos = Tausch.Pool.Autos;
             float breit = FensterBreite - 20;
             GUI.Label(new Rect(x + 10, y, breit, 24), "Ein eigenes Auto stellst du in F6 \"Anbieten\" mit \"In den Pool\" ein. Es kommt immer so heraus, wie es eingestellt wurde.", mittelKnapp);
             y += 26;
             GUI.Label(new Rect(x + 10, y, breit, 24), "Nur zum Fahren: Arbeit daran verfällt. Ausgebaute Teile werden zurückgenommen, ein Verkauf wird abgezogen.", mittelRot);
             y += 30;
-            if (ausgewaehlt.Count == 0) { GUI.Label(new Rect(x + 10, y, breit, 28), "Der Pool ist leer.", mittel); return; }
+            if (autos.Count == 0) { GUI.Label(new Rect(x + 10, y, breit, 28), "Der Pool ist leer.", mittel); return; }
 
             const float Zeile = 34, Hoehe = 31;
             // The pool list has no pager either, and entries beyond one page are not shown.
             int proSeite = Mathf.Max(3, (int)((inhaltUnten - y) / Zeile));
-            foreach (PoolAutoInfo p in ausgewaehlt.Take(proSeite))
+            foreach (PoolAutoInfo p in autos.Take(proSeite))
             {
                 // Owner and driver are compared with your own player name, and only the driver's
                 // row is drawn lighter.

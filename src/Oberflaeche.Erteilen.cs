@@ -162,11 +162,11 @@ namespace CMS21_Multiplayer
         {
             RahmenHintergrund(rx, ry);
             float x = rx + 12, w = 516;
-            float up = inhaltUnten - 50;
-            float aktionY = up - 86;
+            float unten = inhaltUnten - 50;
+            float aktionY = unten - 86;
             // The task box sits 108 pixels (three rows of 36) plus its 34-pixel heading above the
             // wage line.
-            float kasten2 = aktionY - 108 - 34;
+            float kastenY = aktionY - 108 - 34;
             MarkeIn(new Rect(x, ry + 10, 150, 80), "car", t.Id);
             GUI.Label(new Rect(x + 164, ry + 10, w - 164, 28), t.Name, gross);
             GUI.Label(new Rect(x + 164, ry + 38, w - 164, 24), Zusatz(t), mittel);
@@ -194,19 +194,19 @@ namespace CMS21_Multiplayer
             {
                 // Details stop before the task box so they never draw over it; whatever does not
                 // fit is simply left out.
-                if (ty + 24 > kasten2) break;
+                if (ty + 24 > kastenY) break;
                 GUI.Label(new Rect(x, ty, 140, 24), a.Key, mittel);
                 GUI.Label(new Rect(x + 140, ty, w - 140, 24), a.Value, mittelKnapp);
                 ty += 26;
             }
-            GUI.Label(new Rect(x, kasten2, w, 24), "Was soll gemacht werden?", mittel);
+            GUI.Label(new Rect(x, kastenY, w, 24), "Was soll gemacht werden?", mittel);
             float aw = (w - 8) / 3f;
             for (int i = 0; i < AufgabenNamen.Length; i++)
             {
                 string schl = AufgabenNamen[i][0];
                 bool an = aufgabenGewaehlt.Contains(schl);
                 // Task buttons are laid out three per row; index 4 lands in row 1, column 1.
-                if (Knopf(new Rect(x + (i % 3) * (aw + 4), kasten2 + 26 + (i / 3) * 36, aw, 32), AufgabenNamen[i][1], an ? Blau : Grau))
+                if (Knopf(new Rect(x + (i % 3) * (aw + 4), kastenY + 26 + (i / 3) * 36, aw, 32), AufgabenNamen[i][1], an ? Blau : Grau))
                 {
                     if (an) aufgabenGewaehlt.Remove(schl); else aufgabenGewaehlt.Add(schl);
                     auftragBestaetigen = null;
@@ -214,7 +214,7 @@ namespace CMS21_Multiplayer
             }
 
             PreisZeile(rx - 10, aktionY);
-            Rect knopf = new Rect(x, up, w, 40);
+            Rect knopf = new Rect(x, unten, w, 40);
             string frage = "neu:" + t.Schluessel;
             // The checks run in this order, so the first blocking reason is the one shown, and the
             // confirmation step is reached only when none applies.
@@ -296,14 +296,14 @@ namespace CMS21_Multiplayer
                     float aw = (w - 8) / 3f;
                     // The choice grid is drawn upward from the buttons, so its top moves with the
                     // number of rows.
-                    float liste = y - 8 - zeilen * 36;
-                    GUI.Label(new Rect(x, liste - 26, w, 24), "Was ist nicht erledigt?", mittel);
+                    float listeY = y - 8 - zeilen * 36;
+                    GUI.Label(new Rect(x, listeY - 26, w, 24), "Was ist nicht erledigt?", mittel);
                     for (int i = 0; i < moegl.Count; i++)
                     {
                         string schl = moegl[i];
                         bool an = reklamiert.Contains(schl);
                         string ent = schl == SonstEtwas ? "Sonst etwas" : AufgabenText(new List<string> { schl });
-                        if (Knopf(new Rect(x + (i % 3) * (aw + 4), liste + (i / 3) * 36, aw, 32), ent, an ? Blau : Grau))
+                        if (Knopf(new Rect(x + (i % 3) * (aw + 4), listeY + (i / 3) * 36, aw, 32), ent, an ? Blau : Grau))
                         {
                             if (an) reklamiert.Remove(schl); else reklamiert.Add(schl);
                         }

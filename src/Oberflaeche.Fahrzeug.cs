@@ -221,11 +221,11 @@ namespace CMS21_Multiplayer
             // carries the part; before that such parts are not sent to the wishlist.
             Func<EinkaufInfo, bool> keinShop = e => katalog && string.IsNullOrEmpty(e.Shop);
 
-            float kopfhohe = y;
+            float vorF7Y = y;
             y = F7FuerZeile(x, y);
             // The F7 row takes one line of height, so the grid loses one row to stay within the
             // window.
-            if (y > kopfhohe)
+            if (y > vorF7Y)
                 zeilen = Mathf.Max(1, zeilen - 1);
 
             // Schritt 1: aus dem Lager
@@ -442,13 +442,12 @@ namespace CMS21_Multiplayer
             // When fewer parts than the rows are shown, the button row sits right below the last
             // part instead of at the bottom of the grid.
             y = zl + Mathf.Min(n, zeilen) * Zeile;
-            float knopfx = x, knopfy = y;
-            float btnW = AlleAusShopKnopf(knopfx, knopfy,
-                (nurFehlende ? anzeige.Where(e => e.Da < e.Menge) : (IEnumerable<EinkaufInfo>)anzeige)
+            float frei = AlleAusShopKnopf(x, y,
+                (nurFehlende ? anzeige.Where(e => e.Da < e.Menge) : anzeige)
                     .Where(e => e.Wahlen == null).ToList());
             // A price of zero together with choice rows means every displayed row is a choice, so
             // prices are only shown per row.
-            GUI.Label(new Rect(x + 10, y + 6, btnW, 24), fehltPreis == 0 && anzeige.Any(e => e.Wahl)
+            GUI.Label(new Rect(x + 10, y + 6, frei, 24), fehltPreis == 0 && anzeige.Any(e => e.Wahl)
                 ? auto.Name + ": Preis je Stufe/Variante in ihrer Zeile."
                 : auto.Name + ": höchstens " + TauschInfo.Geld(fehltPreis) + " (Listenpreis, der Shop zieht Rabatt ab).", mittelKnapp);
         }
