@@ -324,9 +324,8 @@ internal static partial class Oberflaeche
 
     private static void Beobachten()
     {
-        foreach (BauRennenInfo r in Tausch.BauRennenStand?.Rennen ?? [])
+        foreach (BauRennenInfo rennen in Tausch.BauRennenStand?.Rennen ?? [])
         {
-            BauRennenInfo rennen = r;
             // Only running races the player takes part in, with at least two participants, are
             // commented on.
             if (!rennen.Dabei || rennen.Status != "laeuft" || rennen.Teilnehmer.Count < 2)
@@ -364,10 +363,10 @@ internal static partial class Oberflaeche
                 }
 
                 {
-                    st.Funde.TryGetValue(t.Name, out int fruherFunde);
+                    st.Funde.TryGetValue(t.Name, out int fruehereFunde);
                     // A find is announced only when the count has risen since the last tick; the
                     // first find in the race goes on the board, later ones only to the ticker.
-                    if (!neu && t.Funde > fruherFunde)
+                    if (!neu && t.Funde > fruehereFunde)
                     {
                         if (!st.ErsterFund)
                         {
@@ -502,7 +501,7 @@ internal static partial class Oberflaeche
             if (start != DateTime.MinValue && ende != DateTime.MinValue)
             {
                 TimeSpan rest = ende - DateTime.UtcNow;
-                foreach ((string nr, bool an, string text) in new (string, bool, string)[]
+                foreach ((string marke, bool an, string text) in new (string, bool, string)[]
                 {
                     ("halb", DateTime.UtcNow >= start + TimeSpan.FromTicks((ende - start).Ticks / 2), "Halbzeit im Bau-Rennen!"),
                     ("1h", rest.TotalHours <= 1, "Noch eine Stunde – jetzt zählt jede Schraube!"),
@@ -511,9 +510,9 @@ internal static partial class Oberflaeche
                 {
                     // Each time mark fires at most once per race; if several are already due, all
                     // are marked, and only the ten-minute warning goes on the board.
-                    if (an && st.Marken.Add(nr) && !neu)
+                    if (an && st.Marken.Add(marke) && !neu)
                     {
-                        meldung(text, nr == "10m");
+                        meldung(text, marke == "10m");
                     }
                 }
             }

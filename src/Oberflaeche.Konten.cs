@@ -53,10 +53,10 @@ namespace CMS21_Multiplayer
                       Grau)) { kontoBetrag = Mathf.Max(1, k.Saldo); ueberweisenBestaetigen = false; }
             zeile += 36;
 
-            float huelfte = (breite - 6) / 2;
+            float haelfte = (breite - 6) / 2;
             // The button colour only hints at whether the amount is covered. The click is still
             // checked again here and answered with a message instead of a booking.
-            if (Knopf(new Rect(x, zeile, huelfte, 36), "Einzahlen",
+            if (Knopf(new Rect(x, zeile, haelfte, 36), "Einzahlen",
                       kontoBetrag <= Spiel.Geld ? Gruen : Grau)
                 && !Tausch.Beschaeftigt)
             {
@@ -65,7 +65,7 @@ namespace CMS21_Multiplayer
                 else
                     Tausch.KontoEinzahlen(k.Id, k.Name, kontoBetrag);
             }
-            if (Knopf(new Rect(x + huelfte + 6, zeile, huelfte, 36), "Abheben",
+            if (Knopf(new Rect(x + haelfte + 6, zeile, haelfte, 36), "Abheben",
                       kontoBetrag <= k.Saldo ? Blau : Grau)
                 && !Tausch.Beschaeftigt)
             {
@@ -83,7 +83,7 @@ namespace CMS21_Multiplayer
                 // to the first entry before it is used.
                 if (kontoAnIndex >= leute.Count) kontoAnIndex = 0;
                 string empf = leute[kontoAnIndex];
-                if (Knopf(new Rect(x, zeile, huelfte, 36), "An: " + empf,
+                if (Knopf(new Rect(x, zeile, haelfte, 36), "An: " + empf,
                           Grau))
                 {
                     // Each click on the recipient cycles to the next player and wraps around.
@@ -97,7 +97,7 @@ namespace CMS21_Multiplayer
                 // that moment.
                 if (ueberweisenBestaetigen)
                 {
-                    if (Knopf(new Rect(x + huelfte + 6, zeile, huelfte - 70, 36), "Ja, überweisen",
+                    if (Knopf(new Rect(x + haelfte + 6, zeile, haelfte - 70, 36), "Ja, überweisen",
                               Gruen) && !Tausch.Beschaeftigt)
                     {
                         // The confirmation is cleared right after sending, so one confirmation
@@ -108,7 +108,7 @@ namespace CMS21_Multiplayer
                     if (Knopf(new Rect(x + breite - 64, zeile, 64, 36), "Nein", Rot))
                         ueberweisenBestaetigen = false;
                 }
-                else if (Knopf(new Rect(x + huelfte + 6, zeile, huelfte, 36), "Überweisen",
+                else if (Knopf(new Rect(x + haelfte + 6, zeile, haelfte, 36), "Überweisen",
                                kontoBetrag <= k.Saldo ? Gelb
                                                       : Grau)
                          && !Tausch.Beschaeftigt)
@@ -132,7 +132,7 @@ namespace CMS21_Multiplayer
             BetragKnoepfe(x + 70, zeile, ref kontoZiel,
                           new[] { -100000, -10000, -1000, 1000, 10000, 100000 }, 0, 100000000);
             zeile += 28f + 6;
-            if (Knopf(new Rect(x, zeile, huelfte, 28f),
+            if (Knopf(new Rect(x, zeile, haelfte, 28f),
                       kontoZiel > 0 ? "Ziel setzen" : "Ziel entfernen",
                       Grau) && !Tausch.Beschaeftigt)
             {
@@ -143,7 +143,7 @@ namespace CMS21_Multiplayer
 
             if (kontoLoeschenBestaetigen)
             {
-                if (Knopf(new Rect(x + huelfte + 6, zeile, huelfte - 70, 28f),
+                if (Knopf(new Rect(x + haelfte + 6, zeile, haelfte - 70, 28f),
                           k.Saldo > 0 ? "Ja, auflösen" : "Ja, löschen", Rot)
                     && !Tausch.Beschaeftigt)
                 {
@@ -160,7 +160,7 @@ namespace CMS21_Multiplayer
                           Grau))
                     kontoLoeschenBestaetigen = false;
             }
-            else if (Knopf(new Rect(x + huelfte + 6, zeile, huelfte, 28f),
+            else if (Knopf(new Rect(x + haelfte + 6, zeile, haelfte, 28f),
                            k.Saldo > 0 ? "Konto auflösen" : "Konto löschen",
                            Grau))
             {
@@ -172,14 +172,14 @@ namespace CMS21_Multiplayer
             }
 
             zeile += 34;
-            string neu = SuchFeld(new Rect(x, zeile, huelfte, 30), UmbenennenFeld, kontoNeuName, out bool fokus);
+            string neu = SuchFeld(new Rect(x, zeile, haelfte, 30), UmbenennenFeld, kontoNeuName, out bool fokus);
             // New names are cut to 40 characters as they are typed.
             if (neu != kontoNeuName) kontoNeuName = neu.Length > 40 ? neu.Substring(0, 40) : neu;
             if (!fokus && kontoNeuName.Length == 0)
-                GUI.Label(new Rect(x + 8, zeile + 3, huelfte - 10, 24), "Neuer Name ...", mittel);
+                GUI.Label(new Rect(x + 8, zeile + 3, haelfte - 10, 24), "Neuer Name ...", mittel);
             // The check on the trimmed name sits both in the colour and in the click condition, so
             // a name of only spaces never reaches the rename.
-            if (Knopf(new Rect(x + huelfte + 6, zeile, huelfte, 30), "Umbenennen",
+            if (Knopf(new Rect(x + haelfte + 6, zeile, haelfte, 30), "Umbenennen",
                       kontoNeuName.Trim().Length > 0 ? Blau : Grau)
                 && kontoNeuName.Trim().Length > 0 && !Tausch.Beschaeftigt)
             {
@@ -456,20 +456,20 @@ namespace CMS21_Multiplayer
                 return;
             }
 
-            int fuer = Mathf.Max(3, (int)((inhaltUnten - (y + 40)) / 34));
+            int zeilen = Mathf.Max(3, (int)((inhaltUnten - (y + 40)) / 34));
             GUI.Label(new Rect(x + 10, y + 6, 270, 24),
                 $"{w.Meine.Count} eigene, {w.Andere.Count} von anderen", mittel);
-            Blaettern(x + 280, y, alle.Count, fuer * spalten);
+            Blaettern(x + 280, y, alle.Count, zeilen * spalten);
             y += 40;
 
             int spalte = 0;
             float x0 = x, y0 = y;
-            foreach (var (eigen, wunsch) in alle.Skip(seite * fuer * spalten).Take(fuer * spalten))
+            foreach (var (eigen, wunsch) in alle.Skip(seite * zeilen * spalten).Take(zeilen * spalten))
             {
                 // Entries fill each column from top to bottom before moving right. With 10 per
                 // column, entry 13 goes to column 1, row 3.
-                x = x0 + spalte / fuer * SpaltenAbstand;
-                y = y0 + spalte % fuer * 34;
+                x = x0 + spalte / zeilen * SpaltenAbstand;
+                y = y0 + spalte % zeilen * 34;
                 spalte++;
                 GUI.DrawTexture(new Rect(x + 10, y, 540, 31), Texture2D.whiteTexture,
                                 ScaleMode.StretchToFill, false, 0,

@@ -159,12 +159,12 @@ internal static partial class Oberflaeche
     {
         // Nur Teile der Liste, die noch nicht im Warenkorb sind und auf dem Markt höchstens zum Shop-Preis zu haben sind
         var offen = zeilen.Where(e => e.Art == "item" && e.ListenMenge > 0 && ImKorb(e.Id) == 0 &&
-            marktNachTeil.TryGetValue(e.Id ?? "", out var get) && get.Item2 <= Math.Max(0, e.Preis)).ToList();
+            marktNachTeil.TryGetValue(e.Id ?? "", out var angebot) && angebot.Item2 <= Math.Max(0, e.Preis)).ToList();
         if (offen.Count == 0)
             return FensterBreite - 20f;
         // Ungefähre Ersparnis gegenüber dem Shop-Preis
-        var sparen = offen.Sum(e => marktNachTeil.TryGetValue(e.Id, out var get) && get.Item2 < e.Preis
-            ? (e.Preis - get.Item2) * Math.Min(e.ListenMenge, get.Item1) : 0);
+        var sparen = offen.Sum(e => marktNachTeil.TryGetValue(e.Id, out var angebot) && angebot.Item2 < e.Preis
+            ? (e.Preis - angebot.Item2) * Math.Min(e.ListenMenge, angebot.Item1) : 0);
         var beschriftung = offen.Count + " Sorten aus dem Shop -> Korb" + (sparen > 0 ? " (~" + TauschInfo.Geld(sparen) + " billiger)" : "");
         var breite = Mathf.Min(360f, Mathf.Max(240f, mittel.CalcSize(new GUIContent(beschriftung)).x + 20f));
         if (Knopf(new Rect(x + 560 - 10 - breite, y + 2, breite, 30), beschriftung, Gruen))
@@ -277,10 +277,10 @@ internal static partial class Oberflaeche
         var eigen = kat == null && info.Von == Tausch.Spielername;
         string hinweis = null;
         var grund = eigen || kat != null ? null : Spiel.AngebotLadbar(info, out hinweis);
-        string karte = null;
+        string preisFehler = null;
         if (kat != null)
             shopAnzahl = Mathf.Clamp(shopAnzahl, 1, 99);
-        var kartenpreis = kat != null ? SpielPreisFuer(kat, shopAnzahl, out karte) : 0;
+        var kartenpreis = kat != null ? SpielPreisFuer(kat, shopAnzahl, out preisFehler) : 0;
         var wert = kat != null
             ? kartenpreis < 0 ? "Preis nicht lesbar" : (shopAnzahl > 1 ? $"{TauschInfo.Geld(kartenpreis)} für {shopAnzahl} Stück" : TauschInfo.Geld(kartenpreis)) +
               (kat.Rad ? "   " + MassText(kat, RadFuer(kat)) : "   Listenpreis " + TauschInfo.Geld(kat.Liste))
@@ -310,17 +310,17 @@ internal static partial class Oberflaeche
         var knopfStueRadOberkante = inhaltUnten - 50 - (z.Stueck > 1 || kat != null ? 50 : 6) - (kat is { Rad: true } ? 46 : 0);
         var varianten = produkt is { Varianten.Count: > 1 } ? produkt.Varianten : null;
         // Kopfzeile und bis zu fünf Zeilen zu je 30 Pixel
-        var varianzAbstandHoehe = varianten == null ? 0 : 30 + Mathf.Min(varianten.Count, 5) * 30;
+        var variantenHoehe = varianten == null ? 0 : 30 + Mathf.Min(varianten.Count, 5) * 30;
         // The vertical room left for the compatibility list, after the variant table and the
         // 100-pixel header band.
-        var kompatMax = knopfStueRadOberkante - varianzAbstandHoehe - (ry + 100);
+        var kompatMax = knopfStueRadOberkante - variantenHoehe - (ry + 100);
         // Passt die Liste nicht, wird sie gekürzt oder weggelassen
         if (kompatHoehe > 0 && kompatHoehe > kompatMax) kompatHoehe = kompatMax >= 60 ? kompatMax : 0f;
         AngebotKopf(rx, ry, info, z.Sorte,
             kat != null ? "neu aus dem " + SpielShopName + " \"" + kat.Shop + "\"" :
-            (eigen ? "dein Angebot" : "von " + info.Von), wert, hinweis, knopfStueRadOberkante - kompatHoehe - varianzAbstandHoehe);
+            (eigen ? "dein Angebot" : "von " + info.Von), wert, hinweis, knopfStueRadOberkante - kompatHoehe - variantenHoehe);
         // Die anderen Angebote zu dem Teil, günstigstes zuerst - fünf je Seite, der Knopf blättert weiter
-        var inhalt = knopfStueRadOberkante - kompatHoehe - varianzAbstandHoehe;
+        var inhalt = knopfStueRadOberkante - kompatHoehe - variantenHoehe;
         if (varianten != null)
         {
             var x0 = rx + 12;
@@ -402,7 +402,7 @@ internal static partial class Oberflaeche
                 shopAnzahl = menge;
                 kaufenBestaetigen = null;
             }
-            SpielShopKnoepfe(new Rect(x, knopfUnten, w, 40), z, kat, kartenpreis, karte);
+            SpielShopKnoepfe(new Rect(x, knopfUnten, w, 40), z, kat, kartenpreis, preisFehler);
         }
         else
         {
@@ -419,13 +419,13 @@ internal static partial class Oberflaeche
                 }
             }
             // The first shopAnzahl IDs of the row are the pieces that are bought or taken back.
-            var stueckInfos = z.Ids.Take(shopAnzahl).ToList();
+            var stueckIds = z.Ids.Take(shopAnzahl).ToList();
             var summe = info.Verkauf ? info.Preis!.Value * shopAnzahl : 0;
             var knopfRest = new Rect(x, knopfUnten, w, 40);
             if (eigen)
             {
                 if (Knopf(knopfRest, shopAnzahl > 1 ? $"{shopAnzahl} zurueckholen" : "Zurückholen", Grau) && !Tausch.Beschaeftigt)
-                    Tausch.ZurueckholenMehrere(stueckInfos);
+                    Tausch.ZurueckholenMehrere(stueckIds);
             }
             else if (grund != null)
             {
@@ -437,7 +437,7 @@ internal static partial class Oberflaeche
                 // Erst Ja / Nein, dann ausführen
                 if (Knopf(new Rect(knopfRest.x, knopfRest.y, knopfRest.width - 130, knopfRest.height), "Ja", Gruen) && !Tausch.Beschaeftigt)
                 {
-                    Tausch.MarktKaufenMehrere(stueckInfos);
+                    Tausch.MarktKaufenMehrere(stueckIds);
                     kaufenBestaetigen = null;
                 }
                 if (Knopf(new Rect(knopfRest.xMax - 120, knopfRest.y, 120, knopfRest.height), "Nein", Rot))
@@ -448,7 +448,7 @@ internal static partial class Oberflaeche
                 if (Knopf(knopfRest, "Zu wenig Geld (" + TauschInfo.Geld(summe) + ")", Rot))
                     Tausch.Meldung = "Du hast " + TauschInfo.Geld(Spiel.Geld) + ", nötig sind " + TauschInfo.Geld(summe) + ".";
             }
-            else if (!KorbKnopf(new Rect(knopfRest.xMax - 180, knopfRest.y, 180, knopfRest.height), z, stueckInfos))
+            else if (!KorbKnopf(new Rect(knopfRest.xMax - 180, knopfRest.y, 180, knopfRest.height), z, stueckIds))
             {
                 if (Knopf(new Rect(knopfRest.x, knopfRest.y, knopfRest.width - 186, knopfRest.height),
                         info.Verkauf

@@ -64,11 +64,11 @@ namespace CMS21_Multiplayer
             if (l.AutoTausch != null) Tausch.Stockt.TryGetValue(l.AutoTausch, out stockt);
             // The local part list is only searched for a borrowed car that is with me. The model
             // match ignores case; the plate must match as well, as LeiheZurueckAblauf checks it.
-            var eigenerWagen = eigenes || !beiMir ? null : teile.FirstOrDefault(teil => string.Equals(teil.Id, l.Auto?.TeilId, StringComparison.OrdinalIgnoreCase)
+            var geliehenerWagen = eigenes || !beiMir ? null : teile.FirstOrDefault(teil => string.Equals(teil.Id, l.Auto?.TeilId, StringComparison.OrdinalIgnoreCase)
                 && !string.IsNullOrEmpty(teil.Kennzeichen) && teil.Kennzeichen == l.Auto?.Kennzeichen);
             string zeile;
             if (l.Status != "verliehen") zeile = null;
-            else if (!eigenes) zeile = eigenerWagen != null ? "Das Auto steht bei dir: " + Kurzort(eigenerWagen) + "." : beiMir ? "Das Auto ist bei dir, aber nicht im Parkhaus oder vor der Werkstatt." : stockt ?? "Das Auto ist unterwegs zu dir ...";
+            else if (!eigenes) zeile = geliehenerWagen != null ? "Das Auto steht bei dir: " + Kurzort(geliehenerWagen) + "." : beiMir ? "Das Auto ist bei dir, aber nicht im Parkhaus oder vor der Werkstatt." : stockt ?? "Das Auto ist unterwegs zu dir ...";
             else zeile = l.AutoBei == l.Empfaenger ? "Das Auto steht bei " + l.Empfaenger + "." : "Das Auto ist unterwegs ...";
             // Red only for an incoming car whose transfer is stuck and which has not reached me.
             if (zeile != null) GUI.Label(new Rect(x, unten - 32, breite, 26), zeile, stockt != null && !beiMir && !eigenes ? mittelRot : mittel);
@@ -99,7 +99,7 @@ namespace CMS21_Multiplayer
             {
                 // Returning needs the car to be found locally, so a hint is shown instead of the
                 // button.
-                if (eigenerWagen == null)
+                if (geliehenerWagen == null)
                     GUI.Label(new Rect(x, unten + 8, breite, 26), "Auto nicht gefunden - steht es im Parkhaus oder in der Werkstatt?", mittelRot);
                 else if (Knopf(zeile2, "Zurückgeben", Gruen)) Aktion("zurueckgeben", l.Autoname + " jetzt an " + l.Verleiher + " zurückgeben - im Zustand, den es gerade hat?");
             }
@@ -255,40 +255,40 @@ namespace CMS21_Multiplayer
             // The value column starts 150 pixels before the 560-pixel left column ends. The part
             // rows use the same offset so their amounts line up.
             var wx = x + 560f - 150f; // 150 Pixel Zahlenspalte rechts
-            void AntwortZeile(string text, int betrag, GUIStyle groesse = null, string zl = "") { var a = new BetragStand { x = x, y = y, wx = wx }; BetragZeile(text, betrag, groesse, zl, ref a); y = a.y; }
+            void KostenZeile(string text, int betrag, GUIStyle stil = null, string vorzeichen = "") { var a = new BetragStand { x = x, y = y, wx = wx }; BetragZeile(text, betrag, stil, vorzeichen, ref a); y = a.y; }
             if (akte.IstMotor)
             {
                 // Parts with known cost are all listed parts minus those without a record.
-                AntwortZeile($"Teile mit bekannten Kosten ({akte.Liste.Count - akte.OhneAkte})", akte.Teile);
-                if (akte.OhneAkte > 0) AntwortZeile($"Teile ohne Lebenslauf ({akte.OhneAkte}), zum Neupreis", akte.Geschaetzt);
+                KostenZeile($"Teile mit bekannten Kosten ({akte.Liste.Count - akte.OhneAkte})", akte.Teile);
+                if (akte.OhneAkte > 0) KostenZeile($"Teile ohne Lebenslauf ({akte.OhneAkte}), zum Neupreis", akte.Geschaetzt);
                 GUI.DrawTexture(new Rect(x + 10, y + 2, 540, 1), Texture2D.whiteTexture); y += 6;
                 var farbeAlt = GUI.contentColor; GUI.contentColor = Gelb;
-                AntwortZeile("Total der Kosten aller Teile im Motor", akte.Total, groesse: gross, zl: "");
+                KostenZeile("Total der Kosten aller Teile im Motor", akte.Total, stil: gross, vorzeichen: "");
                 GUI.contentColor = farbeAlt; y += 8;
                 GUI.Label(new Rect(x + 10, y, 540, 76), "Bezahlt heisst: Kaufpreis, Reparatur und Aufwertung, auch für Teile aus dem Lager. Teile, deren Herkunft der Mod nicht kennt (vor dem Erfassen gekauft, vom Schrottplatz), zählen zum Neupreis des Spiels. Rechts jedes Teil einzeln.", mittelUmbruchGrau);
             }
             else
             {
-                AntwortZeile("Kaufpreis", akte.Kaufpreis);
-                AntwortZeile($"Teile mit Lebenslauf ({akte.Liste.Count})", akte.Teile);
-                if (akte.Motor > 0) AntwortZeile("    davon Motor", akte.Motor, mittelKnapp);
-                if (akte.Karosserie > 0) AntwortZeile("    davon Karosserie", akte.Karosserie, mittelKnapp);
-                if (akte.Rest > 0) AntwortZeile("    davon Fahrwerk & Rest", akte.Rest, mittelKnapp);
-                AntwortZeile("Dienstleistungen", akte.Dienst);
+                KostenZeile("Kaufpreis", akte.Kaufpreis);
+                KostenZeile($"Teile mit Lebenslauf ({akte.Liste.Count})", akte.Teile);
+                if (akte.Motor > 0) KostenZeile("    davon Motor", akte.Motor, mittelKnapp);
+                if (akte.Karosserie > 0) KostenZeile("    davon Karosserie", akte.Karosserie, mittelKnapp);
+                if (akte.Rest > 0) KostenZeile("    davon Fahrwerk & Rest", akte.Rest, mittelKnapp);
+                KostenZeile("Dienstleistungen", akte.Dienst);
                 GUI.DrawTexture(new Rect(x + 10, y + 2, 540, 1), Texture2D.whiteTexture); y += 6;
-                AntwortZeile("Eingesetzt", akte.Einsatz); AntwortZeile("Verkaufswert laut Spiel", akte.Verkaufswert);
+                KostenZeile("Eingesetzt", akte.Einsatz); KostenZeile("Verkaufswert laut Spiel", akte.Verkaufswert);
                 // The tuning and condition shares are only shown when the car's data sheet is
                 // known and they add up to something other than 0.
                 if (akte.DatenblattBekannt && akte.Tuning + akte.Zustandsbonus != 0)
                 {
-                    if (akte.Tuning != 0) AntwortZeile("    davon Tuning-Teile", akte.Tuning, mittelKnapp);
-                    if (akte.Zustandsbonus != 0) AntwortZeile("    davon Zustandsbonus", akte.Zustandsbonus, mittelKnapp);
+                    if (akte.Tuning != 0) KostenZeile("    davon Tuning-Teile", akte.Tuning, mittelKnapp);
+                    if (akte.Zustandsbonus != 0) KostenZeile("    davon Zustandsbonus", akte.Zustandsbonus, mittelKnapp);
                 }
                 var spanne = akte.Verkaufswert - akte.Einsatz;
                 var farbeAlt = GUI.contentColor;
                 GUI.contentColor = spanne >= 0 ? new Color(0.45f, 0.85f, 0.45f) : new Color(0.95f, 0.40f, 0.40f);
                 // The amount is shown unsigned, and the sign is passed separately as the prefix.
-                AntwortZeile(spanne >= 0 ? "Gewinn, wenn jetzt verkauft" : "Verlust, wenn jetzt verkauft", Math.Abs(spanne), groesse: gross, zl: spanne >= 0 ? "+" : "-");
+                KostenZeile(spanne >= 0 ? "Gewinn, wenn jetzt verkauft" : "Verlust, wenn jetzt verkauft", Math.Abs(spanne), stil: gross, vorzeichen: spanne >= 0 ? "+" : "-");
                 GUI.contentColor = farbeAlt; y += 8;
                 if (!akte.DatenblattBekannt) { GUI.Label(new Rect(x + 10, y, 540, 50), "Ohne Tuning-Teile und Zustandsbonus - für den ganzen Verkaufswert das Datenblatt des Autos (CR) einmal öffnen.", mittelUmbruchGrau); y += 54; }
                 if (akte.OhneAkte > 0) { GUI.Label(new Rect(x + 10, y, 540, 50), $"{akte.OhneAkte} eingebaute Teile ohne Lebenslauf (vor dem Erfassen da oder Herkunft unbekannt) - nicht mitgerechnet.", mittelUmbruch); y += 54; }
