@@ -280,11 +280,11 @@ namespace CMS21_Multiplayer
             float x2 = innen;
             foreach (string m in ParkhausMarken.Alle)
             {
-                string lea = m.Length == 0 ? "keine" : m;
+                string beschriftung = m.Length == 0 ? "keine" : m;
                 // Marking buttons wrap to a new line when the next 84 px button would pass the
                 // panel's right edge.
                 if (x2 + 84f > innen + breite) { x2 = innen; oben += 38f; }
-                if (Knopf(new Rect(x2, oben, 80f, 32f), lea,
+                if (Knopf(new Rect(x2, oben, 80f, 32f), beschriftung,
                     k == m ? ParkhausMarken.Farbe(m == "" ? "x" : m) : new Color(0.3f, 0.3f, 0.32f)) && k != m)
                     ParkhausMarken.Setzen(a.Kennzeichen, m);
                 x2 += 84f;
@@ -336,7 +336,7 @@ namespace CMS21_Multiplayer
             zubehoerBuendel = ParkhausReserve.Bestand(false, true)
                 .Where(s => !AngKiste.FremdImLager(s.Uid))
                 .GroupBy(s => s.Gruppe + "|" + s.Id + "|" + (s.Gruppe ? s.Teile : Mathf.RoundToInt(s.Zustand * 100)))
-                .Select(g => (List<ParkhausReserve.Lagerstueck>)g.OrderBy(s => s.Einheit).ToList())
+                .Select(g => g.OrderBy(s => s.Einheit).ToList())
                 .OrderBy(b => b[0].Name, StringComparer.CurrentCultureIgnoreCase)
                 .ThenByDescending(b => b[0].Zustand).ToList();
         }
@@ -423,23 +423,23 @@ namespace CMS21_Multiplayer
         private static string Dauer(TimeSpan d)
         {
             if (d < TimeSpan.Zero) d = TimeSpan.Zero;
-            // tage holds whole hours, not days. For example, 5 h 7 m 9 s gives "5:07:09", and 27 h
+            // stunden holds whole hours. For example, 5 h 7 m 9 s gives "5:07:09", and 27 h
             // 5 m 3 s gives "1 T 03:05:03". A negative span shows as 0:00:00.
-            int tage = (int)d.TotalHours;
-            return tage < 24 ? $"{tage}:{d.Minutes:00}:{d.Seconds:00}"
-                : $"{tage / 24} T {tage % 24:00}:{d.Minutes:00}:{d.Seconds:00}";
+            int stunden = (int)d.TotalHours;
+            return stunden < 24 ? $"{stunden}:{d.Minutes:00}:{d.Seconds:00}"
+                : $"{stunden / 24} T {stunden % 24:00}:{d.Minutes:00}:{d.Seconds:00}";
         }
 
         private static string Rest(TimeSpan d)
         {
-            // As in Dauer, tage holds hours. For example, 50 minutes gives "noch 50 min", 3 h 4 m
+            // As in Dauer, stunden holds hours. For example, 50 minutes gives "noch 50 min", 3 h 4 m
             // gives "noch 3 h 04 min", and 26 h gives "noch 1 T 02 h".
             if (d <= TimeSpan.Zero) return "Frist vorbei";
-            int tage = (int)d.TotalHours;
-            if (tage < 24)
-                return tage < 1 ? "noch " + d.Minutes + " min"
-                    : "noch " + tage + " h " + d.Minutes.ToString("00") + " min";
-            return "noch " + (tage / 24) + " T " + (tage % 24).ToString("00") + " h";
+            int stunden = (int)d.TotalHours;
+            if (stunden < 24)
+                return stunden < 1 ? "noch " + d.Minutes + " min"
+                    : "noch " + stunden + " h " + d.Minutes.ToString("00") + " min";
+            return "noch " + (stunden / 24) + " T " + (stunden % 24).ToString("00") + " h";
         }
     }
 }

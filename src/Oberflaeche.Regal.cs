@@ -16,20 +16,20 @@ namespace CMS21_Multiplayer
                 return;
             }
             int profil = Spiel.Profil();
-            int treffer = Konfig.Regal(profil);
+            int einheit = Konfig.Regal(profil);
             int einheiten = Spiel.LagerEinheitenFrei;
             // A stored index at or beyond the count from LagerEinheitenFrei counts as no shelf, so
             // an index saved under another layout is never used.
-            if (treffer >= einheiten) treffer = -1;
+            if (einheit >= einheiten) einheit = -1;
 
             GUI.Label(new Rect(x + 10f, y + 6f, 70f, 24f), "Regal:", mittel);
             if (Knopf(new Rect(x + 80f, y, 300f, 34f),
-                treffer < 0 ? "keines - klicken zum Wählen" : Spiel.LagerName(treffer),
-                treffer < 0 ? Grau : Blau) && !Tausch.Beschaeftigt)
+                einheit < 0 ? "keines - klicken zum Wählen" : Spiel.LagerName(einheit),
+                einheit < 0 ? Grau : Blau) && !Tausch.Beschaeftigt)
             {
                 // Each click moves to the next unit. After the last unit it goes back to -1
                 // (none), so the player cycles through none, 0, 1, … and back to none.
-                int naechste = treffer + 1 >= einheiten ? -1 : treffer + 1;
+                int naechste = einheit + 1 >= einheiten ? -1 : einheit + 1;
                 Konfig.RegalSetzen(profil, naechste);
                 // Setting regalStand to -10 forces the shelf to be re-read at once. Any earlier
                 // "Nein" is cleared for the new unit.
@@ -39,7 +39,7 @@ namespace CMS21_Multiplayer
             }
             y += 44f;
 
-            if (treffer < 0)
+            if (einheit < 0)
             {
                 GUI.Label(new Rect(x + 10f, y, 540f, 90f),
                     "Wähle eine Lagereinheit als Regal - am besten eine, die sonst leer ist.\n" +
@@ -52,8 +52,8 @@ namespace CMS21_Multiplayer
             if (Time.unscaledTime - regalStand > 1f)
             {
                 regalStand = Time.unscaledTime;
-                regalLesbar = Spiel.RegalZaehlen(treffer, out regalTeile, out regalGruppen);
-                RegalPlanen(treffer);
+                regalLesbar = Spiel.RegalZaehlen(einheit, out regalTeile, out regalGruppen);
+                RegalPlanen(einheit);
             }
             string titel = !regalLesbar ? "Regal nicht lesbar." :
                 regalTeile == 0 ? "Im Regal liegen keine Einzelteile." :
@@ -131,7 +131,7 @@ namespace CMS21_Multiplayer
                 }
                 // Only the uids still in the plan are moved, so every uid that comes back has an
                 // entry in plan and the lookup on the next line cannot miss.
-                List<long> umgelegt = Spiel.RegalInsInventar(treffer, out string grund, new HashSet<long>(plan.Keys));
+                List<long> umgelegt = Spiel.RegalInsInventar(einheit, out string grund, new HashSet<long>(plan.Keys));
                 if (umgelegt.Count > 0)
                 {
                     // The per-piece price is reset after posting so that the next batch does not
@@ -358,15 +358,15 @@ namespace CMS21_Multiplayer
             else if (!gesperrt) PreisZeile(rx - 10f, begRand);
 
             Rect knopf = new Rect(ix, knopfY, b, 40f);
-            AuftragInfo geliehen = Tausch.AuftragsAuto(t);
+            AuftragInfo auftrag = Tausch.AuftragsAuto(t);
             // Cars that belong to someone else (job, pool, loan) cancel any pending confirmation
             // for this item and can only show a message. This order is checked before the confirm
             // branch.
-            if (geliehen != null)
+            if (auftrag != null)
             {
                 if (bestaetigen == t.Schluessel) bestaetigen = Keine;
-                if (Knopf(knopf, "Auftrag von " + geliehen.Auftraggeber + " - nicht weitergeben", Rot))
-                { Tausch.Meldung = "Das Auto gehört " + geliehen.Auftraggeber + ". Wenn du fertig bist: F8, \"In Arbeit\"."; return; }
+                if (Knopf(knopf, "Auftrag von " + auftrag.Auftraggeber + " - nicht weitergeben", Rot))
+                { Tausch.Meldung = "Das Auto gehört " + auftrag.Auftraggeber + ". Wenn du fertig bist: F8, \"In Arbeit\"."; return; }
             }
             else if (poolAktiv != null)
             {
@@ -418,9 +418,9 @@ namespace CMS21_Multiplayer
                 if (Knopf(knopf, "In den Pool stellen", Gruen))
                 {
                     bestaetigen = t.Schluessel; geldBestaetigen = false;
-                    string was = t.Name, frage = " in den Pool stellen? Es geht zum Server; die Mitspieler fahren mit einer Kopie.",
+                    string frage = " in den Pool stellen? Es geht zum Server; die Mitspieler fahren mit einer Kopie.",
                            wohin = t.AufStellplatz ? " Es kommt dafür zuerst ins Parkhaus." : "";
-                    Tausch.Meldung = was + frage + wohin;
+                    Tausch.Meldung = t.Name + frage + wohin;
                     return;
                 }
             }

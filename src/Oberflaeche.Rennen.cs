@@ -35,10 +35,10 @@ namespace CMS21_Multiplayer
             // If less than 220 px remain to the right, the create button moves to its own
             // full-width line.
             if (ax + 220f > x + breite + 10f) { ax = x + 10f; y += 38f; ab = breite; }
-            bool frei = Live.AktionLaeuft || Live.SchonDrin;
+            bool gesperrt = Live.AktionLaeuft || Live.SchonDrin;
             // The click only counts when no action is running and the player is not already in a
             // room. While blocked, the button still draws, but in grey.
-            if (Knopf(new Rect(ax, y, ab, 32f), Live.AktionLaeuft ? "..." : Live.SchonDrin ? "Du bist schon in einem Live-Rennen - erst verlassen" : $"Live-Rennen anlegen: {runden}", frei ? Grau : Gruen) && !frei)
+            if (Knopf(new Rect(ax, y, ab, 32f), Live.AktionLaeuft ? "..." : Live.SchonDrin ? "Du bist schon in einem Live-Rennen - erst verlassen" : $"Live-Rennen anlegen: {runden}", gesperrt ? Grau : Gruen) && !gesperrt)
                 Live.Anlegen(wen, livePlaetze, Rennstrecke.Strecke, StreckeAnzeige(Rennstrecke.Strecke), Rennstrecke.RennRunden);
             y += 38f;
             GUI.Label(new Rect(x + 10f, y, breite, 24f), "Strecke und Runden wie oben. Bereit geht nur an der Startlinie (Strecke betreten, kein Gas) - zum Start gibt der Mod für alle gleichzeitig Gas.", mittelKnapp);
@@ -58,23 +58,23 @@ namespace CMS21_Multiplayer
             if (seite >= seiten) seite = seiten - 1;
             foreach (LiveRaumInfo r in liste.Skip(seite * zeilen).Take(zeilen))
             {
-                LiveFahrerInfo ich1 = r.Fahrer.FirstOrDefault(f => f.Name == ich);
+                LiveFahrerInfo meinFahrer = r.Fahrer.FirstOrDefault(f => f.Name == ich);
                 int bereitZahl = r.Fahrer.Count(f => f.Bereit);
-                string frei1 = r.IchDrin ? Live.BereitGrund(r) : null;
-                List<KeyValuePair<string, string>> knaepfe = new List<KeyValuePair<string, string>>();
+                string bereitGrund = r.IchDrin ? Live.BereitGrund(r) : null;
+                List<KeyValuePair<string, string>> knoepfe = new List<KeyValuePair<string, string>>();
                 // Joining is offered only in the lobby, to players who are not in the room yet,
                 // and only while a seat is free.
-                if (r.Zustand == "lobby" && !r.IchDrin && r.Fahrer.Count < r.Plaetze) knaepfe.Add(new KeyValuePair<string, string>("beitreten", "Beitreten"));
-                if (r.Zustand == "lobby" && r.IchDrin && ich1 != null)
+                if (r.Zustand == "lobby" && !r.IchDrin && r.Fahrer.Count < r.Plaetze) knoepfe.Add(new KeyValuePair<string, string>("beitreten", "Beitreten"));
+                if (r.Zustand == "lobby" && r.IchDrin && meinFahrer != null)
                 {
-                    if (ich1.Bereit) knaepfe.Add(new KeyValuePair<string, string>("nichtbereit", "Nicht bereit"));
-                    else if (frei1 == null) knaepfe.Add(new KeyValuePair<string, string>("bereit", "Bereit"));
+                    if (meinFahrer.Bereit) knoepfe.Add(new KeyValuePair<string, string>("nichtbereit", "Nicht bereit"));
+                    else if (bereitGrund == null) knoepfe.Add(new KeyValuePair<string, string>("bereit", "Bereit"));
                     // Only the creator can start early, and only while ready, with at least two
                     // ready drivers, and with fewer ready drivers than seats.
-                    if (r.Anleger == ich && ich1.Bereit && bereitZahl >= 2 && bereitZahl < r.Plaetze) knaepfe.Add(new KeyValuePair<string, string>("starten", $"Start mit {bereitZahl}"));
+                    if (r.Anleger == ich && meinFahrer.Bereit && bereitZahl >= 2 && bereitZahl < r.Plaetze) knoepfe.Add(new KeyValuePair<string, string>("starten", $"Start mit {bereitZahl}"));
                 }
                 // Leaving is possible in every state except finished, including mid-race.
-                if (r.IchDrin && r.Zustand != "fertig") knaepfe.Add(new KeyValuePair<string, string>("verlassen", "Verlassen"));
+                if (r.IchDrin && r.Zustand != "fertig") knoepfe.Add(new KeyValuePair<string, string>("verlassen", "Verlassen"));
                 GUI.DrawTexture(new Rect(x + 10f, y, breite, 31f), Texture2D.whiteTexture, ScaleMode.StretchToFill, false, 0f, new Color(1, 1, 1, r.IchDrin ? 0.12f : 0.04f), 0f, 4f);
                 // The lobby shows who is ready. Other states show who has finished and who has a
                 // non-empty Raus value.
@@ -83,14 +83,14 @@ namespace CMS21_Multiplayer
                 // A null Platz means the driver did not finish. Their time is not shown.
                 if (r.Zustand == "fertig" && r.Ergebnis != null) text = $"{r.Streckenname ?? r.Strecke}, {r.Runden} R.: " + string.Join(", ", r.Ergebnis.Select(e => e.Platz == null ? ((e.Name == ich ? "du" : e.Name) + " raus") : $"{e.Platz}. {(e.Name == ich ? "du" : e.Name)} {Rennstrecke.Zeit(e.ZeitMs ?? 0)}"));
                 else text = $"{r.Anleger}: {r.Streckenname ?? r.Strecke}, {r.Runden} R. - {leute} ({r.Fahrer.Count}/{r.Plaetze}) - " + (LiveZustand.TryGetValue(r.Zustand, out string lz) ? lz : r.Zustand)
-                            + (r.Zustand == "lobby" && r.IchDrin && ich1 != null && !ich1.Bereit && frei1 != null ? " - Bereit: " + frei1 : "");
+                            + (r.Zustand == "lobby" && r.IchDrin && meinFahrer != null && !meinFahrer.Bereit && bereitGrund != null ? " - Bereit: " + bereitGrund : "");
                 const float Bb = 120f;
                 // The text width shrinks by one button width plus 4 px per button, so the text
                 // never runs under the buttons.
-                GUI.Label(new Rect(x + 16f, y + 5f, breite - 12f - knaepfe.Count * (Bb + 4f), 24f), text, mittelKnapp);
+                GUI.Label(new Rect(x + 16f, y + 5f, breite - 12f - knoepfe.Count * (Bb + 4f), 24f), text, mittelKnapp);
                 // Buttons are right-aligned, ending at the right edge of the row.
-                float kx = x + 10f + breite - knaepfe.Count * (Bb + 4f);
-                foreach (KeyValuePair<string, string> k in knaepfe)
+                float kx = x + 10f + breite - knoepfe.Count * (Bb + 4f);
+                foreach (KeyValuePair<string, string> k in knoepfe)
                 {
                     Color f = k.Key == "beitreten" || k.Key == "bereit" || k.Key == "starten" ? Gruen : Grau;
                     // While an action is running, all buttons read "..." and clicks are ignored,
@@ -120,7 +120,7 @@ namespace CMS21_Multiplayer
             // Finished rooms only count while they are in the lobby state.
             int liveZahl = Live.Raeume.Count(r => r.Zustand == "lobby" || (r.IchDrin && r.Zustand != "fertig"));
             int poolFrei = Tausch.Pool.Autos.Count(a => a.Status == "frei");
-            bool griptHier = Grip.Zusammenfassung.Length > 0;
+            bool gripDa = Grip.Zusammenfassung.Length > 0;
             (string, bool)[] register =
             {
                 ("Geist", false), (herausforderungen > 0 ? $"Herausforderungen ({herausforderungen})" : "Herausforderungen", herausforderungen > 0),
@@ -156,7 +156,7 @@ namespace CMS21_Multiplayer
                     LiveListe(x, y);
                     return;
                 case 3: // Tuning: Grip, Getriebe, Vergleich
-                    if (Knopf(new Rect(x + 10f, y, 120f, 32f), "Grip", (!zeigeGetriebe && !zeigeVergleich) ? Blau : (griptHier ? Gelb : Grau))) { zeigeGetriebe = zeigeVergleich = false; seite = 0; }
+                    if (Knopf(new Rect(x + 10f, y, 120f, 32f), "Grip", (!zeigeGetriebe && !zeigeVergleich) ? Blau : (gripDa ? Gelb : Grau))) { zeigeGetriebe = zeigeVergleich = false; seite = 0; }
                     if (Knopf(new Rect(x + 134f, y, 130f, 32f), "Getriebe", zeigeGetriebe ? Blau : (Getriebe.Jetzt.Length > 0 ? Gelb : Grau))) { zeigeGetriebe = true; zeigeVergleich = false; seite = 0; }
                     if (Knopf(new Rect(x + 268f, y, 130f, 32f), "Vergleich", zeigeVergleich ? Blau : Grau)) { zeigeVergleich = true; zeigeGetriebe = false; seite = 0; }
                     GUI.Label(new Rect(x + 414f, y + 5f, FensterBreite - 424f, 24f), zeigeVergleich ? "Jede Einstellung dieses Autos: Runden und Beschleunigung bei Vollgas." : "Ausgewertet wird die letzte Runde auf der Rennstrecke.", mittelGrau);
@@ -361,7 +361,7 @@ namespace CMS21_Multiplayer
             y += 28f;
             // The content colour is switched to yellow for the hints and restored after the loop,
             // so later controls keep their colour.
-            Color gelb = GUI.contentColor; GUI.contentColor = Gelb;
+            Color alt = GUI.contentColor; GUI.contentColor = Gelb;
             List<string> texte = Grip.Hinweise.ToList();
             foreach (string t in texte)
             {
@@ -371,7 +371,7 @@ namespace CMS21_Multiplayer
                 GUI.Label(new Rect(lx, y, breite, 26f), "- " + t, mittelKnapp);
                 y += 26f;
             }
-            GUI.contentColor = gelb;
+            GUI.contentColor = alt;
         }
 
         // --- Der Grip
@@ -397,7 +397,7 @@ namespace CMS21_Multiplayer
             // least as many entries as Jetzt.
             for (int i = 0; i < Getriebe.Jetzt.Length; i++) FaktorZeile($"{i + 1}. Gang", Getriebe.Jetzt[i], Getriebe.Neu[i], Getriebe.TempoJetzt[i], Getriebe.TempoNeu[i], ref E);
             E.y += 8f;
-            Color gelb = GUI.contentColor; GUI.contentColor = Gelb;
+            Color alt = GUI.contentColor; GUI.contentColor = Gelb;
             foreach (string t in Getriebe.Hinweise.ToList())
             {
                 // Same cut-off as in GripAnsicht. The closing instruction line is likewise drawn
@@ -405,7 +405,7 @@ namespace CMS21_Multiplayer
                 if (E.y + 26f > inhaltUnten) break;
                 GUI.Label(new Rect(E.x + 10f, E.y, breite, 26f), "- " + t, mittelKnapp); E.y += 26f;
             }
-            GUI.contentColor = gelb;
+            GUI.contentColor = alt;
             if (E.y + 26f <= inhaltUnten) GUI.Label(new Rect(E.x + 10f, E.y + 2f, breite, 24f), "Einstellen: Prüfstand-Laptop > Tuning > Getriebe (braucht ein Tuning-Getriebe), mit Enter übernehmen. Der Mod stellt nichts selbst ein.", mittelGrau);
         }
     }
