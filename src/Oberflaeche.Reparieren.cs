@@ -39,10 +39,10 @@ namespace CMS21_Multiplayer
             { reparSuche = ""; seite = 0; reparBestaetigen = false; }
 
             // Grenze des Zustands und Teileart
-            float zeigen = x + FensterBreite - 10 - 320 - 4;
+            float waehlerX = x + FensterBreite - 10 - 320 - 4;
             // The click still draws as a button while confirming, but the setting is locked so the
             // confirmed set cannot change underneath the question.
-            if (Knopf(new Rect(zeigen, y, 160, 34), $"Zustand bis {reparGrenze} %", Blau) && !reparBestaetigen)
+            if (Knopf(new Rect(waehlerX, y, 160, 34), $"Zustand bis {reparGrenze} %", Blau) && !reparBestaetigen)
             {
                 // If the current limit is not in ReparGrenzen, IndexOf gives -1 and the cycle
                 // restarts at the first entry.
@@ -50,7 +50,7 @@ namespace CMS21_Multiplayer
                 reparGrenze = ReparGrenzen[(alt + 1) % ReparGrenzen.Length];
                 seite = 0;
             }
-            if (Knopf(new Rect(zeigen + 164, y, 160, 34), ReparArten[reparArt], Blau) && !reparBestaetigen)
+            if (Knopf(new Rect(waehlerX + 164, y, 160, 34), ReparArten[reparArt], Blau) && !reparBestaetigen)
             {
                 reparArt = (reparArt + 1) % ReparArten.Length;
                 seite = 0;
@@ -61,7 +61,6 @@ namespace CMS21_Multiplayer
             if (schluessel != reparSchluessel) { reparSchluessel = schluessel; ReparAnsicht(); }
 
             // Nur Sorten, für die es unter den gesetzten Reglern überhaupt Teile gibt
-            var teile = reparAlle;
             var zahl = reparZahl;
             // "Alle" always comes first; other groups appear only if at least one part matches
             // them, in the game's category order. "Karosserie" is added at the end if it has parts
@@ -74,7 +73,7 @@ namespace CMS21_Multiplayer
             float xx = x + 10;
             foreach (var k in gruppen)
             {
-                string aufschrift = k == "Alle" ? $"Alle ({teile.Count})" : $"{MitUmlaut(k)} ({zahl[k]})";
+                string aufschrift = k == "Alle" ? $"Alle ({reparAlle.Count})" : $"{MitUmlaut(k)} ({zahl[k]})";
                 float breiteKnopf = Mathf.Max(90, mittel.CalcSize(new GUIContent(aufschrift)).x + 20);
                 // The buttons wrap to a new row of 38 when the next one would pass the right edge;
                 // each is at least 90 wide.
@@ -135,8 +134,8 @@ namespace CMS21_Multiplayer
                 MarkeIn(new Rect(x + 12, y + 1, 56, 29), "item", s.T.Id);
                 // Min and max are compared after rounding to whole percent, so 0.824 and 0.826
                 // both show as a single "82 %".
-                bool festlich = Mathf.RoundToInt(s.Min * 100) == Mathf.RoundToInt(s.Max * 100);
-                string spanne = festlich ? $"{(s.Min * 100):0} %" : $"{(s.Min * 100):0}-{(s.Max * 100):0} %";
+                bool einWert = Mathf.RoundToInt(s.Min * 100) == Mathf.RoundToInt(s.Max * 100);
+                string spanne = einWert ? $"{(s.Min * 100):0} %" : $"{(s.Min * 100):0}-{(s.Max * 100):0} %";
                 GUI.Label(new Rect(x + 76, y + 5, breite - 76 - 260, 24), Gekuerzt($"{s.Stueck}x {s.T.Name}" + (s.T.Karosserie ? " (Karosserie)" : ""), breite - 76 - 260), mittel);
                 GUI.Label(new Rect(x + breite - 250, y + 5, 90, 24), spanne, mittelKnapp);
                 GUI.Label(new Rect(x + breite - 150, y + 5, 150, 24), s.T.Preis < 0 ? "Preis ?" : "ab " + TauschInfo.Geld(s.Preis), mittelKnapp);
@@ -227,9 +226,9 @@ namespace CMS21_Multiplayer
             float breit = FensterBreite - 20;
             int profil = Spiel.Profil();
             int welche = Konfig.Regal(profil);
-            int belegt = Spiel.LagerEinheitenFrei;
+            int einheiten = Spiel.LagerEinheitenFrei;
             // A saved shelf index that no longer exists counts as "none".
-            if (welche >= belegt) welche = -1;
+            if (welche >= einheiten) welche = -1;
             // Bei schmalem Fenster passen Schalter, Suche und Zählung nicht in denselben Streifen - dann in eine zweite Zeile darunter.
             bool eng = FensterBreite < 900f;
             // Each click steps to the next shelf and wraps to "none" after the last one. Both
@@ -237,7 +236,7 @@ namespace CMS21_Multiplayer
             // stale contents are drawn.
             if (Knopf(eng ? new Rect(x + 320, y + 40, breit - 310, 34) : new Rect(x + 10 + SuchBreite + 60, y, 250, 34),
                 welche < 0 ? "Regal: keines - wählen" : "Regal: " + Spiel.LagerName(welche), welche < 0 ? Grau : Blau) && !Tausch.Beschaeftigt)
-            { Konfig.RegalSetzen(profil, welche + 1 >= belegt ? -1 : welche + 1); preisRegalStand = -10; regalStand = -10; return; }
+            { Konfig.RegalSetzen(profil, welche + 1 >= einheiten ? -1 : welche + 1); preisRegalStand = -10; regalStand = -10; return; }
             if (welche < 0)
             {
                 GUI.Label(new Rect(x + 10, y + 44, breit, 52), "Kein Regal gewählt. Oben mit \"Regal\" eine Lagereinheit wählen (dieselbe wie in F6) - hier stehen dann die Teile darin.", mittelUmbruchHell);
@@ -307,10 +306,10 @@ namespace CMS21_Multiplayer
                 // At 0 the kind falls back to "automatisch".
                 PreisZeile(x, y, Festpreise.Preis(id), schritt =>
                     Festpreise.Setzen(id, Mathf.Clamp(Festpreise.Preis(id) + schritt, 0, 10_000_000)), "automatisch");
-                int verfahrenen = Festpreise.Preis(id);
+                int festpreis = Festpreise.Preis(id);
                 // The price notes only fit when the window is wider than 760.
-                if (verfahrenen > 0 && breit > 760f) GUI.Label(new Rect(x + 560, y + 10, breit - 560, 50), "bei 100 %: " + TauschInfo.Geld(verfahrenen) + "\nbei 50 %: " + TauschInfo.Geld(Festpreise.Fuer(id, 0.5f)), mittelKnapp);
-                else if (verfahrenen <= 0 && breit > 760f) GUI.Label(new Rect(x + 560, y + 10, breit - 560, 50), $"Verkaufspreis des Spiels\n+ {Konfig.Marge} % Marge (F9)", mittelKnapp);
+                if (festpreis > 0 && breit > 760f) GUI.Label(new Rect(x + 560, y + 10, breit - 560, 50), "bei 100 %: " + TauschInfo.Geld(festpreis) + "\nbei 50 %: " + TauschInfo.Geld(Festpreise.Fuer(id, 0.5f)), mittelKnapp);
+                else if (festpreis <= 0 && breit > 760f) GUI.Label(new Rect(x + 560, y + 10, breit - 560, 50), $"Verkaufspreis des Spiels\n+ {Konfig.Marge} % Marge (F9)", mittelKnapp);
                 y += 80;
             }
             if (sorten.Count == 0)
@@ -357,18 +356,18 @@ namespace CMS21_Multiplayer
             else
             {
                 if (Knopf(new Rect(x + 10, y, 150, 34), "< Motor wählen", Grau)) { motorAuswahl = true; seite = 0; teileStand = 0; }
-                int nurplus = Umschalter(x + 166, y, 110, nurTuning ? 1 : 0, nurTuning ? Gelb : Blau, new[] { "Alle Teile", "Nur Tuning" });
-                if (nurplus >= 0 && nurplus == 1 != nurTuning) { nurTuning = nurplus == 1; seite = 0; teileStand = 0; }
+                int wahl = Umschalter(x + 166, y, 110, nurTuning ? 1 : 0, nurTuning ? Gelb : Blau, new[] { "Alle Teile", "Nur Tuning" });
+                if (wahl >= 0 && wahl == 1 != nurTuning) { nurTuning = wahl == 1; seite = 0; teileStand = 0; }
                 string zustand = motorEingebaut >= 0
                     ? $"auf dem Ständer - {motorEingebaut} von {motorGesamt} Teilen eingebaut"
                     : $"{motorGesamt} Teile laut Vorlage";
                 GUI.Label(new Rect(x + 398, y + 6, FensterBreite - 418, 24), motorInfo.Name + ": " + zustand, mittelKnapp);
                 // The panel gets one column less than proSeite, but never fewer than 2.
-                int spaltenFenster = Mathf.Max(2, proSeite - 1);
+                int zeilen = Mathf.Max(2, proSeite - 1);
                 // With "Nur Tuning" and nothing missing, a note replaces the empty part grid.
                 // Outside the workshop the missing list cannot be checked.
                 if (nurTuning && motorInfo.Fehlt.Count == 0) GUI.Label(new Rect(x + 10, y + 80, FensterBreite - 20, 28f), Spiel.InWerkstatt ? "Alle Tuningteile dieses Motors sind eingebaut." : "Die Tuningteile lassen sich nur in der Werkstatt nachsehen.", mittel);
-                else Fahrzeug(x, y + 40, motorInfo, spaltenFenster, 10);
+                else Fahrzeug(x, y + 40, motorInfo, zeilen, 10);
             }
         }
     }

@@ -143,15 +143,15 @@ namespace CMS21_Multiplayer
             {
                 for (int i = 0; i < favoriten.Count; i++)
                 {
-                    FavoritZiel(favoriten[i], out Fenster fenster, out Reiter reiterOhne);
+                    FavoritZiel(favoriten[i], out Fenster fenster, out Reiter ziel);
                     Rect knopf = KachelFeld(i, y);
                     // Once a tile would reach below the content area, the remaining favourites are
                     // not drawn; there is no scrolling here.
                     if (knopf.yMax > inhaltUnten) break;
-                    bool frisch = Knopf(knopf, FavoritName(favoriten[i]), Blau);
+                    bool geklickt = Knopf(knopf, FavoritName(favoriten[i]), Blau);
                     // Returning right after the switch stops the rest of the old menu from being
                     // drawn in the same frame against the new window state.
-                    if (frisch) { FavoritOeffnen(fenster, reiterOhne); return; }
+                    if (geklickt) { FavoritOeffnen(fenster, ziel); return; }
                     // Die Taste steht unten rechts am Knopf.
                     GUI.Label(new Rect(knopf.xMax - 30f, knopf.yMax - 22f, 28f, 20f), FensterTaste(fenster), mittelGrau);
                 }

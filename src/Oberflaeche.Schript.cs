@@ -84,8 +84,8 @@ namespace CMS21_Multiplayer
                 case "aufbauen":
                 {
                     int was = x.Wert("was", 2);
-                    string was2 = was == 0 ? "Mechanik" : was == 1 ? "Karosserie und Innenraum" : "Mechanik, Karosserie und Innenraum";
-                    return "Auto aufbauen (" + was2 + ") – " + Spiel.PlatzName(x.Wert("platz", 4)).Replace("Hebebuehne", "Hebebühne");
+                    string umfang = was == 0 ? "Mechanik" : was == 1 ? "Karosserie und Innenraum" : "Mechanik, Karosserie und Innenraum";
+                    return "Auto aufbauen (" + umfang + ") – " + Spiel.PlatzName(x.Wert("platz", 4)).Replace("Hebebuehne", "Hebebühne");
                 }
                 case "waschen":
                 {
@@ -424,13 +424,13 @@ namespace CMS21_Multiplayer
             {
                 // Builds a fresh list because the first pass has changed the parts' conditions;
                 // this pass runs without a limit.
-                Reparatur.Bericht spater = Reparatur.Reparieren(Reparatur.Teile().Where(t => !t.Gesperrt && Mathf.RoundToInt(t.Zustand * 100) >= ab && t.Zustand < 0.999f).ToList(), int.MaxValue);
-                l.Ausgegeben += spater.Kosten;
+                Reparatur.Bericht spaeter = Reparatur.Reparieren(Reparatur.Teile().Where(t => !t.Gesperrt && Mathf.RoundToInt(t.Zustand * 100) >= ab && t.Zustand < 0.999f).ToList(), int.MaxValue);
+                l.Ausgegeben += spaeter.Kosten;
                 // Ein Fehlschlag wird ausgewiesen, statt dass der Hinweis sich selbst verschwiegen hält.
-                if (spater.Fehler != null || spater.GeldAus) { SchriptEnde("Angehalten bei Schritt " + (l.Schritt + 1) + ": " + ReparMeldung(spater), false); return; }
+                if (spaeter.Fehler != null || spaeter.GeldAus) { SchriptEnde("Angehalten bei Schritt " + (l.Schritt + 1) + ": " + ReparMeldung(spaeter), false); return; }
                 // The total adds both passes, e.g. 4 parts from the first pass and 3 from the
                 // second report 7 parts.
-                SchrittErledigt($"{erste.Teile + spater.Teile} Teile repariert, {erste.Voll + spater.Voll} auf 100 %, zusammen {TauschInfo.Geld(erste.Kosten + spater.Kosten)}.");
+                SchrittErledigt($"{erste.Teile + spaeter.Teile} Teile repariert, {erste.Voll + spaeter.Voll} auf 100 %, zusammen {TauschInfo.Geld(erste.Kosten + spaeter.Kosten)}.");
             };
             Tausch.Meldung = "Schript " + l.S.Name + " wartet: Budget erreicht – in F4 „Ja“ oder „Nein“.";
         }

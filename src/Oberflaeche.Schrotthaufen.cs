@@ -486,12 +486,12 @@ internal static partial class Oberflaeche
             if (a.Status == "reserviert") GUI.Label(r, "Bezahlung läuft …", mittelGrau);
             else if (preis > 0)
             {
-                var best = schrottBestaetigen == a.Id;
-                var beschr = best ? "Ja – " + TauschInfo.Geld(preis) : TauschInfo.Geld(preis);
+                var bestaetigt = schrottBestaetigen == a.Id;
+                var beschr = bestaetigt ? "Ja – " + TauschInfo.Geld(preis) : TauschInfo.Geld(preis);
                 // Buying takes two clicks: the first marks the offer by Id, the second buys and
                 // clears the mark. Clicking another offer moves the mark.
-                if (Knopf(r, beschr, !einKauf ? Grau : best ? Gelb : Gruen) && einKauf)
-                { if (!best) schrottBestaetigen = a.Id; else { schrottBestaetigen = null; Tausch.SchrottKaufen(a); } }
+                if (Knopf(r, beschr, !einKauf ? Grau : bestaetigt ? Gelb : Gruen) && einKauf)
+                { if (!bestaetigt) schrottBestaetigen = a.Id; else { schrottBestaetigen = null; Tausch.SchrottKaufen(a); } }
             }
             y += 56f;
         }
