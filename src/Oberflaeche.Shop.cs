@@ -98,9 +98,9 @@ namespace CMS21_Multiplayer
                 seite = 0;
             }
             // Der Warenkorb-Knopf zeigt Stueckzahl und Summe.
-            int im = KorbSumme();
+            int summe = KorbSumme();
             string warenkorbKnopf = KorbStueck == 0 ? "Warenkorb"
-                : string.Format("Korb ({0}) {1}", KorbStueck, TauschInfo.Geld(im));
+                : string.Format("Korb ({0}) {1}", KorbStueck, TauschInfo.Geld(summe));
             if (Knopf(new Rect(x + 362, y + 2, 188, 32), warenkorbKnopf,
                 korbZeigen ? Blau : KorbStueck > 0 ? Gruen : Grau))
             {
@@ -306,7 +306,7 @@ namespace CMS21_Multiplayer
                     GUI.contentColor = frueher;
                 }
                 string masse = RadmassAus(t);
-                string bezahlen;
+                string zeilenText;
                 // Die Mitspieler-Zeilen eines Produkts; ein Spiel-Shop-Eintrag zaehlt nur als Rad.
                 var sichtbar = prod.Varianten.Where(v => v.Katalog == null).ToList();
                 var gewShop = prod.SpielShop?.Katalog;
@@ -321,7 +321,7 @@ namespace CMS21_Multiplayer
                     // most three, and " ..." when there are more.
                     masse = rohe.Count == 0 ? null : string.Join(", ", rohe.Take(3)) + (rohe.Count > 3 ? " ..." : "");
                 }
-                if (sichtbar.Count == 0) bezahlen = t.Name;
+                if (sichtbar.Count == 0) zeilenText = t.Name;
                 else if (mehrere)
                 {
                     // A missing condition counts as 0, so it can pull the lower end of the range
@@ -329,7 +329,7 @@ namespace CMS21_Multiplayer
                     int unten = Mathf.RoundToInt(sichtbar.Min(v => v.T.Zustand.GetValueOrDefault()) * 100);
                     int oben = Mathf.RoundToInt(sichtbar.Max(v => v.T.Zustand.GetValueOrDefault()) * 100);
                     // Mehrere Anbieter: Anzahl, Name und die Spanne des Zustands.
-                    bezahlen = string.Format("{0}x {1} ", prod.Stueck, sichtbar[0].T.Name)
+                    zeilenText = string.Format("{0}x {1} ", prod.Stueck, sichtbar[0].T.Name)
                         + (unten == oben ? string.Format("{0}%", unten)
                            : string.Format("{0}-{1}%", unten, oben))
                         + (masse != null ? " - " + masse : "")
@@ -338,9 +338,9 @@ namespace CMS21_Multiplayer
                 else
                 {
                     string vorn = z.Stueck > 1 ? string.Format("{0}x ", z.Stueck) : "";
-                    bezahlen = vorn + t.Anzeige + (masse != null ? " - " + masse : "");
+                    zeilenText = vorn + t.Anzeige + (masse != null ? " - " + masse : "");
                 }
-                GUI.Label(new Rect(x + 76, y + 5, rabatt >= 1 ? 290 : 350, 24), bezahlen, mittelKnapp);
+                GUI.Label(new Rect(x + 76, y + 5, rabatt >= 1 ? 290 : 350, 24), zeilenText, mittelKnapp);
                 string preis;
                 if (!t.Verkauf)
                     preis = mehrere ? "ab geschenkt" : "geschenkt";
@@ -352,8 +352,8 @@ namespace CMS21_Multiplayer
                     int spiel = RadAbPreis(gewShop);
                     // int.MaxValue marks "no player row for sale". The price text is changed only
                     // when some real price was found; a game-shop price of 0 or less is ignored.
-                    int me = sichtbar.Where(v => v.T.Verkauf).Select(v => v.T.Preis.Value).DefaultIfEmpty(int.MaxValue).Min();
-                    int wert = spiel > 0 ? Math.Min(spiel, me) : me;
+                    int mitspielerMin = sichtbar.Where(v => v.T.Verkauf).Select(v => v.T.Preis.Value).DefaultIfEmpty(int.MaxValue).Min();
+                    int wert = spiel > 0 ? Math.Min(spiel, mitspielerMin) : mitspielerMin;
                     if (wert < int.MaxValue) preis = "ab " + TauschInfo.Geld(wert);
                 }
                 GUI.Label(new Rect(x + 560 - 130, y + 5, 115, 24), preis, mittel);
@@ -493,26 +493,26 @@ namespace CMS21_Multiplayer
         /// </summary>
         private static void KorbKaufen()
         {
-            int wieviel2 = 0, geld2 = 0;
-            var fehler2 = new List<string>();
+            int stueck = 0, bezahlt = 0;
+            var fehler = new List<string>();
             foreach (var zeile in spielKorb)
             {
                 // Das Geld wird danach in einer Summe gebucht.
-                int preis = Spiel.SpielKaufen(EinkaufVon(zeile.K, zeile.Mass), zeile.Menge, out string grund, false, Spiel.Geld - geld2);
-                if (preis < 0) fehler2.Add(zeile.Name + ": " + grund);
-                else { wieviel2 += zeile.Menge; geld2 += preis; }
+                int preis = Spiel.SpielKaufen(EinkaufVon(zeile.K, zeile.Mass), zeile.Menge, out string grund, false, Spiel.Geld - bezahlt);
+                if (preis < 0) fehler.Add(zeile.Name + ": " + grund);
+                else { stueck += zeile.Menge; bezahlt += preis; }
             }
             // One booking for the whole sum. With zero money spent, nothing is booked, even if
             // every line failed.
-            if (geld2 > 0) Spiel.GeldBuchen(-geld2, "kauf_teil", string.Format("{0} Teile", wieviel2));
+            if (bezahlt > 0) Spiel.GeldBuchen(-bezahlt, "kauf_teil", string.Format("{0} Teile", stueck));
             // The game-shop basket is cleared even for lines that failed; the message then names
             // at most two of those failures.
             spielKorb.Clear();
-            if (wieviel2 > 0 || fehler2.Count > 0)
+            if (stueck > 0 || fehler.Count > 0)
             {
                 teileStand = 0;   // die Teile-Liste im Spiel muss frisch werden
-                Tausch.Meldung = string.Format("Spiel-Shop: {0} Stk für {1} gekauft", wieviel2, TauschInfo.Geld(geld2))
-                    + (fehler2.Count > 0 ? " - nicht: " + string.Join("; ", fehler2.Take(2)) : ".");
+                Tausch.Meldung = string.Format("Spiel-Shop: {0} Stk für {1} gekauft", stueck, TauschInfo.Geld(bezahlt))
+                    + (fehler.Count > 0 ? " - nicht: " + string.Join("; ", fehler.Take(2)) : ".");
             }
             // Der Rest sind Angebote anderer Mitspieler: die laufen ueber das Tauschen
             var marktIds = new List<string>(korb);
