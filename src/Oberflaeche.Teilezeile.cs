@@ -21,10 +21,10 @@ namespace CMS21_Multiplayer {
                 float zustand = a.Zustand ?? 1f;
                 // The condition kept is the one of the cheapest offer. On equal price the first
                 // offer seen stays, because only a strictly lower price replaces it.
-                if (!nach.TryGetValue(a.TeilId, out var vier)) nach[a.TeilId] = (1, preis, zustand);
-                else nach[a.TeilId] = preis < vier.Günstigster
-                    ? (vier.Anzahl + 1, preis, zustand)
-                    : (vier.Anzahl + 1, vier.Günstigster, vier.Zustand);
+                if (!nach.TryGetValue(a.TeilId, out var bisher)) nach[a.TeilId] = (1, preis, zustand);
+                else nach[a.TeilId] = preis < bisher.Günstigster
+                    ? (bisher.Anzahl + 1, preis, zustand)
+                    : (bisher.Anzahl + 1, bisher.Günstigster, bisher.Zustand);
             }
             marktNachTeil = nach;
             // was ich selbst anbiete, je Teil
@@ -128,8 +128,8 @@ namespace CMS21_Multiplayer {
                     if (imKorb > 0) { KorbOhne(e.Id); Tausch.Meldung = e.Name + " aus dem Warenkorb genommen."; }
                     else {
                         // At least one piece goes into the cart even when the list amount is 0.
-                        int w2 = ShopInKorb(e.Id, Math.Max(1, e.ListenMenge));
-                        Tausch.Meldung = $"{w2}x {e.Name} aus dem Shop im Warenkorb - F5, oben \"Korb\" zum Kaufen.";
+                        int gelegt = ShopInKorb(e.Id, Math.Max(1, e.ListenMenge));
+                        Tausch.Meldung = $"{gelegt}x {e.Name} aus dem Shop im Warenkorb - F5, oben \"Korb\" zum Kaufen.";
                     }
                 }
                 zeileRechts += w + 4; zeileFrei -= w + 4;
@@ -229,11 +229,11 @@ namespace CMS21_Multiplayer {
         static void Blaettern(float x, float y, int anzahl, int proSeiteJetzt) {
             // Page count rounds up and is at least 1, so an empty list shows "1 / 1". Example: 23
             // items at 10 per page gives 3 pages. The page is clamped when the list shrinks.
-            int w = Mathf.Max(1, (anzahl + proSeiteJetzt - 1) / proSeiteJetzt);
-            if (seite >= w) seite = w - 1;
+            int seiten = Mathf.Max(1, (anzahl + proSeiteJetzt - 1) / proSeiteJetzt);
+            if (seite >= seiten) seite = seiten - 1;
             if (Knopf(new Rect(x, y, 50, 34), "<", Grau) && seite > 0) seite--;
-            GUI.Label(new Rect(x + 58, y + 6, 110, 24), $"{seite + 1} / {w}", mittel);
-            if (Knopf(new Rect(x + 130, y, 50, 34), ">", Grau) && seite < w - 1) seite++;
+            GUI.Label(new Rect(x + 58, y + 6, 110, 24), $"{seite + 1} / {seiten}", mittel);
+            if (Knopf(new Rect(x + 130, y, 50, 34), ">", Grau) && seite < seiten - 1) seite++;
         }
 
         static string Vollstaendig(Spiel.ParkhausAuto a) {

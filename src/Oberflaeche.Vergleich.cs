@@ -235,14 +235,14 @@ namespace CMS21_Multiplayer
             y += 26f;
             GUI.Label(new Rect(x + 10f, y, FensterBreite - 20f, 24f), "Gemeldet wird dein Höchstwert, wenn du die Strecke verlässt.", mittel);
             y += 32f;
-            TrophaeeInfo innen = Pokal.Von("SpeedTrack");
-            if (innen != null)
+            TrophaeeInfo pokal = Pokal.Von("SpeedTrack");
+            if (pokal != null)
             {
                 Color alt = GUI.contentColor;
                 GUI.contentColor = Gelb;
                 GUI.Label(new Rect(x + 10f, y + 4f, 70f, 26f), "Pokal:", mittel);
                 GUI.contentColor = alt;
-                GUI.Label(new Rect(x + 80f, y + 4f, FensterBreite - 320f, 26f), $"{innen.Spieler}, {innen.Autoname}, {innen.Kmh} km/h", mittelKnapp);
+                GUI.Label(new Rect(x + 80f, y + 4f, FensterBreite - 320f, 26f), $"{pokal.Spieler}, {pokal.Autoname}, {pokal.Kmh} km/h", mittelKnapp);
                 // Placing the trophy is offered only to its holder and only while in the workshop.
                 if (Pokal.IchHalteIhn("SpeedTrack") && Spiel.InWerkstatt &&
                     Knopf(new Rect(x + FensterBreite - 230f, y, 220f, 30f), "Pokal hier aufstellen", Gelb))
@@ -259,12 +259,12 @@ namespace CMS21_Multiplayer
             if (auto != null) liste = liste.Where(e => e.Modell == auto).ToList();
             // At least three rows per page even when little height is left; each row takes 34
             // pixels.
-            int porSeite = Mathf.Max(3, (int)((inhaltUnten - (y + 40f)) / 34f));
-            Blaettern(x + 280f, y, liste.Count, porSeite);
+            int zeilenJeSeite = Mathf.Max(3, (int)((inhaltUnten - (y + 40f)) / 34f));
+            Blaettern(x + 280f, y, liste.Count, zeilenJeSeite);
             y += 40f;
             // Ceiling division with a floor of one page. For example, 7 entries at 3 per page give
             // (7+2)/3 = 3 pages.
-            int seiten = Mathf.Max(1, (liste.Count + porSeite - 1) / porSeite);
+            int seiten = Mathf.Max(1, (liste.Count + zeilenJeSeite - 1) / zeilenJeSeite);
             // Clamps the page after filtering has shrunk the list, otherwise the loop below would
             // start past the end and draw nothing.
             if (seite >= seiten) seite = seiten - 1;
@@ -273,7 +273,7 @@ namespace CMS21_Multiplayer
             // above having ruled out empty.
             int bestes = liste[0].Kmh;
             float breite = Mathf.Min(FensterBreite - 20f, 900f);
-            for (int i = seite * porSeite; i < liste.Count && i < (seite + 1) * porSeite; i++)
+            for (int i = seite * zeilenJeSeite; i < liste.Count && i < (seite + 1) * zeilenJeSeite; i++)
             {
                 VMaxEintrag e = liste[i];
                 Color farbe = new Color(1f, 1f, 1f, 0.04f);
@@ -283,7 +283,7 @@ namespace CMS21_Multiplayer
                 GUI.Label(new Rect(x + 106f, y + 5f, 150f, 24f), e.Spieler, mittelKnapp);
                 GUI.Label(new Rect(x + 256f, y + 5f, 260f, 24f), e.Autoname, mittelKnapp);
                 GUI.Label(new Rect(x + 520f, y + 5f, 100f, 24f), $"{e.Kmh} km/h", mittel);
-                if (innen != null && e.Id == innen.RundeId)
+                if (pokal != null && e.Id == pokal.RundeId)
                 {
                     Color alt = GUI.contentColor;
                     GUI.contentColor = Gelb;

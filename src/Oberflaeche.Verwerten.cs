@@ -93,8 +93,8 @@ namespace CMS21_Multiplayer
                         // Only the parts of the current category and search are stored, not
                         // everything in the inventory. Resetting teileStand to 0 here forces the
                         // part list to be read again.
-                        int den = Spiel.InsLager(sichtbar, out var fehler);
-                        Tausch.Meldung = fehler ?? $"{den} Stück nach {ziel} gelegt.";
+                        int gelegt = Spiel.InsLager(sichtbar, out var fehler);
+                        Tausch.Meldung = fehler ?? $"{gelegt} Stück nach {ziel} gelegt.";
                         lagerBestaetigen = false; teileStand = 0; seite = 0;
                     }
                     if (Knopf(new Rect(x + 320 + half, y, half, 34), "Nein", Grau)) { lagerBestaetigen = false; Tausch.Meldung = ""; }
@@ -150,10 +150,10 @@ namespace CMS21_Multiplayer
 
         private static string VerwertMeldung(List<VerwertTeil> auswahl)
         {
-            int summe = Verwertung.Verwerten(auswahl, out int rest, out int[] stufen, out var fehler);
+            int verwertet = Verwertung.Verwerten(auswahl, out int punkte, out int[] stufen, out var fehler);
             // An error does not hide the result; it is put in front, since some parts may already
             // have been scrapped.
-            return (fehler != null ? fehler + " " : "") + $"{summe} Teile verwertet: {stufen[0]}x Erfolg, {stufen[1]}x Bonus, {stufen[2]}x Grosser Bonus = {rest} Schrottpunkte.";
+            return (fehler != null ? fehler + " " : "") + $"{verwertet} Teile verwertet: {stufen[0]}x Erfolg, {stufen[1]}x Bonus, {stufen[2]}x Grosser Bonus = {punkte} Schrottpunkte.";
         }
 
         private static void Verwerten(float x, float y)
