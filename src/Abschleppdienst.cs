@@ -111,8 +111,8 @@ namespace CMS21_Multiplayer
             pruefenAb = Time.unscaledTime + 2f;
             if (aufgestellt.Count == 0) { pruefenAb = -1f; return; }
             // alle CarLoader, die einen Wagen laden
-            List<CarLoader> schrott = ((UnhollowerBaseLib.Il2CppArrayBase<UnityEngine.Object>)UnityEngine.Object.FindObjectsOfType(
-                UnhollowerRuntimeLib.Il2CppType.Of<CarLoader>())).Select(o => o.TryCast<CarLoader>()).Where(l => l != null && !string.IsNullOrEmpty(l.carToLoad)).ToList();
+            List<CarLoader> schrott = UnityEngine.Object.FindObjectsOfType(
+                UnhollowerRuntimeLib.Il2CppType.Of<CarLoader>()).Select(o => o.TryCast<CarLoader>()).Where(l => l != null && !string.IsNullOrEmpty(l.carToLoad)).ToList();
             List<string[]> weg = new List<string[]>();
             foreach (string[] t in aufgestellt)
             {
@@ -124,10 +124,10 @@ namespace CMS21_Multiplayer
                 weg.Add(t);
                 // Ids with the "sh-" prefix come from the scrap trade. The rest of the id after
                 // the prefix is passed on to it.
-                bool schot = t[2].StartsWith("sh-");
-                Oberflaeche.Band(schot ? "Schrotthandel" : "Abschleppdienst", "Dein " + t[1] + " steht " + Schrottplatz.WoAuto(hof) + " – kaufen wie jedes Schrottplatz-Auto.", 15f);
+                bool ausSchrotthandel = t[2].StartsWith("sh-");
+                Oberflaeche.Band(ausSchrotthandel ? "Schrotthandel" : "Abschleppdienst", "Dein " + t[1] + " steht " + Schrottplatz.WoAuto(hof) + " – kaufen wie jedes Schrottplatz-Auto.", 15f);
                 MelonLogger.Msg($"Abschleppdienst: {t[0]} steht da - erledigt");
-                if (schot) Tausch.SchrottAufgestellt(t[2].Substring(3));
+                if (ausSchrotthandel) Tausch.SchrottAufgestellt(t[2].Substring(3));
             }
             if (weg.Count > 0)
             {
