@@ -391,11 +391,11 @@ namespace CMS21_Multiplayer
                     // car.
                     if (teile.HasValue && karosserie.HasValue && tuning.HasValue && bonus.HasValue && Math.Abs(teile.Value + karosserie.Value - u.Wert) <= 2)
                     {
-                        var sollt = (tuning.Value, bonus.Value, u.Wert);
-                        if (!(datenblattWerte.TryGetValue(u.Schluessel, out var altA) && altA.Item1 == sollt.Item1 && altA.Item2 == sollt.Item2 && altA.Item3 == sollt.Item3))
+                        var neu = (tuning.Value, bonus.Value, u.Wert);
+                        if (!(datenblattWerte.TryGetValue(u.Schluessel, out var alt) && alt.Item1 == neu.Item1 && alt.Item2 == neu.Item2 && alt.Item3 == neu.Item3))
                             MelonLogger.Msg($"Datenblatt {u.Name}: Teile {teile} Karosserie {karosserie} Tuning {tuning} Zustandsbonus {bonus} "
                                 + $"(Felder: sellPrice {sc.sellPrice}, restorationBonus {sc.restorationBonus}, carValuee {sc.carValuee})");
-                        datenblattWerte[u.Schluessel] = sollt;
+                        datenblattWerte[u.Schluessel] = neu;
                     }
                 }
             }
