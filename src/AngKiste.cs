@@ -27,7 +27,7 @@ namespace CMS21_Multiplayer
         /// Laden() and AbgleichNoetig() reset it to this value.
         /// </summary>
         private static float abgleichStand = -100f;
-        private static float istGeprueft = -100f;
+        private static float profilGeprueftUm = -100f;
         /// <summary>
         /// Highest storage UID seen so far, held only in memory; 0 until the first comparison,
         /// which then takes no replacement for inventory entries.
@@ -92,7 +92,7 @@ namespace CMS21_Multiplayer
             {
                 // Time.unscaledTime can throw outside the Unity main loop; in that case the
                 // already loaded box is returned unchanged.
-                try { if (UnityEngine.Time.unscaledTime - istGeprueft > 1f) { istGeprueft = UnityEngine.Time.unscaledTime; Laden(); } }
+                try { if (UnityEngine.Time.unscaledTime - profilGeprueftUm > 1f) { profilGeprueftUm = UnityEngine.Time.unscaledTime; Laden(); } }
                 catch (Exception) { }
                 return datei;
             }
@@ -299,16 +299,16 @@ namespace CMS21_Multiplayer
                 if (items[i] != null && uids.Contains(items[i].UID))
                     da.Add(new TeilInfo { Uid = items[i].UID, Id = items[i].ID });
             if (da.Count == 0) return 0;
-            int einArt = Einheit;
+            int einheit = Einheit;
             // The previously selected unit is saved so the finally block can restore it even if
             // InsLager throws.
-            int prev = Spiel.LagerWaehlen(einArt);
-            if (prev < 0) { fehler = Spiel.LagerName(einArt) + " liess sich nicht wählen."; return 0; }
+            int prev = Spiel.LagerWaehlen(einheit);
+            if (prev < 0) { fehler = Spiel.LagerName(einheit) + " liess sich nicht wählen."; return 0; }
             int ein;
             try { ein = Spiel.InsLager(da, out fehler); }
             finally { Spiel.LagerWaehlen(prev); }
             // Was nicht mehr im Inventar liegt, steht jetzt in seiner Einheit.
-            string ziel = $"Lager {einArt + 1}";
+            string ziel = $"Lager {einheit + 1}";
             HashSet<long> got = new HashSet<long>(da.Select(t => t.Uid));
             foreach (Eintrag r in datei.Teile)
                 if (got.Contains(r.Uid) && inv.GetItem(r.Uid) == null && inv.GetGroup(r.Uid) == null)
@@ -377,14 +377,14 @@ namespace CMS21_Multiplayer
             int aus = 0;
             if (ausLager != null && ausLager.Count > 0)
             {
-                List<ParkhausReserve.Lagerstueck> zielig = ausLager.Where(s => !Ist(s.Uid) && !ParkhausReserve.Ist(s.Uid)).ToList();
+                List<ParkhausReserve.Lagerstueck> zulaessig = ausLager.Where(s => !Ist(s.Uid) && !ParkhausReserve.Ist(s.Uid)).ToList();
                 int meine = Einheit;
                 // Groups and parts already in his unit are entered where they lie; other single
                 // parts are first moved to the inventory, then taken and stored by Einraeumen.
-                foreach (ParkhausReserve.Lagerstueck st in zielig.Where(s => s.Gruppe || s.Einheit == meine))
+                foreach (ParkhausReserve.Lagerstueck st in zulaessig.Where(s => s.Gruppe || s.Einheit == meine))
                 { datei.Teile.Add(new Eintrag { Uid = st.Uid, Id = st.Id, Name = st.Name, Zustand = st.Zustand, Gruppe = st.Gruppe, Teile = st.Teile, Ort = st.Ort }); uids.Add(st.Uid); aus++; }
                 if (aus > 0) Speichern();
-                List<long> rest = zielig.Where(s => !s.Gruppe && s.Einheit != meine).Select(s => s.Uid).ToList();
+                List<long> rest = zulaessig.Where(s => !s.Gruppe && s.Einheit != meine).Select(s => s.Uid).ToList();
                 if (rest.Count > 0) lager.AddRange(Spiel.LagerTeileInsInventar(rest, out fehler));
             }
             aus += Aufnehmen(lager, "hineingelegt");
@@ -394,7 +394,7 @@ namespace CMS21_Multiplayer
             {
                 // An earlier error from the transfer to the inventory takes priority over the
                 // storage message.
-                string ein; Einraeumen(out ein); fehler = fehler ?? ein;
+                string fehlerEinraeumen; Einraeumen(out fehlerEinraeumen); fehler = fehler ?? fehlerEinraeumen;
             }
             return aus;
         }
