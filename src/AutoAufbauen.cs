@@ -377,10 +377,10 @@ namespace CMS21_Multiplayer
             if (einzel.ID != t.id) Kennung(t, einzel.ID, nachher: true);
             t.SetCondition(einzel.Condition, true);
             t.IsExamined = einzel.IsExamined;
-            bool da = false; var items2 = inv.GetItems();
+            bool da = false; var nachher = inv.GetItems();
             // The item is deleted only if it is still in the inventory, since the mount may
             // already have taken it.
-            for (int i = 0; items2 != null && !da && i < items2.Count; i++) if (items2[i] != null && items2[i].UID == einzel.UID) da = true;
+            for (int i = 0; nachher != null && !da && i < nachher.Count; i++) if (nachher[i] != null && nachher[i].UID == einzel.UID) da = true;
             if (da) inv.Delete(einzel);
             return true;
         }
@@ -491,9 +491,9 @@ namespace CMS21_Multiplayer
             {
                 car.CachePartScripts();
                 var a = car.GetPartScriptCache();
-                var gi2 = bereich == null ? null : UnityEngine.Object.FindObjectOfType<GameInventory>();
+                var gi = bereich == null ? null : UnityEngine.Object.FindObjectOfType<GameInventory>();
                 for (int i = 0; a != null && i < a.Length; i++)
-                    if (a[i] != null && a[i].IsUnmounted && (bereich == null || AutoZerlegen.Bereich(a[i], gi2) == bereich)) n++;
+                    if (a[i] != null && a[i].IsUnmounted && (bereich == null || AutoZerlegen.Bereich(a[i], gi) == bereich)) n++;
             }
             if (was != 0)
             {
@@ -519,15 +519,15 @@ namespace CMS21_Multiplayer
             string der;
             if (!AutoZerlegen.InTeileliste(car, p, out der)) return null;
             if (der == null) return null;
-            string ounsere = car.carToLoad + "-" + p.name;
+            string praefix = car.carToLoad + "-" + p.name;
             // A found ID of the form "<car>-<name>" means variant items are accepted: the car
             // prefix plus the part name followed by only digits, for example "<car>-door_left2".
-            bool ueber_diversen = der.StartsWith(car.carToLoad + "-");   // Anbauteil-Pfad, nicht das ganze Teil
+            bool mitVarianten = der.StartsWith(car.carToLoad + "-");   // Anbauteil-Pfad, nicht das ganze Teil
             Item gut = null;
             for (int i = 0; items != null && i < items.Count; i++)
             {
                 var it = items[i]; if (it == null || it.ID == null || AngKiste.FremdImInventar(it.UID)) continue;
-                if (ueber_diversen ? it.ID.StartsWith(ounsere) && it.ID.Substring(ounsere.Length).All(char.IsDigit)
+                if (mitVarianten ? it.ID.StartsWith(praefix) && it.ID.Substring(praefix.Length).All(char.IsDigit)
                                 : it.ID == der)
                     if (gut == null || Spiel.Angezeigt(it) > Spiel.Angezeigt(gut)) gut = it;
             }
