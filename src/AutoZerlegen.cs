@@ -101,10 +101,10 @@ namespace CMS21_Multiplayer
             { f.Oil.SetLevel(0f); f.Oil.SetCondition(0f); gelassen.Add("Öl"); }
             foreach (CarFluidType typ in Behaelter)
             {
-                float eingabe = 0f;
+                float stand = 0f;
                 // A read that throws counts as an empty reservoir and is skipped.
-                try { eingabe = f.GetAvgLevel(typ, false); } catch (Exception) { }
-                if (eingabe <= 0.001f) continue;
+                try { stand = f.GetAvgLevel(typ, false); } catch (Exception) { }
+                if (stand <= 0.001f) continue;
                 if (!LaesstAb(bereich, FluessigName(typ))) continue;
                 f.SetLevelAndConditionOnAll(0f, 0f, typ);
                 gelassen.Add(FluessigName(typ));
@@ -166,9 +166,9 @@ namespace CMS21_Multiplayer
             if (OeldeckelDa(car)) Pruefen(f.Oil, "Öl");
             foreach (CarFluidType typ in Behaelter)
             {
-                var liter = FluessigListe(f, typ);
-                for (int i = 0; liter != null && i < liter.Count; i++)
-                    if (liter[i] != null && BehaelterDa(liter[i])) Pruefen(liter[i], FluessigName(typ));
+                var behaelter = FluessigListe(f, typ);
+                for (int i = 0; behaelter != null && i < behaelter.Count; i++)
+                    if (behaelter[i] != null && BehaelterDa(behaelter[i])) Pruefen(behaelter[i], FluessigName(typ));
             }
             return liste;
         }
@@ -463,13 +463,13 @@ namespace CMS21_Multiplayer
         {
             gesperrt = new List<string>();
             var teile = car.GetCarParts();
-            var design = new List<CarPart>();
+            var auswahl = new List<CarPart>();
             for (int i = 0; teile != null && i < teile.Count; i++)
                 if (teile[i] != null && InTeileliste(car, teile[i], out _))
-                    if (teil == 2 || IstInnenraum(teile[i]) == (teil == 1)) design.Add(teile[i]);
-            int vorher = design.Count(p => !p.Unmounted);
+                    if (teil == 2 || IstInnenraum(teile[i]) == (teil == 1)) auswahl.Add(teile[i]);
+            int vorher = auswahl.Count(p => !p.Unmounted);
             var reason = default(TakePartOffLockReason);
-            foreach (var p in design)
+            foreach (var p in auswahl)
             {
                 if (p.Unmounted || (unter > 0 && Mathf.RoundToInt(Angezeigt(p) * 100f) >= unter)) continue;
                 if (!car.CanTakeOffCarPart(p.name, ref reason))
@@ -483,8 +483,8 @@ namespace CMS21_Multiplayer
             }
             // dran counts only the parts that still qualified for removal, not the ones skipped
             // for good condition.
-            dran = design.Count(p => !p.Unmounted && (unter <= 0 || Mathf.RoundToInt(Angezeigt(p) * 100f) < unter));
-            int gezogen = vorher - design.Count(p => !p.Unmounted);
+            dran = auswahl.Count(p => !p.Unmounted && (unter <= 0 || Mathf.RoundToInt(Angezeigt(p) * 100f) < unter));
+            int gezogen = vorher - auswahl.Count(p => !p.Unmounted);
             // Set only when something actually came off.
             if (gezogen > 0) AbgenommenAm = Time.unscaledTime;
             return gezogen;
