@@ -141,9 +141,9 @@ namespace CMS21_Multiplayer
             if (plaetze.SetEquals(fall.Teile)) return;                              // schon der Fall
             CarLoader carLoader = null;
             // Only loaders that hold a car are candidates; empty places have no carToLoad.
-            var carloader = UnityEngine.Object.FindObjectsOfType(Il2CppType.Of<CarLoader>())
+            var kandidaten = UnityEngine.Object.FindObjectsOfType(Il2CppType.Of<CarLoader>())
                 .Select(o => o.TryCast<CarLoader>()).Where(c => c != null && !string.IsNullOrEmpty(c.carToLoad)).ToList();
-            foreach (var c in carloader)
+            foreach (var c in kandidaten)
             {
                 try
                 {
@@ -158,7 +158,7 @@ namespace CMS21_Multiplayer
             // several matches nothing is changed and a later call tries again.
             if (carLoader == null)          // sonst nur ein eindeutiges Auto nehmen - sonst nicht anfassen
             {
-                var treffer = carloader.Where(c => c.carToLoad == job.carFile).ToList();
+                var treffer = kandidaten.Where(c => c.carToLoad == job.carFile).ToList();
                 if (treffer.Count == 1) carLoader = treffer[0];
                 else { EinmalMelden($"Autodoktor: Job {job.id} - Fall-Auto nicht eindeutig gefunden ({treffer.Count}x {job.carFile}), später."); return; }
             }
@@ -392,27 +392,27 @@ namespace CMS21_Multiplayer
                     return null;
                 }
                 // schon angenommen: nicht neu einspeisen, nur die Teile nachsetzen
-                var waehlbar = og.selectedJobs;
-                for (int i = 0; waehlbar != null && i < waehlbar.Count; i++)
+                var angenommen = og.selectedJobs;
+                for (int i = 0; angenommen != null && i < angenommen.Count; i++)
                 {
-                    if (!IstFall(waehlbar[i])) continue;
-                    Nachholen(og, waehlbar[i]);
+                    if (!IstFall(angenommen[i])) continue;
+                    Nachholen(og, angenommen[i]);
                     return null;
                 }
 
                 // The non-mission offer with the longest time left is the one rewritten, so it
                 // stays open the longest.
-                Job jemand = null;
+                Job umzuschreiben = null;
                 for (int i = 0; i < liste.Count; i++)
                     if (liste[i] != null && !liste[i].IsMission && liste[i].jobTasks != null && liste[i].jobTasks.Length > 0)
-                        if (jemand == null || liste[i].timeToEnd > jemand.timeToEnd) jemand = liste[i];
-                if (jemand == null) { MelonLogger.Msg("Autodoktor: kein Angebot zum Umschreiben - spaeter."); return null; }
+                        if (umzuschreiben == null || liste[i].timeToEnd > umzuschreiben.timeToEnd) umzuschreiben = liste[i];
+                if (umzuschreiben == null) { MelonLogger.Msg("Autodoktor: kein Angebot zum Umschreiben - spaeter."); return null; }
 
                 var teile = new Il2CppSystem.Collections.Generic.List<JobPart>();      // nur ID, der Name bleibt leer
                 foreach (var platz in fall.Teile)
                     teile.Add(new JobPart { ID = platz, Name = "", Done = false, Found = false });
-                string altesAuto = jemand.carFile;
-                var aufgabe = jemand.jobTasks[0];
+                string altesAuto = umzuschreiben.carFile;
+                var aufgabe = umzuschreiben.jobTasks[0];
                 // The area comes from the first case slot only.
                 aufgabe.type = Bereich(fall.Teile[0]); aufgabe.subtype = "General";
                 aufgabe.desc = Marke + fall.Beschreibung;
@@ -420,13 +420,13 @@ namespace CMS21_Multiplayer
                 var neu = new Il2CppReferenceArray<JobTask>(1); neu[0] = aufgabe;
                 // Replacing the task array with a single task drops every other task, so the case
                 // asks only for its set parts.
-                jemand.jobTasks = neu;                          // nur noch der erste Task mit allen Teilen
-                jemand.carFile = fall.CarFile; jemand.configVersion = fall.Config;
+                umzuschreiben.jobTasks = neu;                          // nur noch der erste Task mit allen Teilen
+                umzuschreiben.carFile = fall.CarFile; umzuschreiben.configVersion = fall.Config;
                 // Clamped to the same 0.3 to 1 range that Nach uses for rolling.
-                jemand.globalCondition = Mathf.Clamp(fall.Zustand, 0.3f, 1f);
-                jemand.jobPartsCount = teile.Count;
-                jemand.timeToEnd = Mathf.Max(jemand.timeToEnd, 600f);
-                MelonLogger.Msg($"Autodoktor: Fall {fall.Id} eingespeist - Job {jemand.id} war {altesAuto}, jetzt {fall.CarFile}#{fall.Config}, {teile.Count} Teile");
+                umzuschreiben.globalCondition = Mathf.Clamp(fall.Zustand, 0.3f, 1f);
+                umzuschreiben.jobPartsCount = teile.Count;
+                umzuschreiben.timeToEnd = Mathf.Max(umzuschreiben.timeToEnd, 600f);
+                MelonLogger.Msg($"Autodoktor: Fall {fall.Id} eingespeist - Job {umzuschreiben.id} war {altesAuto}, jetzt {fall.CarFile}#{fall.Config}, {teile.Count} Teile");
                 return $"Fall {fall.Modell} steht jetzt in der Auftragsliste des Spiels - dort annehmen.";
             }
             catch (Exception e) { MelonLogger.Warning($"Autodoktor: Einspeisen - {e}"); return null; }
@@ -436,9 +436,9 @@ namespace CMS21_Multiplayer
         {
             // If PrepareJob is missing, the whole setup stops here, and the end and cancel hooks
             // are never installed either.
-            var metode = typeof(OrderGenerator).GetMethod("PrepareJob", BindingFlags.Public | BindingFlags.Instance);
-            if (metode == null) { MelonLogger.Warning("Autodoktor: OrderGenerator.PrepareJob nicht gefunden - aus."); return; }
-            harmony.Patch(metode, postfix: new HarmonyMethod(typeof(Autodoktor).GetMethod(nameof(Nach), BindingFlags.Static | BindingFlags.NonPublic)));
+            var methode = typeof(OrderGenerator).GetMethod("PrepareJob", BindingFlags.Public | BindingFlags.Instance);
+            if (methode == null) { MelonLogger.Warning("Autodoktor: OrderGenerator.PrepareJob nicht gefunden - aus."); return; }
+            harmony.Patch(methode, postfix: new HarmonyMethod(typeof(Autodoktor).GetMethod(nameof(Nach), BindingFlags.Static | BindingFlags.NonPublic)));
 
             // Auftragsende: Zustände festhalten, solange das Auto noch am Platz steht.
             MethodInfo ende = null;
