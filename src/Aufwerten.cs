@@ -66,11 +66,11 @@ namespace CMS21_Multiplayer
             warteschlange = new List<Item>();
             Inventory inv = Spiel.Inventar();
             if (inv == null) return -1;
-            Il2CppSystem.Collections.Generic.List<CMS.Containers.ChoosePartDownItem> fenster =
+            Il2CppSystem.Collections.Generic.List<CMS.Containers.ChoosePartDownItem> kandidaten =
                 inv.GetItemsForScrapUpgrade();
-            for (int i = 0; fenster != null && i < fenster.Count; i++)
+            for (int i = 0; kandidaten != null && i < kandidaten.Count; i++)
             {
-                Item t = fenster[i]?.BaseItem?.TryCast<Item>();
+                Item t = kandidaten[i]?.BaseItem?.TryCast<Item>();
                 // Parts already at the top star are left out; the rest get queued even if they are
                 // several stars short.
                 if (t != null && t.Quality < HoechsteStufe) warteschlange.Add(t);
