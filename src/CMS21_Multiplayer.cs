@@ -71,28 +71,28 @@ namespace CMS21_Multiplayer
             autos = new Dictionary<string, Auto>();
             try
             {
-                using var a = typeof(Kompatibilitaet).Assembly.GetManifestResourceStream("Fahrzeugmotoren.json");
-                using var b = new StreamReader(a);
+                using var strom = typeof(Kompatibilitaet).Assembly.GetManifestResourceStream("Fahrzeugmotoren.json");
+                using var leser = new StreamReader(strom);
                 // Deserializing the literal "null" would give null here and break the loop below;
                 // the bundled file is assumed to hold an object.
-                autos = JsonConvert.DeserializeObject<Dictionary<string, Auto>>(b.ReadToEnd());
+                autos = JsonConvert.DeserializeObject<Dictionary<string, Auto>>(leser.ReadToEnd());
             }
-            catch (Exception c)
+            catch (Exception ex)
             {
-                MelonLogger.Warning("Fahrzeugmotoren nicht lesbar: " + c.Message);
+                MelonLogger.Warning("Fahrzeugmotoren nicht lesbar: " + ex.Message);
             }
             // Empty fallback: if the sets file can't be read, every Saetze lookup below just finds
             // nothing and no parts get cars.
-            var d = new Dictionary<string, List<string>>();
+            var saetze = new Dictionary<string, List<string>>();
             try
             {
-                using var e = typeof(Kompatibilitaet).Assembly.GetManifestResourceStream("Teilesaetze.json");
-                using var f = new StreamReader(e);
-                d = JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(f.ReadToEnd());
+                using var strom = typeof(Kompatibilitaet).Assembly.GetManifestResourceStream("Teilesaetze.json");
+                using var leser = new StreamReader(strom);
+                saetze = JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(leser.ReadToEnd());
             }
-            catch (Exception g)
+            catch (Exception ex)
             {
-                MelonLogger.Warning("Teilesaetze nicht lesbar: " + g.Message);
+                MelonLogger.Warning("Teilesaetze nicht lesbar: " + ex.Message);
             }
             autosJeMotor = new Dictionary<string, List<string>>();
             autosJeTeil = new Dictionary<string, List<string>>();
@@ -109,7 +109,7 @@ namespace CMS21_Multiplayer
                 foreach (var ts in auto.Saetze ?? new List<string>())
                 {
                     // A set named by a car but absent from the sets file is skipped silently.
-                    if (!d.TryGetValue(ts, out var z))
+                    if (!saetze.TryGetValue(ts, out var z))
                     {
                         continue;
                     }
@@ -160,7 +160,7 @@ namespace CMS21_Multiplayer
                 // A null or empty id yields an empty list, not null.
                 return namen;
             }
-            var t = Spiel.IstTuningVariante(teilId);
+            var tuning = Spiel.IstTuningVariante(teilId);
             teilId = Spiel.TuningGrund(teilId);
             Laden();
             int i = teilId.IndexOf('-');
@@ -201,7 +201,7 @@ namespace CMS21_Multiplayer
             }
             // Tuning variants also fit every car that carries part "tarczaHamulcowa_1" in its
             // sets.
-            if (t && autosJeTeil.TryGetValue("tarczaHamulcowa_1", out var b))
+            if (tuning && autosJeTeil.TryGetValue("tarczaHamulcowa_1", out var b))
             {
                 namen.AddRange(b);
             }
@@ -222,8 +222,8 @@ namespace CMS21_Multiplayer
             teilId = Spiel.TuningGrund(teilId);
             // The tuning flag is part of the key because the variant and its base part resolve to
             // the same teilId but give different car lists.
-            string kzeile = art + "|" + teilId + (tuning ? "|tuning" : "");
-            if (zeilen.TryGetValue(kzeile, out List<string> alt))
+            string schluessel = art + "|" + teilId + (tuning ? "|tuning" : "");
+            if (zeilen.TryGetValue(schluessel, out List<string> alt))
             {
                 return alt;
             }
@@ -291,7 +291,7 @@ namespace CMS21_Multiplayer
             }
             // Lines are cached even when empty, so an unknown part also skips the lookup next
             // time.
-            zeilen[kzeile] = passt;
+            zeilen[schluessel] = passt;
             return passt;
         }
     }
