@@ -69,10 +69,10 @@ namespace CMS21_Multiplayer
                 }
                 catch (Exception e) { bericht.AppendLine("verfuegbar\t?\t" + e.Message); }
 
-                Il2CppSystem.Collections.Generic.List<CarConfigData> liste0 = loader.CarNamesData;
-                for (int i = 0; liste0 != null && i < liste0.Count; i++)
+                Il2CppSystem.Collections.Generic.List<CarConfigData> modelle = loader.CarNamesData;
+                for (int i = 0; modelle != null && i < modelle.Count; i++)
                 {
-                    CarConfigData c = liste0[i];
+                    CarConfigData c = modelle[i];
                     if (c == null) continue;
                     string istMod, installiert = "-", dlcOk;
                     try { istMod = loader.IsModCar(c.CarID).ToString(); } catch (Exception e) { istMod = "?" + e.GetType().Name; }
@@ -91,7 +91,7 @@ namespace CMS21_Multiplayer
                 // probe on another day at the same second overwrites the earlier file.
                 string pfad = System.IO.Path.Combine(MelonUtils.UserDataDirectory, $"DlcProbe_{DateTime.Now:HHmmss}.txt");
                 System.IO.File.WriteAllText(pfad, bericht.ToString());
-                MelonLogger.Msg($"DLC-Probe: {liste0?.Count ?? 0} Modelle, {verfuegbar.Count} verfuegbar -> {pfad}");
+                MelonLogger.Msg($"DLC-Probe: {modelle?.Count ?? 0} Modelle, {verfuegbar.Count} verfuegbar -> {pfad}");
             }
             catch (Exception e)
             {
