@@ -26,7 +26,7 @@ namespace CMS21_Multiplayer
         /// ImInventar already includes DurchTuning and InGruppe, so those two are not added again
         /// here.
         /// </summary>
-        public int Da { get { int d = ImInventar + ImLager + LagerInGruppe + TuningAufListe + ImMeinShop; return d; } }
+        public int Da { get { return ImInventar + ImLager + LagerInGruppe + TuningAufListe + ImMeinShop; } }
         /// <summary>*Eintragen*: Anzahl, die auf die Liste soll (nur den Überhang über MeinShop hinaus).</summary>
         public int? Eintragen;
         /// <summary>*MeinShop*: Anzahl in deinem Shop.</summary>
