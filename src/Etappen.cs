@@ -145,10 +145,10 @@ namespace CMS21_Multiplayer
             kaputtGemeldet = fehler;
 
             // Karosserie und Innenraum ohne PartScript.
-            var neu = c.GetCarParts();
-            for (int i = 0; neu != null && i < neu.Count; i++)
+            var karoTeile = c.GetCarParts();
+            for (int i = 0; karoTeile != null && i < karoTeile.Count; i++)
             {
-                var teil = neu[i];
+                var teil = karoTeile[i];
                 // License plates never count towards body or interior.
                 if (teil == null || teil.name.StartsWith("license_plate")) continue;
                 if (!AutoZerlegen.InTeileliste(c, teil, out _)) continue;
@@ -272,10 +272,10 @@ namespace CMS21_Multiplayer
             // does not stop the checks.
             if (Time.unscaledTime < naechstes) return;
             naechstes = Time.unscaledTime + 5f;
-            var aktiv2 = aktiv.Where(r => r.Bedingungen.Any(b => b.Art != null && b.Art.StartsWith("etappe_")) && r.Kennzeichen.Count > 0).ToList();
+            var mitEtappen = aktiv.Where(r => r.Bedingungen.Any(b => b.Art != null && b.Art.StartsWith("etappe_")) && r.Kennzeichen.Count > 0).ToList();
             // With no race that has stage conditions, the card hints are cleared so old hints do
             // not stay visible.
-            if (aktiv2.Count == 0) { hinweisJetzt.Clear(); return; }
+            if (mitEtappen.Count == 0) { hinweisJetzt.Clear(); return; }
 
             foreach (UnityEngine.Object o in UnityEngine.Object.FindObjectsOfType(Il2CppType.Of<CarLoader>()))
             {
@@ -286,7 +286,7 @@ namespace CMS21_Multiplayer
                 catch (Exception) { continue; }
                 if (string.IsNullOrEmpty(kz)) continue;
                 // A car belongs to a race only when both its plate and its model match.
-                var meine = aktiv2.Where(r => r.Kennzeichen.Contains(kz) && r.Modell == c.carToLoad).ToList();
+                var meine = mitEtappen.Where(r => r.Kennzeichen.Contains(kz) && r.Modell == c.carToLoad).ToList();
                 if (meine.Count == 0) continue;
                 HashSet<string> erreicht;
                 Dictionary<string, string> hinweise;
@@ -318,12 +318,12 @@ namespace CMS21_Multiplayer
                         if (!erreicht.Contains(e)) continue;
                         // Stages the server already lists for this plate are skipped.
                         if (r.Etappen.TryGetValue(e, out var a) && a.Kennzeichen.Contains(kz)) continue;
-                        var nr = $"{r.Id}:{e}:{kz}";
+                        var schluessel = $"{r.Id}:{e}:{kz}";
                         // The key is race:stage:plate; Add fails for a duplicate, so each stage is
                         // sent once until Melden clears it after a failure.
-                        if (!gemeldet.Add(nr)) continue;
+                        if (!gemeldet.Add(schluessel)) continue;
                         MelonLogger.Msg($"Bau-Rennen #{r.Id}: Etappe {e} an {kz} erreicht");
-                        Tausch.BauRennenEtappeMelden(r.Id, kz, e, nr);
+                        Tausch.BauRennenEtappeMelden(r.Id, kz, e, schluessel);
                     }
             }
         }
