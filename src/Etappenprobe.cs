@@ -91,33 +91,33 @@ namespace CMS21_Multiplayer
             for (int i = 0; arr != null && i < arr.Length; i++) if (arr[i] != null) teile.Add(arr[i]);
             // Karosserie und Innenraum sind keine PartScripts.
             var koerper = new List<CarPart>();
-            var teileneu = c.GetCarParts();
-            for (int i = 0; teileneu != null && i < teileneu.Count; i++)
+            var karoTeile = c.GetCarParts();
+            for (int i = 0; karoTeile != null && i < karoTeile.Count; i++)
             {
-                var teil = teileneu[i];
+                var teil = karoTeile[i];
                 if (teil == null || teil.name.StartsWith("license_plate")) continue;
                 if (!AutoZerlegen.InTeileliste(c, teil, out _)) continue;
                 koerper.Add(teil);
             }
             var ms = sw.ElapsedMilliseconds;
 
-            var i2 = $"Etappenprobe {c.carToLoad} {kz} Platz {c.placeNo}";
+            var kopf = $"Etappenprobe {c.carToLoad} {kz} Platz {c.placeNo}";
             // The full list is logged only once for each car key.
             if (!s.Gelistet)
             {
                 s.Gelistet = true;
                 var baugruppen = teile.GroupBy(ps => Pfad(ps, 2)).Select(g => $"{g.Key} [{string.Join("/", g.Select(ps => Verschleiss.Bereich(Pfad(ps, 0), ps.id)).Distinct())}] {g.Count(ps => ps.IsUnmounted)}/{g.Count()}");
-                MelonLogger.Msg($"{i2}: Liste {teile.Count} Teile, {koerper.Count} Karosserie/Innenraum, {ms} ms. Baugruppen (aus/gesamt): {string.Join(" | ", baugruppen)}");
-                MelonLogger.Msg($"{i2}: Karosserie/Innenraum: " + string.Join(", ", koerper.Select(p => (AutoZerlegen.IstInnenraum(p) ? "I:" : "K:") + p.name + (p.Unmounted ? " AUS" : ""))));
+                MelonLogger.Msg($"{kopf}: Liste {teile.Count} Teile, {koerper.Count} Karosserie/Innenraum, {ms} ms. Baugruppen (aus/gesamt): {string.Join(" | ", baugruppen)}");
+                MelonLogger.Msg($"{kopf}: Karosserie/Innenraum: " + string.Join(", ", koerper.Select(p => (AutoZerlegen.IstInnenraum(p) ? "I:" : "K:") + p.name + (p.Unmounted ? " AUS" : ""))));
             }
             if (s.Platz != c.placeNo)
             {
-                if (s.Platz >= 0) MelonLogger.Msg($"{i2}: umgeparkt von Platz {s.Platz}");
+                if (s.Platz >= 0) MelonLogger.Msg($"{kopf}: umgeparkt von Platz {s.Platz}");
                 s.Platz = c.placeNo;
             }
             if (s.Gesamt != teile.Count)
             {
-                if (s.Gesamt >= 0) MelonLogger.Msg($"{i2}: Teilezahl {s.Gesamt} -> {teile.Count}");
+                if (s.Gesamt >= 0) MelonLogger.Msg($"{kopf}: Teilezahl {s.Gesamt} -> {teile.Count}");
                 s.Gesamt = teile.Count;
             }
 
@@ -147,9 +147,9 @@ namespace CMS21_Multiplayer
             if (wechsel.Count > 0)
             {
                 // At most 40 changes are written out; the rest are given only as a count.
-                MelonLogger.Msg($"{i2}: {wechsel.Count} Wechsel ({ms} ms): {string.Join("; ", wechsel.Take(40))}{(wechsel.Count > 40 ? $"; … +{wechsel.Count - 40}" : "")}");
+                MelonLogger.Msg($"{kopf}: {wechsel.Count} Wechsel ({ms} ms): {string.Join("; ", wechsel.Take(40))}{(wechsel.Count > 40 ? $"; … +{wechsel.Count - 40}" : "")}");
             }
-            if (bereiche != s.Bereiche) { MelonLogger.Msg($"{i2}: Stand {bereiche}"); s.Bereiche = bereiche; }
+            if (bereiche != s.Bereiche) { MelonLogger.Msg($"{kopf}: Stand {bereiche}"); s.Bereiche = bereiche; }
         }
     }
 }
