@@ -106,9 +106,9 @@ internal static class Grip {
     var ws = auto.wheelState; var raeder = auto.wheels; var data = auto.data;
     if (ws == null || raeder == null || data == null || ws.Length == 0) return;
     float speed = data.Get(Channel.Vehicle, VehicleData.Speed) / 1000f;       // m/s
-    int gang = (int)data.Get(Channel.Vehicle, VehicleData.GearboxGear);
-    float motorobd = data.Get(Channel.Vehicle, VehicleData.EngineRpm) / 1000f;  // rpm - der Motor selber
-    bool sperre = data.Get(Channel.Vehicle, VehicleData.EngineLimiter) != 0;  // der Motor kam ans Limit
+    int gang = data.Get(Channel.Vehicle, VehicleData.GearboxGear);
+    float drehzahl = data.Get(Channel.Vehicle, VehicleData.EngineRpm) / 1000f;  // rpm - der Motor selber
+    bool begrenzer = data.Get(Channel.Vehicle, VehicleData.EngineLimiter) != 0;  // der Motor kam ans Limit
     tcsAn = auto.tractionControl?.enabled ?? false; escAn = auto.stabilityControl?.enabled ?? false;
     // This runs before the standing check, so the one-off report is written even if the car never
     // moves.
@@ -118,7 +118,7 @@ internal static class Grip {
     if (Mathf.Abs(speed) < Deutlich) { Live = $"steht ({speed * 3.6f:0} km/h)"; return; }
     bool abs = data.Get(Channel.Vehicle, VehicleData.AbsEngaged) != 0;         // das Fahrzeugprogramm ABS greift
     // Lenkende Räder: alle, die steerable melden; fehlt das, die zwei vorderen.
-    float laVorn = 0, laHinten = 0, quVorn = 0, quHinten = 0; bool gemeldete = false;
+    float laBremse = 0, laAntrieb = 0, quVorn = 0, quHinten = 0; bool gemeldete = false;
     for (int i = 0; i < ws.Length; i++) if (ws[i] != null && ws[i].steerable) gemeldete = true;
     float maxL = 0, maxQ = 0;
     for (int i = 0; i < ws.Length && i < raeder.Length; i++) {
@@ -132,13 +132,13 @@ internal static class Grip {
       // When any wheel reports steerable, that flag decides the front axle. Otherwise wheels 0 and
       // 1 count as front.
       bool vorn = gemeldete ? w.steerable : i < 2;
-      // A wheel with both brake and drive torque above 1 counts only as braking. So laVorn holds
-      // brake-wheel slip and laHinten holds drive-wheel slip, whatever the axle.
-      if (w.brakeTorque > 1f) laVorn = Mathf.Max(laVorn, l / grenze); else if (w.driveTorque > 1f) laHinten = Mathf.Max(laHinten, l / grenze);
+      // A wheel with both brake and drive torque above 1 counts only as braking. So laBremse holds
+      // brake-wheel slip and laAntrieb holds drive-wheel slip, whatever the axle.
+      if (w.brakeTorque > 1f) laBremse = Mathf.Max(laBremse, l / grenze); else if (w.driveTorque > 1f) laAntrieb = Mathf.Max(laAntrieb, l / grenze);
       if (vorn) quVorn = Mathf.Max(quVorn, q / grenze); else quHinten = Mathf.Max(quHinten, q / grenze);
     }
     // Von zwei Seiten: längs dreht das Rad durch oder blockiert; quer schiebt vorne oder hinten.
-    bool dreht = laHinten > Deutlich, blockiert = laVorn > Deutlich && !abs, vornUnter = quVorn > Deutlich && quVorn > 1.5f * quHinten, hintenUeber = quHinten > Deutlich && quHinten > 1.5f * quVorn;
+    bool dreht = laAntrieb > Deutlich, blockiert = laBremse > Deutlich && !abs, vornUnter = quVorn > Deutlich && quVorn > 1.5f * quHinten, hintenUeber = quHinten > Deutlich && quHinten > 1.5f * quVorn;
     Werte s = jetzt; s.Zeit += dt;
     // The gear is used as read, so any gear value, 0 included, can become a key here.
     if (dreht) { s.Antrieb += dt; s.AntriebGang[gang] = (s.AntriebGang.TryGetValue(gang, out float g0) ? g0 : 0) + dt; }
@@ -146,8 +146,8 @@ internal static class Grip {
     if (vornUnter) s.Unter += dt;
     if (hintenUeber) s.Ueber += dt;
     // Leicht bedeutet: der Reifen arbeitet knapp über seiner Grenze, aber noch nicht deutlich darüber.
-    if (laHinten > 1f && !dreht) s.AntriebLeicht += dt;
-    if (laVorn > 1f && !blockiert) s.BremseLeicht += dt;
+    if (laAntrieb > 1f && !dreht) s.AntriebLeicht += dt;
+    if (laBremse > 1f && !blockiert) s.BremseLeicht += dt;
     // Light understeer also needs the front to slip more than the rear, so one moment never counts
     // as both light understeer and light oversteer.
     if (quVorn > 1f && quVorn > quHinten && !vornUnter) s.UnterLeicht += dt;
@@ -159,8 +159,8 @@ internal static class Grip {
     s.MaxTempo = Mathf.Max(s.MaxTempo, Mathf.Abs(speed));
     // Only forward gears record rpm and limiter time for the gearbox calculator.
     if (gang > 0) {
-      s.GangMaxRpm[gang] = Mathf.Max(s.GangMaxRpm.TryGetValue(gang, out float mr) ? mr : 0, motorobd);
-      if (sperre) s.GangBegrenzer[gang] = (s.GangBegrenzer.TryGetValue(gang, out float bg) ? bg : 0) + dt;
+      s.GangMaxRpm[gang] = Mathf.Max(s.GangMaxRpm.TryGetValue(gang, out float mr) ? mr : 0, drehzahl);
+      if (begrenzer) s.GangBegrenzer[gang] = (s.GangBegrenzer.TryGetValue(gang, out float bg) ? bg : 0) + dt;
     }
     // The radius is taken once per Werte, from the first wheel with drive torque. It is measured
     // again after Neu or the end of a lap.
