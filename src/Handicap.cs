@@ -45,11 +45,11 @@ namespace CMS21_Multiplayer
             naechste = Time.unscaledTime + 1f;
             try
             {
-                List<string> gewueschte = Gewuenscht();
-                string satz = string.Join(",", gewueschte);
+                List<string> gewuenschte = Gewuenscht();
+                string satz = string.Join(",", gewuenschte);
                 // Nothing to do when the set is unchanged and either empty or the five-second
                 // sweep is not due yet.
-                if (satz == angewandt && (gewueschte.Count == 0 || Time.unscaledTime < nachkaufen)) return;
+                if (satz == angewandt && (gewuenschte.Count == 0 || Time.unscaledTime < nachkaufen)) return;
 
                 UpgradeSystem us = UnityEngine.Object.FindObjectOfType<GameManager>()?.UpgradeSystem;
                 if (us == null) return;
@@ -77,7 +77,7 @@ namespace CMS21_Multiplayer
 
                 var defs = us.UpgradesForPoints;
                 List<string> ausgeschaltet = new List<string>();
-                foreach (string id in gewueschte)
+                foreach (string id in gewuenschte)
                 {
                     Upgrade def = null;
                     for (int i = 0; defs != null && i < defs.Count; i++)
@@ -98,12 +98,12 @@ namespace CMS21_Multiplayer
                 // Movement speed depends on the upgrade levels and is recalculated here; without
                 // this the old speed would stay in effect.
                 Neurechnen();
-                MelonLogger.Msg("Handicap: " + (gewueschte.Count == 0
+                MelonLogger.Msg("Handicap: " + (gewuenschte.Count == 0
                     ? "aufgehoben - alle Kompetenzen wieder an"
                     : "aus: " + (ausgeschaltet.Count == 0 ? "(nichts gekauft)" : string.Join(", ", ausgeschaltet))));
-                if (gewueschte.Count > 0)
+                if (gewuenschte.Count > 0)
                     Tausch.Meldung = "Bau-Rennen – Handicap aktiv: "
-                        + string.Join(", ", gewueschte.Select(Name)) + " (bis du abgeliefert hast).";
+                        + string.Join(", ", gewuenschte.Select(Name)) + " (bis du abgeliefert hast).";
                 else if (warAktiv)
                     Tausch.Meldung = "Bau-Rennen – Handicap aufgehoben, deine Kompetenzen sind wieder da.";
             }
@@ -393,18 +393,18 @@ namespace CMS21_Multiplayer
                 {
                     UpgradeObjectsData d = li[i];
                     if (d == null || d.ID != id) continue;
-                    void aus(Il2CppSystem.Collections.Generic.List<UnityEngine.GameObject> l)
+                    void Ausschalten(Il2CppSystem.Collections.Generic.List<UnityEngine.GameObject> l)
                     {
                         for (int k = 0; l != null && k < l.Count; k++) l[k]?.SetActive(false);
                     }
-                    void an(Il2CppSystem.Collections.Generic.List<UnityEngine.GameObject> l)
+                    void Einschalten(Il2CppSystem.Collections.Generic.List<UnityEngine.GameObject> l)
                     {
                         for (int k = 0; l != null && k < l.Count; k++) l[k]?.SetActive(true);
                     }
                     // Reverses a purchase: the objects it switches on are turned off, and the ones
                     // it switches off are turned on.
-                    aus(d.objectsToTurnOn);
-                    an(d.objectsToTurnOff);
+                    Ausschalten(d.objectsToTurnOn);
+                    Einschalten(d.objectsToTurnOff);
                     MelonLogger.Msg($"Handicapprobe Test: Objekte {id} wie ungekauft - an jetzt [{Namen(d.objectsToTurnOn)}], Sperre [{Namen(d.objectsToTurnOff)}]");
                 }
                 // The return sits inside the loop, so only the first tab is changed.
