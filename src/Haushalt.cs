@@ -179,9 +179,9 @@ namespace CMS21_Multiplayer
             return "dienstleistung";
         }
 
-        // Ein Einkaufsbuch (EinkaufsbuchApi) weiss, WAS gekauft wurde, wenn es das
+        // Spiel.GeldBuchen weiss, WAS gekauft wurde, wenn es das
         // Geld abbucht - CMS21 traegt das Geld erst spaeter nach. Die Kasse oeffnet
-        // eine Grundart; das Buch sagt, was geschehen ist.
+        // eine Grundart; GeldBuchen sagt, was geschehen ist.
         public static void Grund(string art, string gegenstand)
         {
             gemerkteArt = art;
@@ -190,7 +190,7 @@ namespace CMS21_Multiplayer
         }
         private static string gemerkt;          // Aufrufkette beim letzten Geldwechsel
         private static string gemerktesTeil;    // mitgelesener Gegenstand
-        private static string gemerkteArt;      // vom Einkaufsbuch genannt, wo CMS21 sie verschweigt
+        private static string gemerkteArt;      // von Spiel.GeldBuchen genannt, wo CMS21 sie verschweigt
         private static float gemerktUm = -999f;
         private static long bewegtUm;           // UTC-Ticks des letzten AddPlayerMoney seit dem letzten Blick, 0: keins
 
@@ -606,37 +606,37 @@ namespace CMS21_Multiplayer
         {
             try
             {
-                long wert = 0, neu = 0, fzWert = 0, kaufWert = 0;
+                long wert = 0, neu = 0, paketWert = 0, kaufWert = 0;
                 int stueck = 0, fzMit = 0, fzKauf = 0;
 
                 Inventory inv = Spiel.Inventar();
                 // null means no snapshot is sent; the bookings are sent anyway.
                 if (inv == null) return null;           // Spielstand noch nicht geladen
                 GameInventory gi = Spiel.SpielInventar();
-                Il2CppSystem.Collections.Generic.List<Item> autos = inv.GetItems();
-                for (int i = 0; autos != null && i < autos.Count; i++)
+                Il2CppSystem.Collections.Generic.List<Item> items = inv.GetItems();
+                for (int i = 0; items != null && i < items.Count; i++)
                 {
-                    Item au = autos[i];
-                    if (au == null) continue;
+                    Item it = items[i];
+                    if (it == null) continue;
                     stueck++;
-                    int av = Grundpreis(gi, au);
-                    neu += av;
+                    int grund = Grundpreis(gi, it);
+                    neu += grund;
                     // The condition scales the base price; for example, a base price of 200 and a
                     // condition of 0.75 gives 150. The product is truncated to whole numbers.
-                    wert += (long)(av * au.GetCondition());
+                    wert += (long)(grund * it.GetCondition());
                 }
                 // Pakete im Inventar.
-                Il2CppSystem.Collections.Generic.List<GroupItem> fzgr = inv.GetGroups();
-                for (int i = 0; fzgr != null && i < fzgr.Count; i++)
+                Il2CppSystem.Collections.Generic.List<GroupItem> pakete = inv.GetGroups();
+                for (int i = 0; pakete != null && i < pakete.Count; i++)
                 {
-                    GroupItem g = fzgr[i];
+                    GroupItem g = pakete[i];
                     if (g?.ItemList == null) continue;
-                    // Parts in packages count only into fzWert, not into wert, neu or stueck.
+                    // Parts in packages count only into paketWert, not into wert, neu or stueck.
                     fzMit++;
                     for (int k = 0; k < g.ItemList.Count; k++)
                     {
-                        Item au = g.ItemList[k];
-                        if (au != null) fzWert += (long)(Grundpreis(gi, au) * au.GetCondition());
+                        Item it = g.ItemList[k];
+                        if (it != null) paketWert += (long)(Grundpreis(gi, it) * it.GetCondition());
                     }
                 }
 
@@ -660,7 +660,7 @@ namespace CMS21_Multiplayer
                     zeit = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
                     sitzung = sitzung,
                     geld = Spiel.Geld, wert = wert, neu = neu, stueck = stueck,
-                    fzWert = fzWert, kaufWert = kaufWert, fzKauf = fzKauf,
+                    fzWert = paketWert, kaufWert = kaufWert, fzKauf = fzKauf,
                 };
             }
             catch (Exception e) { MelonLogger.Warning("Vermoegen nicht lesbar: " + e.Message); return null; }
@@ -691,10 +691,10 @@ namespace CMS21_Multiplayer
                 var gruppen = lager.warehouseGroupList;
                 for (int i = 0; gruppen != null && i < gruppen.Count; i++)
                 {
-                    var gruppen2 = gruppen[i]?.myList;
-                    for (int k = 0; gruppen2 != null && k < gruppen2.Count; k++)
+                    var reihe = gruppen[i]?.myList;
+                    for (int k = 0; reihe != null && k < reihe.Count; k++)
                     {
-                        GroupItem g = gruppen2[k];
+                        GroupItem g = reihe[k];
                         if (g?.ItemList == null) continue;
                         for (int m = 0; m < g.ItemList.Count; m++)
                         {
