@@ -378,7 +378,7 @@ namespace CMS21_Multiplayer
             for (int i = 0; items != null && i < items.Count; i++)
             {
                 Item it = items[i];
-                // genommen excludes items by UID. Runde2 never adds to it, so an item is kept from
+                // genommen excludes items by UID. RundeAnbauen never adds to it, so an item is kept from
                 // being picked twice only because inv.Delete removes it from the list fetched
                 // next.
                 if (it == null || it.ID == null || genommen.Contains(it.UID)) continue;
@@ -410,7 +410,7 @@ namespace CMS21_Multiplayer
         /// passenden Item aus dem Inventar an; mitgezogene verbundene Teile
         /// werden ebenso bezahlt oder wieder ausgebaut.
         /// </summary>
-        public static void Runde2()
+        public static void RundeAnbauen()
         {
             try
             {
@@ -437,14 +437,14 @@ namespace CMS21_Multiplayer
                     if (beste == null) { fehltNoch.Add(p.name); continue; }
                     // These are the connected parts that are still off before mounting. Any of
                     // them that is on afterwards was pulled along and must be paid for.
-                    List<string> starreVerbunden = new List<string>();
+                    List<string> verbundenAus = new List<string>();
                     try
                     {
                         Il2CppSystem.Collections.Generic.List<string> il = p.ConnectedParts;
                         for (int j = 0; il != null && j < il.Count; j++)
                         {
                             CarPart m = car.GetCarPart(il[j]);
-                            if (m != null && m.Unmounted) starreVerbunden.Add(il[j]);
+                            if (m != null && m.Unmounted) verbundenAus.Add(il[j]);
                         }
                     }
                     catch (Exception) { }
@@ -465,7 +465,7 @@ namespace CMS21_Multiplayer
                     angebaut++;
                     MelonLogger.Msg($"Karosserie-Runde: {p.name} mit {beste.ID}#{beste.UID} {beste.Condition:0.000}");
                     // Mitgezogene verbundene Teile bezahlen.
-                    foreach (string m in starreVerbunden)
+                    foreach (string m in verbundenAus)
                     {
                         CarPart mp = car.GetCarPart(m);
                         // Connected parts that stayed off were not pulled along and cost nothing.

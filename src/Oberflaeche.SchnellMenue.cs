@@ -198,7 +198,7 @@ namespace CMS21_Multiplayer
                 if (Knopf(new Rect(x + 10f, y, drittel, 40f), "Z: Einbau-Runde Mechanik", Rot)) Strippprobe.EinbauRunde();
                 // The buttons are placed by column, not in code order: Z left, K middle, A right.
                 if (Knopf(new Rect(x + 18f + 2f * drittel, y, drittel, 40f), "A: Baustein-Code (alles)", Rot)) Strippprobe.BausteinTest();
-                if (Knopf(new Rect(x + 14f + drittel, y, drittel, 40f), "K: Karosserie-Runde", Rot)) Karosserieprobe.Runde2();
+                if (Knopf(new Rect(x + 14f + drittel, y, drittel, 40f), "K: Karosserie-Runde", Rot)) Karosserieprobe.RundeAnbauen();
                 y += 46f;
             }
             if (Karosserieprobe.An && y + 80f < inhaltUnten)
