@@ -310,19 +310,19 @@ namespace CMS21_Multiplayer
                 {
                     naechstesInventar = UnityEngine.Time.unscaledTime + 5f;
                     inventarAnzahl = fpI;
-                    var fq = new Dictionary<long, Teil>();
+                    var gelesen = new Dictionary<long, Teil>();
                     for (int i = 0; itemsI != null && i < itemsI.Count; i++)
-                        Aufnehmen(fq, itemsI[i], "Inventar");
+                        Aufnehmen(gelesen, itemsI[i], "Inventar");
                     for (int i = 0; groupsI != null && i < groupsI.Count; i++)
                     {
                         var g = groupsI[i];
                         if (g == null) continue;
-                        fq[g.UID] = new Teil { Id = g.ID, Ort = "Inventar(Gruppe)", Zustand = g.GetCondition() };
+                        gelesen[g.UID] = new Teil { Id = g.ID, Ort = "Inventar(Gruppe)", Zustand = g.GetCondition() };
                         var gi = g.ItemList;
                         for (int j = 0; gi != null && j < gi.Count; j++)
-                            Aufnehmen(fq, gi[j], "in Gruppe " + g.UID);
+                            Aufnehmen(gelesen, gi[j], "in Gruppe " + g.UID);
                     }
-                    inventarTeile = fq;
+                    inventarTeile = gelesen;
                     Messen(ref inventarZeit, sw.Elapsed.TotalMilliseconds);
                 }
                 // Inventory entries go in first, so on a duplicate UID the inventory state wins
@@ -344,7 +344,7 @@ namespace CMS21_Multiplayer
                     {
                         // Anzahl geaendert: Regal neu lesen.
                         lagerGelesen++;
-                        var fq = new Dictionary<long, Teil>();
+                        var gelesen = new Dictionary<long, Teil>();
                         string quelle = "Lager " + l;
                         for (int i = 0; i < fp; i++)
                         {
@@ -356,17 +356,17 @@ namespace CMS21_Multiplayer
                             // repairs fall back to 0 if reading them fails.
                             if (lagerTeile[l].TryGetValue(uid, out var alt))
                                 // Bekannte Teile behalten ihren gelesenen Stand.
-                                fq[uid] = alt;
+                                gelesen[uid] = alt;
                             // Neu im Regal: die Eigenschaften jetzt holen.
                             else
                             {
                                 int q = 0, r = 0;
                                 try { q = it.Quality; r = it.RepairAmount; }
                                 catch (Exception) { }
-                                fq[uid] = new Teil { Id = it.ID, Ort = quelle, Zustand = it.Condition, Qualitaet = q, Reparaturen = r };
+                                gelesen[uid] = new Teil { Id = it.ID, Ort = quelle, Zustand = it.Condition, Qualitaet = q, Reparaturen = r };
                             }
                         }
-                        lagerTeile[l] = fq;
+                        lagerTeile[l] = gelesen;
                         lagerAnzahl[l] = fp;
                     }
                     foreach (var t in lagerTeile[l])
@@ -508,23 +508,23 @@ namespace CMS21_Multiplayer
                 // Verschwundene Quellen austragen; am Motorstaender gilt das
                 // als Wegfall der eingebauten Teile.
                 var namen = new HashSet<string>(quellen.Select(q => q.name));
-                foreach (var voll in bekannteQuellen.Where(n => !namen.Contains(n)).ToList())
+                foreach (var weg in bekannteQuellen.Where(n => !namen.Contains(n)).ToList())
                 {
-                    foreach (var e in eingebautVorher.Where(e => e.Key.StartsWith(voll + "/")).ToList())
+                    foreach (var e in eingebautVorher.Where(e => e.Key.StartsWith(weg + "/")).ToList())
                     {
                         // Only at the engine stand does a vanished source book its mounted parts
                         // as gone. Cars that leave the scene are simply forgotten.
-                        if (voll == "Motorstaender" && e.Value.Eingebaut)
+                        if (weg == "Motorstaender" && e.Value.Eingebaut)
                             Akten.Verschwunden("stelle:" + e.Key, Grund(e.Value.Id), e.Value.Zustand);
                         eingebautVorher.Remove(e.Key);
                     }
-                    bekannteQuellen.Remove(voll);
+                    bekannteQuellen.Remove(weg);
                 }
                 if (quellen.Count == 0) return;
                 // Each tick reads only one source, round robin. With n sources each one is
                 // revisited every n half-seconds, for example 2 s with four sources.
-                var q2 = quellen[quelleNaechste++ % quellen.Count];
-                EinbaustellenLesen(q2.name, q2.go, q2.c);
+                var quelle = quellen[quelleNaechste++ % quellen.Count];
+                EinbaustellenLesen(quelle.name, quelle.go, quelle.c);
                 return;
             }
             // Zwischenstand, abhaengig vom gerade gecachten quellenCache.
