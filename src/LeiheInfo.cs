@@ -49,18 +49,18 @@ namespace CMS21_Multiplayer
                 // The host's due flag wins over any date arithmetic.
                 if (Faellig)
                     return "faellig - geht zurueck";
-                var fristOrt = FaelligLokal;
-                if (fristOrt == null)
+                var faelligLokal = FaelligLokal;
+                if (faelligLokal == null)
                     return LeihTage > 0 ? FristText : "bis zurueckgegeben";
                 // Counts calendar days between local dates, ignoring the time: due 23:00 tomorrow
                 // seen at 08:00 today gives 1.
-                var tage = (int)Math.Floor((fristOrt.Value.Date - DateTime.Now.Date).TotalDays);
-                var wann = Zeit.Wann(fristOrt.Value);
+                var tage = (int)Math.Floor((faelligLokal.Value.Date - DateTime.Now.Date).TotalDays);
+                var wann = Zeit.Wann(faelligLokal.Value);
                 if (tage > 0)
                     return tage != 1 ? string.Format("noch {0} Tage, bis {1}", tage, wann) : "morgen zurueck (" + wann + ")";
                 // Zero or negative days, including an overdue date, all show the due time as
                 // today.
-                return string.Format("heute {0:HH:mm} zurueck", fristOrt.Value);
+                return string.Format("heute {0:HH:mm} zurueck", faelligLokal.Value);
             }
         }
     }
