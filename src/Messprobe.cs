@@ -183,13 +183,13 @@ namespace CMS21_Multiplayer
                 marken[marke] = marken.TryGetValue(marke, out int z) ? z + 1 : 1;
                 if (id.ToLowerInvariant().Contains("porsche")) porsche.Add(string.Format("{0}/{1}", id, c.ConfigVersion));
             }
-            string marken2 = string.Join(", ", marken.OrderByDescending(m => m.Value).Select(m => string.Format("{0} {1}", m.Key, m.Value)));
+            string markenText = string.Join(", ", marken.OrderByDescending(m => m.Value).Select(m => string.Format("{0} {1}", m.Key, m.Value)));
             string text = string.Format("Autos[{0}, DLC {1}] Porsche {2} ({3})", l.Count, dlc, porsche.Count, string.Join(", ", porsche));
             // The brand breakdown is shared across all calls through letzteMarken, so it is
             // written only when it differs from the last car list logged anywhere.
-            if (marken2 == letzteMarken) return text + " | Modelle wie zuvor";
-            letzteMarken = marken2;
-            return text + " | Modelle: " + marken2;
+            if (markenText == letzteMarken) return text + " | Modelle wie zuvor";
+            letzteMarken = markenText;
+            return text + " | Modelle: " + markenText;
         }
 
         private static string ItemKurz(Item it)
@@ -249,10 +249,10 @@ namespace CMS21_Multiplayer
             var s = new System.Text.StringBuilder(JobKurz(j));
             try
             {
-                var je = j.jobTasks;
-                for (int i = 0; je != null && i < je.Length; i++)
+                var aufgaben = j.jobTasks;
+                for (int i = 0; aufgaben != null && i < aufgaben.Length; i++)
                 {
-                    var task = je[i];
+                    var task = aufgaben[i];
                     if (task == null) continue;
                     s.Append(string.Format(" | {0}/{1} easy={2} anzahl={3} tune={4}", task.type, task.subtype,
                         task.easyMode, task.partsCount, task.IncreaseTuneValue));
