@@ -52,7 +52,7 @@ namespace CMS21_Multiplayer
 
             // Vor and Nach are private static, so the lookup needs NonPublic and Static. Without
             // them GetMethod returns null.
-            var voreMeldung = new HarmonyMethod(typeof(Motortauschprobe).GetMethod(
+            var vorMeldung = new HarmonyMethod(typeof(Motortauschprobe).GetMethod(
                 nameof(Vor), BindingFlags.NonPublic | BindingFlags.Static));
             var nachMeldung = new HarmonyMethod(typeof(Motortauschprobe).GetMethod(
                 nameof(Nach), BindingFlags.NonPublic | BindingFlags.Static));
@@ -80,7 +80,7 @@ namespace CMS21_Multiplayer
                     // stop the rest.
                     try
                     {
-                        harmony.Patch(m, voreMeldung, nachMeldung);
+                        harmony.Patch(m, vorMeldung, nachMeldung);
                         MelonLogger.Msg($"Motortausch-Probe: belauscht {klasse.Name}.{name}");
                     }
                     catch (Exception e)
@@ -307,10 +307,10 @@ namespace CMS21_Multiplayer
                 // "block" is taken, and that depends on the dictionary's order.
                 var block = Motorvorlagen.Soll(Test)?.Select(e => e.Key).FirstOrDefault(k => k.Contains("blok") || k.Contains("block"));
                 Item blockItem = null;
-                var items0 = inv?.GetItems();
+                var items = inv?.GetItems();
                 // Only the first inventory item with the block ID is used.
-                for (int i = 0; block != null && items0 != null && i < items0.Count; i++)
-                    if (items0[i]?.ID == block) { blockItem = items0[i]; break; }
+                for (int i = 0; block != null && items != null && i < items.Count; i++)
+                    if (items[i]?.ID == block) { blockItem = items[i]; break; }
                 if (blockItem == null)
                 {
                     MelonLogger.Msg("Motortausch-Test: keine Gruppe " + Test + " und kein loser Block " + (block ?? "?") + " im Inventar");
