@@ -377,7 +377,7 @@ namespace CMS21_Multiplayer
                 summe += eintrag.Summe;
             }
 
-            Blaettern(x + 280f, y, einkauf.Count, zeilen * spalten);
+            float blaetternY = y;
             GUI.Label(new Rect(x + 10f, y + 6f, 270f, 24f), string.Format("{0} Einträge, {1} Teile", einkauf.Count, stueck), mittel);
 
             // Each entry is planned with at least one piece, even when its quantity is zero.
@@ -421,6 +421,7 @@ namespace CMS21_Multiplayer
                 zeilen = Mathf.Max(1, zeilen - 2);
             }
 
+            Blaettern(x + 280f, blaetternY, einkauf.Count, zeilen * spalten);
             // Cleared every frame before the rows are drawn.
             wunschAuto = null;
             int nr = 0;
