@@ -331,10 +331,10 @@ namespace CMS21_Multiplayer
             else
             {
                 y += 40;
-                Blaettern(x + 280, y, liste.Count, je - 1);
-                Treffer(x + 10, y, liste.Count);
                 // In one column the pager takes an extra line, so one row fewer fits on each page.
                 je--;
+                Blaettern(x + 280, y, liste.Count, je);
+                Treffer(x + 10, y, liste.Count);
             }
             y += 40;
             // The top of the list is remembered so the detail frame lines up with it. Gesucht also
